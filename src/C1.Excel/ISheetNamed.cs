@@ -1,0 +1,14 @@
+internal interface ISheetNamed
+{
+	string Name
+	{
+		get;
+		set;
+	}
+
+	object Value
+	{
+		get;
+		set;
+	}
+}

@@ -1,0 +1,22 @@
+internal enum NumericFormat : short
+{
+	All = 0,
+	ChartFormatElement = 4,
+	PlotArea = 5,
+	Frame = 6,
+	Series = 7,
+	DataLabel = 8,
+	ChartFormat = 9,
+	ChartLegend = 10,
+	Axis = 11,
+	Tick = 12,
+	AxisLine = 13,
+	GridLine = 14,
+	Axcext = 15,
+	DropBar = 16,
+	PlotGrowth = 17,
+	TextProperties = 18,
+	LabelRange = 19,
+	YValueRange = 20,
+	DefaultText = 21,
+}

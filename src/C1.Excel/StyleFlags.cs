@@ -1,0 +1,10 @@
+using System;
+
+
+[Flags]
+internal enum StyleFlags : byte
+{
+	Right = 1,
+	Bottom = 2,
+	Normal = 4,
+}

@@ -1,0 +1,1 @@
+internal delegate void TokenChangedHandler(object sender, PositionEventArgs e);

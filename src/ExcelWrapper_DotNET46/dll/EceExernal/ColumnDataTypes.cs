@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+
+namespace C1.Excel
+{
+  public class XLColumn : ICloneable
+  {
+    internal XLSheet sheet;
+    internal ushort width;
+    private PriorityLevel flags;
+    internal XLStyle style;
+    internal ushort outlineLevel;
+
+        public XLColumn()
+        {
+        }
+
+        object System.ICloneable.Clone()
+        {
+            return this.Clone();
+        }
+        
+        public XLColumn Clone()
+        {
+            XLColumn col = (XLColumn)this.MemberwiseClone();
+            col.sheet = null;
+            return col;
+        }
+
+        public XLColumn Clone(out XLCell[] cells)
+        {
+            XLColumn col = (XLColumn)this.MemberwiseClone();
+            List<XLCell> cellList = new List<XLCell>();
+            if (this.Sheet != null)
+            {
+                int index1 = this.Sheet.Columns.IndexOf(this);
+                for (int index2 = 0; index2 < this.Sheet.Rows.Count; ++index2)
+                {
+                    XLRow row = this.Sheet.Rows[index2];
+                    if (row != null && row.cells != null && index1 < row.cells.Count)
+                        cellList.Add(row.cells[index1]);
+                    else
+                        cellList.Add(null);
+                }
+            }
+            cells = cellList.ToArray();
+            col.sheet = null;
+            return col;
+        }
+
+        public bool Visible
+        {
+            get
+            {
+                return !this.Hidden;
+            }
+            set
+            {
+                if (value && (int)this.width == 0)
+                    this.WidthSet = false;
+                this.Hidden = !value;
+            }
+        }
+        
+        public bool PageBreak
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.Medium) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.Medium;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.Medium;
+            }
+        }
+        
+        public int Width
+        {
+            get
+            {
+                if ((this.WidthSet || this.CustomWidth) && this.Book != null)
+                    return (int)Math.Round((double)(this.width * this.Book.TwipsPerChar / 256f), 0);
+                return -1;
+            }
+            set
+            {
+                this.WidthSet = false;
+                if (value >= 0 && this.Book != null)
+                {
+                    this.width = (ushort)Math.Round((double)(value * 256f / this.Book.TwipsPerChar), 0);
+                    this.WidthSet = true;
+                }
+            }
+        }
+        
+        public XLStyle Style
+        {
+            get
+            {
+                return this.style;
+            }
+            set
+            {
+                this.style = value;
+            }
+        }
+        
+        public XLSheet Sheet
+        {
+            get
+            {
+                return this.sheet;
+            }
+        }
+        
+        public C1XLBook Book
+        {
+            get
+            {
+                if (this.sheet == null)
+                    return null;
+                return this.sheet.Book;
+            }
+        }
+        
+        public bool IsSubtotal
+        {
+            get
+            {
+                return (int)this.outlineLevel > 0;
+            }
+        }
+        
+        public int OutlineLevel
+        {
+            get
+            {
+                return (int)this.outlineLevel;
+            }
+            set
+            {
+                this.outlineLevel = (ushort)value;
+            }
+        }
+        
+        public bool Collapsed
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.Low) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.Low;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.Low;
+            }
+        }
+
+        internal bool Hidden
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.Lowest) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.Lowest;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.Lowest;
+            }
+        }
+        
+        internal bool CustomWidth
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.High) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.High;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.High;
+            }
+        }
+        
+        internal bool WidthSet
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.Highest) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.Highest;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.Highest;
+            }
+        }
+    }
+}

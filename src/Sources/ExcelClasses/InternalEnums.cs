@@ -1,0 +1,111 @@
+[System.Flags]
+internal enum AccessFlags : uint
+{
+    Flag1 = 1u,
+    Flag2 = 2u,
+    Flag3 = 4u,
+    Flag4 = 8u,
+    Flag5 = 16u,
+    Flag6 = 32u,
+    Flag7 = 64u,
+    Flag8 = 128u,
+    Flag9 = 256u,
+    Flag10 = 512u,
+    Flag11 = 1024u,
+    Flag12 = 2048u,
+    Flag13 = 4096u,
+    Flag14 = 8192u,
+    Flag15 = 16384u,
+    Flag16 = 32768u,
+    Flag17 = 65536u,
+    Flag18 = 131072u,
+    Flag19 = 262144u,
+    MidMask = 393216u,
+    HighMaskA = 62914560u,
+    HighMaskB = 2080374784u,
+    Flag20 = 67108864u,
+    Flag21 = 134217728u,
+    Flag22 = 268435456u,
+    Flag23 = 536870912u,
+    Flag24 = 1073741824u,
+    Flag25 = 2147483648u,
+}
+
+[System.Flags]
+internal enum OptionFlags : short
+{
+    None = 0,
+    Option1 = 1,
+    Option2 = 2,
+    Option3 = 4,
+    Option4 = 8,
+    Option5 = 16,
+    Option6 = 32,
+    Option13 = 4096,
+}
+
+internal enum SelectionKind : byte
+{
+    Single = 1,
+    Pair = 2,
+    Multiple = 5,
+}
+
+internal enum PriorityLevel : byte
+{
+    Lowest = 1,
+    Low = 2,
+    Medium = 4,
+    High = 8,
+    Highest = 16,
+}
+
+[System.Flags]
+internal enum StyleFlags2 : byte
+{
+    Flag1 = 1,
+    Flag2 = 4,
+    Flag3 = 8,
+    Flag4 = 16,
+    Flag5 = 32,
+    Flag6 = 64,
+    Flag7 = 128,
+    None = 0,
+    FlagsMask = 252,
+}
+
+internal enum StepKind : byte
+{
+    First = 0,
+    Second = 1,
+    Third = 2,
+    Fourth = 3,
+}
+
+internal enum Position : byte
+{
+    Before = 0,
+    Current = 1,
+    After = 2,
+}
+
+[System.Flags]
+internal enum Options : byte
+{
+    None = 0,
+    Option1 = 1,
+    Option2 = 2,
+    Option3 = 4,
+    Option4 = 16,
+}
+
+internal enum Stage : byte
+{
+    Initial = 0,
+    Loading = 1,
+    Ready = 2,
+    Running = 3,
+    Paused = 4,
+    Closed = 5,
+    Failed = 6,
+}

@@ -1,0 +1,6 @@
+internal struct LinkRecord
+{
+    public int Position;
+    public PropertyValueType Handler;
+    public object State;
+}

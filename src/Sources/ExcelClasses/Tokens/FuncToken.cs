@@ -1,0 +1,45 @@
+using System.IO;
+using C1.Excel;
+using C1.Excel.Tokens;
+
+internal class FuncToken : FunctionToken2
+{
+    public FuncToken(C1XLBook book) : base(book)
+    {
+    }
+
+    public FuncToken(C1XLBook book, string name) : base(book)
+    {
+        this.Children = FunctionToken2.ParseItemType(name);
+        if (this.Children != FuncItemType.UNKNOWN)
+        {
+            FunctionInfo info = FunctionToken2.InfoFor(this.Children);
+            if (!info.IsUnknown)
+            {
+                ((ParsedToken)this).Class = info.ReturnType;
+            }
+        }
+    }
+
+    public override int ByteSize
+    {
+        get { return 3; }
+    }
+
+    public override TokenType Kind
+    {
+        get { return TokenType.Func; }
+    }
+
+    public override void Read(BinaryReader reader)
+    {
+        base.Read(reader);
+        this.Children = (FuncItemType)reader.ReadInt16();
+    }
+
+    public override void Write(BinaryWriter writer)
+    {
+        base.Write(writer);
+        writer.Write((short)this.Children);
+    }
+}

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+
+using C1.Excel;
+
+internal class SharedStringTable
+{
+    internal int ReferenceCount;
+    private readonly C1.Excel.C1XLBook book;
+    private Dictionary<string, int> rowIndexMapping = new Dictionary<string, int>();
+    private List<object> rows = new List<object>();
+
+    public SharedStringTable(C1.Excel.C1XLBook book)
+    {
+        this.book = book;
+    }
+
+    /// <summary>
+    /// Gets the number of distinct entries contained in the table.
+    /// </summary>
+    public int UniqueCount
+    {
+        get
+        {
+            return rows.Count;
+        }
+    }
+
+    /// <summary>
+    /// Gets the total number of entries added, including repeated ones.
+    /// </summary>
+    public int TotalCount
+    {
+        get
+        {
+            return ReferenceCount;
+        }
+    }
+
+    /// <summary>
+    /// Gets the <see cref="Object"/> in the specified index.
+    /// </summary>
+    public object this[int index]
+    {
+        get
+        {
+            return rows[index];
+        }
+    }
+
+    /// <summary>
+    /// Clears all items in the table.
+    /// </summary>
+    public void Reset()
+    {
+        ReferenceCount = 0;
+        rows.Clear();
+        rowIndexMapping.Clear();
+    }
+
+    /// <summary>
+    /// Adds an item into the table.
+    /// </summary>
+    /// <param name="item">The item to be added.</param>
+    public void Add(object item)
+    {
+        string key;
+        RtfConverter converter = item as RtfConverter;
+        if (converter != null)
+        {
+            key = converter.Rtf;
+        }
+        else
+        {
+            key = item.ToString();
+        }
+
+        if (!rowIndexMapping.ContainsKey(key))
+        {
+            rowIndexMapping.Add(key, this.UniqueCount);
+            rows.Add(item);
+        }
+
+        ReferenceCount++;
+    }
+
+    /// <summary>
+    /// Gets the index of the entry with the specified value.
+    /// </summary>
+    /// <param name="key">The specified value.</param>
+    /// <returns>The index of the entry.</returns>
+    public int FindIndex(string key)
+    {
+        return rowIndexMapping[key];
+    }
+
+    /// <summary>
+    /// Loads <see cref="SharedStringTable"/> from the specified BIFF8 stream.
+    /// </summary>
+    /// <param name="stm">The specified BIFF8 stream.</param>
+    internal void Load(BiffReader stm)
+    {
+        this.Reset();
+
+        ReferenceCount = stm.ReadInt32();
+        int count = stm.ReadInt32();
+        for (int i = 0; i < count; i++)
+        {
+            string key = stm.ReadStringWithBook(book);
+            rowIndexMapping[key] = this.UniqueCount;
+            rows.Add(key);
+        }
+    }
+
+    /// <summary>
+    /// Saves <see cref="SharedStringTable"/> to the BIFF8 stream.
+    /// </summary>
+    /// <param name="stm">The specified BIFF8 stream.</param>
+    internal void Save(BiffWriter stm)
+    {
+        stm.BeginRecord(WorksheetFunction.CDX);
+
+        // Write total entry count
+        stm.WriteInt32(ReferenceCount);
+
+        // Write distinct entry count
+        stm.WriteInt32(this.UniqueCount);
+
+        for (int i = 0; i < this.UniqueCount; i++)
+        {
+            stm.WriteValue(book, this[i]);
+        }
+
+        stm.EndRecord();
+    }
+}
+
+internal class StyleCollection : System.Collections.ObjectModel.Collection<XLStyle>
+{
+    private Dictionary<string, int> nameIndexMapping;
+
+    internal StyleCollection()
+    {
+        nameIndexMapping = new Dictionary<string, int>();
+    }
+
+    /// <summary>
+    /// Gets the index of the style with the specified key, or -1 if not found.
+    /// </summary>
+    public int IndexOfName(string item)
+    {
+        if (nameIndexMapping.ContainsKey(item))
+        {
+            return nameIndexMapping[item];
+        }
+
+        return -1;
+    }
+
+    protected override void InsertItem(int index, XLStyle item)
+    {
+        string key = item.CacheKey;
+        base.InsertItem(index, item);
+        if (!nameIndexMapping.ContainsKey(key))
+        {
+            nameIndexMapping.Add(key, index);
+        }
+    }
+
+    protected override void SetItem(int index, XLStyle item)
+    {
+        string key = Items[index].CacheKey;
+        if (nameIndexMapping.ContainsKey(key))
+        {
+            nameIndexMapping.Remove(key);
+        }
+
+        base.SetItem(index, item);
+        nameIndexMapping.Add(item.CacheKey, index);
+    }
+
+    protected override void RemoveItem(int index)
+    {
+        string key = Items[index].CacheKey;
+        base.RemoveItem(index);
+        if (nameIndexMapping.ContainsKey(key))
+        {
+            nameIndexMapping.Remove(key);
+        }
+    }
+
+    protected override void ClearItems()
+    {
+        base.ClearItems();
+        nameIndexMapping.Clear();
+    }
+}
