@@ -40,13 +40,13 @@ namespace C1.Excel
         {
             switch (xls.RecordType)
             {
-                case WorksheetFunction.CFHeader:
+                case WorksheetFunction.CondFmt:
                     var cf = new XLConditionalFormatting();
                     cf.Read(xls);
                     this.Add(cf);
                     break;
 
-                case WorksheetFunction.CFRule:
+                case WorksheetFunction.CF:
                     var count = this.Count;
                     if (count > 0)
                     {
@@ -76,11 +76,11 @@ namespace C1.Excel
                     switch (cf.Rules[0].Type)
                     {
                         // Conditional formatting can only exist for specific rules, skip otherwise.
-                        case ConditionalFormattingType.Expression:
-                        case ConditionalFormattingType.CellIs:
-                        case ConditionalFormattingType.ColorScale:
-                        case ConditionalFormattingType.DataBar:
-                        case ConditionalFormattingType.IconSet:
+                        case XLConditionalFormattingType.Expression:
+                        case XLConditionalFormattingType.CellIs:
+                        case XLConditionalFormattingType.ColorScale:
+                        case XLConditionalFormattingType.DataBar:
+                        case XLConditionalFormattingType.IconSet:
                             cf.Write(xls, index++);
                             var row = cf.Ranges.Count > 0 ? cf.Ranges[0].RowFirst : 0;
                             var col = cf.Ranges.Count > 0 ? cf.Ranges[0].ColumnFirst : 0;

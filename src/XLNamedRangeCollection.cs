@@ -366,11 +366,11 @@ namespace C1.Excel
                                 XLCell cell = row.cells[j];
                                 if (cell != null && cell.FormulaData != null)
                                 {
-                                    if (cell.FormulaData._isName)
+                                    if (cell.FormulaData.IsShared)
                                     {
                                         foreach (FormulaCodec sharedFormula in sharedFormulas)
                                         {
-                                            if (cell.FormulaData.CheckNameFormula(sharedFormula))
+                                            if (cell.FormulaData.UsesDefinition(sharedFormula))
                                             {
                                                 cell.FormulaData = null;
                                                 break;
@@ -379,12 +379,12 @@ namespace C1.Excel
                                     }
                                     if (cell.FormulaData != null)
                                     {
-                                        bool isOnlyName = cell.FormulaData._isOnlyName;
-                                        foreach (ParsedToken p in isOnlyName ? cell.FormulaData._shrdFmlaTokens : cell.FormulaData._ptgStack)
+                                        bool isOnlyName = cell.FormulaData.IsFill;
+                                        foreach (ParsedToken p in isOnlyName ? cell.FormulaData.SharedTokens : cell.FormulaData.Tokens)
                                         {
                                             if (p is NameToken)
                                             {
-                                                int index = ((NameToken)p).Children - 1;
+                                                int index = ((NameToken)p).Index - 1;
                                                 if (from <= index  && to >= index )
                                                 {
                                                     if (isOnlyName)
@@ -396,8 +396,8 @@ namespace C1.Excel
                                                 }
                                                 else if (index > to)
                                                 {
-                                                    ((NameToken)p).Children -= (to - from + 1);
-                                                    cell.FormulaData._formulaText = cell.FormulaData._formulaTextR1C1 = null;
+                                                    ((NameToken)p).Index -= (to - from + 1);
+                                                    cell.FormulaData.Invalidate();
                                                 }
                                             }
                                         }

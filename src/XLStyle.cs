@@ -647,7 +647,7 @@ namespace C1.Excel
 					? BackColor : ToIndexedColor(System.Drawing.Color.White);
 			}
 			current.Color = c;
-			scheme = (short)_book.fontTable.a(current.Key);
+			scheme = (short)_book.fontTable.IndexOfKey(current.Key);
 			if (scheme < 0)
 			{
 				XLFont newFont = current.WithColor(c);
@@ -770,7 +770,7 @@ namespace C1.Excel
 			#endregion borders
 
 			// XF record
-			stream.BeginRecord(WorksheetFunction.g);
+			stream.BeginRecord(WorksheetFunction.XF);
 			stream.WriteInt16(_fontIndex);
 			stream.WriteInt16(formatIndex);
 			stream.WriteUInt16(_flags);

@@ -55,18 +55,18 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
 
         for (var i = 0; i < this.Count; i++)
         {
-            foreach (var token in this[i].ac)
+            foreach (var token in this[i].Tokens)
             {
                 token.OnSheetInserted(sheet, index);
             }
 
-            foreach (var token in this[i].ad)
+            foreach (var token in this[i].SharedTokens)
             {
                 token.OnSheetInserted(sheet, index);
             }
 
-            this[i].i_ |= CellFlags.a;
-            this[i].g_ = null;
+            this[i].Flags |= CellFlags.Fixed;
+            this[i].Invalidate();
         }
     }
 
@@ -79,23 +79,23 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
 
         for (var i = 0; i < this.Count; i++)
         {
-            if ((this[i].aa == null || ((object)sheet == (object)this[i].aa)))
+            if ((this[i].Sheet == null || ((object)sheet == (object)this[i].Sheet)))
             {
-                foreach (var token in this[i].ac)
+                foreach (var token in this[i].Tokens)
                 {
                     token.OnRowsInserted(sheet, index, count);
                 }
 
-                foreach (var token in this[i].ad)
+                foreach (var token in this[i].SharedTokens)
                 {
                     token.OnRowsInserted(sheet, index, count);
                 }
 
-                if (this[i].k_)
+                if (this[i].IsShared)
                 {
-                    if (this[i].y)
+                    if (this[i].IsFill)
                     {
-                        foreach (var reference in this[i].ae.c)
+                        foreach (var reference in this[i].Shared.Ranges)
                         {
                             if (index <= reference.Row)
                             {
@@ -104,14 +104,14 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
                         }
                     }
 
-                    if (index <= this[i].ah)
+                    if (index <= this[i].SourceRow)
                     {
-                        this[i].ah += count;
+                        this[i].SourceRow += count;
                     }
                 }
 
-                this[i].i_ |= CellFlags.a;
-                this[i].g_ = null;
+                this[i].Flags |= CellFlags.Fixed;
+                this[i].Invalidate();
             }
         }
     }
@@ -125,23 +125,23 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
 
         for (var i = 0; i < this.Count; i++)
         {
-            if ((this[i].aa == null || ((object)sheet == (object)this[i].aa)))
+            if ((this[i].Sheet == null || ((object)sheet == (object)this[i].Sheet)))
             {
-                foreach (var token in this[i].ac)
+                foreach (var token in this[i].Tokens)
                 {
                     token.OnColumnsInserted(sheet, index, count);
                 }
 
-                foreach (var token in this[i].ad)
+                foreach (var token in this[i].SharedTokens)
                 {
                     token.OnColumnsInserted(sheet, index, count);
                 }
 
-                if (this[i].k_)
+                if (this[i].IsShared)
                 {
-                    if (this[i].y)
+                    if (this[i].IsFill)
                     {
-                        foreach (var reference in this[i].ae.c)
+                        foreach (var reference in this[i].Shared.Ranges)
                         {
                             if (index <= reference.Column)
                             {
@@ -150,14 +150,14 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
                         }
                     }
 
-                    if (index <= this[i].ai)
+                    if (index <= this[i].SourceCol)
                     {
-                        this[i].ai += count;
+                        this[i].SourceCol += count;
                     }
                 }
 
-                this[i].i_ |= CellFlags.a;
-                this[i].g_ = null;
+                this[i].Flags |= CellFlags.Fixed;
+                this[i].Invalidate();
             }
         }
     }

@@ -36,7 +36,7 @@ internal class SheetRangeCollection : System.Collections.ObjectModel.Collection<
         for (var index = 0; index < this.Count; index++)
         {
             var offset = default(int);
-            if (this[index].ae.b(row, column, out offset))
+            if (this[index].Shared.TryGetOffset(row, column, out offset))
             {
                 if (!matches.ContainsKey(offset))
                 {

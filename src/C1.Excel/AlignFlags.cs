@@ -6,5 +6,6 @@ using System;
                LeftTopBorder = 0x02,
                DrLeftBottomBorder = 0x08,
                RightPosBorder = 0x10,
-               DrRightTopBorder = 0x80
+               DrRightTopBorder = 0x80,
+               Unmodified = 0x9A
        }

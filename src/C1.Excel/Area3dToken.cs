@@ -184,9 +184,9 @@ internal class Area3dToken : Ref3dToken
 		if (m_lastColumnRefType == XLReferenceType.Relative)
 			value1 |= 0x4000;
 		writer.Write((ushort)Row);
-		writer.Write((ushort)Math.Min(this.Workbook.w_ - 1, (int)(ushort)m_lastRow));
+		writer.Write((ushort)Math.Min(this.Workbook.MaxRows - 1, (int)(ushort)m_lastRow));
 		value |= (ushort)Column;
-		value1 |= (ushort)Math.Min(this.Workbook.x_ - 1, (int)(ushort)m_lastColumn);
+		value1 |= (ushort)Math.Min(this.Workbook.MaxColumns - 1, (int)(ushort)m_lastColumn);
 		writer.Write(value);
 		writer.Write(value1);
 	}

@@ -694,7 +694,7 @@ internal struct FunctionInfo
     {
         get
         {
-            return new FunctionInfo(FuncItemType.SPECIAL, "SPECIAL", true, StepKind.Second, 3, StepKind.Second);
+            return new FunctionInfo(FuncItemType.SPECIAL, "SPECIAL", true, StepKind.Second, -3, StepKind.Second);
         }
     }
 

@@ -190,7 +190,7 @@ internal class Ref3dToken : SheetRefToken
 		if (cell != null && cell.FormulaData != null)
 		{
 			StepKind cls = StepKind.First;
-			ParsedToken[] formula = cell.FormulaData.ac;
+			ParsedToken[] formula = cell.FormulaData.Tokens;
 			for (int i = 0; i < formula.Length; i++)
 			{
 				if (formula[i].Class == cls)

@@ -116,4 +116,5 @@ internal enum WorksheetFunction : ushort
 	SheetExt = 0x0862,
 	Date1904 = 0x0022,
 	BackgroundImage = 0x00e9,
+	ForceFullCalculation = 0x08a3,
 }

@@ -130,10 +130,10 @@ namespace C1.Excel
 				{
 					_book = sheet.Book;
 					_sheetFrom = _sheetTo = _book.Sheets.IndexOf(sheet);
-					if (_rowTo >= _book.SheetMaxRows)
-						throw new ArgumentException(string.Format(ExceptionMessages.MaxRowsExceeded, _book.SheetMaxRows - 1));
-					if (_colTo >= _book.SheetMaxColumns)
-						throw new ArgumentException(string.Format(ExceptionMessages.MaxColumnsExceeded, _book.SheetMaxColumns - 1));
+					if (_rowTo >= _book.MaxRows)
+						throw new ArgumentException(string.Format(ExceptionMessages.MaxRowsExceeded, _book.MaxRows - 1));
+					if (_colTo >= _book.MaxColumns)
+						throw new ArgumentException(string.Format(ExceptionMessages.MaxColumnsExceeded, _book.MaxColumns - 1));
 				}
 				else
 					_sheetFrom = _sheetTo = 0;
@@ -201,6 +201,24 @@ namespace C1.Excel
 			_colTo = colTo;
 
 			Normalize();
+		}
+
+		/// <summary>
+		/// Creates an instance of XLCellRange class with absolute references to the rectangle 
+		/// <paramref name="rowFrom"/>, <paramref name="colFrom"/> - <paramref name="rowTo"/>, <paramref name="colTo"/>
+		/// on the sheets <paramref name="sheetFrom"/> to <paramref name="sheetTo"/>.
+		/// </summary>
+		/// <param name="sheetFrom">The index of the first sheet the reference is related to.</param>
+		/// <param name="sheetTo">The index of the last sheet the reference is related to.</param>
+		/// <param name="rowFrom">Initial row to reference.</param>
+		/// <param name="rowTo">Final row to reference.</param>
+		/// <param name="colFrom">Initial column to reference.</param>
+		/// <param name="colTo">Final column to reference.</param>
+		internal XLCellRange(int sheetFrom, int sheetTo, int rowFrom, int rowTo, int colFrom, int colTo)
+			: this(sheetFrom, sheetTo, rowFrom, rowTo, colFrom, colTo,
+				XLReferenceType.Absolute, XLReferenceType.Absolute,
+				XLReferenceType.Absolute, XLReferenceType.Absolute)
+		{
 		}
 
 		/// <summary>
@@ -432,13 +450,13 @@ namespace C1.Excel
 			if (RowFrom != RowTo || ColumnFrom != ColumnTo)
 			{
 				// range
-				int row = (RowCount > 0 && RowCount != Book.SheetMaxRows ? RowFrom : -1);
-				int col = (ColumnCount > 0 && ColumnCount != Book.SheetMaxColumns ? ColumnFrom : -1);
+				int row = (RowCount > 0 && RowCount != Book.MaxRows ? RowFrom : -1);
+				int col = (ColumnCount > 0 && ColumnCount != Book.MaxColumns ? ColumnFrom : -1);
 
 				var coord = CreateCoordinates(row, col, RowFromRef, ColumnFromRef, Book, fullReference);
 				strAll.Append(coord.ToString()).Append(':');
-				row = (fullReference || RowCount != Book.SheetMaxRows ? RowTo : -1);
-				col = (fullReference || ColumnCount != Book.SheetMaxColumns ? ColumnTo : -1);
+				row = (fullReference || RowCount != Book.MaxRows ? RowTo : -1);
+				col = (fullReference || ColumnCount != Book.MaxColumns ? ColumnTo : -1);
 				coord = CreateCoordinates(row, col, RowToRef, ColumnToRef, Book, fullReference);
 				strAll.Append(coord.ToString());
 			}
@@ -446,7 +464,7 @@ namespace C1.Excel
 			{
 				// cell
 				int row = RowCount > 0 ? RowFrom : -1;
-				int col = ColumnCount > 0 && ColumnCount != (Book != null ? Book.SheetMaxColumns : 256) ? ColumnFrom : -1;
+				int col = ColumnCount > 0 && ColumnCount != (Book != null ? Book.MaxColumns : 256) ? ColumnFrom : -1;
 				var coord = CreateCoordinates(row, col, RowFromRef, ColumnFromRef, Book, fullReference);
 				strAll.Append(coord.ToString());
 			}
@@ -457,8 +475,8 @@ namespace C1.Excel
 		{
 			if (ensureBookRanges)
 			{
-				row = Math.Min(Math.Max(0, row), book != null ? book.SheetMaxRows - 1 : 65535);
-				col = Math.Min(Math.Max(0, col), book != null ? book.SheetMaxColumns - 1 : 255);
+				row = Math.Min(Math.Max(0, row), book != null ? book.MaxRows - 1 : 65535);
+				col = Math.Min(Math.Max(0, col), book != null ? book.MaxColumns - 1 : 255);
 			}
 
 			return new CellReference(row, col, rowType, colType)

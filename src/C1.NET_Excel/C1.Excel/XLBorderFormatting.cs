@@ -124,7 +124,7 @@ namespace C1.Excel
             set { _diagonalColor = value; }
         }
 
-        internal void Read(ValueReader reader)
+        internal void Read(BiffReader reader)
 		{
 			uint dataCol = reader.ReadUInt32() ;
 			uint dataRow = reader.ReadUInt32();
@@ -149,7 +149,7 @@ namespace C1.Excel
             DiagonalColor = indexDiag > 0 ? XLStyle.ColorFromIndex(indexDiag) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
 		}
 
-        internal void Write(ValueWriter writer)
+        internal void Write(BiffWriter writer)
         {
             int indexLeft = XLStyle.IsTransparent(LeftColor) ? 0 : XLStyle.IndexFromColor(LeftColor);
             int indexRight = XLStyle.IsTransparent(RightColor) ? 0 : XLStyle.IndexFromColor(RightColor);

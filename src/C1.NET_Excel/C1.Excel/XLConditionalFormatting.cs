@@ -70,7 +70,7 @@ namespace C1.Excel
 			return new XLRange(row1, col1, row2, col2);
 		}
 
-		internal void Read(ValueReader reader)
+		internal void Read(BiffReader reader)
 		{
 			ushort rulesCount = reader.ReadUInt16();
 			ushort flags = reader.ReadUInt16();
@@ -91,13 +91,13 @@ namespace C1.Excel
 			}
 		}
 
-		internal void Write(ValueWriter writer, int sheetIndex)
+		internal void Write(BiffWriter writer, int sheetIndex)
 		{
 			if (Ranges.Count == 0 || Rules.Count == 0) return;
 
 			XLRange bounds = Bounds(Ranges);
 
-			writer.BeginRecord(SettingKey.CondFmt);
+			writer.BeginRecord(WorksheetFunction.CondFmt);
 			writer.WriteUInt16((ushort)Rules.Count); // rulesCount
 			int flags = 0;
 			if (Ranges.ToughRecalc)

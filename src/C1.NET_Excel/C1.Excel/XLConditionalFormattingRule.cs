@@ -148,7 +148,7 @@ namespace C1.Excel
 			using (MemoryStream ms = new MemoryStream(data, 0, data.Length))
 			using (BinaryReader reader = new BinaryReader(ms))
 			{
-				System.Collections.Generic.Stack<ParsedToken> tokens = FormulaCodec.ParseGenFormula(reader, book, data.Length);
+				System.Collections.Generic.Stack<ParsedToken> tokens = FormulaCodec.Decode(reader, book, data.Length);
 
                 var newTokenList = new System.Collections.Generic.List<ParsedToken>();
 
@@ -157,18 +157,18 @@ namespace C1.Excel
                     var refToken = token as RefToken;
                     if (refToken != null)
                     {
-                        if (refToken.Code == XLReferenceType.Relative)
-                            refToken.Children += rowsOffset;
-                        if (refToken.FileFormat == XLReferenceType.Relative)
-                            refToken.Workbook += colsOffset;
+                        if (refToken.RowType == XLReferenceType.Relative)
+                            refToken.Row += rowsOffset;
+                        if (refToken.ColumnType == XLReferenceType.Relative)
+                            refToken.Column += colsOffset;
 
                         var areaToken = token as AreaToken;
                         if (areaToken != null)
                         {
-                            if (areaToken.Class == XLReferenceType.Relative)
-                                areaToken.Children += rowsOffset;
-                            if (areaToken.Workbook == XLReferenceType.Relative)
-                                areaToken.NodeCount += colsOffset;
+                            if (areaToken.LastRowType == XLReferenceType.Relative)
+                                areaToken.LastRow += rowsOffset;
+                            if (areaToken.LastColumnType == XLReferenceType.Relative)
+                                areaToken.LastColumn += colsOffset;
                         }
                     }
                     else
@@ -176,18 +176,18 @@ namespace C1.Excel
                         var ref3dToken = token as Ref3dToken;
                         if (ref3dToken != null)
                         {
-                            if (ref3dToken.FileFormat == XLReferenceType.Relative)
-                                ref3dToken.Workbook += rowsOffset;
+                            if (ref3dToken.RowReferenceType == XLReferenceType.Relative)
+                                ref3dToken.Row += rowsOffset;
                             if (ref3dToken.ColumnReferenceType == XLReferenceType.Relative)
-                                ref3dToken.Code += colsOffset;
+                                ref3dToken.Column += colsOffset;
 
                             var area3dToken = token as Area3dToken;
                             if (area3dToken != null)
                             {
-                                if (area3dToken.Workbook == XLReferenceType.Relative)
-                                    area3dToken.NodeCount += rowsOffset;
-                                if (area3dToken.Code == XLReferenceType.Relative)
-                                    area3dToken.Class += colsOffset;
+                                if (area3dToken.LastRowReferenceType == XLReferenceType.Relative)
+                                    area3dToken.LastRow += rowsOffset;
+                                if (area3dToken.LastColumnReferenceType == XLReferenceType.Relative)
+                                    area3dToken.LastColumn += colsOffset;
                             }
                         }
                     }
@@ -212,18 +212,18 @@ namespace C1.Excel
                 var refToken = token as RefToken;
                 if (refToken != null)
                 {
-                    if (refToken.Code == XLReferenceType.Relative)
-                        refToken.Children -= rowsOffset;
-                    if (refToken.FileFormat == XLReferenceType.Relative)
-                        refToken.Workbook -= colsOffset;
+                    if (refToken.RowType == XLReferenceType.Relative)
+                        refToken.Row -= rowsOffset;
+                    if (refToken.ColumnType == XLReferenceType.Relative)
+                        refToken.Column -= colsOffset;
 
                     var areaToken = token as AreaToken;
                     if (areaToken != null)
                     {
-                        if (areaToken.Class == XLReferenceType.Relative)
-                            areaToken.Children -= rowsOffset;
-                        if (areaToken.Workbook == XLReferenceType.Relative)
-                            areaToken.NodeCount -= colsOffset;
+                        if (areaToken.LastRowType == XLReferenceType.Relative)
+                            areaToken.LastRow -= rowsOffset;
+                        if (areaToken.LastColumnType == XLReferenceType.Relative)
+                            areaToken.LastColumn -= colsOffset;
                     }
                 }
                 else
@@ -231,18 +231,18 @@ namespace C1.Excel
                     var ref3dToken = token as Ref3dToken;
                     if (ref3dToken != null)
                     {
-                        if (ref3dToken.FileFormat == XLReferenceType.Relative)
-                            ref3dToken.Workbook -= rowsOffset;
+                        if (ref3dToken.RowReferenceType == XLReferenceType.Relative)
+                            ref3dToken.Row -= rowsOffset;
                         if (ref3dToken.ColumnReferenceType == XLReferenceType.Relative)
-                            ref3dToken.Code -= colsOffset;
+                            ref3dToken.Column -= colsOffset;
 
                         var area3dToken = token as Area3dToken;
                         if (area3dToken != null)
                         {
-                            if (area3dToken.Workbook == XLReferenceType.Relative)
-                                area3dToken.NodeCount -= rowsOffset;
-                            if (area3dToken.Code == XLReferenceType.Relative)
-                                area3dToken.Class -= colsOffset;
+                            if (area3dToken.LastRowReferenceType == XLReferenceType.Relative)
+                                area3dToken.LastRow -= rowsOffset;
+                            if (area3dToken.LastColumnReferenceType == XLReferenceType.Relative)
+                                area3dToken.LastColumn -= colsOffset;
                         }
                     }
                 }
@@ -254,7 +254,7 @@ namespace C1.Excel
             return result;
         }
 
-		internal void Read(ValueReader reader, XLSheet sheet, int rowsOffset, int colsOffset)
+		internal void Read(BiffReader reader, XLSheet sheet, int rowsOffset, int colsOffset)
 		{
 			C1XLBook book = sheet.Book;
 			Type = (XLConditionalFormattingType)reader.ReadByte();
@@ -289,7 +289,7 @@ namespace C1.Excel
 			SecondFormula = CalcParsedExpression(book, formula2Content, rowsOffset, colsOffset);
 		}
 
-		internal void Write(ValueWriter writer, XLSheet sheet, int rowsOffset, int colsOffset)
+		internal void Write(BiffWriter writer, XLSheet sheet, int rowsOffset, int colsOffset)
 		{
 			C1XLBook book = sheet.Book;
 			byte[] formula1Content;
@@ -313,15 +313,15 @@ namespace C1.Excel
 			{
 				flag |= AccessFlags.Flag23;
 				if ((short)Pattern.Pattern != 0)
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternStyle);
+					flag &= (AccessFlags)~((uint)AccessFlags.Flag17);
 				if (!XLStyle.IsTransparent(Pattern.ForeColor) && !XLStyle.MatchesRgbIndexed(Pattern.ForeColor, 255, 255, 255))
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternColor);
+					flag &= (AccessFlags)~((uint)AccessFlags.Flag18);
 				if (!XLStyle.IsTransparent(Pattern.BackColor))
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternBackground);
+					flag &= (AccessFlags)~((uint)AccessFlags.Flag19);
 			}
 
-			writer.BeginRecord(SettingKey.CF);
-			writer.WriteByte((byte)Math.Min(2, (byte)Type));
+			writer.BeginRecord(WorksheetFunction.CF);
+			writer.WriteByte((byte)Math.Min((byte)2, (byte)Type));
 			writer.WriteByte((byte)Operator);
 			writer.WriteUInt16((ushort)(formula1Content.Length == 0 ? 0 : formula1Content.Length));
 			writer.WriteUInt16((ushort)(formula2Content.Length == 0 ? 0 : formula2Content.Length));

@@ -136,11 +136,11 @@ namespace C1.Excel
 		/// <preliminary />
 		public bool Italic
 		{
-			get { return (_flags & PatternFlags.Italic) != 0; }
+			get { return (_flags & PatternFlags.MarginLeft) != 0; }
 			set
 			{
-				if (value) _flags |= PatternFlags.Italic;
-				else _flags &= ~PatternFlags.Italic;
+				if (value) _flags |= PatternFlags.MarginLeft;
+				else _flags &= ~PatternFlags.MarginLeft;
 			}
 		}
 
@@ -152,12 +152,12 @@ namespace C1.Excel
 		{
 			get
 			{
-				return (_flags & PatternFlags.Strikeout) != 0;
+				return (_flags & PatternFlags.MarginBottom) != 0;
 			}
 			set
 			{
-				if (value) _flags |= PatternFlags.Strikeout;
-				else _flags &= ~PatternFlags.Strikeout;
+				if (value) _flags |= PatternFlags.MarginBottom;
+				else _flags &= ~PatternFlags.MarginBottom;
 			}
 		}
 
@@ -195,7 +195,7 @@ namespace C1.Excel
 			set	{ _fontColorStyle = value; }
 		}
 
-		internal void Read(ValueReader reader)
+		internal void Read(BiffReader reader)
 		{
 			FontRawData = reader.ReadBytes(64);
 			FontHeight = reader.ReadInt32();
@@ -231,7 +231,7 @@ namespace C1.Excel
 			reader.ReadUInt16();
 		}
 
-		internal void Write(ValueWriter writer)
+		internal void Write(BiffWriter writer)
 		{
 			writer.WriteBytes(FontRawData);
 			writer.WriteInt32(FontHeight);

@@ -46,7 +46,7 @@ namespace C1.Excel
             set { _patternColor = value; }
         }
 
-        internal void Read(ValueReader reader)
+        internal void Read(BiffReader reader)
 		{
 			ushort data1 = reader.ReadUInt16();
 			ushort data2 = reader.ReadUInt16();
@@ -58,7 +58,7 @@ namespace C1.Excel
             ForeColor = patternColor > 0 ? XLStyle.ColorFromIndex(patternColor) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
         }
 
-        internal void Write(ValueWriter writer)
+        internal void Write(BiffWriter writer)
 		{
 			int back = XLStyle.IsTransparent(BackColor) ? 65 : XLStyle.IndexFromColor(BackColor);
 			int fore = XLStyle.IsTransparent(ForeColor) ? 64 : XLStyle.IndexFromColor(ForeColor);

@@ -112,7 +112,7 @@ namespace C1.Excel
 				{
 					case (byte)BuiltInName.PrintArea:
 					case (byte)BuiltInName.PrintTitles:
-						this.tokens = FormulaCodec.k(br.ReadBytes(cce), book);
+						this.tokens = FormulaCodec.Decode(br.ReadBytes(cce), book);
 						break;
 					default:
 						byte[] mask = br.ReadBytes(br.RecordSize - 16);
@@ -131,7 +131,7 @@ namespace C1.Excel
 				// refers to
 				try
 				{
-					this.tokens = FormulaCodec.k(br.ReadBytes(cce), book);
+					this.tokens = FormulaCodec.Decode(br.ReadBytes(cce), book);
 				}
 				catch (Exception)
 				{
@@ -648,7 +648,7 @@ namespace C1.Excel
 				{
 					// BIFF2-BIFF7 whole formula section to write
 					form = tokens;
-					cce = FormulaCodec.t(form);
+					cce = FormulaCodec.GetSize(form);
 				}
 				else
 				{
@@ -665,11 +665,11 @@ namespace C1.Excel
 			{
 				// BIFF8 whole formula section to write
 				form = ToTokens(owningBook, cellRanges);
-				cce = FormulaCodec.t(form);
+				cce = FormulaCodec.GetSize(form);
 			}
 
 			// write NAME (18h)
-			bw.BeginRecord(WorksheetFunction.bq);
+			bw.BeginRecord(WorksheetFunction.Lbl);
 			bw.WriteInt16((short)flags);
 			bw.WriteByte(shortcut);																	// keyboard shortcut
 
@@ -697,7 +697,7 @@ namespace C1.Excel
 					case (byte)BuiltInName.PrintArea:
 					case (byte)BuiltInName.PrintTitles:
 
-						byte[] form2 = FormulaCodec.o(form);
+						byte[] form2 = FormulaCodec.GetBytes(form);
 						bw.WriteByteRange(form2, 2, form2.Length - 2);
 						break;
 					default:
@@ -713,7 +713,7 @@ namespace C1.Excel
 				// formula
 				if (cce > 0)
 				{
-					byte[] form2 = FormulaCodec.o(form);
+					byte[] form2 = FormulaCodec.GetBytes(form);
 					bw.WriteByteRange(form2, 2, form2.Length - 2);
 				}
 
@@ -743,7 +743,7 @@ namespace C1.Excel
 			// write the comment text of the name
 			if (!string.IsNullOrEmpty(comment))
 			{
-				bw.BeginRecord(WorksheetFunction.br);
+				bw.BeginRecord(WorksheetFunction.Record0894);
 				bw.WriteUInt16(0x894);
 				bw.WriteInt32(0);
 				bw.WriteInt32(0);
@@ -787,7 +787,7 @@ namespace C1.Excel
 		{
 			try
 			{
-				return ToCellRanges(FormulaCodec.s(book, refers, RefMode.f));
+				return ToCellRanges(FormulaCodec.Parse(book, refers, RefMode.SharedValue));
 			}
 			catch (Exception)
 			{
@@ -811,11 +811,11 @@ namespace C1.Excel
 				{
 					obj = new Area3dToken(book)
 					{
-						Children = range.SheetCount > 1 ? range.SheetTo : range.SheetFrom,
-						NodeCount = range.RowTo,
-						Workbook = XLReferenceType.Absolute,
-						Class = range.ColumnTo,
-						Code = XLReferenceType.Absolute
+						EndSheetIndex = range.SheetCount > 1 ? range.SheetTo : range.SheetFrom,
+						LastRow = range.RowTo,
+						LastRowReferenceType = XLReferenceType.Absolute,
+						LastColumn = range.ColumnTo,
+						LastColumnReferenceType = XLReferenceType.Absolute
 					};
 				}
 				else
@@ -823,10 +823,10 @@ namespace C1.Excel
 					obj = new Ref3dToken(book);
 				}
 
-				((Ref3dToken)obj).Children = range.SheetFrom;
-				((Ref3dToken)obj).Workbook = range.RowFrom;
-				((Ref3dToken)obj).FileFormat = XLReferenceType.Absolute;
-				((Ref3dToken)obj).Code = range.ColumnFrom;
+				((Ref3dToken)obj).SheetIndex = range.SheetFrom;
+				((Ref3dToken)obj).Row = range.RowFrom;
+				((Ref3dToken)obj).RowReferenceType = XLReferenceType.Absolute;
+				((Ref3dToken)obj).Column = range.ColumnFrom;
 				((Ref3dToken)obj).ColumnReferenceType = XLReferenceType.Absolute;
 				((Ref3dToken)obj).ExternIndex = range.ExtraIndex;
 
@@ -858,7 +858,7 @@ namespace C1.Excel
 					if (form.Count > 1)
 					{
 						form.Push(new UnionOperator(book));				// add comma between refs
-						FormulaCodec.m(book, form, 0, StepKind.Second);				// add the UNION function	add the REF class token
+						FormulaCodec.InsertMemFunc(book, form, 0, StepKind.Second);				// add the UNION function	add the REF class token
 					}
 
 					// generate DateTime base
@@ -890,11 +890,11 @@ namespace C1.Excel
 				{
 					itab.Insert(0, ((IntToken)obj).NodeCount);							// int value
 				}
-				else if (obj is FuncVarToken && ((FuncVarToken)obj).b.Equals("INDIRECT"))
+				else if (obj is FuncVarToken && ((FuncVarToken)obj).NodeCount.Equals("INDIRECT"))
 				{
 					rangeType = XLRangeType.Indirect;
 				}
-				else if (obj is FuncVarToken && ((FuncVarToken)obj).b.Equals("OFFSET"))
+				else if (obj is FuncVarToken && ((FuncVarToken)obj).NodeCount.Equals("OFFSET"))
 				{
 					rangeType = XLRangeType.Offset;
 				}
@@ -908,12 +908,12 @@ namespace C1.Excel
 				}
 				else if (obj is Area3dToken)											// external range
 				{
-					int colFirst = ((Ref3dToken)obj).Children;
-					int sheet = ((Area3dToken)obj).Children;
-					int rowFirst = ((Ref3dToken)obj).Workbook;
-					int colLast = ((Ref3dToken)obj).Code;
-					int sheet2 = ((Area3dToken)obj).NodeCount;
-					int rowLast = ((Area3dToken)obj).Class;
+					int colFirst = ((Ref3dToken)obj).SheetIndex;
+					int sheet = ((Area3dToken)obj).EndSheetIndex;
+					int rowFirst = ((Ref3dToken)obj).Row;
+					int colLast = ((Ref3dToken)obj).Column;
+					int sheet2 = ((Area3dToken)obj).LastRow;
+					int rowLast = ((Area3dToken)obj).LastColumn;
 
 					XLCellRange range = new XLCellRange(colFirst, sheet, rowFirst, sheet2, colLast, rowLast)
 					{
@@ -926,7 +926,7 @@ namespace C1.Excel
 				}
 				else if (obj is Ref3dToken)											// internal definition
 				{
-					int col = ((Ref3dToken)obj).Children, row = ((Ref3dToken)obj).Workbook, sheet = ((Ref3dToken)obj).Code;
+					int col = ((Ref3dToken)obj).SheetIndex, row = ((Ref3dToken)obj).Row, sheet = ((Ref3dToken)obj).Column;
 					XLCellRange range = new XLCellRange(col, col, row, row, sheet, sheet)
 					{
 						Offsets = itab.ToArray(),

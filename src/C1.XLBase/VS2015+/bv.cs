@@ -177,7 +177,7 @@ internal class PropertySetStream
 				reader.BaseStream.Position = position + offset;
 
 				object value = null;
-				PropertyValueType idType = PropertyValueType.n;
+				PropertyValueType idType = PropertyValueType.Unknown;
 
 				if (id == 0)
 				{
@@ -201,7 +201,7 @@ internal class PropertySetStream
 						List<object> values = new List<object>(count);
 						for (int k = 0; k < count; k++)
 						{
-							if (type == PropertyValueType.m)
+							if (type == PropertyValueType.Variant)
 							{
 								values.Add(ReadValue(reader, (PropertyValueType)reader.ReadUInt32()));
 							}
@@ -320,7 +320,7 @@ internal class PropertySetStream
 					writer.Write(values.Count);
 					for (int k = 0; k < values.Count; k++)
 					{
-						if (type == PropertyValueType.m)
+						if (type == PropertyValueType.Variant)
 						{
 							WriteProperty(writer, GetPropertyType(value), values[k]);
 						}
@@ -349,43 +349,43 @@ internal class PropertySetStream
 		// write CodePage
 		{
 			WriteSectionEntry(section, writer, 0, 1);
-			WriteProperty(writer, PropertyValueType.c, (short)Encoding.Default.CodePage);					// dwCodePage
+			WriteProperty(writer, PropertyValueType.I2, (short)Encoding.Default.CodePage);					// dwCodePage
 		}
 
 		// write Author
 		{
 			WriteSectionEntry(section, writer, 1, 4);
-			WriteProperty(writer, PropertyValueType.ad, new StringBuilder(Book.Author + "\0"));							// dwAuthor
+			WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder(Book.Author + "\0"));							// dwAuthor
 		}
 
 		// write LastAuthor
 		{
 			WriteSectionEntry(section, writer, 2, 8);
-			WriteProperty(writer, PropertyValueType.ad, new StringBuilder(Book.Author + "\0"));							// dwLastAuthor
+			WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder(Book.Author + "\0"));							// dwLastAuthor
 		}
 
 		// write AppName
 		{
 			WriteSectionEntry(section, writer, 3, 18);
-			WriteProperty(writer, PropertyValueType.ad, new StringBuilder("Microsoft Excel"));		// dwAppName
+			WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder("Microsoft Excel"));		// dwAppName
 		}
 
 		// write Created
 		{
 			WriteSectionEntry(section, writer, 4, 12);
-			WriteProperty(writer, PropertyValueType.af, DateTime.Now);				// dwCreated
+			WriteProperty(writer, PropertyValueType.FileTime, DateTime.Now);				// dwCreated
 		}
 
 		// write Modified
 		{
 			WriteSectionEntry(section, writer, 5, 13);
-			WriteProperty(writer, PropertyValueType.af, DateTime.Now);				// dwModified
+			WriteProperty(writer, PropertyValueType.FileTime, DateTime.Now);				// dwModified
 		}
 
 		// write Security
 		{
 			WriteSectionEntry(section, writer, 6, 19);
-			WriteProperty(writer, PropertyValueType.d, 0);										// dwSecurity
+			WriteProperty(writer, PropertyValueType.I4, 0);										// dwSecurity
 		}
 	}
 
@@ -405,12 +405,12 @@ internal class PropertySetStream
 			case 8:							// LastAuthor is not conventional property
 				WriteSectionEntry(section, writer, index, id);
 				// still write the constant value
-				WriteProperty(writer, PropertyValueType.ad, new StringBuilder(Book.Author + "\0"));
+				WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder(Book.Author + "\0"));
 				return true;
 			case 13:						// Modified is not conventional property
 				WriteSectionEntry(section, writer, index, id);
 				// write the current time
-				WriteProperty(writer, PropertyValueType.af, DateTime.Now);
+				WriteProperty(writer, PropertyValueType.FileTime, DateTime.Now);
 				return true;
 			default:
 				return false;
@@ -444,17 +444,17 @@ internal class PropertySetStream
 	{
 		switch (type)
 		{
-			case PropertyValueType.c:
+			case PropertyValueType.I2:
 				return reader.ReadInt16();
-			case PropertyValueType.d:
+			case PropertyValueType.I4:
 				return reader.ReadInt32();
-			case PropertyValueType.af:
+			case PropertyValueType.FileTime:
 				return DateTime.FromFileTime(reader.ReadInt64());
-			case PropertyValueType.ad:
+			case PropertyValueType.LPStr:
 				return ReadString(reader);
-			case PropertyValueType.l:
+			case PropertyValueType.Bool:
 				return reader.ReadBoolean();
-			case PropertyValueType.ag:
+			case PropertyValueType.Blob:
 				int length = CheckCount(reader, reader.ReadInt32(), 1);
 				byte[] bytes = new byte[length];
 				reader.Read(bytes, 0, length);
@@ -496,23 +496,23 @@ internal class PropertySetStream
 	{
 		switch (type)
 		{
-			case PropertyValueType.c:
+			case PropertyValueType.I2:
 				writer.Write((short)data);
 				break;
-			case PropertyValueType.d:
+			case PropertyValueType.I4:
 				writer.Write((int)data);
 				break;
-			case PropertyValueType.af:
+			case PropertyValueType.FileTime:
 				writer.Write(((DateTime)data).ToFileTime());
 				break;
-			case PropertyValueType.ad:
+			case PropertyValueType.LPStr:
 				WriteString(writer, (StringBuilder)data);
 				break;
-			case PropertyValueType.l:
+			case PropertyValueType.Bool:
 				writer.Write((bool)data);
 				writer.Write((byte)(0));
 				break;
-			case PropertyValueType.ag:
+			case PropertyValueType.Blob:
 				byte[] bytes = (byte[])data;
 				writer.Write(bytes.Length);
 				writer.Write(bytes, 0, bytes.Length);
@@ -527,27 +527,27 @@ internal class PropertySetStream
 	{
 		if (value is short)
 		{
-			return PropertyValueType.c;
+			return PropertyValueType.I2;
 		}
 		else if (value is int)
 		{
-			return PropertyValueType.d;
+			return PropertyValueType.I4;
 		}
 		else if (value is DateTime)
 		{
-			return PropertyValueType.af;
+			return PropertyValueType.FileTime;
 		}
 		else if (value is StringBuilder)
 		{
-			return PropertyValueType.ad;
+			return PropertyValueType.LPStr;
 		}
 		else if (value is bool)
 		{
-			return PropertyValueType.l;
+			return PropertyValueType.Bool;
 		}
 		else
 		{
-			return PropertyValueType.n;
+			return PropertyValueType.Unknown;
 		}
 	}
 

@@ -942,9 +942,9 @@ namespace C1.Excel
                         break;
 
                     case 0x0104:    // Shape image
-                        if (value <= Workbook._Images.Count)
+                        if (value <= Workbook.images.Count)
                         {
-                            image = Workbook._Images[value - 1];
+                            image = Workbook.images[value - 1];
                         }
                         break;
 
@@ -985,7 +985,7 @@ namespace C1.Excel
 
         protected internal override void CreateProperties(IDictionary properties)
         {
-            properties.Add((ushort)0x0104, 1 + Workbook._Images.IndexOf(image));
+            properties.Add((ushort)0x0104, 1 + Workbook.images.IndexOf(image));
             if (topClipFraction > 0)
                 properties.Add((ushort)0x0100, (int)Math.Round(topClipFraction * 65535.0));
             if (bottomClipFraction > 0)

@@ -1,4 +1,5 @@
 using System;
+using C1.Util.Licensing;
 
 internal static class LicenseValidator
 {
@@ -33,10 +34,10 @@ internal static class LicenseValidator
         if (LicenseValidator.IsDesignTime())
         {
             IProductCatalog<DefaultProduct> status = LicenseValidator.GetDesignTimeStatus();
-            Tier level = status.f;
+            Tier level = status.Status;
             if (level != Tier.Two && level == Tier.Four)
             {
-                key = status.j();
+                key = status.DaysLeft();
                 if (level == Tier.Zero || level == Tier.One)
                 {
                     num = 1;
@@ -68,7 +69,7 @@ internal static class LicenseValidator
                 IProductCatalog<DefaultProduct> status2 = LicenseValidator.GetRunTimeStatus();
                 if (status2 != null)
                 {
-                    Tier level2 = status2.f;
+                    Tier level2 = status2.Status;
                     if (level2 == Tier.Two)
                     {
                         num = 4;
@@ -76,7 +77,7 @@ internal static class LicenseValidator
                     else if (num < 4 && level2 == Tier.Four)
                     {
                         num = 5;
-                        key = status2.j();
+                        key = status2.DaysLeft();
                     }
                     else if (level2 == Tier.Zero || level2 == Tier.One)
                     {
@@ -145,7 +146,7 @@ internal static class LicenseValidator
         var status = LicenseResolver.GetDesignTimeLicense();
         if (status != null)
         {
-            status.k(out _, out _);
+            status.GetStatus(out _, out _);
         }
         else
         {

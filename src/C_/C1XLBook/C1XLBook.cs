@@ -1198,6 +1198,7 @@ namespace C1.Excel
         internal string DocumentTitle { get { return documentTitle; } set { documentTitle = value; } }
         internal Guid DocumentGuid { get { return documentGuid; } set { documentGuid = value; } }
         internal byte[] CustomData { get { return customData; } set { customData = value; } }
+        internal string CustomXml { get { return customXml; } set { customXml = value; } }
 
         #endregion
 
@@ -1519,11 +1520,11 @@ namespace C1.Excel
             const string wbStreamName = "Workbook";
             const string olderWbStreamName = "Book";
             Stream wbStream;
-            if (root.Entries.Contains(wbStreamName))
+            if (root.Entries.ContainsName(wbStreamName))
             {
                 wbStream = root.Entries[wbStreamName].Content;
             }
-            else if (root.Entries.Contains(olderWbStreamName))
+            else if (root.Entries.ContainsName(olderWbStreamName))
             {
                 wbStream = root.Entries[olderWbStreamName].Content;
             }
@@ -1544,7 +1545,7 @@ namespace C1.Excel
                 } 
                 LoadBiffWorkbook(ms, fillSheets);
             }
-            if (root.Entries.Contains("XML"))
+            if (root.Entries.ContainsName("XML"))
             {
                 wbStream = root.Entries["XML"].Content;
                 if (wbStream != null)
@@ -1555,7 +1556,7 @@ namespace C1.Excel
                     }
                 }
             }
-            if (root.Entries.Contains("\u0005SummaryInformation"))
+            if (root.Entries.ContainsName("\u0005SummaryInformation"))
             {
                 wbStream = root.Entries["\u0005SummaryInformation"].Content;
                 if (wbStream != null)
@@ -1575,7 +1576,7 @@ namespace C1.Excel
                     }
                 }
             }
-            if (root.Entries.Contains("\u0005DocumentSummaryInformation"))
+            if (root.Entries.ContainsName("\u0005DocumentSummaryInformation"))
             {
                 wbStream = root.Entries["\u0005DocumentSummaryInformation"].Content;
                 if (wbStream != null)
@@ -1613,13 +1614,13 @@ namespace C1.Excel
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
             FileHeader header = new FileHeader(reader);
-            if (header.Kind != ColumnFlags.WorkbookGlobals || !header.IsBiff8)
+            if (header.Kind != ColumnFlags.RowNumber || !header.IsBiff8)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
             if (this.IsProgressSubscribed)
             {
-                reader.ProgressChanged += new TokenChangedHandler(OnReaderProgress);
+                reader.DeserializeProgress += new TokenChangedHandler(OnReaderProgress);
             }
 
             int firstSheetIndex = 0; // first displayed sheet
@@ -1648,7 +1649,7 @@ namespace C1.Excel
                         // embedded substream: keep charts as opaque data, skip the rest
                         header = new FileHeader(reader);
                         RecordSequence substream = null;
-                        if (header.Kind == ColumnFlags.Chart)
+                        if (header.Kind == ColumnFlags.ColumnRelative)
                         {
                             substream = new RecordSequence();
                             sheetOpaqueRecords.Add(substream);
@@ -1661,7 +1662,7 @@ namespace C1.Excel
                                 reader.LoadNextRecord();
                         }
                         break;
-                    case WorksheetFunction.NameComment:
+                    case WorksheetFunction.Record0894:
                         reader.ReadUInt16();
                         reader.StreamPosition += 10L;
                         int nameLength = reader.ReadUInt16();
@@ -1700,7 +1701,7 @@ namespace C1.Excel
                         if (fontTable.Count == 5)
                             fontTable.Add(font);
                         break;
-                    case WorksheetFunction.Xf:
+                    case WorksheetFunction.XF:
                         XLStyle style = new XLStyle(this, reader);
                         styleTable.Add(style);
                         if (styleTable.Count == 1)
@@ -1750,7 +1751,7 @@ namespace C1.Excel
                         }
                         externCacheRecords.ReadRecord(reader);
                         break;
-                    case WorksheetFunction.Name:
+                    case WorksheetFunction.Lbl:
                         XLNamedRange namedRange = new XLNamedRange(this, reader);
                         if (!namedRangeStore.IsDuplicate(namedRange))
                             namedRangeStore.Add(namedRange);
@@ -1837,12 +1838,12 @@ namespace C1.Excel
             foreach (XLSheet sheet in sheets)
             {
                 ColumnFlags kind = sheet.ReadBiffSheetInfo(stream);
-                if (kind == ColumnFlags.Worksheet)
+                if (kind == ColumnFlags.RowRelative)
                 {
                     if (fillSheets)
                         sheet.ReadBiffRecords(stream, this.FileLength);
                 }
-                else if (kind == ColumnFlags.Chart)
+                else if (kind == ColumnFlags.ColumnRelative)
                 {
                     if (fillSheets)
                         LoadOpaqueSheet(sheet, stream);
@@ -1869,7 +1870,7 @@ namespace C1.Excel
             // done
             if (this.IsProgressSubscribed)
             {
-                reader.ProgressChanged -= new TokenChangedHandler(OnReaderProgress);
+                reader.DeserializeProgress -= new TokenChangedHandler(OnReaderProgress);
             }
         }
 
@@ -2018,7 +2019,7 @@ namespace C1.Excel
                     streamBook.LeftSibling = 4;
                 }
 
-                root.Entries.Sort(false);
+                root.Entries.RefreshOrdering(false);
                 using (MemoryStream xlsStream = new MemoryStream())
                 {
                     using (MemoryStream xmlStream = new MemoryStream())
@@ -2076,7 +2077,7 @@ namespace C1.Excel
                     streamBook.LeftSibling = 4;
                 }
 
-                root.Entries.Sort(false);
+                root.Entries.RefreshOrdering(false);
 
                 // save book
                 using (MemoryStream xlsStream = new MemoryStream())
@@ -2172,7 +2173,7 @@ namespace C1.Excel
                 ThrowError(ExceptionMessages.EmptyBook, true);
             }
             BiffWriter writer = new BiffWriter(stream, -1L);
-            FileHeader header = new FileHeader(ColumnFlags.WorkbookGlobals);
+            FileHeader header = new FileHeader(ColumnFlags.RowNumber);
             header.WriteTo(writer);
 
             // author, padded to the fixed record size
@@ -2347,7 +2348,7 @@ namespace C1.Excel
             }
             if (this.IsProgressSubscribed)
             {
-                writer.ProgressChanged -= new TokenChangedHandler(OnReaderProgress);
+                writer.SerializeProgress -= new TokenChangedHandler(OnReaderProgress);
             }
         }
 
@@ -2512,7 +2513,7 @@ namespace C1.Excel
                             bool invalid = false;
                             try
                             {
-                                FormulaCodec codec = new FormulaCodec((object)this);
+                                FormulaCodec codec = new FormulaCodec(this);
                                 codec.Formula = validation.FirstFormula;
                                 if (codec.Sheet != null)
                                     invalid = sheets.IndexOf(codec.Sheet) < 0;
@@ -2715,7 +2716,7 @@ namespace C1.Excel
                                     {
                                         try
                                         {
-                                            cell.FormulaData.Formula = cell.FormulaData.BuildFormula();
+                                            cell.FormulaData.Formula = cell.FormulaData.Formula;
                                         }
                                         catch (Exception)
                                         {
@@ -2771,13 +2772,13 @@ namespace C1.Excel
                 Area3dToken area = token as Area3dToken;
                 if (area != null)
                 {
-                    area.ExternIndex = TripleIndex.GetOrAddIndexPair(this, ((Ref3dToken)area).Children, area.Children);
+                    area.ExternIndex = TripleIndex.GetOrAddIndexPair(this, area.SheetIndex, area.EndSheetIndex);
                 }
                 else
                 {
                     Ref3dToken reference = token as Ref3dToken;
                     if (reference != null)
-                        reference.ExternIndex = TripleIndex.GetOrAddIndex(this, reference.Children);
+                        reference.ExternIndex = TripleIndex.GetOrAddIndex(this, reference.SheetIndex);
                 }
             }
             foreach (XLNamedRange namedRange in NamedRanges)
@@ -2808,7 +2809,7 @@ namespace C1.Excel
                 {
                     if (sheet.Shapes[i].Tag == (object)fontTable)
                     {
-                        sheet.Shapes.RemoveInternal(i);
+                        sheet.Shapes.RemoveShapeAt(i);
                         i--;
                     }
                 }

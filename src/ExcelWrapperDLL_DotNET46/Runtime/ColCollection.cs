@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using DS.Documents.Imaging;
 
 namespace C1.Excel
 {
@@ -167,7 +166,7 @@ namespace C1.Excel
     public XLColumn Insert(int index, XLColumn col, XLCell[] cells)
     {
       C1XLBook book = this.Book;
-      int num = book != null ? book.ColumnCount : 256;
+      int num = book != null ? book.MaxColumns : 256;
       if (this.Count >= num)
       {
         throw new ArgumentException(string.Format(ExceptionMessages.MaxColumnsExceeded, num));
@@ -179,16 +178,16 @@ namespace C1.Excel
       if (book != null && !book.loadingFlag)
       {
         // Defined names
-        book.NamedRanges.AfterInsertColumn(sheet, index, 1);
+        book.NamedRanges.DeleteCellsInRanges(sheet, index, 1);
         // Merged cells.
         foreach (XLCellRange cellRange in sheet.MergedCells)
         {
           cellRange.AdjustColumns(sheet, index, 1);
         }
         // Formulas.
-        book.formulaCache.MoveColumns(sheet, index, 1);
+        book.formulaCache.InsertColumns(sheet, index, 1);
         // Conditional formattings.
-        sheet.ConditionalFormattings.AfterInsertColumn(sheet, index, 1);
+        sheet.ConditionalFormattings.OnColumnsInserted(sheet, index, 1);
       }
       int num1 = cells == null ? 0 : cells.Length;
       for (int index1 = 0; index1 < Math.Max(num1, sheet.Rows.Count); ++index1)
@@ -219,7 +218,7 @@ namespace C1.Excel
       if (book != null)
       {
         // Defined names.
-        book.NamedRanges.AfterInsertColumn(sheet, index + 1, -1);
+        book.NamedRanges.DeleteCellsInRanges(sheet, index + 1, -1);
       }
       // Merged cells.
       List<XLCellRange> changedMergedCells = new List<XLCellRange>();
@@ -235,9 +234,9 @@ namespace C1.Excel
       if (book != null)
       {
         // Formulas.
-        book.formulaCache.MoveColumns(sheet, index + 1, -1);
+        book.formulaCache.InsertColumns(sheet, index + 1, -1);
         // CF.
-        sheet.ConditionalFormattings.AfterInsertColumn(sheet, index + 1, -1);
+        sheet.ConditionalFormattings.OnColumnsInserted(sheet, index + 1, -1);
       }
       foreach (XLRow xlRow in sheet.Rows)
       {
@@ -342,7 +341,7 @@ namespace C1.Excel
         if (col.outlineLevel > 0)
           num |= (int)col.outlineLevel << 8;
         var xfText = this.sheet.Book.AddStyle(col.Style);
-        writer.BeginRecord(WorksheetFunction.ColumnInfo);
+        writer.BeginRecord(WorksheetFunction.ColInfo);
         writer.WriteUInt16((ushort)index);
         writer.WriteUInt16((ushort)index);
         writer.WriteUInt16((ushort)val);

@@ -153,7 +153,7 @@ namespace C1.Excel
     public XLRow Insert(int index, XLRow row)
     {
       C1XLBook book = this.Book;
-      int maxRowCount = book != null ? book.RowCount : 65536;
+      int maxRowCount = book != null ? book.MaxRows : 65536;
       if (this.Count >= maxRowCount)
       {
         throw new ArgumentException(string.Format(ExceptionMessages.MaxRowsExceeded, maxRowCount));
@@ -165,16 +165,16 @@ namespace C1.Excel
       if (book != null && !book.loadingFlag)
       {
         // Defined names
-        book.NamedRanges.AfterInsertRow(sheet, index, 1);
+        book.NamedRanges.InsertCellsInRanges(sheet, index, 1);
         // Merged cells.
         foreach (XLCellRange cellRange in sheet.MergedCells)
         {
           cellRange.AdjustRows(sheet, index, 1);
         }
         // Formulas.
-        book.formulaCache.MoveRows(sheet, index, 1);
+        book.formulaCache.InsertRows(sheet, index, 1);
         // Conditional formattings.
-        sheet.ConditionalFormattings.AfterInsertRow(sheet, index, 1);
+        sheet.ConditionalFormattings.OnRowsInserted(sheet, index, 1);
         // Shapes
         foreach (XLShape shape in sheet.Shapes)
         {
@@ -224,7 +224,7 @@ namespace C1.Excel
       if (book != null)
       {
         // Defined names.
-        book.NamedRanges.AfterInsertRow(this.sheet, index + 1, -1);
+        book.NamedRanges.InsertCellsInRanges(this.sheet, index + 1, -1);
       }
       for (int index1 = 0; index1 < row.CellCount; ++index1)
       {
@@ -251,9 +251,9 @@ namespace C1.Excel
       if (book != null)
       {
         // Formulas.
-        book.formulaCache.MoveRows(sheet, index + 1, -1);
+        book.formulaCache.InsertRows(sheet, index + 1, -1);
         // CF.
-        sheet.ConditionalFormattings.AfterInsertRow(sheet, index + 1, -1);
+        sheet.ConditionalFormattings.OnRowsInserted(sheet, index + 1, -1);
         // Shapes
         foreach (XLShape shape in sheet.Shapes)
         {

@@ -80,7 +80,7 @@ namespace C1.Excel
 		private void Initialize()
 		{
 			DefaultColumnWidthValue = (ushort)Math.Round((double)(8 * WidthUnitScale * 120f / Workbook.TwipsPerChar));
-			DefaultRowHeightValue = Book != null && Book.CompatibilityMode == CompatibilityMode.Excel97 ? (ushort)255 : (ushort)XLSheet.Excel2007DefaultRowHeight;
+			DefaultRowHeightValue = Book != null && Book.CompatibilityMode == CompatibilityMode.Excel2003 ? (ushort)255 : (ushort)XLSheet.Excel2007DefaultRowHeight;
 			ZoomPercent = 100;
 			SheetTypeCode = 0;
 			GridColorIndex = 64;
@@ -655,7 +655,7 @@ namespace C1.Excel
 			var copiedArr = CopyFromCell.FormulaData.CloneForBook(Book);
 			
 			if(!copiedArr.IsRecalculated)
-				copiedArr.FormulaText = CopyFromCell.FormulaData.FormulaText;
+				copiedArr.Formula = CopyFromCell.FormulaData.Formula;
 
 			// Excel copies the formula only and adjusts it
 			foreach (ParsedToken tk in copiedArr.Tokens)
@@ -664,32 +664,32 @@ namespace C1.Excel
 				{
 					if (tk is Area3dToken)
 					{
-						if (((Area3dToken)tk).Code == XLReferenceType.Relative)
-							((Area3dToken)tk).Class += deltaCols;
-						if (((Area3dToken)tk).Workbook == XLReferenceType.Relative)
-							((Area3dToken)tk).NodeCount += deltaRows;
+						if (((Area3dToken)tk).LastColumnReferenceType == XLReferenceType.Relative)
+							((Area3dToken)tk).LastColumn += deltaCols;
+						if (((Area3dToken)tk).LastRowReferenceType == XLReferenceType.Relative)
+							((Area3dToken)tk).LastRow += deltaRows;
 					}
 					if (((Ref3dToken)tk).ColumnReferenceType == XLReferenceType.Relative)
-						((Ref3dToken)tk).Code += deltaCols;
-					if (((Ref3dToken)tk).FileFormat == XLReferenceType.Relative)
-						((Ref3dToken)tk).Workbook += deltaRows;
+						((Ref3dToken)tk).Column += deltaCols;
+					if (((Ref3dToken)tk).RowReferenceType == XLReferenceType.Relative)
+						((Ref3dToken)tk).Row += deltaRows;
 				}
 				else if (tk is RefToken)
 				{
 					if (tk is AreaToken)
 					{
-						if (((AreaToken)tk).Workbook == XLReferenceType.Relative)
-							((AreaToken)tk).NodeCount += deltaCols;
-						if (((AreaToken)tk).Class == XLReferenceType.Relative)
-							((AreaToken)tk).Children += deltaRows;
+						if (((AreaToken)tk).LastColumnType == XLReferenceType.Relative)
+							((AreaToken)tk).LastColumn += deltaCols;
+						if (((AreaToken)tk).LastRowType == XLReferenceType.Relative)
+							((AreaToken)tk).LastRow += deltaRows;
 					}
-					if (((RefToken)tk).FileFormat == XLReferenceType.Relative)
-						((RefToken)tk).Workbook += deltaCols;
-					if (((RefToken)tk).Code == XLReferenceType.Relative)
-						((RefToken)tk).Children += deltaRows;
+					if (((RefToken)tk).ColumnType == XLReferenceType.Relative)
+						((RefToken)tk).Column += deltaCols;
+					if (((RefToken)tk).RowType == XLReferenceType.Relative)
+						((RefToken)tk).Row += deltaRows;
 				}
 			}
-			this[rowTo, colTo].Formula = copiedArr.FormulaText;
+			this[rowTo, colTo].Formula = copiedArr.Formula;
 		}
 
 		/// <summary>
@@ -708,7 +708,7 @@ namespace C1.Excel
 				FileInfo fi = new FileInfo(fileName);
 				using (CompoundFile sr = new CompoundFile(fileName))
 				{
-					using (System.IO.Stream s = sr.Entries["Workbook"].Data)
+					using (System.IO.Stream s = sr.Entries["Workbook"].Content)
 					{
 						ReadBiffRecords(s, fi.Length);
 					}
@@ -740,7 +740,7 @@ namespace C1.Excel
 			{
 				using (CompoundFile sr = new CompoundFile(stream))
 				{
-					using (System.IO.Stream s = sr.Entries["Workbook"].Data)
+					using (System.IO.Stream s = sr.Entries["Workbook"].Content)
 					{
 						ReadBiffRecords(s, stream.Length);
 					}
@@ -1078,7 +1078,7 @@ namespace C1.Excel
 
 						string value = GetFormattedText(row, col);
 
-						if (value.Contains(delimiter) || value.Contains("\""))
+						if (value.Contains(delimiter) || value.Contains("\"") || value.Contains("\n"))
 							await sw.WriteAsync("\"" + value.Replace("\"", "\"\"") + "\"");
 						else
 							await sw.WriteAsync(value);
@@ -1124,7 +1124,7 @@ namespace C1.Excel
 							writer.Write(separator);
 
 						string text = GetFormattedText(rowIndex, columnIndex);
-						if (!text.Contains(separator) && !text.Contains("\""))
+						if (!text.Contains(separator) && !text.Contains("\"") && !text.Contains("\n"))
 						{
 							writer.Write(text);
 							continue;
@@ -1190,16 +1190,16 @@ namespace C1.Excel
 							var sheets = crange.Sheets;
 							if (sheets.Count == 1 && object.ReferenceEquals(sheets[0], this))
 							{
-								int columnTo = crange.ColumnTo < 0 ? book.MaxColumnCount - 1 : crange.ColumnTo;// -1 instead of real max column index
-								if (crange.ColumnFrom == 0 && columnTo == book.MaxColumnCount - 1)
+								int columnTo = crange.ColumnTo < 0 ? book.MaxColumns - 1 : crange.ColumnTo;// -1 instead of real max column index
+								if (crange.ColumnFrom == 0 && columnTo == book.MaxColumns - 1)
 								{
 									// rows from crange.RowFrom to crange.RowTo are repeated
 									rowFrom = crange.RowFrom;
 									rowTo = crange.RowTo;
 									retval = true;
 								}
-								int rowTo2 = crange.RowTo < 0 ? book.MaxRowCount - 1 : crange.RowTo;  // -1 instead of real max row index
-								if (crange.RowFrom == 0 && rowTo2 == book.MaxRowCount - 1)
+								int rowTo2 = crange.RowTo < 0 ? book.MaxRows - 1 : crange.RowTo;  // -1 instead of real max row index
+								if (crange.RowFrom == 0 && rowTo2 == book.MaxRows - 1)
 								{
 									// columns from crange.ColumnFrom to crange.ColumnTo are repeated
 									colFrom = crange.ColumnFrom;
@@ -1251,11 +1251,11 @@ namespace C1.Excel
 			List<XLCellRange> rangesToRepeat = new List<XLCellRange>();
 			if (rowFrom >= 0 && rowTo >= 0)
 			{
-				rangesToRepeat.Add(new XLCellRange(this, rowFrom, rowTo, 0, book.MaxColumnCount - 1));
+				rangesToRepeat.Add(new XLCellRange(this, rowFrom, rowTo, 0, book.MaxColumns - 1));
 			}
 			if (colFrom >= 0 && colTo >= 0)
 			{
-				rangesToRepeat.Add(new XLCellRange(this, 0, book.MaxRowCount - 1, colFrom, colTo));
+				rangesToRepeat.Add(new XLCellRange(this, 0, book.MaxRows - 1, colFrom, colTo));
 			}
 			if (rangesToRepeat.Count > 0)
 			{
@@ -1352,11 +1352,11 @@ namespace C1.Excel
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			FileHeader header = new FileHeader(rec);
-			if (!header.IsBiff8 || header.Kind != ColumnFlags.Worksheet)
+			if (!header.IsBiff8 || header.Kind != ColumnFlags.RowRelative)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			if (Workbook.IsProgressSubscribed)
-				rec.PositionChanged += new TokenChangedHandler(Progress);
+				rec.DeserializeProgress += new TokenChangedHandler(Progress);
 
 			while (true)
 			{
@@ -1397,14 +1397,14 @@ namespace C1.Excel
 							Book.ReferenceMode = XLReferenceMode.A1;
 						break;
 					case WorksheetFunction.Formula:
-					case WorksheetFunction.MulRk:
+					case WorksheetFunction.MulRK:
 					case WorksheetFunction.MulBlank:
 					case WorksheetFunction.LabelSst:
 					case WorksheetFunction.Blank:
 					case WorksheetFunction.Number:
 					case WorksheetFunction.Label:
 					case WorksheetFunction.BoolErr:
-					case WorksheetFunction.Rk:
+					case WorksheetFunction.RK:
 						XLCell.ReadRecord(this, rec);
 						break;
 					case WorksheetFunction.Header:
@@ -1422,7 +1422,7 @@ namespace C1.Excel
 					case WorksheetFunction.HeaderFooter:
 						PrintSettings.ReadSettings(rec);
 						break;
-					case WorksheetFunction.MergedCells:
+					case WorksheetFunction.MergeCells:
 						{
 							int nCount = rec.ReadUInt16();
 							for (int i = 0; i < nCount; i++)
@@ -1507,7 +1507,7 @@ namespace C1.Excel
 						rec.ReadUInt16();
 						rec.ReadUInt16();
 						break;
-					case WorksheetFunction.Txo:
+					case WorksheetFunction.TxO:
 						if (SheetObjects == null)
 							SheetObjects = new RecordSequence();
 						SheetObjects.ReadRecords(rec, 2);
@@ -1524,14 +1524,14 @@ namespace C1.Excel
 						}
 						break;
 					case WorksheetFunction.CondFmt:
-					case WorksheetFunction.Cf:
+					case WorksheetFunction.CF:
 						ConditionalFormattings.ReadRecord(rec);
 						break;
 					case WorksheetFunction.DVal:
-					case WorksheetFunction.Dv:
+					case WorksheetFunction.DV:
 						DataValidations.ReadRecords(rec);
 						break;
-					case WorksheetFunction.Bitmap:
+					case WorksheetFunction.BackgroundImage:
 						{
 							rec.ReadInt16();
 							rec.ReadInt16();
@@ -1564,28 +1564,28 @@ namespace C1.Excel
 					case WorksheetFunction.Password:
 					case WorksheetFunction.Note:
 					case WorksheetFunction.Obj:
-					case WorksheetFunction.ObjProtect:
-					case WorksheetFunction.ImData:
+					case WorksheetFunction.ObjectProtect:
+					case WorksheetFunction.ImageData:
 					case WorksheetFunction.FilterMode:
 					case WorksheetFunction.AutoFilterInfo:
 					case WorksheetFunction.AutoFilter:
-					case WorksheetFunction.PivotData:
-					case WorksheetFunction.ParamQry:
-					case WorksheetFunction.ScenProtect:
+					case WorksheetFunction.SxString:
+					case WorksheetFunction.Record00DC:
+					case WorksheetFunction.ScenarioProtect:
 					case WorksheetFunction.MsoDrawingGroup:
 					case WorksheetFunction.MsoDrawing:
 					case WorksheetFunction.MsoDrawingSelection:
 					case WorksheetFunction.Qsi:
 					case WorksheetFunction.HyperlinkTooltip:
-					case WorksheetFunction.QsiSxTag:
-					case WorksheetFunction.DbQueryExt:
-					case WorksheetFunction.ExtString:
-					case WorksheetFunction.TxtQuery:
-					case WorksheetFunction.Qsir:
-					case WorksheetFunction.Qsif:
-					case WorksheetFunction.OleDbConn:
+					case WorksheetFunction.Record0802:
+					case WorksheetFunction.Record0803:
+					case WorksheetFunction.Record0804:
+					case WorksheetFunction.Record0805:
+					case WorksheetFunction.Record0806:
+					case WorksheetFunction.Record0807:
+					case WorksheetFunction.Record080A:
 					case WorksheetFunction.BookExt:
-					case WorksheetFunction.FeatHeader11:
+					case WorksheetFunction.FeatHdr11:
 					case WorksheetFunction.Feature11:
 					case WorksheetFunction.DropDownObjIds:
 					case WorksheetFunction.ContinueFrt11:
@@ -1633,7 +1633,7 @@ namespace C1.Excel
 			}
 			ResolveSheetObjects();
 			if (Workbook.IsProgressSubscribed)
-				rec.PositionChanged -= new TokenChangedHandler(Progress);
+				rec.DeserializeProgress -= new TokenChangedHandler(Progress);
 		}
 
 		internal void ResolveSheetObjects()
@@ -1677,7 +1677,7 @@ namespace C1.Excel
 			BiffOffset = (uint)fs.Position;//will update the BOUNDSHEET record when finished
 
 			BiffWriter list = new BiffWriter(fs, -1L);
-			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
+			FileHeader save_bof = new FileHeader(ColumnFlags.RowRelative);
 			save_bof.WriteTo(list);
 
 			list.BeginRecord(WorksheetFunction.CalcMode);
@@ -1766,10 +1766,10 @@ namespace C1.Excel
 				list.BeginRecord(WorksheetFunction.Protect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ObjProtect);
+				list.BeginRecord(WorksheetFunction.ObjectProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ScenProtect);
+				list.BeginRecord(WorksheetFunction.ScenarioProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
 			}
@@ -1798,7 +1798,7 @@ namespace C1.Excel
 					}
 					n -= nb;
 				}
-				list.BeginRecord(WorksheetFunction.Bitmap);
+				list.BeginRecord(WorksheetFunction.BackgroundImage);
 				list.WriteInt16(9);
 				list.WriteInt16(1);
 				list.WriteInt32(bmpBytes.Length + 12);
@@ -1964,7 +1964,7 @@ namespace C1.Excel
 				while (countToSave > 0)
 				{
 					int size = Math.Min(countToSave, 1024);
-					list.BeginRecord(WorksheetFunction.MergedCells);
+					list.BeginRecord(WorksheetFunction.MergeCells);
 					list.WriteInt16((short)size);
 					for (int i2 = processed; i2 < processed + size; i2++)
 					{
@@ -2054,7 +2054,7 @@ namespace C1.Excel
 		internal int FindRowAtOffset(int startRow, int offsetS, out int offsetV)
 		{
 			int curOff = 0;
-			int lastRow = Workbook != null ? Workbook.MaxRowCount - 1 : 32767;
+			int lastRow = Workbook != null ? Workbook.MaxRows - 1 : 32767;
 
 			for (int i = startRow; ; i++)
 			{
@@ -2098,7 +2098,7 @@ namespace C1.Excel
 		internal int FindColumnAtOffset(int startCol, int offsetS, out int offsetH)
 		{
 			int curOff = 0;
-			int lastCol = Workbook != null ? Workbook.MaxColumnCount - 1 : 32767;
+			int lastCol = Workbook != null ? Workbook.MaxColumns - 1 : 32767;
 
 			for (int i = startCol; ; i++)
 			{

@@ -36,12 +36,37 @@ namespace C1.Excel
         Varp = 10,
     }
 
+    public enum IMEModeType
+    {
+        NoControl = 0,
+        On = 1,
+        Off = 2,
+        Disabled = 3,
+        Hiragana = 4,
+        FullKatakana = 5,
+        HalfKatakana = 6,
+        FullAlpha = 7,
+        HalfAlpha = 8,
+        FullHangul = 9,
+        HalfHangul = 10,
+    }
+
     public enum ImageScaling
     {
         None = 0,
         Clip = 1,
         Scale = 2,
         Stretch = 3,
+    }
+
+    internal enum ShapeType : ushort
+    {
+        None = 0,
+        Rectangle = 1,
+        RoundRectangle = 2,
+        PictureFrame = 75,
+        HostControl = 201,
+        TextBox = 202,
     }
 
     public enum ViewLayout
@@ -72,6 +97,32 @@ namespace C1.Excel
         Justify = 3,
     }
 
+    public enum XLComparisonOperator : byte
+    {
+        NoComparision = 0,
+        Between = 0,
+        NotBetween = 1,
+        Equal = 2,
+        NotEqual = 3,
+        GreaterThan = 4,
+        LessThan = 5,
+        GreaterThanOrEqual = 6,
+        LessThanOrEqual = 7,
+    }
+
+    public enum XLConditionalFormattingOperator : byte
+    {
+        None = 0,
+        Between = 1,
+        NotBetween = 2,
+        Equal = 3,
+        NotEqual = 4,
+        GreaterThan = 5,
+        LessThan = 6,
+        GreaterThanOrEqual = 7,
+        LessThanOrEqual = 8,
+    }
+
     public enum XLConditionalFormattingType : byte
     {
         CellIs = 1,
@@ -86,6 +137,9 @@ namespace C1.Excel
         Bottom10Percent = 10,
         AboveAverage = 11,
         BelowAverage = 12,
+        ColorScale = 13,
+        DataBar = 14,
+        IconSet = 15,
         Unknown = 255,
     }
 
@@ -117,6 +171,47 @@ namespace C1.Excel
         Center = 2,
         Right = 3,
         Justify = 4,
+    }
+
+    public enum XLLineStyle : byte
+    {
+        None = 0,
+        Thin = 1,
+        Medium = 2,
+        Dashed = 3,
+        Dotted = 4,
+        Thick = 5,
+        Double = 6,
+        Hair = 7,
+        MediumDashed = 8,
+        ThinDashDotted = 9,
+        MediumDashDotted = 10,
+        ThinDashDotDotted = 11,
+        MediumDashDotDotted = 12,
+        SlantedMediumDashDotted = 13,
+    }
+
+    public enum XLPattern : byte
+    {
+        None = 0,
+        Solid = 1,
+        Gray50 = 2,
+        Gray75 = 3,
+        Gray25 = 4,
+        HorizontalStripe = 5,
+        VerticalStripe = 6,
+        ReverseDiagonalStripe = 7,
+        DiagonalStripe = 8,
+        DiagonalCrosshatch = 9,
+        ThickDiagonalCrosshatch = 10,
+        ThinHorizontalStripe = 11,
+        ThinVerticalStripe = 12,
+        ThinReverseDiagonalStripe = 13,
+        ThinDiagonalStripe = 14,
+        ThinHorizontalCrosshatch = 15,
+        ThinDiagonalCrosshatch = 16,
+        Gray12 = 17,
+        Gray06 = 18,
     }
 
     public enum XLPictureViewType
@@ -196,6 +291,18 @@ namespace C1.Excel
         Double = 2,
         SingleAccounting = 33,
         DoubleAccounting = 34,
+    }
+
+    public enum XLValidationType : byte
+    {
+        None = 0,
+        Whole = 1,
+        Decimal = 2,
+        List = 3,
+        Date = 4,
+        Time = 5,
+        TextLength = 6,
+        Custom = 7,
     }
 
     public enum XLVertTextAlign : short

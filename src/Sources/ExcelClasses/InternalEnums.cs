@@ -29,6 +29,21 @@ internal enum AccessFlags : uint
     Flag23 = 536870912u,
     Flag24 = 1073741824u,
     Flag25 = 2147483648u,
+    Defaults = 0x003FFFFFu,
+    CondFmtCFExBit = 0x3C00u,
+    DontUseBorderLine = 0xC000u,
+}
+
+internal enum PropertyValueType
+{
+    I2 = 2,
+    I4 = 3,
+    Bool = 11,
+    Variant = 12,
+    Unknown = 13,
+    LPStr = 30,
+    FileTime = 64,
+    Blob = 65,
 }
 
 [System.Flags]

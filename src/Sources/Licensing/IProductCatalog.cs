@@ -1,3 +1,5 @@
+using C1.Util.Licensing;
+
 internal interface IProductCatalog<out TProduct> where TProduct : LicensedProduct, new()
 {
     TProduct Product { get; }
@@ -7,6 +9,14 @@ internal interface IProductCatalog<out TProduct> where TProduct : LicensedProduc
     bool IsEnabled { get; set; }
     bool IsReadOnly { get; }
     System.DateTime BaseDate { get; }
+    Tier Status { get; }
+    string Message { get; }
+    bool IsTrial { get; }
+    string Customer { get; }
+    string Company { get; }
+    string Reference { get; }
+    int DaysLeft();
+    void GetStatus(out Tier status, out string message);
 }
 
 internal enum Tier

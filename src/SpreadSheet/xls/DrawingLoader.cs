@@ -271,7 +271,7 @@ internal class DrawingLoader
                 offset = rec.StreamPosition;
                 switch (kind)
                 {
-                    case NumericFormat.Cmo:
+                    case NumericFormat.DefaultText:
                         rec.ReadInt16(); // object type
                         if (_go != null)
                         {
@@ -282,7 +282,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case NumericFormat.Button:
+                    case NumericFormat.PlotArea:
                         if (length == 0)
                         {
                             // an old-style object record: the anchor and line format follow
@@ -336,25 +336,25 @@ internal class DrawingLoader
                         _parsedProperties.Add(kind, rec.ReadBytes(length));
                         break;
 
-                    case NumericFormat.Macro:
-                    case NumericFormat.Gmo:
-                    case NumericFormat.Cbls:
-                    case NumericFormat.Rbo:
-                    case NumericFormat.Sbs:
-                    case NumericFormat.Nts:
-                    case NumericFormat.SbsFmla:
-                    case NumericFormat.GboData:
-                    case NumericFormat.EdoData:
-                    case NumericFormat.RboData:
-                    case NumericFormat.CblsData:
-                    case NumericFormat.CblsFmla:
+                    case NumericFormat.ChartFormatElement:
+                    case NumericFormat.Frame:
+                    case NumericFormat.ChartLegend:
+                    case NumericFormat.Axis:
+                    case NumericFormat.Tick:
+                    case NumericFormat.AxisLine:
+                    case NumericFormat.GridLine:
+                    case NumericFormat.Axcext:
+                    case NumericFormat.DropBar:
+                    case NumericFormat.PlotGrowth:
+                    case NumericFormat.TextProperties:
+                    case NumericFormat.YValueRange:
                         _parsedProperties.Add(kind, rec.ReadBytes(length));
                         break;
 
-                    case NumericFormat.LbsData:
+                    case NumericFormat.LabelRange:
                         return false;
 
-                    case NumericFormat.End:
+                    case NumericFormat.All:
                         return parsedProperty;
                 }
                 rec.StreamPosition = offset + length;
@@ -723,7 +723,7 @@ internal class DrawingLoader
 
                     if (_go != null && isPreview)
                     {
-                        Sheet.PrintSettings.i(_go as XLPictureShape);
+                        Sheet.PrintSettings.AssignPicture(_go as XLPictureShape);
                     }
                     else if (!(_go is XLCommentShape) &&
                      _go != null && !shapes.Contains(_go))

@@ -326,7 +326,7 @@ namespace C1.Excel
                     break;
                 case WorksheetFunction.LabelSst:
                     int sst = reader.ReadInt32();
-                    if (sst > -1 && sst < book.sharedStrings.Count)
+                    if (sst > -1 && sst < book.sharedStrings.UniqueCount)
                     {
                         val = book.sharedStrings[sst];
                     }
@@ -646,7 +646,7 @@ namespace C1.Excel
                 {
                     cObj.FormulaData.Sheet = sheet;
                 }
-                if (!cObj.FormulaData.IsCompiled)
+                if (!cObj.FormulaData.IsParsed)
                 {
                     // re-assign the formula text so it gets compiled
                     try
@@ -714,7 +714,7 @@ namespace C1.Excel
                     CellFlags cellFlags = cObj.FormulaData.Flags;
                     if (sheet.Book != null && sheet.Book.CalculationMode != CalculationMode.Manual)
                     {
-                        cellFlags |= CellFlags.AlwaysCalculate;
+                        cellFlags |= CellFlags.AlwaysRecalc;
                     }
                     ushort flags = (ushort)((int)cellFlags & 0xff);
                     writer.WriteUInt16(flags);
@@ -725,7 +725,7 @@ namespace C1.Excel
                     byte[] extra = cObj.FormulaData.ExtraData;
                     if (extra != null)
                     {
-                        writer.BeginRecord(cObj.FormulaData.IsArray ? WorksheetFunction.ArrayFormula : WorksheetFunction.SharedFormula);
+                        writer.BeginRecord(cObj.FormulaData.IsArray ? WorksheetFunction.Array : WorksheetFunction.SharedFormula);
                         writer.WriteBytes(extra);
                         writer.EndRecord();
                     }
@@ -769,7 +769,7 @@ namespace C1.Excel
             string str = val as string;
             if (str != null)
             {
-                int sstIndex = sheet.Book.sharedStrings.Add(str);
+                int sstIndex = sheet.Book.sharedStrings.FindIndex(str);
                 if (sstIndex > -1)
                 {
                     writer.BeginRecord(WorksheetFunction.LabelSst);

@@ -236,7 +236,7 @@ namespace C1.Excel
                 }
             }
 
-            if (_bypassUpdate == false &&  cr.Book != null && cr.SheetFrom >= 0 && cr.SheetTo >= 0 && cr.RowCount != Book.MaxRowCount && cr.ColumnCount != Book.MaxColumnCount)
+            if (_bypassUpdate == false &&  cr.Book != null && cr.SheetFrom >= 0 && cr.SheetTo >= 0 && cr.RowCount != Book.MaxRows && cr.ColumnCount != Book.MaxColumns)
             {
                 for (int i = cr.SheetFrom; i <= cr.SheetTo; i++)
                 {

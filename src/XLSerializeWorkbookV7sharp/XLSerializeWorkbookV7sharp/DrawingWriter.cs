@@ -74,7 +74,7 @@ namespace C1.Excel
           if (sheet.SheetObjects != null)
           foreach (RecordEntry i in sheet.SheetObjects)
           {
-            if (i.RecordType == WorksheetFunction.bw)
+            if (i.RecordType == WorksheetFunction.MsoDrawing)
               ++imgObjs;
           }
 
@@ -89,7 +89,7 @@ namespace C1.Excel
         {
           // imgObjs will serve as OBJS count...
           foreach (RecordEntry i in m_dirtyState)
-            if (i.RecordType == WorksheetFunction.bv)
+            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
               imgObjs = 0;
         }
 
@@ -97,7 +97,7 @@ namespace C1.Excel
         if (shapeCount > 0 || imgObjs > 0)
         {
           foreach (RecordEntry i in m_dirtyState)
-            if (i.RecordType == WorksheetFunction.bv)
+            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
             {
               m_dirtyState.Remove(i);
               break;
@@ -109,7 +109,7 @@ namespace C1.Excel
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
               internalCreateObjectsRecords(bw, false);
-              m_dirtyState.InsertData(WorksheetFunction.bv, mem.ToArray(), null);
+              m_dirtyState.InsertData(WorksheetFunction.MsoDrawingGroup, mem.ToArray(), null);
             }
           }
         }
@@ -126,7 +126,7 @@ namespace C1.Excel
               bw.Write((ushort)0);
               bw.Write((ushort)2);
               internalCreateObjectsRecords(bw, true);
-              m_dirtyState.InsertAfterType(WorksheetFunction.by, mem.ToArray(), WorksheetFunction.bv);
+              m_dirtyState.InsertAfterType(WorksheetFunction.HFPicture, mem.ToArray(), WorksheetFunction.MsoDrawingGroup);
             }
           }
         }
@@ -141,9 +141,9 @@ namespace C1.Excel
         int groupSkip = 0;
         foreach (RecordEntry r in sheet16.SheetObjects)
         {
-          if (r.RecordType == WorksheetFunction.cb)
+          if (r.RecordType == WorksheetFunction.TxO)
             groupSkip = 0;
-          if (r.RecordType == WorksheetFunction.bw)
+          if (r.RecordType == WorksheetFunction.MsoDrawing)
             groupSkip += r.Data.Length;
         }
 
@@ -212,7 +212,7 @@ namespace C1.Excel
                             }
 
                             hackCount += (int)mem.Length;
-                            m_dirtyState.InsertData(WorksheetFunction.by, mem.ToArray(), null);
+                            m_dirtyState.InsertData(WorksheetFunction.HFPicture, mem.ToArray(), null);
                             cbPatches.Add(m_dirtyState.Current, patches);
                         }
                     }
@@ -240,7 +240,7 @@ namespace C1.Excel
                 List<int> patches = new List<int>();
                 internalCreateHeaderFooterRecords(bw, patches, ii == 0, false);
                 hackCount += (int)mem.Length;
-                m_dirtyState.InsertData(WorksheetFunction.bw, mem.ToArray(), m_shape.ObjectData);
+                m_dirtyState.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 cbPatches.Add(m_dirtyState.Current, patches);
               }
             }
@@ -250,7 +250,7 @@ namespace C1.Excel
               using (BinaryWriter bw = new BinaryWriter(mem))
               {
                 WriteShapeHeader(bw);
-                m_dirtyState.InsertData(WorksheetFunction.ca, mem.ToArray(), m_shape.ObjectData);
+                m_dirtyState.InsertData(WorksheetFunction.Obj, mem.ToArray(), m_shape.ObjectData);
               }
             }
 
@@ -265,7 +265,7 @@ namespace C1.Excel
                   bw.Write(0);
 
                   hackCount += (int)mem.Length;
-                  m_dirtyState.InsertData(WorksheetFunction.bw, mem.ToArray(), m_shape.ObjectData);
+                  m_dirtyState.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 }
               }
 
@@ -289,7 +289,7 @@ namespace C1.Excel
               byte[] bytes = mem.ToArray();
               byte[] buf = new byte[bytes.Length - 4];
               Array.Copy(bytes, 4, buf, 0, buf.Length);
-              m_dirtyState.InsertData(WorksheetFunction.cc, buf, null);
+              m_dirtyState.InsertData(WorksheetFunction.Note, buf, null);
             }
           }
 
@@ -340,20 +340,20 @@ namespace C1.Excel
                     bw.Write((ushort)buf.PlainText.Length);
                     bw.Write((ushort)((buf.FontIndexes.Count + 1) * 8));
                     bw.Write(0);
-                    m_dirtyState.InsertData(WorksheetFunction.cb, ms1.ToArray(), shapeState);
+                    m_dirtyState.InsertData(WorksheetFunction.TxO, ms1.ToArray(), shapeState);
                 }
             }
       using (MemoryStream mem = new MemoryStream())
       {
         BiffWriter ftm = new BiffWriter(mem, -1L);
-        ftm.BeginRecord(WorksheetFunction.i);
+        ftm.BeginRecord(WorksheetFunction.Continue);
         ftm.WriteValue(Book, buf.PlainText);
         ftm.EndRecord();
 
         byte[] bytes = mem.ToArray();
         byte[] buf2 = new byte[bytes.Length - 6];
         Array.Copy(bytes, 6, buf2, 0, buf2.Length);
-        m_dirtyState.InsertData(WorksheetFunction.i, buf2, shapeState);
+        m_dirtyState.InsertData(WorksheetFunction.Continue, buf2, shapeState);
       }
 
       using (MemoryStream ms2 = new MemoryStream())
@@ -377,7 +377,7 @@ namespace C1.Excel
           bw.Write((ushort)0x7FFF);
           bw.Write((uint)0);
 
-          m_dirtyState.InsertData(WorksheetFunction.i, ms2.ToArray(), shapeState);
+          m_dirtyState.InsertData(WorksheetFunction.Continue, ms2.ToArray(), shapeState);
         }
       }
     }
@@ -524,7 +524,7 @@ namespace C1.Excel
           {
             foreach (RecordEntry r in sht.SheetObjects)
             {
-              if (r.RecordType == WorksheetFunction.bw)
+              if (r.RecordType == WorksheetFunction.MsoDrawing)
               {
                 foreach (XLShape blah in r.Shapes)
                 {
@@ -609,8 +609,8 @@ namespace C1.Excel
         foreach (GrapeCity.Documents.Drawing.Image i in imgs)
         {
           int start = (int)bw.BaseStream.Position;
-          ImageFormat fmt = ImageEncoder.be(i);
-          byte[] buf = ImageEncoder.bj(i, fmt);
+          ImageFormat fmt = ImageEncoder.GetImageFormat(i);
+          byte[] buf = ImageEncoder.GetImageBytes(i, fmt);
           int size = buf.Length;
 
           bw.Write((ushort)((GetBlipType(fmt) << 4) | 0x2));
@@ -703,7 +703,7 @@ namespace C1.Excel
       {
         foreach (RecordEntry i in sheet.SheetObjects)
         {
-          if (i.RecordType == WorksheetFunction.bw)
+          if (i.RecordType == WorksheetFunction.MsoDrawing)
             shapeCount += i.Shapes.Count;
         }
       }
@@ -908,8 +908,8 @@ namespace C1.Excel
         }
         else
         {
-          int maxColumn = sheet.Book == null ? C1XLBook.MaxColumnsFor(CompatibilityMode.Excel2007) - 1 : sheet.Book.x_ - 1;
-          int maxRow = sheet.Book == null ? C1XLBook.MaxRowsFor(CompatibilityMode.Excel2007) - 1 : sheet.Book.w_ - 1;
+          int maxColumn = sheet.Book == null ? C1XLBook.MaxColumnsFor(CompatibilityMode.Excel2007) - 1 : sheet.Book.MaxColumns - 1;
+          int maxRow = sheet.Book == null ? C1XLBook.MaxRowsFor(CompatibilityMode.Excel2007) - 1 : sheet.Book.MaxRows - 1;
 
           int curColWidth = sheet.GetColumnWidth(m_shape.Column);
           int curRowHeight = sheet.GetRowHeight(m_shape.Row);
@@ -981,12 +981,12 @@ namespace C1.Excel
 
     internal static byte[] GetImageBytes(GrapeCity.Documents.Drawing.Image img)
     {
-      return EncodeImage(img, ImageEncoder.be(img));
+      return EncodeImage(img, ImageEncoder.GetImageFormat(img));
     }
 
     internal static byte[] EncodeImage(GrapeCity.Documents.Drawing.Image img, ImageFormat fmt)
     {      
-      return ImageEncoder.bj(img, fmt);
+      return ImageEncoder.GetImageBytes(img, fmt);
     }
 
     #endregion

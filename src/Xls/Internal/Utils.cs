@@ -107,7 +107,7 @@ internal class BiffReader
       var rec = Context.MoveNext();
       Context.Position = pos;
       if (rec == null)
-        return WorksheetFunction.BOF;
+        return WorksheetFunction.Bof;
       return rec.RecordType;
     }
     ushort code = (ushort)(InputStream.ReadByte() + (InputStream.ReadByte() << 8));
@@ -426,7 +426,7 @@ internal class BiffWriter
       if (startIdx > 0)
       { // new record, no extra value
         EndRecord();
-        BeginRecord(WorksheetFunction.CONTINUE);
+        BeginRecord(WorksheetFunction.Continue);
       }
       else
         chunk += 8 - (int)RecordWriter.BaseStream.Position; // fill full block if writing the first chunk
@@ -458,7 +458,7 @@ internal class BiffWriter
     if ((int)RecordWriter.BaseStream.Length + totalReqLen > 8214)
     {
       EndRecord();
-      BeginRecord(WorksheetFunction.CONTINUE);
+      BeginRecord(WorksheetFunction.Continue);
     }
     // length
     if (firstByteLen)
@@ -474,7 +474,7 @@ internal class BiffWriter
       if (startIdx > 0)
       {
         EndRecord();
-        BeginRecord(WorksheetFunction.CONTINUE);
+        BeginRecord(WorksheetFunction.Continue);
       }
       int length = Math.Min(chunkSize, strBytes.Length - startIdx);
       // flags
@@ -570,7 +570,7 @@ internal class FileHeader
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(WorksheetFunction.BOF);
+    writer.BeginRecord(WorksheetFunction.Bof);
     writer.WriteInt16(_version);
     writer.WriteInt16(_kind);
     writer.WriteInt16(_build);
@@ -609,7 +609,7 @@ internal class IndexEntry
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(WorksheetFunction.STYLE);
+    writer.BeginRecord(WorksheetFunction.Style);
     writer.WriteUInt16(this.Index);
     writer.WriteByte(this.Level);
     writer.WriteByte(this.Flags);

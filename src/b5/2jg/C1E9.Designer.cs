@@ -298,7 +298,7 @@ namespace C1.Excel
         {
             get
             {
-                return (paperKind >= 0) ? paperKind : (short)System.Drawing.Printing.PaperKind.A4;
+                return (paperKind >= 0) ? paperKind : (short)GrapeCity.Documents.Common.PaperKind.A4;
             }
             set { paperKind = value; }
         }
@@ -846,40 +846,40 @@ namespace C1.Excel
         {
             switch (br.RecordType)
             {
-                case SettingKey.HEADER:
+                case WorksheetFunction.Header:
                     _header = br.ReadString();
                     break;
-                case SettingKey.FOOTER:
+                case WorksheetFunction.Footer:
                     _footer = br.ReadString();
                     break;
-                case SettingKey.HCENTER:
+                case WorksheetFunction.HCenter:
                     _centerHorizontal = br.ReadInt16() != 0;
                     break;
-                case SettingKey.VCENTER:
+                case WorksheetFunction.VCenter:
                     _centerVertical = br.ReadInt16() != 0;
                     break;
-                case SettingKey.LEFTMARGIN:
+                case WorksheetFunction.LeftMargin:
                     _leftMargin = br.ReadDouble2();
                     break;
-                case SettingKey.RIGHTMARGIN:
+                case WorksheetFunction.RightMargin:
                     _rightMargin = br.ReadDouble2();
                     break;
-                case SettingKey.TOPMARGIN:
+                case WorksheetFunction.TopMargin:
                     _topMargin = br.ReadDouble2();
                     break;
-                case SettingKey.BOTTOMMARGIN:
+                case WorksheetFunction.BottomMargin:
                     _bottomMargin = br.ReadDouble2();
                     break;
-                case SettingKey.PRINTHEADERS:
+                case WorksheetFunction.PrintHeaders:
                     _printHeaders = br.ReadInt16() != 0;
                     break;
-                case SettingKey.PRINTGRIDLINES:
+                case WorksheetFunction.PrintGridlines:
                     _printGridlines = br.ReadInt16() != 0;
                     break;
-                case SettingKey.PRINT1:
+                case WorksheetFunction.WsBool:
                     _print1 = br.ReadInt16();
                     break;
-                case SettingKey.PLS:
+                case WorksheetFunction.Setup:
                     {
                         paperKind = br.ReadInt16();
                         _scalingFactorPercent = br.ReadInt16();
@@ -900,7 +900,7 @@ namespace C1.Excel
 
                     }
                     break;
-                case SettingKey.PAGE_HEADER:
+                case WorksheetFunction.HeaderFooter:
                     {
                         br.ReadInt16();
                         br.ReadInt16();
@@ -931,55 +931,55 @@ namespace C1.Excel
         {
             RefreshPictureCodes();
 
-            bw.BeginRecord(SettingKey.PRINT1);
+            bw.BeginRecord(WorksheetFunction.WsBool);
             bw.WriteInt16(_print1);
             bw.EndRecord();
 
             if (Header != null && Header.Length > 0)
             {
-                bw.BeginRecord(SettingKey.HEADER);
+                bw.BeginRecord(WorksheetFunction.Header);
                 bw.WriteString(Header);
                 bw.EndRecord();
             }
             if (Footer != null && Footer.Length > 0)
             {
-                bw.BeginRecord(SettingKey.FOOTER);
+                bw.BeginRecord(WorksheetFunction.Footer);
                 bw.WriteString(Footer);
                 bw.EndRecord();
             }
             if (CenterHorizontal)
             {
-                bw.BeginRecord(SettingKey.HCENTER);
+                bw.BeginRecord(WorksheetFunction.HCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (CenterVertical)
             {
-                bw.BeginRecord(SettingKey.VCENTER);
+                bw.BeginRecord(WorksheetFunction.VCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (MarginLeft >= 0)
             {
-                bw.BeginRecord(SettingKey.LEFTMARGIN);
+                bw.BeginRecord(WorksheetFunction.LeftMargin);
                 bw.WriteDouble(MarginLeft);
                 bw.EndRecord();
             }
             if (MarginRight >= 0)
             {
-                bw.BeginRecord(SettingKey.RIGHTMARGIN);
+                bw.BeginRecord(WorksheetFunction.RightMargin);
                 bw.WriteDouble(MarginRight);
                 bw.EndRecord();
             }
             if (MarginTop >= 0)
             {
-                bw.BeginRecord(SettingKey.TOPMARGIN);
+                bw.BeginRecord(WorksheetFunction.TopMargin);
                 bw.WriteDouble(MarginTop);
                 bw.EndRecord();
             }
             if (MarginBottom >= 0)
             {
-                bw.BeginRecord(SettingKey.BOTTOMMARGIN);
+                bw.BeginRecord(WorksheetFunction.BottomMargin);
                 bw.WriteDouble(MarginBottom);
                 bw.EndRecord();
             }
@@ -1008,7 +1008,7 @@ namespace C1.Excel
             }
             // the settings written are valid, so the reset bit is cleared
             SetPrint2Options(PrintFlags.ResetDefaults, false);
-            bw.BeginRecord(SettingKey.PLS);
+            bw.BeginRecord(WorksheetFunction.Setup);
             bw.WriteInt16(PaperKind);
             bw.WriteInt16((short)ScalingFactor);
             bw.WriteInt16((short)StartPage);
@@ -1025,7 +1025,7 @@ namespace C1.Excel
             if (_pageHeaderUse != 0x04)
             {
                 Guid gFeaturePageHeaderFooter = Guid.Empty;
-                bw.BeginRecord(SettingKey.PAGE_HEADER);
+                bw.BeginRecord(WorksheetFunction.HeaderFooter);
                 bw.WriteInt16((short)0x089C);
                 bw.WriteInt16((short)0);
                 bw.WriteInt32(0);

@@ -78,7 +78,7 @@ internal class DefinedName
 		if (br.RemainingBytes > 0)
 		{
 			int sz = br.ReadUInt16();
-			_table = FormulaCodec.PtgStackFromBytes(br.ReadBytes(sz), book);
+			_table = FormulaCodec.Decode(br.ReadBytes(sz), book);
 		}
 		_isPartOfTable = isPartOfTable;
 		_book = book;
@@ -87,7 +87,7 @@ internal class DefinedName
 	/// <exclude/>
 	public DefinedName(C1XLBook book, string name, string addin)
 	{
-		_table = FormulaCodec.ConvertAddinNameToPtgTable(book, addin, RefMode.DefaultOptions);
+		_table = FormulaCodec.Parse(book, addin, RefMode.DefaultOptions);
 		_isPartOfTable = true;
 		this.Name = name;
 		_book = book;
@@ -142,7 +142,7 @@ internal class DefinedName
 		bw.WriteInt16(Index);
 		bw.WriteInt32(0);
 		bw.WriteShortString(_str);
-		byte[] addinData = FormulaCodec.PtgTableToBytes(_table);
+		byte[] addinData = FormulaCodec.GetBytes(_table);
 		bw.WriteBytes(addinData);
 		bw.EndRecord();
 	}

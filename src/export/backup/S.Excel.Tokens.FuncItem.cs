@@ -210,9 +210,9 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 33:
 				return new FunctionInfo( funcType, "VALUE", StepKind.Third, 1, StepKind.Third );
 			case 34:
-				return new FunctionInfo( funcType, "TRUE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TRUE", StepKind.Third, 0, StepKind.Third );
 			case 35:
-				return new FunctionInfo( funcType, "FALSE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FALSE", StepKind.Third, 0, StepKind.Third );
 			case 36:
 				return new FunctionInfo( funcType, "AND", StepKind.Third, -1, StepKind.Third );
 			case 37:
@@ -220,7 +220,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 38:
 				return new FunctionInfo( funcType, "NOT", StepKind.Third, 1, StepKind.Third );
 			case 39:
-				return new FunctionInfo( funcType, "MOD", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "MOD", StepKind.Third, 2, StepKind.Third );
 			case 40:
 				return new FunctionInfo( funcType, "DCOUNT", StepKind.Third, 3, StepKind.Second );
 			case 41:
@@ -266,7 +266,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 62:
 				return new FunctionInfo( funcType, "IRR", StepKind.Third, -1, StepKind.Second );
 			case 63:
-				return new FunctionInfo( funcType, "RAND", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "RAND", StepKind.Third, 0, StepKind.Second );
 			case 64:
 				return new FunctionInfo( funcType, "MATCH", StepKind.Third, -1, StepKind.Second );
 			case 65:
@@ -288,7 +288,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 73:
 				return new FunctionInfo( funcType, "SECOND", StepKind.Third, 1, StepKind.Third );
 			case 74:
-				return new FunctionInfo( funcType, "NOW", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "NOW", StepKind.Third, 0, StepKind.Second );
 			case 75:
 				return new FunctionInfo( funcType, "AREAS", StepKind.Third, 1, StepKind.Second );
 			case 76:
@@ -390,7 +390,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 124:
 				return new FunctionInfo( funcType, "FIND", StepKind.Third, -1, StepKind.Third );
 			case 125:
-				return new FunctionInfo( funcType, "CELL", StepKind.Third, 2, new StepKind[] { StepKind.Third, StepKind.Second } );
+				return new FunctionInfo( funcType, "CELL", StepKind.Third, -2, new StepKind[] { StepKind.Third, StepKind.Second } );
 			case 126:
 				return new FunctionInfo( funcType, "ISERR", StepKind.Third, 1, StepKind.Third );
 			case 127:
@@ -426,9 +426,9 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 142:
 				return new FunctionInfo( funcType, "SLN", StepKind.Third, 3, StepKind.Third );
 			case 143:
-				return new FunctionInfo( funcType, "SYD", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SYD", StepKind.Third, 4, StepKind.Third );
 			case 144:
-				return new FunctionInfo( funcType, "DDB", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DDB", StepKind.Third, -1, StepKind.Third );
 			case 145:
 				return new FunctionInfo( funcType, "GETDEF", StepKind.Third, 1, StepKind.Third );
 			case 146:
@@ -542,13 +542,13 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 206:
 				return new FunctionInfo( funcType, "SEARCHB", StepKind.Third, -1, StepKind.Third );
 			case 207:
-				return new FunctionInfo( funcType, "REPLACEB", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "REPLACEB", StepKind.Third, 4, StepKind.Third );
 			case 208:
-				return new FunctionInfo( funcType, "LEFTB", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LEFTB", StepKind.Third, -1, StepKind.Third );
 			case 209:
-				return new FunctionInfo( funcType, "RIGHTB", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "RIGHTB", StepKind.Third, -1, StepKind.Third );
 			case 210:
-				return new FunctionInfo( funcType, "MIDB", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "MIDB", StepKind.Third, 3, StepKind.Third );
 			case 211:
 				return new FunctionInfo( funcType, "LENB", StepKind.Third, 1, StepKind.Third );
 			case 212:
@@ -556,9 +556,9 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 213:
 				return new FunctionInfo( funcType, "ROUNDDOWN", StepKind.Third, 2, StepKind.Third );
 			case 214:
-				return new FunctionInfo( funcType, "ASC", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "ASC", StepKind.Third, 1, StepKind.Third );
 			case 215:
-				return new FunctionInfo( funcType, "DBCS", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DBCS", StepKind.Third, 1, StepKind.Third );
 			case 216:
 				return new FunctionInfo( funcType, "RANK", StepKind.Third, -2, StepKind.Third );
 			case 219:
@@ -566,7 +566,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 220:
 				return new FunctionInfo( funcType, "DAYS360", StepKind.Third, -2, StepKind.Third );
 			case 221:
-				return new FunctionInfo( funcType, "TODAY", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "TODAY", StepKind.Third, 0, StepKind.Second );
 			case 222:
 				return new FunctionInfo( funcType, "VDB", StepKind.Third, -1, StepKind.Third );
 			case 227:
@@ -604,7 +604,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 243:
 				return new FunctionInfo( funcType, "TEXTBOX", StepKind.Third, -2, StepKind.Third );
 			case 244:
-				return new FunctionInfo( funcType, "INFO", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "INFO", StepKind.Third, 1, StepKind.Third );
 			case 245:
 				return new FunctionInfo( funcType, "GROUP", StepKind.Third, -2, StepKind.Third );
 			case 246:
@@ -636,7 +636,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 260:
 				return new FunctionInfo( funcType, "SPELLINGCHECK", StepKind.Third, -2, StepKind.Third );
 			case 261:
-				return new FunctionInfo( funcType, "ERRORTYPE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "ERRORTYPE", StepKind.Third, 1, StepKind.Third );
 			case 262:
 				return new FunctionInfo( funcType, "APPTITLE", StepKind.Third, -2, StepKind.Third );
 			case 263:
@@ -814,11 +814,11 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 350:
 				return new FunctionInfo( funcType, "ISPMT", StepKind.Third, 4, StepKind.Third );
 			case 351:
-				return new FunctionInfo( funcType, "DATEDIF", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DATEDIF", StepKind.Third, 3, StepKind.Third );
 			case 352:
 				return new FunctionInfo( funcType, "DATESTRING", StepKind.Third, 1, StepKind.Third );
 			case 353:
-				return new FunctionInfo( funcType, "NUMBERSTRING", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "NUMBERSTRING", StepKind.Third, 2, StepKind.Third );
 			case 354:
 				return new FunctionInfo( funcType, "ROMAN", StepKind.Third, -1, StepKind.Third );
 			case 355:
@@ -828,7 +828,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 			case 357:
 				return new FunctionInfo( funcType, "VIEWGET", StepKind.Third, -2, StepKind.Third );
 			case 358:
-				return new FunctionInfo( funcType, "GETPIVOTDATA", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETPIVOTDATA", StepKind.Third, -1, StepKind.Third );
 			case 359:
 				return new FunctionInfo( funcType, "HYPERLINK", StepKind.Third, -1, StepKind.Third );
 			case 360:

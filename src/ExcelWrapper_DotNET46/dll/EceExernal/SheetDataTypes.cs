@@ -230,7 +230,7 @@ namespace C1.Excel
                 else
                     ++index;
             }
-            sheet.Book.formulaCache.MoveSheets(sheet, -1);
+            sheet.Book.formulaCache.NotifySheetChanged(sheet, -1);
         }
 
         internal int FirstSelectedIndex()

@@ -85,10 +85,10 @@ internal class PictureShapeRenderer : IUsingRendering
 
             }
 
-            float lc = SheetRendering.ScaleLength(pShape.LeftClip / 20f);
-            float tc = SheetRendering.ScaleLength(pShape.TopClip / 20f);
-            float rc = SheetRendering.ScaleLength(pShape.RightClip / 20f);
-            float bc = SheetRendering.ScaleLength(pShape.BottomClip / 20f);
+            float lc = SheetRendering.ScaleLength((float)pShape.LeftClip / 20f);
+            float tc = SheetRendering.ScaleLength((float)pShape.TopClip / 20f);
+            float rc = SheetRendering.ScaleLength((float)pShape.RightClip / 20f);
+            float bc = SheetRendering.ScaleLength((float)pShape.BottomClip / 20f);
 
             if (pShape.Contrast != 0.5f || pShape.Brightness != 0.5f)
             {

@@ -184,7 +184,7 @@ namespace C1.Excel
 			{
 				_secondFormula = new FormulaCodec(Book);
 				var formulaInStack = FormulaCodec.Parse(Book, value, RefMode.DefaultOptions);
-				_secondFormula.Tokens = formulaInStack.ToArray();
+				_secondFormula.TokenStack = formulaInStack;
 			}
 		}
 		/// <summary>
@@ -269,7 +269,7 @@ namespace C1.Excel
 		}
 		internal void WriteRecord(BiffWriter recorder)
 		{
-			recorder.BeginRecord(WorksheetFunction.DataValidation);
+			recorder.BeginRecord(WorksheetFunction.DV);
 			int options = (byte)ValidationType;
 			options |= ((byte)ErrorStyle << 4);
 			if (TextLookup)
@@ -288,8 +288,8 @@ namespace C1.Excel
 			recorder.WriteString(ErrorTitle + "\0");
 			recorder.WriteString(Prompt + "\0");
 			recorder.WriteString(Error + "\0");
-			WriteFormulaRecord(recorder, _firstFormula?.Bytes, 0);
-			WriteFormulaRecord(recorder, _secondFormula?.Bytes, 1);
+			WriteFormulaRecord(recorder, _firstFormula?.TokenBytes, 0);
+			WriteFormulaRecord(recorder, _secondFormula?.TokenBytes, 1);
 			recorder.WriteUInt16((ushort)Ranges.Count);
 			foreach (var range in Ranges)
 			{

@@ -29,7 +29,7 @@ namespace C1.Excel
 		/// <param name="fontName"></param>
 		/// <param name="fontSize"></param>
 		public XLFont(string fontName, float fontSize)
-			: this(fontName, fontSize, false, false, false, XLFontScript.Normal, XLUnderlineStyle.NoUnderline, Color.FromArgb(0, 0, 0, 0))
+			: this(fontName, fontSize, false, false, false, XLFontScript.None, XLUnderlineStyle.None, Color.FromArgb(0, 0, 0, 0))
 		{ }
 		/// <summary>
 		/// Initializes a new instance of XLFont
@@ -38,7 +38,7 @@ namespace C1.Excel
 		/// <param name="fontSize"></param>
 		/// <param name="color"></param>
 		public XLFont(string fontName, float fontSize, Color color)
-			: this(fontName, fontSize, false, false, false, XLFontScript.Normal, XLUnderlineStyle.NoUnderline, color) { }
+			: this(fontName, fontSize, false, false, false, XLFontScript.None, XLUnderlineStyle.None, color) { }
 		/// <summary>
 		/// Initializes a new instance of XLFont
 		/// </summary>
@@ -47,7 +47,7 @@ namespace C1.Excel
 		/// <param name="bold"></param>
 		/// <param name="italic"></param>
 		public XLFont(string fontName, float fontSize, bool bold, bool italic)
-			: this(fontName, fontSize, bold, italic, false, XLFontScript.Normal, XLUnderlineStyle.NoUnderline, Color.FromArgb(0, 0, 0, 0))
+			: this(fontName, fontSize, bold, italic, false, XLFontScript.None, XLUnderlineStyle.None, Color.FromArgb(0, 0, 0, 0))
 		{ }
 		/// <summary>
 		/// Initializes a new instance of XLFont
@@ -58,7 +58,7 @@ namespace C1.Excel
 		/// <param name="italic"></param>
 		/// <param name="color"></param>
 		public XLFont(string fontName, float fontSize, bool bold, bool italic, Color color)
-			: this(fontName, fontSize, bold, italic, false, XLFontScript.Normal, XLUnderlineStyle.NoUnderline, color) { }
+			: this(fontName, fontSize, bold, italic, false, XLFontScript.None, XLUnderlineStyle.None, color) { }
 		/// <summary>
 		/// Initializes a new instance of XLFont
 		/// </summary>
@@ -76,11 +76,11 @@ namespace C1.Excel
 			_fontName = fontName;
 			_fontSize = fontSize;
 			if (bold)
-				this._style |= StyleFlags.Bold;
+				this._style |= StyleFlags.Right;
 			if (italic)
-				this._style |= StyleFlags.Italic;
+				this._style |= StyleFlags.Bottom;
 			if (strikeout)
-				this._style |= StyleFlags.Strikeout;
+				this._style |= StyleFlags.Normal;
 			_script = fs;
 			_underline = us;
 			colorValue = color; // transparent number 0 or ptg alpha index
@@ -100,15 +100,15 @@ namespace C1.Excel
 			string name = reader.ReadFlaggedString(true);
 
 			if ((grbit & 0x0001) != 0)
-				this._style |= StyleFlags.Bold;
+				this._style |= StyleFlags.Right;
 			if ((grbit & 0x0002) != 0)
-				this._style |= StyleFlags.Italic;
+				this._style |= StyleFlags.Bottom;
 			if ((grbit & 0x0004) != 0)
 				this._underline = XLUnderlineStyle.Single;
 			if ((grbit & 0x0008) != 0)
-				this._style |= StyleFlags.Strikeout;
+				this._style |= StyleFlags.Normal;
 			if (bls >= 700)
-				this._style |= StyleFlags.Bold;
+				this._style |= StyleFlags.Right;
 			switch (uls)
 			{
 				case 0:
@@ -172,13 +172,13 @@ namespace C1.Excel
 		/// </summary>
 		public bool Bold
 		{
-			get { return (_style & StyleFlags.Bold) != 0; }
+			get { return (_style & StyleFlags.Right) != 0; }
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Bold;
+					_style |= StyleFlags.Right;
 				else
-					_style &= (~StyleFlags.Bold);
+					_style &= (~StyleFlags.Right);
 			}
 		}
 		/// <summary>
@@ -186,14 +186,14 @@ namespace C1.Excel
 		/// </summary>
 		public bool Italic
 		{
-			get { return (_style & StyleFlags.Italic) != 0; }
+			get { return (_style & StyleFlags.Bottom) != 0; }
 
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Italic;
+					_style |= StyleFlags.Bottom;
 				else
-					_style &= (~StyleFlags.Italic);
+					_style &= (~StyleFlags.Bottom);
 			}
 		}
 
@@ -202,13 +202,13 @@ namespace C1.Excel
 		/// </summary>
 		public bool Strikeout
 		{
-			get { return (_style & StyleFlags.Strikeout) != 0; }
+			get { return (_style & StyleFlags.Normal) != 0; }
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Strikeout;
+					_style |= StyleFlags.Normal;
 				else
-					_style &= (~StyleFlags.Strikeout);
+					_style &= (~StyleFlags.Normal);
 			}
 		}
 

@@ -59,22 +59,22 @@ internal class AreaNToken : AreaToken
 		token.LastColumnType = this.LastColumnType;
 		if (token.RowType == XLReferenceType.Relative)
 		{
-			int maxRows = this.Workbook.MaxRowCount;
+			int maxRows = this.Workbook.MaxRows;
 			token.Row = this.Row == 0 ? row : (this.Row >= maxRows / 2 ? row + this.Row - maxRows : row + this.Row);
 		}
 		if (token.ColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = this.Workbook.MaxColumnCount;
+			int maxColumns = this.Workbook.MaxColumns;
 			token.Column = this.Column == 0 ? column : (this.Column >= maxColumns / 2 ? column + this.Column - maxColumns : column + this.Column);
 		}
 		if (token.LastRowType == XLReferenceType.Relative)
 		{
-			int maxRows = this.Workbook.MaxRowCount;
+			int maxRows = this.Workbook.MaxRows;
 			token.LastRow = this.LastRow == 0 ? row : (this.LastRow >= maxRows / 2 ? row + this.LastRow - maxRows : row + this.LastRow);
 		}
 		if (token.LastColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = this.Workbook.MaxColumnCount;
+			int maxColumns = this.Workbook.MaxColumns;
 			token.LastColumn = this.LastColumn == 0 ? column : (this.LastColumn >= maxColumns / 2 ? column + this.LastColumn - maxColumns : column + this.LastColumn);
 		}
 		token.Class = this.Class;

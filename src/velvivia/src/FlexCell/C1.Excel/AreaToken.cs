@@ -183,22 +183,22 @@ internal class AreaToken : RefToken
 		token.LastColumnType = this.LastColumnType;
 		if (token.RowType == XLReferenceType.Relative)
 		{
-			int maxRows = this.Workbook.MaxRowCount;
+			int maxRows = this.Workbook.MaxRows;
 			token.Row = this.Row == row ? 0 : (row <= this.Row || this.Row >= maxRows - row ? this.Row - row : maxRows + this.Row - row);
 		}
 		if (token.ColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = this.Workbook.MaxColumnCount;
+			int maxColumns = this.Workbook.MaxColumns;
 			token.Column = this.Column == column ? 0 : (column <= this.Column || this.Column >= maxColumns - column ? this.Column - column : maxColumns + this.Column - column);
 		}
 		if (token.LastRowType == XLReferenceType.Relative)
 		{
-			int maxRows = this.Workbook.MaxRowCount;
+			int maxRows = this.Workbook.MaxRows;
 			token.LastRow = this.LastRow == row ? 0 : (row <= this.LastRow || row >= maxRows / 2 ? this.LastRow - row : maxRows + this.LastRow - row);
 		}
 		if (token.LastColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = this.Workbook.MaxColumnCount;
+			int maxColumns = this.Workbook.MaxColumns;
 			token.LastColumn = this.LastColumn == column ? 0 : (column <= this.LastColumn || column >= maxColumns / 2 ? this.LastColumn - column : maxColumns + this.LastColumn - column);
 		}
 		token.Class = base.Class;

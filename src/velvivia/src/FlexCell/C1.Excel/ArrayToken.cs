@@ -294,7 +294,7 @@ internal class ArrayToken : TokenBase
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			BiffWriter biffWriter = new BiffWriter(memoryStream, -1L);
-			biffWriter.BeginRecord(WorksheetFunction.Text);
+			biffWriter.BeginRecord(WorksheetFunction.String);
 			biffWriter.WriteEncodedString(text, true);
 			biffWriter.EndRecord();
 			size = (int)memoryStream.Length;

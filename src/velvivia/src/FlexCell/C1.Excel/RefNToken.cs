@@ -47,12 +47,12 @@ internal class RefNToken : RefToken
 		token.ColumnType = this.ColumnType;
 		if (token.RowType == XLReferenceType.Relative)
 		{
-			int maxRows = this.Workbook.MaxRowCount;
+			int maxRows = this.Workbook.MaxRows;
 			token.Row = this.Row == 0 ? row : (this.Row >= maxRows / 2 ? row + this.Row - maxRows : row + this.Row);
 		}
 		if (token.ColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = this.Workbook.MaxColumnCount;
+			int maxColumns = this.Workbook.MaxColumns;
 			token.Column = this.Column == 0 ? column : (this.Column >= maxColumns / 2 ? column + this.Column - maxColumns : column + this.Column);
 		}
 		token.Class = this.Class;

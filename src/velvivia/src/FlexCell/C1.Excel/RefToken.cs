@@ -144,12 +144,12 @@ internal class RefToken : TokenBase
 		token.ColumnType = this.ColumnType;
 		if (token.RowType == XLReferenceType.Relative)
 		{
-			int maxRows = base.Workbook.MaxRowCount;
+			int maxRows = base.Workbook.MaxRows;
 			token.Row = this.Row == row ? 0 : (row <= this.Row || row >= maxRows / 2 ? this.Row - row : maxRows + this.Row - row);
 		}
 		if (token.ColumnType == XLReferenceType.Relative)
 		{
-			int maxColumns = base.Workbook.MaxColumnCount;
+			int maxColumns = base.Workbook.MaxColumns;
 			token.Column = this.Column == column ? 0 : (column <= this.Column || column >= maxColumns / 2 ? this.Column - column : maxColumns + this.Column - column);
 		}
 		token.Class = base.Class;

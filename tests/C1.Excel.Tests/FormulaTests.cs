@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace C1.Excel.Tests
+{
+    /// <summary>
+    /// J7 formulas and J8 named ranges: text to tokens to bytes and back, copying, moving, names.
+    /// </summary>
+    public class FormulaTests
+    {
+        public FormulaTests()
+        {
+            TestLicense.Pass();
+        }
+
+        // a book with Sheet1, Sheet2 and NamedRanges[0] = MyName (Sheet1!$A$1)
+        static C1XLBook NewBook()
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0].Name = "Sheet1";
+            book.Sheets.Add("Sheet2");
+            book.NamedRanges.Add("MyName", book.Sheets[0], 0, 0);
+            return book;
+        }
+
+        static string Hex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", " ");
+        }
+
+        // text -> tokens -> bytes -> tokens -> text, and the bytes of the text compiled again
+        [Theory]
+        [InlineData("=SUM(A1:B2)*2", "SUM(A1:B2)*2", "11 00 25 00 00 01 00 00 C0 01 C0 42 01 04 00 1E 02 00 05")]
+        [InlineData("MyName*2", "MyName*2", "09 00 43 01 00 00 00 1E 02 00 05")]
+        [InlineData("#REF!", "#REF!", "02 00 1C 17")]
+        [InlineData("1+2*3-4/2", "1+2*3-4/2", null)]
+        [InlineData("-2^2%", "-2^2%", "09 00 1E 02 00 13 1E 02 00 14 07")]
+        [InlineData("(1+2)*$C$3", "(1+2)*$C$3", null)]
+        [InlineData("IF(A1>=0,\"a\"\"b\",B$1&\"\")", "IF(A1>=0,\"a\"\"b\",B$1&\"\")", null)]
+        [InlineData("ROUND(1.5,0)+MOD(7,2)+TODAY()+NOW()+RAND()+TRUE()", "ROUND(1.5,0)+MOD(7,2)+TODAY()+NOW()+RAND()+TRUE()", null)]
+        [InlineData("SUM(A:A,1:1,,TRUE)<>#N/A", "SUM(A:A,1:1,,TRUE)<>#N/A", null)]
+        [InlineData("ERROR.TYPE(#DIV/0!)=2", "ERROR.TYPE(#DIV/0!)=2", null)]
+        [InlineData("SUM(A1:C3 B2:B5)", "SUM(A1:C3 B2:B5)", null)]
+        public void FormulaTextRoundTripsThroughTokensAndBytes(string text, string expected, string hex)
+        {
+            var book = NewBook();
+            var codec = new FormulaCodec(book) { Formula = text };
+            byte[] bytes = codec.TokenBytes;
+            if (hex != null)
+                Assert.Equal(hex, Hex(bytes));
+            Assert.Equal(expected, codec.Formula);
+
+            var decoded = FormulaCodec.Decode(bytes.Skip(2).ToArray(), book);
+            Assert.Equal(codec.Tokens.Select(t => t.GetType().Name + t.Code), decoded.Reverse().Select(t => t.GetType().Name + t.Code));
+            Assert.Equal(expected, FormulaCodec.ConvertPtgTableToRString(decoded));
+            Assert.Equal(bytes, new FormulaCodec(book) { Formula = expected }.TokenBytes);
+        }
+
+        [Fact]
+        public void SheetReferenceUsesTheExternSheetOfItsSheet()
+        {
+            var book = NewBook();
+            var codec = new FormulaCodec(book) { Formula = "Sheet2!A1+1" };
+            short xti = TripleIndex.GetOrAddIndex(book, 1);
+
+            Assert.Equal("0B 00 5A " + Hex(BitConverter.GetBytes(xti)) + " 00 00 00 C0 1E 01 00 03", Hex(codec.TokenBytes));
+            Assert.Equal("Sheet2!A1+1", codec.Formula);
+            Assert.Same(book.Sheets[1], codec.Sheet);
+        }
+
+        // Excel writes a one-argument SUM as PtgAttrSum
+        [Fact]
+        public void AttrSumDecodesAsSum()
+        {
+            var book = NewBook();
+            byte[] rgce = { 0x25, 0, 0, 1, 0, 0, 0xC0, 1, 0xC0, 0x19, 0x10, 0, 0, 0x1E, 2, 0, 0x05 };
+            Assert.Equal("SUM(A1:B2)*2", FormulaCodec.ConvertPtgTableToRString(FormulaCodec.Decode(rgce, book)));
+        }
+
+        [Theory]
+        [InlineData("Nope!A1")]
+        [InlineData("Unknown*2")]
+        [InlineData("NOSUCHFUNC(1)")]
+        [InlineData("ROUND(1)")]
+        [InlineData("1+")]
+        [InlineData("SUM(1")]
+        [InlineData("\"open")]
+        public void BadFormulaTextThrows(string text)
+        {
+            var book = NewBook();
+            Assert.Throws<FormatException>(() => FormulaCodec.Parse(book, text, RefMode.DefaultOptions));
+        }
+
+        [Fact]
+        public void CopyFormulaShiftsRelativeReferences()
+        {
+            var book = NewBook();
+            var sheet = book.Sheets[0];
+            sheet[0, 0].Formula = "=SUM(A2:B3)+$C$1+C$1+Sheet2!D4+MyName";
+
+            sheet.CopyFormula(0, 0, 2, 1);
+
+            Assert.Equal("SUM(B4:C5)+$C$1+D$1+Sheet2!E6+MyName", sheet[2, 1].Formula);
+            Assert.Equal("SUM(A2:B3)+$C$1+C$1+Sheet2!D4+MyName", sheet[0, 0].Formula);
+        }
+
+        [Fact]
+        public void NameWithSeveralAreasHasOneMemFunc()
+        {
+            var book = NewBook();
+            var ranges = XLNamedRange.ParseRefers(book, "Sheet1!$A$1:$B$2,Sheet1!$D$4");
+            Assert.Equal(2, ranges.Length);
+
+            var form = XLNamedRange.ToTokens(book, ranges);
+            string xti = Hex(BitConverter.GetBytes(TripleIndex.GetOrAddIndex(book, 0)));
+            Assert.Equal(22, FormulaCodec.GetSize(form));
+            Assert.Equal("16 00 29 13 00 3B " + xti + " 00 00 01 00 00 00 01 00 3A " + xti + " 03 00 03 00 10",
+                Hex(FormulaCodec.GetBytes(form)));
+            Assert.Equal("Sheet1!$A$1:$B$2,Sheet1!$D$4", FormulaCodec.ConvertPtgTableToRString(form));
+
+            form = XLNamedRange.ToTokens(book, XLNamedRange.ParseRefers(book, "Sheet1!$A$1:$B$2,Sheet1!$D$4,Sheet2!$E$5"));
+            Assert.Single(form, t => t is MemFuncToken);
+            Assert.Equal(FormulaCodec.GetSize(form) - 3, ((MemFuncToken)form.Last()).ExpressionLength);
+        }
+
+        [Fact]
+        public void NamedRangesAreAddedFoundAndRemoved()
+        {
+            var book = NewBook();
+            var sheet = book.Sheets[0];
+            var area = book.NamedRanges.Add("Area", sheet, 1, 1, 3, 2);
+            book.NamedRanges.Add("Both", new[] { new XLCellRange(sheet, 0, 0, 0, 0), new XLCellRange(book.Sheets[1], 4, 5, 2, 2) });
+
+            Assert.Equal(1, book.NamedRanges.IndexOf("area"));
+            Assert.Equal("Sheet1!$B$2:$C$4", area.Refers);
+            Assert.Equal("Sheet1!$A$1,Sheet2!$C$5:$C$6", book.NamedRanges["Both"].Refers);
+            Assert.Equal(2, book.NamedRanges["Both"].CellRanges.Count);
+
+            book.NamedRanges.Remove("Area");
+            Assert.Equal(-1, book.NamedRanges.IndexOf("Area"));
+            Assert.Equal(1, book.NamedRanges.IndexOf("Both"));
+
+            sheet.SetRangeToRepeat(0, 1, 2, 3);
+            Assert.True(sheet.GetRangeToRepeat(out int rowFrom, out int rowTo, out int colFrom, out int colTo));
+            Assert.Equal(new[] { 0, 1, 2, 3 }, new[] { rowFrom, rowTo, colFrom, colTo });
+        }
+
+        [Fact]
+        public void InsertedRowsAndColumnsMoveSavedFormulas()
+        {
+            var book = NewBook();
+            var sheet = book.Sheets[0];
+            sheet[0, 0].Formula = "SUM(B2:B3)*MyName";
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".xls");
+            try
+            {
+                book.Save(path);
+                sheet.Rows.Insert(1);
+                sheet.Columns.Insert(0);
+                Assert.Equal("SUM(C3:C4)*MyName", sheet[0, 1].Formula);
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
+    }
+}

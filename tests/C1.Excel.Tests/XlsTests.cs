@@ -1,0 +1,504 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using SkiaSharp;
+using Xunit;
+using Image = GrapeCity.Documents.Drawing.Image;
+
+namespace C1.Excel.Tests
+{
+    /// <summary>
+    /// XLS (BIFF8) save and load of the whole model (J14), through a file and through a stream.
+    /// </summary>
+    public class XlsTests
+    {
+        public XlsTests()
+        {
+            TestLicense.Pass();
+        }
+
+        #region helpers
+        // saves the book as .xls and loads it into a new book, through a temp file or a memory stream
+        static C1XLBook RoundTrip(C1XLBook book, bool viaStream)
+        {
+            var loaded = TestLicense.NewBook();
+            if (viaStream)
+            {
+                using (var ms = new MemoryStream())
+                {
+                    book.Save(ms, FileFormat.Biff8);
+                    ms.Position = 0;
+                    loaded.Load(ms, FileFormat.Biff8);
+                }
+                return loaded;
+            }
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                book.Save(path);
+                loaded.Load(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            return loaded;
+        }
+
+        static byte[] MakeImage(SKEncodedImageFormat format, SKColor color, int width, int height)
+        {
+            using (var bitmap = new SKBitmap(width, height))
+            {
+                bitmap.Erase(color);
+                using (var image = SKImage.FromBitmap(bitmap))
+                using (var data = image.Encode(format, 90))
+                {
+                    return data.ToArray();
+                }
+            }
+        }
+
+        static string Rgb(Color c) => $"{c.R},{c.G},{c.B}";
+        #endregion
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void SheetsKeepNamesVisibilityAndSelection(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0].Name = "First";
+            book.Sheets.Add("Hidden").Visible = false;
+            book.Sheets.Add("Third");
+            book.Sheets.SelectedIndex = 2;
+
+            var loaded = RoundTrip(book, viaStream);
+
+            Assert.Equal(new[] { "First", "Hidden", "Third" }, Enumerable.Range(0, loaded.Sheets.Count).Select(i => loaded.Sheets[i].Name));
+            Assert.True(loaded.Sheets[0].Visible);
+            Assert.False(loaded.Sheets[1].Visible);
+            Assert.Equal(2, loaded.Sheets.SelectedIndex);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void CellValuesOfEveryKind(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            string longText = new string('x', 9000) + "\u00e9\u4e2d";
+            var date = new DateTime(2024, 2, 29, 13, 30, 0);
+            var dateStyle = new XLStyle(book) { Format = "yyyy-mm-dd hh:mm" };
+            sheet[0, 0].Value = "text";
+            sheet[0, 1].Value = "Gr\u00fc\u00dfe \u4e16\u754c";
+            sheet[1, 0].Value = 12.5;
+            sheet[1, 1].Value = 42;
+            sheet[1, 2].Value = 7;
+            sheet[1, 3].Value = -3;
+            sheet[2, 0].Value = true;
+            sheet[2, 1].Value = false;
+            sheet[3, 0].SetValue(date, dateStyle);
+            sheet[4, 0].Value = new Exception("#DIV/0!");
+            sheet[5, 0].Value = longText;
+            sheet[6, 3].Value = 1e-10;
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            Assert.Equal("text", loaded[0, 0].Value);
+            Assert.Equal("Gr\u00fc\u00dfe \u4e16\u754c", loaded[0, 1].Value);
+            Assert.Equal(12.5, loaded[1, 0].Value);
+            Assert.Equal(42.0, Convert.ToDouble(loaded[1, 1].Value));
+            Assert.Equal(7.0, Convert.ToDouble(loaded[1, 2].Value));
+            Assert.Equal(-3.0, Convert.ToDouble(loaded[1, 3].Value));
+            Assert.Equal(true, loaded[2, 0].Value);
+            Assert.Equal(false, loaded[2, 1].Value);
+            Assert.Equal(date, loaded[3, 0].Value);
+            Assert.Equal("#DIV/0!", Assert.IsAssignableFrom<Exception>(loaded[4, 0].Value).Message);
+            Assert.Equal(longText, loaded[5, 0].Value);
+            Assert.Equal(1e-10, loaded[6, 3].Value);
+            Assert.Null(loaded[0, 5].Value);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void StylesFontsFormatsAndPalette(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var palette = book.Palette.ToList();
+            var custom = Enumerable.Range(0, 56).Select(i => Color.FromArgb(i * 4, 255 - i * 4, (i * 37) % 256)).ToList();
+            book.Palette = custom;
+            var sheet = book.Sheets[0];
+            var style = new XLStyle(book)
+            {
+                Font = new XLFont("Arial", 14, true, true),
+                ForeColor = Color.FromArgb(0, 0, 255),
+                BackColor = Color.FromArgb(255, 255, 0),
+                Format = "0.00%",
+                AlignHorz = XLAlignHorz.Right,
+                AlignVert = XLAlignVert.Center,
+                WordWrap = true,
+                BorderBottom = XLLineStyle.Thick,
+                BorderColorBottom = Color.FromArgb(255, 0, 0),
+            };
+            sheet[0, 0].SetValue(0.25, style);
+            sheet[1, 0].SetValue(1234.5, new XLStyle(book) { Format = "#,##0.000 \"units\"" });
+
+            var loaded = RoundTrip(book, viaStream);
+            var s = loaded.Sheets[0][0, 0].Style;
+
+            Assert.Equal("Arial", s.Font.FontName);
+            Assert.Equal(14, s.Font.FontSize);
+            Assert.True(s.Font.Bold);
+            Assert.True(s.Font.Italic);
+            Assert.Equal(Rgb(Color.FromArgb(0, 0, 255)), Rgb(s.ForeColor));
+            Assert.Equal(Rgb(Color.FromArgb(255, 255, 0)), Rgb(s.BackColor));
+            Assert.Equal("0.00%", s.Format);
+            Assert.Equal(XLAlignHorz.Right, s.AlignHorz);
+            Assert.Equal(XLAlignVert.Center, s.AlignVert);
+            Assert.True(s.WordWrap);
+            Assert.Equal(XLLineStyle.Thick, s.BorderBottom);
+            Assert.Equal(Rgb(Color.FromArgb(255, 0, 0)), Rgb(s.BorderColorBottom));
+            Assert.Equal("#,##0.000 \"units\"", loaded.Sheets[0][1, 0].Style.Format);
+            Assert.Equal(custom.Select(Rgb), loaded.Palette.Skip(loaded.Palette.Count - 56).Select(Rgb));
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void RowsAndColumnsKeepSizesFlagsAndStyles(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            var rowStyle = new XLStyle(book) { Font = new XLFont("Courier New", 9) };
+            var colStyle = new XLStyle(book) { Font = new XLFont("Verdana", 11) };
+            sheet[6, 6].Value = 1;
+            sheet.Rows[1].Height = 600;
+            sheet.Rows[2].Visible = false;
+            sheet.Rows[3].OutlineLevel = 2;
+            sheet.Rows[4].PageBreak = true;
+            sheet.Rows[5].Style = rowStyle;
+            sheet.Columns[1].Width = 3000;
+            sheet.Columns[2].Visible = false;
+            sheet.Columns[3].OutlineLevel = 1;
+            sheet.Columns[4].PageBreak = true;
+            sheet.Columns[5].Style = colStyle;
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            Assert.Equal(600, loaded.Rows[1].Height);
+            Assert.False(loaded.Rows[2].Visible);
+            Assert.True(loaded.Rows[1].Visible);
+            Assert.Equal(2, loaded.Rows[3].OutlineLevel);
+            Assert.True(loaded.Rows[4].PageBreak);
+            Assert.False(loaded.Rows[3].PageBreak);
+            Assert.Equal("Courier New", loaded.Rows[5].Style.Font.FontName);
+            Assert.InRange(loaded.Columns[1].Width, 2950, 3050);
+            Assert.False(loaded.Columns[2].Visible);
+            Assert.Equal(1, loaded.Columns[3].OutlineLevel);
+            Assert.True(loaded.Columns[4].PageBreak);
+            Assert.Equal("Verdana", loaded.Columns[5].Style.Font.FontName);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void FrozenPanesMergedAndSelectedCells(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            sheet[0, 0].Value = "merged";
+            sheet.Rows.Frozen = 2;
+            sheet.Columns.Frozen = 1;
+            sheet.MergedCells.Add(new XLCellRange(0, 1, 0, 2));
+            sheet.MergedCells.Add(new XLCellRange(5, 7, 3, 3));
+            sheet.SelectedCells.Clear();
+            sheet.SelectedCells.Add(new XLCellRange(3, 4, 1, 2));
+            sheet.SelectedCells.Add(new XLCellRange(8, 8, 5, 6));
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            Assert.Equal(2, loaded.Rows.Frozen);
+            Assert.Equal(1, loaded.Columns.Frozen);
+            Assert.Equal(new[] { "A1:C2", "D6:D8" }, loaded.MergedCells.Cast<XLCellRange>().Select(r => r.ToString()));
+            Assert.Equal(new[] { "B4:C5", "F9:G9" }, loaded.SelectedCells.Cast<XLCellRange>().Select(r => r.ToString()));
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void FormulasAndNamedRanges(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            var other = book.Sheets.Add("Other");
+            sheet[0, 0].Value = 1;
+            sheet[1, 0].Value = 2;
+            other[0, 0].Value = 5;
+            sheet[2, 0].Formula = "SUM(A1:A2)*2";
+            sheet[3, 0].Formula = "IF(A1>0,\"yes\",\"no\")";
+            sheet[4, 0].Formula = "Other!A1+Total";
+            book.NamedRanges.Add("Total", new XLCellRange(sheet, 0, 1, 0, 0));
+
+            var loaded = RoundTrip(book, viaStream);
+            var s = loaded.Sheets[0];
+
+            Assert.Equal("SUM(A1:A2)*2", s[2, 0].Formula);
+            Assert.Equal("IF(A1>0,\"yes\",\"no\")", s[3, 0].Formula);
+            Assert.Equal("Other!A1+Total", s[4, 0].Formula);
+            var name = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Total")];
+            Assert.Equal("A1:A2", name.CellRange.ToString());
+            Assert.Equal(0, name.CellRange.SheetFrom);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void CommentsPlainAndRtf(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            sheet[1, 1].Value = "x";
+            sheet.Comments.Add(1, 1, "Ann", "plain note");
+            sheet.Comments.Add(4, 2, "Bob", "rich note", true);
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            Assert.Equal(2, loaded.Comments.Count);
+            var plain = loaded.Comments[0];
+            Assert.Equal((1, 1, "Ann"), (plain.RowIndex, plain.ColumnIndex, plain.Author));
+            Assert.Contains("plain note", plain.TextBox.Text);
+            var rich = loaded.Comments[1];
+            Assert.Equal((4, 2, "Bob"), (rich.RowIndex, rich.ColumnIndex, rich.Author));
+            Assert.StartsWith("{\\rtf", rich.TextBox.Text);
+            Assert.Contains("rich note", rich.TextBox.Text);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void PicturesFromPngJpegAndCellValue(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            byte[] png = MakeImage(SKEncodedImageFormat.Png, SKColors.Red, 8, 6);
+            byte[] jpeg = MakeImage(SKEncodedImageFormat.Jpeg, SKColors.Blue, 10, 4);
+            sheet.Shapes.Add(new XLPictureShape(png, 100, 200, 1500, 900));
+            sheet.Shapes.Add(new XLPictureShape(jpeg, 3000, 1200, 1000, 400));
+            sheet[5, 2].Value = Image.FromBytes(MakeImage(SKEncodedImageFormat.Png, SKColors.Green, 5, 5));
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            var pictures = loaded.Shapes.Cast<XLShape>().OfType<XLPictureShape>().ToList();
+            Assert.Equal(3, pictures.Count);
+            Assert.Equal((8, 6), (pictures[0].Image.Width, pictures[0].Image.Height));
+            Assert.Equal((10, 4), (pictures[1].Image.Width, pictures[1].Image.Height));
+            Assert.Equal((5, 2), (pictures[2].Row, pictures[2].Column));
+            Assert.Equal((5, 5), (pictures[2].Image.Width, pictures[2].Image.Height));
+            Assert.Equal(2, sheet.Shapes.Count);
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void HyperlinksValidationsAndConditionalFormats(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            sheet[0, 0].Value = "site";
+            sheet[0, 0].Hyperlink = "https://example.com/page";
+            sheet[1, 0].Value = "mail";
+            sheet[1, 0].Hyperlink = "mailto:someone@example.com";
+
+            var validation = new XLDataValidation(book)
+            {
+                ValidationType = XLValidationType.Whole,
+                Operator = XLComparisonOperator.Between,
+                FirstFormula = "1",
+                SecondFormula = "10",
+                ShowErrorMessage = true,
+                ErrorTitle = "Bad",
+                Error = "From 1 to 10",
+                Prompt = "Type a number",
+            };
+            validation.Ranges.Add(new XLRange(2, 1, 4, 1));
+            sheet.DataValidations.Add(validation);
+
+            var format = new XLConditionalFormatting();
+            var rule = new XLConditionalFormattingRule
+            {
+                Type = XLConditionalFormattingType.CellIs,
+                Operator = XLConditionalFormattingOperator.GreaterThan,
+                FirstFormula = "5",
+            };
+            rule.Font.Bold = true;
+            rule.Pattern.BackColor = Color.FromArgb(255, 0, 0);
+            format.Rules.Add(rule);
+            format.Ranges.Add(new XLRange(0, 3, 9, 3));
+            sheet.ConditionalFormattings.Add(format);
+
+            var loaded = RoundTrip(book, viaStream).Sheets[0];
+
+            Assert.Equal("https://example.com/page", loaded[0, 0].Hyperlink);
+            Assert.Equal("site", loaded[0, 0].Value);
+            Assert.Equal("mailto:someone@example.com", loaded[1, 0].Hyperlink);
+            var v = Assert.Single(loaded.DataValidations);
+            Assert.Equal(XLValidationType.Whole, v.ValidationType);
+            Assert.Equal(XLComparisonOperator.Between, v.Operator);
+            Assert.Equal(("1", "10"), (v.FirstFormula, v.SecondFormula));
+            Assert.Equal(("Bad", "From 1 to 10", "Type a number"), (v.ErrorTitle, v.Error, v.Prompt));
+            Assert.Equal("B3:B5", Assert.Single(v.Ranges).ToString());
+            var f = Assert.Single(loaded.ConditionalFormattings);
+            var r = Assert.Single(f.Rules);
+            Assert.Equal(XLConditionalFormattingType.CellIs, r.Type);
+            Assert.Equal(XLConditionalFormattingOperator.GreaterThan, r.Operator);
+            Assert.Equal("5", r.FirstFormula);
+            Assert.True(r.Font.Bold);
+            Assert.Equal(Rgb(Color.FromArgb(255, 0, 0)), Rgb(r.Pattern.BackColor));
+            Assert.Equal("D1:D10", Assert.Single(f.Ranges).ToString());
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void PrintSettingsWithHeaderPictures(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            var sheet = book.Sheets[0];
+            sheet[0, 0].Value = 1;
+            var ps = sheet.PrintSettings;
+            ps.Landscape = true;
+            ps.PaperKind = 9;
+            ps.MarginLeft = 1.25;
+            ps.MarginTop = 0.5;
+            ps.PrintGridlines = true;
+            ps.PrintHeaders = true;
+            ps.CenterHorizontal = true;
+            ps.ScalingFactor = 80;
+            ps.Header = "&LLeft&CPage &P";
+            ps.Footer = "&RRight";
+            ps.HeaderPictureLeft = Image.FromBytes(MakeImage(SKEncodedImageFormat.Png, SKColors.Orange, 7, 3));
+            ps.FooterPictureCenter = Image.FromBytes(MakeImage(SKEncodedImageFormat.Jpeg, SKColors.Gray, 4, 9));
+
+            var lp = RoundTrip(book, viaStream).Sheets[0].PrintSettings;
+
+            Assert.True(lp.Landscape);
+            Assert.Equal(9, lp.PaperKind);
+            Assert.Equal(1.25, lp.MarginLeft);
+            Assert.Equal(0.5, lp.MarginTop);
+            Assert.True(lp.PrintGridlines);
+            Assert.True(lp.PrintHeaders);
+            Assert.True(lp.CenterHorizontal);
+            Assert.Equal(80, lp.ScalingFactor);
+            Assert.StartsWith("&LLeft", lp.Header);
+            Assert.Contains("&CPage &P", lp.Header);
+            Assert.Contains("&RRight", lp.Footer);
+            var left = Assert.IsType<XLPictureShape>(lp.HeaderPictureLeft);
+            Assert.Equal((7, 3), (left.Image.Width, left.Image.Height));
+            var center = Assert.IsType<XLPictureShape>(lp.FooterPictureCenter);
+            Assert.Equal((4, 9), (center.Image.Width, center.Image.Height));
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void DocumentProperties(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            book.Author = "Jane Doe";
+            book.Sheets[0][0, 0].Value = 1;
+
+            var loaded = RoundTrip(book, viaStream);
+
+            Assert.Equal("Jane Doe", loaded.Author);
+        }
+
+        [Fact]
+        public async Task AsyncAndOpaqueRoutesAndProgress()
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0][0, 0].Value = "async";
+            book.Sheets.Add("Two")[1, 1].Value = 3.5;
+            var saveProgress = new List<float>();
+            book.Progress += (s, e) => saveProgress.Add(e.Percent);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                await book.SaveAsync(path, FileFormat.Biff8);
+                var loaded = TestLicense.NewBook();
+                var loadProgress = new List<float>();
+                loaded.Progress += (s, e) => loadProgress.Add(e.Percent);
+                await loaded.LoadAsync(path);
+                Assert.Equal("async", loaded.Sheets[0][0, 0].Value);
+                Assert.Equal(3.5, loaded.Sheets["Two"][1, 1].Value);
+                Assert.Contains(100f, loadProgress);
+                Assert.True(loadProgress.Count > 2);
+
+                using (var ms = new MemoryStream())
+                {
+                    await loaded.SaveAsync(ms, FileFormat.Biff8);
+                    ms.Position = 0;
+                    var again = TestLicense.NewBook();
+                    await again.LoadAsync(ms);
+                    Assert.Equal(3.5, again.Sheets["Two"][1, 1].Value);
+                }
+
+                var opaque = TestLicense.NewBook();
+                opaque.Load(path, FileFormat.OpaqueBiff8);
+                opaque.Save(path, FileFormat.OpaqueBiff8);
+                var reloaded = TestLicense.NewBook();
+                reloaded.Load(path);
+                Assert.Equal("async", reloaded.Sheets[0][0, 0].Value);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            Assert.Contains(100f, saveProgress);
+            Assert.True(saveProgress.Count > 2);
+        }
+
+        [Fact]
+        public void LazyLoadGivesTheSameContentAsFullLoad()
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0][0, 0].Value = "one";
+            book.Sheets[0][2, 1].Value = 2.5;
+            book.Sheets[0].Comments.Add(0, 0, "Ann", "note");
+            var second = book.Sheets.Add("Second");
+            second[3, 3].Value = true;
+            second.MergedCells.Add(new XLCellRange(0, 1, 0, 1));
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                book.Save(path);
+                var full = TestLicense.NewBook();
+                full.Load(path);
+                var lazy = TestLicense.NewBook();
+                lazy.Load(path, false);
+
+                Assert.Null(lazy.Sheets[0][0, 0].Value);
+                for (int i = 0; i < lazy.Sheets.Count; i++)
+                    lazy.Sheets[i].Load(path, i == lazy.Sheets.Count - 1);
+
+                Assert.False(lazy.IsLoading);
+                Assert.Equal(full.Sheets.Count, lazy.Sheets.Count);
+                Assert.Equal(full.Sheets[0][0, 0].Value, lazy.Sheets[0][0, 0].Value);
+                Assert.Equal(full.Sheets[0][2, 1].Value, lazy.Sheets[0][2, 1].Value);
+                Assert.Equal(full.Sheets[0].Comments[0].Author, lazy.Sheets[0].Comments[0].Author);
+                Assert.Equal(full.Sheets[1][3, 3].Value, lazy.Sheets[1][3, 3].Value);
+                Assert.Equal(full.Sheets[1].MergedCells[0].ToString(), lazy.Sheets[1].MergedCells[0].ToString());
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void LoadingSomethingElseGivesTheLibraryError(bool viaStream)
+        {
+            byte[] notAWorkbook = System.Text.Encoding.ASCII.GetBytes(new string('z', 2048));
+            var book = TestLicense.NewBook();
+            if (viaStream)
+            {
+                var ex = Assert.Throws<FormatException>(() => book.Load(new MemoryStream(notAWorkbook)));
+                Assert.Equal(ExceptionMessages.FailedToCreateStream, ex.Message);
+                return;
+            }
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                File.WriteAllBytes(path, notAWorkbook);
+                var ex = Assert.Throws<FormatException>(() => book.Load(path));
+                Assert.Equal(ExceptionMessages.FailedToCreateStream, ex.Message);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
