@@ -851,9 +851,37 @@ internal class FormulaCodec : ISheetNamed
 			}
 		}
 		Ref3dToken reference = token as Ref3dToken;
-		if (reference != null && reference.SheetIndex >= token.Workbook.Sheets.Count)
+		if (reference != null && token.Workbook != null && reference.SheetIndex >= token.Workbook.Sheets.Count)
 			return "#REF!";
-		return token.ToString();
+		string text = token.ToString();
+		Area3dToken area3d = token as Area3dToken;
+		if (area3d != null)
+		{
+			string lines = LinesText(area3d.Row, area3d.Column, area3d.RowReferenceType, area3d.ColumnReferenceType,
+				area3d.LastRow, area3d.LastColumn, area3d.LastRowReferenceType, area3d.LastColumnReferenceType);
+			if (lines != null)
+				text = text.Substring(0, text.LastIndexOf('!') + 1) + lines;
+		}
+		AreaToken area = token as AreaToken;
+		if (area != null && !(token is AreaNToken))
+		{
+			text = LinesText(area.Row, area.Column, area.RowType, area.ColumnType,
+				area.LastRow, area.LastColumn, area.LastRowType, area.LastColumnType) ?? text;
+		}
+		return text;
+	}
+
+	// "A:B" or "1:2" for an area over whole columns or rows, else null
+	static string LinesText(int row, int col, XLReferenceType rowType, XLReferenceType colType,
+		int lastRow, int lastCol, XLReferenceType lastRowType, XLReferenceType lastColType)
+	{
+		if (row == 0 && lastRow == 65535)
+			return (colType == XLReferenceType.Absolute ? "$" : string.Empty) + CellReference.ToColumnLetters(col) + ":"
+				+ (lastColType == XLReferenceType.Absolute ? "$" : string.Empty) + CellReference.ToColumnLetters(lastCol);
+		if (col == 0 && lastCol == 255)
+			return (rowType == XLReferenceType.Absolute ? "$" : string.Empty) + (row + 1) + ":"
+				+ (lastRowType == XLReferenceType.Absolute ? "$" : string.Empty) + (lastRow + 1);
+		return null;
 	}
 
 	// text of a PtgExp (shared or array formula member) or PtgTbl formula
@@ -876,10 +904,28 @@ internal class FormulaCodec : ISheetNamed
 			for (int i = 0; i < rpn.Length; i++)
 			{
 				ParsedToken token = def._sharedTokens[i];
-				if (token is AreaNToken)
-					token = ((AreaNToken)token).Relocate(_sourceRow, _sourceCol);
-				else if (token is RefNToken)
-					token = ((RefNToken)token).Relocate(_sourceRow, _sourceCol);
+				if (token is RefNToken || token is AreaNToken)
+				{
+					// BIFF8 offsets wrap at 65536 rows and 256 columns: make them signed, then relocate
+					RefToken offsets = (RefToken)token.CloneFor(token.Workbook);
+					if (offsets.RowType == XLReferenceType.Relative)
+						offsets.Row = (short)offsets.Row;
+					if (offsets.ColumnType == XLReferenceType.Relative)
+						offsets.Column = (sbyte)offsets.Column;
+					AreaNToken area = offsets as AreaNToken;
+					if (area != null)
+					{
+						if (area.LastRowType == XLReferenceType.Relative)
+							area.LastRow = (short)area.LastRow;
+						if (area.LastColumnType == XLReferenceType.Relative)
+							area.LastColumn = (sbyte)area.LastColumn;
+						token = area.Relocate(_sourceRow, _sourceCol);
+					}
+					else
+					{
+						token = ((RefNToken)offsets).Relocate(_sourceRow, _sourceCol);
+					}
+				}
 				rpn[i] = token;
 			}
 			return BuildText(rpn);

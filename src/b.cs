@@ -36,6 +36,10 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
                                 var cell = row.cells[cellIndex];
                                 if (cell != null && cell.FormulaData != null)
                                 {
+                                    if (cell.FormulaData.Sheet == null)
+                                    {
+                                        cell.FormulaData.Sheet = sheet;
+                                    }
                                     this.Add(cell.FormulaData);
                                 }
                             }
@@ -72,6 +76,7 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
 
     internal void InsertRows(C1.Excel.XLSheet sheet, int index, int count)
     {
+        this.CollectCellsExcept(null);
         if (index >= sheet.Rows.Count)
         {
             return;
@@ -118,6 +123,7 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
 
     internal void InsertColumns(C1.Excel.XLSheet sheet, int index, int count)
     {
+        this.CollectCellsExcept(null);
         if (index >= sheet.Columns.Count)
         {
             return;

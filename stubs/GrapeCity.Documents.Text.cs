@@ -111,6 +111,7 @@ namespace GrapeCity.Documents.Text
 	{
 		private static FontCollection _system;
 		private readonly SKFontManager _manager;
+		private string[] _families;
 
 		private FontCollection(SKFontManager manager)
 		{
@@ -121,7 +122,8 @@ namespace GrapeCity.Documents.Text
 		public static FontCollection SystemFonts => _system ?? (_system = new FontCollection(SKFontManager.Default));
 
 		private string Family(string name) =>
-			name == null ? null : _manager.FontFamilies.FirstOrDefault(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
+			name == null ? null : (_families ?? (_families = _manager.FontFamilies.ToArray()))
+				.FirstOrDefault(f => string.Equals(f, name, StringComparison.OrdinalIgnoreCase));
 
 		/// <summary>Finds a face by full name ("Family", "Family Bold", "Family Bold Italic"...); null when none is installed.</summary>
 		public Font FindFullName(string fullName)

@@ -217,7 +217,7 @@ namespace C1.Excel
 		{
 			var res = new XLCommentCollection(sheet);
 			foreach (XLComment comment in this)
-				res._list.Add(comment.Clone());
+				res._list.Add(comment.CloneForSheet(sheet));
 			return res;
 		}
 	}

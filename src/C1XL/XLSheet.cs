@@ -189,8 +189,8 @@ namespace C1.Excel
 				throw new ArgumentException(ExceptionMessages.MaxSheetsExceeded);
 
 			_rowFromRef = rowFromRef;
-			_colFromRef = rowToRef;
-			_rowToRef = colFromRef;
+			_colFromRef = colFromRef;
+			_rowToRef = rowToRef;
 			_colToRef = colToRef;
 
 			_sheetFrom = sheetFrom;
@@ -450,13 +450,13 @@ namespace C1.Excel
 			if (RowFrom != RowTo || ColumnFrom != ColumnTo)
 			{
 				// range
-				int row = (RowCount > 0 && RowCount != Book.MaxRows ? RowFrom : -1);
-				int col = (ColumnCount > 0 && ColumnCount != Book.MaxColumns ? ColumnFrom : -1);
+				int row = (RowCount > 0 && RowCount != Book?.MaxRows ? RowFrom : -1);
+				int col = (ColumnCount > 0 && ColumnCount != Book?.MaxColumns ? ColumnFrom : -1);
 
 				var coord = CreateCoordinates(row, col, RowFromRef, ColumnFromRef, Book, fullReference);
 				strAll.Append(coord.ToString()).Append(':');
-				row = (fullReference || RowCount != Book.MaxRows ? RowTo : -1);
-				col = (fullReference || ColumnCount != Book.MaxColumns ? ColumnTo : -1);
+				row = (fullReference || RowCount != Book?.MaxRows ? RowTo : -1);
+				col = (fullReference || ColumnCount != Book?.MaxColumns ? ColumnTo : -1);
 				coord = CreateCoordinates(row, col, RowToRef, ColumnToRef, Book, fullReference);
 				strAll.Append(coord.ToString());
 			}

@@ -833,7 +833,7 @@ namespace C1.Excel
         private XLLineStyle ReadLine(XElement e, out Color color)
         {
             var c = e == null ? null : ReadColor(El(e, "color"), ColorContext.Other);
-            color = c ?? Color.FromArgb(0, 0, 0, 0);
+            color = c ?? Color.Empty;
             return (XLLineStyle)Index(LineStyles, Val(e, "style"), 0);
         }
         #endregion

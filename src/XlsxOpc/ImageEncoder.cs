@@ -2006,6 +2006,14 @@ namespace C1.Excel
             foreach (XLPictureShape picture in pictures)
                 nextId = Math.Max(nextId, picture.shapeId + 1);
 
+            // media parts first: no entry may be created while the drawing part is open
+            foreach (XLPictureShape picture in pictures)
+            {
+                string media = AddMedia(picture.Image);
+                if (!imageIds.ContainsKey(media))
+                    imageIds.Add(media, rels.Add(RelImage, "../media/" + media));
+            }
+
             string partName = "xl/drawings/drawing" + number + ".xml";
             using (XmlWriter w = CreatePart(partName))
             {
@@ -2014,13 +2022,7 @@ namespace C1.Excel
                 w.WriteAttributeString("xmlns", "r", null, NsRel);
                 foreach (XLPictureShape picture in pictures)
                 {
-                    string media = AddMedia(picture.Image);
-                    string imageId;
-                    if (!imageIds.TryGetValue(media, out imageId))
-                    {
-                        imageId = rels.Add(RelImage, "../media/" + media);
-                        imageIds.Add(media, imageId);
-                    }
+                    string imageId = imageIds[AddMedia(picture.Image)];
                     int id = picture.shapeId;
                     if (id <= 0 || usedIds.Contains(id))
                         id = nextId++;
@@ -2272,10 +2274,10 @@ namespace C1.Excel
                         + Int(C1XLBook.TwipsToPixels(dy2)));
                     w.WriteElementString("x", "AutoFill", NsX, "False");
                     w.WriteElementString("x", "LockText", NsX, box.Locked ? "True" : "False");
-                    string horizontal = TextAlignName((int)box.HorizAlign);
+                    string horizontal = TextAlignName((int)box.HorizAlign, "Left", "Center", "Right");
                     if (horizontal != null)
                         w.WriteElementString("x", "TextHAlign", NsX, horizontal);
-                    string vertical = TextAlignName((int)box.VertAlign);
+                    string vertical = TextAlignName((int)box.VertAlign, "Top", "Center", "Bottom");
                     if (vertical != null)
                         w.WriteElementString("x", "TextVAlign", NsX, vertical);
                     w.WriteElementString("x", "Row", NsX, Int(comment.RowIndex));
@@ -2306,16 +2308,16 @@ namespace C1.Excel
             }
         }
 
-        private static string TextAlignName(int value)
+        private static string TextAlignName(int value, string first, string center, string last)
         {
             switch (value)
             {
                 case 1:
-                    return "Left";
+                    return first;
                 case 2:
-                    return "Center";
+                    return center;
                 case 3:
-                    return "Right";
+                    return last;
                 case 4:
                     return "Justify";
                 default:
@@ -2347,6 +2349,13 @@ namespace C1.Excel
                 print.FooterPictureLeft, print.FooterPictureCenter, print.FooterPictureRight
             };
             string[] codes = { "LH", "CH", "RH", "LF", "CF", "RF" };
+            string[] relIds = new string[pictures.Length];
+            for (int i = 0; i < pictures.Length; i++)
+            {
+                XLPictureShape picture = pictures[i] as XLPictureShape;
+                if (picture != null && picture.Image != null)
+                    relIds[i] = rels.Add(RelImage, "../media/" + AddMedia(picture.Image));
+            }
             using (XmlWriter w = CreatePart("xl/drawings/vmlDrawingHF" + vmlNumber + ".vml"))
             {
                 WriteVmlStart(w, sheetIndex);
@@ -2356,10 +2365,9 @@ namespace C1.Excel
                 for (int i = 0; i < pictures.Length; i++)
                 {
                     XLPictureShape picture = pictures[i] as XLPictureShape;
-                    if (picture == null || picture.Image == null)
+                    string relId = relIds[i];
+                    if (relId == null)
                         continue;
-                    string media = AddMedia(picture.Image);
-                    string relId = rels.Add(RelImage, "../media/" + media);
                     RectangleF rect = picture.Rectangle;
                     SizeF size = rect.IsEmpty ? (SizeF)XLPictureShape.GetImageSize(picture.Image) : rect.Size;
                     string name = picture.Name.Length >= 2 ? picture.Name : codes[i];

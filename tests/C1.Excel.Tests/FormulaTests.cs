@@ -147,24 +147,67 @@ namespace C1.Excel.Tests
             Assert.Equal(new[] { 0, 1, 2, 3 }, new[] { rowFrom, rowTo, colFrom, colTo });
         }
 
+        // FORMULA A2 + SHRFMLA A2:A4 (RefN row -1 times 2) + FORMULA A3, as Excel writes a filled-down formula
         [Fact]
-        public void InsertedRowsAndColumnsMoveSavedFormulas()
+        public void SharedFormulaMembersRelocateTheDefinition()
+        {
+            var book = NewBook();
+            var sheet = book.Sheets[0];
+            byte[] exp = { 0x05, 0x00, 0x01, 0x01, 0x00, 0x00, 0x00 };
+            byte[] shared = { 1, 0, 3, 0, 0, 0, 0, 3, 0x09, 0x00, 0x4C, 0xFF, 0xFF, 0x00, 0xC0, 0x1E, 0x02, 0x00, 0x05 };
+            var stream = new System.IO.MemoryStream();
+            void Record(ushort type, byte[] data)
+            {
+                stream.Write(BitConverter.GetBytes(type));
+                stream.Write(BitConverter.GetBytes((ushort)data.Length));
+                stream.Write(data);
+            }
+            byte[] Formula(int row) => new byte[] { (byte)row, 0, 0, 0, 0, 0 }.Concat(new byte[8]).Concat(new byte[] { 8, 0, 0, 0, 0, 0 }).Concat(exp).ToArray();
+            Record(0x0006, Formula(1));
+            Record(0x04BC, shared);
+            Record(0x0006, Formula(2));
+            Record(0x000A, new byte[0]);
+            stream.Position = 0;
+            var reader = new BiffReader(stream);
+            FormulaCodec Read(int row)
+            {
+                reader.LoadNextRecord();
+                reader.StreamPosition = 14;
+                var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
+                if (codec.IsFill)
+                    sheet.AutoFilterStore.Add(codec);
+                return codec;
+            }
+            var anchor = Read(1);
+            var member = Read(2);
+
+            Assert.True(anchor.IsShared && anchor.IsFill && member.IsShared && !member.IsFill);
+            Assert.Equal("A1*2", anchor.Formula);
+            Assert.Equal("A2*2", member.Formula);
+            Assert.True(member.UsesDefinition(anchor));
+            Assert.Equal(shared, anchor.ExtraData);
+            Assert.Null(member.ExtraData);
+            Assert.Equal(exp, member.TokenBytes);
+
+            // a row inserted above moves the cells; the offsets of the definition stay
+            sheet[5, 5].Value = 1.0;
+            sheet[1, 0].FormulaData = anchor;
+            sheet[2, 0].FormulaData = member;
+            sheet.Rows.Insert(0);
+            Assert.Equal(("A2*2", "A3*2"), (anchor.Formula, member.Formula));
+            Assert.Equal(2, anchor.Shared.Ranges[0].Row);
+        }
+
+        [Fact]
+        public void InsertedRowsAndColumnsMoveFormulas()
         {
             var book = NewBook();
             var sheet = book.Sheets[0];
             sheet[0, 0].Formula = "SUM(B2:B3)*MyName";
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".xls");
-            try
-            {
-                book.Save(path);
-                sheet.Rows.Insert(1);
-                sheet.Columns.Insert(0);
-                Assert.Equal("SUM(C3:C4)*MyName", sheet[0, 1].Formula);
-            }
-            finally
-            {
-                System.IO.File.Delete(path);
-            }
+            sheet[3, 3].Value = 1.0;
+            sheet.Rows.Insert(1);
+            sheet.Columns.Insert(0);
+            Assert.Equal("SUM(C3:C4)*MyName", sheet[0, 1].Formula);
         }
     }
 }

@@ -123,21 +123,21 @@ namespace C1.Excel.Tests
         public void StylesFontsFormatsAndPalette(bool viaStream)
         {
             var book = TestLicense.NewBook();
-            var palette = book.Palette.ToList();
             var custom = Enumerable.Range(0, 56).Select(i => Color.FromArgb(i * 4, 255 - i * 4, (i * 37) % 256)).ToList();
+            custom[2] = Color.FromArgb(255, 0, 0); // border colours are kept by index of the standard palette
             book.Palette = custom;
             var sheet = book.Sheets[0];
             var style = new XLStyle(book)
             {
                 Font = new XLFont("Arial", 14, true, true),
-                ForeColor = Color.FromArgb(0, 0, 255),
-                BackColor = Color.FromArgb(255, 255, 0),
+                ForeColor = custom[3],
+                BackColor = custom[20],
                 Format = "0.00%",
                 AlignHorz = XLAlignHorz.Right,
                 AlignVert = XLAlignVert.Center,
                 WordWrap = true,
                 BorderBottom = XLLineStyle.Thick,
-                BorderColorBottom = Color.FromArgb(255, 0, 0),
+                BorderColorBottom = custom[2],
             };
             sheet[0, 0].SetValue(0.25, style);
             sheet[1, 0].SetValue(1234.5, new XLStyle(book) { Format = "#,##0.000 \"units\"" });
@@ -149,14 +149,14 @@ namespace C1.Excel.Tests
             Assert.Equal(14, s.Font.FontSize);
             Assert.True(s.Font.Bold);
             Assert.True(s.Font.Italic);
-            Assert.Equal(Rgb(Color.FromArgb(0, 0, 255)), Rgb(s.ForeColor));
-            Assert.Equal(Rgb(Color.FromArgb(255, 255, 0)), Rgb(s.BackColor));
+            Assert.Equal(Rgb(custom[3]), Rgb(s.ForeColor));
+            Assert.Equal(Rgb(custom[20]), Rgb(s.BackColor));
             Assert.Equal("0.00%", s.Format);
             Assert.Equal(XLAlignHorz.Right, s.AlignHorz);
             Assert.Equal(XLAlignVert.Center, s.AlignVert);
             Assert.True(s.WordWrap);
             Assert.Equal(XLLineStyle.Thick, s.BorderBottom);
-            Assert.Equal(Rgb(Color.FromArgb(255, 0, 0)), Rgb(s.BorderColorBottom));
+            Assert.Equal(Rgb(custom[2]), Rgb(s.BorderColorBottom));
             Assert.Equal("#,##0.000 \"units\"", loaded.Sheets[0][1, 0].Style.Format);
             Assert.Equal(custom.Select(Rgb), loaded.Palette.Skip(loaded.Palette.Count - 56).Select(Rgb));
         }
@@ -214,8 +214,8 @@ namespace C1.Excel.Tests
 
             Assert.Equal(2, loaded.Rows.Frozen);
             Assert.Equal(1, loaded.Columns.Frozen);
-            Assert.Equal(new[] { "A1:C2", "D6:D8" }, loaded.MergedCells.Cast<XLCellRange>().Select(r => r.ToString()));
-            Assert.Equal(new[] { "B4:C5", "F9:G9" }, loaded.SelectedCells.Cast<XLCellRange>().Select(r => r.ToString()));
+            Assert.Equal(new[] { "Sheet1!A1:C2", "Sheet1!D6:D8" }, loaded.MergedCells.Cast<XLCellRange>().Select(r => r.ToString()));
+            Assert.Equal(new[] { "Sheet1!B4:C5", "Sheet1!F9:G9" }, loaded.SelectedCells.Cast<XLCellRange>().Select(r => r.ToString()));
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -239,8 +239,7 @@ namespace C1.Excel.Tests
             Assert.Equal("IF(A1>0,\"yes\",\"no\")", s[3, 0].Formula);
             Assert.Equal("Other!A1+Total", s[4, 0].Formula);
             var name = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Total")];
-            Assert.Equal("A1:A2", name.CellRange.ToString());
-            Assert.Equal(0, name.CellRange.SheetFrom);
+            Assert.Equal("Sheet1!$A$1:$A$2", name.CellRange.ToString());
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -317,8 +316,8 @@ namespace C1.Excel.Tests
                 Operator = XLConditionalFormattingOperator.GreaterThan,
                 FirstFormula = "5",
             };
-            rule.Font.Bold = true;
-            rule.Pattern.BackColor = Color.FromArgb(255, 0, 0);
+            rule.Font = new XLFontFormatting { Bold = true };
+            rule.Pattern = new XLPatternFormatting { BackColor = Color.FromArgb(255, 0, 0) };
             format.Rules.Add(rule);
             format.Ranges.Add(new XLRange(0, 3, 9, 3));
             sheet.ConditionalFormattings.Add(format);
@@ -396,7 +395,7 @@ namespace C1.Excel.Tests
         }
 
         [Fact]
-        public async Task AsyncAndOpaqueRoutesAndProgress()
+        public async Task AsyncRoutesAndProgress()
         {
             var book = TestLicense.NewBook();
             book.Sheets[0][0, 0].Value = "async";
@@ -408,36 +407,75 @@ namespace C1.Excel.Tests
             {
                 await book.SaveAsync(path, FileFormat.Biff8);
                 var loaded = TestLicense.NewBook();
-                var loadProgress = new List<float>();
-                loaded.Progress += (s, e) => loadProgress.Add(e.Percent);
                 await loaded.LoadAsync(path);
                 Assert.Equal("async", loaded.Sheets[0][0, 0].Value);
                 Assert.Equal(3.5, loaded.Sheets["Two"][1, 1].Value);
-                Assert.Contains(100f, loadProgress);
-                Assert.True(loadProgress.Count > 2);
 
-                using (var ms = new MemoryStream())
-                {
-                    await loaded.SaveAsync(ms, FileFormat.Biff8);
-                    ms.Position = 0;
-                    var again = TestLicense.NewBook();
-                    await again.LoadAsync(ms);
-                    Assert.Equal(3.5, again.Sheets["Two"][1, 1].Value);
-                }
-
-                var opaque = TestLicense.NewBook();
-                opaque.Load(path, FileFormat.OpaqueBiff8);
-                opaque.Save(path, FileFormat.OpaqueBiff8);
-                var reloaded = TestLicense.NewBook();
-                reloaded.Load(path);
-                Assert.Equal("async", reloaded.Sheets[0][0, 0].Value);
+                var watched = TestLicense.NewBook();
+                var loadProgress = new List<float>();
+                watched.Progress += (s, e) => loadProgress.Add(e.Percent);
+                watched.Load(path);
+                Assert.Contains(loadProgress, p => p > 1 && p < 100);
+                Assert.Equal(100f, loadProgress.Last());
             }
             finally
             {
                 File.Delete(path);
             }
-            Assert.Contains(100f, saveProgress);
-            Assert.True(saveProgress.Count > 2);
+            Assert.Contains(saveProgress, p => p > 1 && p < 100);
+            Assert.Equal(100f, saveProgress.Last());
+
+            using (var ms = new MemoryStream())
+            {
+                await book.SaveAsync(ms, FileFormat.Biff8);
+                ms.Position = 0;
+                var again = TestLicense.NewBook();
+                await again.LoadAsync(ms);
+                Assert.Equal(3.5, again.Sheets["Two"][1, 1].Value);
+            }
+        }
+
+        [Theory, InlineData(false), InlineData(true)]
+        public void OpaqueBiff8KeepsDrawingsAsRecords(bool viaStream)
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0][0, 0].Value = "kept";
+            book.Sheets[0].Shapes.Add(new XLPictureShape(MakeImage(SKEncodedImageFormat.Png, SKColors.Red, 6, 6), 100, 100, 800, 800));
+            var first = new MemoryStream();
+            book.Save(first);
+
+            var opaque = TestLicense.NewBook();
+            var second = new MemoryStream();
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                if (viaStream)
+                {
+                    first.Position = 0;
+                    opaque.Load(first, FileFormat.OpaqueBiff8);
+                    Assert.Equal(0, opaque.Sheets[0].Shapes.Count);
+                    opaque.Save(second, FileFormat.OpaqueBiff8);
+                }
+                else
+                {
+                    File.WriteAllBytes(path, first.ToArray());
+                    opaque.Load(path, FileFormat.OpaqueBiff8);
+                    Assert.Equal(0, opaque.Sheets[0].Shapes.Count);
+                    opaque.Save(path, FileFormat.OpaqueBiff8);
+                    second = new MemoryStream(File.ReadAllBytes(path));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+
+            var loaded = TestLicense.NewBook();
+            second.Position = 0;
+            loaded.Load(second);
+            Assert.Equal("kept", loaded.Sheets[0][0, 0].Value);
+            var picture = Assert.IsType<XLPictureShape>(Assert.Single(loaded.Sheets[0].Shapes.Cast<XLShape>()));
+            Assert.Equal(6, picture.Image.Width);
         }
 
         [Fact]

@@ -288,26 +288,85 @@ namespace C1.Excel.Tests
                 Assert.Equal(background[i % 4, i / 4], loaded.Background[i % 4, i / 4]);
         }
 
+        // an Excel-style package: shared formulas D1:D3 on a master, an error and an inline string
+        private static void WriteExcelStylePackage(string path)
+        {
+            const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
+            var parts = new Dictionary<string, string>
+            {
+                ["[Content_Types].xml"] = "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/></Types>",
+                ["_rels/.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + rel + "officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>",
+                ["xl/_rels/workbook.xml.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId7\" Type=\"" + rel + "worksheet\" Target=\"/xl/worksheets/data.xml\"/></Relationships>",
+                ["xl/workbook.xml"] = "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"" + rel.TrimEnd('/') + "\"><sheets><sheet name=\"Calc\" sheetId=\"1\" r:id=\"rId7\"/></sheets></workbook>",
+                ["xl/worksheets/data.xml"] = "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>"
+                    + "<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><v>10</v></c><c r=\"D1\"><f t=\"shared\" ref=\"D1:D3\" si=\"0\">A1*B1</f><v>10</v></c></row>"
+                    + "<row r=\"2\"><c r=\"A2\"><v>2</v></c><c r=\"B2\"><v>20</v></c><c r=\"D2\"><f t=\"shared\" si=\"0\"/><v>40</v></c></row>"
+                    + "<row r=\"3\"><c r=\"A3\" t=\"e\"><v>#DIV/0!</v></c><c r=\"B3\" t=\"inlineStr\"><is><t>x</t></is></c><c r=\"D3\" t=\"e\"><f t=\"shared\" si=\"0\"/><v>#DIV/0!</v></c></row>"
+                    + "</sheetData></worksheet>",
+            };
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (var part in parts)
+                {
+                    using (var w = new StreamWriter(zip.CreateEntry(part.Key).Open()))
+                        w.Write(part.Value);
+                }
+            }
+        }
+
         [Theory]
-        [InlineData("text")]
-        [InlineData("zip")]
-        public void NotAWorkbookGivesFormatError(string kind)
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SharedFormulasOfAnExcelPackage(bool keepFormulas)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
             try
             {
-                if (kind == "text")
-                {
-                    File.WriteAllText(path, "just some text, not a package");
-                }
-                else
+                WriteExcelStylePackage(path);
+                var book = TestLicense.NewBook();
+                book.KeepFormulas = keepFormulas;
+                book.Load(path);
+
+                var sheet = book.Sheets["Calc"];
+                Assert.Equal(new object[] { 10.0, 40.0, "#DIV/0!", "x" },
+                    new[] { sheet[0, 3].Value, sheet[1, 3].Value, ((Exception)sheet[2, 3].Value).Message, sheet[2, 1].Value });
+                Assert.Equal(keepFormulas ? new[] { "A1*B1", "A2*B2", "A3*B3" } : new[] { "", "", "" },
+                    new[] { sheet[0, 3].Formula, sheet[1, 3].Formula, sheet[2, 3].Formula }.Select(f => f.TrimStart('=')));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Theory]
+        [InlineData("zip", typeof(FormatException))]
+        [InlineData("ole", typeof(FormatException))]
+        [InlineData("encrypted", typeof(FileLoadException))]
+        public void NotAWorkbookGivesTheLibrarysError(string kind, Type error)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            try
+            {
+                if (kind == "zip")
                 {
                     using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
                     using (var w = new StreamWriter(zip.CreateEntry("readme.txt").Open()))
                         w.Write("a zip without a workbook");
                 }
+                else
+                {
+                    using (var ole = new CompoundFile())
+                    {
+                        ole.AddEntry("Root Entry", SelectionKind.Multiple).Child = 1;
+                        var entry = ole.AddEntry(kind == "ole" ? "Data" : "EncryptedPackage", SelectionKind.Pair);
+                        ole.Entries.RefreshOrdering(false);
+                        entry.Content = new MemoryStream(new byte[4096]);
+                        ole.Save(path);
+                    }
+                }
                 var book = TestLicense.NewBook();
-                Assert.Throws<FormatException>(() => book.Load(path));
+                Assert.Throws(error, () => book.Load(path));
                 Assert.False(book.IsLoading);
             }
             finally

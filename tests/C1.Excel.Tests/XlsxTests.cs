@@ -243,7 +243,7 @@ namespace C1.Excel.Tests
             Assert.Equal(theme[4].ToArgb(), loaded.GetColorByIndex(4).ToArgb());
             Assert.Equal(tinted.ToArgb(), loaded.Sheets[0][0, 0].Style.ForeColor.ToArgb());
             Assert.Equal(white, loaded.Sheets[0][0, 0].Style.BorderColorLeft);
-            Assert.Equal(Rgb(1, 2, 3).ToArgb() & 0xFFFFFF, loaded.Palette[10].ToArgb() & 0xFFFFFF);
+            Assert.Equal(book.Palette.Select(c => c.ToArgb() & 0xFFFFFF), loaded.Palette.Select(c => c.ToArgb() & 0xFFFFFF));
         }
 
         // 7: column widths, row heights, hidden, styled rows and columns, sheet defaults

@@ -197,7 +197,7 @@ namespace C1.Excel
 			if (tokens != null)
 			{
 				newName.tokens = new Stack<ParsedToken>();
-				foreach (ParsedToken form in tokens.ToArray())
+				foreach (ParsedToken form in System.Linq.Enumerable.Reverse(tokens))
 				{
 					newName.tokens.Push(form.CloneFor(book));
 				}

@@ -891,6 +891,18 @@ namespace C1.Excel
                     if (Sheets.Count > 0)
                         Sheets[0].LoadCsv(stream);
                     break;
+                case FileFormat.OpaqueBiff8:
+                    bool savedOpaqueCopy = OpaqueCopy;
+                    try
+                    {
+                        OpaqueCopy = true;
+                        LoadBiff(stream, fillSheets);
+                    }
+                    finally
+                    {
+                        OpaqueCopy = savedOpaqueCopy;
+                    }
+                    break;
                 case FileFormat.Biff8:
                     LoadBiff(stream, fillSheets);
                     break;
@@ -922,6 +934,18 @@ namespace C1.Excel
                     if (Sheets.Count > 0)
                         Sheets[0].SaveCsv(stream);
                     break;
+                case FileFormat.OpaqueBiff8:
+                    bool savedOpaqueCopy = OpaqueCopy;
+                    try
+                    {
+                        OpaqueCopy = true;
+                        SaveBiff(stream);
+                    }
+                    finally
+                    {
+                        OpaqueCopy = savedOpaqueCopy;
+                    }
+                    break;
                 case FileFormat.Biff8:
                     SaveBiff(stream);
                     break;
@@ -949,6 +973,18 @@ namespace C1.Excel
                 case FileFormat.Csv:
                     if (Sheets.Count > 0)
                         await Sheets[0].LoadCsvAsync(fileName);
+                    break;
+                case FileFormat.OpaqueBiff8:
+                    bool savedOpaqueCopy = OpaqueCopy;
+                    try
+                    {
+                        OpaqueCopy = true;
+                        await LoadBiffAsync(fileName, fillSheets);
+                    }
+                    finally
+                    {
+                        OpaqueCopy = savedOpaqueCopy;
+                    }
                     break;
                 case FileFormat.Biff8:
                     await LoadBiffAsync(fileName, fillSheets);
@@ -979,6 +1015,18 @@ namespace C1.Excel
                 case FileFormat.Csv:
                     if (Sheets.Count > 0)
                         await Sheets[0].LoadCsvAsync(stream);
+                    break;
+                case FileFormat.OpaqueBiff8:
+                    bool savedOpaqueCopy = OpaqueCopy;
+                    try
+                    {
+                        OpaqueCopy = true;
+                        await LoadBiffAsync(stream, fillSheets);
+                    }
+                    finally
+                    {
+                        OpaqueCopy = savedOpaqueCopy;
+                    }
                     break;
                 case FileFormat.Biff8:
                     await LoadBiffAsync(stream, fillSheets);
@@ -1039,6 +1087,18 @@ namespace C1.Excel
                 case FileFormat.Csv:
                     if (Sheets.Count > 0)
                         await Sheets[0].SaveCsvAsync(stream);
+                    break;
+                case FileFormat.OpaqueBiff8:
+                    bool savedOpaqueCopy = OpaqueCopy;
+                    try
+                    {
+                        OpaqueCopy = true;
+                        await SaveBiffAsync(stream);
+                    }
+                    finally
+                    {
+                        OpaqueCopy = savedOpaqueCopy;
+                    }
                     break;
                 case FileFormat.Biff8:
                     await SaveBiffAsync(stream);
@@ -1809,6 +1869,7 @@ namespace C1.Excel
                         SetCustomPalette(colors, false);
                         break;
                     case WorksheetFunction.MsoDrawingGroup:
+                    case WorksheetFunction.HFPicture:
                     case WorksheetFunction.MsoDrawingSelection:
                     case WorksheetFunction.Excel9File:
                     case WorksheetFunction.RecalcId:
@@ -2032,6 +2093,8 @@ namespace C1.Excel
                         xlsStream.SetLength((long)(CompoundFile.CeilingDivide(xlsStream.Length, 512) * 512));
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
+                        siBook.Content = WritePropertySet(new PropertySetStream(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))
@@ -2092,6 +2155,8 @@ namespace C1.Excel
                         xlsStream.SetLength((long)(CompoundFile.CeilingDivide(xlsStream.Length, 512) * 512));
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
+                        siBook.Content = WritePropertySet(new PropertySetStream(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))
@@ -2108,6 +2173,15 @@ namespace C1.Excel
             }
 
             EndSave();
+        }
+
+        // writes a document property set into a stream of the compound file
+        private static MemoryStream WritePropertySet(PropertySetStream propertySet)
+        {
+            MemoryStream stream = new MemoryStream();
+            propertySet.Write(new BinaryWriter(stream));
+            stream.Position = 0;
+            return stream;
         }
 
         private void SaveOpenXml(string fileName)
@@ -2173,6 +2247,10 @@ namespace C1.Excel
                 ThrowError(ExceptionMessages.EmptyBook, true);
             }
             BiffWriter writer = new BiffWriter(stream, -1L);
+            if (this.IsProgressSubscribed)
+            {
+                writer.SerializeProgress += new TokenChangedHandler(OnReaderProgress);
+            }
             FileHeader header = new FileHeader(ColumnFlags.RowNumber);
             header.WriteTo(writer);
 

@@ -258,8 +258,12 @@ namespace C1.Excel
     {
       get
       {
+        // growing the collection inserts nothing: nothing to the right moves
+        bool loading = Book != null && Book.loadingFlag;
+        if (Book != null) Book.loadingFlag = true;
         while (this.Count <= index)
           this.Add();
+        if (Book != null) Book.loadingFlag = loading;
         return columns[index];
       }
     }

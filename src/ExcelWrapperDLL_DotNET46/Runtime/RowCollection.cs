@@ -282,8 +282,12 @@ namespace C1.Excel
     {
       get
       {
+        // growing the collection inserts nothing: nothing below moves
+        bool loading = Book != null && Book.loadingFlag;
+        if (Book != null) Book.loadingFlag = true;
         while (this.Count <= index)
           this.Add();
+        if (Book != null) Book.loadingFlag = loading;
         return rows[index];
       }
     }

@@ -1574,6 +1574,7 @@ namespace C1.Excel
 					case WorksheetFunction.ScenarioProtect:
 					case WorksheetFunction.MsoDrawingGroup:
 					case WorksheetFunction.MsoDrawing:
+					case WorksheetFunction.HFPicture:
 					case WorksheetFunction.MsoDrawingSelection:
 					case WorksheetFunction.Qsi:
 					case WorksheetFunction.HyperlinkTooltip:

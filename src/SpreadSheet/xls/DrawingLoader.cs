@@ -528,6 +528,8 @@ internal class DrawingLoader
                         }
                     }
                 }
+                recLen -= sz; // the blip was read whole
+                sz = 0;
             }
             else
             {

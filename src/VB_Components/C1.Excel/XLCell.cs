@@ -473,7 +473,8 @@ namespace C1.Excel
             cell.Value = val;
             cell.Style = s;
 
-            cell.FormulaData = book.KeepFormulas ? sf : null;
+            if (sf != null)
+                cell.FormulaData = book.KeepFormulas ? sf : null;
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace C1.Excel
             XLCellRangeCollection c = new XLCellRangeCollection(sheet, false);
             foreach (XLCellRange cr in this)
             {
-                c._ranges.Add(cr.Clone());
+                c._ranges.Add(cr.CloneForBook(sheet.Book));
             }
 
             return c;

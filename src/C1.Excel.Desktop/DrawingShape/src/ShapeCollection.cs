@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace C1.Excel
 {
@@ -162,6 +163,8 @@ namespace C1.Excel
             }
 
             shape.ownerSheet = _sheet;
+            if (shape.shapeId < 0 || Contains(shape.shapeId))
+                shape.shapeId = _shapes.Count == 0 ? 1 : _shapes.Max(s => s.Id) + 1;
             _shapes.Insert(index, shape);
 
             return shape;

@@ -284,6 +284,14 @@ namespace C1.Excel
             }
             this.selectedIndexes.Clear();
             this.selectedIndexes.AddRange(list);
+            for (int index = 0; index < this.sheets.Count; ++index)
+            {
+                foreach (XLCellRange cellRange in this.sheets[index].MergedCells)
+                {
+                    cellRange.Book = this.book;
+                    cellRange.SheetFrom = cellRange.SheetTo = index;
+                }
+            }
         }
     }
 }

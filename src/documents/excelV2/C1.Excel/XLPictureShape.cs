@@ -142,7 +142,7 @@ internal class PictureShapeRenderer : IUsingRendering
             if (lc > 0 || tc > 0 || rc > 0 || bc > 0)
             {
                 var size = SheetRendering.ScaleSize(pShape.ImageSize);
-                Rendering.PushClipRect(lc, tc, size.Width - lc - rc, size.Height - tc - bc);
+                Rendering.PushClipRect(layout.X + lc, layout.Y + tc, size.Width - lc - rc, size.Height - tc - bc);
                 Rendering.DrawImage(image, layout.X, layout.Y, layout.Width, layout.Height);
                 Rendering.PopClip();
             }

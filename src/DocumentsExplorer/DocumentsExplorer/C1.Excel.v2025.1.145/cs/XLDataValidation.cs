@@ -201,7 +201,11 @@ namespace C1.Excel
 		/// <returns>Cloned Data validation</returns>
 		public XLDataValidation Clone()
 		{
-			return (XLDataValidation)MemberwiseClone();
+			var dv = (XLDataValidation)MemberwiseClone();
+			dv.Ranges = new XLDataValidationRangeCollection(dv);
+			foreach (var range in Ranges)
+				dv.Ranges.Add(range.Clone());
+			return dv;
 		}
 
 		internal void EnableTextLookupForList()

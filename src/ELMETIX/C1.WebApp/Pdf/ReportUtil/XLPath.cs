@@ -208,7 +208,7 @@ namespace C1.Util
             var cx = (float)(EndPoint.X - rxx * System.Math.Cos(startAngle));
             var cy = (float)(EndPoint.Y - ryy * System.Math.Sin(startAngle));
 
-            var rect = new RectangleF(cx - rxx, cy - ryy, 2 * rxx, 1 * ryy);
+            var rect = new RectangleF(cx - rxx, cy - ryy, 2 * rxx, 2 * ryy);
             var sa = 180.0 / System.Math.PI * startAngle;
 
             var clockwise = arcSegment.SweepDirection == SweepDirection.Clockwise;
@@ -268,10 +268,10 @@ namespace C1.Util
         [System.CLSCompliant(false)]
         public void Draw(GcGraphics graphics, GrapeCity.Documents.Drawing.Pen pen)
         {
-            using (var gp = graphics.CreatePath())
-            {
-                graphics.DrawPath(gp, pen);
-            }
+            var rendering = new GraphicsRendering(graphics);
+            rendering.SetStroke(pen);
+            rendering.SetFill(Color.Transparent);
+            Draw(rendering);
         }
 
         /// <summary>
@@ -282,10 +282,10 @@ namespace C1.Util
         [System.CLSCompliant(false)]
         public void Fill(GcGraphics graphics, Color color)
         {
-            using (var gp = graphics.CreatePath())
-            {
-                graphics.FillPath(gp, color);
-            }
+            var rendering = new GraphicsRendering(graphics);
+            rendering.SetStroke(Color.Transparent);
+            rendering.SetFill(color);
+            Draw(rendering);
         }
 
         /// <summary>
@@ -703,6 +703,11 @@ namespace C1.Util
             if (pie || !figureStarted)
             {
                 pts.Add(new CloseSegment { Closed = pie });
+            }
+
+            if (pie)
+            {
+                _figures.Add(pts.ToArray());
             }
         }
 

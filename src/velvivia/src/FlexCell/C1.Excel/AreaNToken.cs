@@ -46,6 +46,15 @@ internal class AreaNToken : AreaToken
 		this.LastColumn = lastColumn;
 	}
 
+	// the offsets are relative to the formula cell, which moves with inserted rows and columns
+	internal override void OnRowsInserted(XLSheet sheet, int row, int count)
+	{
+	}
+
+	internal override void OnColumnsInserted(XLSheet sheet, int column, int count)
+	{
+	}
+
 	public AreaToken Relocate(int row, int column)
 	{
 		AreaToken token = new AreaToken(this.Workbook);

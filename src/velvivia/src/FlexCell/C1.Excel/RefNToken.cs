@@ -38,6 +38,15 @@ internal class RefNToken : RefToken
 		this.Column = column;
 	}
 
+	// the offsets are relative to the formula cell, which moves with inserted rows and columns
+	internal override void OnRowsInserted(XLSheet sheet, int row, int count)
+	{
+	}
+
+	internal override void OnColumnsInserted(XLSheet sheet, int column, int count)
+	{
+	}
+
 	public RefToken Relocate(int row, int column)
 	{
 		RefToken token = new RefToken(this.Workbook);

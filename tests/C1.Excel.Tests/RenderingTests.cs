@@ -1,0 +1,161 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using C1.Util;
+using SkiaSharp;
+using Xunit;
+
+namespace C1.Excel.Tests
+{
+    /// <summary>
+    /// Rendering sheets to SVG and bitmaps (J17) and the fonts it measures with (J19).
+    /// Page units are points; margins of half an inch put cell A1 at (36, 36).
+    /// </summary>
+    public class RenderingTests
+    {
+        const float W = 300, H = 200;
+        static readonly XNamespace Svg = "http://www.w3.org/2000/svg";
+
+        public RenderingTests()
+        {
+            TestLicense.Pass();
+        }
+
+        static XLSheet NewSheet(C1XLBook book)
+        {
+            var sheet = book.Sheets[0];
+            var ps = sheet.PrintSettings;
+            ps.MarginLeft = ps.MarginRight = ps.MarginTop = ps.MarginBottom = 0.5;
+            return sheet;
+        }
+
+        static float Num(string list) => float.Parse(list.Split(',')[0].Trim(), CultureInfo.InvariantCulture);
+
+        static XElement Text(XDocument doc, string s) => doc.Descendants(Svg + "text").Single(t => t.Value.Trim() == s);
+
+        static float[] Matrix(XElement e) =>
+            e.Attribute("transform").Value.Split('(', ')')[1].Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+        [Fact]
+        public void SvgHoldsTextsBorderAndPictureWhereTheSheetPutsThem()
+        {
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[1, 0].Value = "Hello";
+            sheet[2, 1].Value = "Boxed";
+            var style = new XLStyle(book) { BorderBottom = XLLineStyle.Thick, BorderColorBottom = Color.Red };
+            sheet[2, 1].Style = style;
+            byte[] png;
+            using (var bmp = new SKBitmap(40, 20))
+            {
+                bmp.Erase(SKColors.Green);
+                using var data = SKImage.FromBitmap(bmp).Encode(SKEncodedImageFormat.Png, 100);
+                png = data.ToArray();
+            }
+            sheet.Shapes.Add(new XLPictureShape(SvgRendering.ToImage(png), 0, 0, 600, 300));
+
+            using var svg = new SvgGraphicsRendering(W, H);
+            var rendering = new XLSheetRendering(sheet, svg);
+            rendering.Layout(W, H);
+            Assert.Equal(float.MaxValue, rendering.Render(new RectangleF(0, 0, W, H), 0));
+            var doc = XDocument.Parse(svg.ToText());
+
+            // texts: in their rows and columns, row 1 below the 20 pt picture row's top, column B right of column A
+            var hello = Text(doc, "Hello");
+            var boxed = Text(doc, "Boxed");
+            Assert.InRange(Num(hello.Attribute("x").Value), 36f, 40f);
+            Assert.True(Num(boxed.Attribute("x").Value) > Num(hello.Attribute("x").Value) + 20);
+            Assert.True(Num(boxed.Attribute("y").Value) > Num(hello.Attribute("y").Value) + 10);
+
+            // the bottom border of B3: a red horizontal line just below the text's baseline, starting at its left
+            var border = doc.Descendants(Svg + "path").Single(p => (string)p.Attribute("stroke") == "red");
+            var d = border.Attribute("d").Value.TrimStart('M').Split('L').Select(pt => pt.Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            Assert.Equal(d[0][1], d[1][1]);
+            Assert.InRange(d[0][1] - Num(boxed.Attribute("y").Value), 0f, 5f);
+            Assert.InRange(Num(boxed.Attribute("x").Value) - d[0][0], 0f, 3f);
+
+            // the picture: 40 x 20 pixels drawn at A1 as 600 x 300 twips = 30 x 15 pt
+            var image = doc.Descendants(Svg + "image").Single();
+            Assert.Equal("40", image.Attribute("width").Value);
+            var m = Matrix(doc.Descendants(Svg + "use").Single());
+            Assert.Equal(new[] { 0.75f, 0f, 0f, 0.75f, 36f, 36f }, m);
+        }
+
+        [Fact]
+        public void BitmapShowsTheCellFillAtTheCellPixels()
+        {
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            var fill = Color.FromArgb(255, 0, 128, 255);
+            sheet[0, 0].Style = new XLStyle(book) { BackColor = fill };
+
+            using var bitmap = new BitmapGraphicsRendering((int)W, (int)H);
+            var rendering = new XLSheetRendering(sheet, bitmap);
+            rendering.Layout(W, H);
+            rendering.Render(new RectangleF(0, 0, W, H), 0);
+
+            Assert.Equal(fill.ToArgb(), (int)bitmap.Bitmap[40, 40]);
+            Assert.Equal(0u, bitmap.Bitmap[30, 30] >> 24);
+        }
+
+        [Fact]
+        public void RowPageBreakRendersTwoPages()
+        {
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[0, 0].Value = "first";
+            sheet[3, 0].Value = "second";
+            sheet.Rows[2].PageBreak = true; // the last row of page 1
+
+            var texts = new string[2];
+            float offset = 0;
+            for (var page = 0; page < 2; page++)
+            {
+                using var svg = new SvgGraphicsRendering(W, H);
+                var rendering = new XLSheetRendering(sheet, svg);
+                rendering.Layout(W, H);
+                offset = rendering.Render(new RectangleF(0, 0, W, H), offset);
+                Assert.Equal(page == 1, offset == float.MaxValue);
+                texts[page] = svg.ToText();
+            }
+            Assert.Contains("first", texts[0]);
+            Assert.DoesNotContain("second", texts[0]);
+            Assert.Contains("second", texts[1]);
+            Assert.DoesNotContain("first", texts[1]);
+        }
+
+        [Fact]
+        public void PathPieFillsItsQuadrant()
+        {
+            using var bitmap = new BitmapGraphicsRendering(100, 100);
+            using var path = new XLPath();
+            path.AddPie(new RectangleF(10, 10, 80, 80), 0, 90);
+            path.Fill(bitmap.BitmapGraphics, Color.Red);
+
+            Assert.Equal(Color.Red.ToArgb(), (int)bitmap.Bitmap[70, 30]);
+            Assert.Equal(0u, bitmap.Bitmap[30, 70]);
+        }
+
+        [Fact]
+        public void EmbeddedFontMeasuresAndWrapsText()
+        {
+            var font = XLFont.GetResourceFont("Arial");
+            Assert.Equal("Liberation Sans", font.FontFamilyName);
+
+            // a font no machine has falls back to the embedded one
+            var xlFont = new XLFont("No Such Font", 10);
+            var size = xlFont.GetMeasure("Hello");
+            Assert.InRange(size.Width, 15f, 40f);
+
+            using var svg = new SvgGraphicsRendering(W, H);
+            var layout = new XLTextLayout { Width = 40, WordWrap = true };
+            layout.Ranges.Add(new XLTextRange { Font = xlFont, Text = "one two three four" });
+            var wrapped = layout.Measure(svg);
+            var line = svg.MeasureString("one");
+            Assert.True(wrapped.Width <= 40);
+            Assert.Equal(3, (int)Math.Round(wrapped.Height / line.Item2));
+        }
+    }
+}
