@@ -854,7 +854,7 @@ namespace C1.Excel
 				{
 					if (font == null)
 					{
-						font = _book.DefaultFont;
+						font = _book.DefaultFont.WithColor(value);
 					}
 					else
 					{
@@ -1054,8 +1054,8 @@ namespace C1.Excel
 				{
 					AlignHorz = XLAlignHorz.Left;
 				}
-				_indent = (byte)(HasAutoIndent ? 0x80
-					: (global::System.Math.Min(127, value) & 0x7F));
+				_indent = (byte)((HasAutoIndent ? 0x80 : 0)
+					| (global::System.Math.Min(127, value) & 0x7F));
 			}
 		}
 

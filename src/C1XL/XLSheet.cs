@@ -846,7 +846,6 @@ namespace C1.Excel
 			{
 				if (Book == null)
 					return;
-				Book.loadingFlag = true;
 				var sheets = Sheets;
 				var sheetsCount = sheets.Count;
 				if (sheetsCount == 0)
@@ -856,6 +855,7 @@ namespace C1.Excel
 					sheets[0][_rowFrom, _colFrom].Value = value;
 					return;
 				}
+				Book.loadingFlag = true;
 				foreach (var sheet in sheets)
 				{
 					for (var i = _rowFrom; i <= _rowTo; i++)
@@ -915,10 +915,10 @@ namespace C1.Excel
 			{
 				if (Book == null)
 					return;
-				Book.loadingFlag = true;
 				var sheets = Sheets;
 				if (sheets.Count == 0)
 					return;
+				Book.loadingFlag = true;
 				foreach (var sheet in sheets)
 				{
 					for (var i = _rowFrom; i <= _rowTo; i++)

@@ -356,7 +356,6 @@ namespace C1.Excel
         {
             internal string Type;
             internal string Target;
-            internal bool External;
         }
 
         private static string RelsPartOf(string part)
@@ -405,7 +404,6 @@ namespace C1.Excel
                 {
                     Type = (string)e.Attribute("Type") ?? string.Empty,
                     Target = external ? target : Resolve(part, target),
-                    External = external,
                 };
             }
             return result;
@@ -455,7 +453,8 @@ namespace C1.Excel
         private GrapeCity.Documents.Drawing.Image ReadImage(string part, bool preview)
         {
             GrapeCity.Documents.Drawing.Image img;
-            if (_media.TryGetValue(part, out img))
+            string key = (preview ? "preview:" : string.Empty) + part;
+            if (_media.TryGetValue(key, out img))
                 return img;
             var bytes = ReadBytes(part);
             try
@@ -466,7 +465,7 @@ namespace C1.Excel
             {
                 img = null;
             }
-            _media[part] = img;
+            _media[key] = img;
             if (img != null && !preview)
                 _book.images.Add(img);
             return img;
@@ -987,13 +986,7 @@ namespace C1.Excel
                 string title = (string)core.Root.Element(Dc + "title");
                 if (title != null)
                     _book.DocumentTitle = title;
-                Guid guid;
-                if (Guid.TryParse((string)core.Root.Element(Dc + "identifier") ?? string.Empty, out guid))
-                    _book.DocumentGuid = guid;
             }
-            var custom = rels.Values.Where(r => r.Type.EndsWith("/custom-properties", StringComparison.Ordinal)).Select(r => r.Target).FirstOrDefault();
-            if (custom != null)
-                _book.CustomData = ReadBytes(custom);
         }
         #endregion
 
@@ -1002,7 +995,6 @@ namespace C1.Excel
         private sealed class SheetContext
         {
             internal XLSheet Sheet;
-            internal string Part;
             internal Dictionary<string, Rel> Rels;
             internal Dictionary<string, int[]> SharedMasters = new Dictionary<string, int[]>();
             internal bool? FitToPage;
@@ -1019,7 +1011,7 @@ namespace C1.Excel
             ZipArchiveEntry entry;
             if (!_entries.TryGetValue(part, out entry))
                 C1XLBook.ThrowFormatError(ExceptionMessages.InvalidOpenXmlFile);
-            var ctx = new SheetContext { Sheet = sheet, Part = part, Rels = ReadRels(part) };
+            var ctx = new SheetContext { Sheet = sheet, Rels = ReadRels(part) };
             try
             {
                 using (var s = entry.Open())

@@ -152,9 +152,9 @@ namespace C1.Excel
         /// </summary>
         internal void Save(string fileName)
         {
+            byte[] package = BuildPackage();
             using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
-                byte[] package = BuildPackage();
                 stream.Write(package, 0, package.Length);
             }
         }

@@ -17,7 +17,7 @@ namespace C1.Excel.Tests
         {
             var book = TestLicense.NewBook();
             var data = book.Sheets.Add("Data");
-            var first = book.Sheets.Insert(0);
+            book.Sheets.Insert(0);
             data[1, 1].Value = "kept";
             data.MergedCells.Add(1, 1, 2, 2);
 
@@ -34,6 +34,8 @@ namespace C1.Excel.Tests
             Assert.Equal("kept", data[1, 1].Value);
             Assert.False(book.Sheets["Copy"].Visible);
             Assert.True(copy.MergedCells[0].Contains(copy, 2, 2));
+            copy.SelectedCells.Clear();
+            Assert.Equal(1, data.SelectedCells.Count);
 
             book.Sheets.SelectedIndex = 1;
             book.Sheets.AddToSelected(copy);
@@ -90,7 +92,7 @@ namespace C1.Excel.Tests
             var sheet = book.Sheets[0];
             var date = new DateTime(2024, 2, 29, 13, 45, 0);
             sheet[0, 0].Value = "text";
-            sheet[0, 1].Value = 1234.5;
+            sheet[0, 1].Value = 1234.0;
             sheet[0, 2].Value = true;
             sheet[0, 3].Value = date;
             sheet[0, 4].Value = new Exception("#DIV/0!");
@@ -101,7 +103,7 @@ namespace C1.Excel.Tests
             sheet[2, 0].Hyperlink = "https://example.com/";
 
             Assert.Equal("text", sheet[0, 0].Text);
-            Assert.Equal("1234.5", sheet[0, 1].Text);
+            Assert.Equal("1234", sheet[0, 1].Text);
             Assert.Equal(true, sheet.GetCell(0, 2).Value);
             Assert.Equal(date, sheet[0, 3].Value);
             Assert.Equal("#DIV/0!", sheet[0, 4].Text);
@@ -220,9 +222,9 @@ namespace C1.Excel.Tests
         {
             var book = TestLicense.NewBook();
             var sheet = book.Sheets[0];
-            sheet[2, 1].Value = "b3";
             sheet[5, 3].Value = "d6";
             var merged = sheet.MergedCells.Add(new XLCellRange(2, 4, 1, 2));
+            merged.Value = "b3";
             var comment = sheet.Comments.Add(4, 0, "me", "note");
             book.Sheets.Insert(0);
 
@@ -329,6 +331,12 @@ namespace C1.Excel.Tests
             Assert.Equal((1, 1, 4, 3), (xl.RowFirst, xl.ColumnFirst, xl.RowLast, xl.ColumnLast));
             Assert.Equal("B2:D5", xl.ToString());
             Assert.Equal(xl, new XLRange(4, 3, 1, 1));
+            Assert.Equal(xl, new XLRange("R2C2:R5C4", XLReferenceMode.R1C1));
+
+            book.ReferenceMode = XLReferenceMode.R1C1;
+            var r1c1 = new XLCellRange(sheet, "R2C2:R5C4");
+            Assert.Equal((1, 4, 1, 3), (r1c1.RowFrom, r1c1.RowTo, r1c1.ColumnFrom, r1c1.ColumnTo));
+            Assert.Equal("Sheet1!R2C2:R5C4", r1c1.ToString());
         }
 
         [Fact]

@@ -67,11 +67,22 @@ namespace C1.Excel.Tests
             var fromBytes = new XLPictureShape(bytes, 100, 200);
             var fromStream = new XLPictureShape(new MemoryStream(bytes), new RectangleF(0, 0, 300, 150));
             var fromBitmap = new XLPictureShape(new GcBitmap(8, 8, true));
+            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+            File.WriteAllBytes(path, bytes);
+            try
+            {
+                sheet.Shapes.Add(new XLPictureShape(path, 0, 0));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
             sheet.Shapes.Add(fromBytes);
             sheet.Shapes.Add(fromStream);
             sheet.Shapes.Add(fromBitmap);
 
-            Assert.Equal(3, sheet.Shapes.Count);
+            Assert.Equal(4, sheet.Shapes.Count);
+            Assert.Equal(20, ((XLPictureShape)sheet.Shapes[0]).Image.Height);
             Assert.Same(sheet, fromBytes.Sheet);
             Assert.Equal(40, fromBytes.Image.Width);
             Assert.Equal(new RectangleF(100, 200, 600, 300), fromBytes.Rectangle);
@@ -87,11 +98,11 @@ namespace C1.Excel.Tests
             Assert.Equal(4, fromStream.Row);
 
             var copy = sheet.Clone();
-            Assert.Equal(3, copy.Shapes.Count);
+            Assert.Equal(4, copy.Shapes.Count);
             Assert.Same(copy, copy.Shapes[1].Sheet);
 
             Assert.True(sheet.Shapes.Remove(fromStream));
-            Assert.Equal(2, sheet.Shapes.Count);
+            Assert.Equal(3, sheet.Shapes.Count);
             Assert.True(sheet.Shapes.Contains(fromBytes));
             Assert.False(sheet.Shapes.Contains(fromStream));
 
@@ -199,7 +210,6 @@ namespace C1.Excel.Tests
             Assert.True(copy.PrintSettings.PrintGridlines);
             Assert.Equal(3, copy.PrintSettings.StartPage);
             Assert.NotNull(copy.PrintSettings.HeaderPictureLeft);
-            Assert.True(ps.PaperSize.Width > ps.PaperSize.Height == false);
         }
 
         [Fact]

@@ -84,6 +84,27 @@ namespace C1.Excel.Tests
         }
 
         [Fact]
+        public void DateFormatAndIndentAreKeptTogether()
+        {
+            var book = TestLicense.NewBook();
+            var style = new XLStyle(book) { Format = "yyyy-mm-dd", Indent = 3 };
+            book.Sheets[0][0, 0].SetValue(45351.0, style);
+
+            Assert.Equal(3, style.Indent);
+            Assert.Equal("2024-02-29", book.Sheets[0].GetFormattedText(0, 0));
+        }
+
+        [Fact]
+        public void ForeColorWithoutAFontTakesTheDefaultFont()
+        {
+            var book = TestLicense.NewBook();
+            var style = new XLStyle(book) { Font = null, ForeColor = Color.Red };
+            Assert.Equal(Color.Red.ToArgb(), style.ForeColor.ToArgb());
+            Assert.Equal("Arial", style.Font.FontName);
+            Assert.NotEqual(Color.Red.ToArgb(), book.DefaultFont.Color.ToArgb());
+        }
+
+        [Fact]
         public void PatternKeepsBothColours()
         {
             var book = TestLicense.NewBook();
@@ -142,7 +163,12 @@ namespace C1.Excel.Tests
             Assert.Equal(64, book.Palette.Count);
             Assert.Equal(Color.FromArgb(255, 1, 2, 3), book.Palette[10]);
             book.Sheets[0].GridColor = Color.FromArgb(255, 1, 2, 3);
-            Assert.Equal(10, book.Sheets[0].GridColorIndex);
+            Assert.Equal(Color.FromArgb(255, 1, 2, 3), book.Sheets[0].GridColor);
+
+            var clone = book.Clone();
+            clone.Palette = null;
+            Assert.Equal(0, clone.Palette.Count);
+            Assert.Equal(64, book.Palette.Count);
         }
 
     }

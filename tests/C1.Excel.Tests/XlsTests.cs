@@ -273,6 +273,7 @@ namespace C1.Excel.Tests
             sheet.Shapes.Add(new XLPictureShape(png, 100, 200, 1500, 900));
             sheet.Shapes.Add(new XLPictureShape(jpeg, 3000, 1200, 1000, 400));
             sheet[5, 2].Value = Image.FromBytes(MakeImage(SKEncodedImageFormat.Png, SKColors.Green, 5, 5));
+            sheet.Comments.Add(0, 0, "Ann", "beside the pictures");
 
             var loaded = RoundTrip(book, viaStream).Sheets[0];
 
@@ -283,6 +284,7 @@ namespace C1.Excel.Tests
             Assert.Equal((5, 2), (pictures[2].Row, pictures[2].Column));
             Assert.Equal((5, 5), (pictures[2].Image.Width, pictures[2].Image.Height));
             Assert.Equal(2, sheet.Shapes.Count);
+            Assert.DoesNotContain(Assert.Single(loaded.Comments.Cast<XLComment>()).TextBox.Id, pictures.Select(p => p.Id));
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -395,6 +397,28 @@ namespace C1.Excel.Tests
         }
 
         [Fact]
+        public void SummaryInformationCarriesTheAuthor()
+        {
+            var book = TestLicense.NewBook();
+            book.Author = "Jane Doe";
+            book.Sheets[0][0, 0].Value = 1;
+            using (var ms = new MemoryStream())
+            {
+                book.Save(ms);
+                ms.Position = 0;
+                using (var file = new CompoundFile(ms))
+                using (var reader = new BinaryReader(file.Entries["\u0005SummaryInformation"].Content))
+                {
+                    var set = new PropertySetStream(book);
+                    set.Read(reader);
+                    // FMTID_SummaryInformation, and PIDSI_AUTHOR = 4
+                    Assert.Equal(new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9"), new Guid(set.Sections[0].FormatId));
+                    Assert.Contains(set.Sections[0].Entries, e => e.Position == 4 && e.State.ToString().TrimEnd('\0') == "Jane Doe");
+                }
+            }
+        }
+
+        [Fact]
         public async Task AsyncRoutesAndProgress()
         {
             var book = TestLicense.NewBook();
@@ -432,6 +456,7 @@ namespace C1.Excel.Tests
                 var again = TestLicense.NewBook();
                 await again.LoadAsync(ms);
                 Assert.Equal(3.5, again.Sheets["Two"][1, 1].Value);
+                Assert.True(ms.CanRead); // the caller's stream stays open, as with Load
             }
         }
 

@@ -98,7 +98,7 @@ namespace C1.Excel
 		internal CompatibilityMode compatibilityModeValue = CompatibilityMode.Excel2007;
 
 		// color palette
-		private readonly List<Color> paletteColors = new List<Color>();
+		private List<Color> paletteColors = new List<Color>();
 		private readonly Dictionary<string, Color[]> themeColors = new Dictionary<string, Color[]>(); // theme name -> theme colors
 
 		// progress status
@@ -1249,6 +1249,7 @@ namespace C1.Excel
             clone.namedRangeStore = this.NamedRanges.CloneFor(clone);
 
             clone.formulaCache = new BookRangeCollection(clone);
+            clone.paletteColors = new List<Color>(paletteColors);
 
             // clone the sheets collection
             clone.sheets = Sheets.CloneForBook(clone);

@@ -123,6 +123,7 @@ namespace C1.Excel
 			sheet.RowCollection = Rows.CloneForSheet(sheet);
 			sheet.ColumnCollection = Columns.CloneForSheet(sheet);
 			sheet.MergedCellRanges = MergedCells.CopyForSheet(sheet);
+			sheet.SelectedCellRanges = SelectedCells.CopyForSheet(sheet);
 			int indexOfMe = Workbook.Sheets.IndexOf(this);
 
 			foreach (XLCellRange range in sheet.MergedCellRanges)
@@ -515,7 +516,7 @@ namespace C1.Excel
 		/// </summary>
 		public Color GridColor
 		{
-			get { return GridColorIndex != 0 ? XLStyle.ColorFromIndex(GridColorIndex) : Color.Transparent; }
+			get { return GridColorIndex != 0 ? (Book != null ? Book.IndexToColor(GridColorIndex) : XLStyle.ColorFromIndex(GridColorIndex)) : Color.Transparent; }
 			set { GridColorIndex = (value.A != 255) ? (short)0 : Book != null ? Book.ColorToIndex(value) : XLStyle.IndexFromColor(value); }
 		}
 

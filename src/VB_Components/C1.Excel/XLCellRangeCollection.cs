@@ -252,7 +252,7 @@ namespace C1.Excel
         // clone and adjust for a sheet
         internal XLCellRangeCollection CopyForSheet(XLSheet sheet)
         {
-            XLCellRangeCollection c = new XLCellRangeCollection(sheet, false);
+            XLCellRangeCollection c = new XLCellRangeCollection(sheet, _bypassUpdate);
             foreach (XLCellRange cr in this)
             {
                 c._ranges.Add(cr.CloneForBook(sheet.Book));

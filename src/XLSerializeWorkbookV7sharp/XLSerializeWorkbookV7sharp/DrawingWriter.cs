@@ -137,6 +137,8 @@ namespace C1.Excel
 
         XLSheet sheet16 = (XLSheet)m_owner;
         List<XLShape> shapes = new List<XLShape>();
+        foreach (XLShape shape in sheet16.Shapes)
+          lastId = Math.Max(lastId, shape.Id + 1); // comments take the ids after the shapes'
 
         int groupSkip = 0;
         foreach (RecordEntry r in sheet16.SheetObjects)

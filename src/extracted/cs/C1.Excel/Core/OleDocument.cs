@@ -124,10 +124,12 @@ internal class CompoundFile : IDisposable
     {
         var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         await LoadAsync(stream);
+        _needCloseStream = false; // our own file stream is closed with the document
     }
 
     internal async Task LoadAsync(Stream stream)
     {
+        _needCloseStream = true; // as the constructor taking a stream: the caller's stream stays open
         if (_baseStream != null)
             _baseStream.Close();
 
