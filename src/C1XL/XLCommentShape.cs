@@ -283,7 +283,7 @@ namespace C1.Excel
 			RowIndex = reader.ReadUInt16();
 			ColumnIndex = reader.ReadUInt16();
 			var showFlags = reader.ReadUInt16();
-			IsShow = (showFlags & 0x0001) != 0;
+			IsShow = (showFlags & 0x0002) != 0;
 			ShapeId = reader.ReadUInt16();
 			Author = reader.ReadString();
 		}
@@ -434,11 +434,11 @@ namespace C1.Excel
 		
 		internal void WriteRecord(BiffWriter writer)
 		{
-			int dummy = 0;
+			int showFlags = IsShow ? 0x0002 : 0;
 			writer.BeginRecord(WorksheetFunction.Note);
 			writer.WriteUInt16((ushort)RowIndex);
 			writer.WriteUInt16((ushort)ColumnIndex);
-			writer.WriteUInt16((ushort)dummy);
+			writer.WriteUInt16((ushort)showFlags);
 			writer.WriteUInt16((ushort)ShapeId);
 			writer.WriteString(Author);
 			writer.WriteByte(0);

@@ -950,7 +950,7 @@ namespace C1.Excel
 		/// </remarks>
 		public bool Contains(XLSheet sheet, int row, int col)
 		{
-			if (sheet != null && sheet.Book != null)
+			if (sheet != null && sheet.Book != null && Book != null)
 			{
 				if (sheet.Book != Book)
 					return false;

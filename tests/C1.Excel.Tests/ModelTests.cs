@@ -129,6 +129,7 @@ namespace C1.Excel.Tests
         [InlineData(45351.5729166667, "yyyy-mm-dd hh:mm", "2024-02-29 13:45")]
         [InlineData(45351.0, "dd/mm/yyyy", "29/02/2024")]
         [InlineData(0.75, "h:mm AM/PM", "6:00 PM")]
+        [InlineData(45351.0, "[$-411]ggge\"年\"m\"月\"d\"日\"", "令和6年2月29日")]
         [InlineData(true, "0", "TRUE")]
         [InlineData("abc", "0.00", "abc")]
         public void FormattedTextFollowsTheStyleFormat(object value, string format, string expected)
@@ -320,6 +321,7 @@ namespace C1.Excel.Tests
             Assert.Equal("R5C3", XLCellRange.ToR1C1(4, 2));
             Assert.Equal("$R5$C3", XLCellRange.ToR1C1(4, 2, XLReferenceType.Absolute, XLReferenceType.Absolute));
             Assert.Equal("B2:D3", new XLCellRange(1, 2, 1, 3).ToString());
+            Assert.True(new XLCellRange(1, 2, 1, 3).Contains(sheet, 2, 3));
 
             sheet.MergedCells.Add(1, 1, 2, 3);
             sheet.SelectedCells.Clear();

@@ -248,7 +248,7 @@ namespace C1.Excel.Tests
             var book = TestLicense.NewBook();
             var sheet = book.Sheets[0];
             sheet[1, 1].Value = "x";
-            sheet.Comments.Add(1, 1, "Ann", "plain note");
+            sheet.Comments.Add(1, 1, "Ann", "plain note").IsShow = true;
             sheet.Comments.Add(4, 2, "Bob", "rich note", true);
 
             var loaded = RoundTrip(book, viaStream).Sheets[0];
@@ -257,10 +257,12 @@ namespace C1.Excel.Tests
             var plain = loaded.Comments[0];
             Assert.Equal((1, 1, "Ann"), (plain.RowIndex, plain.ColumnIndex, plain.Author));
             Assert.Contains("plain note", plain.TextBox.Text);
+            Assert.True(plain.IsShow);
             var rich = loaded.Comments[1];
             Assert.Equal((4, 2, "Bob"), (rich.RowIndex, rich.ColumnIndex, rich.Author));
             Assert.StartsWith("{\\rtf", rich.TextBox.Text);
             Assert.Contains("rich note", rich.TextBox.Text);
+            Assert.False(rich.IsShow);
         }
 
         [Theory, InlineData(false), InlineData(true)]

@@ -394,6 +394,8 @@ namespace C1.Excel
 					value = Convert.ToDecimal(value);
 				result = Convert.ToDouble(value).ToString(format);
 			}
+			else if (value is DateTime && format != null && format.IndexOf('g') > -1)
+				result = XLStyle.FormatJapaneseDateTime(format.Replace("yyyy", "e"), (DateTime)value);
 			else if (value is DateTime)
 				result = ((DateTime)value).ToString(format);
 			else if (value is bool)
