@@ -595,7 +595,7 @@ namespace C1.Excel
 			{
 				this.SetApplyFlag(StyleFlags2.Flag4, true);
 			}
-			this.SetApplyFlag(StyleFlags2.Flag6, false);
+			this.SetApplyFlag(StyleFlags2.Flag6, !IsTransparent(solidFillColor) || !IsTransparent(fillColor));
 			_ncUsed &= 0xFC;
 		}
 

@@ -136,6 +136,7 @@ namespace C1.Excel.Tests
                 AlignHorz = XLAlignHorz.Right,
                 AlignVert = XLAlignVert.Center,
                 WordWrap = true,
+                Locked = false,
                 BorderBottom = XLLineStyle.Thick,
                 BorderColorBottom = custom[2],
             };
@@ -155,6 +156,7 @@ namespace C1.Excel.Tests
             Assert.Equal(XLAlignHorz.Right, s.AlignHorz);
             Assert.Equal(XLAlignVert.Center, s.AlignVert);
             Assert.True(s.WordWrap);
+            Assert.False(s.Locked);
             Assert.Equal(XLLineStyle.Thick, s.BorderBottom);
             Assert.Equal(Rgb(custom[2]), Rgb(s.BorderColorBottom));
             Assert.Equal("#,##0.000 \"units\"", loaded.Sheets[0][1, 0].Style.Format);
@@ -231,6 +233,8 @@ namespace C1.Excel.Tests
             sheet[3, 0].Formula = "IF(A1>0,\"yes\",\"no\")";
             sheet[4, 0].Formula = "Other!A1+Total";
             book.NamedRanges.Add("Total", new XLCellRange(sheet, 0, 1, 0, 0));
+            sheet.SetRangeToRepeat(0, 1, 0, 0);
+            book.NamedRanges.Add("Print_Area", new XLCellRange(sheet, 0, 9, 0, 3));
 
             var loaded = RoundTrip(book, viaStream);
             var s = loaded.Sheets[0];
@@ -240,6 +244,9 @@ namespace C1.Excel.Tests
             Assert.Equal("Other!A1+Total", s[4, 0].Formula);
             var name = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Total")];
             Assert.Equal("Sheet1!$A$1:$A$2", name.CellRange.ToString());
+            Assert.Equal("Sheet1!$A$1:$D$10", loaded.NamedRanges[loaded.NamedRanges.IndexOf("Print_Area0")].Refers);
+            Assert.True(s.GetRangeToRepeat(out int rowFrom, out int rowTo, out int colFrom, out int colTo));
+            Assert.Equal((0, 1, 0, 0), (rowFrom, rowTo, colFrom, colTo));
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -440,7 +447,8 @@ namespace C1.Excel.Tests
                 var watched = TestLicense.NewBook();
                 var loadProgress = new List<float>();
                 watched.Progress += (s, e) => loadProgress.Add(e.Percent);
-                watched.Load(path);
+                using (var fs = File.OpenRead(path))
+                    await watched.LoadAsync(fs);
                 Assert.Contains(loadProgress, p => p > 1 && p < 100);
                 Assert.Equal(100f, loadProgress.Last());
             }

@@ -1497,6 +1497,7 @@ namespace C1.Excel
         private void LoadBiff(Stream stream, bool fillSheets)
         {
             compatibilityModeValue = CompatibilityMode.Excel2003;
+            FileLength = stream.Length;
 
             using (var root = new CompoundFile(stream))
             {
@@ -1510,6 +1511,7 @@ namespace C1.Excel
         public async Task LoadBiffAsync(string fileName, bool fillSheets = true)
         {
             compatibilityModeValue = CompatibilityMode.Excel2003;
+            FileLength = new FileInfo(fileName).Length;
 
             using (var root = new CompoundFile())
             {
@@ -1524,6 +1526,7 @@ namespace C1.Excel
         public async Task LoadBiffAsync(Stream stream, bool fillSheets = true)
         {
             compatibilityModeValue = CompatibilityMode.Excel2003;
+            FileLength = stream.Length;
 
             using (var root = new CompoundFile())
             {

@@ -1194,7 +1194,7 @@ namespace C1.Excel
 							if (sheets.Count == 1 && object.ReferenceEquals(sheets[0], this))
 							{
 								int columnTo = crange.ColumnTo < 0 ? book.MaxColumns - 1 : crange.ColumnTo;// -1 instead of real max column index
-								if (crange.ColumnFrom == 0 && columnTo == book.MaxColumns - 1)
+								if (crange.ColumnFrom == 0 && columnTo >= Math.Min(book.MaxColumns, 256) - 1) // a BIFF8 name ends at column 255
 								{
 									// rows from crange.RowFrom to crange.RowTo are repeated
 									rowFrom = crange.RowFrom;
@@ -1202,7 +1202,7 @@ namespace C1.Excel
 									retval = true;
 								}
 								int rowTo2 = crange.RowTo < 0 ? book.MaxRows - 1 : crange.RowTo;  // -1 instead of real max row index
-								if (crange.RowFrom == 0 && rowTo2 == book.MaxRows - 1)
+								if (crange.RowFrom == 0 && rowTo2 >= Math.Min(book.MaxRows, 65536) - 1) // a BIFF8 name ends at row 65535
 								{
 									// columns from crange.ColumnFrom to crange.ColumnTo are repeated
 									colFrom = crange.ColumnFrom;
