@@ -429,33 +429,22 @@ namespace C1.Excel
             if (_media.TryGetValue(img, out name))
                 return name;
 
-            byte[] data;
+            byte[] data = img.GetEncodedBytes();
             string ext;
             switch (img.EncodedFormat)
             {
                 case GrapeCity.Documents.Drawing.EncodedImageFormat.Jpeg:
                     ext = "jpeg";
-                    data = img.GetEncodedBytes();
                     break;
                 case GrapeCity.Documents.Drawing.EncodedImageFormat.Png:
-                    ext = "png";
-                    data = img.GetEncodedBytes();
-                    break;
                 case GrapeCity.Documents.Drawing.EncodedImageFormat.Gif:
-                    ext = "gif";
-                    data = img.GetEncodedBytes();
-                    break;
                 case GrapeCity.Documents.Drawing.EncodedImageFormat.Bmp:
-                    ext = "bmp";
-                    data = img.GetEncodedBytes();
-                    break;
                 case GrapeCity.Documents.Drawing.EncodedImageFormat.Tiff:
-                    ext = "tiff";
-                    data = img.GetEncodedBytes();
+                    ext = img.EncodedFormat.ToString().ToLowerInvariant();
                     break;
                 default:
                     ext = "png";
-                    data = EncodePng(img.GetEncodedBytes());
+                    data = EncodePng(data);
                     break;
             }
             name = AddMedia(data, ext);
