@@ -151,7 +151,7 @@ namespace C1.Excel
 		/// <param name="rowRef">Row reference type.</param>
 		/// <param name="colRef">Column reference type.</param>
 		public XLCellRange(XLSheet ws, int row, int col, XLReferenceType rowRef, XLReferenceType colRef)
-			: this(ws, row, row, col, col, rowRef, colRef, rowRef, colRef)
+			: this(ws, row, row, col, col, rowRef, rowRef, colRef, colRef)
 		{
 		}
 
@@ -983,7 +983,7 @@ namespace C1.Excel
 				if (cr.Book != Book)
 					return false;
 
-				if (_sheetFrom < cr.SheetFrom || _sheetTo > cr.SheetTo)
+				if (_sheetFrom > cr.SheetFrom || _sheetTo < cr.SheetTo)
 					return false;
 			}
 			if (_rowFrom <= cr.RowFrom && _rowTo >= cr.RowTo &&

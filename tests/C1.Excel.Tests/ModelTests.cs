@@ -46,6 +46,12 @@ namespace C1.Excel.Tests
             book.Sheets.RemoveAt(0);
             Assert.Equal(2, book.Sheets.Count);
             Assert.Same(data, book.Sheets[0]);
+            Assert.Equal((0, 0), (data.MergedCells[0].SheetFrom, data.MergedCells[0].SheetTo));
+            book.Sheets.Remove(data);
+            book.Sheets.Insert(1, data);
+            Assert.Equal((1, 1), (data.MergedCells[0].SheetFrom, data.MergedCells[0].SheetTo));
+            book.Sheets.Remove(data);
+            book.Sheets.Insert(0, data);
 
             var clone = book.Clone();
             clone.Sheets[0][1, 1].Value = "other";
@@ -320,6 +326,11 @@ namespace C1.Excel.Tests
             Assert.Equal("$C$5", XLCellRange.ToA1(4, 2, XLReferenceType.Absolute, XLReferenceType.Absolute));
             Assert.Equal("R5C3", XLCellRange.ToR1C1(4, 2));
             Assert.Equal("$R5$C3", XLCellRange.ToR1C1(4, 2, XLReferenceType.Absolute, XLReferenceType.Absolute));
+            Assert.Equal("Sheet1!C$7", new XLCellRange(sheet, 6, 2, XLReferenceType.Absolute, XLReferenceType.Relative).ToString());
+            book.Sheets.Add("S1");
+            book.Sheets.Add("S2");
+            Assert.True(new XLCellRange(book, "Sheet1:S2!A1:D4").Contains(new XLCellRange(book, "S1!B2:C3")));
+            Assert.False(new XLCellRange(book, "S1!A1:D4").Contains(new XLCellRange(book, "Sheet1:S1!B2:C3")));
             Assert.Equal("B2:D3", new XLCellRange(1, 2, 1, 3).ToString());
             Assert.True(new XLCellRange(1, 2, 1, 3).Contains(sheet, 2, 3));
 

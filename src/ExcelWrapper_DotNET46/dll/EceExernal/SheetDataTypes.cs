@@ -289,7 +289,8 @@ namespace C1.Excel
                 foreach (XLCellRange cellRange in this.sheets[index].MergedCells)
                 {
                     cellRange.Book = this.book;
-                    cellRange.SheetFrom = cellRange.SheetTo = index;
+                    cellRange.SheetFrom = index;
+                    cellRange.SheetTo = index;
                 }
             }
         }
