@@ -101,6 +101,38 @@ namespace C1.Excel.Tests
         }
 
         [Fact]
+        public void AutomaticColoursAreDrawnBlack()
+        {
+            // the font read back from an .xls has the automatic colour (index 64)
+            var book = TestLicense.NewBook();
+            NewSheet(book)[0, 0].Value = "WWWW";
+            var loaded = TestLicense.NewBook();
+            using (var ms = new System.IO.MemoryStream())
+            {
+                book.Save(ms, FileFormat.Biff8);
+                ms.Position = 0;
+                loaded.Load(ms, FileFormat.Biff8);
+            }
+            // a border with a line style and no colour
+            var bordered = TestLicense.NewBook();
+            NewSheet(bordered)[1, 1].Style = new XLStyle(bordered) { BorderLeft = XLLineStyle.Thin, BorderTop = XLLineStyle.Thin, BorderRight = XLLineStyle.Thin, BorderBottom = XLLineStyle.Thin };
+
+            foreach (var sheet in new[] { loaded.Sheets[0], bordered.Sheets[0] })
+            {
+                using var bitmap = new BitmapGraphicsRendering((int)W, (int)H);
+                var rendering = new XLSheetRendering(sheet, bitmap);
+                rendering.Layout(W, H);
+                rendering.Render(new RectangleF(0, 0, W, H), 0);
+                var dark = 0;
+                for (var y = 0; y < H; y++)
+                    for (var x = 0; x < W; x++)
+                        if (Color.FromArgb((int)bitmap.Bitmap[x, y]) is var c && c.A > 64 && c.R < 100 && c.G < 100 && c.B < 100)
+                            dark++;
+                Assert.True(dark > 10);
+            }
+        }
+
+        [Fact]
         public void RowPageBreakRendersTwoPages()
         {
             var book = TestLicense.NewBook();

@@ -141,7 +141,7 @@ namespace C1.Util
             {
                 return Color.Black;
             }
-            if (c == Color.FromArgb(254, 255, 255, 255))
+            if (c == Color.FromArgb(254, 255, 255, 255) || XLStyle.IsTransparent(c))
             {
                 return Color.Black;
             }

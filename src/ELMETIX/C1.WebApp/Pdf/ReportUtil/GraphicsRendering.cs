@@ -463,7 +463,7 @@ namespace C1.Util
             {
                 Font = font,
                 FontSize = font.FontSize,
-                ForeColor = font.Color,
+                ForeColor = font.Color == Color.FromArgb(254, 255, 255, 255) ? Color.Black : font.Color,
                 FontBold = font.Bold,
                 FontItalic = font.Italic,
                 Underline = font.Underline != XLUnderlineStyle.None,
