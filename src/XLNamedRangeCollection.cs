@@ -421,7 +421,7 @@ namespace C1.Excel
             }
         }
 
-        internal void InsertCellsInRanges(XLSheet sheet, int index, int count)
+        internal void AfterInsertRow(XLSheet sheet, int index, int count)
         {
             for (int i = 0; i < this.Count; i++)
             {
@@ -436,7 +436,7 @@ namespace C1.Excel
             }
         }
 
-        internal void DeleteCellsInRanges(XLSheet sheet, int index, int count)
+        internal void AfterInsertColumn(XLSheet sheet, int index, int count)
         {
             for (int i = 0; i < this.Count; i++)
             {

@@ -1,5 +1,5 @@
 // Stand-in for the outside library GrapeCity.Documents.Drawing (GcDocs drawing types), which cannot be had here.
-// Written from the callers in src/ (see /work/shared/specs/Rendering.md §1 and §3); drawing hands on to SkiaSharp.
+// Written from the callers in src/; drawing hands on to SkiaSharp.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,5 +1,5 @@
 // Stand-in for the outside library GrapeCity.Documents.Imaging (GcImaging bitmaps), which cannot be had here.
-// Written from the callers in src/ (see /work/shared/specs/Rendering.md §1 and §3); pixels and drawing hand on to SkiaSharp.
+// Written from the callers in src/; pixels and drawing hand on to SkiaSharp.
 using System;
 using System.Drawing;
 using System.IO;

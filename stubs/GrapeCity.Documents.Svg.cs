@@ -1,5 +1,5 @@
 // Stand-in for the outside library GrapeCity.Documents.Svg (GcDocs SVG), which cannot be had here.
-// Written from the callers in src/ (SvgGraphicsRendering; see /work/shared/specs/Rendering.md §1 and §3); hands on to SkiaSharp's SKSvgCanvas.
+// Written from the callers in src/ (SvgGraphicsRendering); hands on to SkiaSharp's SKSvgCanvas.
 using System.IO;
 using System.Text;
 using GrapeCity.Documents.Drawing;

@@ -1,5 +1,5 @@
 // Stand-in for the outside library GrapeCity.Documents.Text (GcDocs fonts), which cannot be had here.
-// Written from the callers in src/ (XLFont; see /work/shared/specs/Rendering.md §1 and §3); fonts hand on to SkiaSharp's SKTypeface.
+// Written from the callers in src/ (XLFont); fonts hand on to SkiaSharp's SKTypeface.
 using System;
 using System.Drawing;
 using System.IO;

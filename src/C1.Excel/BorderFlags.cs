@@ -3,8 +3,8 @@ using System;
 [Flags]
 internal enum BorderFlags : short
 {
-	Shrink = 0x0001,
-	Wrap = 0x0010,
-	ReadingLeftToRight = 0x2000,
-	ReadingRightToLeft = 0x4000,
+	VisibleFlag = 0x0001,
+	DefaultFormattedFlag = 0x0010,
+	HaveSpt = 0x2000,
+	HaveAnchor = 0x4000,
 }

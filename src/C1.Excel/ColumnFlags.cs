@@ -1,9 +1,9 @@
 internal enum ColumnFlags
 {
-	RowNumber = 5,
+	WorkbookGlobals = 5,
 	ColumnNumber = 6,
-	RowRelative = 16,
-	ColumnRelative = 32,
+	Worksheet = 16,
+	Chart = 32,
 	ExternSheet = 64,
 	Name = 256
 }

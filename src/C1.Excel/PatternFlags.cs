@@ -3,8 +3,8 @@ using System;
 [Flags]
 internal enum PatternFlags : byte
 {
-	MarginLeft = 2,
+	Italic = 2,
 	MarginRight = 8,
 	MarginTop = 16,
-	MarginBottom = 128,
+	Strikeout = 128,
 }

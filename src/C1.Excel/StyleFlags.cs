@@ -4,7 +4,7 @@ using System;
 [Flags]
 internal enum StyleFlags : byte
 {
-	Right = 1,
-	Bottom = 2,
-	Normal = 4,
+	Bold = 1,
+	Italic = 2,
+	Strikeout = 4,
 }

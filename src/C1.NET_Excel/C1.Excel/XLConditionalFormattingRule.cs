@@ -313,11 +313,11 @@ namespace C1.Excel
 			{
 				flag |= AccessFlags.Flag23;
 				if ((short)Pattern.Pattern != 0)
-					flag &= (AccessFlags)~((uint)AccessFlags.Flag17);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternStyle);
 				if (!XLStyle.IsTransparent(Pattern.ForeColor) && !XLStyle.MatchesRgbIndexed(Pattern.ForeColor, 255, 255, 255))
-					flag &= (AccessFlags)~((uint)AccessFlags.Flag18);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternColor);
 				if (!XLStyle.IsTransparent(Pattern.BackColor))
-					flag &= (AccessFlags)~((uint)AccessFlags.Flag19);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternBackground);
 			}
 
 			writer.BeginRecord(WorksheetFunction.CF);

@@ -136,11 +136,11 @@ namespace C1.Excel
 		/// <preliminary />
 		public bool Italic
 		{
-			get { return (_flags & PatternFlags.MarginLeft) != 0; }
+			get { return (_flags & PatternFlags.Italic) != 0; }
 			set
 			{
-				if (value) _flags |= PatternFlags.MarginLeft;
-				else _flags &= ~PatternFlags.MarginLeft;
+				if (value) _flags |= PatternFlags.Italic;
+				else _flags &= ~PatternFlags.Italic;
 			}
 		}
 
@@ -152,12 +152,12 @@ namespace C1.Excel
 		{
 			get
 			{
-				return (_flags & PatternFlags.MarginBottom) != 0;
+				return (_flags & PatternFlags.Strikeout) != 0;
 			}
 			set
 			{
-				if (value) _flags |= PatternFlags.MarginBottom;
-				else _flags &= ~PatternFlags.MarginBottom;
+				if (value) _flags |= PatternFlags.Strikeout;
+				else _flags &= ~PatternFlags.Strikeout;
 			}
 		}
 

@@ -743,7 +743,7 @@ namespace C1.Excel
 			// write the comment text of the name
 			if (!string.IsNullOrEmpty(comment))
 			{
-				bw.BeginRecord(WorksheetFunction.Record0894);
+				bw.BeginRecord(WorksheetFunction.NameComment);
 				bw.WriteUInt16(0x894);
 				bw.WriteInt32(0);
 				bw.WriteInt32(0);

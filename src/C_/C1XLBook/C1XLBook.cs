@@ -1678,7 +1678,7 @@ namespace C1.Excel
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
             FileHeader header = new FileHeader(reader);
-            if (header.Kind != ColumnFlags.RowNumber || !header.IsBiff8)
+            if (header.Kind != ColumnFlags.WorkbookGlobals || !header.IsBiff8)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
@@ -1713,7 +1713,7 @@ namespace C1.Excel
                         // embedded substream: keep charts as opaque data, skip the rest
                         header = new FileHeader(reader);
                         RecordSequence substream = null;
-                        if (header.Kind == ColumnFlags.ColumnRelative)
+                        if (header.Kind == ColumnFlags.Chart)
                         {
                             substream = new RecordSequence();
                             sheetOpaqueRecords.Add(substream);
@@ -1726,7 +1726,7 @@ namespace C1.Excel
                                 reader.LoadNextRecord();
                         }
                         break;
-                    case WorksheetFunction.Record0894:
+                    case WorksheetFunction.NameComment:
                         reader.ReadUInt16();
                         reader.StreamPosition += 10L;
                         int nameLength = reader.ReadUInt16();
@@ -1903,12 +1903,12 @@ namespace C1.Excel
             foreach (XLSheet sheet in sheets)
             {
                 ColumnFlags kind = sheet.ReadBiffSheetInfo(stream);
-                if (kind == ColumnFlags.RowRelative)
+                if (kind == ColumnFlags.Worksheet)
                 {
                     if (fillSheets)
                         sheet.ReadBiffRecords(stream, this.FileLength);
                 }
-                else if (kind == ColumnFlags.ColumnRelative)
+                else if (kind == ColumnFlags.Chart)
                 {
                     if (fillSheets)
                         LoadOpaqueSheet(sheet, stream);
@@ -2255,7 +2255,7 @@ namespace C1.Excel
             {
                 writer.SerializeProgress += new TokenChangedHandler(OnReaderProgress);
             }
-            FileHeader header = new FileHeader(ColumnFlags.RowNumber);
+            FileHeader header = new FileHeader(ColumnFlags.WorkbookGlobals);
             header.WriteTo(writer);
 
             // author, padded to the fixed record size

@@ -178,7 +178,7 @@ namespace C1.Excel
       if (book != null && !book.loadingFlag)
       {
         // Defined names
-        book.NamedRanges.DeleteCellsInRanges(sheet, index, 1);
+        book.NamedRanges.AfterInsertColumn(sheet, index, 1);
         // Merged cells.
         foreach (XLCellRange cellRange in sheet.MergedCells)
         {
@@ -218,7 +218,7 @@ namespace C1.Excel
       if (book != null)
       {
         // Defined names.
-        book.NamedRanges.DeleteCellsInRanges(sheet, index + 1, -1);
+        book.NamedRanges.AfterInsertColumn(sheet, index + 1, -1);
       }
       // Merged cells.
       List<XLCellRange> changedMergedCells = new List<XLCellRange>();

@@ -165,7 +165,7 @@ namespace C1.Excel
       if (book != null && !book.loadingFlag)
       {
         // Defined names
-        book.NamedRanges.InsertCellsInRanges(sheet, index, 1);
+        book.NamedRanges.AfterInsertRow(sheet, index, 1);
         // Merged cells.
         foreach (XLCellRange cellRange in sheet.MergedCells)
         {
@@ -224,7 +224,7 @@ namespace C1.Excel
       if (book != null)
       {
         // Defined names.
-        book.NamedRanges.InsertCellsInRanges(this.sheet, index + 1, -1);
+        book.NamedRanges.AfterInsertRow(this.sheet, index + 1, -1);
       }
       for (int index1 = 0; index1 < row.CellCount; ++index1)
       {

@@ -1355,7 +1355,7 @@ namespace C1.Excel
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			FileHeader header = new FileHeader(rec);
-			if (!header.IsBiff8 || header.Kind != ColumnFlags.RowRelative)
+			if (!header.IsBiff8 || header.Kind != ColumnFlags.Worksheet)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			if (Workbook.IsProgressSubscribed)
@@ -1573,7 +1573,7 @@ namespace C1.Excel
 					case WorksheetFunction.AutoFilterInfo:
 					case WorksheetFunction.AutoFilter:
 					case WorksheetFunction.SxString:
-					case WorksheetFunction.Record00DC:
+					case WorksheetFunction.ParamQry:
 					case WorksheetFunction.ScenarioProtect:
 					case WorksheetFunction.MsoDrawingGroup:
 					case WorksheetFunction.MsoDrawing:
@@ -1581,13 +1581,13 @@ namespace C1.Excel
 					case WorksheetFunction.MsoDrawingSelection:
 					case WorksheetFunction.Qsi:
 					case WorksheetFunction.HyperlinkTooltip:
-					case WorksheetFunction.Record0802:
-					case WorksheetFunction.Record0803:
-					case WorksheetFunction.Record0804:
-					case WorksheetFunction.Record0805:
-					case WorksheetFunction.Record0806:
-					case WorksheetFunction.Record0807:
-					case WorksheetFunction.Record080A:
+					case WorksheetFunction.QsiSxTag:
+					case WorksheetFunction.DbQueryExt:
+					case WorksheetFunction.ExtString:
+					case WorksheetFunction.TxtQuery:
+					case WorksheetFunction.Qsir:
+					case WorksheetFunction.Qsif:
+					case WorksheetFunction.OleDbConn:
 					case WorksheetFunction.BookExt:
 					case WorksheetFunction.FeatHdr11:
 					case WorksheetFunction.Feature11:
@@ -1681,7 +1681,7 @@ namespace C1.Excel
 			BiffOffset = (uint)fs.Position;//will update the BOUNDSHEET record when finished
 
 			BiffWriter list = new BiffWriter(fs, -1L);
-			FileHeader save_bof = new FileHeader(ColumnFlags.RowRelative);
+			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
 			save_bof.WriteTo(list);
 
 			list.BeginRecord(WorksheetFunction.CalcMode);

@@ -271,7 +271,7 @@ internal class DrawingLoader
                 offset = rec.StreamPosition;
                 switch (kind)
                 {
-                    case NumericFormat.DefaultText:
+                    case NumericFormat.Cmo:
                         rec.ReadInt16(); // object type
                         if (_go != null)
                         {
@@ -282,7 +282,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case NumericFormat.PlotArea:
+                    case NumericFormat.Button:
                         if (length == 0)
                         {
                             // an old-style object record: the anchor and line format follow
@@ -336,25 +336,25 @@ internal class DrawingLoader
                         _parsedProperties.Add(kind, rec.ReadBytes(length));
                         break;
 
-                    case NumericFormat.ChartFormatElement:
-                    case NumericFormat.Frame:
-                    case NumericFormat.ChartLegend:
-                    case NumericFormat.Axis:
-                    case NumericFormat.Tick:
-                    case NumericFormat.AxisLine:
-                    case NumericFormat.GridLine:
-                    case NumericFormat.Axcext:
-                    case NumericFormat.DropBar:
-                    case NumericFormat.PlotGrowth:
-                    case NumericFormat.TextProperties:
-                    case NumericFormat.YValueRange:
+                    case NumericFormat.Macro:
+                    case NumericFormat.Gmo:
+                    case NumericFormat.Cbls:
+                    case NumericFormat.Rbo:
+                    case NumericFormat.Sbs:
+                    case NumericFormat.Nts:
+                    case NumericFormat.SbsFmla:
+                    case NumericFormat.GboData:
+                    case NumericFormat.EdoData:
+                    case NumericFormat.RboData:
+                    case NumericFormat.CblsData:
+                    case NumericFormat.CblsFmla:
                         _parsedProperties.Add(kind, rec.ReadBytes(length));
                         break;
 
-                    case NumericFormat.LabelRange:
+                    case NumericFormat.LbsData:
                         return false;
 
-                    case NumericFormat.All:
+                    case NumericFormat.End:
                         return parsedProperty;
                 }
                 rec.StreamPosition = offset + length;

@@ -68,8 +68,8 @@ namespace C1.Excel
 
         internal XLShape()
         {
-            _flags = BorderFlags.Shrink | BorderFlags.Wrap | 
-                BorderFlags.ReadingLeftToRight | BorderFlags.ReadingRightToLeft;
+            _flags = BorderFlags.VisibleFlag | BorderFlags.DefaultFormattedFlag | 
+                BorderFlags.HaveSpt | BorderFlags.HaveAnchor;
             _backupProps = new Dictionary<ushort, int>();
             Anchor = AnchorType.Default;
             

@@ -76,11 +76,11 @@ namespace C1.Excel
 			_fontName = fontName;
 			_fontSize = fontSize;
 			if (bold)
-				this._style |= StyleFlags.Right;
+				this._style |= StyleFlags.Bold;
 			if (italic)
-				this._style |= StyleFlags.Bottom;
+				this._style |= StyleFlags.Italic;
 			if (strikeout)
-				this._style |= StyleFlags.Normal;
+				this._style |= StyleFlags.Strikeout;
 			_script = fs;
 			_underline = us;
 			colorValue = color; // transparent number 0 or ptg alpha index
@@ -100,15 +100,15 @@ namespace C1.Excel
 			string name = reader.ReadFlaggedString(true);
 
 			if ((grbit & 0x0001) != 0)
-				this._style |= StyleFlags.Right;
+				this._style |= StyleFlags.Bold;
 			if ((grbit & 0x0002) != 0)
-				this._style |= StyleFlags.Bottom;
+				this._style |= StyleFlags.Italic;
 			if ((grbit & 0x0004) != 0)
 				this._underline = XLUnderlineStyle.Single;
 			if ((grbit & 0x0008) != 0)
-				this._style |= StyleFlags.Normal;
+				this._style |= StyleFlags.Strikeout;
 			if (bls >= 700)
-				this._style |= StyleFlags.Right;
+				this._style |= StyleFlags.Bold;
 			switch (uls)
 			{
 				case 0:
@@ -172,13 +172,13 @@ namespace C1.Excel
 		/// </summary>
 		public bool Bold
 		{
-			get { return (_style & StyleFlags.Right) != 0; }
+			get { return (_style & StyleFlags.Bold) != 0; }
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Right;
+					_style |= StyleFlags.Bold;
 				else
-					_style &= (~StyleFlags.Right);
+					_style &= (~StyleFlags.Bold);
 			}
 		}
 		/// <summary>
@@ -186,14 +186,14 @@ namespace C1.Excel
 		/// </summary>
 		public bool Italic
 		{
-			get { return (_style & StyleFlags.Bottom) != 0; }
+			get { return (_style & StyleFlags.Italic) != 0; }
 
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Bottom;
+					_style |= StyleFlags.Italic;
 				else
-					_style &= (~StyleFlags.Bottom);
+					_style &= (~StyleFlags.Italic);
 			}
 		}
 
@@ -202,13 +202,13 @@ namespace C1.Excel
 		/// </summary>
 		public bool Strikeout
 		{
-			get { return (_style & StyleFlags.Normal) != 0; }
+			get { return (_style & StyleFlags.Strikeout) != 0; }
 			internal set
 			{
 				if (value)
-					_style |= StyleFlags.Normal;
+					_style |= StyleFlags.Strikeout;
 				else
-					_style &= (~StyleFlags.Normal);
+					_style &= (~StyleFlags.Strikeout);
 			}
 		}
 
