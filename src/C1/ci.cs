@@ -326,13 +326,13 @@ internal class RtfConverter
                 {
                     textDepth = -1;
                 }
+                if (styleDepth >= 0 && styleDepth + 1 >= depth && styleKey != string.Empty)
+                {
+                    styles.Add(styleKey, current.Clone());
+                    styleKey = string.Empty;
+                }
                 if (styleDepth >= depth)
                 {
-                    if (styleKey != string.Empty)
-                    {
-                        styles.Add(styleKey, current);
-                        styleKey = string.Empty;
-                    }
                     styleDepth = -1;
                 }
                 if (skipDepth >= depth)
@@ -825,7 +825,7 @@ internal class RtfConverter
                             {
                                 if (styleKey != string.Empty)
                                 {
-                                    styles.Add(styleKey, current);
+                                    styles.Add(styleKey, current.Clone());
                                 }
                                 styleKey = key;
                                 continue;
@@ -1150,36 +1150,45 @@ internal class RtfConverter
             _ = output.Append(ch);
             return true;
         }
+        // the keywords are matched from their first letter, which the caller has read, and take the space that ends them
+        position--;
         if (MatchKeyword("tab"))
         {
             _ = output.Append('\x0009');
+            _ = MatchKeyword(" ");
             return true;
         }
         if (MatchKeyword("emdash"))
         {
             _ = output.Append('\x0097');
+            _ = MatchKeyword(" ");
             return true;
         }
         if (MatchKeyword("endash"))
         {
             _ = output.Append('\x0096');
+            _ = MatchKeyword(" ");
             return true;
         }
         if (MatchKeyword("bullet"))
         {
             _ = output.Append('\x0095');
+            _ = MatchKeyword(" ");
             return true;
         }
         if (MatchKeyword("lquote"))
         {
             _ = output.Append('\x0091');
+            _ = MatchKeyword(" ");
             return true;
         }
         if (MatchKeyword("rquote"))
         {
             _ = output.Append('\x0092');
+            _ = MatchKeyword(" ");
             return true;
         }
+        position++;
         if (ch == '\'')
         {
             List<byte> bytes = new List<byte>();

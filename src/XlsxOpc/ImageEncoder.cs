@@ -2222,7 +2222,7 @@ namespace C1.Excel
 
             using (XmlWriter w = CreatePart("xl/drawings/vmlDrawing" + vmlNumber + ".vml"))
             {
-                WriteVmlStart(w, sheetIndex);
+                WriteVmlStart(w, vmlNumber);
                 w.WriteRaw("<v:shapetype id=\"_x0000_t202\" coordsize=\"21600,21600\" o:spt=\"202\" path=\"m,l,21600r21600,l21600,xe\">"
                     + "<v:stroke joinstyle=\"miter\"/><v:path gradientshapeok=\"t\" o:connecttype=\"rect\"/></v:shapetype>");
                 int n = 0;
@@ -2236,7 +2236,7 @@ namespace C1.Excel
                     bool visible = comment.IsShow;
 
                     w.WriteStartElement("v", "shape", NsV);
-                    w.WriteAttributeString("id", "_x0000_s" + Int(1024 + n));
+                    w.WriteAttributeString("id", "_x0000_s" + Int(1024 * vmlNumber + n));
                     w.WriteAttributeString("type", "#_x0000_t202");
                     w.WriteAttributeString("style", "position:absolute;margin-left:" + Num(x / 20.0) + "pt;margin-top:" + Num(y / 20.0)
                         + "pt;width:" + Num(cx / 20.0) + "pt;height:" + Num(cy / 20.0) + "pt;z-index:" + Int(n)
@@ -2314,7 +2314,8 @@ namespace C1.Excel
             }
         }
 
-        private static void WriteVmlStart(XmlWriter w, int sheetIndex)
+        // each VML part takes its own block of 1024 shape ids, numbered as the part
+        private static void WriteVmlStart(XmlWriter w, int vmlNumber)
         {
             w.WriteStartElement("xml");
             w.WriteAttributeString("xmlns", "v", null, NsV);
@@ -2324,7 +2325,7 @@ namespace C1.Excel
             w.WriteAttributeString("v", "ext", NsV, "edit");
             w.WriteStartElement("o", "idmap", NsO);
             w.WriteAttributeString("v", "ext", NsV, "edit");
-            w.WriteAttributeString("data", Int(sheetIndex + 1));
+            w.WriteAttributeString("data", Int(vmlNumber));
             w.WriteEndElement();
             w.WriteEndElement();
         }
@@ -2347,7 +2348,7 @@ namespace C1.Excel
             }
             using (XmlWriter w = CreatePart("xl/drawings/vmlDrawingHF" + vmlNumber + ".vml"))
             {
-                WriteVmlStart(w, sheetIndex);
+                WriteVmlStart(w, vmlNumber);
                 w.WriteRaw("<v:shapetype id=\"_x0000_t75\" coordsize=\"21600,21600\" o:spt=\"75\" o:preferrelative=\"t\" "
                     + "path=\"m@4@5l@4@11@9@11@9@5xe\" filled=\"f\" stroked=\"f\"><v:stroke joinstyle=\"miter\"/>"
                     + "<v:path o:extrusionok=\"f\" gradientshapeok=\"t\" o:connecttype=\"rect\"/><o:lock v:ext=\"edit\" aspectratio=\"t\"/></v:shapetype>");
@@ -2363,7 +2364,7 @@ namespace C1.Excel
 
                     w.WriteStartElement("v", "shape", NsV);
                     w.WriteAttributeString("id", name);
-                    w.WriteAttributeString("o", "spid", NsO, "_x0000_s" + Int(1024 + i + 1));
+                    w.WriteAttributeString("o", "spid", NsO, "_x0000_s" + Int(1024 * vmlNumber + i + 1));
                     w.WriteAttributeString("type", "#_x0000_t75");
                     w.WriteAttributeString("style", "position:absolute;margin-left:0;margin-top:0;width:" + Num(size.Width / 20.0)
                         + "pt;height:" + Num(size.Height / 20.0) + "pt;z-index:" + Int(i + 1));

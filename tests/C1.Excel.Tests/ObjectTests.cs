@@ -229,6 +229,17 @@ namespace C1.Excel.Tests
 
             var comment = sheet.Comments.Add(0, 0, "Ann", rtf);
             Assert.Equal(rtf, comment.TextBox.Text);
+
+            // the dashes, bullet and quotes the writer puts as control words come back as text
+            sheet[1, 0].Value = book.GetRtf(new KeyValuePair<string, XLFont>("a\x0097b\x0096c\x0095d\x0091e\x0092f", new XLFont("Arial", 12, true, false)));
+            Assert.Equal("a\x0097b\x0096c\x0095d\x0091e\x0092f", sheet[1, 0].Text);
+
+            // each style of a stylesheet keeps its own formatting
+            var styled = new RtfConverter(book) { Rtf = @"{\rtf1{\fonttbl{\f0\fnil Arial;}}{\stylesheet{\s1\b Strong;}{\s2\i Slanted;}}\pard\s1 one\s2 two\par}" };
+            var runs = new List<(bool, bool)>();
+            foreach (int index in styled.FontIndexes.Values)
+                runs.Add((book.fontTable[index].Bold, book.fontTable[index].Italic));
+            Assert.Equal(new[] { (true, false), (false, true) }, runs);
         }
     }
 }
