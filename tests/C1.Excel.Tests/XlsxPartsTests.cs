@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using GrapeCity.Documents.Imaging;
 using SkiaSharp;
 using Xunit;
@@ -192,8 +193,16 @@ namespace C1.Excel.Tests
             sheet.Comments.Add(3, 2, "Bob", rtf);
             var placed = sheet.Comments.Add(6, 4, "Cy", "Placed");
             placed.TextBox.Rectangle = new RectangleF(300, 150, 2400, 1200);
+            book.Sheets.Add().Comments.Add(0, 0, "Di", "Second sheet");
 
-            var loaded = RoundTrip(book).Sheets[0].Comments;
+            var loaded = RoundTrip(book, zip =>
+            {
+                // each VML part has its own shape ids
+                var ids = zip.Entries.Where(e => e.FullName.EndsWith(".vml"))
+                    .SelectMany(e => Regex.Matches(new StreamReader(e.Open()).ReadToEnd(), "_x0000_s\\d+").Select(m => m.Value)).ToList();
+                Assert.Equal(4, ids.Count);
+                Assert.Equal(ids.Count, ids.Distinct().Count());
+            }).Sheets[0].Comments;
 
             Assert.Equal(3, loaded.Count);
             var a = loaded[0];
