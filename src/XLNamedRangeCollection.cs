@@ -298,14 +298,17 @@ namespace C1.Excel
 
         internal bool IsDuplicate(XLNamedRange nr)
         {
-            if (nr.Book != null && !nr.IsBuiltInName)
+            if (!nr.IsBuiltInName)
             {
                 if (nr.sheetIndexValue >= 0)
                 {
-                    int index = IndexOf(nr.Name);
-                    if (index != -1)
+                    for (int index = 0; index < _namedRanges.Count; index++)
                     {
                         XLNamedRange prev = _namedRanges[index];
+                        if (!prev.Name.ToUpper().Equals(nr.Name.ToUpper()))
+                        {
+                            continue;
+                        }
                         if (prev.sheetIndexValue >= 0 && nr.sheetIndexValue >= 0)
                         {
                             if (prev.sheetIndexValue == nr.sheetIndexValue)

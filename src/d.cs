@@ -38,7 +38,10 @@ internal class SheetRangeLookup : System.Collections.ObjectModel.Collection<Form
             var offset = default(int);
             if (this[index].Shared.TryGetOffset(row, column, out offset))
             {
-                matches.Add(offset, index);
+                if (!matches.ContainsKey(offset))
+                {
+                    matches.Add(offset, index);
+                }
             }
         }
 

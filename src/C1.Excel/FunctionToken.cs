@@ -477,7 +477,7 @@ internal  class AttrToken:FunctionToken
             if ((option & TokenDataType.space) != 0)
                 return 1;
             if ((option & TokenDataType.sum) != 0)
-                return 9;
+                return 1;
             if ((option & TokenDataType.baxcel) != 0)
                 return 0;
             if ((option & TokenDataType.mem) != 0)

@@ -14,7 +14,7 @@ internal abstract class OperandToken:ParsedToken
     }
     public override bool IsOperator
     {
-        get { return true; }
+        get { return false; }
     }
 }
 
@@ -354,7 +354,7 @@ internal  class IntToken:OperandToken
     public override void Read(BinaryReader reader)
     {
         base.Read(reader);
-        i = reader.ReadInt16();
+        i = reader.ReadUInt16();
     }
 
     public override void Write(BinaryWriter writer)

@@ -378,7 +378,7 @@ internal  class IntersectOperator:OperatorToken
 
     public override string ToString()
     {
-        return string.Empty;
+        return " ";
     }
 }
 

@@ -79,6 +79,24 @@ namespace C1.Excel.Tests
             Assert.Equal("SUM(A1:B2)*2", FormulaCodec.ConvertPtgTableToRString(FormulaCodec.Decode(rgce, book)));
         }
 
+        // array constants, unsigned integers, intersections, relative R1C1 and token trees print as they mean
+        [Fact]
+        public void ConstantsAndOperatorsPrintBack()
+        {
+            var book = NewBook();
+            Assert.Equal("SUM({1,\"\";\"a\",#N/A})", new FormulaCodec(book) { Formula = "SUM({1,\"\";\"a\",#N/A})" }.Formula);
+
+            Assert.Equal("40000+1", FormulaCodec.ConvertPtgTableToRString(FormulaCodec.Decode(new byte[] { 0x1E, 0x40, 0x9C, 0x1E, 1, 0, 0x03 }, book)));
+            Assert.Equal("A1:C3 B2:B5", new IntersectOperator(book).Format(new[] { "A1:C3", "B2:B5" }));
+            Assert.Equal("R[2]C[-1]", new CellReference(3, 0).ToRelativeR1C1(1, 1));
+
+            Assert.False(new IntToken(book, 1).IsOperator);
+            Assert.Equal(1, new AttrToken(book, TokenDataType.sum, 0).OperandCount);
+            var external = new FuncVarToken(book, "EXTERNAL", 3);
+            ((ParsedToken)external).Children.AddRange(new ParsedToken[] { new IntToken(book, 2), new IntToken(book, 1), new NameToken(book, 1) });
+            Assert.Equal("MyName(1,2)", external.Text);
+        }
+
         [Theory]
         [InlineData("Nope!A1")]
         [InlineData("Unknown*2")]
@@ -123,6 +141,9 @@ namespace C1.Excel.Tests
             form = XLNamedRange.ToTokens(book, XLNamedRange.ParseRefers(book, "Sheet1!$A$1:$B$2,Sheet1!$D$4,Sheet2!$E$5"));
             Assert.Single(form, t => t is MemFuncToken);
             Assert.Equal(FormulaCodec.GetSize(form) - 3, ((MemFuncToken)form.Last()).ExpressionLength);
+
+            form = XLNamedRange.ToTokens(book, XLNamedRange.ParseRefers(book, "OFFSET(Sheet1!$A$1,1,2,3,4)"));
+            Assert.Equal("OFFSET(Sheet1!$A$1,1,2,3,4)", FormulaCodec.ConvertPtgTableToRString(form));
         }
 
         [Fact]
@@ -141,6 +162,17 @@ namespace C1.Excel.Tests
             book.NamedRanges.Remove("Area");
             Assert.Equal(-1, book.NamedRanges.IndexOf("Area"));
             Assert.Equal(1, book.NamedRanges.IndexOf("Both"));
+
+            // a name of the book is unique even when a sheet's name of the same text comes first
+            book.NamedRanges.Add("Dup", sheet, 0, 0).SheetIndex = 1;
+            book.NamedRanges.Add("Dup", sheet, 1, 1);
+            Assert.Throws<ArgumentException>(() => book.NamedRanges.Add("Dup", sheet, 2, 2));
+            Assert.Throws<ArgumentException>(() => book.NamedRanges.Add(book.NamedRanges["MyName"].Clone()));
+
+            // a hidden name with no formula is written with an empty one
+            var hidden = new XLNamedRange(book, "_xlfn.X", new Stack<ParsedToken>()) { Flags = OptionFlags.Option1 };
+            book.NamedRanges.Add(hidden);
+            hidden.WriteTo(new BiffWriter(new System.IO.MemoryStream()));
 
             sheet.SetRangeToRepeat(0, 1, 2, 3);
             Assert.True(sheet.GetRangeToRepeat(out int rowFrom, out int rowTo, out int colFrom, out int colTo));
@@ -196,6 +228,44 @@ namespace C1.Excel.Tests
             sheet.Rows.Insert(0);
             Assert.Equal(("A2*2", "A3*2"), (anchor.Formula, member.Formula));
             Assert.Equal(2, anchor.Shared.Ranges[0].Row);
+        }
+
+        // FORMULA A2 + TABLE A2:A3 (input B1) + FORMULA A3, and a copy of the first cell's formula on the sheet
+        [Fact]
+        public void TableMembersFindTheirTable()
+        {
+            var book = NewBook();
+            var sheet = book.Sheets[0];
+            var stream = new System.IO.MemoryStream();
+            void Record(ushort type, byte[] data)
+            {
+                stream.Write(BitConverter.GetBytes(type));
+                stream.Write(BitConverter.GetBytes((ushort)data.Length));
+                stream.Write(data);
+            }
+            byte[] Formula(int row) => new byte[] { (byte)row, 0, 0, 0, 0, 0 }.Concat(new byte[14]).Concat(new byte[] { 5, 0, 0x02, 1, 0, 0, 0 }).ToArray();
+            Record(0x0006, Formula(1));
+            Record(0x0236, new byte[] { 1, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0 });
+            Record(0x0006, Formula(2));
+            Record(0x000A, new byte[0]);
+            stream.Position = 0;
+            var reader = new BiffReader(stream);
+            FormulaCodec Read(int row)
+            {
+                reader.LoadNextRecord();
+                reader.StreamPosition = 14;
+                var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
+                if (codec.IsTable)
+                    sheet.SortStore.Add(codec);
+                return codec;
+            }
+            var anchor = Read(1);
+            anchor.Clone(sheet);
+            var member = Read(2);
+
+            Assert.Equal(2, sheet.SortStore.Count);
+            Assert.Equal("TABLE(,B1)", anchor.Formula);
+            Assert.Equal("TABLE(,B1)", member.Formula);
         }
 
         [Fact]

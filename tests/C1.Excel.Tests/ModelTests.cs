@@ -344,6 +344,7 @@ namespace C1.Excel.Tests
             Assert.Equal((1, 1, 4, 3), (xl.RowFirst, xl.ColumnFirst, xl.RowLast, xl.ColumnLast));
             Assert.Equal("B2:D5", xl.ToString());
             Assert.Equal(xl, new XLRange(4, 3, 1, 1));
+            Assert.Equal(xl, new XLRange("b2:d5"));
             Assert.Equal(xl, new XLRange("R2C2:R5C4", XLReferenceMode.R1C1));
 
             book.ReferenceMode = XLReferenceMode.R1C1;

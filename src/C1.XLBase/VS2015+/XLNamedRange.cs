@@ -653,7 +653,7 @@ namespace C1.Excel
 				else
 				{
 					// BIFF8 local or global part is empty
-					cce = rawData.Length;
+					cce = rawData != null ? rawData.Length : 0;
 				}
 			}
 			else if (IsNameOnly)
@@ -844,10 +844,9 @@ namespace C1.Excel
 					form.Push(obj);												// the first ref argument
 					for (int i = 0; i < range.Offsets.Length; i++)
 					{
-						form.Push(new IntToken(book, range.Offsets[i]));     // second (..4) args - numeric params	
-						form.Push(new UnionOperator(book));
+						form.Push(new IntToken(book, range.Offsets[i]));     // second (..5) args - numeric params	
 					}
-					form.Push(new FuncVarToken(book, "OFFSET", range.Offsets.Length));				// target function with 4 (3) arguments
+					form.Push(new FuncVarToken(book, "OFFSET", range.Offsets.Length + 1));				// target function with the reference and 2 (..4) numeric arguments
 					break;
 				}
 				else

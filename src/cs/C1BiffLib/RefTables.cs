@@ -156,7 +156,7 @@ internal class CellReference
 		if (_rowRef == XLReferenceType.Relative)
 		{
             ret.Append('[');
-			int o = (row - _row);
+			int o = (_row - row);
 			if (o != 0)
 			{
 				ret.Append(o);
@@ -172,7 +172,7 @@ internal class CellReference
 		if (_colRef == XLReferenceType.Relative)
 		{
             ret.Append('[');
-			int o = (col - _col);
+			int o = (_col - col);
 			if (o != 0)
 			{
 				ret.Append(o);
@@ -347,7 +347,7 @@ internal class CellReference
         int mul = 1;
         for (int ii = len - 1; ii > -1; ii--)
         {
-            int ch = (int)s[ii];
+            int ch = (int)char.ToUpperInvariant(s[ii]);
             n += (ch - 64) * mul;
             mul *= 26;
         }

@@ -83,7 +83,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 
 			if ( FileFormat && size > 0 )
 			{
-				sb.Append( base.Children[ 0 ].Text );
+				sb.Append( base.Children[ size - 1 ].Text );
 				first++;
 			}
 			else

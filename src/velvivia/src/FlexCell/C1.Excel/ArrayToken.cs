@@ -95,7 +95,13 @@ internal class ArrayToken : TokenBase
 					stringBuilder.Append(',');
 				}
 				int index = i * this.Columns + j;
-				stringBuilder.Append(this.values[index].ToString());
+				object value = this.values[index];
+				if (value == null || value is string)
+					stringBuilder.Append('"').Append(((string)value ?? string.Empty).Replace("\"", "\"\"")).Append('"');
+				else if (value is byte)
+					stringBuilder.Append((byte)value == 42 ? "#N/A" : XLCell.ToErrorException((byte)value).Message);
+				else
+					stringBuilder.Append(Convert.ToString(value, CultureInfo.InvariantCulture));
 			}
 		}
 		stringBuilder.Append('}');
