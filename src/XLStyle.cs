@@ -211,6 +211,7 @@ namespace C1.Excel
 			{
 				switch(index)
 				{
+				case WhiteIndex:
 				case DarkBlueIndex:
 					return "window [65]";
 				case BlackIndex:
@@ -759,7 +760,7 @@ namespace C1.Excel
 			if (!IsTransparent(borderColorRight))
 				borders |= _book.ColorToIndex(borderColorRight) << 23;
 			if (!IsTransparent(borderColorTop))
-				patt |= (ushort)IndexFromColor(borderColorTop);
+				patt |= _book.ColorToIndex(borderColorTop) & 0x7F;
 			if (!IsTransparent(borderColorBottom))
 				patt |= _book.ColorToIndex(borderColorBottom) << 7;
 
@@ -2040,9 +2041,9 @@ namespace C1.Excel
 			{
 				result.ShrinkToFit = true;
 			}
-			if (flinch && (byte)result.Direction != 0 && result.Direction != Direction)
+			if (flinch && (byte)result.Direction == 0 && result.Direction != Direction)
 			{
-				result.ShrinkToFit = true;
+				result.Direction = Direction;
 			}
 			if (flinch && !result.WordWrap && (result.WordWrap != WordWrap))
 			{

@@ -201,8 +201,9 @@ namespace C1.Excel
 				}
 				foreach (var comm in removed)
 				{
+					if (_list.IndexOf(comm) < index)
+						index--;
                     _list.Remove(comm);
-					index--;
 				}
 			}
 			_list.Insert(index, comment);

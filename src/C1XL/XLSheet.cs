@@ -279,6 +279,7 @@ namespace C1.Excel
 					}
 				}
 				_offsetArgs = args.ToArray();
+				coords = argss[0];
 			}
 
 			var arrangements = coords.Split(new[] { '!' });
@@ -825,13 +826,13 @@ namespace C1.Excel
 									{
 										// a "$" format is written with the invariant culture's currency symbol
 										if (style != null && style.Format.IndexOf("$") > -1)
-											builder.Append(((double)value).ToString("c", CultureInfo.InvariantCulture));
+											builder.Append(Convert.ToDouble(value).ToString("c", CultureInfo.InvariantCulture));
 										else if (style != null && style.Format.IndexOf(CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol) > -1)
-											builder.Append(((double)value).ToString("c", CultureInfo.CurrentCulture));
+											builder.Append(Convert.ToDouble(value).ToString("c", CultureInfo.CurrentCulture));
 										else if (style != null && style.Format.IndexOf(CultureInfo.CurrentUICulture.NumberFormat.CurrencySymbol) > -1)
-											builder.Append(((double)value).ToString("c", CultureInfo.CurrentUICulture));
+											builder.Append(Convert.ToDouble(value).ToString("c", CultureInfo.CurrentUICulture));
 										else
-											builder.Append(((double)value).ToString("f"));
+											builder.Append(Convert.ToDouble(value).ToString("f"));
 									}
 									else
 										builder.Append(value.ToString());

@@ -1627,7 +1627,7 @@ namespace C1.Excel
                 else if (value is byte || value is sbyte || value is short || value is ushort || value is int || value is uint
                     || value is long || value is ulong || value is float || value is double || value is decimal)
                 {
-                    if (value is float)
+                    if (value is float && Math.Abs((float)value) < (float)decimal.MaxValue)
                         value = Convert.ToDecimal(value);
                     double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                     if (double.IsNaN(d))

@@ -98,6 +98,14 @@ namespace C1.Excel.Tests
 
             Assert.Equal(",", loaded.ListSeparator);
             AssertSameText(book.Sheets[0], loaded.Sheets[0]);
+
+            var first = new C1XLBook();
+            first.UseDefaultCsvEncoding = false;
+            first.Sheets[0][0, 0].Value = "日本語";
+            first.Sheets[0][2, 0].Value = "x";
+            var firstSaved = new MemoryStream();
+            first.Sheets[0].SaveCsv(firstSaved);
+            Assert.Equal(Encoding.UTF8.GetPreamble(), firstSaved.ToArray()[..3]);
         }
     }
 }

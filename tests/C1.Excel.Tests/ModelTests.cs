@@ -27,6 +27,7 @@ namespace C1.Excel.Tests
             Assert.Equal(2, book.Sheets.IndexOf(data));
 
             var copy = data.Clone();
+            Assert.Equal("kept", copy.Clone()[1, 1].Value);
             copy.Name = "Copy";
             copy.Visible = false;
             book.Sheets.Add(copy);
@@ -126,6 +127,24 @@ namespace C1.Excel.Tests
             sheet[2, 0].Hyperlink = null;
             Assert.Equal("C1", sheet[2, 0].Value);
             Assert.Null(sheet[2, 0].Hyperlink);
+
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.DateTimeFormat.ShortDatePattern = "dd.MM.yyyy";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                sheet[0, 1].Value = 1234.5;
+                Assert.Equal("1234.5", sheet[0, 1].Text);
+                Assert.Equal("02/29/2024", sheet[0, 3].Text);
+                sheet[3, 1].Value = float.NaN;
+                Assert.Equal("NaN", sheet.GetFormattedText(3, 1));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
@@ -206,6 +225,7 @@ namespace C1.Excel.Tests
             sheet.OutlinesBelow = true;
 
             Assert.Equal(600, sheet.Rows[1].Height);
+            Assert.Null(new XLRow().GetCell(0));
             Assert.Equal(-1, sheet.Rows[0].Height);
             Assert.False(sheet.Rows[2].Visible);
             Assert.Equal(2, sheet.Rows[3].OutlineLevel);
@@ -327,6 +347,12 @@ namespace C1.Excel.Tests
             Assert.Equal("R5C3", XLCellRange.ToR1C1(4, 2));
             Assert.Equal("$R5$C3", XLCellRange.ToR1C1(4, 2, XLReferenceType.Absolute, XLReferenceType.Absolute));
             Assert.Equal("Sheet1!C$7", new XLCellRange(sheet, 6, 2, XLReferenceType.Absolute, XLReferenceType.Relative).ToString());
+            var offset = new XLCellRange(book, "OFFSET(Sheet1!B2,1,2)");
+            Assert.Equal((1, 1), (offset.RowFrom, offset.ColumnFrom));
+            Assert.Equal("OFFSET(Sheet1!B2,1,2)", offset.ToString());
+            sheet[20, 0].Value = 1.5f;
+            sheet[20, 1].Value = "x";
+            Assert.EndsWith("\nx", (string)new XLCellRange(sheet, "A21:B21").Value);
             book.Sheets.Add("S1");
             book.Sheets.Add("S2");
             Assert.True(new XLCellRange(book, "Sheet1:S2!A1:D4").Contains(new XLCellRange(book, "S1!B2:C3")));
@@ -371,6 +397,12 @@ namespace C1.Excel.Tests
             sheet.MergedCells.Add(new XLCellRange(0, 3, 0, 3));
             Assert.Equal(1, sheet.MergedCells.Count);
             Assert.Equal(4, sheet.MergedCells[0].RowCount);
+            sheet.MergedCells.Insert(0, new XLCellRange(0, 4, 0, 4));
+            Assert.Equal(5, sheet.MergedCells[0].RowCount);
+            sheet.MergedCells.Add(new XLCellRange(10, 11, 0, 1));
+            sheet.MergedCells.Insert(1, new XLCellRange(10, 12, 0, 1));
+            Assert.Equal(2, sheet.MergedCells.Count);
+            Assert.Equal(3, sheet.MergedCells[1].RowCount);
         }
     }
 }

@@ -56,6 +56,9 @@ namespace C1.Excel.Tests
             sheet.Comments.RemoveAt(0);
             Assert.Equal(0, sheet.Comments.Count);
             Assert.Equal(2, copy.Comments.Count);
+            var front = copy.Comments.Insert(0, new XLComment(1, 2, "Di", "front"));
+            Assert.Same(front, copy.Comments[0]);
+            Assert.Equal(2, copy.Comments.Count);
         }
 
         [Fact]
@@ -210,6 +213,8 @@ namespace C1.Excel.Tests
             Assert.True(copy.PrintSettings.PrintGridlines);
             Assert.Equal(3, copy.PrintSettings.StartPage);
             Assert.NotNull(copy.PrintSettings.HeaderPictureLeft);
+            ps.ScalingFactor = 50;
+            Assert.False(ps.AutoScale);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Xunit;
 
 namespace C1.Excel.Tests
@@ -84,6 +86,35 @@ namespace C1.Excel.Tests
         }
 
         [Fact]
+        public void EqualFontsAreOneKeyAndTheFontTableKeepsItsIndexes()
+        {
+            var bold = new XLFont("Arial", 10, true, false);
+            Assert.Single(new HashSet<XLFont> { bold, new XLFont("Arial", 10, true, false) });
+
+            var fonts = new XLFontCollection();
+            var tahoma = new XLFont("Tahoma", 10);
+            var verdana = new XLFont("Verdana", 10);
+            fonts.Add(bold);
+            fonts.Add(verdana);
+            fonts.Insert(1, tahoma);
+            Assert.Equal(2, fonts.IndexOfKey(verdana.Key));
+            fonts.RemoveAt(0);
+            Assert.Equal((0, 1), (fonts.IndexOfKey(tahoma.Key), fonts.IndexOfKey(verdana.Key)));
+            fonts[0] = verdana;
+            Assert.Same(verdana, fonts[fonts.IndexOfKey(verdana.Key)]);
+            Assert.Equal(-1, fonts.IndexOfKey(tahoma.Key));
+        }
+
+        [Fact]
+        public void MergedStyleTakesTheBaseDirection()
+        {
+            var book = TestLicense.NewBook();
+            var rtl = new XLStyle(book) { Direction = XLReadingDirection.RightToLeft };
+            Assert.Equal(XLReadingDirection.RightToLeft, rtl.Merge(new XLStyle(book)).Direction);
+            Assert.False(new XLStyle(book).Merge(rtl).ShrinkToFit);
+        }
+
+        [Fact]
         public void DateFormatAndIndentAreKeptTogether()
         {
             var book = TestLicense.NewBook();
@@ -148,6 +179,8 @@ namespace C1.Excel.Tests
         {
             Assert.Equal(10, XLStyle.IndexFromColor(Color.FromArgb(250, 5, 5)));
             Assert.Equal(64, XLStyle.IndexFromColor(Color.Transparent));
+            var white = XLStyle.ColorFromIndex(64);
+            Assert.Equal(white, XLStyle.ParseColor(XLStyle.ToExcelColorName(white)));
         }
 
         [Fact]
@@ -169,6 +202,13 @@ namespace C1.Excel.Tests
             clone.Palette = null;
             Assert.Equal(0, clone.Palette.Count);
             Assert.Equal(64, book.Palette.Count);
+
+            book.Palette = book.Palette.Take(2).ToList();
+            Assert.Equal(10, book.Palette.Count);
+            var accent = XLStyle.defaultPalette[4];
+            book.SetPaletteColor("accent1", "Office", Color.Red);
+            Assert.Equal(Color.Red, book.GetPaletteColor("accent1", "Office"));
+            Assert.Equal(accent, XLStyle.defaultPalette[4]);
         }
 
     }

@@ -101,6 +101,7 @@ namespace C1.Excel.Tests
             sheet[4, 0].Value = new Exception("#DIV/0!");
             sheet[5, 0].Value = longText;
             sheet[6, 3].Value = 1e-10;
+            sheet[6, 4].Value = float.NaN;
 
             var loaded = RoundTrip(book, viaStream).Sheets[0];
 
@@ -116,6 +117,7 @@ namespace C1.Excel.Tests
             Assert.Equal("#DIV/0!", Assert.IsAssignableFrom<Exception>(loaded[4, 0].Value).Message);
             Assert.Equal(longText, loaded[5, 0].Value);
             Assert.Equal(1e-10, loaded[6, 3].Value);
+            Assert.IsAssignableFrom<Exception>(loaded[6, 4].Value);
             Assert.Null(loaded[0, 5].Value);
         }
 
@@ -124,7 +126,7 @@ namespace C1.Excel.Tests
         {
             var book = TestLicense.NewBook();
             var custom = Enumerable.Range(0, 56).Select(i => Color.FromArgb(i * 4, 255 - i * 4, (i * 37) % 256)).ToList();
-            custom[2] = Color.FromArgb(255, 0, 0); // border colours are kept by index of the standard palette
+            custom[2] = Color.FromArgb(255, 0, 0); // the standard red at its standard index
             book.Palette = custom;
             var sheet = book.Sheets[0];
             var style = new XLStyle(book)
@@ -139,6 +141,8 @@ namespace C1.Excel.Tests
                 Locked = false,
                 BorderBottom = XLLineStyle.Thick,
                 BorderColorBottom = custom[2],
+                BorderTop = XLLineStyle.Thin,
+                BorderColorTop = custom[5],
             };
             sheet[0, 0].SetValue(0.25, style);
             sheet[1, 0].SetValue(1234.5, new XLStyle(book) { Format = "#,##0.000 \"units\"" });
@@ -159,6 +163,7 @@ namespace C1.Excel.Tests
             Assert.False(s.Locked);
             Assert.Equal(XLLineStyle.Thick, s.BorderBottom);
             Assert.Equal(Rgb(custom[2]), Rgb(s.BorderColorBottom));
+            Assert.Equal(Rgb(custom[5]), Rgb(s.BorderColorTop));
             Assert.Equal("#,##0.000 \"units\"", loaded.Sheets[0][1, 0].Style.Format);
             Assert.Equal(custom.Select(Rgb), loaded.Palette.Skip(loaded.Palette.Count - 56).Select(Rgb));
         }
@@ -305,6 +310,7 @@ namespace C1.Excel.Tests
             sheet[0, 0].Hyperlink = "https://example.com/page";
             sheet[1, 0].Value = "mail";
             sheet[1, 0].Hyperlink = "mailto:someone@example.com";
+            sheet[6, 0].Hyperlink = sheet[6, 1].Hyperlink = sheet[7, 0].Hyperlink = "https://example.com/two";
 
             var validation = new XLDataValidation(book)
             {
@@ -338,6 +344,8 @@ namespace C1.Excel.Tests
             Assert.Equal("https://example.com/page", loaded[0, 0].Hyperlink);
             Assert.Equal("site", loaded[0, 0].Value);
             Assert.Equal("mailto:someone@example.com", loaded[1, 0].Hyperlink);
+            Assert.Equal("https://example.com/two", loaded[6, 1].Hyperlink);
+            Assert.Equal("https://example.com/two", loaded[7, 0].Hyperlink);
             var v = Assert.Single(loaded.DataValidations);
             Assert.Equal(XLValidationType.Whole, v.ValidationType);
             Assert.Equal(XLComparisonOperator.Between, v.Operator);

@@ -115,7 +115,7 @@ namespace C1.Excel.Tests
             book.date1904 = date1904;
             var sheet = book.Sheets[0];
             var date = new DateTime(2020, 2, 29, 15, 30, 0);
-            object[] values = { "héllo\r\nworld", "  pad ", "_x0041_", 3.25, 7, 0.1m, true, date, new Exception("#DIV/0!"), double.NaN };
+            object[] values = { "héllo\r\nworld", "  pad ", "_x0041_", 3.25, 7, 0.1m, true, date, new Exception("#DIV/0!"), double.NaN, float.NaN };
             for (int i = 0; i < values.Length; i++)
                 sheet[i, 0].Value = values[i];
             sheet[7, 0].Style = new XLStyle(book) { Format = "yyyy-mm-dd hh:mm" };
@@ -132,6 +132,7 @@ namespace C1.Excel.Tests
             Assert.Equal(date, s[7, 0].Value);
             Assert.Equal(7, XLCell.ToErrorCode(Assert.IsAssignableFrom<Exception>(s[8, 0].Value)));
             Assert.Equal(42, XLCell.ToErrorCode(Assert.IsAssignableFrom<Exception>(s[9, 0].Value)));
+            Assert.Equal(42, XLCell.ToErrorCode(Assert.IsAssignableFrom<Exception>(s[10, 0].Value)));
         }
 
         // 3: formulas with cached values, a string result and a name; KeepFormulas=false loads values only

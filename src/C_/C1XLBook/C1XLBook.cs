@@ -631,7 +631,7 @@ namespace C1.Excel
         internal void SetPaletteColor(string tag, string themeName, Color color)
         {
             var themeIndex = GetThemeColorIndex(tag);
-            var colors = GetPalette(themeName);
+            var colors = (Color[])GetPalette(themeName).Clone();
             if (colors[themeIndex] != color)
             {
                 colors[themeIndex] = color;
@@ -1419,7 +1419,7 @@ namespace C1.Excel
             {
                 for (int i = 0; i < clrDef.Count; i++)
                 {
-                    if (clrDef[i] != clrPalette[i])
+                    if (i >= clrPalette.Count || clrDef[i] != clrPalette[i])
                     {
                         saveOriginal = false;
                         break;
@@ -1459,6 +1459,46 @@ namespace C1.Excel
                     if (style.solidFillColor == XLStyle.ColorFromIndex(colIndex))
                     {
                         style.solidFillColor = IndexToColor(colIndex);
+                    }
+                }
+                if (!XLStyle.IsTransparent(style.BorderColorLeft))
+                {
+                    short colIndex = XLStyle.IndexFromColor(style.BorderColorLeft);
+                    if (style.BorderColorLeft == XLStyle.ColorFromIndex(colIndex))
+                    {
+                        style.BorderColorLeft = IndexToColor(colIndex);
+                    }
+                }
+                if (!XLStyle.IsTransparent(style.BorderColorRight))
+                {
+                    short colIndex = XLStyle.IndexFromColor(style.BorderColorRight);
+                    if (style.BorderColorRight == XLStyle.ColorFromIndex(colIndex))
+                    {
+                        style.BorderColorRight = IndexToColor(colIndex);
+                    }
+                }
+                if (!XLStyle.IsTransparent(style.BorderColorTop))
+                {
+                    short colIndex = XLStyle.IndexFromColor(style.BorderColorTop);
+                    if (style.BorderColorTop == XLStyle.ColorFromIndex(colIndex))
+                    {
+                        style.BorderColorTop = IndexToColor(colIndex);
+                    }
+                }
+                if (!XLStyle.IsTransparent(style.BorderColorBottom))
+                {
+                    short colIndex = XLStyle.IndexFromColor(style.BorderColorBottom);
+                    if (style.BorderColorBottom == XLStyle.ColorFromIndex(colIndex))
+                    {
+                        style.BorderColorBottom = IndexToColor(colIndex);
+                    }
+                }
+                if (!XLStyle.IsTransparent(style.DiagonalColor))
+                {
+                    short colIndex = XLStyle.IndexFromColor(style.DiagonalColor);
+                    if (style.DiagonalColor == XLStyle.ColorFromIndex(colIndex))
+                    {
+                        style.DiagonalColor = IndexToColor(colIndex);
                     }
                 }
             }

@@ -124,7 +124,7 @@ namespace C1.Excel
 			sheet.ColumnCollection = Columns.CloneForSheet(sheet);
 			sheet.MergedCellRanges = MergedCells.CopyForSheet(sheet);
 			sheet.SelectedCellRanges = SelectedCells.CopyForSheet(sheet);
-			int indexOfMe = Workbook.Sheets.IndexOf(this);
+			int indexOfMe = Workbook != null ? Workbook.Sheets.IndexOf(this) : -1;
 
 			foreach (XLCellRange range in sheet.MergedCellRanges)
 			{
@@ -390,7 +390,7 @@ namespace C1.Excel
 			}
 			if (value is byte || value is sbyte || value is short || value is ushort || value is int || value is uint || value is long || value is ulong || value is float || value is double || value is decimal)
 			{
-				if (value is float)
+				if (value is float && Math.Abs((float)value) < (float)decimal.MaxValue)
 					value = Convert.ToDecimal(value);
 				result = Convert.ToDouble(value).ToString(format);
 			}
@@ -1150,9 +1150,10 @@ namespace C1.Excel
 
 			if (Workbook == null || Workbook.UseDefaultCsvEncoding == false)
 			{
+				for (int row = 0; row < Rows.Count; row++)
 				for (int col = 0; col < Columns.Count; col++)
 				{
-					string value = GetFormattedText(1, col);
+					string value = GetFormattedText(row, col);
 
 					for (int ndx = 0; ndx < value.Length; ndx++)
 					{

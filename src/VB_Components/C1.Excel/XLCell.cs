@@ -236,15 +236,15 @@ namespace C1.Excel
                 }
                 if (val is DateTime)
                 {
-                    return ((DateTime)val).ToShortDateString();
+                    return ((DateTime)val).ToString("d", CultureInfo.InvariantCulture);
                 }
                 if (val is double || val is float || val is decimal)
                 {
-                    return Convert.ToDouble(val).ToString("G15");
+                    return Convert.ToDouble(val).ToString("G15", CultureInfo.InvariantCulture);
                 }
                 if (val is bool || val is byte || val is sbyte || val is short || val is ushort || val is int || val is uint || val is long || val is ulong)
                 {
-                    return Convert.ToDouble(val).ToString();
+                    return Convert.ToDouble(val).ToString(CultureInfo.InvariantCulture);
                 }
                 return string.Empty;
             }
@@ -610,11 +610,12 @@ namespace C1.Excel
                     {
                         if (cObj.Hyperlink.Equals(sheet[r, c].Hyperlink))
                         {
-                            sheet[r, c].Hyperlink = null;
                             c2++;
                         }
                     }
                     if (c2 != cLink) break;
+                    for (int c = col; c < col + cLink; c++)
+                        sheet[r, c].Hyperlink = null;
                     rLink++;
                 }
                 var rRange = new HyperlinkRecord(row, col, rLink, cLink, cObj.Hyperlink);
@@ -793,7 +794,7 @@ namespace C1.Excel
             
             if (val is byte || val is sbyte || val is short || val is ushort || val is int || val is uint || val is long || val is ulong || val is float || val is double || val is decimal)
             {
-                if (val is float)
+                if (val is float && Math.Abs((float)val) < (float)decimal.MaxValue)
                 {
                     val = Convert.ToDecimal(val);
                 }

@@ -231,8 +231,9 @@ namespace C1.Excel
 
                 foreach (var t in rangesToRemove)
                 {
+                    if (_ranges.IndexOf(t) < index)
+                        index--;
                     _ranges.Remove(t);
-                    index--;
                 }
             }
 

@@ -326,7 +326,7 @@ namespace C1.Excel
                 if (_scalingFactorPercent != (short)value)
                 {
                     _scalingFactorPercent = (short)value;
-                    autoScale = false;
+                    AutoScale = false;
                 }
             }
         }

@@ -188,7 +188,7 @@ namespace C1.Excel
 
         public XLCell GetCell(int colIndex)
         {
-            if (colIndex >= this.cells.Count)
+            if (this.cells == null || colIndex >= this.cells.Count)
                 return null;
             return this.cells[colIndex];
         }

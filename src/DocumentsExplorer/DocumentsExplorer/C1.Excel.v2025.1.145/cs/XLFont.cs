@@ -357,7 +357,7 @@ namespace C1.Excel
 		/// <inheritdoc/>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return HashCode.Combine(FontName, FontSize, FontFamily, Bold, Italic, Strikeout, Underline, Script);
 		}
 		/// <inheritdoc/>
 		public override bool Equals(object obj)

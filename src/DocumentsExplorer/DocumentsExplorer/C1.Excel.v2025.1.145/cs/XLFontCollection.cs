@@ -24,6 +24,11 @@ internal class XLFontCollection : Collection<XLFont>
 	{
 		string key = item.Key;
 		base.InsertItem(index, item);
+		foreach (string k in new List<string>(_fontDictionary.Keys))
+		{
+			if (_fontDictionary[k] >= index)
+				_fontDictionary[k]++;
+		}
 		if (!_fontDictionary.ContainsKey(key))
 		{
 			_fontDictionary.Add(key, index);
@@ -37,7 +42,10 @@ internal class XLFontCollection : Collection<XLFont>
 			_fontDictionary.Remove(key);
 		}
 		base.SetItem(index, item);
-		_fontDictionary.Add(item.Key, index);
+		if (!_fontDictionary.ContainsKey(item.Key))
+		{
+			_fontDictionary.Add(item.Key, index);
+		}
 	}
 	protected override void RemoveItem(int index)
 	{
@@ -46,6 +54,11 @@ internal class XLFontCollection : Collection<XLFont>
 		if (_fontDictionary.ContainsKey(key))
 		{
 			_fontDictionary.Remove(key);
+		}
+		foreach (string k in new List<string>(_fontDictionary.Keys))
+		{
+			if (_fontDictionary[k] > index)
+				_fontDictionary[k]--;
 		}
 	}
 	protected override void ClearItems()
