@@ -308,16 +308,16 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Top < _printTitles.Bottom
+                    && _printTitles.Right >= Math.Min(Book.MaxRows, 65536) - 1
                     && _printTitles.Top <= c
                     && c <= _printTitles.Bottom)
                 {
                     _printTitles.Scale += colWidth;
-                    _colWidths.Clear();
+                    _colWidths.Add(colWidth);
 
                     startCol = c + 1;
                     currentWidth = 0;
-                    pageWidth = _headerWidth;
+                    pageWidth = _headerWidth + Scaling * _printTitles.Scale; // the titles are on every page
                 }
                 else
                 {
@@ -343,14 +343,14 @@ namespace C1.Util
                     pageWidth += w;
                     if (pageWidth > areaWidth || forcePageBreak || pageBreaked)
                     {
-                        unit.Top += startCol;
+                        unit.Top = Math.Max(unit.Top, startCol);
                         colUnits.Add(unit);
                         unit = new ShapeLayout
                         {
                             Top = c,
                         };
 
-                        pageWidth = _headerWidth + colWidth;
+                        pageWidth = _headerWidth + colWidth + (_printTitles != null ? Scaling * _printTitles.Scale : 0);
                     }
 
                     unit.Bottom = c;
@@ -361,6 +361,7 @@ namespace C1.Util
             }
 
             // assign last unit
+            unit.Top = Math.Max(unit.Top, startCol);
             bool exist = false;
             foreach (ShapeLayout u in colUnits)
             {
@@ -404,17 +405,17 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Left < _printTitles.Right
+                    && _printTitles.Bottom >= Math.Min(Book.MaxColumns, 256) - 1
                     && _printTitles.Left <= r
                     && r <= _printTitles.Right)
                 {
                     _printTitles.Opacity += rowHeight;
 
-                    _rowHeights.Clear();
-                    startRow += r + 1;
+                    _rowHeights.Add(rowHeight);
+                    startRow = r + 1;
 
                     currentHeight = 0;
-                    pageHeight = _headerHeight;
+                    pageHeight = _headerHeight + Scaling * _printTitles.Opacity; // the titles are on every page
                 }
                 else
                 {
@@ -446,9 +447,13 @@ namespace C1.Util
                             ShapeLayout u1 = AssertUnit(u);
                             if (u1 != null)
                             {
-                                u1.Left += startRow;
+                                u1.Left = Math.Max(u1.Left, startRow);
 
                                 _pageForData.Add(u1);
+                            }
+                            else if (!vertical)
+                            {
+                                _pageForData.Add(null); // keeps the place of the page in the matrix below
                             }
                         }
 
@@ -460,8 +465,8 @@ namespace C1.Util
                             colUnits.Add(u1);
                         }
 
-                        pageHeight = _headerHeight + rowHeight;
-                        cellCount = 0;
+                        pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Opacity : 0);
+                        cellCount = r < rows ? sheet.Rows[r].CellCount : 0; // this row starts the new pages
                     }
                     foreach (ShapeLayout u in colUnits)
                     {
@@ -480,11 +485,16 @@ namespace C1.Util
                 ShapeLayout u1 = AssertUnit(u);
                 if (u1 != null)
                 {
+                    u1.Left = Math.Max(u1.Left, startRow);
                     _offsets.Add(nextOffset, _pageForData.Count);
                     _pageForData.Add(u1);
 
                     // measure only height
                     nextOffset += u1.Opacity;
+                }
+                else if (!vertical)
+                {
+                    _pageForData.Add(null);
                 }
             }
 
@@ -569,7 +579,7 @@ namespace C1.Util
                             offset = next + unit.Opacity;
                             if (!_offsets.ContainsKey(offset))
                             {
-                                _offsets.Add(offset, i);
+                                _offsets.Add(offset, i + 1);
                             }
                             return offset;
                         }
@@ -1039,23 +1049,24 @@ namespace C1.Util
                                 break;
                             }
 
-                            string[] parts = item.Substring(2, quote - 2).Split(new[] { '+', '-', ',', ' ' });
+                            string[] parts = item.Substring(2, quote - 2).Split(new[] { ',' });
                             for (int i = 1; i < parts.Length; i++)
                             {
                                 string part = parts[i].Trim().ToLower();
-                                if (part == "bold")
+                                if (part.Contains("bold"))
                                 {
                                     state.Font.Bold = true;
                                 }
-                                else if (part == "italic")
+                                if (part.Contains("italic"))
                                 {
                                     state.Font.Italic = true;
                                 }
                             }
 
-                            if (parts[0].Length > 0)
+                            if (parts[0].Trim('+', '-').Length > 0)
                             {
                                 state.FontName = parts[0];
+                                state.Font = state.Font.WithName(state.FontName);
                             }
 
                             ChangeFont(state.Font, state.FontName);

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using C1.Util;
+using GrapeCity.Documents.Drawing;
 using SkiaSharp;
 using Xunit;
 
@@ -188,6 +189,227 @@ namespace C1.Excel.Tests
             var line = svg.MeasureString("one");
             Assert.True(wrapped.Width <= 40);
             Assert.Equal(3, (int)Math.Round(wrapped.Height / line.Item2));
+        }
+
+        // renders every page of the sheet, in page order
+        static XDocument[] Pages(XLSheet sheet)
+        {
+            var pages = new System.Collections.Generic.List<XDocument>();
+            float offset = 0;
+            while (offset != float.MaxValue && pages.Count < 20)
+            {
+                using var svg = new SvgGraphicsRendering(W, H);
+                var rendering = new XLSheetRendering(sheet, svg);
+                rendering.Layout(W, H);
+                offset = rendering.Render(new RectangleF(0, 0, W, H), offset);
+                pages.Add(XDocument.Parse(svg.ToText()));
+            }
+            return pages.ToArray();
+        }
+
+        static XElement[] Texts(XDocument doc) => doc.Descendants(Svg + "text").Where(t => t.Value.Trim().Length > 0).ToArray();
+
+        static string[][] PageTexts(XLSheet sheet) => Pages(sheet).Select(d => Texts(d).Select(t => t.Value.Trim()).ToArray()).ToArray();
+
+        [Fact]
+        public void PrintTitlesRepeatOnEveryPageAndSkipNoContent()
+        {
+            // two title rows, the first taller than the rest, over rows that take several pages
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[0, 0].Value = "Title";
+            sheet[1, 0].Value = "Sub";
+            sheet.Rows[0].Height = 600;
+            for (var r = 2; r <= 30; r++)
+                sheet[r, 0].Value = "r" + r;
+            sheet.SetRangeToRepeat(0, 1);
+            var pages = PageTexts(sheet);
+            Assert.True(pages.Length >= 3);
+            Assert.All(pages, p => Assert.Equal(new[] { "Title", "Sub" }, p.Take(2)));
+            Assert.Equal(Enumerable.Range(2, 29).Select(r => "r" + r), pages.SelectMany(p => p.Skip(2)));
+            foreach (var page in Pages(sheet))
+                Assert.True(Texts(page).Max(t => Num(t.Attribute("y").Value)) <= H - 36 + 1); // no row below the bottom margin
+
+            // the title rows keep their own heights: the rows below them are one row height apart
+            using (var svg = new SvgGraphicsRendering(W, H))
+            {
+                var rendering = new XLSheetRendering(sheet, svg);
+                rendering.Layout(W, H);
+                rendering.Render(new RectangleF(0, 0, W, H), 0);
+                var doc = XDocument.Parse(svg.ToText());
+                var gap = Num(Text(doc, "r2").Attribute("y").Value) - Num(Text(doc, "Sub").Attribute("y").Value);
+                Assert.InRange(gap, 13f, 16f);
+            }
+
+            // on a single page the titles come once
+            book = TestLicense.NewBook();
+            sheet = NewSheet(book);
+            sheet[0, 0].Value = "T";
+            sheet[1, 0].Value = "x";
+            sheet[0, 1].Value = "y";
+            sheet.SetRangeToRepeat(0, 0);
+            Assert.Equal(new[] { "T", "y", "x" }, PageTexts(sheet).Single());
+            sheet.SetRangeToRepeat(-1, -1, 0, 0);
+            Assert.Equal(new[] { "T", "x", "y" }, PageTexts(sheet).Single());
+
+            // one title column beside columns that take several pages, the first of them wider
+            book = TestLicense.NewBook();
+            sheet = NewSheet(book);
+            sheet[0, 0].Value = "Head";
+            sheet.Columns[1].Width = 1200;
+            for (var c = 1; c <= 16; c++)
+                sheet[0, c].Value = "c" + c;
+            sheet.SetRangeToRepeat(-1, -1, 0, 0);
+            pages = PageTexts(sheet);
+            Assert.True(pages.Length >= 3);
+            Assert.All(pages, p => Assert.Equal("Head", p[0]));
+            Assert.Equal(Enumerable.Range(1, 16).Select(c => "c" + c), pages.SelectMany(p => p.Skip(1)));
+            using (var svg = new SvgGraphicsRendering(W, H))
+            {
+                var rendering = new XLSheetRendering(sheet, svg);
+                rendering.Layout(W, H);
+                rendering.Render(new RectangleF(0, 0, W, H), 0);
+                var doc = XDocument.Parse(svg.ToText());
+                var gap = Num(Text(doc, "c2").Attribute("x").Value) - Num(Text(doc, "c1").Attribute("x").Value);
+                Assert.InRange(gap, 59f, 61f);
+            }
+        }
+
+        [Fact]
+        public void PagesGoDownThenOverWhenSomePagesAreEmpty()
+        {
+            // three pages across, but only the first band of rows reaches the right-hand pages
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[0, 0].Value = "a";
+            sheet[0, 10].Value = "far";
+            sheet[20, 0].Value = "b";
+            var pages = PageTexts(sheet).Select(p => string.Join(",", p));
+            Assert.Equal(new[] { "a", "", "b", "", "far" }, pages);
+
+            // the first row of a later band of rows holds the only cell on its right-hand page
+            book = TestLicense.NewBook();
+            sheet = NewSheet(book);
+            sheet[0, 0].Value = "a";
+            sheet[8, 10].Value = "late";
+            Assert.Contains("late", PageTexts(sheet).SelectMany(p => p));
+        }
+
+        class FontLog : SvgGraphicsRendering
+        {
+            public readonly System.Collections.Generic.List<XLFont> Fonts = new System.Collections.Generic.List<XLFont>();
+            public FontLog() : base(W, H) { }
+            public override void SetFont(object font)
+            {
+                Fonts.Add(font as XLFont);
+                base.SetFont(font);
+            }
+        }
+
+        [Fact]
+        public void HeaderFontCodesKeepTheFontName()
+        {
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[0, 0].Value = "x";
+            sheet.PrintSettings.Header = "&L&\"Courier New,Italic\"&BHead";
+            using var log = new FontLog();
+            var rendering = new XLSheetRendering(sheet, log);
+            rendering.Layout(W, H);
+            rendering.Render(new RectangleF(0, 0, W, H), 0);
+            var font = log.Fonts.Last(f => f != null && f.Bold);
+            Assert.Equal("Courier New", font.FontName);
+            Assert.True(font.Italic);
+        }
+
+        [Fact]
+        public void CellIndentMovesTheText()
+        {
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet[0, 0].Value = "plain";
+            sheet[1, 0].Value = "indented";
+            sheet[1, 0].Style = new XLStyle(book) { AlignHorz = XLAlignHorz.Left, Indent = 2 };
+            using var svg = new SvgGraphicsRendering(W, H);
+            var rendering = new XLSheetRendering(sheet, svg);
+            rendering.Layout(W, H);
+            rendering.Render(new RectangleF(0, 0, W, H), 0);
+            var doc = XDocument.Parse(svg.ToText());
+            var shift = Num(Text(doc, "indented").Attribute("x").Value) - Num(Text(doc, "plain").Attribute("x").Value);
+            Assert.InRange(shift, 10f, 30f);
+        }
+
+        [Fact]
+        public void PictureRotatedByHalfATurnIsUpsideDown()
+        {
+            // left half red, right half blue; turned by 180 degrees the blue half is on the left
+            byte[] png;
+            using (var bmp = new SKBitmap(40, 20))
+            {
+                bmp.Erase(SKColors.Red);
+                for (var x = 20; x < 40; x++)
+                    for (var y = 0; y < 20; y++)
+                        bmp.SetPixel(x, y, SKColors.Blue);
+                using var data = SKImage.FromBitmap(bmp).Encode(SKEncodedImageFormat.Png, 100);
+                png = data.ToArray();
+            }
+            var book = TestLicense.NewBook();
+            var sheet = NewSheet(book);
+            sheet.Shapes.Add(new XLPictureShape(SvgRendering.ToImage(png), 0, 0, 1200, 600) { Rotation = 180 });
+            using var bitmap = new BitmapGraphicsRendering((int)W, (int)H);
+            var rendering = new XLSheetRendering(sheet, bitmap);
+            rendering.Layout(W, H);
+            rendering.Render(new RectangleF(0, 0, W, H), 0);
+
+            // the picture covers 60 x 30 pt from (36, 36)
+            Assert.Equal(Color.Blue.ToArgb(), (int)bitmap.Bitmap[45, 40]);
+            Assert.Equal(Color.Red.ToArgb(), (int)bitmap.Bitmap[85, 40]);
+        }
+
+        [Fact]
+        public void TextLayoutMeasuresTurnedTextAndJustifiesTwoLines()
+        {
+            using var svg = new SvgGraphicsRendering(W, H);
+            var layout = new XLTextLayout();
+            layout.Ranges.Add(new XLTextRange { Font = new XLFont("Arial", 10), Text = "Turned text" });
+            var flat = layout.Measure(svg);
+            layout.Angle = 90;
+            var turned = layout.Measure(svg);
+            Assert.Equal(flat.Height, turned.Width, 2);
+            Assert.Equal(flat.Width, turned.Height, 2);
+
+            // two lines justified down a tall box: the second line ends at the bottom
+            var two = new XLTextLayout { Width = 100, Height = 100, VertAlign = TextAlignType.Justify };
+            two.Ranges.Add(new XLTextRange { Font = new XLFont("Arial", 10), Text = "one\ntwo" });
+            two.Draw(svg, new PointF(0, 0));
+            var doc = XDocument.Parse(svg.ToText());
+            Assert.True(Num(Text(doc, "two").Attribute("y").Value) > 80);
+        }
+
+        [Fact]
+        public void PathArcsAndBounds()
+        {
+            // an arc straight after the start of a figure reaches its end point
+            using var path = new XLPath();
+            path.BeginFigure(new PointF(10, 50));
+            Assert.Equal(new PointF(10, 50), path.EndPoint);
+            path.AddArc(new ArcSegment { Point = new PointF(90, 50), Size = new SizeF(40, 40), SweepDirection = SweepDirection.Clockwise });
+            Assert.Equal(90f, path.EndPoint.X, 2);
+            Assert.Equal(50f, path.EndPoint.Y, 2);
+            // clockwise on the page: over the top
+            var bounds = path.GetBounds();
+            Assert.Equal(10f, bounds.Top, 1);
+            Assert.Equal(50f, bounds.Bottom, 1);
+
+            // bounds under a transform leave the path as it was
+            var scale = System.Numerics.Matrix3x2.CreateScale(2);
+            Assert.Equal(path.GetBounds(scale), path.GetBounds(scale));
+            Assert.Equal(bounds, path.GetBounds());
+
+            // a quarter arc the other way round stays in its quarter
+            using var arc = new XLPath();
+            arc.AddArc(new RectangleF(0, 0, 100, 100), 0, 90, false);
+            Assert.InRange(arc.GetBounds().Left, 49f, 51f);
         }
     }
 }

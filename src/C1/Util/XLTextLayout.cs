@@ -150,8 +150,8 @@ namespace C1.Util
             if (Angle != 0)
             {
                 var angleRad = (float)(Angle * Math.PI / 180);
-                sizew = (float)Math.Max(sizew * Math.Cos(angleRad), sizeh * Math.Cos(angleRad));
-                sizeh = (float)Math.Max(sizeh * Math.Sin(angleRad), sizew * Math.Sin(angleRad));
+                (sizew, sizeh) = ((float)(Math.Abs(sizew * Math.Cos(angleRad)) + Math.Abs(sizeh * Math.Sin(angleRad))),
+                    (float)(Math.Abs(sizew * Math.Sin(angleRad)) + Math.Abs(sizeh * Math.Cos(angleRad))));
             }
 
             Width = width;
@@ -297,7 +297,7 @@ namespace C1.Util
                         case TextAlignType.Justify:
                             var surplusHeight = Height - totalHeight;
                             var count = lines.Count - 1;
-                            if (surplusHeight > 0 && count > 1)
+                            if (surplusHeight > 0 && count > 0)
                             {
                                 float posH = 0;
                                 var blWidth = surplusHeight / count;

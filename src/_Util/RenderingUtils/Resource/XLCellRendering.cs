@@ -300,7 +300,7 @@ namespace C1.Util
                 float fPad = f.SizeInPoints / 8;
                 if (style != null)
                 {
-                    I = style.Indent * I;
+                    I = style.Indent * 3 * (float)Rendering.MeasureString(" ", 0).Item1; // a level is three spaces wide
                     switch (style.AlignHorz)
                     {
                         case XLAlignHorz.Left:

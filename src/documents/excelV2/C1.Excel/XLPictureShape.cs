@@ -105,25 +105,28 @@ internal class PictureShapeRenderer : IUsingRendering
                 if (Math.Abs(rotation % 90) == 0)
                 {
                     var action = rotation > 0 ? FlipRotateAction.RotateClockwise : FlipRotateAction.RotateCounterClockwise;
-                    var decoder = image.ToGcBitmap();
-                    var gcbitmap = new GcBitmap(decoder.PixelHeight, decoder.PixelWidth, true);
-                    var width = decoder.PixelWidth;
-                    var height = decoder.PixelHeight;
-                    for (var i = 0; i < height; ++i)
+                    for (var turn = 0; turn < (int)Math.Abs(rotation) / 90 % 4; turn++) // one quarter turn at a time
                     {
-                        for (var j = 0; j < width; ++j)
+                        var decoder = image.ToGcBitmap();
+                        var gcbitmap = new GcBitmap(decoder.PixelHeight, decoder.PixelWidth, true);
+                        var width = decoder.PixelWidth;
+                        var height = decoder.PixelHeight;
+                        for (var i = 0; i < height; ++i)
                         {
-                            if (action == FlipRotateAction.RotateClockwise)
+                            for (var j = 0; j < width; ++j)
                             {
-                                gcbitmap[height - i - 1, j] = decoder[j, i];
-                            }
-                            else
-                            {
-                                gcbitmap[i, width - j - 1] = decoder[j, i];
+                                if (action == FlipRotateAction.RotateClockwise)
+                                {
+                                    gcbitmap[height - i - 1, j] = decoder[j, i];
+                                }
+                                else
+                                {
+                                    gcbitmap[i, width - j - 1] = decoder[j, i];
+                                }
                             }
                         }
+                        image = SvgRendering.ToImage(gcbitmap);
                     }
-                    image = SvgRendering.ToImage(gcbitmap);
                 }
                 else
                 {

@@ -486,6 +486,10 @@ namespace C1.Util
                 switch ((X1PathPointType)(types[i] & 0x7F))
                 {
                     case X1PathPointType.Start:
+                        if (open)
+                        {
+                            path.EndFigure(FigureEnd.Open);
+                        }
                         path.BeginFigure(p);
                         open = true;
                         break;

@@ -60,11 +60,13 @@ namespace C1.Util
         {
             get
             {
-                if (_current != null && _current.Count > 1)
+                if (_current != null && _current.Count > 0)
                 {
                     var segment = _current[_current.Count - 1];
                     switch (segment)
                     {
+                        case MoveSegment start:
+                            return start.Point;
                         case LineSegment line:
                             return line.Point;
                         case CubicSegment bezier:
@@ -182,7 +184,12 @@ namespace C1.Util
         public RectangleF GetBounds(Matrix3x2 worldTransform)
         {
             this.TransformBy(worldTransform);
-            return GetBounds();
+            var bounds = GetBounds();
+            if (Matrix3x2.Invert(worldTransform, out var inverse))
+            {
+                this.TransformBy(inverse); // the path keeps its own points
+            }
+            return bounds;
         }
 
         /// <summary>
@@ -200,20 +207,35 @@ namespace C1.Util
             var rxx = arcSegment.Size.Width;
             var ryy = arcSegment.Size.Height;
             var rotation = 0.017453292519943295 * arcSegment.RotationAngle;
-            var sa1 = (EndPoint.X - arcSegment.Point.X) / (2 * rxx);
-            var sa2 = (arcSegment.Point.Y - EndPoint.Y) / (2 * ryy);
-
-            var startAngle = System.Math.Atan(sa1 / sa2) - rotation / 2;
-
-            var cx = (float)(EndPoint.X - rxx * System.Math.Cos(startAngle));
-            var cy = (float)(EndPoint.Y - ryy * System.Math.Sin(startAngle));
-
-            var rect = new RectangleF(cx - rxx, cy - ryy, 2 * rxx, 2 * ryy);
-            var sa = 180.0 / System.Math.PI * startAngle;
+            var turn = Matrix3x2.CreateRotation((float)rotation);
+            Matrix3x2.Invert(turn, out var back);
+            var start = back.Transform(EndPoint); // both ends on the axes of the ellipse
+            var end = back.Transform(arcSegment.Point);
+            var sa1 = (start.X - end.X) / (2 * rxx);
+            var sa2 = (end.Y - start.Y) / (2 * ryy);
 
             var clockwise = arcSegment.SweepDirection == SweepDirection.Clockwise;
+            var sign = clockwise ? 1 : -1;
 
-            this.AddArcPoints(rect, (float)sa, arcSegment.RotationAngle, false, clockwise);
+            // half the sweep of the shorter arc, from the chord
+            var half = sign * System.Math.Asin(System.Math.Min(1, System.Math.Sqrt(sa1 * sa1 + sa2 * sa2)));
+            var startAngle = System.Math.Atan2(sign * sa1, sign * sa2) - half;
+
+            var cx = (float)(start.X - rxx * System.Math.Cos(startAngle));
+            var cy = (float)(start.Y - ryy * System.Math.Sin(startAngle));
+
+            var rect = new RectangleF(cx - rxx, cy - ryy, 2 * rxx, 2 * ryy);
+            var sa = System.Math.Atan2(start.Y - cy, start.X - cx);
+            var sweep = System.Math.Atan2(end.Y - cy, end.X - cx) - sa;
+            if (clockwise != sweep > 0)
+            {
+                sweep += sign * 2 * System.Math.PI;
+            }
+
+            // angles grow downward from the x axis, as the points of an arc that is not clockwise take them
+            var first = _current.Count;
+            this.AddArcPoints(rect, (float)(180.0 / System.Math.PI * sa), (float)(180.0 / System.Math.PI * sweep), false, false);
+            TransformSegments(turn, _current.GetRange(first, _current.Count - first));
         }
 
         /// <summary>
@@ -730,7 +752,7 @@ namespace C1.Util
 
             int xd = angle > 180 ? -1 : 1;
 
-            var x = (float)(-xd / System.Math.Tan(yd * angle / 180 * System.Math.PI));
+            var x = (float)(xd / System.Math.Tan(angle / 180 * System.Math.PI));
             var x1 = x / radiusX;
             var y1 = xd / radiusY;
             var len = (float)System.Math.Sqrt(x1 * x1 + y1 * y1);
