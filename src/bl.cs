@@ -107,7 +107,7 @@ internal class HyperlinkRecord
                 }
                 else
                 {
-                    url = "file:///" + System.Text.Encoding.ASCII.GetString(mk);
+                    url = "file:///" + System.Text.Encoding.ASCII.GetString(mk).TrimEnd('\0');
                 }
             }
             else if (compareGuids(clsid, URLMonikerClsid))

@@ -235,6 +235,7 @@ namespace C1.Excel.Tests
             book.NamedRanges.Add("Total", new XLCellRange(sheet, 0, 1, 0, 0));
             sheet.SetRangeToRepeat(0, 1, 0, 0);
             book.NamedRanges.Add("Print_Area", new XLCellRange(sheet, 0, 9, 0, 3));
+            book.NamedRanges.Add("Both", new[] { new XLCellRange(sheet, 5, 5, 0, 0), new XLCellRange(other, 1, 1, 1, 1) });
 
             var loaded = RoundTrip(book, viaStream);
             var s = loaded.Sheets[0];
@@ -244,6 +245,8 @@ namespace C1.Excel.Tests
             Assert.Equal("Other!A1+Total", s[4, 0].Formula);
             var name = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Total")];
             Assert.Equal("Sheet1!$A$1:$A$2", name.CellRange.ToString());
+            var both = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Both")].CellRanges;
+            Assert.Equal(new[] { "Sheet1!$A$6", "Other!$B$2" }, both.Select(r => r.ToString()));
             Assert.Equal("Sheet1!$A$1:$D$10", loaded.NamedRanges[loaded.NamedRanges.IndexOf("Print_Area0")].Refers);
             Assert.True(s.GetRangeToRepeat(out int rowFrom, out int rowTo, out int colFrom, out int colTo));
             Assert.Equal((0, 1, 0, 0), (rowFrom, rowTo, colFrom, colTo));
@@ -329,6 +332,7 @@ namespace C1.Excel.Tests
             };
             rule.Font = new XLFontFormatting { Bold = true };
             rule.Pattern = new XLPatternFormatting { BackColor = Color.FromArgb(255, 0, 0) };
+            rule.Border = new XLBorderFormatting { Diagonal = XLDiagonalFlags.Backward, DiagonalStyle = XLLineStyle.Dashed, DiagonalColor = XLStyle.ColorFromIndex(40) };
             format.Rules.Add(rule);
             format.Ranges.Add(new XLRange(0, 3, 9, 3));
             sheet.ConditionalFormattings.Add(format);
@@ -351,6 +355,8 @@ namespace C1.Excel.Tests
             Assert.Equal("5", r.FirstFormula);
             Assert.True(r.Font.Bold);
             Assert.Equal(Rgb(Color.FromArgb(255, 0, 0)), Rgb(r.Pattern.BackColor));
+            Assert.Equal((XLDiagonalFlags.Backward, XLLineStyle.Dashed), (r.Border.Diagonal, r.Border.DiagonalStyle));
+            Assert.Equal(Rgb(XLStyle.ColorFromIndex(40)), Rgb(r.Border.DiagonalColor));
             Assert.Equal("D1:D10", Assert.Single(f.Ranges).ToString());
         }
 
@@ -572,6 +578,174 @@ namespace C1.Excel.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void ChartSubstreamInTheGlobalsIsSkipped()
+        {
+            var book = TestLicense.NewBook();
+            book.Sheets[0][0, 0].Value = "after the chart";
+            var saved = new MemoryStream();
+            book.Save(saved);
+            var wb = new MemoryStream();
+            using (var file = new CompoundFile(new MemoryStream(saved.ToArray())))
+                file.Entries["Workbook"].Content.CopyTo(wb);
+            byte[] bytes = wb.ToArray();
+
+            // a chart BOF and its EOF right after the globals BOF; the sheet offsets move with them
+            byte[] chart = bytes.Take(20).Concat(new byte[] { 0x0A, 0, 0, 0 }).ToArray();
+            chart[6] = 0x20;
+            bytes = bytes.Take(20).Concat(chart).Concat(bytes.Skip(20)).ToArray();
+            for (int pos = 0; pos + 4 <= bytes.Length; pos += 4 + BitConverter.ToUInt16(bytes, pos + 2))
+            {
+                if (BitConverter.ToUInt16(bytes, pos) == 0x85)
+                    BitConverter.GetBytes(BitConverter.ToInt32(bytes, pos + 4) + chart.Length).CopyTo(bytes, pos + 4);
+            }
+            Array.Resize(ref bytes, CompoundFile.CeilingDivide(bytes.Length, 512) * 512);
+            var xls = new MemoryStream();
+            using (var root = new CompoundFile())
+            {
+                root.AddEntry("Root Entry", SelectionKind.Multiple).Child = 1;
+                root.AddEntry("Workbook", SelectionKind.Pair).Content = new MemoryStream(bytes);
+                root.Entries.RefreshOrdering(false);
+                root.Save(xls);
+            }
+
+            xls.Position = 0;
+            var loaded = TestLicense.NewBook();
+            Assert.True(Task.Run(() => loaded.Load(xls, FileFormat.Biff8)).Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("after the chart", loaded.Sheets[0][0, 0].Value);
+        }
+
+        [Fact]
+        public void CompoundFileStreamsAndPropertySets()
+        {
+            // a small stream left at its end by its writer is saved whole
+            var saved = new MemoryStream();
+            using (var root = new CompoundFile())
+            {
+                root.AddEntry("Root Entry", SelectionKind.Multiple).Child = 1;
+                var small = new MemoryStream();
+                small.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+                root.AddEntry("Small", SelectionKind.Pair).Content = small;
+                root.Entries.RefreshOrdering(false);
+                root.Save(saved);
+            }
+            using (var file = new CompoundFile(new MemoryStream(saved.ToArray())))
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, ((MemoryStream)file.Entries["Small"].Content).ToArray());
+
+            // saving a loaded file to a path keeps its entries readable and the caller's stream open
+            var book = TestLicense.NewBook();
+            book.Sheets[0][0, 0].Value = "kept";
+            var xls = new MemoryStream();
+            book.Save(xls);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
+            try
+            {
+                using (var file = new CompoundFile(xls))
+                {
+                    long length = file.Entries["Workbook"].Content.Length;
+                    file.Save(path);
+                    Assert.True(xls.CanRead);
+                    var content = file.Entries["Workbook"].Content;
+                    content.Position = 0;
+                    var copy = new MemoryStream();
+                    content.CopyTo(copy);
+                    Assert.Equal(length, copy.Length);
+                }
+                var loaded = TestLicense.NewBook();
+                loaded.Load(path);
+                Assert.Equal("kept", loaded.Sheets[0][0, 0].Value);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+
+            // a sub-range reads only its own bytes, seeks from its end and may stand at its end
+            var sub = new SubStream(new MemoryStream(Enumerable.Range(0, 10).Select(i => (byte)i).ToArray()), 2, 5);
+            var buffer = new byte[10];
+            sub.Position = 0;
+            Assert.Equal(5, sub.Read(buffer, 0, 10));
+            Assert.Equal(new byte[] { 2, 3, 4, 5, 6 }, buffer.Take(5));
+            Assert.Equal(3, sub.Seek(-2, SeekOrigin.End) - 2);
+            Assert.Equal(3, sub.Position);
+            sub.Position = sub.Length;
+            Assert.Equal(0, sub.Read(buffer, 0, 10));
+
+            // loaded property sets with vectors and multi-byte strings are written back as read
+            book.Author = "J\u00f6rg \u65e5\u672c\u8a9e";
+            Func<PropertySetStream, byte[]> write = set =>
+            {
+                var ms = new MemoryStream();
+                set.Write(new BinaryWriter(ms));
+                return ms.ToArray();
+            };
+            Func<PropertySetStream, byte[], PropertySetStream> read = (set, bytes) =>
+            {
+                set.Read(new BinaryReader(new MemoryStream(bytes)));
+                return set;
+            };
+            var summary = read(new PropertySetStream(book), write(new PropertySetStream(book)));
+            Assert.Contains(summary.Sections[0].Entries, e => e.Position == 4 && e.State.ToString() == book.Author + "\0");
+            byte[] document = write(new WorkbookWriter(book));
+            foreach (var set in new[] { read(new PropertySetStream(book), write(read(new PropertySetStream(book), document))),
+                read(new WorkbookWriter(book), write(read(new WorkbookWriter(book), document))) })
+            {
+                var pairs = (List<object>)set.Sections[0].Entries.Single(e => e.Position == 12).State;
+                Assert.Equal(new object[] { "Sheets", 1 }, pairs.Select(v => v is System.Text.StringBuilder ? v.ToString() : v));
+            }
+        }
+
+        [Fact]
+        public void RecordsStringsAndLinks()
+        {
+            // a record inserted after a type goes past that record and its continuations
+            var records = new RecordSequence();
+            records.Add(new RecordEntry(WorksheetFunction.Theme, new byte[1]));
+            records.Add(new RecordEntry(WorksheetFunction.MsoDrawingGroup, new byte[2]));
+            records.Add(new RecordEntry(WorksheetFunction.Continue, new byte[3]));
+            records.Add(new RecordEntry(WorksheetFunction.BookExt, new byte[4]));
+            records.InsertAfterType(WorksheetFunction.HFPicture, new byte[5], WorksheetFunction.MsoDrawingGroup);
+            Assert.Equal(new[] { WorksheetFunction.Theme, WorksheetFunction.MsoDrawingGroup, WorksheetFunction.Continue, WorksheetFunction.HFPicture, WorksheetFunction.BookExt },
+                records.Cast<RecordEntry>().Select(r => r.RecordType));
+
+            // a first record followed by an embedded substream is dropped with it
+            var stream = new MemoryStream(new byte[] { 0xEC, 0, 1, 0, 7, 0x09, 0x08, 2, 0, 0, 6, 0x0A, 0, 0, 0 });
+            var reader = new BiffReader(stream);
+            reader.LoadNextRecord();
+            var sequence = new RecordSequence();
+            sequence.ReadRecord(reader);
+            Assert.Empty(sequence);
+            Assert.Equal(WorksheetFunction.Eof, reader.RecordType);
+
+            // flagged strings with a one- or two-byte length, and which strings compress
+            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, 0, (byte)'a', (byte)'b' }), WorksheetFunction.Label).ReadFlaggedString(false));
+            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, (byte)'a', (byte)'b' }), WorksheetFunction.Label).ReadFlaggedString(true));
+            Assert.True(BiffWriter.CanCompress("plain"));
+            Assert.False(BiffWriter.CanCompress("\u65e5\u672c"));
+
+            // an empty string keeps its option byte; empty rich text is written as a space
+            var book = TestLicense.NewBook();
+            var written = new MemoryStream();
+            var writer = new BiffWriter(written);
+            writer.BeginRecord(WorksheetFunction.Label);
+            writer.WriteString("");
+            writer.WriteValue(book, new RtfConverter(book));
+            writer.WriteString("z");
+            writer.EndRecord();
+            Assert.Equal(new byte[] { 0, 0, 0, 1, 0, 0, (byte)' ', 1, 0, 0, (byte)'z' }, written.ToArray().Skip(4).Take(11));
+
+            // a file moniker with no Unicode part gives the path without its terminator
+            byte[] link = HyperlinkRecord.ToBytes(@"docs\a.txt");
+            link = link.Take(link.Length - 30).Concat(new byte[4]).ToArray(); // cut the 10-character Unicode part
+            var hyperlink = new HyperlinkRecord(new BiffReader(new MemoryStream(new byte[8].Concat(link).ToArray()), WorksheetFunction.Hyperlink));
+            Assert.Equal(@"file:///docs\a.txt", hyperlink.Address);
+
+            // a picture whose image index is zero has no image
+            var picture = new XLPictureShape(MakeImage(SKEncodedImageFormat.Png, SKColors.Red, 4, 4), 0, 0, 500, 500);
+            book.Sheets[0].Shapes.Add(picture);
+            picture.ParseProperties(new Dictionary<ushort, int> { { 0x0104, 0 } });
         }
     }
 }

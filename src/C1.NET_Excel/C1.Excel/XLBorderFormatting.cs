@@ -144,8 +144,9 @@ namespace C1.Excel
             TopColor = indexTop > 0 ? XLStyle.ColorFromIndex(indexTop) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
             BottomColor = indexBottom > 0 ? XLStyle.ColorFromIndex(indexBottom) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
 
-            DiagonalStyle = (XLLineStyle)(byte)((dataRow & 0x001FC000) >> 14);
-            int indexDiag = (int)((dataRow & 0x01E00000) >> 21);
+            Diagonal = (XLDiagonalFlags)(byte)(dataCol >> 30);
+            DiagonalStyle = (XLLineStyle)(byte)((dataRow & 0x01E00000) >> 21);
+            int indexDiag = (int)((dataRow & 0x001FC000) >> 14);
             DiagonalColor = indexDiag > 0 ? XLStyle.ColorFromIndex(indexDiag) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
 		}
 
@@ -163,11 +164,12 @@ namespace C1.Excel
             c |= (uint)(byte)BottomBorder << 12;
             c |= (uint)(indexLeft << 16);
             c |= (uint)(indexRight << 23);
+            c |= (uint)(byte)Diagonal << 30;
 
             uint r = (uint)indexTop;
             r |= (uint)indexBottom << 7;
-            r |= (uint)(byte)DiagonalStyle << 14;
-            r |= (uint)indexDiag << 21;
+            r |= (uint)indexDiag << 14;
+            r |= (uint)(byte)DiagonalStyle << 21;
 
             writer.WriteUInt32(c);
             writer.WriteUInt32(r);

@@ -678,7 +678,7 @@ namespace C1.Excel
 			bool fHighByte = false;
 			if (!string.IsNullOrEmpty(name))
 			{
-				fHighByte = BiffWriter.CanCompress(name);
+				fHighByte = !BiffWriter.CanCompress(name);
 			}
 			bw.WriteInt16((short)cce);
 			bw.WriteUInt16(0);
@@ -752,7 +752,7 @@ namespace C1.Excel
 				bw.WriteUInt16((ushort)comment.Length);
 				bw.WriteByte((byte)(fHighByte ? 1 : 0));
 				bw.WriteEncodedString(name, fHighByte);
-				fHighByte = BiffWriter.CanCompress(comment);
+				fHighByte = !BiffWriter.CanCompress(comment);
 				bw.WriteByte((byte)(fHighByte ? 1 : 0));
 				bw.WriteEncodedString(comment, fHighByte);
 				bw.EndRecord();

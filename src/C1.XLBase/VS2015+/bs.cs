@@ -68,7 +68,7 @@ internal class SubStream : Stream
 
 	public override int Read(byte[] buffer, int offset, int count)
 	{
-		return parent.Read(buffer, offset, count);
+		return parent.Read(buffer, offset, (int)Math.Max(0L, Math.Min(count, length - Position)));
 	}
 
 	public override long Seek(long offset, SeekOrigin origin)
@@ -84,7 +84,7 @@ internal class SubStream : Stream
 				break;
 			case SeekOrigin.End:
 				CheckOffset(length + offset);
-				offset += parent.Length - length - this.offset;
+				offset -= parent.Length - length - this.offset;
 				break;
 			default:
 				break;
@@ -121,7 +121,7 @@ internal class SubStream : Stream
 
 	private void CheckOffset(long aOffset)
 	{
-		if (aOffset < 0 || aOffset >= length)
+		if (aOffset < 0 || aOffset > length)
 		{
 			throw new EndOfStreamException(ExceptionMessages.FailedToCreateStream);
 		}

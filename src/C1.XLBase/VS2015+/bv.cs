@@ -210,7 +210,7 @@ internal class PropertySetStream
 								values.Add(ReadValue(reader, type));
 							}
 						}
-						value = values.ToArray();
+						value = values;
 					}
 					else
 					{
@@ -317,12 +317,14 @@ internal class PropertySetStream
 				{
 					PropertyValueType type = (PropertyValueType)((ushort)idType - VectorFlag);
 					List<object> values = value as List<object>;
+					WriteSectionEntry(section, writer, j, id);
+					writer.Write((int)(ushort)idType);
 					writer.Write(values.Count);
 					for (int k = 0; k < values.Count; k++)
 					{
 						if (type == PropertyValueType.Variant)
 						{
-							WriteProperty(writer, GetPropertyType(value), values[k]);
+							WriteProperty(writer, GetPropertyType(values[k]), values[k]);
 						}
 						else
 						{
@@ -573,13 +575,9 @@ internal class PropertySetStream
 	/// <param name="value">the value</param>
 	internal void WriteString(BinaryWriter writer, StringBuilder value)
 	{
-		int length = value.Length;
-		byte[] bytes = new byte[2 * length + 2];
-		writer.Write(length);
-		using (MemoryStream ms = new MemoryStream(bytes))
-		using (StreamWriter sw = new StreamWriter(ms, Encoding.Default))
-			sw.Write(value.ToString());
-		writer.Write(bytes, 0, length);
+		byte[] bytes = Encoding.Default.GetBytes(value.ToString());
+		writer.Write(bytes.Length);
+		writer.Write(bytes, 0, bytes.Length);
 	}
 
 	/// <summary>

@@ -942,7 +942,7 @@ namespace C1.Excel
                         break;
 
                     case 0x0104:    // Shape image
-                        if (value <= Workbook.images.Count)
+                        if (value > 0 && value <= Workbook.images.Count)
                         {
                             image = Workbook.images[value - 1];
                         }

@@ -1722,8 +1722,7 @@ namespace C1.Excel
                         {
                             if (substream != null)
                                 substream.ReadRecord(reader);
-                            else
-                                reader.LoadNextRecord();
+                            reader.LoadNextRecord();
                         }
                         break;
                     case WorksheetFunction.NameComment:
@@ -2867,7 +2866,7 @@ namespace C1.Excel
             {
                 foreach (XLCellRange cellRange in namedRange.CellRanges)
                 {
-                    cellRange.ExtraIndex = TripleIndex.GetOrAddIndexPair(this, namedRange.CellRange.SheetFrom, namedRange.CellRange.SheetTo);
+                    cellRange.ExtraIndex = TripleIndex.GetOrAddIndexPair(this, cellRange.SheetFrom, cellRange.SheetTo);
                 }
             }
             if (IsProgressSubscribed)

@@ -604,8 +604,11 @@ internal class DrawingLoader
 
                     int x = rec.ReadInt32();
                     int y = rec.ReadInt32();
-                    _go.StartPoint = new System.Drawing.Point(0, 0);
-                    _go.EndPoint = new System.Drawing.Point(C1XLBook.PixelsToTwips(x), C1XLBook.PixelsToTwips(y));
+                    if (_go != null)
+                    {
+                        _go.StartPoint = new System.Drawing.Point(0, 0);
+                        _go.EndPoint = new System.Drawing.Point(C1XLBook.PixelsToTwips(x), C1XLBook.PixelsToTwips(y));
+                    }
 
                     long parsed = rec.StreamPosition - pos2;
                     recLen -= (int)parsed;
@@ -626,9 +629,10 @@ internal class DrawingLoader
                         recLen -= 6;
                         if ((propId & 0x8000) == 0)
                         {
+                            int propValue = rec.ReadInt32();
                             if (!props.ContainsKey(propId))
                             {
-                                props.Add(propId, rec.ReadInt32());
+                                props.Add(propId, propValue);
                             }
                         }
                         else

@@ -35,7 +35,8 @@ internal class RecordSequence : Collection<RecordEntry>
         {
             int cur = System.Math.Max(0, this.Count - 2);
             RemoveAt(cur);
-            RemoveAt(cur);
+            if (cur < this.Count)
+                RemoveAt(cur);
             while (rec.RecordType != WorksheetFunction.Eof)
             {
                 rec.LoadNextRecord();
@@ -208,7 +209,10 @@ internal class RecordSequence : Collection<RecordEntry>
             RecordEntry dData = this[i];
             if (dData.RecordType == tmpRecId)
             {
-                tmpData = dData;
+                // insert before the first record past the match and its continuations
+                while (i + 1 < this.Count && (this[i + 1].RecordType == tmpRecId || this[i + 1].RecordType == WorksheetFunction.Continue))
+                    i++;
+                tmpData = i + 1 < this.Count ? this[i + 1] : null;
                 break;
             }
         }

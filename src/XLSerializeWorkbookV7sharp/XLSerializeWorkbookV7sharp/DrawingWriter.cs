@@ -165,6 +165,7 @@ namespace C1.Excel
             shapes.Add(cmnt.TextBox);
           }
         }
+        m_maxShapeId = lastId - 1; // new shapes take the ids after the comments'
 
         for (int ii = 0; ii < sheet16.Shapes.Count; ++ii)
         {
@@ -340,7 +341,7 @@ namespace C1.Excel
                     bw.Write((ushort)0);
                     bw.Write((ushort)0);
                     bw.Write((ushort)buf.PlainText.Length);
-                    bw.Write((ushort)((buf.FontIndexes.Count + 1) * 8));
+                    bw.Write((ushort)((buf.FontIndexes.Count + (buf.FontIndexes.ContainsKey(0) ? 1 : 2)) * 8)); // runs, a dummy first run if none starts at 0, and the last run
                     bw.Write(0);
                     m_dirtyState.InsertData(WorksheetFunction.TxO, ms1.ToArray(), shapeState);
                 }

@@ -234,7 +234,7 @@ internal class BiffReader
   }
   internal string ReadFlaggedString(bool firstByteLen)
   {
-    return GetString(null, true);
+    return GetString(null, firstByteLen);
   }
   internal string ReadStringOfLength(int len)
   {
@@ -444,7 +444,7 @@ internal class BiffWriter
       s = xlstr.PlainText;
       dict = xlstr.FontIndexes;
       if (s.Length == 0)
-        value = " ";
+        s = " ";
     }
     else
       s = value as string;
@@ -469,7 +469,7 @@ internal class BiffWriter
     // record continue within strings
     int chunkSize = 8214;
     int startIdx = 0;
-    while (startIdx < strBytes.Length)
+    while (startIdx < strBytes.Length || startIdx == 0) // an empty string still has its option byte
     {
       if (startIdx > 0)
       {
@@ -525,7 +525,7 @@ internal class BiffWriter
   {
     bool noUnicode;
     ConvertStringToExcelStringBytes(str, false, out noUnicode);
-    return !noUnicode;
+    return noUnicode;
   }
   internal void WriteEncodedString(string str, bool barelyUCS2)
   {

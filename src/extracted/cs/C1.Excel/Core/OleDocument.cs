@@ -600,16 +600,26 @@ internal class CompoundFile : IDisposable
                     ((SubStream)entry.Content).Initialize(newStream, (1 + entry.StartSector) * GeneralSegmentSize, entry.Size);
                 }
             }
-            _baseStream.Close();
+            if (!_needCloseStream)
+                _baseStream.Close();
             _baseStream = newStream;
+            _needCloseStream = true; // the stream saved to stays open for its owner
         }
     }
 
     internal async Task SaveAsync(string filePath)
     {
-        using (Stream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
+        Stream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
         {
             await SaveAsync(stream);
+        }
+        finally
+        {
+            if (_baseStream == stream)
+                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+            else
+                stream.Dispose();
         }
     }
 
@@ -698,6 +708,7 @@ internal class CompoundFile : IDisposable
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
                     {
+                        str.Position = 0L;
                         await str.ReadAsync(contents, read, (int)str.Length);
                         read += SegmentCount((int)str.Length, MiniSegmentSize) * MiniSegmentSize;
                     }
@@ -736,9 +747,17 @@ internal class CompoundFile : IDisposable
 
     private void Write(string filePath)
     {
-        using (Stream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
+        Stream stream = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try
         {
             Write(stream);
+        }
+        finally
+        {
+            if (_baseStream == stream)
+                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+            else
+                stream.Dispose();
         }
     }
 
@@ -827,6 +846,7 @@ internal class CompoundFile : IDisposable
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
                     {
+                        str.Position = 0L;
                         str.Read(contents, read, (int)str.Length);
                         read += SegmentCount((int)str.Length, MiniSegmentSize) * MiniSegmentSize;
                     }

@@ -1,5 +1,6 @@
 using C1.Excel;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -59,7 +60,7 @@ internal class WorkbookWriter : PropertySetStream
 		{
 			this.WriteSectionEntry(nodeInfo, writer, nodeId, treeId);
 			writer.Write(4108);
-			ArrayList values = elementInfo as ArrayList;
+			List<object> values = elementInfo as List<object>;
 			writer.Write(values.Count);
 			for (int i = 0; i < values.Count; ++i)
 			{
