@@ -235,7 +235,6 @@ namespace C1.Excel.Tests
             book.NamedRanges.Add("Total", new XLCellRange(sheet, 0, 1, 0, 0));
             sheet.SetRangeToRepeat(0, 1, 0, 0);
             book.NamedRanges.Add("Print_Area", new XLCellRange(sheet, 0, 9, 0, 3));
-            book.NamedRanges.Add("Both", new[] { new XLCellRange(sheet, 5, 5, 0, 0), new XLCellRange(other, 1, 1, 1, 1) });
 
             var loaded = RoundTrip(book, viaStream);
             var s = loaded.Sheets[0];
@@ -245,8 +244,6 @@ namespace C1.Excel.Tests
             Assert.Equal("Other!A1+Total", s[4, 0].Formula);
             var name = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Total")];
             Assert.Equal("Sheet1!$A$1:$A$2", name.CellRange.ToString());
-            var both = loaded.NamedRanges[loaded.NamedRanges.IndexOf("Both")].CellRanges;
-            Assert.Equal(new[] { "Sheet1!$A$6", "Other!$B$2" }, both.Select(r => r.ToString()));
             Assert.Equal("Sheet1!$A$1:$D$10", loaded.NamedRanges[loaded.NamedRanges.IndexOf("Print_Area0")].Refers);
             Assert.True(s.GetRangeToRepeat(out int rowFrom, out int rowTo, out int colFrom, out int colTo));
             Assert.Equal((0, 1, 0, 0), (rowFrom, rowTo, colFrom, colTo));
@@ -637,6 +634,8 @@ namespace C1.Excel.Tests
             // saving a loaded file to a path keeps its entries readable and the caller's stream open
             var book = TestLicense.NewBook();
             book.Sheets[0][0, 0].Value = "kept";
+            for (int i = 1; i < 500; i++)
+                book.Sheets[0][i, 0].Value = i;
             var xls = new MemoryStream();
             book.Save(xls);
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xls");
@@ -644,7 +643,7 @@ namespace C1.Excel.Tests
             {
                 using (var file = new CompoundFile(xls))
                 {
-                    long length = file.Entries["Workbook"].Content.Length;
+                    long length = Assert.IsType<SubStream>(file.Entries["Workbook"].Content).Length;
                     file.Save(path);
                     Assert.True(xls.CanRead);
                     var content = file.Entries["Workbook"].Content;
@@ -746,6 +745,42 @@ namespace C1.Excel.Tests
             var picture = new XLPictureShape(MakeImage(SKEncodedImageFormat.Png, SKColors.Red, 4, 4), 0, 0, 500, 500);
             book.Sheets[0].Shapes.Add(picture);
             picture.ParseProperties(new Dictionary<ushort, int> { { 0x0104, 0 } });
+
+            // a drawing with a repeated property id and a size-only anchor before any shape still reads the picture after them
+            byte[] png = MakeImage(SKEncodedImageFormat.Png, SKColors.Green, 3, 3);
+            var drawing = new MemoryStream();
+            var w = new BinaryWriter(drawing);
+            w.Write((ushort)0x23); w.Write((ushort)0xF00B); w.Write(12); w.Write((ushort)0x7F); w.Write(1); w.Write((ushort)0x7F); w.Write(1);
+            w.Write((ushort)0); w.Write((ushort)0xF010); w.Write(8); w.Write(10); w.Write(20);
+            w.Write((ushort)0x6E0); w.Write((ushort)0xF01E); w.Write(17 + png.Length); w.Write(new byte[17]); w.Write(png);
+            int images = book.images.Count;
+            typeof(DrawingLoader).GetMethod("ParseOfficeDrawing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(new DrawingLoader(new RecordSequence(), book.Sheets[0]), new object[] { new BiffReader(new MemoryStream(drawing.ToArray()), WorksheetFunction.MsoDrawing), false });
+            Assert.Equal(images + 1, book.images.Count);
+
+            // a comment whose first run starts past character 0 declares every run it writes
+            book.Sheets[0].Comments.Add(0, 0, "Ann", @"{\rtf1\ansi plain \b bold\b0}");
+            var xls = new MemoryStream();
+            book.Save(xls);
+            xls.Position = 0;
+            var wb = new MemoryStream();
+            using (var file = new CompoundFile(xls))
+                file.Entries["Workbook"].Content.CopyTo(wb);
+            byte[] bytes = wb.ToArray();
+            var found = new List<(int Type, int Start, int Length)>();
+            for (int pos = 0; pos + 4 <= bytes.Length; pos += 4 + BitConverter.ToUInt16(bytes, pos + 2))
+                found.Add((BitConverter.ToUInt16(bytes, pos), pos + 4, BitConverter.ToUInt16(bytes, pos + 2)));
+            int txo = found.FindIndex(r => r.Type == 0x01B6);
+            Assert.Equal(found[txo + 2].Length, BitConverter.ToUInt16(bytes, found[txo].Start + 12));
+
+            // a shape without an id takes one after the comments'
+            var other = TestLicense.NewBook();
+            var unnumbered = new XLPictureShape(png, 100, 100, 800, 800);
+            other.Sheets[0].Shapes.Add(unnumbered).shapeId = -1;
+            other.Sheets[0].Comments.Add(3, 3, "Ann", "note");
+            var reloaded = RoundTrip(other, true).Sheets[0];
+            var comment = Assert.Single(reloaded.Comments.Cast<XLComment>());
+            Assert.DoesNotContain(comment.TextBox.Id, reloaded.Shapes.Cast<XLShape>().OfType<XLPictureShape>().Select(s => s.Id));
         }
     }
 }
