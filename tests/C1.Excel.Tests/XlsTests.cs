@@ -347,6 +347,7 @@ namespace C1.Excel.Tests
             Assert.Equal("mailto:someone@example.com", loaded[1, 0].Hyperlink);
             Assert.Equal("https://example.com/two", loaded[6, 1].Hyperlink);
             Assert.Equal("https://example.com/two", loaded[7, 0].Hyperlink);
+            Assert.Equal("https://example.com/two", sheet[6, 1].Hyperlink); // the saved book keeps its links
             var v = Assert.Single(loaded.DataValidations);
             Assert.Equal(XLValidationType.Whole, v.ValidationType);
             Assert.Equal(XLComparisonOperator.Between, v.Operator);

@@ -1849,10 +1849,17 @@ namespace C1.Excel
 			list.EndRecord();
 			//rows
 			Rows.WriteRows(list);
-			//cells
+			//cells (a hyperlink block clears the links of the cells it covers; the sheet gets them back after)
+			var links = new List<KeyValuePair<XLCell, string>>();
+			for (i = 0; i < Rows.Count; i++)
+				for (j = 0; j < Columns.Count; j++)
+					if (GetCell(i, j) != null && GetCell(i, j).Hyperlink != null)
+						links.Add(new KeyValuePair<XLCell, string>(GetCell(i, j), GetCell(i, j).Hyperlink));
 			for (i = 0; i < Rows.Count; i++)
 				for (j = 0; j < Columns.Count; )
 					j += XLCell.WriteCellRecords(this, list, i, j);
+			foreach (var link in links)
+				link.Key.Hyperlink = link.Value;
 
 			SheetOptions OFlags = DefaultSheetOptions;
 			//pane attributes
