@@ -231,15 +231,8 @@ namespace C1.Excel.Tests
                 Assert.True(Texts(page).Max(t => Num(t.Attribute("y").Value)) <= H - 36 + 1); // no row below the bottom margin
 
             // the title rows keep their own heights: the rows below them are one row height apart
-            using (var svg = new SvgGraphicsRendering(W, H))
-            {
-                var rendering = new XLSheetRendering(sheet, svg);
-                rendering.Layout(W, H);
-                rendering.Render(new RectangleF(0, 0, W, H), 0);
-                var doc = XDocument.Parse(svg.ToText());
-                var gap = Num(Text(doc, "r2").Attribute("y").Value) - Num(Text(doc, "Sub").Attribute("y").Value);
-                Assert.InRange(gap, 13f, 16f);
-            }
+            var first = Pages(sheet)[0];
+            Assert.InRange(Num(Text(first, "r2").Attribute("y").Value) - Num(Text(first, "Sub").Attribute("y").Value), 13f, 16f);
 
             // on a single page the titles come once
             book = TestLicense.NewBook();
@@ -264,15 +257,8 @@ namespace C1.Excel.Tests
             Assert.True(pages.Length >= 3);
             Assert.All(pages, p => Assert.Equal("Head", p[0]));
             Assert.Equal(Enumerable.Range(1, 16).Select(c => "c" + c), pages.SelectMany(p => p.Skip(1)));
-            using (var svg = new SvgGraphicsRendering(W, H))
-            {
-                var rendering = new XLSheetRendering(sheet, svg);
-                rendering.Layout(W, H);
-                rendering.Render(new RectangleF(0, 0, W, H), 0);
-                var doc = XDocument.Parse(svg.ToText());
-                var gap = Num(Text(doc, "c2").Attribute("x").Value) - Num(Text(doc, "c1").Attribute("x").Value);
-                Assert.InRange(gap, 59f, 61f);
-            }
+            first = Pages(sheet)[0];
+            Assert.InRange(Num(Text(first, "c2").Attribute("x").Value) - Num(Text(first, "c1").Attribute("x").Value), 59f, 61f);
         }
 
         [Fact]
@@ -330,11 +316,7 @@ namespace C1.Excel.Tests
             sheet[0, 0].Value = "plain";
             sheet[1, 0].Value = "indented";
             sheet[1, 0].Style = new XLStyle(book) { AlignHorz = XLAlignHorz.Left, Indent = 2 };
-            using var svg = new SvgGraphicsRendering(W, H);
-            var rendering = new XLSheetRendering(sheet, svg);
-            rendering.Layout(W, H);
-            rendering.Render(new RectangleF(0, 0, W, H), 0);
-            var doc = XDocument.Parse(svg.ToText());
+            var doc = Pages(sheet)[0];
             var shift = Num(Text(doc, "indented").Attribute("x").Value) - Num(Text(doc, "plain").Attribute("x").Value);
             Assert.InRange(shift, 10f, 30f);
         }
