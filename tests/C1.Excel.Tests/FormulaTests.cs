@@ -179,6 +179,36 @@ namespace C1.Excel.Tests
             Assert.Equal(new[] { 0, 1, 2, 3 }, new[] { rowFrom, rowTo, colFrom, colTo });
         }
 
+        // FORMULA A2 + the anchor's own record + FORMULA A3; the reader loads the next FORMULA as the sheet loader does
+        static Func<int, FormulaCodec> FormulaReader(XLSheet sheet, byte[] formula, ushort anchorType, byte[] anchorData)
+        {
+            var stream = new System.IO.MemoryStream();
+            void Record(ushort type, byte[] data)
+            {
+                stream.Write(BitConverter.GetBytes(type));
+                stream.Write(BitConverter.GetBytes((ushort)data.Length));
+                stream.Write(data);
+            }
+            byte[] Formula(int row) => new byte[] { (byte)row, 0, 0, 0, 0, 0 }.Concat(formula).ToArray();
+            Record(0x0006, Formula(1));
+            Record(anchorType, anchorData);
+            Record(0x0006, Formula(2));
+            Record(0x000A, new byte[0]);
+            stream.Position = 0;
+            var reader = new BiffReader(stream);
+            return row =>
+            {
+                reader.LoadNextRecord();
+                reader.StreamPosition = 14;
+                var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
+                if (codec.IsFill)
+                    sheet.AutoFilterStore.Add(codec);
+                if (codec.IsTable)
+                    sheet.SortStore.Add(codec);
+                return codec;
+            };
+        }
+
         // FORMULA A2 + SHRFMLA A2:A4 (RefN row -1 times 2) + FORMULA A3, as Excel writes a filled-down formula
         [Fact]
         public void SharedFormulaMembersRelocateTheDefinition()
@@ -187,31 +217,9 @@ namespace C1.Excel.Tests
             var sheet = book.Sheets[0];
             byte[] exp = { 0x05, 0x00, 0x01, 0x01, 0x00, 0x00, 0x00 };
             byte[] shared = { 1, 0, 3, 0, 0, 0, 0, 3, 0x09, 0x00, 0x4C, 0xFF, 0xFF, 0x00, 0xC0, 0x1E, 0x02, 0x00, 0x05 };
-            var stream = new System.IO.MemoryStream();
-            void Record(ushort type, byte[] data)
-            {
-                stream.Write(BitConverter.GetBytes(type));
-                stream.Write(BitConverter.GetBytes((ushort)data.Length));
-                stream.Write(data);
-            }
-            byte[] Formula(int row) => new byte[] { (byte)row, 0, 0, 0, 0, 0 }.Concat(new byte[8]).Concat(new byte[] { 8, 0, 0, 0, 0, 0 }).Concat(exp).ToArray();
-            Record(0x0006, Formula(1));
-            Record(0x04BC, shared);
-            Record(0x0006, Formula(2));
-            Record(0x000A, new byte[0]);
-            stream.Position = 0;
-            var reader = new BiffReader(stream);
-            FormulaCodec Read(int row)
-            {
-                reader.LoadNextRecord();
-                reader.StreamPosition = 14;
-                var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
-                if (codec.IsFill)
-                    sheet.AutoFilterStore.Add(codec);
-                return codec;
-            }
-            var anchor = Read(1);
-            var member = Read(2);
+            var read = FormulaReader(sheet, new byte[8].Concat(new byte[] { 8, 0, 0, 0, 0, 0 }).Concat(exp).ToArray(), 0x04BC, shared);
+            var anchor = read(1);
+            var member = read(2);
 
             Assert.True(anchor.IsShared && anchor.IsFill && member.IsShared && !member.IsFill);
             Assert.Equal("A1*2", anchor.Formula);
@@ -236,32 +244,11 @@ namespace C1.Excel.Tests
         {
             var book = NewBook();
             var sheet = book.Sheets[0];
-            var stream = new System.IO.MemoryStream();
-            void Record(ushort type, byte[] data)
-            {
-                stream.Write(BitConverter.GetBytes(type));
-                stream.Write(BitConverter.GetBytes((ushort)data.Length));
-                stream.Write(data);
-            }
-            byte[] Formula(int row) => new byte[] { (byte)row, 0, 0, 0, 0, 0 }.Concat(new byte[14]).Concat(new byte[] { 5, 0, 0x02, 1, 0, 0, 0 }).ToArray();
-            Record(0x0006, Formula(1));
-            Record(0x0236, new byte[] { 1, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0 });
-            Record(0x0006, Formula(2));
-            Record(0x000A, new byte[0]);
-            stream.Position = 0;
-            var reader = new BiffReader(stream);
-            FormulaCodec Read(int row)
-            {
-                reader.LoadNextRecord();
-                reader.StreamPosition = 14;
-                var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
-                if (codec.IsTable)
-                    sheet.SortStore.Add(codec);
-                return codec;
-            }
-            var anchor = Read(1);
+            var read = FormulaReader(sheet, new byte[14].Concat(new byte[] { 5, 0, 0x02, 1, 0, 0, 0 }).ToArray(),
+                0x0236, new byte[] { 1, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0 });
+            var anchor = read(1);
             anchor.Clone(sheet);
-            var member = Read(2);
+            var member = read(2);
 
             Assert.Equal(2, sheet.SortStore.Count);
             Assert.Equal("TABLE(,B1)", anchor.Formula);
