@@ -583,7 +583,7 @@ namespace C1.Excel
             FillBack,
         }
 
-        // the color codec (spec §2.2); null = leave the member at its default
+        // the color codec; null = leave the member at its default
         private Color? ReadColor(XElement c, ColorContext context)
         {
             if (c == null || Bool(c, "auto", false))

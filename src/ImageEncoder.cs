@@ -1099,7 +1099,7 @@ namespace C1.Excel
             return _dxfs.Count - 1;
         }
 
-        // the color codec (spec §2.2); returns an empty string when the color is transparent and not required
+        // the color codec; returns an empty string when the color is transparent and not required
         private string ColorXml(string element, Color c, bool required)
         {
             if (c.A == 0)
@@ -1967,7 +1967,7 @@ namespace C1.Excel
 
         #region ** drawings, comments and header/footer pictures
 
-        // the cell anchor of a shape, in twips: from-cell (column, row) and the offsets of its corners (spec §2.11)
+        // the cell anchor of a shape, in twips: from-cell (column, row) and the offsets of its corners
         private static void GetAnchor(XLSheet sheet, int column, int row, PointF start, PointF end,
             out int col1, out int dx1, out int row1, out int dy1, out int col2, out int dx2, out int row2, out int dy2,
             out int x, out int y, out int cx, out int cy)
@@ -2427,7 +2427,7 @@ namespace C1.Excel
                 w.WriteElementString(name, NsMain, Escape(value));
         }
 
-        // escapes control characters as _xHHHH_ and a literal _xHHHH_ as _x005F_xHHHH_ (spec §2.4)
+        // escapes control characters as _xHHHH_ and a literal _xHHHH_ as _x005F_xHHHH_
         internal static string Escape(string text)
         {
             if (string.IsNullOrEmpty(text))
