@@ -1093,9 +1093,9 @@ namespace C1.Excel
                     if (Bool(e, "customHeight", false))
                         sheet.StoredDefaultRowHeight |= 1;
                     if (e.Attribute("defaultColWidth") != null)
-                        sheet.DefaultColumnWidthValue = (ushort)Math.Round(Dbl(e, "defaultColWidth", 8.43) * 256);
+                        sheet.DefaultColumnWidthValue = (ushort)Math.Round(Dbl(e, "defaultColWidth", 8.43) * XLSheet.WidthUnitScale);
                     else if (e.Attribute("baseColWidth") != null)
-                        sheet.DefaultColumnWidthValue = (ushort)Math.Round((double)(Int(e, "baseColWidth", 8) * 256 * 120f / _book.TwipsPerChar));
+                        sheet.DefaultColumnWidthValue = (ushort)Math.Round((double)(Int(e, "baseColWidth", 8) * XLSheet.WidthUnitScale * 120f / _book.TwipsPerChar));
                     break;
                 case "cols":
                     foreach (var col in Els(e, "col"))
@@ -1275,7 +1275,7 @@ namespace C1.Excel
                 last = Math.Max(first, Math.Min(last, sheet.Columns.Count - 1));
             var style = StyleAt(Val(e, "style"));
             bool hasWidth = e.Attribute("width") != null;
-            var width = (ushort)Math.Round(Dbl(e, "width", 0) * 256);
+            var width = (ushort)Math.Round(Dbl(e, "width", 0) * XLSheet.WidthUnitScale);
             for (int i = first; i <= last; i++)
             {
                 var column = sheet.Columns[i];
