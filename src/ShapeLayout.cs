@@ -1,54 +1,54 @@
 using System;
 
-internal class ShapeLayout : ICloneable
+internal class PageUnit : ICloneable
 {
-    private int _left;
-    private int _top;
-    private int _right;
-    private int _bottom;
-    private float _scale;
-    private float _opacity;
-    private int _layer;
-    public int Left
+    private int _rowFrom;
+    private int _columnFrom;
+    private int _rowTo;
+    private int _columnTo;
+    private float _width;
+    private float _height;
+    private int _cellCount;
+    public int RowFrom
     {
-        get { return _left; }
-        set { _left = value; }
+        get { return _rowFrom; }
+        set { _rowFrom = value; }
     }
 
-    public int Top
+    public int ColumnFrom
     {
-        get { return _top; }
-        set { _top = value; }
+        get { return _columnFrom; }
+        set { _columnFrom = value; }
     }
 
-    public int Right
+    public int RowTo
     {
-        get { return _right; }
-        set { _right = value; }
+        get { return _rowTo; }
+        set { _rowTo = value; }
     }
 
-    public int Bottom
+    public int ColumnTo
     {
-        get { return _bottom; }
-        set { _bottom = value; }
+        get { return _columnTo; }
+        set { _columnTo = value; }
     }
 
-    public float Scale
+    public float Width
     {
-        get { return _scale; }
-        set { _scale = value; }
+        get { return _width; }
+        set { _width = value; }
     }
 
-    public float Opacity
+    public float Height
     {
-        get { return _opacity; }
-        set { _opacity = value; }
+        get { return _height; }
+        set { _height = value; }
     }
 
-    public int Layer
+    public int CellCount
     {
-        get { return _layer; }
-        set { _layer = value; }
+        get { return _cellCount; }
+        set { _cellCount = value; }
     }
 
     #region ICloneable Members
@@ -59,14 +59,14 @@ internal class ShapeLayout : ICloneable
     }
 
     /// <summary>
-    /// Returns a copy of this <see cref="ShapeLayout"/> object.
+    /// Returns a copy of this <see cref="PageUnit"/> object.
     /// </summary>
     /// <returns>
-    /// A copy of this <see cref="ShapeLayout"/>.
+    /// A copy of this <see cref="PageUnit"/>.
     /// </returns>
-    public ShapeLayout Duplicate()
+    public PageUnit Duplicate()
     {
-        return (ShapeLayout)MemberwiseClone();
+        return (PageUnit)MemberwiseClone();
     }
     #endregion
 

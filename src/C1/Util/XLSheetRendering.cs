@@ -34,7 +34,7 @@ namespace C1.Util
             _mergedCells = new Dictionary<long, XLCellRange>();
 
             _offsets = new Dictionary<float, int>();
-            _pageForData = new List<ShapeLayout>();
+            _pageForData = new List<PageUnit>();
 
             ShowHeaders = true;
             ShowShapes = true;
@@ -114,13 +114,13 @@ namespace C1.Util
         float _offsetXThisPage;
         float _offsetYThisPage;
 
-        List<ShapeLayout> _pageForData;
+        List<PageUnit> _pageForData;
         Dictionary<float, int> _offsets;
         Dictionary<long, XLCellRange> _mergedCells;
         Dictionary<long, byte> _hiddenCells;
 
-        ShapeLayout _printTitles;
-        ShapeLayout _area;
+        PageUnit _printTitles;
+        PageUnit _area;
 
         /// <summary>
         /// Creates layout of multiple pages to render workbook. Each call to this method clears previously created layout.
@@ -158,12 +158,12 @@ namespace C1.Util
                 {
                     if (cr.SheetFrom <= idx && idx <= cr.SheetTo)
                     {
-                        _area = new ShapeLayout()
+                        _area = new PageUnit()
                         {
-                            Left = cr.RowFrom,
-                            Top = cr.ColumnFrom,
-                            Right = cr.RowTo,
-                            Bottom = cr.ColumnTo,
+                            RowFrom = cr.RowFrom,
+                            ColumnFrom = cr.ColumnFrom,
+                            RowTo = cr.RowTo,
+                            ColumnTo = cr.ColumnTo,
                         };
                     }
                 }
@@ -171,12 +171,12 @@ namespace C1.Util
                 {
                     if (cr.SheetFrom <= idx && idx <= cr.SheetTo)
                     {
-                        _printTitles = new ShapeLayout()
+                        _printTitles = new PageUnit()
                         {
-                            Left = cr.RowFrom,
-                            Top = cr.ColumnFrom,
-                            Right = cr.RowTo,
-                            Bottom = cr.ColumnTo,
+                            RowFrom = cr.RowFrom,
+                            ColumnFrom = cr.ColumnFrom,
+                            RowTo = cr.RowTo,
+                            ColumnTo = cr.ColumnTo,
                         };
                     }
                 }
@@ -245,8 +245,8 @@ namespace C1.Util
             int startRow = 0;
             bool forcePageBreak = false;
 
-            ShapeLayout unit = new ShapeLayout();
-            List<ShapeLayout> colUnits = new List<ShapeLayout>();
+            PageUnit unit = new PageUnit();
+            List<PageUnit> colUnits = new List<PageUnit>();
 
             // measure 2 nd horizontal page to estimate Area needed
             float widthOfPageTwo1 = pageWidth;
@@ -308,16 +308,16 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Right >= Math.Min(Book.MaxRows, 65536) - 1
-                    && _printTitles.Top <= c
-                    && c <= _printTitles.Bottom)
+                    && _printTitles.RowTo >= Math.Min(Book.MaxRows, 65536) - 1
+                    && _printTitles.ColumnFrom <= c
+                    && c <= _printTitles.ColumnTo)
                 {
-                    _printTitles.Scale += colWidth;
+                    _printTitles.Width += colWidth;
                     _colWidths.Add(colWidth);
 
                     startCol = c + 1;
                     currentWidth = 0;
-                    pageWidth = _headerWidth + Scaling * _printTitles.Scale; // the titles are on every page
+                    pageWidth = _headerWidth + Scaling * _printTitles.Width; // the titles are on every page
                 }
                 else
                 {
@@ -343,29 +343,29 @@ namespace C1.Util
                     pageWidth += w;
                     if (pageWidth > areaWidth || forcePageBreak || pageBreaked)
                     {
-                        unit.Top = Math.Max(unit.Top, startCol);
+                        unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
                         colUnits.Add(unit);
-                        unit = new ShapeLayout
+                        unit = new PageUnit
                         {
-                            Top = c,
+                            ColumnFrom = c,
                         };
 
-                        pageWidth = _headerWidth + colWidth + (_printTitles != null ? Scaling * _printTitles.Scale : 0);
+                        pageWidth = _headerWidth + colWidth + (_printTitles != null ? Scaling * _printTitles.Width : 0);
                     }
 
-                    unit.Bottom = c;
-                    unit.Scale = pageWidth;
+                    unit.ColumnTo = c;
+                    unit.Width = pageWidth;
 
                     forcePageBreak = c < _sheet.Columns.Count ? _sheet.Columns[c].PageBreak : false;
                 }
             }
 
             // assign last unit
-            unit.Top = Math.Max(unit.Top, startCol);
+            unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
             bool exist = false;
-            foreach (ShapeLayout u in colUnits)
+            foreach (PageUnit u in colUnits)
             {
-                if (u.Top == unit.Top)
+                if (u.ColumnFrom == unit.ColumnFrom)
                 {
                     exist = true;
                     break;
@@ -376,8 +376,8 @@ namespace C1.Util
                 colUnits.Add(unit);
             }
 
-            List<ShapeLayout> clone = new List<ShapeLayout>();
-            foreach (ShapeLayout u in colUnits)
+            List<PageUnit> clone = new List<PageUnit>();
+            foreach (PageUnit u in colUnits)
             {
                 clone.Add(u.Duplicate());
             }
@@ -405,17 +405,17 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Bottom >= Math.Min(Book.MaxColumns, 256) - 1
-                    && _printTitles.Left <= r
-                    && r <= _printTitles.Right)
+                    && _printTitles.ColumnTo >= Math.Min(Book.MaxColumns, 256) - 1
+                    && _printTitles.RowFrom <= r
+                    && r <= _printTitles.RowTo)
                 {
-                    _printTitles.Opacity += rowHeight;
+                    _printTitles.Height += rowHeight;
 
                     _rowHeights.Add(rowHeight);
                     startRow = r + 1;
 
                     currentHeight = 0;
-                    pageHeight = _headerHeight + Scaling * _printTitles.Opacity; // the titles are on every page
+                    pageHeight = _headerHeight + Scaling * _printTitles.Height; // the titles are on every page
                 }
                 else
                 {
@@ -442,12 +442,12 @@ namespace C1.Util
 
                     if (pageHeight > areaHeight || forcePageBreak || pageBreaked)
                     {
-                        foreach (ShapeLayout u in colUnits)
+                        foreach (PageUnit u in colUnits)
                         {
-                            ShapeLayout u1 = AssertUnit(u);
+                            PageUnit u1 = AssertUnit(u);
                             if (u1 != null)
                             {
-                                u1.Left = Math.Max(u1.Left, startRow);
+                                u1.RowFrom = Math.Max(u1.RowFrom, startRow);
 
                                 _pageForData.Add(u1);
                             }
@@ -457,22 +457,22 @@ namespace C1.Util
                             }
                         }
 
-                        colUnits = new List<ShapeLayout>();
-                        foreach (ShapeLayout u in clone)
+                        colUnits = new List<PageUnit>();
+                        foreach (PageUnit u in clone)
                         {
-                            ShapeLayout u1 = u.Duplicate();
-                            u1.Left = r;
+                            PageUnit u1 = u.Duplicate();
+                            u1.RowFrom = r;
                             colUnits.Add(u1);
                         }
 
-                        pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Opacity : 0);
+                        pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Height : 0);
                         cellCount = r < rows ? sheet.Rows[r].CellCount : 0; // this row starts the new pages
                     }
-                    foreach (ShapeLayout u in colUnits)
+                    foreach (PageUnit u in colUnits)
                     {
-                        u.Layer = Math.Max(cellCount, u.Layer);
-                        u.Right = r;
-                        u.Opacity = pageHeight;
+                        u.CellCount = Math.Max(cellCount, u.CellCount);
+                        u.RowTo = r;
+                        u.Height = pageHeight;
                     }
 
                     forcePageBreak = r < _sheet.Rows.Count ? _sheet.Rows[r].PageBreak : false;
@@ -480,17 +480,17 @@ namespace C1.Util
             }
 
             float nextOffset = 0;
-            foreach (ShapeLayout u in colUnits)
+            foreach (PageUnit u in colUnits)
             {
-                ShapeLayout u1 = AssertUnit(u);
+                PageUnit u1 = AssertUnit(u);
                 if (u1 != null)
                 {
-                    u1.Left = Math.Max(u1.Left, startRow);
+                    u1.RowFrom = Math.Max(u1.RowFrom, startRow);
                     _offsets.Add(nextOffset, _pageForData.Count);
                     _pageForData.Add(u1);
 
                     // measure only height
-                    nextOffset += u1.Opacity;
+                    nextOffset += u1.Height;
                 }
                 else if (!vertical)
                 {
@@ -503,7 +503,7 @@ namespace C1.Util
                 // populate it into a matrix
                 int col = colUnits.Count;
                 int row = _pageForData.Count / col;
-                ShapeLayout[] pages = new ShapeLayout[_pageForData.Count];
+                PageUnit[] pages = new PageUnit[_pageForData.Count];
                 int pageCol = 0;
 
                 for (int i = 0; i < _pageForData.Count; i++)
@@ -528,7 +528,7 @@ namespace C1.Util
                         _pageForData.Add(pages[i]);
 
                         // measure only height
-                        nextOffset += pages[i].Opacity;
+                        nextOffset += pages[i].Height;
                     }
                 }
             }
@@ -548,7 +548,7 @@ namespace C1.Util
             if (_offsets.ContainsKey(offset))
             {
                 _index = _offsets[offset];
-                ShapeLayout unit = _pageForData[_index];
+                PageUnit unit = _pageForData[_index];
 
                 Render(new RectangleF(rc.X, rc.Y, rc.Width, rc.Height));
                 if (_index + 1 >= _pageForData.Count)
@@ -557,7 +557,7 @@ namespace C1.Util
                 }
                 else
                 {
-                    return offset + unit.Opacity;
+                    return offset + unit.Height;
                 }
             }
             else
@@ -565,8 +565,8 @@ namespace C1.Util
                 float next = 0;
                 for (int i = 0; i < _pageForData.Count; i++)
                 {
-                    ShapeLayout unit = _pageForData[i];
-                    if (offset >= next && offset < next + unit.Opacity)
+                    PageUnit unit = _pageForData[i];
+                    if (offset >= next && offset < next + unit.Height)
                     {
                         _index = i; // save for notification
                         Render(new RectangleF(rc.X, rc.Y, rc.Width, rc.Height));
@@ -576,7 +576,7 @@ namespace C1.Util
                         }
                         else
                         {
-                            offset = next + unit.Opacity;
+                            offset = next + unit.Height;
                             if (!_offsets.ContainsKey(offset))
                             {
                                 _offsets.Add(offset, i + 1);
@@ -584,7 +584,7 @@ namespace C1.Util
                             return offset;
                         }
                     }
-                    next += unit.Opacity;
+                    next += unit.Height;
                 }
 
                 return Single.MaxValue;
@@ -599,7 +599,7 @@ namespace C1.Util
         {
             if ((_index >= 0) && _index < _pageForData.Count)
             {
-                ShapeLayout unit = _pageForData[_index];
+                PageUnit unit = _pageForData[_index];
                 _hiddenCells.Clear();
                 _offsetXThisPage = 0;
                 _offsetYThisPage = 0;
@@ -608,7 +608,7 @@ namespace C1.Util
             }
         }
 
-        private void RenderUnit(ShapeLayout unit)
+        private void RenderUnit(PageUnit unit)
         {
             if (unit == null)
                 return;
@@ -686,8 +686,8 @@ namespace C1.Util
 
             if (printHeaders) // print cell header
             {
-                RectangleF headerRect = new RectangleF(marginLeft, marginTop, (float)unit.Scale, (float)unit.Opacity);
-                RenderHeader(headerRect, unit.Left, unit.Top, unit.Right, unit.Bottom, printGridlines);
+                RectangleF headerRect = new RectangleF(marginLeft, marginTop, (float)unit.Width, (float)unit.Height);
+                RenderHeader(headerRect, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo, printGridlines);
             }
 
             if (printGridlines) // with hidden cells
@@ -695,10 +695,10 @@ namespace C1.Util
                 RectangleF contentRc = new RectangleF(
                     marginLeft + _headerWidth, 
                     marginTop + _headerHeight,
-                    unit.Scale - _headerWidth, 
-                    unit.Opacity - _headerHeight);
+                    unit.Width - _headerWidth, 
+                    unit.Height - _headerHeight);
 
-                RenderGridLine(contentRc, unit.Left, unit.Top, unit.Right, unit.Bottom);
+                RenderGridLine(contentRc, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo);
             }
 
             float offsetX = marginLeft + _headerWidth;
@@ -707,31 +707,31 @@ namespace C1.Util
             // it's not enough when merged cells are also hidden
             if (_printTitles != null)
             {
-                if (_printTitles.Scale > 0)
+                if (_printTitles.Width > 0)
                 {
-                    RenderUnit(offsetX, offsetY, unit.Left, _printTitles.Top, unit.Right, _printTitles.Bottom, printGridlines);
-                    offsetX += (float)_printTitles.Scale;
+                    RenderUnit(offsetX, offsetY, unit.RowFrom, _printTitles.ColumnFrom, unit.RowTo, _printTitles.ColumnTo, printGridlines);
+                    offsetX += (float)_printTitles.Width;
                 }
-                else if (_printTitles.Opacity > 0)
+                else if (_printTitles.Height > 0)
                 {
-                    RenderUnit(offsetX, offsetY, _printTitles.Left, unit.Top, _printTitles.Right, unit.Bottom, printGridlines);
-                    offsetY += (float)_printTitles.Opacity;
+                    RenderUnit(offsetX, offsetY, _printTitles.RowFrom, unit.ColumnFrom, _printTitles.RowTo, unit.ColumnTo, printGridlines);
+                    offsetY += (float)_printTitles.Height;
                 }
             }
 
-            RenderUnit(offsetX, offsetY, unit.Left, unit.Top, unit.Right, unit.Bottom, printGridlines);
+            RenderUnit(offsetX, offsetY, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo, printGridlines);
 
             if (ShowShapes)
             {
-                float oX = OffsetCol(unit.Top);
-                float oY = OffsetRow(unit.Left);
+                float oX = OffsetCol(unit.ColumnFrom);
+                float oY = OffsetRow(unit.RowFrom);
 
                 RectangleF rectRange = new RectangleF(offsetX, offsetY, areaWidth, areaHeight);
 
                 for (int i = 0; i < sheet.Shapes.Count; i++)
                 {
                     XLShape shape = sheet.Shapes[i];
-                    if (shape.Row <= unit.Right && shape.Column <= unit.Bottom)
+                    if (shape.Row <= unit.RowTo && shape.Column <= unit.ColumnTo)
                     {
                         RectangleF rect = shape.Rectangle;
                         float x = rect.Left/20f + OffsetCol(shape.Column) - oX + offsetX;
@@ -748,8 +748,8 @@ namespace C1.Util
                 }
             }
 
-            _offsetXThisPage += unit.Scale;
-            _offsetYThisPage += unit.Opacity;
+            _offsetXThisPage += unit.Width;
+            _offsetYThisPage += unit.Height;
         }
 
         private void RenderUnit(
@@ -1355,38 +1355,38 @@ namespace C1.Util
             return offset;
         }
 
-        private ShapeLayout AssertUnit(ShapeLayout unit)
+        private PageUnit AssertUnit(PageUnit unit)
         {
             if (_area != null)
             {
-                if (_area.Left > unit.Right)
+                if (_area.RowFrom > unit.RowTo)
                 {
                     return null;
                 }
 
-                if (_area.Top > unit.Bottom)
+                if (_area.ColumnFrom > unit.ColumnTo)
                 {
                     return null;
                 }
 
-                if (_area.Right < unit.Left)
+                if (_area.RowTo < unit.RowFrom)
                 {
                     return null;
                 }
 
-                if (_area.Bottom < unit.Top)
+                if (_area.ColumnTo < unit.ColumnFrom)
                 {
                     return null;
                 }
 
-                unit.Left = Math.Max(_area.Left, unit.Left);
-                unit.Top = Math.Max(_area.Top, unit.Top);
-                unit.Right = Math.Min(_area.Right, unit.Right);
-                unit.Bottom = Math.Min(_area.Bottom, unit.Bottom);
+                unit.RowFrom = Math.Max(_area.RowFrom, unit.RowFrom);
+                unit.ColumnFrom = Math.Max(_area.ColumnFrom, unit.ColumnFrom);
+                unit.RowTo = Math.Min(_area.RowTo, unit.RowTo);
+                unit.ColumnTo = Math.Min(_area.ColumnTo, unit.ColumnTo);
             }
 
             // page starts beyond the used cells
-            if (unit.Top > unit.Layer)
+            if (unit.ColumnFrom > unit.CellCount)
             {
                 return null;
             }
