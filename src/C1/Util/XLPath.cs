@@ -70,9 +70,9 @@ namespace C1.Util
                         case LineSegment line:
                             return line.Point;
                         case CubicSegment bezier:
-                            return bezier.EndPoint2;
+                            return bezier.EndPoint;
                         case QuadraticSegment qbezier:
-                            return qbezier.EndPoint3;
+                            return qbezier.EndPoint;
                     }
                 }
 
@@ -265,7 +265,7 @@ namespace C1.Util
                 throw new System.ArgumentOutOfRangeException();
             }
 
-            _current.Add(new CubicSegment { FirstControl = p1, SecondControl = p2, EndPoint2 = endPoint });
+            _current.Add(new CubicSegment { FirstControl = p1, SecondControl = p2, EndPoint = endPoint });
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace C1.Util
                 throw new System.ArgumentOutOfRangeException();
             }
 
-            _current.Add(new QuadraticSegment { Control = p1, EndPoint3 = endPoint });
+            _current.Add(new QuadraticSegment { Control = p1, EndPoint = endPoint });
         }
 
         /// <summary>
@@ -378,10 +378,10 @@ namespace C1.Util
                         ExpandBounds(ref left, ref top, ref right, ref bottom, line.Point);
                         break;
                     case CubicSegment bezier:
-                        ExpandBounds(ref left, ref top, ref right, ref bottom, bezier.FirstControl, bezier.SecondControl, bezier.EndPoint2);
+                        ExpandBounds(ref left, ref top, ref right, ref bottom, bezier.FirstControl, bezier.SecondControl, bezier.EndPoint);
                         break;
                     case QuadraticSegment qbezier:
-                        ExpandBounds(ref left, ref top, ref right, ref bottom, qbezier.Control, qbezier.EndPoint3);
+                        ExpandBounds(ref left, ref top, ref right, ref bottom, qbezier.Control, qbezier.EndPoint);
                         break;
                 }
             }
@@ -421,8 +421,8 @@ namespace C1.Util
                         ys.Add(bezier.FirstControl.Y);
                         xs.Add(bezier.SecondControl.X);
                         ys.Add(bezier.SecondControl.Y);
-                        xs.Add(bezier.EndPoint2.X);
-                        ys.Add(bezier.EndPoint2.Y);
+                        xs.Add(bezier.EndPoint.X);
+                        ys.Add(bezier.EndPoint.Y);
                         types.Add((byte)X1PathPointType.Bezier);
                         types.Add((byte)X1PathPointType.Bezier);
                         types.Add((byte)X1PathPointType.Bezier);
@@ -430,8 +430,8 @@ namespace C1.Util
                     case QuadraticSegment qbezier:
                         xs.Add(qbezier.Control.X);
                         ys.Add(qbezier.Control.Y);
-                        xs.Add(qbezier.EndPoint3.X);
-                        ys.Add(qbezier.EndPoint3.Y);
+                        xs.Add(qbezier.EndPoint.X);
+                        ys.Add(qbezier.EndPoint.Y);
                         types.Add((byte)X1PathPointType.QBezier);
                         types.Add((byte)X1PathPointType.QBezier);
                         break;
@@ -486,11 +486,11 @@ namespace C1.Util
                     case CubicSegment bezier:
                         bezier.FirstControl = matrix.Transform(bezier.FirstControl);
                         bezier.SecondControl = matrix.Transform(bezier.SecondControl);
-                        bezier.EndPoint2 = matrix.Transform(bezier.EndPoint2);
+                        bezier.EndPoint = matrix.Transform(bezier.EndPoint);
                         break;
                     case QuadraticSegment qbezier:
                         qbezier.Control = matrix.Transform(qbezier.Control);
-                        qbezier.EndPoint3 = matrix.Transform(qbezier.EndPoint3);
+                        qbezier.EndPoint = matrix.Transform(qbezier.EndPoint);
                         break;
                 }
             }
@@ -547,7 +547,7 @@ namespace C1.Util
                 {
                     FirstControl = new PointF(rc.X, rc.Y + top),
                     SecondControl = new PointF(rc.X, rc.Y),
-                    EndPoint2 = new PointF(rc.X + left, rc.Y),
+                    EndPoint = new PointF(rc.X + left, rc.Y),
                 },
                 new LineSegment
                 {
@@ -557,7 +557,7 @@ namespace C1.Util
                 {
                     FirstControl = new PointF(rc.Right - right, rc.Y),
                     SecondControl = new PointF(rc.Right, rc.Y),
-                    EndPoint2 = new PointF(rc.Right, rc.Y + top),
+                    EndPoint = new PointF(rc.Right, rc.Y + top),
                 },
                 new LineSegment
                 {
@@ -567,7 +567,7 @@ namespace C1.Util
                 {
                     FirstControl = new PointF(rc.Right, rc.Bottom - bottom),
                     SecondControl = new PointF(rc.Right, rc.Bottom),
-                    EndPoint2 = new PointF(rc.Right - right, rc.Bottom),
+                    EndPoint = new PointF(rc.Right - right, rc.Bottom),
                 },
                 new LineSegment
                 {
@@ -577,7 +577,7 @@ namespace C1.Util
                 {
                     FirstControl = new PointF(rc.X + left, rc.Bottom),
                     SecondControl = new PointF(rc.X, rc.Bottom),
-                    EndPoint2 = new PointF(rc.X, rc.Bottom - bottom),
+                    EndPoint = new PointF(rc.X, rc.Bottom - bottom),
                 },
                 new CloseSegment { Closed = true },
             };
@@ -604,25 +604,25 @@ namespace C1.Util
                 {
                     FirstControl = new PointF(x + rx, y + ry * 0.5523f),
                     SecondControl = new PointF(x + rx * 0.5523f, y + ry),
-                    EndPoint2 = new PointF(x, y + ry),
+                    EndPoint = new PointF(x, y + ry),
                 },
                 new CubicSegment
                 {
                     FirstControl = new PointF(x - rx * 0.5523f, y + ry),
                     SecondControl = new PointF(x - rx, y + ry * 0.5523f),
-                    EndPoint2 = new PointF(x - rx, y),
+                    EndPoint = new PointF(x - rx, y),
                 },
                 new CubicSegment
                 {
                     FirstControl = new PointF(x - rx, y - ry * 0.5523f),
                     SecondControl = new PointF(x - rx * 0.5523f, y - ry),
-                    EndPoint2 = new PointF(x, y - ry),
+                    EndPoint = new PointF(x, y - ry),
                 },
                 new CubicSegment
                 {
                     FirstControl = new PointF(x + rx * 0.5523f, y - ry),
                     SecondControl = new PointF(x + rx, y - ry * 0.5523f),
-                    EndPoint2 = new PointF(x + rx, y),
+                    EndPoint = new PointF(x + rx, y),
                 },
                 new CloseSegment { Closed = true },
             };
@@ -810,7 +810,7 @@ namespace C1.Util
                 set => this._secondControl = value;
             }
 
-            public PointF EndPoint2
+            public PointF EndPoint
             {
                 get => this._endPoint;
                 set => this._endPoint = value;
@@ -828,7 +828,7 @@ namespace C1.Util
                 set => this._control = value;
             }
 
-            public PointF EndPoint3
+            public PointF EndPoint
             {
                 get => this._endPoint;
                 set => this._endPoint = value;
