@@ -143,8 +143,8 @@ namespace C1.Util
             var sizeh = 0f;
             for (var i = 0; i < lines.Count; i++)
             {
-                sizeh += lines[i].Height2;
-                sizew = Math.Max(sizew, lines[i].Width3);
+                sizeh += lines[i].Height;
+                sizew = Math.Max(sizew, lines[i].Width);
             }
 
             if (Angle != 0)
@@ -209,7 +209,7 @@ namespace C1.Util
                 {
                     if (hl > 0)
                     {
-                        args.cursorY = args.cursorY + args.currentLine.Height2;
+                        args.cursorY = args.cursorY + args.currentLine.Height;
                         args.cursorX = args.origin.X;
 
                         args.currentLine = new TextLine();
@@ -241,9 +241,9 @@ namespace C1.Util
                 for (var i = 0; i < lines.Count; i++)
                 {
                     var line = lines[i];
-                    totalHeight += line.Height2;
+                    totalHeight += line.Height;
 
-                    var lineWidth = line.Width3;
+                    var lineWidth = line.Width;
                     switch (HorizAlign)
                     {
                         case TextAlignType.Center:
@@ -347,7 +347,7 @@ namespace C1.Util
                     // 幅を超えていたら改行
                     if (ptXright - args.cursorX - width < 0)
                     {
-                        args.cursorY = args.cursorY + args.currentLine.Height2;
+                        args.cursorY = args.cursorY + args.currentLine.Height;
                         args.cursorX = args.origin.X;
 
                         args.currentLine = new TextLine();
@@ -357,14 +357,14 @@ namespace C1.Util
                     // 描写する行オブジェクトを作る
                     TextRun lp = new TextRun
                     {
-                        Width2 = (float)width,
+                        Width = (float)width,
                         Text = split[i],
                         Font = font,
                         Offset = args.cursorX
                     };
 
                     // 文字列の最大高さの設定
-                    args.currentLine.Height2 = Math.Max((float)height, args.currentLine.Height2);
+                    args.currentLine.Height = Math.Max((float)height, args.currentLine.Height);
                     args.currentLine.Top = args.cursorY;
                     args.currentLine.runs.Add(lp);
 
@@ -380,14 +380,14 @@ namespace C1.Util
                 // 描写する行オブジェクトを作る
                 TextRun lp = new TextRun
                 {
-                    Width2 = (float)width,
+                    Width = (float)width,
                     Text = text,
                     Font = font,
                     Offset = args.cursorX
                 };
 
                 // 文字列の最大高さの設定
-                args.currentLine.Height2 = Math.Max((float)height, args.currentLine.Height2);
+                args.currentLine.Height = Math.Max((float)height, args.currentLine.Height);
                 args.currentLine.Top = args.cursorY;
                 args.currentLine.runs.Add(lp);
 
@@ -409,7 +409,7 @@ namespace C1.Util
                 set { _text = value; }
             }
 
-            internal float Width2
+            internal float Width
             {
                 get { return _width; }
                 set { _width = value; }
@@ -434,7 +434,7 @@ namespace C1.Util
             private float _top;
             internal List<TextRun> runs = new List<TextRun>();
 
-            internal float Height2
+            internal float Height
             {
                 get { return _height; }
                 set { _height = value; }
@@ -446,7 +446,7 @@ namespace C1.Util
                 set { _top = value; }
             }
 
-            internal float Width3
+            internal float Width
             {
                 get
                 {
@@ -454,7 +454,7 @@ namespace C1.Util
                     if (runs.Count > 0)
                     {
                         var pos = runs.Count - 1;
-                        width = runs[pos].Width2 + runs[pos].Offset - runs[0].Offset;
+                        width = runs[pos].Width + runs[pos].Offset - runs[0].Offset;
                     }
                     return width;
                 }
