@@ -9,12 +9,12 @@ namespace C1.Util
 {
     public class XLCellRendering : IUsingRendering
     {
-        Color _xlDefaultCellForeColor;
+        Color _defaultBackColor;
         #region ** ctor, privates and 
-        internal XLCellRendering(XLCell cell, XLSheetRendering r, Color c)
+        internal XLCellRendering(XLCell cell, XLSheetRendering sheetRendering, Color backColor)
         {
-            SheetRendering = r;
-            _xlDefaultCellForeColor = c;
+            SheetRendering = sheetRendering;
+            _defaultBackColor = backColor;
             Cell = cell;
         }
 
@@ -52,7 +52,7 @@ namespace C1.Util
         /// <param name="rc">The render bounds.</param>
         public void Render(RectangleF rc)
         {
-            bool bShapeValue = false;
+            bool bRtfValue = false;
 
             object val = this.Cell.Value;
             XLStyle style = Cell.Style;
@@ -76,7 +76,7 @@ namespace C1.Util
             Color c = (style != null) ? style.BackColor : Color.Transparent;
             if (c.A == 0 && val != null)
             {
-                c = _xlDefaultCellForeColor;
+                c = _defaultBackColor;
             }
             if (style != null && style.BackPattern != XLPattern.None)
             {
@@ -258,8 +258,8 @@ namespace C1.Util
                             var s = val as string;
                             if (s != null)
                             {
-                                bShapeValue = s.ToLower().StartsWith("{\\rtf");
-                                if (bShapeValue)
+                                bRtfValue = s.ToLower().StartsWith("{\\rtf");
+                                if (bRtfValue)
                                 {
                                     str = Cell.Text;
                                 }
@@ -292,15 +292,15 @@ namespace C1.Util
             else
             {
                 int iRotation = 0;
-                float fBorder = rc.Width;
+                float fWidth = rc.Width;
                 Rendering.SetFont(this.SheetRendering.ScaleFont(f));
                 TextAlignType horz = TextAlignType.Near;
                 TextAlignType vert = TextAlignType.Far;
-                float I = 0;
+                float indent = 0;
                 float fPad = f.SizeInPoints / 8;
                 if (style != null)
                 {
-                    I = style.Indent * 3 * (float)Rendering.MeasureString(" ", 0).Item1; // a level is three spaces wide
+                    indent = style.Indent * 3 * (float)Rendering.MeasureString(" ", 0).Item1; // a level is three spaces wide
                     switch (style.AlignHorz)
                     {
                         case XLAlignHorz.Left:
@@ -337,7 +337,7 @@ namespace C1.Util
                     }
                     iRotation = style.Rotation;
                 }
-                RectangleF rt = new RectangleF(rc.X + fPad + I, rc.Y + fPad, fBorder - 2 * fPad - I, rc.Height - 2 * fPad);
+                RectangleF rt = new RectangleF(rc.X + fPad + indent, rc.Y + fPad, fWidth - 2 * fPad - indent, rc.Height - 2 * fPad);
                 if (iRotation != 0)
                 {
                     float fAngle = (float)(((iRotation % 180 > 90) ? (iRotation % 90) : (-iRotation % 90)) * Math.PI / 180.0);
@@ -350,7 +350,7 @@ namespace C1.Util
                     rt = new RectangleF(-rt.Width / 2, -rt.Height / 2, rt.Width, rt.Height);
                 }
                 bool bWrap = (style != null && style.WordWrap);
-                if (bShapeValue)
+                if (bRtfValue)
                 {
                     this.Draw(f, (string)val, rt, horz, vert, bWrap);
                 }
@@ -398,29 +398,29 @@ namespace C1.Util
 
         private void Draw(C1.Excel.XLFont fnt, String str, RectangleF rt, TextAlignType horz, TextAlignType vert, bool bWrap)
         {
-            var mt = new RtfConverter(Workbook);
-            mt.Rtf = str;
-            var lt = new XLTextLayout();
-            lt.HorizAlign = horz;
-            lt.VertAlign = vert;
-            lt.WordWrap = bWrap;
-            lt.Height = rt.Height;
-            lt.Width = rt.Width;
+            var converter = new RtfConverter(Workbook);
+            converter.Rtf = str;
+            var layout = new XLTextLayout();
+            layout.HorizAlign = horz;
+            layout.VertAlign = vert;
+            layout.WordWrap = bWrap;
+            layout.Height = rt.Height;
+            layout.Width = rt.Width;
             var i = 0;
-            var o = mt.PlainText;
-            var cm = mt.Book.fontTable;
-            fnt = (fnt != null) ? fnt : mt.Font;
-            foreach (var x in mt.FontIndexes)
+            var text = converter.PlainText;
+            var fonts = converter.Book.fontTable;
+            fnt = (fnt != null) ? fnt : converter.Font;
+            foreach (var x in converter.FontIndexes)
             {
                 if (x.Key > i)
                 {
-                    lt.Ranges.Add(new XLTextRange() { Font = fnt, Text = o.Substring(i, x.Key - i) });
+                    layout.Ranges.Add(new XLTextRange() { Font = fnt, Text = text.Substring(i, x.Key - i) });
                 }
                 i = x.Key;
-                fnt = cm[x.Value];
+                fnt = fonts[x.Value];
             }
-            lt.Ranges.Add(new XLTextRange() { Font = fnt, Text = o.Substring(i, o.Length - i) });
-            lt.Draw(Rendering, rt.Location);
+            layout.Ranges.Add(new XLTextRange() { Font = fnt, Text = text.Substring(i, text.Length - i) });
+            layout.Draw(Rendering, rt.Location);
         }
     }
 }
