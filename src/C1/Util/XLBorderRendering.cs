@@ -8,10 +8,10 @@ namespace C1.Util
     public class XLBorderRendering : IUsingRendering
     {
         #region ** ctor, privates and 
-        internal XLBorderRendering(XLStyle s, XLSheetRendering r)
+        internal XLBorderRendering(XLStyle style, XLSheetRendering sheetRendering)
         {
-            SheetRendering = r;
-            Style = s;
+            SheetRendering = sheetRendering;
+            Style = style;
         }
 
         public IRendering Rendering
@@ -89,19 +89,19 @@ namespace C1.Util
             }
         }
         #endregion
-        private void DrawDiagLine(PointF x, PointF y, XLLineStyle d, Color c)
+        private void DrawDiagLine(PointF p1, PointF p2, XLLineStyle lineStyle, Color color)
         {
-            DrawLine(x, y, d, c, XLLineStyle.None, XLLineStyle.None);
+            DrawLine(p1, p2, lineStyle, color, XLLineStyle.None, XLLineStyle.None);
         }
         private void DrawLine(PointF p1, PointF p2, XLLineStyle xlLineStyle, Color foreColor, XLLineStyle xlLineStyle1, XLLineStyle xlLineStyle2)
         {
             float width = SheetRendering.GetScaledLineWidth(xlLineStyle1, 2, false);
             float width2 = SheetRendering.GetScaledLineWidth(xlLineStyle2, 2, true);
 
-            float x1 = (float)p1.X;
-            float y1 = (float)p1.Y;
-            float x2 = (float)p2.X;
-            float y2 = (float)p2.Y;
+            float x1 = p1.X;
+            float y1 = p1.Y;
+            float x2 = p2.X;
+            float y2 = p2.Y;
             if (width2 > 1)
             {
                 if (x1 == x2)
@@ -147,9 +147,9 @@ namespace C1.Util
             }
             if (SheetRendering.BlackAndWhite)
             {
-                int mc = (int)((c.R * 0.3) + (c.G * 0.59) + (c.B * 0.11));
-                mc = (int)(Math.Round(mc / 255d) * 255d);
-                return Color.FromArgb(c.A, mc, mc, mc);
+                int gray = (int)((c.R * 0.3) + (c.G * 0.59) + (c.B * 0.11));
+                gray = (int)(Math.Round(gray / 255d) * 255d);
+                return Color.FromArgb(c.A, gray, gray, gray);
             }
             if (c.A == 254)
             {
