@@ -169,10 +169,10 @@ internal class PictureShapeRenderer : IUsingRendering
     internal void DrawBorder(RectangleF layout, float lineWidth, XLShapeDashedLineStyle lineStyle, Color lineColor)
     {
         float halfLineWidth = lineWidth / 2;
-        float l = (float)layout.Left - halfLineWidth;
-        float t = (float)layout.Top - halfLineWidth;
-        float r = (float)layout.Right + halfLineWidth;
-        float b = (float)layout.Bottom + halfLineWidth;
+        float l = layout.Left - halfLineWidth;
+        float t = layout.Top - halfLineWidth;
+        float r = layout.Right + halfLineWidth;
+        float b = layout.Bottom + halfLineWidth;
         Pen pen = XLSheetRendering.CreateDashedPen(lineWidth, lineStyle, lineColor);
         Rendering.SetStroke(pen);
         Rendering.SetFill(Color.Transparent);

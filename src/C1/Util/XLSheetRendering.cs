@@ -686,7 +686,7 @@ namespace C1.Util
 
             if (printHeaders) // print cell header
             {
-                RectangleF headerRect = new RectangleF(marginLeft, marginTop, (float)unit.Width, (float)unit.Height);
+                RectangleF headerRect = new RectangleF(marginLeft, marginTop, unit.Width, unit.Height);
                 RenderHeader(headerRect, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo, printGridlines);
             }
 
@@ -710,12 +710,12 @@ namespace C1.Util
                 if (_printTitles.Width > 0)
                 {
                     RenderUnit(offsetX, offsetY, unit.RowFrom, _printTitles.ColumnFrom, unit.RowTo, _printTitles.ColumnTo, printGridlines);
-                    offsetX += (float)_printTitles.Width;
+                    offsetX += _printTitles.Width;
                 }
                 else if (_printTitles.Height > 0)
                 {
                     RenderUnit(offsetX, offsetY, _printTitles.RowFrom, unit.ColumnFrom, _printTitles.RowTo, unit.ColumnTo, printGridlines);
-                    offsetY += (float)_printTitles.Height;
+                    offsetY += _printTitles.Height;
                 }
             }
 
