@@ -34,7 +34,7 @@ namespace C1.Util
             _mergedCells = new Dictionary<long, XLCellRange>();
 
             _offsets = new Dictionary<float, int>();
-            _pageForData = new List<PageUnit>();
+            _pageForData = new List<ShapeLayout>();
 
             ShowHeaders = true;
             ShowShapes = true;
@@ -114,13 +114,13 @@ namespace C1.Util
         float _offsetXThisPage;
         float _offsetYThisPage;
 
-        List<PageUnit> _pageForData;
+        List<ShapeLayout> _pageForData;
         Dictionary<float, int> _offsets;
         Dictionary<long, XLCellRange> _mergedCells;
         Dictionary<long, byte> _hiddenCells;
 
-        PageUnit _printTitles;
-        PageUnit _area;
+        ShapeLayout _printTitles;
+        ShapeLayout _area;
 
         /// <summary>
         /// Creates layout of multiple pages to render workbook. Each call to this method clears previously created layout.
@@ -158,7 +158,7 @@ namespace C1.Util
                 {
                     if (cr.SheetFrom <= idx && idx <= cr.SheetTo)
                     {
-                        _area = new PageUnit()
+                        _area = new ShapeLayout()
                         {
                             RowFrom = cr.RowFrom,
                             ColumnFrom = cr.ColumnFrom,
@@ -171,7 +171,7 @@ namespace C1.Util
                 {
                     if (cr.SheetFrom <= idx && idx <= cr.SheetTo)
                     {
-                        _printTitles = new PageUnit()
+                        _printTitles = new ShapeLayout()
                         {
                             RowFrom = cr.RowFrom,
                             ColumnFrom = cr.ColumnFrom,
@@ -245,8 +245,8 @@ namespace C1.Util
             int startRow = 0;
             bool forcePageBreak = false;
 
-            PageUnit unit = new PageUnit();
-            List<PageUnit> colUnits = new List<PageUnit>();
+            ShapeLayout unit = new ShapeLayout();
+            List<ShapeLayout> colUnits = new List<ShapeLayout>();
 
             // measure 2 nd horizontal page to estimate Area needed
             float widthOfPageTwo1 = pageWidth;
@@ -345,7 +345,7 @@ namespace C1.Util
                     {
                         unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
                         colUnits.Add(unit);
-                        unit = new PageUnit
+                        unit = new ShapeLayout
                         {
                             ColumnFrom = c,
                         };
@@ -363,7 +363,7 @@ namespace C1.Util
             // assign last unit
             unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
             bool exist = false;
-            foreach (PageUnit u in colUnits)
+            foreach (ShapeLayout u in colUnits)
             {
                 if (u.ColumnFrom == unit.ColumnFrom)
                 {
@@ -376,8 +376,8 @@ namespace C1.Util
                 colUnits.Add(unit);
             }
 
-            List<PageUnit> clone = new List<PageUnit>();
-            foreach (PageUnit u in colUnits)
+            List<ShapeLayout> clone = new List<ShapeLayout>();
+            foreach (ShapeLayout u in colUnits)
             {
                 clone.Add(u.Duplicate());
             }
@@ -442,9 +442,9 @@ namespace C1.Util
 
                     if (pageHeight > areaHeight || forcePageBreak || pageBreaked)
                     {
-                        foreach (PageUnit u in colUnits)
+                        foreach (ShapeLayout u in colUnits)
                         {
-                            PageUnit u1 = AssertUnit(u);
+                            ShapeLayout u1 = AssertUnit(u);
                             if (u1 != null)
                             {
                                 u1.RowFrom = Math.Max(u1.RowFrom, startRow);
@@ -457,10 +457,10 @@ namespace C1.Util
                             }
                         }
 
-                        colUnits = new List<PageUnit>();
-                        foreach (PageUnit u in clone)
+                        colUnits = new List<ShapeLayout>();
+                        foreach (ShapeLayout u in clone)
                         {
-                            PageUnit u1 = u.Duplicate();
+                            ShapeLayout u1 = u.Duplicate();
                             u1.RowFrom = r;
                             colUnits.Add(u1);
                         }
@@ -468,7 +468,7 @@ namespace C1.Util
                         pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Height : 0);
                         cellCount = r < rows ? sheet.Rows[r].CellCount : 0; // this row starts the new pages
                     }
-                    foreach (PageUnit u in colUnits)
+                    foreach (ShapeLayout u in colUnits)
                     {
                         u.CellCount = Math.Max(cellCount, u.CellCount);
                         u.RowTo = r;
@@ -480,9 +480,9 @@ namespace C1.Util
             }
 
             float nextOffset = 0;
-            foreach (PageUnit u in colUnits)
+            foreach (ShapeLayout u in colUnits)
             {
-                PageUnit u1 = AssertUnit(u);
+                ShapeLayout u1 = AssertUnit(u);
                 if (u1 != null)
                 {
                     u1.RowFrom = Math.Max(u1.RowFrom, startRow);
@@ -503,7 +503,7 @@ namespace C1.Util
                 // populate it into a matrix
                 int col = colUnits.Count;
                 int row = _pageForData.Count / col;
-                PageUnit[] pages = new PageUnit[_pageForData.Count];
+                ShapeLayout[] pages = new ShapeLayout[_pageForData.Count];
                 int pageCol = 0;
 
                 for (int i = 0; i < _pageForData.Count; i++)
@@ -548,7 +548,7 @@ namespace C1.Util
             if (_offsets.ContainsKey(offset))
             {
                 _index = _offsets[offset];
-                PageUnit unit = _pageForData[_index];
+                ShapeLayout unit = _pageForData[_index];
 
                 Render(new RectangleF(rc.X, rc.Y, rc.Width, rc.Height));
                 if (_index + 1 >= _pageForData.Count)
@@ -565,7 +565,7 @@ namespace C1.Util
                 float next = 0;
                 for (int i = 0; i < _pageForData.Count; i++)
                 {
-                    PageUnit unit = _pageForData[i];
+                    ShapeLayout unit = _pageForData[i];
                     if (offset >= next && offset < next + unit.Height)
                     {
                         _index = i; // save for notification
@@ -599,7 +599,7 @@ namespace C1.Util
         {
             if ((_index >= 0) && _index < _pageForData.Count)
             {
-                PageUnit unit = _pageForData[_index];
+                ShapeLayout unit = _pageForData[_index];
                 _hiddenCells.Clear();
                 _offsetXThisPage = 0;
                 _offsetYThisPage = 0;
@@ -608,7 +608,7 @@ namespace C1.Util
             }
         }
 
-        private void RenderUnit(PageUnit unit)
+        private void RenderUnit(ShapeLayout unit)
         {
             if (unit == null)
                 return;
@@ -1355,7 +1355,7 @@ namespace C1.Util
             return offset;
         }
 
-        private PageUnit AssertUnit(PageUnit unit)
+        private ShapeLayout AssertUnit(ShapeLayout unit)
         {
             if (_area != null)
             {

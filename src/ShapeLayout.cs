@@ -1,6 +1,6 @@
 using System;
 
-internal class PageUnit : ICloneable
+internal class ShapeLayout : ICloneable
 {
     private int _rowFrom;
     private int _columnFrom;
@@ -59,14 +59,14 @@ internal class PageUnit : ICloneable
     }
 
     /// <summary>
-    /// Returns a copy of this <see cref="PageUnit"/> object.
+    /// Returns a copy of this <see cref="ShapeLayout"/> object.
     /// </summary>
     /// <returns>
-    /// A copy of this <see cref="PageUnit"/>.
+    /// A copy of this <see cref="ShapeLayout"/>.
     /// </returns>
-    public PageUnit Duplicate()
+    public ShapeLayout Duplicate()
     {
-        return (PageUnit)MemberwiseClone();
+        return (ShapeLayout)MemberwiseClone();
     }
     #endregion
 
