@@ -160,10 +160,10 @@ namespace C1.Util
                     {
                         _area = new ShapeLayout()
                         {
-                            Left = cr.RowFrom,
-                            Top = cr.ColumnFrom,
-                            Right = cr.RowTo,
-                            Bottom = cr.ColumnTo,
+                            RowFrom = cr.RowFrom,
+                            ColumnFrom = cr.ColumnFrom,
+                            RowTo = cr.RowTo,
+                            ColumnTo = cr.ColumnTo,
                         };
                     }
                 }
@@ -173,10 +173,10 @@ namespace C1.Util
                     {
                         _printTitles = new ShapeLayout()
                         {
-                            Left = cr.RowFrom,
-                            Top = cr.ColumnFrom,
-                            Right = cr.RowTo,
-                            Bottom = cr.ColumnTo,
+                            RowFrom = cr.RowFrom,
+                            ColumnFrom = cr.ColumnFrom,
+                            RowTo = cr.RowTo,
+                            ColumnTo = cr.ColumnTo,
                         };
                     }
                 }
@@ -308,16 +308,16 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Right >= Math.Min(Book.MaxRows, 65536) - 1
-                    && _printTitles.Top <= c
-                    && c <= _printTitles.Bottom)
+                    && _printTitles.RowTo >= Math.Min(Book.MaxRows, 65536) - 1
+                    && _printTitles.ColumnFrom <= c
+                    && c <= _printTitles.ColumnTo)
                 {
-                    _printTitles.Scale += colWidth;
+                    _printTitles.Width += colWidth;
                     _colWidths.Add(colWidth);
 
                     startCol = c + 1;
                     currentWidth = 0;
-                    pageWidth = _headerWidth + Scaling * _printTitles.Scale; // the titles are on every page
+                    pageWidth = _headerWidth + Scaling * _printTitles.Width; // the titles are on every page
                 }
                 else
                 {
@@ -343,29 +343,29 @@ namespace C1.Util
                     pageWidth += w;
                     if (pageWidth > areaWidth || forcePageBreak || pageBreaked)
                     {
-                        unit.Top = Math.Max(unit.Top, startCol);
+                        unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
                         colUnits.Add(unit);
                         unit = new ShapeLayout
                         {
-                            Top = c,
+                            ColumnFrom = c,
                         };
 
-                        pageWidth = _headerWidth + colWidth + (_printTitles != null ? Scaling * _printTitles.Scale : 0);
+                        pageWidth = _headerWidth + colWidth + (_printTitles != null ? Scaling * _printTitles.Width : 0);
                     }
 
-                    unit.Bottom = c;
-                    unit.Scale = pageWidth;
+                    unit.ColumnTo = c;
+                    unit.Width = pageWidth;
 
                     forcePageBreak = c < _sheet.Columns.Count ? _sheet.Columns[c].PageBreak : false;
                 }
             }
 
             // assign last unit
-            unit.Top = Math.Max(unit.Top, startCol);
+            unit.ColumnFrom = Math.Max(unit.ColumnFrom, startCol);
             bool exist = false;
             foreach (ShapeLayout u in colUnits)
             {
-                if (u.Top == unit.Top)
+                if (u.ColumnFrom == unit.ColumnFrom)
                 {
                     exist = true;
                     break;
@@ -405,17 +405,17 @@ namespace C1.Util
 
                 // check PrintTitles
                 if ((_printTitles != null)
-                    && _printTitles.Bottom >= Math.Min(Book.MaxColumns, 256) - 1
-                    && _printTitles.Left <= r
-                    && r <= _printTitles.Right)
+                    && _printTitles.ColumnTo >= Math.Min(Book.MaxColumns, 256) - 1
+                    && _printTitles.RowFrom <= r
+                    && r <= _printTitles.RowTo)
                 {
-                    _printTitles.Opacity += rowHeight;
+                    _printTitles.Height += rowHeight;
 
                     _rowHeights.Add(rowHeight);
                     startRow = r + 1;
 
                     currentHeight = 0;
-                    pageHeight = _headerHeight + Scaling * _printTitles.Opacity; // the titles are on every page
+                    pageHeight = _headerHeight + Scaling * _printTitles.Height; // the titles are on every page
                 }
                 else
                 {
@@ -447,7 +447,7 @@ namespace C1.Util
                             ShapeLayout u1 = AssertUnit(u);
                             if (u1 != null)
                             {
-                                u1.Left = Math.Max(u1.Left, startRow);
+                                u1.RowFrom = Math.Max(u1.RowFrom, startRow);
 
                                 _pageForData.Add(u1);
                             }
@@ -461,18 +461,18 @@ namespace C1.Util
                         foreach (ShapeLayout u in clone)
                         {
                             ShapeLayout u1 = u.Duplicate();
-                            u1.Left = r;
+                            u1.RowFrom = r;
                             colUnits.Add(u1);
                         }
 
-                        pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Opacity : 0);
+                        pageHeight = _headerHeight + rowHeight + (_printTitles != null ? Scaling * _printTitles.Height : 0);
                         cellCount = r < rows ? sheet.Rows[r].CellCount : 0; // this row starts the new pages
                     }
                     foreach (ShapeLayout u in colUnits)
                     {
-                        u.Layer = Math.Max(cellCount, u.Layer);
-                        u.Right = r;
-                        u.Opacity = pageHeight;
+                        u.CellCount = Math.Max(cellCount, u.CellCount);
+                        u.RowTo = r;
+                        u.Height = pageHeight;
                     }
 
                     forcePageBreak = r < _sheet.Rows.Count ? _sheet.Rows[r].PageBreak : false;
@@ -485,12 +485,12 @@ namespace C1.Util
                 ShapeLayout u1 = AssertUnit(u);
                 if (u1 != null)
                 {
-                    u1.Left = Math.Max(u1.Left, startRow);
+                    u1.RowFrom = Math.Max(u1.RowFrom, startRow);
                     _offsets.Add(nextOffset, _pageForData.Count);
                     _pageForData.Add(u1);
 
                     // measure only height
-                    nextOffset += u1.Opacity;
+                    nextOffset += u1.Height;
                 }
                 else if (!vertical)
                 {
@@ -528,7 +528,7 @@ namespace C1.Util
                         _pageForData.Add(pages[i]);
 
                         // measure only height
-                        nextOffset += pages[i].Opacity;
+                        nextOffset += pages[i].Height;
                     }
                 }
             }
@@ -557,7 +557,7 @@ namespace C1.Util
                 }
                 else
                 {
-                    return offset + unit.Opacity;
+                    return offset + unit.Height;
                 }
             }
             else
@@ -566,7 +566,7 @@ namespace C1.Util
                 for (int i = 0; i < _pageForData.Count; i++)
                 {
                     ShapeLayout unit = _pageForData[i];
-                    if (offset >= next && offset < next + unit.Opacity)
+                    if (offset >= next && offset < next + unit.Height)
                     {
                         _index = i; // save for notification
                         Render(new RectangleF(rc.X, rc.Y, rc.Width, rc.Height));
@@ -576,7 +576,7 @@ namespace C1.Util
                         }
                         else
                         {
-                            offset = next + unit.Opacity;
+                            offset = next + unit.Height;
                             if (!_offsets.ContainsKey(offset))
                             {
                                 _offsets.Add(offset, i + 1);
@@ -584,7 +584,7 @@ namespace C1.Util
                             return offset;
                         }
                     }
-                    next += unit.Opacity;
+                    next += unit.Height;
                 }
 
                 return Single.MaxValue;
@@ -686,8 +686,8 @@ namespace C1.Util
 
             if (printHeaders) // print cell header
             {
-                RectangleF headerRect = new RectangleF(marginLeft, marginTop, (float)unit.Scale, (float)unit.Opacity);
-                RenderHeader(headerRect, unit.Left, unit.Top, unit.Right, unit.Bottom, printGridlines);
+                RectangleF headerRect = new RectangleF(marginLeft, marginTop, unit.Width, unit.Height);
+                RenderHeader(headerRect, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo, printGridlines);
             }
 
             if (printGridlines) // with hidden cells
@@ -695,10 +695,10 @@ namespace C1.Util
                 RectangleF contentRc = new RectangleF(
                     marginLeft + _headerWidth, 
                     marginTop + _headerHeight,
-                    unit.Scale - _headerWidth, 
-                    unit.Opacity - _headerHeight);
+                    unit.Width - _headerWidth, 
+                    unit.Height - _headerHeight);
 
-                RenderGridLine(contentRc, unit.Left, unit.Top, unit.Right, unit.Bottom);
+                RenderGridLine(contentRc, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo);
             }
 
             float offsetX = marginLeft + _headerWidth;
@@ -707,31 +707,31 @@ namespace C1.Util
             // it's not enough when merged cells are also hidden
             if (_printTitles != null)
             {
-                if (_printTitles.Scale > 0)
+                if (_printTitles.Width > 0)
                 {
-                    RenderUnit(offsetX, offsetY, unit.Left, _printTitles.Top, unit.Right, _printTitles.Bottom, printGridlines);
-                    offsetX += (float)_printTitles.Scale;
+                    RenderUnit(offsetX, offsetY, unit.RowFrom, _printTitles.ColumnFrom, unit.RowTo, _printTitles.ColumnTo, printGridlines);
+                    offsetX += _printTitles.Width;
                 }
-                else if (_printTitles.Opacity > 0)
+                else if (_printTitles.Height > 0)
                 {
-                    RenderUnit(offsetX, offsetY, _printTitles.Left, unit.Top, _printTitles.Right, unit.Bottom, printGridlines);
-                    offsetY += (float)_printTitles.Opacity;
+                    RenderUnit(offsetX, offsetY, _printTitles.RowFrom, unit.ColumnFrom, _printTitles.RowTo, unit.ColumnTo, printGridlines);
+                    offsetY += _printTitles.Height;
                 }
             }
 
-            RenderUnit(offsetX, offsetY, unit.Left, unit.Top, unit.Right, unit.Bottom, printGridlines);
+            RenderUnit(offsetX, offsetY, unit.RowFrom, unit.ColumnFrom, unit.RowTo, unit.ColumnTo, printGridlines);
 
             if (ShowShapes)
             {
-                float oX = OffsetCol(unit.Top);
-                float oY = OffsetRow(unit.Left);
+                float oX = OffsetCol(unit.ColumnFrom);
+                float oY = OffsetRow(unit.RowFrom);
 
                 RectangleF rectRange = new RectangleF(offsetX, offsetY, areaWidth, areaHeight);
 
                 for (int i = 0; i < sheet.Shapes.Count; i++)
                 {
                     XLShape shape = sheet.Shapes[i];
-                    if (shape.Row <= unit.Right && shape.Column <= unit.Bottom)
+                    if (shape.Row <= unit.RowTo && shape.Column <= unit.ColumnTo)
                     {
                         RectangleF rect = shape.Rectangle;
                         float x = rect.Left/20f + OffsetCol(shape.Column) - oX + offsetX;
@@ -748,8 +748,8 @@ namespace C1.Util
                 }
             }
 
-            _offsetXThisPage += unit.Scale;
-            _offsetYThisPage += unit.Opacity;
+            _offsetXThisPage += unit.Width;
+            _offsetYThisPage += unit.Height;
         }
 
         private void RenderUnit(
@@ -1359,34 +1359,34 @@ namespace C1.Util
         {
             if (_area != null)
             {
-                if (_area.Left > unit.Right)
+                if (_area.RowFrom > unit.RowTo)
                 {
                     return null;
                 }
 
-                if (_area.Top > unit.Bottom)
+                if (_area.ColumnFrom > unit.ColumnTo)
                 {
                     return null;
                 }
 
-                if (_area.Right < unit.Left)
+                if (_area.RowTo < unit.RowFrom)
                 {
                     return null;
                 }
 
-                if (_area.Bottom < unit.Top)
+                if (_area.ColumnTo < unit.ColumnFrom)
                 {
                     return null;
                 }
 
-                unit.Left = Math.Max(_area.Left, unit.Left);
-                unit.Top = Math.Max(_area.Top, unit.Top);
-                unit.Right = Math.Min(_area.Right, unit.Right);
-                unit.Bottom = Math.Min(_area.Bottom, unit.Bottom);
+                unit.RowFrom = Math.Max(_area.RowFrom, unit.RowFrom);
+                unit.ColumnFrom = Math.Max(_area.ColumnFrom, unit.ColumnFrom);
+                unit.RowTo = Math.Min(_area.RowTo, unit.RowTo);
+                unit.ColumnTo = Math.Min(_area.ColumnTo, unit.ColumnTo);
             }
 
             // page starts beyond the used cells
-            if (unit.Top > unit.Layer)
+            if (unit.ColumnFrom > unit.CellCount)
             {
                 return null;
             }
