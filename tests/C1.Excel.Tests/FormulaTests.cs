@@ -6,7 +6,7 @@ using Xunit;
 namespace C1.Excel.Tests
 {
     /// <summary>
-    /// J7 formulas and J8 named ranges: text to tokens to bytes and back, copying, moving, names.
+    /// Formulas and named ranges: text to tokens to bytes and back, copying, moving, names.
     /// </summary>
     public class FormulaTests
     {

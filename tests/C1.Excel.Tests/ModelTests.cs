@@ -4,7 +4,7 @@ using Xunit;
 
 namespace C1.Excel.Tests
 {
-    /// <summary>Sheets, cells, rows and columns, ranges (J2, J3, J5, J6) built in memory.</summary>
+    /// <summary>Sheets, cells, rows and columns, ranges built in memory.</summary>
     public class ModelTests
     {
         public ModelTests()

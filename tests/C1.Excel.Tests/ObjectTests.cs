@@ -6,7 +6,7 @@ using Xunit;
 
 namespace C1.Excel.Tests
 {
-    /// <summary>Comments, pictures, validations, conditional formats, print settings (J9-J13 in memory) and RTF (J18).</summary>
+    /// <summary>Comments, pictures, validations, conditional formats, print settings in memory, and RTF.</summary>
     public class ObjectTests
     {
         public ObjectTests()

@@ -11,7 +11,7 @@ using Xunit;
 namespace C1.Excel.Tests
 {
     /// <summary>
-    /// Rendering sheets to SVG and bitmaps (J17) and the fonts it measures with (J19).
+    /// Rendering sheets to SVG and bitmaps and the fonts it measures with.
     /// Page units are points; margins of half an inch put cell A1 at (36, 36).
     /// </summary>
     public class RenderingTests

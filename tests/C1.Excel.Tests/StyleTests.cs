@@ -5,7 +5,7 @@ using Xunit;
 
 namespace C1.Excel.Tests
 {
-    /// <summary>Styles, fonts, colours (J4).</summary>
+    /// <summary>Styles, fonts, colours.</summary>
     public class StyleTests
     {
         public StyleTests()
@@ -213,7 +213,7 @@ namespace C1.Excel.Tests
 
     }
 
-    /// <summary>Units (J19): SetDpi is process-wide, so this runs alone.</summary>
+    /// <summary>Units: SetDpi is process-wide, so this runs alone.</summary>
     [CollectionDefinition("Dpi", DisableParallelization = true)]
     public class DpiCollection
     {

@@ -11,7 +11,7 @@ using Image = GrapeCity.Documents.Drawing.Image;
 namespace C1.Excel.Tests
 {
     /// <summary>
-    /// XLS (BIFF8) save and load of the whole model (J14), through a file and through a stream.
+    /// XLS (BIFF8) save and load of the whole model, through a file and through a stream.
     /// </summary>
     public class XlsTests
     {

@@ -13,7 +13,7 @@ using Image = GrapeCity.Documents.Drawing.Image;
 namespace C1.Excel.Tests
 {
     /// <summary>
-    /// XLSX round trips of the sheet parts the reader maps (spec Xlsx.md §5 checks 12 and 14-19) and its error path.
+    /// XLSX round trips of the sheet parts the reader maps and its error path.
     /// </summary>
     public class XlsxPartsTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace C1.Excel.Tests
 {
     /// <summary>
-    /// XLSX save (ImageEncoder) and load round trips: spec Xlsx.md §5 checks 1-11, 13, 20 and 21.
+    /// XLSX save (ImageEncoder) and load round trips.
     /// </summary>
     public class XlsxTests
     {
