@@ -24,16 +24,16 @@ namespace C1.Excel
             private set { _sheet = value; }
         }
 
-        internal XLConditionalFormattingCollection CloneForSheet(XLSheet outer_sheet)
+        internal XLConditionalFormattingCollection CloneForSheet(XLSheet sheet)
         {
-            var outer_cfc = new XLConditionalFormattingCollection(outer_sheet);
+            var copy = new XLConditionalFormattingCollection(sheet);
 
             foreach (var cf in this)
             {
-                outer_cfc.Add(cf.Clone());
+                copy.Add(cf.Clone());
             }
 
-            return outer_cfc;
+            return copy;
         }
 
         internal void ReadRecord(BiffReader xls)

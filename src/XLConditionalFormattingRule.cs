@@ -321,7 +321,7 @@ namespace C1.Excel
 			}
 
 			writer.BeginRecord(WorksheetFunction.CF);
-			writer.WriteByte((byte)Math.Min((byte)2, (byte)Type));
+			writer.WriteByte(Math.Min((byte)2, (byte)Type));
 			writer.WriteByte((byte)Operator);
 			writer.WriteUInt16((ushort)(formula1Content.Length == 0 ? 0 : formula1Content.Length));
 			writer.WriteUInt16((ushort)(formula2Content.Length == 0 ? 0 : formula2Content.Length));

@@ -17,8 +17,8 @@ namespace C1.Excel
 		private byte _fontCharSet;
 		private XLFontScript _escapement;
 		private XLUnderlineStyle _underline;
-		private XLFontScript _font_escapement;
-		private XLUnderlineStyle _font_underline;
+		private XLFontScript _biffEscapement;
+		private XLUnderlineStyle _biffUnderline;
 		private int _fontWeight;
 		private int _fontFamily;
 		private Color _fontColor;
@@ -79,14 +79,14 @@ namespace C1.Excel
 
 		internal XLFontScript BiffEscapement
 		{
-			get { return _font_escapement; }
-			set { _font_escapement = value; }
+			get { return _biffEscapement; }
+			set { _biffEscapement = value; }
 		}
 
 		internal XLUnderlineStyle BiffUnderline
 		{
-			get { return _font_underline; }
-			set	{ _font_underline = value; }
+			get { return _biffUnderline; }
+			set	{ _biffUnderline = value; }
 		}
 
 		/// <summary>
@@ -202,13 +202,13 @@ namespace C1.Excel
 			Flags = (PatternFlags)(byte)reader.ReadInt32();
 			FontWeight = reader.ReadUInt16();
 
-			int e = reader.ReadUInt16();
-			int u = reader.ReadInt32();
-			XLFontScript script = (e < 0 || e > 9) ? XLFontScript.None : (XLFontScript)e;
-			XLUnderlineStyle style = (u < 0 || u > 9) ? XLUnderlineStyle.None : (XLUnderlineStyle)u;
+			int escapement = reader.ReadUInt16();
+			int underline = reader.ReadInt32();
+			XLFontScript script = (escapement < 0 || escapement > 9) ? XLFontScript.None : (XLFontScript)escapement;
+			XLUnderlineStyle style = (underline < 0 || underline > 9) ? XLUnderlineStyle.None : (XLUnderlineStyle)underline;
 
-			Escapement = (XLFontScript)(byte)script;
-			Underline = (XLUnderlineStyle)(byte)style;
+			Escapement = script;
+			Underline = style;
 
 			int colorIndex = reader.ReadInt32();
 			reader.ReadInt32();
