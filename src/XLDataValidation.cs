@@ -183,8 +183,7 @@ namespace C1.Excel
 			set
 			{
 				_secondFormula = new FormulaCodec(Book);
-				var formulaInStack = FormulaCodec.Parse(Book, value, RefMode.DefaultOptions);
-				_secondFormula.TokenStack = formulaInStack;
+				_secondFormula.TokenStack = FormulaCodec.Parse(Book, value, RefMode.DefaultOptions);
 			}
 		}
 		/// <summary>
@@ -222,7 +221,7 @@ namespace C1.Excel
 			}
 		}
 
-		private static FormulaCodec _parseFormula(C1XLBook book, byte[] rgb)
+		private static FormulaCodec ParseFormula(C1XLBook book, byte[] rgb)
 		{
 			Stack<ParsedToken> ptgStack = FormulaCodec.Decode(rgb, book);
 			FormulaCodec xlFormula = new FormulaCodec(book);
@@ -250,11 +249,11 @@ namespace C1.Excel
 			ushort cbFirst = reader.ReadUInt16();
 			var unused_1 = reader.ReadUInt16();
 			if (cbFirst > 0)
-				_firstFormula = _parseFormula(Book, reader.ReadBytes(cbFirst));
+				_firstFormula = ParseFormula(Book, reader.ReadBytes(cbFirst));
 			ushort cbSecond = reader.ReadUInt16();
 			var unused_2 = reader.ReadUInt16();
 			if (cbSecond > 0)
-				_secondFormula = _parseFormula(Book, reader.ReadBytes(cbSecond));
+				_secondFormula = ParseFormula(Book, reader.ReadBytes(cbSecond));
 			int nRanges = reader.ReadUInt16();
 			for (int i = 0; i < nRanges; i++)
 			{

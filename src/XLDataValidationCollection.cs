@@ -13,10 +13,10 @@ namespace C1.Excel
 		private int _xWindow;
 		private int _yWindow;
 		private int _objId;
-		internal XLDataValidationCollection(XLSheet book)
+		internal XLDataValidationCollection(XLSheet sheet)
 		{
 			ObjectId = -1;
-			Sheet = book;
+			Sheet = sheet;
 		}
 		/// <summary>
 		/// Gets the sheet that owns this collection

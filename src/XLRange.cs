@@ -148,12 +148,12 @@ namespace C1.Excel {
 				ColumnLast += count;
 		}
 
-		internal static XLRange[] ParseList(string str, XLReferenceMode referenceType = XLReferenceMode.A1) {
+		internal static XLRange[] ParseList(string str, XLReferenceMode mode = XLReferenceMode.A1) {
 			List<XLRange> xlRanges = new List<XLRange>();
 			var refs = str.Split(new char[] { ' ' });
 			foreach (var r in refs) {
 				if (r.Length > 0) {
-					var range = new XLRange(r, referenceType);
+					var range = new XLRange(r, mode);
 					xlRanges.Add(range);
 				}
 			}
