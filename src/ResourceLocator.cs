@@ -84,7 +84,7 @@ internal static class ResourceLocator
     public static string GetStringForCulture(Type type, string stringName, string defaultStr, CultureInfo culture)
     {
         var result = null as string;
-        var text = (culture == null) ? null : culture.Name;
+        var cultureName = (culture == null) ? null : culture.Name;
         ResourceManager manager;
         ResourceLocator.GetResourceManager(type, out manager);
         if (!ResourceLocator.IgnoreResources)
@@ -104,9 +104,9 @@ internal static class ResourceLocator
                     return result;
                 }
             }
-            for (var text2 = text; text2 != null; text2 = ResourceLocator.GetParentCultureName(text2))
+            for (var name = cultureName; name != null; name = ResourceLocator.GetParentCultureName(name))
             {
-                var resourceSet = ResourceLocator.GetEntryAssemblyResourceSet(type, text2) as ResourceSet;
+                var resourceSet = ResourceLocator.GetEntryAssemblyResourceSet(type, name) as ResourceSet;
                 if (resourceSet != null)
                 {
                     result = resourceSet.GetString(stringName);
@@ -117,12 +117,12 @@ internal static class ResourceLocator
                 }
             }
         }
-        for (var text3 = text; result == null && text3 != null; text3 = ResourceLocator.GetParentCultureName(text3))
+        for (var name = cultureName; result == null && name != null; name = ResourceLocator.GetParentCultureName(name))
         {
-            var resourceSet2 = ResourceLocator.GetManifestResourceSet(type, text3) ?? ResourceLocator.GetEmbeddedResourceSet(type, text3);
-            if (resourceSet2 != null)
+            var resourceSet = ResourceLocator.GetManifestResourceSet(type, name) ?? ResourceLocator.GetEmbeddedResourceSet(type, name);
+            if (resourceSet != null)
             {
-                result = resourceSet2.GetString(stringName);
+                result = resourceSet.GetString(stringName);
             }
         }
         if (result != null)
@@ -203,9 +203,7 @@ internal static class ResourceLocator
         var property = type.GetProperty("UICulture", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
         if (property != null)
         {
-            var propertyType = property.PropertyType;
-            var type2 = typeof(CultureInfo);
-            if (propertyType == type2 && property.CanRead)
+            if (property.PropertyType == typeof(CultureInfo) && property.CanRead)
             {
                 return (CultureInfo)property.GetValue(null, null);
             }
@@ -223,10 +221,10 @@ internal static class ResourceLocator
         requiredEndings += ".resources";
         for (var i = 0; i < manifestResourceNames.Length; i++)
         {
-            var text = manifestResourceNames[i];
-            if (text.EndsWith(requiredEndings))
+            var resourceName = manifestResourceNames[i];
+            if (resourceName.EndsWith(requiredEndings))
             {
-                return text.Substring(0, text.Length - 10);
+                return resourceName.Substring(0, resourceName.Length - 10);
             }
         }
         return null;
@@ -237,9 +235,7 @@ internal static class ResourceLocator
         var property = type.GetProperty("ResourceManager", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
         if (property != null)
         {
-            var propertyType = property.PropertyType;
-            var type2 = typeof(ResourceManager);
-            if (propertyType == type2 && property.CanRead)
+            if (property.PropertyType == typeof(ResourceManager) && property.CanRead)
             {
                 manager = ((ResourceManager)property.GetValue(null, null));
                 return;
@@ -315,44 +311,44 @@ internal static class ResourceLocator
             {
                 stream = ResourceLocator.FindResource(type.FullName, entryAssembly, culture, false);
             }
-            ResourceSet result2;
+            ResourceSet resourceSet;
             if (stream == null)
             {
                 dictionary.Add(culture, null);
-                result2 = null;
+                resourceSet = null;
             }
             else
             {
-                result2 = new ResourceSet(stream);
-                dictionary.Add(culture, result2);
+                resourceSet = new ResourceSet(stream);
+                dictionary.Add(culture, resourceSet);
             }
-            return result2;
+            return resourceSet;
         }
     }
 
     private static System.IO.Stream FindCultureFirstResource(string assemblyName, Assembly assembly, string culture)
     {
-        var text = assemblyName;
-        text = ((!string.IsNullOrEmpty(culture)) ? (culture + "." + text) : ("ja." + text));
-        var text2 = ResourceLocator.FindResourceBaseName(assembly, text);
-        if (text2 == null)
+        var resourceName = assemblyName;
+        resourceName = ((!string.IsNullOrEmpty(culture)) ? (culture + "." + resourceName) : ("ja." + resourceName));
+        var baseName = ResourceLocator.FindResourceBaseName(assembly, resourceName);
+        if (baseName == null)
         {
             return null;
         }
-        return assembly.GetManifestResourceStream(text2 + ".resources");
+        return assembly.GetManifestResourceStream(baseName + ".resources");
     }
 
     private static System.IO.Stream FindResource(string assemblyName, Assembly assembly, string culture, bool isManifestFullName)
     {
-        var text = "." + assemblyName;
-        text = ((!string.IsNullOrEmpty(culture)) ? (text + "." + culture) : (text + ".ja"));
+        var ending = "." + assemblyName;
+        ending = ((!string.IsNullOrEmpty(culture)) ? (ending + "." + culture) : (ending + ".ja"));
         System.IO.Stream result = null;
         if (!isManifestFullName)
         {
-            var text2 = ResourceLocator.FindResourceBaseName(assembly, text);
-            if (text2 != null)
+            var baseName = ResourceLocator.FindResourceBaseName(assembly, ending);
+            if (baseName != null)
             {
-                result = assembly.GetManifestResourceStream(text2 + ".resources");
+                result = assembly.GetManifestResourceStream(baseName + ".resources");
             }
         }
         if (result == null)
@@ -360,10 +356,10 @@ internal static class ResourceLocator
             var satelliteAssembly = ResourceLocator.GetSatelliteAssembly(assembly, culture);
             if (satelliteAssembly != null)
             {
-                var text3 = ResourceLocator.FindResourceBaseName(satelliteAssembly, text);
-                if (text3 != null)
+                var baseName = ResourceLocator.FindResourceBaseName(satelliteAssembly, ending);
+                if (baseName != null)
                 {
-                    result = satelliteAssembly.GetManifestResourceStream(text3 + ".resources");
+                    result = satelliteAssembly.GetManifestResourceStream(baseName + ".resources");
                 }
             }
         }
@@ -389,14 +385,14 @@ internal static class ResourceLocator
                 ResourceLocator.embeddedResourceSets.Add(type, dictionary);
             }
 
-            var text = type.FullName;
-            var stream = ResourceLocator.FindCultureFirstResource(text, type.Assembly, culture);
+            var typeName = type.FullName;
+            var stream = ResourceLocator.FindCultureFirstResource(typeName, type.Assembly, culture);
             if (stream == null)
             {
-                var text2 = ResourceLocator.ToggleC1Prefix(text);
-                if (text2 != text)
+                var toggledName = ResourceLocator.ToggleC1Prefix(typeName);
+                if (toggledName != typeName)
                 {
-                    stream = ResourceLocator.FindCultureFirstResource(text2, type.Assembly, culture);
+                    stream = ResourceLocator.FindCultureFirstResource(toggledName, type.Assembly, culture);
                 }
             }
             ResourceSet resourceSet;
@@ -416,24 +412,24 @@ internal static class ResourceLocator
 
     internal static string ToggleC1Prefix(string name)
     {
-        var text = name;
-        var array = name.Split(new char[]
+        var result = name;
+        var parts = name.Split(new char[]
         {
             '.'
         }, 4);
-        if (array.Length == 4 && array[0].StartsWith("C1"))
+        if (parts.Length == 4 && parts[0].StartsWith("C1"))
         {
-            if (array[2].StartsWith("C1"))
+            if (parts[2].StartsWith("C1"))
             {
-                array[2] = array[2].Substring(2);
+                parts[2] = parts[2].Substring(2);
             }
             else
             {
-                array[2] = "C1" + array[2];
+                parts[2] = "C1" + parts[2];
             }
-            text = string.Join(".", array);
+            result = string.Join(".", parts);
         }
-        return text;
+        return result;
     }
 
     private static Assembly GetSatelliteAssembly(Assembly assembly, string culture)
@@ -475,8 +471,8 @@ internal static class ResourceLocator
         }
         else
         {
-            var text = ResourceLocator.getSimpleNameMethod.Invoke(assembly, null) as string;
-            if (string.IsNullOrEmpty(text))
+            var simpleName = ResourceLocator.getSimpleNameMethod.Invoke(assembly, null) as string;
+            if (string.IsNullOrEmpty(simpleName))
             {
                 return null;
             }
@@ -485,7 +481,7 @@ internal static class ResourceLocator
                 var value = Enum.GetValues(ResourceLocator.stackCrawlMarkType).GetValue(0);
                 var parameters = new object[]
                 {
-                    text + ".resources",
+                    simpleName + ".resources",
                     cultureInfo,
                     null,
                     false,
