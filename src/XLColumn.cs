@@ -33,12 +33,12 @@ namespace C1.Excel
             List<XLCell> cellList = new List<XLCell>();
             if (this.Sheet != null)
             {
-                int index1 = this.Sheet.Columns.IndexOf(this);
-                for (int index2 = 0; index2 < this.Sheet.Rows.Count; ++index2)
+                int colIndex = this.Sheet.Columns.IndexOf(this);
+                for (int rowIndex = 0; rowIndex < this.Sheet.Rows.Count; ++rowIndex)
                 {
-                    XLRow row = this.Sheet.Rows[index2];
-                    if (row != null && row.cells != null && index1 < row.cells.Count)
-                        cellList.Add(row.cells[index1]);
+                    XLRow row = this.Sheet.Rows[rowIndex];
+                    if (row != null && row.cells != null && colIndex < row.cells.Count)
+                        cellList.Add(row.cells[colIndex]);
                     else
                         cellList.Add(null);
                 }

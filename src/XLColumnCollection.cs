@@ -166,10 +166,10 @@ namespace C1.Excel
     public XLColumn Insert(int index, XLColumn col, XLCell[] cells)
     {
       C1XLBook book = this.Book;
-      int num = book != null ? book.MaxColumns : 256;
-      if (this.Count >= num)
+      int maxColumns = book != null ? book.MaxColumns : 256;
+      if (this.Count >= maxColumns)
       {
-        throw new ArgumentException(string.Format(ExceptionMessages.MaxColumnsExceeded, num));
+        throw new ArgumentException(string.Format(ExceptionMessages.MaxColumnsExceeded, maxColumns));
       }
       if (col.sheet != null && col.sheet.Columns.Contains(col))
       {
@@ -189,13 +189,13 @@ namespace C1.Excel
         // Conditional formattings.
         sheet.ConditionalFormattings.OnColumnsInserted(sheet, index, 1);
       }
-      int num1 = cells == null ? 0 : cells.Length;
-      for (int index1 = 0; index1 < Math.Max(num1, sheet.Rows.Count); ++index1)
+      int cellCount = cells == null ? 0 : cells.Length;
+      for (int rowIndex = 0; rowIndex < Math.Max(cellCount, sheet.Rows.Count); ++rowIndex)
       {
         XLCell cell = null;
-        if (index1 < num1 && cells[index1] != null)
-          cell = cells[index1].Clone();
-        XLRow row = sheet.Rows[index1];
+        if (rowIndex < cellCount && cells[rowIndex] != null)
+          cell = cells[rowIndex].Clone();
+        XLRow row = sheet.Rows[rowIndex];
         if (row.cells == null) row.cells = new List<XLCell>();
         while (row.cells.Count <= index)
           row.cells.Add(null);
@@ -222,12 +222,12 @@ namespace C1.Excel
       }
       // Merged cells.
       List<XLCellRange> changedMergedCells = new List<XLCellRange>();
-      foreach (XLCellRange item_0 in sheet.MergedCells)
+      foreach (XLCellRange cellRange in sheet.MergedCells)
       {
-        if (item_0.SheetCount == 1 && item_0.ColumnFrom == index && item_0.ColumnTo == index)
-          changedMergedCells.Add(item_0);
+        if (cellRange.SheetCount == 1 && cellRange.ColumnFrom == index && cellRange.ColumnTo == index)
+          changedMergedCells.Add(cellRange);
         else
-          item_0.AdjustColumns(sheet, index + 1, -1);
+          cellRange.AdjustColumns(sheet, index + 1, -1);
       }
       foreach (XLCellRange range in changedMergedCells)
         sheet.MergedCells.Remove(range);
@@ -305,22 +305,22 @@ namespace C1.Excel
       int first = reader.ReadUInt16();
       int last = reader.ReadUInt16();
       var width = reader.ReadUInt16();
-      int idx = reader.ReadIndex();
-      var num = reader.ReadUInt16();
+      int xfIndex = reader.ReadIndex();
+      var options = reader.ReadUInt16();
       if (last > 255) last = 255;
-      if (last == 255 && first < 100 && (num == 0 && idx == 15)) return;
+      if (last == 255 && first < 100 && (options == 0 && xfIndex == 15)) return;
       XLStyle style = null;
-      if (idx >= 0 && idx < this.sheet.Book.styleTable.Count)
-        style = this.sheet.Book.styleTable[idx];
+      if (xfIndex >= 0 && xfIndex < this.sheet.Book.styleTable.Count)
+        style = this.sheet.Book.styleTable[xfIndex];
       for (var i = first; i <= last; i++)
       {
         var column = sheet.Columns[i];
         column.width = width;
         column.WidthSet = (int)width != sheet.DefaultColumnWidthValue;
-        column.CustomWidth = (num & 2) != 0;
-        column.Hidden = (num & 1) != 0;
-        column.Collapsed = (num & 4096) != 0;
-        column.outlineLevel = (ushort)((num & 3840) >> 8);
+        column.CustomWidth = (options & 2) != 0;
+        column.Hidden = (options & 1) != 0;
+        column.Collapsed = (options & 4096) != 0;
+        column.outlineLevel = (ushort)((options & 3840) >> 8);
         column.Style = style;
       }
     }
@@ -331,26 +331,26 @@ namespace C1.Excel
       {
         var col = this[index];
         if (col.Width < 0 && col.Visible && col.Style == null && col.OutlineLevel == 0) continue;
-        int val = col.Width < 0 ? (int)this.sheet.DefaultColumnWidthValue : (int)col.width;
-        if (!col.CustomWidth) col.CustomWidth = ((int)val != (int)this.sheet.DefaultColumnWidthValue);
-        if ((int)val >= (int)ushort.MaxValue)
-          val = (int)(ushort.MaxValue - 2);
-        var num = 0;
+        int width = col.Width < 0 ? (int)this.sheet.DefaultColumnWidthValue : (int)col.width;
+        if (!col.CustomWidth) col.CustomWidth = (width != (int)this.sheet.DefaultColumnWidthValue);
+        if (width >= (int)ushort.MaxValue)
+          width = ushort.MaxValue - 2;
+        var options = 0;
         if (col.Hidden)
-          num |= 1;
+          options |= 1;
         if (col.CustomWidth)
-          num |= 2;
+          options |= 2;
         if (col.Collapsed)
-          num |= 4096;
+          options |= 4096;
         if (col.outlineLevel > 0)
-          num |= (int)col.outlineLevel << 8;
-        var xfText = this.sheet.Book.AddStyle(col.Style);
+          options |= (int)col.outlineLevel << 8;
+        var xfIndex = this.sheet.Book.AddStyle(col.Style);
         writer.BeginRecord(WorksheetFunction.ColInfo);
         writer.WriteUInt16((ushort)index);
         writer.WriteUInt16((ushort)index);
-        writer.WriteUInt16((ushort)val);
-        writer.WriteUInt16((ushort)xfText);
-        writer.WriteUInt16((ushort)num);
+        writer.WriteUInt16((ushort)width);
+        writer.WriteUInt16((ushort)xfIndex);
+        writer.WriteUInt16((ushort)options);
         writer.WriteUInt16((ushort)0);
         writer.EndRecord();
       }

@@ -43,8 +43,7 @@ namespace C1.Excel
                     }
                     else
                     {
-                        XLCell cell = item.CloneForSheet(sheet);
-                        row.cells.Add(cell);
+                        row.cells.Add(item.CloneForSheet(sheet));
                     }
                 }
             }

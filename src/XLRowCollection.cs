@@ -182,10 +182,10 @@ namespace C1.Excel
             shape.rowIndex++;
         }
         // Comments
-        foreach (XLComment obj in sheet.Comments)
+        foreach (XLComment comment in sheet.Comments)
         {
-          if (obj.rowIndex >= index)
-            obj.rowIndex++;
+          if (comment.rowIndex >= index)
+            comment.rowIndex++;
         }
       }
 
@@ -226,11 +226,11 @@ namespace C1.Excel
         // Defined names.
         book.NamedRanges.AfterInsertRow(this.sheet, index + 1, -1);
       }
-      for (int index1 = 0; index1 < row.CellCount; ++index1)
+      for (int cellIndex = 0; cellIndex < row.CellCount; ++cellIndex)
       {
-        if (row.cells != null && row.cells[index1] != null)
+        if (row.cells != null && row.cells[cellIndex] != null)
         {
-          FormulaCodec formula = row.cells[index1].FormulaData;
+          FormulaCodec formula = row.cells[cellIndex].FormulaData;
           if (formula != null && book.formulaCache.Contains(formula))
             book.formulaCache.Remove(formula);
         }
@@ -238,12 +238,12 @@ namespace C1.Excel
 
       // Merged cells.
       List<XLCellRange> changedMergedCells = new List<XLCellRange>();
-      foreach (XLCellRange item_0 in sheet.MergedCells)
+      foreach (XLCellRange cellRange in sheet.MergedCells)
       {
-        if (item_0.SheetCount == 1 && item_0.RowFrom == index && item_0.RowTo == index)
-          changedMergedCells.Add(item_0);
+        if (cellRange.SheetCount == 1 && cellRange.RowFrom == index && cellRange.RowTo == index)
+          changedMergedCells.Add(cellRange);
         else
-          item_0.AdjustRows(sheet, index + 1, -1);
+          cellRange.AdjustRows(sheet, index + 1, -1);
       }
       foreach (XLCellRange range in changedMergedCells)
         sheet.MergedCells.Remove(range);
@@ -262,10 +262,10 @@ namespace C1.Excel
         }
 
         // Comments
-        foreach (XLComment obj in sheet.Comments)
+        foreach (XLComment comment in sheet.Comments)
         {
-          if (obj.rowIndex > index)
-            obj.rowIndex--;
+          if (comment.rowIndex > index)
+            comment.rowIndex--;
         }
       }
       rows.Remove(row);
@@ -317,42 +317,41 @@ namespace C1.Excel
       result.Frozen = Frozen;
       for (var i = 0; i < Count; i++)
       {
-        var clone = this[i].CloneForSheet(sheet);
-        result.rows.Add(clone);
+        result.rows.Add(this[i].CloneForSheet(sheet));
       }
       return result;
     }
 
     internal void ReadRows(BiffReader reader)
     {
-      var num1 = reader.ReadUInt16();
+      var rowIndex = reader.ReadUInt16();
       reader.ReadUInt16();
       reader.ReadUInt16();
-      var num2 = reader.ReadUInt16();
+      var height = reader.ReadUInt16();
       reader.ReadInt32();
-      var num3 = reader.ReadUInt16();
-      var num4 = reader.ReadIndex();
-      var row = sheet.Rows[num1];
-      if ((num2 & 32768) == 0)
+      var options = reader.ReadUInt16();
+      var xfIndex = reader.ReadIndex();
+      var row = sheet.Rows[rowIndex];
+      if ((height & 32768) == 0)
       {
-        row.height = num2;
-        row.HeightSet = num2 != sheet.DefaultRowHeightValue;
+        row.height = height;
+        row.HeightSet = height != sheet.DefaultRowHeightValue;
       }
-      row.outlineLevel = (ushort)(num3 & 15);
-      row.Collapsed = (num3 & 16) > 0;
-      row.Hidden = (num3 & 32) > 0;
-      row.IsCustomHeight = (num3 & 64) > 0;
-      if ((num3 & 128) != 0)
+      row.outlineLevel = (ushort)(options & 15);
+      row.Collapsed = (options & 16) > 0;
+      row.Hidden = (options & 32) > 0;
+      row.IsCustomHeight = (options & 64) > 0;
+      if ((options & 128) != 0)
       {
-        if (num4 > 0 && num4 < this.sheet.Book.styleTable.Count)
+        if (xfIndex > 0 && xfIndex < this.sheet.Book.styleTable.Count)
         {
-          row.Style = this.sheet.Book.styleTable[(int)num4];
+          row.Style = this.sheet.Book.styleTable[(int)xfIndex];
         }
         else
         {
-          num4 = (ushort)((uint)num4 & 4095U);
-          if (num4 > 0 && (int)num4 < this.sheet.Book.styleTable.Count)
-            row.Style = this.sheet.Book.styleTable[(int)num4];
+          xfIndex = (ushort)((uint)xfIndex & 4095U);
+          if (xfIndex > 0 && (int)xfIndex < this.sheet.Book.styleTable.Count)
+            row.Style = this.sheet.Book.styleTable[(int)xfIndex];
         }
       }
     }
@@ -366,44 +365,44 @@ namespace C1.Excel
     internal void WriteRow(BiffWriter writer, int index)
     {
       XLRow row = this.sheet.Rows[index];
-      int count1 = this.sheet.Columns.Count;
-      if (count1 == 0 && row.Style == null && row.Height < 0 && row.Visible)
+      int columnCount = this.sheet.Columns.Count;
+      if (columnCount == 0 && row.Style == null && row.Height < 0 && row.Visible)
         return;
       bool isCustomHeight = row.IsCustomHeight;
-      int val1 = (int)this.sheet.DefaultRowHeightValue | 32768;
+      int height = (int)this.sheet.DefaultRowHeightValue | 32768;
       if (isCustomHeight && (int)row.height != (int)this.sheet.DefaultRowHeightValue)
       {
-        val1 = (int)row.height & 32767;
+        height = (int)row.height & 32767;
       }
       else if (this.sheet.DefaultRowHeightValue != byte.MaxValue)
       {
-        val1 &= 32767;
+        height &= 32767;
         isCustomHeight = true;
       }
       else
         isCustomHeight = false;
-      int val2 = 256;
+      int options = 256;
       if (row.Hidden)
-        val2 |= 32;
+        options |= 32;
       if (row.Collapsed)
-        val2 |= 16;
+        options |= 16;
       if (isCustomHeight)
-        val2 |= 64;
+        options |= 64;
       if (row.style != null)
-        val2 |= 128;
+        options |= 128;
       if ((int)row.outlineLevel > 0)
-        val2 |= (int)row.outlineLevel;
-      int xfByStyle = this.sheet.Book.AddStyle(row.Style);
-      if (val2 == (int)this.sheet.StoredDefaultRowHeight && (int)row.height <= 0)
+        options |= (int)row.outlineLevel;
+      int xfIndex = this.sheet.Book.AddStyle(row.Style);
+      if (options == (int)this.sheet.StoredDefaultRowHeight && (int)row.height <= 0)
         return;
       writer.BeginRecord(WorksheetFunction.Row);
       writer.WriteUInt16((ushort)index);
       writer.WriteUInt16(0);
-      writer.WriteUInt16((ushort)count1);
-      writer.WriteUInt16((ushort)val1);
+      writer.WriteUInt16((ushort)columnCount);
+      writer.WriteUInt16((ushort)height);
       writer.WriteUInt32(0U);
-      writer.WriteUInt16((ushort)val2);
-      writer.WriteUInt16((ushort)xfByStyle);
+      writer.WriteUInt16((ushort)options);
+      writer.WriteUInt16((ushort)xfIndex);
       writer.EndRecord();
     }
     #endregion
