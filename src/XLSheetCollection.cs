@@ -131,9 +131,9 @@ namespace C1.Excel
         {
             if (name.StartsWith("["))
             {
-                string[] strArray = name.Split(new char[2] { '[', ']' });
+                string[] parts = name.Split(new char[2] { '[', ']' });
                 int result;
-                if (strArray.Length >= 3 && int.TryParse(strArray[1], out result))
+                if (parts.Length >= 3 && int.TryParse(parts[1], out result))
                     name = name.Substring(2 + result.ToString().Length);
             }
             foreach (XLSheet sheet in this.sheets)
@@ -210,8 +210,7 @@ namespace C1.Excel
             sheetCollection.selectedIndexes.AddRange(this.selectedIndexes);
             for (int i = 0; i < this.Count; ++i)
             {
-                XLSheet xlSheet = this[i].CloneWithBook(book);
-                sheetCollection.sheets.Add(xlSheet);
+                sheetCollection.sheets.Add(this[i].CloneWithBook(book));
             }
             return sheetCollection;
         }
@@ -242,8 +241,8 @@ namespace C1.Excel
         
         public bool IsSelected(XLSheet sheet)
         {
-            int num = this.IndexOf(sheet);
-            if (num >= 0 && this.selectedIndexes.Contains(num) || num == 0 && this.selectedIndexes.Count == 0)
+            int index = this.IndexOf(sheet);
+            if (index >= 0 && this.selectedIndexes.Contains(index) || index == 0 && this.selectedIndexes.Count == 0)
                 return true;
             return false;
         }
@@ -268,19 +267,19 @@ namespace C1.Excel
             else if (this.firstIndex > this.Count - 1)
                 this.firstIndex = this.Count - 1;
             List<int> list = new List<int>();
-            for (int index1 = 0; index1 < this.selectedIndexes.Count; ++index1)
+            for (int i = 0; i < this.selectedIndexes.Count; ++i)
             {
-                int index2 = this.selectedIndexes[index1];
-                if (index2 < this.firstIndex)
+                int selectedIndex = this.selectedIndexes[i];
+                if (selectedIndex < this.firstIndex)
                 {
-                    index2 = this.firstIndex;
+                    selectedIndex = this.firstIndex;
                 }
-                else if (index2 > this.Count - 1)
+                else if (selectedIndex > this.Count - 1)
                 {
-                    index2 = this.Count - 1;
+                    selectedIndex = this.Count - 1;
                 }
-                if (!list.Contains(index2))
-                    list.Add(index2);
+                if (!list.Contains(selectedIndex))
+                    list.Add(selectedIndex);
             }
             this.selectedIndexes.Clear();
             this.selectedIndexes.AddRange(list);
