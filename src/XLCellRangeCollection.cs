@@ -195,10 +195,10 @@ namespace C1.Excel
             if (Sheet != null && Sheet.MergedCells == this)
             {
                 List<XLCellRange> rangesToRemove = new List<XLCellRange>();
-                int s = Sheet.MergedCells.Count - 1;
+                int lastIndex = Sheet.MergedCells.Count - 1;
                 bool intersect = false;
 
-                for (int i = s; i >= 0; i--)
+                for (int i = lastIndex; i >= 0; i--)
                 {
                     XLCellRange testRange = Sheet.MergedCells[i];
                     if (testRange.Intersects(cr))
@@ -221,7 +221,7 @@ namespace C1.Excel
                         // sheet is ordered by merged ranges, we can reduce number of iterations
                         intersect = true;
                     }
-                    else if (intersect && s > 65535)
+                    else if (intersect && lastIndex > 65535)
                     {
                         if (cr.RowFrom - testRange.RowTo > 50) 
 							break;
@@ -229,11 +229,11 @@ namespace C1.Excel
                     }
                 }
 
-                foreach (var t in rangesToRemove)
+                foreach (var range in rangesToRemove)
                 {
-                    if (_ranges.IndexOf(t) < index)
+                    if (_ranges.IndexOf(range) < index)
                         index--;
-                    _ranges.Remove(t);
+                    _ranges.Remove(range);
                 }
             }
 
@@ -253,13 +253,13 @@ namespace C1.Excel
         // clone and adjust for a sheet
         internal XLCellRangeCollection CopyForSheet(XLSheet sheet)
         {
-            XLCellRangeCollection c = new XLCellRangeCollection(sheet, _bypassUpdate);
+            XLCellRangeCollection copy = new XLCellRangeCollection(sheet, _bypassUpdate);
             foreach (XLCellRange cr in this)
             {
-                c._ranges.Add(cr.CloneForBook(sheet.Book));
+                copy._ranges.Add(cr.CloneForBook(sheet.Book));
             }
 
-            return c;
+            return copy;
         }
         #endregion
 	}
