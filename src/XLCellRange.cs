@@ -269,17 +269,17 @@ namespace C1.Excel
 
 				var args = new List<int>();
 
-				var argss = coords.Split(new[] { ',' });
-				for (int i = 1; i < argss.Length; i++)
+				var offsetParts = coords.Split(new[] { ',' });
+				for (int i = 1; i < offsetParts.Length; i++)
 				{
 					int result;
-					if (int.TryParse(argss[i], out result))
+					if (int.TryParse(offsetParts[i], out result))
 					{
 						args.Add(result);
 					}
 				}
 				_offsetArgs = args.ToArray();
-				coords = argss[0];
+				coords = offsetParts[0];
 			}
 
 			var arrangements = coords.Split(new[] { '!' });
@@ -305,11 +305,11 @@ namespace C1.Excel
 			var parts = cr.Trim().Split(new[] { ':' });
 			if (parts.Length == 1)
 			{
-				XLCellRange not = GetNamedReference(parts);
+				XLCellRange named = GetNamedReference(parts);
 
-				if (not != null)
+				if (named != null)
 				{
-					SetValues(not);
+					SetValues(named);
 				}
 				else
 				{
@@ -323,10 +323,10 @@ namespace C1.Excel
 			}
 			else
 			{
-				XLCellRange not = GetNamedReference(new[] { parts[0] });
-				if (not != null)
+				XLCellRange named = GetNamedReference(new[] { parts[0] });
+				if (named != null)
 				{
-					SetValues(not);
+					SetValues(named);
 				}
 				else
 				{
@@ -336,10 +336,10 @@ namespace C1.Excel
 					_colTo = _colFrom = coord.Column;
 					_rowTo = _rowFrom = coord.Row;
 				}
-				not = GetNamedReference(new[] { parts[1] });
-				if (not != null)
+				named = GetNamedReference(new[] { parts[1] });
+				if (named != null)
 				{
-					Union(not);
+					Union(named);
 				}
 				else
 				{
@@ -1222,18 +1222,18 @@ namespace C1.Excel
         }
 
 		#region internal stuff
-		private void SetValues(XLCellRange xLCellRange)
+		private void SetValues(XLCellRange other)
 		{
-			_sheetFrom = xLCellRange.SheetFrom;
-			_sheetTo = xLCellRange.SheetTo;
-			_colFromRef = xLCellRange.ColumnFromRef;
-			_colToRef = xLCellRange.ColumnToRef;
-			_rowFromRef = xLCellRange.RowFromRef;
-			_rowToRef = xLCellRange.RowToRef;
-			_colFrom = xLCellRange.ColumnFrom;
-			_colTo = xLCellRange.ColumnTo;
-			_rowFrom = xLCellRange.RowFrom;
-			_rowTo = xLCellRange.RowTo;
+			_sheetFrom = other.SheetFrom;
+			_sheetTo = other.SheetTo;
+			_colFromRef = other.ColumnFromRef;
+			_colToRef = other.ColumnToRef;
+			_rowFromRef = other.RowFromRef;
+			_rowToRef = other.RowToRef;
+			_colFrom = other.ColumnFrom;
+			_colTo = other.ColumnTo;
+			_rowFrom = other.RowFrom;
+			_rowTo = other.RowTo;
 		}
 
 		private XLCellRange GetNamedReference(params string[] namedReferences)
