@@ -148,8 +148,7 @@ namespace C1.Excel
         internal FormulaCodec FormulaData
         {
             get {
-                var f = _val as FormulaCodec;
-                return f == null ? null : f;
+                return _val as FormulaCodec;
             }
             set
             {
@@ -338,8 +337,8 @@ namespace C1.Excel
                     val = reader.ReadRk();
                     break;
                 case WorksheetFunction.Formula:
-                    byte data1 = reader.ReadByte(); reader.ReadByte();
-                    byte data3 = reader.ReadByte();
+                    byte resultType = reader.ReadByte(); reader.ReadByte();
+                    byte resultValue = reader.ReadByte();
                     reader.ReadBytes(3);
                     ushort more = reader.ReadUInt16();
                     if (more != 0xffff)
@@ -349,16 +348,16 @@ namespace C1.Excel
                     }
                     else
                     {
-                        switch (data1)
+                        switch (resultType)
                         {
                             case 0:
                                 val = string.Empty;
                                 break;
                             case 1:
-                                val = data3 != 0;
+                                val = resultValue != 0;
                                 break;
                             case 2:
-                                val = ToErrorException(data3);
+                                val = ToErrorException(resultValue);
                                 break;
                             case 3:
                                 val = null;
@@ -375,7 +374,7 @@ namespace C1.Excel
                     }
                     else if (sf.IsTable)
                         sheet.SortStore.Add(sf);
-                    if (more == 0xffff && data1 == 0)
+                    if (more == 0xffff && resultType == 0)
                     {
                         // string follows in the next record
                         reader.LoadNextRecord();
@@ -408,60 +407,60 @@ namespace C1.Excel
         {
             int row = reader.ReadUInt16();
             int col = reader.ReadUInt16();
-            bool hasVal = false;
-            double[] val = null;
-            int num;
-            ushort[] num2;
+            bool isBlank = false;
+            double[] values = null;
+            int count;
+            ushort[] xfIndexes;
             switch (reader.RecordType)
             {
                 case WorksheetFunction.MulBlank:
-                    num = (reader.RecordLength - 6) / 2;
-                    num2 = new ushort[num];
-                    for (int i = 0; i < num; i++)
+                    count = (reader.RecordLength - 6) / 2;
+                    xfIndexes = new ushort[count];
+                    for (int i = 0; i < count; i++)
                     {
-                        num2[i] = reader.ReadIndex();
+                        xfIndexes[i] = reader.ReadIndex();
                     }
-                    hasVal = true;
+                    isBlank = true;
                     break;
                 case WorksheetFunction.MulRK:
-                    num = (reader.RecordLength - 6) / 6;
-                    num2 = new ushort[num];
-                    val = new double[num];
-                    for (int i = 0; i < num; i++)
+                    count = (reader.RecordLength - 6) / 6;
+                    xfIndexes = new ushort[count];
+                    values = new double[count];
+                    for (int i = 0; i < count; i++)
                     {
-                        num2[i] = reader.ReadIndex();
-                        val[i] = reader.ReadRk();
+                        xfIndexes[i] = reader.ReadIndex();
+                        values[i] = reader.ReadRk();
                     }
                     break;
                 default:
                     return;
             }
             reader.ReadInt16();
-            object val2 = null;
-            for (int j = 0; j < num; j++)
+            object value = null;
+            for (int j = 0; j < count; j++)
             {
-                if (val != null)
+                if (values != null)
                 {
-                    val2 = val[j];
+                    value = values[j];
                 }
-                if (hasVal && val2 == null && num2[j] == 0)
+                if (isBlank && value == null && xfIndexes[j] == 0)
                 {
                     continue;
                 }
-                SetCell(sheet, row, col + j, num2[j], val2, null);
+                SetCell(sheet, row, col + j, xfIndexes[j], value, null);
             }
         }
 
         private static void SetCell(XLSheet sheet, int row, int col, int xf, object val, FormulaCodec sf)
         {
             C1XLBook book = sheet.Book;
-            var s = xf < book.styleTable.Count ? book.styleTable[xf] : null;
-            var d = val as double?;
-            if (d != null && s != null && s.Format != null && s.HasAutoIndent)
+            var style = xf < book.styleTable.Count ? book.styleTable[xf] : null;
+            var number = val as double?;
+            if (number != null && style != null && style.Format != null && style.HasAutoIndent)
             {
                 try
                 {
-                    val = ToDateTime(d.Value, book.date1904);
+                    val = ToDateTime(number.Value, book.date1904);
                 }
                 catch
                 {
@@ -471,7 +470,7 @@ namespace C1.Excel
 
             XLCell cell = sheet[row, col];
             cell.Value = val;
-            cell.Style = s;
+            cell.Style = style;
 
             if (sf != null)
                 cell.FormulaData = book.KeepFormulas ? sf : null;
@@ -487,13 +486,13 @@ namespace C1.Excel
         /// <returns></returns>
         internal static int WriteCellRecords(XLSheet sheet, BiffWriter writer, int row, int col)
         {
-            int mbc = FindMulBlanks(sheet, row, col);
-            if (mbc > 1)
+            int blankCount = FindMulBlanks(sheet, row, col);
+            if (blankCount > 1)
             {
                 writer.BeginRecord(WorksheetFunction.MulBlank);
                 writer.WriteInt16((short)row);
                 writer.WriteInt16((short)col);
-                for (int i = 0; i < mbc; i++)
+                for (int i = 0; i < blankCount; i++)
                 {
                     XLCell cmBlank = sheet.GetCell(row, col + i);
                     int xf = cmBlank != null ? sheet.Book.AddStyle(cmBlank.Style) : 0;
@@ -507,17 +506,17 @@ namespace C1.Excel
                     }
                     writer.WriteUInt16((ushort)xf);
                 }
-                writer.WriteInt16((short)(col + mbc - 1));
+                writer.WriteInt16((short)(col + blankCount - 1));
                 writer.EndRecord();
-                return mbc;
+                return blankCount;
             }
-            int rkc = FindRkCells(sheet, row, col);
-            if (rkc > 1)
+            int rkCount = FindRkCells(sheet, row, col);
+            if (rkCount > 1)
             {
                 writer.BeginRecord(WorksheetFunction.MulRK);
                 writer.WriteInt16((short)row);
                 writer.WriteInt16((short)col);
-                for (int i = 0; i < rkc; i++)
+                for (int i = 0; i < rkCount; i++)
                 {
                     XLCell cRK = sheet.GetCell(row, col + i);
                     int xf = cRK != null ? sheet.Book.AddStyle(cRK.Style) : 0;
@@ -533,9 +532,9 @@ namespace C1.Excel
                     int rk = ((int)Convert.ToDouble(cRK.Value) << 2) | 2;
                     writer.WriteInt32(rk);
                 }
-                writer.WriteInt16((short)(col + rkc - 1));
+                writer.WriteInt16((short)(col + rkCount - 1));
                 writer.EndRecord();
-                return rkc;
+                return rkCount;
             }
             WriteCellDefault(sheet, writer, row, col);
             return 1;
@@ -605,22 +604,22 @@ namespace C1.Excel
                 int rLink = 1;
                 for (int r = row + 1; r < sheet.Rows.Count; r++)
                 {
-                    int c2 = 0;
+                    int matches = 0;
                     for (int c = col; c < col + cLink; c++)
                     {
                         if (cObj.Hyperlink.Equals(sheet[r, c].Hyperlink))
                         {
-                            c2++;
+                            matches++;
                         }
                     }
-                    if (c2 != cLink) break;
+                    if (matches != cLink) break;
                     for (int c = col; c < col + cLink; c++)
                         sheet[r, c].Hyperlink = null;
                     rLink++;
                 }
-                var rRange = new HyperlinkRecord(row, col, rLink, cLink, cObj.Hyperlink);
+                var link = new HyperlinkRecord(row, col, rLink, cLink, cObj.Hyperlink);
                 writer.BeginRecord(WorksheetFunction.Hyperlink);
-                rRange.Write(writer);
+                link.Write(writer);
                 writer.EndRecord();
             }
 
@@ -836,25 +835,22 @@ namespace C1.Excel
             if (val is bool)
             {
                 bool b = (bool)val;
-                byte num = (byte)(b ? 1 : 0);
                 writer.BeginRecord(WorksheetFunction.BoolErr);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
-                writer.WriteByte(num);
+                writer.WriteByte((byte)(b ? 1 : 0));
                 writer.WriteByte(0);
                 writer.EndRecord();
                 return;
             }
             if (val is DateTime)
             {
-                DateTime dt = (DateTime)val;
-                double d = ToOADate(dt);
                 writer.BeginRecord(WorksheetFunction.Number);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
-                writer.WriteDouble(d);
+                writer.WriteDouble(ToOADate((DateTime)val));
                 writer.EndRecord();
                 return;
             }
@@ -871,9 +867,9 @@ namespace C1.Excel
                 writer.EndRecord();
                 return;
             }
-            XLStyle colStyle = cObj.Style;
-            if (val is IFormattable && colStyle != null && colStyle.Format != null && colStyle.Format.Length > 0)
-                val = ((IFormattable)val).ToString(colStyle.Format, CultureInfo.InvariantCulture);
+            XLStyle cellStyle = cObj.Style;
+            if (val is IFormattable && cellStyle != null && cellStyle.Format != null && cellStyle.Format.Length > 0)
+                val = ((IFormattable)val).ToString(cellStyle.Format, CultureInfo.InvariantCulture);
             else
             {
                 if(val is StringBuilder || val is Enum)
