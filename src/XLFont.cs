@@ -330,10 +330,10 @@ namespace C1.Excel
 		public static GrapeCity.Documents.Text.Font GetResourceFont(string name)
 		{
 			using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"C1.Excel.Resources.{name}.zip"))
-			using (C1ZipFile ZipFile = new C1ZipFile(stream)) //zip file
+			using (C1ZipFile zip = new C1ZipFile(stream)) //zip file
 			{
 				string fileName = name + ".ttf"; //single file
-				C1ZipEntry file = ZipFile.Entries[fileName];
+				C1ZipEntry file = zip.Entries[fileName];
 				if (file != null)
 				{
 					return GrapeCity.Documents.Text.Font.FromStream(file.OpenReader(), -1, false);
@@ -422,17 +422,17 @@ namespace C1.Excel
 			sb.Append(XLStyle.ToArgbHex(Color));
 			sb.Append(CharSet.ToString("x2"));
 			// underline
-			ushort titleValue = (ushort)((byte)Underline << 8);
+			ushort styleBits = (ushort)((byte)Underline << 8);
 			// script
-			titleValue |= (ushort)((byte)Script << 4);
+			styleBits |= (ushort)((byte)Script << 4);
 			// now the bottom nibble, flags
 			if (Bold)
-				titleValue |= 0x0001;
+				styleBits |= 0x0001;
 			if (Italic)
-				titleValue |= 0x0002;
+				styleBits |= 0x0002;
 			if (Strikeout)
-				titleValue |= 0x0004;
-			sb.Append(titleValue);
+				styleBits |= 0x0004;
+			sb.Append(styleBits);
 			_xlString = sb.ToString();
 			_xlStringDirty = false;
 		}
@@ -449,17 +449,17 @@ namespace C1.Excel
 		internal void WriteRecord(BiffWriter recorder, C1XLBook book)
 		{
 			short fontHeight = (short)(_fontSize * 20);
-			int magic = 0;
+			int flags = 0;
 			if (Bold)
-				magic |= 0x0001;
+				flags |= 0x0001;
 			if (Italic)
-				magic |= 0x0002;
+				flags |= 0x0002;
 			if ((byte)Underline != 0)	//0 MEANS No underline
-				magic |= 0x0004;
+				flags |= 0x0004;
 			if (Strikeout)
-				magic |= 0x0008;
+				flags |= 0x0008;
 
-			short grbit = (short)magic;
+			short grbit = (short)flags;
 			short color = book.ColorToIndex(colorValue);
 			short boldStyle = (short)(Bold ? 0x2BC : 0x190);
 			short sss = (byte)Script;
@@ -519,17 +519,17 @@ namespace C1.Excel
 		/// <returns>Exact size of the string</returns>
 		public SizeF GetMeasure(string text)
 		{
-			var usp = LoadFont();
-			int unitsPerEm = usp.UnitsPerEm;
-			GrapeCity.Documents.Text.FontTables glyphIndexTable = usp.CreateFontTables(GrapeCity.Documents.Text.TableTag.cmap);
-			GrapeCity.Documents.Text.FontTables glyphWidthTable = usp.CreateFontTables(GrapeCity.Documents.Text.TableTag.hmtx);
-			float lineSpacing = 1000.0f * usp.HorizontalLineSpacing / unitsPerEm;
-			int lineGap = 1000 * (usp.HorizontalLineSpacing - usp.HorizontalHeight) / unitsPerEm;
+			var font = LoadFont();
+			int unitsPerEm = font.UnitsPerEm;
+			GrapeCity.Documents.Text.FontTables glyphIndexTable = font.CreateFontTables(GrapeCity.Documents.Text.TableTag.cmap);
+			GrapeCity.Documents.Text.FontTables glyphWidthTable = font.CreateFontTables(GrapeCity.Documents.Text.TableTag.hmtx);
+			float lineSpacing = 1000.0f * font.HorizontalLineSpacing / unitsPerEm;
+			int lineGap = 1000 * (font.HorizontalLineSpacing - font.HorizontalHeight) / unitsPerEm;
 			int column = 0;
 			float maxcolwidth = 0, sumcolwidth = 0;
 			int spaceGlyphId = glyphIndexTable.MapChar(32);
 			int spaceGlyphWidth = glyphWidthTable.GetGlyphWidth(spaceGlyphId);
-            if (!usp.IsFixedPitch)
+            if (!font.IsFixedPitch)
             {
 				spaceGlyphWidth = spaceGlyphWidth * 3 / 5;
 			}
@@ -585,24 +585,24 @@ namespace C1.Excel
 					glyphWidth = 1000 * glyphWidthTable.GetGlyphWidth(index) / unitsPerEm;
                     if (char.IsPunctuation(text, i))
                     {
-						glyphWidth += usp.HorizontalLineGap;
+						glyphWidth += font.HorizontalLineGap;
                     }
 				}
 				maxcolwidth += glyphWidth <= 50 ? 1000 : glyphWidth;
 				++column;
 			}
 			maxcolwidth = Math.Max(maxcolwidth, sumcolwidth);
-			var userPixelExRate = FontSize * usp.HorizontalHeight / usp.HorizontalLineSpacing;
+			var userPixelExRate = FontSize * font.HorizontalHeight / font.HorizontalLineSpacing;
 			int scale = 1000;
-            if (Bold && !usp.FontBold)
+            if (Bold && !font.FontBold)
             {
 				scale = scale * 100 / 103;
 			}
-            if (Italic && !usp.FontItalic)
+            if (Italic && !font.FontItalic)
             {
 				scale = scale * 100 / 102;
 			}
-			maxcolwidth = ((float)maxcolwidth) / scale * userPixelExRate;
+			maxcolwidth = maxcolwidth / scale * userPixelExRate;
 			maxheight = maxheight / 1000 * userPixelExRate;
 			return new SizeF(maxcolwidth, maxheight);
 		}
