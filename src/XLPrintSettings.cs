@@ -19,8 +19,8 @@ namespace C1.Excel
             PagesInRows = 0x0001,
             Landscape2 = 0x0002,
             ResetDefaults = 0x0004,
-            BlackAndWhite2 = 0x0008,
-            DraftQuality2 = 0x0010,
+            BlackAndWhite = 0x0008,
+            DraftQuality = 0x0010,
             Reserved = 0x0010,
             Portrait = 0x0040,
             CustomStartPage = 0x0080,
@@ -48,8 +48,8 @@ namespace C1.Excel
         {
             EvenPages = 0x0001,
             FirstPage = 0x0002,
-            ScaleWithDocument2 = 0x0004,
-            AlignWithMargins2 = 0x0008,
+            ScaleWithDocument = 0x0004,
+            AlignWithMargins = 0x0008,
         }
 
         #region Object research
@@ -70,12 +70,12 @@ namespace C1.Excel
         internal short fitPagesAcross;
         internal short fitPagesDown;
         internal bool autoScale;
-        private PrintFlags _print2;
+        private PrintFlags _setupOptions;
         private short _resolutionX;
         private short _resolutionY;
         private double _headerMargin, _footerMargin;
         private short _copies;
-        private short _print1;
+        private short _wsBoolOptions;
         private ushort _pageHeaderUse;
         private string _evenHeader;
         private string _evenFooter;
@@ -118,15 +118,15 @@ namespace C1.Excel
             this.MarginBottom = -1;
 
             this.MarginHeader = this.MarginFooter = -1;
-            this._print2 = PrintFlags.Landscape2;
+            this._setupOptions = PrintFlags.Landscape2;
             SetDefaults();
             fitPagesDown = fitPagesAcross = -1;
-            _print1 = 0x0CC1;
+            _wsBoolOptions = 0x0CC1;
         }
 
         private void SetDefaults()
         {
-            SetPrint2Options(PrintFlags.Landscape2, true);
+            SetSetupOption(PrintFlags.Landscape2, true);
 
             _scalingFactorPercent = 100;
 
@@ -344,11 +344,11 @@ namespace C1.Excel
             {
                 if (value)
                 {
-                    _print1 |= 0x0100;
+                    _wsBoolOptions |= 0x0100;
                 }
                 else
                 {
-                    _print1 &= ~0x0100;
+                    _wsBoolOptions &= ~0x0100;
                 }
                 autoScale = value;
             }
@@ -356,16 +356,16 @@ namespace C1.Excel
 
         internal bool AutoScaleFlag
         {
-            get { return (_print1 & 0x0100) != 0; }
+            get { return (_wsBoolOptions & 0x0100) != 0; }
             set
             {
                 if (value)
                 {
-                    _print1 |= 0x0100;
+                    _wsBoolOptions |= 0x0100;
                 }
                 else
                 {
-                    _print1 &= ~0x0100;
+                    _wsBoolOptions &= ~0x0100;
                 }
             }
         }
@@ -479,28 +479,28 @@ namespace C1.Excel
             }
         }
 
-        internal bool ExtraOptionA
+        internal bool OutlinesBelow
         {
-            get { return (_print1 & 0x0040) != 0; }
+            get { return (_wsBoolOptions & 0x0040) != 0; }
             set
             {
                 if (value)
                 {
-                    _print1 |= 0x0040;
+                    _wsBoolOptions |= 0x0040;
                 }
                 else
                 {
-                    _print1 &= ~0x0040;
+                    _wsBoolOptions &= ~0x0040;
                 }
             }
         }
-        internal bool ExtraOptionB
+        internal bool OutlinesRight
         {
-            get { return (_print1 & 0x0080) != 0; }
+            get { return (_wsBoolOptions & 0x0080) != 0; }
             set
             {
-                if (value) _print1 |= 0x0080;
-                else _print1 &= ~0x0080;
+                if (value) _wsBoolOptions |= 0x0080;
+                else _wsBoolOptions &= ~0x0080;
             }
         }
 
@@ -519,12 +519,12 @@ namespace C1.Excel
                 if (value < 1)
                 {
                     value = 1;
-                    SetPrint2Options(PrintFlags.CustomStartPage, false);
+                    SetSetupOption(PrintFlags.CustomStartPage, false);
                     return;
                 }
 
                 startPage = (short)value;
-                SetPrint2Options(PrintFlags.CustomStartPage, true);
+                SetSetupOption(PrintFlags.CustomStartPage, true);
             }
         }
 
@@ -607,8 +607,8 @@ namespace C1.Excel
         /// </value>
         public bool PrintPagesInRows
         {
-            get { return GetPrint2Options(PrintFlags.PagesInRows); }
-            set { SetPrint2Options(PrintFlags.PagesInRows, value); }
+            get { return GetSetupOption(PrintFlags.PagesInRows); }
+            set { SetSetupOption(PrintFlags.PagesInRows, value); }
         }
 
         /// <summary>
@@ -616,11 +616,11 @@ namespace C1.Excel
         /// </summary>
         public bool Landscape
         {
-            get { return !GetPrint2Options(PrintFlags.Portrait) && !GetPrint2Options(PrintFlags.Landscape2); }
+            get { return !GetSetupOption(PrintFlags.Portrait) && !GetSetupOption(PrintFlags.Landscape2); }
             set
             {
-                SetPrint2Options(PrintFlags.Landscape2, !value);
-                SetPrint2Options(PrintFlags.Portrait, false);
+                SetSetupOption(PrintFlags.Landscape2, !value);
+                SetSetupOption(PrintFlags.Portrait, false);
             }
         }
 
@@ -629,8 +629,8 @@ namespace C1.Excel
         /// </summary>
         public bool BlackAndWhite
         {
-            get { return GetPrint2Options(PrintFlags.BlackAndWhite2); }
-            set { SetPrint2Options(PrintFlags.BlackAndWhite2, value); }
+            get { return GetSetupOption(PrintFlags.BlackAndWhite); }
+            set { SetSetupOption(PrintFlags.BlackAndWhite, value); }
         }
 
         /// <summary>
@@ -638,8 +638,8 @@ namespace C1.Excel
         /// </summary>
         public bool DraftQuality
         {
-            get { return GetPrint2Options(PrintFlags.DraftQuality2); }
-            set { SetPrint2Options(PrintFlags.DraftQuality2, value); }
+            get { return GetSetupOption(PrintFlags.DraftQuality); }
+            set { SetSetupOption(PrintFlags.DraftQuality, value); }
         }
 
         /// <summary>
@@ -877,7 +877,7 @@ namespace C1.Excel
                     _printGridlines = br.ReadInt16() != 0;
                     break;
                 case WorksheetFunction.WsBool:
-                    _print1 = br.ReadInt16();
+                    _wsBoolOptions = br.ReadInt16();
                     break;
                 case WorksheetFunction.Setup:
                     {
@@ -886,13 +886,13 @@ namespace C1.Excel
                         startPage = br.ReadInt16();
                         fitPagesAcross = br.ReadInt16();
                         fitPagesDown = br.ReadInt16();
-                        _print2 = (PrintFlags)br.ReadUInt16();
+                        _setupOptions = (PrintFlags)br.ReadUInt16();
                         _resolutionX = br.ReadInt16();
                         _resolutionY = br.ReadInt16();
                         _headerMargin = br.ReadDouble2();
                         _footerMargin = br.ReadDouble2();
                         _copies = br.ReadInt16();
-                        if (GetPrint2Options(PrintFlags.ResetDefaults))
+                        if (GetSetupOption(PrintFlags.ResetDefaults))
                         {
                             // no print settings, reset to defaults
                             SetDefaults();
@@ -932,7 +932,7 @@ namespace C1.Excel
             RefreshPictureCodes();
 
             bw.BeginRecord(WorksheetFunction.WsBool);
-            bw.WriteInt16(_print1);
+            bw.WriteInt16(_wsBoolOptions);
             bw.EndRecord();
 
             if (Header != null && Header.Length > 0)
@@ -1007,14 +1007,14 @@ namespace C1.Excel
                 footerMargin = 0.5;
             }
             // the settings written are valid, so the reset bit is cleared
-            SetPrint2Options(PrintFlags.ResetDefaults, false);
+            SetSetupOption(PrintFlags.ResetDefaults, false);
             bw.BeginRecord(WorksheetFunction.Setup);
             bw.WriteInt16(PaperKind);
             bw.WriteInt16((short)ScalingFactor);
             bw.WriteInt16((short)StartPage);
             bw.WriteInt16((short)FitPagesAcross);
             bw.WriteInt16((short)FitPagesDown);
-            bw.WriteInt16((short)_print2);
+            bw.WriteInt16((short)_setupOptions);
             bw.WriteInt16(_resolutionX);
             bw.WriteInt16(_resolutionY);
             bw.WriteDouble(headerMargin);
@@ -1046,19 +1046,19 @@ namespace C1.Excel
 
 
         }
-        private bool GetPrint2Options(PrintFlags op)
+        private bool GetSetupOption(PrintFlags op)
         {
-            return (_print2 & op) != 0;
+            return (_setupOptions & op) != 0;
         }
-        private void SetPrint2Options(PrintFlags op, bool val)
+        private void SetSetupOption(PrintFlags op, bool val)
         {
             if (val)
             {
-                _print2 |= op;
+                _setupOptions |= op;
             }
             else
             {
-                _print2 &= ~op;
+                _setupOptions &= ~op;
             }
         }
 

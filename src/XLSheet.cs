@@ -570,16 +570,16 @@ namespace C1.Excel
 		/// </summary>
 		public bool OutlinesBelow 
 		{
-			get { return PrintSettings.ExtraOptionA; } 
-			set { PrintSettings.ExtraOptionA = value; }
+			get { return PrintSettings.OutlinesBelow; } 
+			set { PrintSettings.OutlinesBelow = value; }
 		}
 		/// <summary>
 		/// Gets or sets a value that indicates whether columns' detailsshould display to the right of the totals column. 
 		/// </summary>
 		public bool OutlinesRight 
 		{
-			get { return PrintSettings.ExtraOptionB; }
-			set { PrintSettings.ExtraOptionB = value; }
+			get { return PrintSettings.OutlinesRight; }
+			set { PrintSettings.OutlinesRight = value; }
 		}
 		/// <summary>
 		/// Gets the number of maximal outline level between the row and column outlines. 

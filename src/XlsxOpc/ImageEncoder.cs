@@ -1353,8 +1353,8 @@ namespace C1.Excel
         {
             string codeName = !string.IsNullOrEmpty(sheet.CodeNameOverride) ? sheet.CodeNameOverride : sheet.RawCodeName;
             bool hasTab = !XLStyle.IsTransparentBlack(sheet.TabColorValue);
-            bool summaryBelow = print == null || print.ExtraOptionA;
-            bool summaryRight = print == null || print.ExtraOptionB;
+            bool summaryBelow = print == null || print.OutlinesBelow;
+            bool summaryRight = print == null || print.OutlinesRight;
             bool fitToPage = print != null && print.AutoScale;
             if (string.IsNullOrEmpty(codeName) && !hasTab && summaryBelow && summaryRight && !fitToPage)
                 return;
