@@ -456,7 +456,7 @@ namespace C1.Excel
             C1XLBook book = sheet.Book;
             var style = xf < book.styleTable.Count ? book.styleTable[xf] : null;
             var number = val as double?;
-            if (number != null && style != null && style.Format != null && style.HasAutoIndent)
+            if (number != null && style != null && style.Format != null && style.IsDateFormat)
             {
                 try
                 {

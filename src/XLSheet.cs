@@ -376,7 +376,7 @@ namespace C1.Excel
 			if (!string.IsNullOrEmpty(format))
 			{
 				format = XLStyle.FormatXLToDotNet(format);
-				if (style.HasAutoIndent)
+				if (style.IsDateFormat)
 				{
 					if (value is float || value is double)
 					{

@@ -34,21 +34,21 @@ namespace C1.Excel
 		internal short formatIndex;
 		private ushort _flags;
 		private byte _rotated;
-		private byte _ncUsed;
+		private byte _applyFlags;
 		private XLAlignHorz _alignhorz;
 		private XLAlignVert _alignvert;
 		private bool _shrink;
 		private bool _justified;
 		private bool _wordwrap;
 		private XLReadingDirection _direction;
-		private XLLineStyle _styleB1;
-		private XLLineStyle _styleB2;
-		private XLLineStyle _styleB3;
-		private XLLineStyle _styleB4;
-		private System.Drawing.Color _colorB1;
-		private System.Drawing.Color _colorB2;
-		private System.Drawing.Color _colorB3;
-		private System.Drawing.Color _colorB4;
+		private XLLineStyle _borderLeft;
+		private XLLineStyle _borderRight;
+		private XLLineStyle _borderTop;
+		private XLLineStyle _borderBottom;
+		private System.Drawing.Color _borderColorLeft;
+		private System.Drawing.Color _borderColorRight;
+		private System.Drawing.Color _borderColorTop;
+		private System.Drawing.Color _borderColorBottom;
 		private XLDiagonalFlags _diagonal;
 		private XLLineStyle _stylediag;
 		private System.Drawing.Color _colordiag;
@@ -288,14 +288,14 @@ namespace C1.Excel
 			default:
 				if (name.StartsWith("#"))
 				{
-					int qq = 0;
+					int rgb = 0;
 					if (int.TryParse(name.Substring(1), NumberStyles.HexNumber,
-						CultureInfo.InvariantCulture, out qq))
+						CultureInfo.InvariantCulture, out rgb))
 					{
 						return System.Drawing.Color.FromArgb(0xFF,
-							(byte)((qq & 0x00FF0000) >> 16),
-							(byte)((qq & 0x0000FF00) >> 8),
-							(byte)(qq & 0x000000FF));
+							(byte)((rgb & 0x00FF0000) >> 16),
+							(byte)((rgb & 0x0000FF00) >> 8),
+							(byte)(rgb & 0x000000FF));
 					}
 				}
 				return ToIndexedColor(System.Drawing.Color.FromArgb(0xFF, 255, 255, 224));
@@ -358,9 +358,9 @@ namespace C1.Excel
 			}
 			_book = book;
 			Locked = true;
-			_ncUsed = 1;
+			_applyFlags = 1;
 			font = _book.baseFont;
-			this.Reliteral();
+			this.UpdateApplyFlags();
 			this.InitColors();
 		}
 
@@ -373,15 +373,15 @@ namespace C1.Excel
 			_fontIndex = reader.ReadInt16();
 			formatIndex = reader.ReadInt16();
 			_flags = reader.ReadUInt16();
-			byte u0 = reader.ReadByte();
+			byte alignment = reader.ReadByte();
 			_rotated = reader.ReadByte();
 			_indent = 0;
-			byte u7 = reader.ReadByte();
-			_ncUsed = reader.ReadByte();
-			int flag40C = reader.ReadInt32();
-			int flag410 = reader.ReadInt32();
+			byte textOptions = reader.ReadByte();
+			_applyFlags = reader.ReadByte();
+			int borders = reader.ReadInt32();
+			int bordersAndPattern = reader.ReadInt32();
 
-			short flag414 = reader.ReadInt16();
+			short colors = reader.ReadInt16();
 
 			font = _fontIndex < _book.fontTable.Count
 				? _book.fontTable[_fontIndex] : _book.baseFont;
@@ -390,52 +390,52 @@ namespace C1.Excel
 				this.Format = _book.builtinFormatNames[formatIndex];
 			}
 
-			this._alignhorz = (XLAlignHorz)(u0 & 0x07);
-			this._alignvert = (XLAlignVert)((u0 & 0x30) >> 4);
-			this._wordwrap = (u0 & 0x08) != 0;
-			if (u7 != 0)
+			this._alignhorz = (XLAlignHorz)(alignment & 0x07);
+			this._alignvert = (XLAlignVert)((alignment & 0x30) >> 4);
+			this._wordwrap = (alignment & 0x08) != 0;
+			if (textOptions != 0)
 			{
-				this.Indent = (byte)(u7 & 0x0F);
-				this._shrink = (u7 & 0x10) != 0;
-				this.IsJustified = (u7 & 0x20) != 0;
-				this._direction = (XLReadingDirection)((u7 & 0xC0) >> 6);
+				this.Indent = (byte)(textOptions & 0x0F);
+				this._shrink = (textOptions & 0x10) != 0;
+				this.IsJustified = (textOptions & 0x20) != 0;
+				this._direction = (XLReadingDirection)((textOptions & 0xC0) >> 6);
 			}
 
-			int codeword = flag414 & 0x7F;
-			solidFillColor = (codeword != WhiteIndex)
-				? _book.IndexToColor(codeword)
+			int colorIndex = colors & 0x7F;
+			solidFillColor = (colorIndex != WhiteIndex)
+				? _book.IndexToColor(colorIndex)
 				: System.Drawing.Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
-			codeword = (flag414 & 0x3F80) >> 7;
-			fillColor = (codeword != DarkBlueIndex)
-				? _book.IndexToColor(codeword)
+			colorIndex = (colors & 0x3F80) >> 7;
+			fillColor = (colorIndex != DarkBlueIndex)
+				? _book.IndexToColor(colorIndex)
 				: System.Drawing.Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
-			pattern = (XLPattern)(flag410 >> 26);
+			pattern = (XLPattern)(bordersAndPattern >> 26);
 
-			this.BorderLeft = (XLLineStyle)(flag40C & 0x00F);
-			this.BorderRight = (XLLineStyle)((flag40C & 0x0F0) >> 4);
-			this.BorderTop = (XLLineStyle)((flag40C & 0xF00) >> 8);
-			this.BorderBottom = (XLLineStyle)((flag40C & 0xF000) >> 12);
+			this.BorderLeft = (XLLineStyle)(borders & 0x00F);
+			this.BorderRight = (XLLineStyle)((borders & 0x0F0) >> 4);
+			this.BorderTop = (XLLineStyle)((borders & 0xF00) >> 8);
+			this.BorderBottom = (XLLineStyle)((borders & 0xF000) >> 12);
 			if ((byte)this.BorderLeft != 0)
 			{
-				this.BorderColorLeft = _book.IndexToColor((flag40C & 0x7F0000) >> 16);
+				this.BorderColorLeft = _book.IndexToColor((borders & 0x7F0000) >> 16);
 			}
 			if ((byte)this.BorderRight != 0)
 			{
-				this.BorderColorRight = _book.IndexToColor((flag40C & 0x3F800000) >> 23);
+				this.BorderColorRight = _book.IndexToColor((borders & 0x3F800000) >> 23);
 			}
 			if ((byte)this.BorderTop != 0)
 			{
-				this.BorderColorTop = _book.IndexToColor(flag410 & 0x7F);
+				this.BorderColorTop = _book.IndexToColor(bordersAndPattern & 0x7F);
 			}
 			if ((byte)this.BorderBottom != 0)
 			{
-				this.BorderColorBottom = _book.IndexToColor((flag410 & 0x3F80) >> 7);
+				this.BorderColorBottom = _book.IndexToColor((bordersAndPattern & 0x3F80) >> 7);
 			}
-			this.Diagonal = (XLDiagonalFlags)((flag40C >> 30) & 0x03);
-			this.DiagonalStyle = (XLLineStyle)((flag410 & 0x01E00000) >> 21);
+			this.Diagonal = (XLDiagonalFlags)((borders >> 30) & 0x03);
+			this.DiagonalStyle = (XLLineStyle)((bordersAndPattern & 0x01E00000) >> 21);
 			if ((byte)this.DiagonalStyle != 0)
 			{
-				this.DiagonalColor = _book.IndexToColor((flag410 & 0x001FC000) >> 14);
+				this.DiagonalColor = _book.IndexToColor((bordersAndPattern & 0x001FC000) >> 14);
 			}
 
 			if (ParentStyle == null)
@@ -483,24 +483,24 @@ namespace C1.Excel
 			_flags = (ushort)flags;
 			formatIndex = (short)format;
 			_fontIndex = (short)font;
-			_ncUsed = (byte)misc;
-			if (this.IsInverted || _ncUsed == 0)
+			_applyFlags = (byte)misc;
+			if (this.IsInverted || _applyFlags == 0)
 			{
-				_ncUsed = (byte)~_ncUsed;
+				_applyFlags = (byte)~_applyFlags;
 			}
-			_ncUsed &= 0xFC;
+			_applyFlags &= 0xFC;
 			
-			XLFont fonted = _fontIndex < _book.fontTable.Count ? _book.fontTable[_fontIndex] : _book.baseFont;
-			if (fonted != null)
+			XLFont indexedFont = _fontIndex < _book.fontTable.Count ? _book.fontTable[_fontIndex] : _book.baseFont;
+			if (indexedFont != null)
 			{
-				this.font = fonted;
+				this.font = indexedFont;
 			}
 			if (_book.builtinFormatNames.ContainsKey((short)format))
 			{
 				this.Format = _book.builtinFormatNames[(short)format];
 			}
 			this.InitColors();
-			this.Reliteral();
+			this.UpdateApplyFlags();
 		}
 
 		private void InitColors()
@@ -536,7 +536,7 @@ namespace C1.Excel
 			}
 		}
 
-		internal bool HasAutoIndent
+		internal bool IsDateFormat
 		{
 			get { return (_indent & 0x80) != 0; }
 			set
@@ -568,13 +568,13 @@ namespace C1.Excel
 		internal void Rebind(C1XLBook newbook)
 		{
 			_book = newbook;
-			_ncUsed = 1;
-			this.Reliteral();
-			this.UpdateStylePattern();
-			this.UpdateScheme();
+			_applyFlags = 1;
+			this.UpdateApplyFlags();
+			this.UpdateFormatIndex();
+			this.UpdateFontIndex();
 		}
 
-		private void Reliteral()
+		private void UpdateApplyFlags()
 		{
 			this.SetApplyFlag(StyleFlags2.Flag7, true);
 			this.SetApplyFlag(StyleFlags2.Flag2, false);
@@ -597,10 +597,10 @@ namespace C1.Excel
 				this.SetApplyFlag(StyleFlags2.Flag4, true);
 			}
 			this.SetApplyFlag(StyleFlags2.Flag6, !IsTransparent(solidFillColor) || !IsTransparent(fillColor));
-			_ncUsed &= 0xFC;
+			_applyFlags &= 0xFC;
 		}
 
-		private void UpdateStylePattern()
+		private void UpdateFormatIndex()
 		{
 			short fmt = -1;
 			string format = this.Format;
@@ -608,10 +608,10 @@ namespace C1.Excel
 			{
 				return;
 			}
-			short lo = 0;
+			short highest = 0;
 			foreach (short i in _book.builtinFormatNames.Keys)
 			{
-				lo = Math.Max(lo, i);
+				highest = Math.Max(highest, i);
 				if ((i >= 176 || i == 1 || i == 2 || i == 9 || i == 10 || i == 11 || i == 14)
 					 || (formatIndex > 0 && formatIndex < 176))
 				{
@@ -624,7 +624,7 @@ namespace C1.Excel
 			}
 			if (fmt < 0)
 			{
-				fmt = (short)Math.Max(176, lo + 1);
+				fmt = (short)Math.Max(176, highest + 1);
 				_book.builtinFormatNames[fmt] = format;
 			}
 			if (fmt >= 0)
@@ -633,31 +633,31 @@ namespace C1.Excel
 			}
 		}
 
-		private void UpdateScheme()
+		private void UpdateFontIndex()
 		{
-			short scheme = -1;
-			System.Drawing.Color c = this.ForeColor;
+			short fontIndex = -1;
+			System.Drawing.Color color = this.ForeColor;
 			XLFont current = font;
 			if (current == null)
 			{
 				current = _book.baseFont.CopyFont();
 			}
-			if (IsTransparent(c))
+			if (IsTransparent(color))
 			{
-				c = IsTransparent(BackColor)
+				color = IsTransparent(BackColor)
 					? BackColor : ToIndexedColor(System.Drawing.Color.White);
 			}
-			current.Color = c;
-			scheme = (short)_book.fontTable.IndexOfKey(current.Key);
-			if (scheme < 0)
+			current.Color = color;
+			fontIndex = (short)_book.fontTable.IndexOfKey(current.Key);
+			if (fontIndex < 0)
 			{
-				XLFont newFont = current.WithColor(c);
-				scheme = (short)_book.fontTable.Count;
+				XLFont newFont = current.WithColor(color);
+				fontIndex = (short)_book.fontTable.Count;
 				_book.fontTable.Add(newFont);
 			}
-			if (scheme >= 0)
+			if (fontIndex >= 0)
 			{
-				_fontIndex = scheme;
+				_fontIndex = fontIndex;
 			}
 		}
 
@@ -667,18 +667,18 @@ namespace C1.Excel
 			{
 				if (value)
 				{
-					_ncUsed |= (byte)flag;
+					_applyFlags |= (byte)flag;
 				}
 				else
 				{
-					_ncUsed &= (byte)~(byte)flag;
+					_applyFlags &= (byte)~(byte)flag;
 				}
 			}
 		}
 
 		internal bool HasApplyFlag(StyleFlags2 flag)
 		{
-			return (_ncUsed & (byte)flag) != 0;
+			return (_applyFlags & (byte)flag) != 0;
 		}
 
 		internal void WriteBinary(BiffWriter stream)
@@ -708,14 +708,14 @@ namespace C1.Excel
 				XLAlignVert vert = AlignVert != XLAlignVert.Undefined ? AlignVert : XLAlignVert.Bottom;
 				alignment |= (byte)(((byte)vert << 4) & 0x30);
 			}
-			byte hoharotat = 0;
+			byte textOptions = 0;
 			if (Indent > 0 || ShrinkToFit || IsJustified || (byte)Direction != 0)
 			{
 				this.SetApplyFlag(StyleFlags2.Flag4, true);
-				hoharotat = (byte)(Indent & 0x0F);
-				hoharotat |= (byte)(this.ShrinkToFit ? 0x10 : 0);
-				hoharotat |= (byte)(this.IsJustified ? 0x20 : 0);
-				hoharotat |= (byte)(((byte)this.Direction) << 6);
+				textOptions = (byte)(Indent & 0x0F);
+				textOptions |= (byte)(this.ShrinkToFit ? 0x10 : 0);
+				textOptions |= (byte)(this.IsJustified ? 0x20 : 0);
+				textOptions |= (byte)(((byte)this.Direction) << 6);
 			}
 			int back = WhiteIndex, pattcolor = DarkBlueIndex, colors = 0;
 			this.SetApplyFlag(StyleFlags2.Flag6, false);
@@ -730,8 +730,8 @@ namespace C1.Excel
 				pattcolor = _book.ColorToIndex(fillColor);
 			}
 			colors = ((back & 0x7F) | (pattcolor << 7 & 0x3F80));
-			int patt = (int)pattern << 26;
-			this.UpdateSpot();
+			int bordersAndPattern = (int)pattern << 26;
+			this.UpdateBorderApplyFlag();
 			#region borders
 			var borderColorDiagonal = DiagonalColor;
 			var borderColorTop = BorderColorTop;
@@ -760,14 +760,14 @@ namespace C1.Excel
 			if (!IsTransparent(borderColorRight))
 				borders |= _book.ColorToIndex(borderColorRight) << 23;
 			if (!IsTransparent(borderColorTop))
-				patt |= _book.ColorToIndex(borderColorTop) & 0x7F;
+				bordersAndPattern |= _book.ColorToIndex(borderColorTop) & 0x7F;
 			if (!IsTransparent(borderColorBottom))
-				patt |= _book.ColorToIndex(borderColorBottom) << 7;
+				bordersAndPattern |= _book.ColorToIndex(borderColorBottom) << 7;
 
 			borders |= (int)this.Diagonal << 30;
-			patt |= ((int)(byte)DiagonalStyle) << 21;
+			bordersAndPattern |= ((int)(byte)DiagonalStyle) << 21;
 			if (!IsTransparent(borderColorDiagonal))
-				patt |= _book.ColorToIndex(borderColorDiagonal) << 14;
+				bordersAndPattern |= _book.ColorToIndex(borderColorDiagonal) << 14;
 			#endregion borders
 
 			// XF record
@@ -777,10 +777,10 @@ namespace C1.Excel
 			stream.WriteUInt16(_flags);
 			stream.WriteByte(alignment);
 			stream.WriteByte((byte)this.Rotation);
-			stream.WriteByte(hoharotat);
-			stream.WriteByte(_ncUsed);
+			stream.WriteByte(textOptions);
+			stream.WriteByte(_applyFlags);
 			stream.WriteInt32(borders);
-			stream.WriteInt32(patt);
+			stream.WriteInt32(bordersAndPattern);
 			stream.WriteInt16((short)colors);
 			stream.EndRecord();
 		}
@@ -973,11 +973,11 @@ namespace C1.Excel
 				_format = value;
 				if (string.IsNullOrEmpty(value))
 				{
-					HasAutoIndent = false;
+					IsDateFormat = false;
 				}
 				else
 				{
-					HasAutoIndent = (IndexOfAnyOutsideQuotes(_format, s_markers2) < 0)
+					IsDateFormat = (IndexOfAnyOutsideQuotes(_format, s_numbermarker) < 0)
 						&& (IndexOfAnyOutsideQuotes(_format, s_datemarker) > -1);
 				}
 			}
@@ -1055,7 +1055,7 @@ namespace C1.Excel
 				{
 					AlignHorz = XLAlignHorz.Left;
 				}
-				_indent = (byte)((HasAutoIndent ? 0x80 : 0)
+				_indent = (byte)((IsDateFormat ? 0x80 : 0)
 					| (global::System.Math.Min(127, value) & 0x7F));
 			}
 		}
@@ -1167,7 +1167,7 @@ namespace C1.Excel
 			BorderColorBottom = color;
 		}
 
-		private void UpdateSpot()
+		private void UpdateBorderApplyFlag()
 		{
 			bool allNone = this.BorderLeft == 0 && this.BorderRight == 0
 				&& this.BorderTop == 0 && this.BorderBottom == XLLineStyle.None;
@@ -1179,8 +1179,8 @@ namespace C1.Excel
 		/// </summary>
 		public XLLineStyle BorderLeft
 		{
-			get { return _styleB1; }
-			set { _styleB1 = value; }
+			get { return _borderLeft; }
+			set { _borderLeft = value; }
 		}
 
 		/// <summary>
@@ -1188,8 +1188,8 @@ namespace C1.Excel
 		/// </summary>
 		public XLLineStyle BorderRight
 		{
-			get { return _styleB2; }
-			set { _styleB2 = value; }
+			get { return _borderRight; }
+			set { _borderRight = value; }
 		}
 
 		/// <summary>
@@ -1197,8 +1197,8 @@ namespace C1.Excel
 		/// </summary>
 		public XLLineStyle BorderTop
 		{
-			get { return _styleB3; }
-			set { _styleB3 = value; }
+			get { return _borderTop; }
+			set { _borderTop = value; }
 		}
 
 		/// <summary>
@@ -1206,8 +1206,8 @@ namespace C1.Excel
 		/// </summary>
 		public XLLineStyle BorderBottom
 		{
-			get { return _styleB4; }
-			set { _styleB4 = value; }
+			get { return _borderBottom; }
+			set { _borderBottom = value; }
 		}
 
 		/// <summary>
@@ -1215,8 +1215,8 @@ namespace C1.Excel
 		/// </summary>
 		public System.Drawing.Color BorderColorLeft
 		{
-			get { return _colorB1; }
-			set { _colorB1 = value; }
+			get { return _borderColorLeft; }
+			set { _borderColorLeft = value; }
 		}
 
 		/// <summary>
@@ -1224,8 +1224,8 @@ namespace C1.Excel
 		/// </summary>
 		public System.Drawing.Color BorderColorRight
 		{
-			get { return _colorB2; }
-			set { _colorB2 = value; }
+			get { return _borderColorRight; }
+			set { _borderColorRight = value; }
 		}
 
 		/// <summary>
@@ -1233,8 +1233,8 @@ namespace C1.Excel
 		/// </summary>
 		public System.Drawing.Color BorderColorTop
 		{
-			get { return _colorB3; }
-			set { _colorB3 = value; }
+			get { return _borderColorTop; }
+			set { _borderColorTop = value; }
 		}
 
 		/// <summary>
@@ -1242,8 +1242,8 @@ namespace C1.Excel
 		/// </summary>
 		public System.Drawing.Color BorderColorBottom
 		{
-			get { return _colorB4; }
-			set { _colorB4 = value; }
+			get { return _borderColorBottom; }
+			set { _borderColorBottom = value; }
 		}
 
 		/// <summary>
@@ -1437,10 +1437,10 @@ namespace C1.Excel
 		{
 			if (value >= JapaneseEra.FirstEraStart)
 			{
-				int erid = JapaneseEra.Calendar.GetEra(value);
-				fmt = ReplaceOutsideQuotes(fmt, "ggg", JapaneseEra.Eras[erid - 1].JapaneseName);
-				fmt = ReplaceOutsideQuotes(fmt, "gg", JapaneseEra.Eras[erid - 1].KanjiAbbreviation);
-				fmt = ReplaceOutsideQuotes(fmt, "g", JapaneseEra.Eras[erid - 1].RomanAbbreviation);
+				int eraId = JapaneseEra.Calendar.GetEra(value);
+				fmt = ReplaceOutsideQuotes(fmt, "ggg", JapaneseEra.Eras[eraId - 1].JapaneseName);
+				fmt = ReplaceOutsideQuotes(fmt, "gg", JapaneseEra.Eras[eraId - 1].KanjiAbbreviation);
+				fmt = ReplaceOutsideQuotes(fmt, "g", JapaneseEra.Eras[eraId - 1].RomanAbbreviation);
 				fmt = ReplaceOutsideQuotes(fmt, "ee", JapaneseEra.Calendar.GetYear(value).ToString("00"));
 				fmt = ReplaceOutsideQuotes(fmt, "e", JapaneseEra.Calendar.GetYear(value).ToString());
 				return value.ToString(fmt);
@@ -1523,10 +1523,10 @@ namespace C1.Excel
 
 		private static bool IsNumber(string a, System.Globalization.CultureInfo culture)
 		{
-			double applesauce;
+			double number;
 			return (a.Length > 0) && double.TryParse(a,
-				System.Globalization.NumberStyles.Float, culture, out applesauce)
-				&& applesauce != double.NaN;
+				System.Globalization.NumberStyles.Float, culture, out number)
+				&& number != double.NaN;
 		}
 
 		private static bool NumberSemiTest(string a)
@@ -1587,7 +1587,7 @@ namespace C1.Excel
 			{
 				decstr = "." + new string('0', dec);
 			}
-			if (RXWant.Match(fmt).Success)
+			if (RXPrecision.Match(fmt).Success)
 			{
 				decstr = string.Empty;
 				if (int.TryParse(fmt.Substring(1), out dec))
@@ -1799,8 +1799,8 @@ namespace C1.Excel
 				return string.Empty;
 			}
 			fmt = RXLocale.Replace(fmt, "'$1'");
-			fmt = RXTrash.Replace(fmt, string.Empty);
-			fmt = RXTakeAll.Replace(fmt, ".####");
+			fmt = RXBrackets.Replace(fmt, string.Empty);
+			fmt = RXFraction.Replace(fmt, ".####");
 			fmt = ReplaceOutsideQuotes(fmt, "*", string.Empty);
 			fmt = ReplaceOutsideQuotes(fmt, "\\", string.Empty);
 			fmt = ReplaceOutsideQuotes(fmt, "_(", string.Empty);
@@ -1812,14 +1812,14 @@ namespace C1.Excel
 			{
 				fmt = ReplaceOutsideQuotesEx(fmt, "e", "yyyy", true);
 			}
-			string uc = fmt.ToLower();
-			if (IndexOfAnyOutsideQuotes(uc, s_timemarker) > -1)
+			string lower = fmt.ToLower();
+			if (IndexOfAnyOutsideQuotes(lower, s_timemarker) > -1)
 			{
 				fmt = ReplaceOutsideQuotes(fmt, "h", "H");
 				fmt = ReplaceOutsideQuotes(fmt, "S", "s");
 				fmt = ReplaceOutsideQuotes(fmt, ".00", ".ff");
 				fmt = ReplaceOutsideQuotes(fmt, ".0", ".f");
-				if (IndexOfAnyOutsideQuotes(uc, s_datemarker2) > -1)
+				if (IndexOfAnyOutsideQuotes(lower, s_datemarker2) > -1)
 				{
 					fmt = ReplaceOutsideQuotes(fmt, ":MM", ":mm");
 					fmt = ReplaceOutsideQuotes(fmt, ":M", ":m");
@@ -1834,26 +1834,26 @@ namespace C1.Excel
 				{
 					fmt = ReplaceOutsideQuotes(fmt, "H", "h");
 				}
-				int across = fmt.IndexOf(';');
-				if (across > -1)
+				int sectionEnd = fmt.IndexOf(';');
+				if (sectionEnd > -1)
 				{
-					fmt = fmt.Substring(0, across);
+					fmt = fmt.Substring(0, sectionEnd);
 				}
 			}
-			if (IndexOfAnyOutsideQuotes(uc, s_datemarker2) > -1)
+			if (IndexOfAnyOutsideQuotes(lower, s_datemarker2) > -1)
 			{
 				fmt = ReplaceOutsideQuotes(fmt, "m", "M");
 				fmt = ReplaceOutsideQuotes(fmt, "D", "d");
 				fmt = ReplaceOutsideQuotes(fmt, "Y", "y");
-				if (IndexOfAnyOutsideQuotes(uc, s_timemarker) > -1)
+				if (IndexOfAnyOutsideQuotes(lower, s_timemarker) > -1)
 				{
 					fmt = ReplaceOutsideQuotes(fmt, ":MM", ":mm");
 					fmt = ReplaceOutsideQuotes(fmt, ":M", ":m");
 				}
-				int across = fmt.IndexOf(';');
-				if (across > -1)
+				int sectionEnd = fmt.IndexOf(';');
+				if (sectionEnd > -1)
 				{
-					fmt = fmt.Substring(0, across);
+					fmt = fmt.Substring(0, sectionEnd);
 				}
 			}
 			// restore any literal string marks
@@ -1876,19 +1876,19 @@ namespace C1.Excel
 			bool inquote = false;
 			bool inapostrophe = false;
 			bool inescape = false;
-			StringBuilder fixed1 = new StringBuilder();
+			StringBuilder result = new StringBuilder();
 			for (int i = 0; i < fmt.Length; ++i)
 			{
 				char c = fmt[i];
-				bool nohave = !inquote && !inapostrophe && !inescape;
+				bool outsideQuotes = !inquote && !inapostrophe && !inescape;
 				int len = find.Length;
-				if (nohave && string.Compare(fmt, i, find, 0, len, ignorecase) == 0)
+				if (outsideQuotes && string.Compare(fmt, i, find, 0, len, ignorecase) == 0)
 				{
 					i = i + len - 1;
-					fixed1.Append(replace);
+					result.Append(replace);
 					continue;
 				}
-				fixed1.Append(c);
+				result.Append(c);
 				inescape = !inescape && c == 0x5C;
 				if (c == 0x27 && !inquote)
 				{ 
@@ -1899,7 +1899,7 @@ namespace C1.Excel
 					inquote = !inquote;
 				}
 			}
-			return fixed1.ToString();
+			return result.ToString();
 		}
 
 		/// <summary>
@@ -2002,11 +2002,11 @@ namespace C1.Excel
 		/// the defaulted attributes of the new style from this one.
 		/// </summary>
 		/// <param name="add">An XLStyle to cascade.</param>
-		/// <param name="flinch">Whether to fill in defaulted attributes
+		/// <param name="mergeAll">Whether to fill in defaulted attributes
 		/// other than the borders.</param>
 		/// <returns>A clone of the new style containing properties made
 		/// by a cascade of the style passed in on top of the original.</returns>
-		internal XLStyle MergeStyle(XLStyle add, bool flinch)
+		internal XLStyle MergeStyle(XLStyle add, bool mergeAll)
 		{
 			if (add == null)
 			{
@@ -2017,43 +2017,43 @@ namespace C1.Excel
 			{
 				result.Font = Font;
 			}
-			if (flinch && IsTransparent(result.ForeColor) && result.ForeColor != ForeColor)
+			if (mergeAll && IsTransparent(result.ForeColor) && result.ForeColor != ForeColor)
 			{
 				result.ForeColor = ForeColor;
 			}
-			if (flinch && IsTransparent(result.fillColor) && result.fillColor != fillColor)
+			if (mergeAll && IsTransparent(result.fillColor) && result.fillColor != fillColor)
 			{
 				result.fillColor = fillColor;
 			}
-			if (flinch && (result.Format == string.Empty) && (result.Format != this.Format))
+			if (mergeAll && (result.Format == string.Empty) && (result.Format != this.Format))
 			{
 				result.Format = this.Format;
 			}
-			if (flinch && (result.AlignHorz == XLAlignHorz.Undefined) && (result.AlignHorz != this.AlignHorz))
+			if (mergeAll && (result.AlignHorz == XLAlignHorz.Undefined) && (result.AlignHorz != this.AlignHorz))
 			{
 				result.AlignHorz = this.AlignHorz;
 			}
-			if (flinch && (result.AlignVert == XLAlignVert.Undefined) && (result.AlignVert != this.AlignVert))
+			if (mergeAll && (result.AlignVert == XLAlignVert.Undefined) && (result.AlignVert != this.AlignVert))
 			{
 				result.AlignVert = AlignVert;
 			}
-			if (flinch && !result.ShrinkToFit && (result.ShrinkToFit != ShrinkToFit))
+			if (mergeAll && !result.ShrinkToFit && (result.ShrinkToFit != ShrinkToFit))
 			{
 				result.ShrinkToFit = true;
 			}
-			if (flinch && (byte)result.Direction == 0 && result.Direction != Direction)
+			if (mergeAll && (byte)result.Direction == 0 && result.Direction != Direction)
 			{
 				result.Direction = Direction;
 			}
-			if (flinch && !result.WordWrap && (result.WordWrap != WordWrap))
+			if (mergeAll && !result.WordWrap && (result.WordWrap != WordWrap))
 			{
 				result.WordWrap = true;
 			}
-			if (flinch && (result.Rotation == 0) && (result.Rotation != this.Rotation))
+			if (mergeAll && (result.Rotation == 0) && (result.Rotation != this.Rotation))
 			{
 				result.Rotation = this.Rotation;
 			}
-			if (flinch && (result.Indent == 0) && (result.Indent != this.Indent))
+			if (mergeAll && (result.Indent == 0) && (result.Indent != this.Indent))
 			{
 				result.Indent = this.Indent;
 			}
@@ -2089,31 +2089,31 @@ namespace C1.Excel
 			{
 				result.BorderColorBottom = this.BorderColorBottom;
 			}
-			if (flinch && (byte)result.Diagonal == 0 && result.Diagonal != this.Diagonal)
+			if (mergeAll && (byte)result.Diagonal == 0 && result.Diagonal != this.Diagonal)
 			{
 				result.Diagonal = this.Diagonal;
 			}
-			if (flinch && (byte)result.DiagonalStyle == 0 && result.DiagonalStyle != this.DiagonalStyle)
+			if (mergeAll && (byte)result.DiagonalStyle == 0 && result.DiagonalStyle != this.DiagonalStyle)
 			{
 				result.DiagonalStyle = this.DiagonalStyle;
 			}
-			if (flinch && IsTransparent(result.DiagonalColor) && result.DiagonalColor != this.DiagonalColor)
+			if (mergeAll && IsTransparent(result.DiagonalColor) && result.DiagonalColor != this.DiagonalColor)
 			{
 				result.DiagonalColor = this.DiagonalColor;
 			}
-			if (flinch && (short)result.BackPattern == 0 && result.BackPattern != this.BackPattern)
+			if (mergeAll && (short)result.BackPattern == 0 && result.BackPattern != this.BackPattern)
 			{
 				result.BackPattern = this.BackPattern;
 			}
-			if (flinch && IsTransparent(result.solidFillColor) && result.solidFillColor != this.solidFillColor)
+			if (mergeAll && IsTransparent(result.solidFillColor) && result.solidFillColor != this.solidFillColor)
 			{
 				result.solidFillColor = this.solidFillColor;
 			}
-			if (flinch && !result.Locked && (result.Locked != this.Locked))
+			if (mergeAll && !result.Locked && (result.Locked != this.Locked))
 			{
 				result.Locked = true;
 			}
-			if (flinch && !result.QuotePrefix && (result.QuotePrefix != this.QuotePrefix))
+			if (mergeAll && !result.QuotePrefix && (result.QuotePrefix != this.QuotePrefix))
 			{
 				result.QuotePrefix = true;
 			}
@@ -2261,13 +2261,13 @@ namespace C1.Excel
 				b.Append(ToArgbHex(this.ForeColor));
 				b.Append(ToArgbHex(this.fillColor));
 				b.Append(this.Format);
-				short it = (short)(((byte)Direction) << 12);
-				it |= (short)(Rotation << 4);
-				if (this.QuotePrefix) it |= 8;
-				if (this.ShrinkToFit) it |= 4;
-				if (this.WordWrap) it |= 2;
-				if (this.Locked) it |= 1;
-				b.Append(it);
+				short flags = (short)(((byte)Direction) << 12);
+				flags |= (short)(Rotation << 4);
+				if (this.QuotePrefix) flags |= 8;
+				if (this.ShrinkToFit) flags |= 4;
+				if (this.WordWrap) flags |= 2;
+				if (this.Locked) flags |= 1;
+				b.Append(flags);
 				int indent = _indent & 127;
 				if (indent > 0)
 				{
@@ -2346,7 +2346,7 @@ namespace C1.Excel
 		private static char[] s_datemarker = new char[]
 		{ 'd', 'm', 'y', 's', 'D', 'M', 'Y', 'S' };
 
-		private static char[] s_markers2 = new char[]
+		private static char[] s_numbermarker = new char[]
 		{ '0', '#' };
 
 		private static int s_locale = -1;
@@ -2360,11 +2360,11 @@ namespace C1.Excel
 		#region Private Methods
 		private static System.Text.RegularExpressions.Regex RXLocale
 			= new System.Text.RegularExpressions.Regex(@"\[\$([^\-\]]+)[^\]]*\]", System.Text.RegularExpressions.RegexOptions.Compiled);
-		private static System.Text.RegularExpressions.Regex RXWant
+		private static System.Text.RegularExpressions.Regex RXPrecision
 			= new System.Text.RegularExpressions.Regex(@"^[A-Za-z][0-9]+$", System.Text.RegularExpressions.RegexOptions.Compiled);
-		private static System.Text.RegularExpressions.Regex RXTrash
+		private static System.Text.RegularExpressions.Regex RXBrackets
 			= new System.Text.RegularExpressions.Regex(@"\[[^\]]*\]", System.Text.RegularExpressions.RegexOptions.Compiled);
-		private static System.Text.RegularExpressions.Regex RXTakeAll
+		private static System.Text.RegularExpressions.Regex RXFraction
 			= new System.Text.RegularExpressions.Regex(@" \?+/[0-9\?]+$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
 		#endregion Private Methods

@@ -1413,7 +1413,7 @@ namespace C1.Excel
                         if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
                         {
                             value = d;
-                            if (style != null && !string.IsNullOrEmpty(style.Format) && style.HasAutoIndent)
+                            if (style != null && !string.IsNullOrEmpty(style.Format) && style.IsDateFormat)
                             {
                                 try
                                 {
