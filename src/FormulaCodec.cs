@@ -449,9 +449,9 @@ internal class FormulaCodec : ISheetNamed
 		FormulaCodec clone = CloneForBook(sheet.Book);
 		clone._sheet = sheet;
 		if (clone._isFill)
-			sheet.AutoFilterStore.Add(clone);
+			sheet.SharedFormulas.Add(clone);
 		if (clone._isTable)
-			sheet.SortStore.Add(clone);
+			sheet.TableFormulas.Add(clone);
 		return clone;
 	}
 
@@ -894,9 +894,9 @@ internal class FormulaCodec : ISheetNamed
 			FormulaCodec def = _isFill ? this : null;
 			if (def == null && sheet != null)
 			{
-				int index = sheet.AutoFilterStore.FindFirstMatch(_sourceRow, _sourceCol);
+				int index = sheet.SharedFormulas.FindFirstMatch(_sourceRow, _sourceCol);
 				if (index >= 0)
-					def = sheet.AutoFilterStore[index];
+					def = sheet.SharedFormulas[index];
 			}
 			if (def == null)
 				return string.Empty;
@@ -935,9 +935,9 @@ internal class FormulaCodec : ISheetNamed
 		FormulaCodec table = _isTable ? this : null;
 		if (table == null && sheet != null)
 		{
-			int index = sheet.SortStore.FindMatchingIndex(tbl.Children, tbl.Workbook);
+			int index = sheet.TableFormulas.FindMatchingIndex(tbl.Children, tbl.Workbook);
 			if (index >= 0)
-				table = sheet.SortStore[index];
+				table = sheet.TableFormulas[index];
 		}
 		if (table == null)
 			return string.Empty;

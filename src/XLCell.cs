@@ -188,7 +188,7 @@ namespace C1.Excel
                 }
             }
             // remove this from pending shared formula fixups
-            sf.Sheet.AutoFilterStore.Remove(sf);
+            sf.Sheet.SharedFormulas.Remove(sf);
         }
 
         /// <summary>
@@ -370,10 +370,10 @@ namespace C1.Excel
                         sf.SourceRow = row;
                         sf.SourceCol = col;
                         if (sf.IsFill)
-                            sheet.AutoFilterStore.Add(sf);
+                            sheet.SharedFormulas.Add(sf);
                     }
                     else if (sf.IsTable)
-                        sheet.SortStore.Add(sf);
+                        sheet.TableFormulas.Add(sf);
                     if (more == 0xffff && resultType == 0)
                     {
                         // string follows in the next record

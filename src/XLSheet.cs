@@ -47,8 +47,8 @@ namespace C1.Excel
 		internal int ColumnOutlineSetting;
 		internal uint BiffOffset;
 		internal XLCommentCollection CommentStore;
-		internal SheetRangeCollection AutoFilterStore;
-		internal SheetRangeLookup SortStore;
+		internal SheetRangeCollection SharedFormulas;
+		internal SheetRangeLookup TableFormulas;
 		internal ShapeCollection ShapeList;
 		private GcBitmap background;
 		private XLConditionalFormattingCollection conditionalFormattings;
@@ -90,14 +90,13 @@ namespace C1.Excel
 			MergedCellRanges = new XLCellRangeCollection(this, false);
 			SelectedCellRanges = new XLCellRangeCollection(this, true);
 			CommentStore = new XLCommentCollection(this);
-			AutoFilterStore = new SheetRangeCollection(this);
-			SortStore = new SheetRangeLookup(this);
+			SharedFormulas = new SheetRangeCollection(this);
+			TableFormulas = new SheetRangeLookup(this);
 			ConditionalFormattings = new XLConditionalFormattingCollection(this);
 			DataValidations = new XLDataValidationCollection(this);
 			ShapeList = new ShapeCollection(this);
 
-			XLCellRange cr = new XLCellRange(this, 0, 0, 0, 0);
-			SelectedCellRanges.Add(cr);
+			SelectedCellRanges.Add(new XLCellRange(this, 0, 0, 0, 0));
 		}
 
 		object ICloneable.Clone()
@@ -309,10 +308,10 @@ namespace C1.Excel
 		{
 			get
 			{
-				bool autoGrow = false;
+				bool loading = false;
 				if (Workbook != null)
 				{
-					autoGrow = Workbook.loadingFlag;
+					loading = Workbook.loadingFlag;
 					Workbook.loadingFlag = true;
 				}
 
@@ -331,7 +330,7 @@ namespace C1.Excel
 					cells[colIndex] = cell = new XLCell();
 
 				if (Workbook != null)
-					Workbook.loadingFlag = autoGrow;
+					Workbook.loadingFlag = loading;
 
 				return cell;
 			}
@@ -648,51 +647,51 @@ namespace C1.Excel
 			if (rowFrom == rowTo && colFrom == colTo)
 				return;
 
-			XLCell CopyFromCell = GetCell(rowFrom, colFrom);
-			if (CopyFromCell == null || CopyFromCell.FormulaData == null)
+			XLCell sourceCell = GetCell(rowFrom, colFrom);
+			if (sourceCell == null || sourceCell.FormulaData == null)
 				return;
 
 			int deltaRows = rowTo - rowFrom;
 			int deltaCols = colTo - colFrom;
 		
-			var copiedArr = CopyFromCell.FormulaData.CloneForBook(Book);
+			var copy = sourceCell.FormulaData.CloneForBook(Book);
 			
-			if(!copiedArr.IsRecalculated)
-				copiedArr.Formula = CopyFromCell.FormulaData.Formula;
+			if(!copy.IsRecalculated)
+				copy.Formula = sourceCell.FormulaData.Formula;
 
 			// Excel copies the formula only and adjusts it
-			foreach (ParsedToken tk in copiedArr.Tokens)
+			foreach (ParsedToken token in copy.Tokens)
 			{
-				if (tk is Ref3dToken)
+				if (token is Ref3dToken)
 				{
-					if (tk is Area3dToken)
+					if (token is Area3dToken)
 					{
-						if (((Area3dToken)tk).LastColumnReferenceType == XLReferenceType.Relative)
-							((Area3dToken)tk).LastColumn += deltaCols;
-						if (((Area3dToken)tk).LastRowReferenceType == XLReferenceType.Relative)
-							((Area3dToken)tk).LastRow += deltaRows;
+						if (((Area3dToken)token).LastColumnReferenceType == XLReferenceType.Relative)
+							((Area3dToken)token).LastColumn += deltaCols;
+						if (((Area3dToken)token).LastRowReferenceType == XLReferenceType.Relative)
+							((Area3dToken)token).LastRow += deltaRows;
 					}
-					if (((Ref3dToken)tk).ColumnReferenceType == XLReferenceType.Relative)
-						((Ref3dToken)tk).Column += deltaCols;
-					if (((Ref3dToken)tk).RowReferenceType == XLReferenceType.Relative)
-						((Ref3dToken)tk).Row += deltaRows;
+					if (((Ref3dToken)token).ColumnReferenceType == XLReferenceType.Relative)
+						((Ref3dToken)token).Column += deltaCols;
+					if (((Ref3dToken)token).RowReferenceType == XLReferenceType.Relative)
+						((Ref3dToken)token).Row += deltaRows;
 				}
-				else if (tk is RefToken)
+				else if (token is RefToken)
 				{
-					if (tk is AreaToken)
+					if (token is AreaToken)
 					{
-						if (((AreaToken)tk).LastColumnType == XLReferenceType.Relative)
-							((AreaToken)tk).LastColumn += deltaCols;
-						if (((AreaToken)tk).LastRowType == XLReferenceType.Relative)
-							((AreaToken)tk).LastRow += deltaRows;
+						if (((AreaToken)token).LastColumnType == XLReferenceType.Relative)
+							((AreaToken)token).LastColumn += deltaCols;
+						if (((AreaToken)token).LastRowType == XLReferenceType.Relative)
+							((AreaToken)token).LastRow += deltaRows;
 					}
-					if (((RefToken)tk).ColumnType == XLReferenceType.Relative)
-						((RefToken)tk).Column += deltaCols;
-					if (((RefToken)tk).RowType == XLReferenceType.Relative)
-						((RefToken)tk).Row += deltaRows;
+					if (((RefToken)token).ColumnType == XLReferenceType.Relative)
+						((RefToken)token).Column += deltaCols;
+					if (((RefToken)token).RowType == XLReferenceType.Relative)
+						((RefToken)token).Row += deltaRows;
 				}
 			}
-			this[rowTo, colTo].Formula = copiedArr.Formula;
+			this[rowTo, colTo].Formula = copy.Formula;
 		}
 
 		/// <summary>
@@ -709,9 +708,9 @@ namespace C1.Excel
 			if (BiffOffset != 0)
 			{
 				FileInfo fi = new FileInfo(fileName);
-				using (CompoundFile sr = new CompoundFile(fileName))
+				using (CompoundFile compoundFile = new CompoundFile(fileName))
 				{
-					using (System.IO.Stream s = sr.Entries["Workbook"].Content)
+					using (System.IO.Stream s = compoundFile.Entries["Workbook"].Content)
 					{
 						ReadBiffRecords(s, fi.Length);
 					}
@@ -719,9 +718,9 @@ namespace C1.Excel
 			}
 			else
 			{
-				using (BookLoader br = new BookLoader(Book))
+				using (BookLoader loader = new BookLoader(Book))
 				{
-					br.LoadSheet(fileName, Book.Sheets.IndexOf(this));
+					loader.LoadSheet(fileName, Book.Sheets.IndexOf(this));
 				}
 			}
 			if (last)
@@ -741,9 +740,9 @@ namespace C1.Excel
 
 			if (BiffOffset != 0)
 			{
-				using (CompoundFile sr = new CompoundFile(stream))
+				using (CompoundFile compoundFile = new CompoundFile(stream))
 				{
-					using (System.IO.Stream s = sr.Entries["Workbook"].Content)
+					using (System.IO.Stream s = compoundFile.Entries["Workbook"].Content)
 					{
 						ReadBiffRecords(s, stream.Length);
 					}
@@ -751,9 +750,9 @@ namespace C1.Excel
 			}
 			else
 			{
-				using (BookLoader br = new BookLoader(Book))
+				using (BookLoader loader = new BookLoader(Book))
 				{
-					br.LoadSheet(stream, Book.Sheets.IndexOf(this));
+					loader.LoadSheet(stream, Book.Sheets.IndexOf(this));
 				}
 			}
 			if (last)
@@ -780,7 +779,7 @@ namespace C1.Excel
 
 				StringBuilder sb = new StringBuilder();
 				bool getSep = GetListSeparator(out string fieldSep);
-				bool IsInQuote = false;
+				bool inQuote = false;
 
 				while (sr.Peek() >= 0)
 				{
@@ -794,30 +793,30 @@ namespace C1.Excel
 					for (int ndx = 0; ndx < line.Length; ndx++)
 					{
 						char c = line[ndx];
-						if ((c == '\"') && !IsInQuote && sb.Length == 0)
+						if ((c == '\"') && !inQuote && sb.Length == 0)
 						{
-							IsInQuote = true;
+							inQuote = true;
 							continue;
 						}
 
-						if ((c == '\"') && IsInQuote)
+						if ((c == '\"') && inQuote)
 						{
 							if ((ndx + 1) < line.Length)
 							{
 								c = line[ndx + 1];
 								if (c == fieldSep[0])
-									IsInQuote = false;
+									inQuote = false;
 
 								ndx++;
 							}
 							else
 							{
-								IsInQuote = false;
+								inQuote = false;
 								break;
 							}
 						}
 
-						if ((c == fieldSep[0]) && !IsInQuote)
+						if ((c == fieldSep[0]) && !inQuote)
 						{
 							if (sb.Length > 0)
 							{
@@ -832,7 +831,7 @@ namespace C1.Excel
 						}
 					}
 
-					if (IsInQuote)
+					if (inQuote)
 						sb.AppendLine();
 					else
 					{
@@ -1015,11 +1014,11 @@ namespace C1.Excel
 
 			if (value.Contains(Environment.NewLine))
 			{
-				var cs = cell.Style;
-				if (cs == null)
-					cs = new XLStyle(Book);
-				cs.WordWrap = true;
-				cell.Style = cs;
+				var style = cell.Style;
+				if (style == null)
+					style = new XLStyle(Book);
+				style.WordWrap = true;
+				cell.Style = style;
 			}
 
 			cell.Value = value;
@@ -1302,8 +1301,7 @@ namespace C1.Excel
 		{
 			get
 			{
-				int retval = PrintSettings.PictureCount;
-				return retval;
+				return PrintSettings.PictureCount;
 			}
 		}
 		/// <summary>
@@ -1441,7 +1439,7 @@ namespace C1.Excel
 							rec.ReadByte();
 							rec.ReadUInt16();
 							rec.ReadUInt16();
-							int ActiveList = rec.ReadUInt16();
+							int activeIndex = rec.ReadUInt16();
 							int cRefs = rec.ReadUInt16();
 							SelectedCellRanges.Clear();
 							for (int i = 0; i < cRefs; i++)
@@ -1449,7 +1447,7 @@ namespace C1.Excel
 								XLCellRange range = new XLCellRange(this, rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadByte(), rec.ReadByte());
 								SelectedCellRanges.Add(range);
 							}
-							SelectedCellRanges.ActiveIndex = ActiveList;
+							SelectedCellRanges.ActiveIndex = activeIndex;
 						}
 						break;
 					case WorksheetFunction.Hyperlink:
@@ -1619,8 +1617,8 @@ namespace C1.Excel
 						break;
 					case WorksheetFunction.VerticalPageBreaks:
 						{
-							int cbrk2 = rec.ReadInt16();
-							for (int i = 0; i < cbrk2; i++)
+							int cbrk = rec.ReadInt16();
+							for (int i = 0; i < cbrk; i++)
 							{
 								int ncl = rec.ReadInt16() - 1;
 								rec.ReadInt16();
@@ -1664,14 +1662,14 @@ namespace C1.Excel
 			}
 		}
 
-		internal void WriteBiffSheetHeader(BiffWriter list)
+		internal void WriteBiffSheetHeader(BiffWriter writer)
 		{
-			list.BeginRecord(WorksheetFunction.BoundSheet);
-			list.WriteUInt32(BiffOffset);
-			list.WriteByte(VisibilityCode);
-			list.WriteByte(SheetTypeCode);
-			list.WriteShortString(SheetName);
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.BoundSheet);
+			writer.WriteUInt32(BiffOffset);
+			writer.WriteByte(VisibilityCode);
+			writer.WriteByte(SheetTypeCode);
+			writer.WriteShortString(SheetName);
+			writer.EndRecord();
 		}
 		/// <summary>
 		/// Writes data into the stream of the BIFF8 file
@@ -1681,46 +1679,46 @@ namespace C1.Excel
 		{
 			BiffOffset = (uint)fs.Position;//will update the BOUNDSHEET record when finished
 
-			BiffWriter list = new BiffWriter(fs, -1L);
-			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
-			save_bof.WriteTo(list);
+			BiffWriter writer = new BiffWriter(fs, -1L);
+			FileHeader bof = new FileHeader(ColumnFlags.Worksheet);
+			bof.WriteTo(writer);
 
-			list.BeginRecord(WorksheetFunction.CalcMode);
-			list.WriteInt16((short)Book.CalculationMode);
-			list.EndRecord();
-			list.BeginRecord(WorksheetFunction.RefMode);
-			list.WriteInt16((short)(Book.ReferenceMode == XLReferenceMode.R1C1 ? 0 : 1));
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.CalcMode);
+			writer.WriteInt16((short)Book.CalculationMode);
+			writer.EndRecord();
+			writer.BeginRecord(WorksheetFunction.RefMode);
+			writer.WriteInt16((short)(Book.ReferenceMode == XLReferenceMode.R1C1 ? 0 : 1));
+			writer.EndRecord();
 
 			if (PrintOptions != null)
 			{
 				if (PrintSettings.PrintHeaders)
 				{
-					list.BeginRecord(WorksheetFunction.PrintHeaders);
-					list.WriteInt16(1);
-					list.EndRecord();
+					writer.BeginRecord(WorksheetFunction.PrintHeaders);
+					writer.WriteInt16(1);
+					writer.EndRecord();
 				}
 				if (PrintSettings.PrintGridlines)
 				{
-					list.BeginRecord(WorksheetFunction.PrintGridlines);
-					list.WriteInt16(1);
-					list.EndRecord();
+					writer.BeginRecord(WorksheetFunction.PrintGridlines);
+					writer.WriteInt16(1);
+					writer.EndRecord();
 				}
 			}
 
 			//default row/column dimensions
-			ushort val = StoredDefaultRowHeight;
-			if (val == 0 && DefaultRowHeightValue != 255)
-				val = 13;
+			ushort storedHeight = StoredDefaultRowHeight;
+			if (storedHeight == 0 && DefaultRowHeightValue != 255)
+				storedHeight = 13;
 
-			list.BeginRecord(WorksheetFunction.DefaultRowHeight);
-			list.WriteUInt16((ushort)(val & 0x0FFF));
-			list.WriteUInt16(DefaultRowHeightValue);
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.DefaultRowHeight);
+			writer.WriteUInt16((ushort)(storedHeight & 0x0FFF));
+			writer.WriteUInt16(DefaultRowHeightValue);
+			writer.EndRecord();
 
 			//print settings
 			if (PrintOptions != null)
-				PrintSettings.WriteSettings(list);
+				PrintSettings.WriteSettings(writer);
 
 			//Page breaks
 			int cbrk = 0;
@@ -1731,18 +1729,18 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(WorksheetFunction.HorizontalPageBreaks);
-				list.WriteInt16((short)cbrk);
+				writer.BeginRecord(WorksheetFunction.HorizontalPageBreaks);
+				writer.WriteInt16((short)cbrk);
 				for (i = 0; i < Rows.Count; i++)
 				{
 					if (Rows[i].PageBreak)
 					{
-						list.WriteInt16((short)(i + 1));
-						list.WriteInt16(0);
-						list.WriteInt16(255);
+						writer.WriteInt16((short)(i + 1));
+						writer.WriteInt16(0);
+						writer.WriteInt16(255);
 					}
 				}
-				list.EndRecord();
+				writer.EndRecord();
 			}
 
 			cbrk = 0;
@@ -1752,31 +1750,31 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(WorksheetFunction.VerticalPageBreaks);
-				list.WriteInt16((short)cbrk);
+				writer.BeginRecord(WorksheetFunction.VerticalPageBreaks);
+				writer.WriteInt16((short)cbrk);
 				for (i = 0; i < Columns.Count; i++)
 				{
 					if (Columns[i].PageBreak)
 					{
-						list.WriteInt16((short)(i + 1));
-						list.WriteInt16(0);
-						list.WriteInt16(-1);
+						writer.WriteInt16((short)(i + 1));
+						writer.WriteInt16(0);
+						writer.WriteInt16(-1);
 					}
 				}
-				list.EndRecord();
+				writer.EndRecord();
 			}
 
 			if (Locked)
 			{
-				list.BeginRecord(WorksheetFunction.Protect);
-				list.WriteInt16(1);
-				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ObjectProtect);
-				list.WriteInt16(1);
-				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ScenarioProtect);
-				list.WriteInt16(1);
-				list.EndRecord();
+				writer.BeginRecord(WorksheetFunction.Protect);
+				writer.WriteInt16(1);
+				writer.EndRecord();
+				writer.BeginRecord(WorksheetFunction.ObjectProtect);
+				writer.WriteInt16(1);
+				writer.EndRecord();
+				writer.BeginRecord(WorksheetFunction.ScenarioProtect);
+				writer.WriteInt16(1);
+				writer.EndRecord();
 			}
 
 			//Sheet background image
@@ -1803,33 +1801,33 @@ namespace C1.Excel
 					}
 					n -= nb;
 				}
-				list.BeginRecord(WorksheetFunction.BackgroundImage);
-				list.WriteInt16(9);
-				list.WriteInt16(1);
-				list.WriteInt32(bmpBytes.Length + 12);
-				list.WriteInt16(12);
-				list.WriteInt16(0);
-				list.WriteUInt16((ushort)cx);
-				list.WriteUInt16((ushort)cy);
-				list.WriteInt16(1);
-				list.WriteInt16(24);
-				list.WriteChunked(bmpBytes, 12);
-				list.EndRecord();
+				writer.BeginRecord(WorksheetFunction.BackgroundImage);
+				writer.WriteInt16(9);
+				writer.WriteInt16(1);
+				writer.WriteInt32(bmpBytes.Length + 12);
+				writer.WriteInt16(12);
+				writer.WriteInt16(0);
+				writer.WriteUInt16((ushort)cx);
+				writer.WriteUInt16((ushort)cy);
+				writer.WriteInt16(1);
+				writer.WriteInt16(24);
+				writer.WriteChunked(bmpBytes, 12);
+				writer.EndRecord();
 			}
 
 			//width of columns
 			ushort nColWidth = (ushort)Math.Round((double)((float)DefaultColumnWidthValue * (float)Workbook.TwipsPerChar / 256f / 120f));
-			list.BeginRecord(WorksheetFunction.DefColWidth);
-			list.WriteUInt16(nColWidth);
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.DefColWidth);
+			writer.WriteUInt16(nColWidth);
+			writer.EndRecord();
 			if (nColWidth != 8)
 			{
-				list.BeginRecord(WorksheetFunction.StandardWidth);
-				list.WriteUInt16(DefaultColumnWidthValue);
-				list.EndRecord();
+				writer.BeginRecord(WorksheetFunction.StandardWidth);
+				writer.WriteUInt16(DefaultColumnWidthValue);
+				writer.EndRecord();
 			}
 			//column dimensions
-			Columns.WriteColumns(list);
+			Columns.WriteColumns(writer);
 
 			//max underlying array dims
 			int nr = Rows.Count;
@@ -1840,15 +1838,15 @@ namespace C1.Excel
 				nc = Math.Max(nc, range.ColumnTo + 1);
 			}
 
-			list.BeginRecord(WorksheetFunction.Dimensions);
-			list.WriteInt32(0);
-			list.WriteInt32(nr);
-			list.WriteInt16(0);
-			list.WriteInt16((short)nc);
-			list.WriteInt16(0);
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.Dimensions);
+			writer.WriteInt32(0);
+			writer.WriteInt32(nr);
+			writer.WriteInt16(0);
+			writer.WriteInt16((short)nc);
+			writer.WriteInt16(0);
+			writer.EndRecord();
 			//rows
-			Rows.WriteRows(list);
+			Rows.WriteRows(writer);
 			//cells (a hyperlink block clears the links of the cells it covers; the sheet gets them back after)
 			var links = new List<KeyValuePair<XLCell, string>>();
 			for (i = 0; i < Rows.Count; i++)
@@ -1857,116 +1855,116 @@ namespace C1.Excel
 						links.Add(new KeyValuePair<XLCell, string>(GetCell(i, j), GetCell(i, j).Hyperlink));
 			for (i = 0; i < Rows.Count; i++)
 				for (j = 0; j < Columns.Count; )
-					j += XLCell.WriteCellRecords(this, list, i, j);
+					j += XLCell.WriteCellRecords(this, writer, i, j);
 			foreach (var link in links)
 				link.Key.Hyperlink = link.Value;
 
-			SheetOptions OFlags = DefaultSheetOptions;
+			SheetOptions options = DefaultSheetOptions;
 			//pane attributes
 			if (Book.Sheets.IsSelected(this))
 			{
-				OFlags |= SheetOptions.SelectedSheet;
-				OFlags |= SheetOptions.ActiveSheet;
+				options |= SheetOptions.SelectedSheet;
+				options |= SheetOptions.ActiveSheet;
 			}
 
 			if (HideGridLinesFlag)
-				OFlags &= ~SheetOptions.ShowGridLines2;
+				options &= ~SheetOptions.ShowGridLines;
 			if (HideHeadersFlag)
-				OFlags &= ~SheetOptions.ShowHeaders2;
+				options &= ~SheetOptions.ShowHeaders;
 			if (HideZerosFlag)
-				OFlags &= ~SheetOptions.ShowZeros2;
+				options &= ~SheetOptions.ShowZeros;
 			if (ViewLayoutValue == ViewLayout.PageBreakPreview)
-				OFlags |= SheetOptions.PageBreakPreviewFlag;
+				options |= SheetOptions.PageBreakPreviewFlag;
 
 			if (Rows.Frozen > 0 || Columns.Frozen > 0)
 			{
-				OFlags |= SheetOptions.FrozenPanes;
-				OFlags |= SheetOptions.FrozenPanesSettings;
+				options |= SheetOptions.FrozenPanes;
+				options |= SheetOptions.FrozenPanesSettings;
 			}
 
 			if (GridColorIndex != 0)
-				OFlags &= ~SheetOptions.CustomGridColor;
+				options &= ~SheetOptions.CustomGridColor;
 
 			int topRow = Rows.Frozen;
 			int topCol = Columns.Frozen;
 			int viewTop = VisibleFrozenRowCount;
 			int viewLeft = VisibleFrozenColumnCount;
 
-			list.BeginRecord(WorksheetFunction.Window2);
-			list.WriteInt16((short)OFlags);
+			writer.BeginRecord(WorksheetFunction.Window2);
+			writer.WriteInt16((short)options);
 			if (topRow < viewTop || topCol < viewLeft)
 			{
-				list.WriteInt16((short)topRow);
-				list.WriteInt16((short)topCol);
+				writer.WriteInt16((short)topRow);
+				writer.WriteInt16((short)topCol);
 			}
 			else
 			{
-				list.WriteInt16(0);
-				list.WriteInt16(0);
+				writer.WriteInt16(0);
+				writer.WriteInt16(0);
 			}
 
-			list.WriteInt16(GridColorIndex);
-			list.WriteInt16(0);
-			list.WriteInt16(0);
-			list.WriteInt16(0);
-			list.WriteInt32(0);
-			list.EndRecord();
+			writer.WriteInt16(GridColorIndex);
+			writer.WriteInt16(0);
+			writer.WriteInt16(0);
+			writer.WriteInt16(0);
+			writer.WriteInt32(0);
+			writer.EndRecord();
 
 			//scale
 			if (ZoomPercent != 100)
 			{
-				list.BeginRecord(WorksheetFunction.Scl);
+				writer.BeginRecord(WorksheetFunction.Scl);
 				int gcd = GreatestCommonDivisor(ZoomPercent, 100);
-				list.WriteInt16((short)(ZoomPercent / gcd));
-				list.WriteInt16((short)(100 / gcd));
-				list.EndRecord();
+				writer.WriteInt16((short)(ZoomPercent / gcd));
+				writer.WriteInt16((short)(100 / gcd));
+				writer.EndRecord();
 			}
 
 			if (Rows.Frozen > 0 || Columns.Frozen > 0)
 			{
-				byte ActivePane = (byte)FrozenPaneState;
-				list.BeginRecord(WorksheetFunction.Pane);
-				list.WriteInt16((short)topCol);
-				list.WriteInt16((short)topRow);
-				list.WriteInt16((short)viewTop);
-				list.WriteInt16((short)viewLeft);
-				list.WriteByte(ActivePane);
-				list.WriteByte(0);
-				list.EndRecord();
+				byte activePane = (byte)FrozenPaneState;
+				writer.BeginRecord(WorksheetFunction.Pane);
+				writer.WriteInt16((short)topCol);
+				writer.WriteInt16((short)topRow);
+				writer.WriteInt16((short)viewTop);
+				writer.WriteInt16((short)viewLeft);
+				writer.WriteByte(activePane);
+				writer.WriteByte(0);
+				writer.EndRecord();
 			}
 
 			//color of tab
 			if (!XLStyle.IsTransparentBlack(TabColorValue))
 			{
-				list.BeginRecord(WorksheetFunction.SheetExt);
-				list.WriteInt16(0x0862);
-				list.WriteInt16(0);
-				list.WriteInt32(0);
-				list.WriteInt32(0);
-				list.WriteInt32(20);
-				list.WriteInt32(XLStyle.IsTransparent(TabColorValue) ? 127 : XLStyle.IndexFromColor(TabColorValue));
-				list.EndRecord();
+				writer.BeginRecord(WorksheetFunction.SheetExt);
+				writer.WriteInt16(0x0862);
+				writer.WriteInt16(0);
+				writer.WriteInt32(0);
+				writer.WriteInt32(0);
+				writer.WriteInt32(20);
+				writer.WriteInt32(XLStyle.IsTransparent(TabColorValue) ? 127 : XLStyle.IndexFromColor(TabColorValue));
+				writer.EndRecord();
 			}
 
 			//selection
-			list.BeginRecord(WorksheetFunction.Selection);
-			list.WriteByte(3);//panel
-			int ActiveCell = SelectedCellRanges.ActiveIndex;
-			XLCellRange range2 = SelectedCellRanges.Count > 0 ? SelectedCellRanges[ActiveCell] : new XLCellRange(this, Book.ReferenceMode == XLReferenceMode.R1C1 ? "R1C1" : "A1");
+			writer.BeginRecord(WorksheetFunction.Selection);
+			writer.WriteByte(3);//panel
+			int activeIndex = SelectedCellRanges.ActiveIndex;
+			XLCellRange activeRange = SelectedCellRanges.Count > 0 ? SelectedCellRanges[activeIndex] : new XLCellRange(this, Book.ReferenceMode == XLReferenceMode.R1C1 ? "R1C1" : "A1");
 			int count = SelectedCellRanges.Count > 0 ? SelectedCellRanges.Count : 1;
-			list.WriteUInt16((ushort)range2.RowFrom);
-			list.WriteUInt16((ushort)range2.ColumnFrom);
-			list.WriteInt16((short)ActiveCell);//this should be an index into the array below
-			list.WriteInt16((short)count);
+			writer.WriteUInt16((ushort)activeRange.RowFrom);
+			writer.WriteUInt16((ushort)activeRange.ColumnFrom);
+			writer.WriteInt16((short)activeIndex);//this should be an index into the array below
+			writer.WriteInt16((short)count);
 			for (int i2 = 0; i2 < count; i2++)
 			{
-				XLCellRange range3 = SelectedCellRanges.Count > 0 ? SelectedCellRanges[i2] : range2;
-				list.WriteUInt16((ushort)range3.RowFrom);
-				list.WriteUInt16((ushort)range3.RowTo);
-				list.WriteByte((byte)range3.ColumnFrom);
-				list.WriteByte((byte)range3.ColumnTo);
+				XLCellRange range = SelectedCellRanges.Count > 0 ? SelectedCellRanges[i2] : activeRange;
+				writer.WriteUInt16((ushort)range.RowFrom);
+				writer.WriteUInt16((ushort)range.RowTo);
+				writer.WriteByte((byte)range.ColumnFrom);
+				writer.WriteByte((byte)range.ColumnTo);
 			}
-			list.EndRecord();
+			writer.EndRecord();
 
 			//merged cells
 			if (MergedCellRanges != null && MergedCellRanges.Count > 0)
@@ -1976,44 +1974,44 @@ namespace C1.Excel
 				while (countToSave > 0)
 				{
 					int size = Math.Min(countToSave, 1024);
-					list.BeginRecord(WorksheetFunction.MergeCells);
-					list.WriteInt16((short)size);
+					writer.BeginRecord(WorksheetFunction.MergeCells);
+					writer.WriteInt16((short)size);
 					for (int i2 = processed; i2 < processed + size; i2++)
 					{
-						XLCellRange range3 = MergedCellRanges[i2];
-						list.WriteInt16((short)range3.RowFrom);
-						list.WriteInt16((short)range3.RowTo);
-						list.WriteInt16((short)range3.ColumnFrom);
-						list.WriteInt16((short)range3.ColumnTo);
+						XLCellRange range = MergedCellRanges[i2];
+						writer.WriteInt16((short)range.RowFrom);
+						writer.WriteInt16((short)range.RowTo);
+						writer.WriteInt16((short)range.ColumnFrom);
+						writer.WriteInt16((short)range.ColumnTo);
 					}
-					list.EndRecord();
+					writer.EndRecord();
 					countToSave -= size;
 					processed += size;
 				}
 			}
 			//outline
-			list.BeginRecord(WorksheetFunction.Guts);
+			writer.BeginRecord(WorksheetFunction.Guts);
 			int rowm = RowMaxLevel;
 			int colm = ColumnMaxLevel;
-			list.WriteUInt16((ushort)(rowm > 0 ? (RowOutlineSetting == 0 ? 0x29 : RowOutlineSetting) : 0));
-			list.WriteUInt16((ushort)(colm > 0 ? (ColumnOutlineSetting == 0 ? 0x29 : ColumnOutlineSetting) : 0));
-			list.WriteUInt16((ushort)(rowm > 0 ? rowm + 1 : 0));
-			list.WriteUInt16((ushort)(colm > 0 ? colm + 1 : 0));
-			list.EndRecord();
+			writer.WriteUInt16((ushort)(rowm > 0 ? (RowOutlineSetting == 0 ? 0x29 : RowOutlineSetting) : 0));
+			writer.WriteUInt16((ushort)(colm > 0 ? (ColumnOutlineSetting == 0 ? 0x29 : ColumnOutlineSetting) : 0));
+			writer.WriteUInt16((ushort)(rowm > 0 ? rowm + 1 : 0));
+			writer.WriteUInt16((ushort)(colm > 0 ? colm + 1 : 0));
+			writer.EndRecord();
 
 			//Conditional formattings
-			ConditionalFormattings.WriteRecords(list);
+			ConditionalFormattings.WriteRecords(writer);
 
 			//Data validations
-			DataValidations.WriteRecords(list);
+			DataValidations.WriteRecords(writer);
 
 			PrepareSheetObjects();
 
 			if (SheetObjects != null)
-				SheetObjects.WriteTo(list);
+				SheetObjects.WriteTo(writer);
 
-			list.BeginRecord(WorksheetFunction.Eof);
-			list.EndRecord();
+			writer.BeginRecord(WorksheetFunction.Eof);
+			writer.EndRecord();
 		}
 
 		/// <summary>
@@ -2197,9 +2195,9 @@ namespace C1.Excel
 		internal static int GreatestCommonDivisor(int u, int v)
 		{
 			int retval = 0;
-			int gcd = 0;
-			int a1 = 0;
-			int nSh = 0;
+			int twosOfU = 0;
+			int twosOfV = 0;
+			int commonTwos = 0;
 			u = Math.Abs(u);
 			v = Math.Abs(v);
 
@@ -2209,26 +2207,26 @@ namespace C1.Excel
 				return retval;
 			}
 
-			gcd = 1;
-			a1 = 1;
+			twosOfU = 1;
+			twosOfV = 1;
 
-			nSh = 0;
+			commonTwos = 0;
 
 			while (2 * (u / 2) == u)
 			{
 				u = u / 2;
-				gcd = gcd * 2;
+				twosOfU = twosOfU * 2;
 			}
 
 			while (2 * (v / 2) == v)
 			{
 				v = v / 2;
-				a1 = a1 * 2;
+				twosOfV = twosOfV * 2;
 			}
 
-			nSh = a1;
-			if (nSh > gcd)
-				nSh = gcd;
+			commonTwos = twosOfV;
+			if (commonTwos > twosOfU)
+				commonTwos = twosOfU;
 
 			while (u != v)
 			{
@@ -2251,7 +2249,7 @@ namespace C1.Excel
 				while (2 * (u / 2) == u);
 			}
 
-			retval = u * nSh;
+			retval = u * commonTwos;
 
 			return retval;
 		}
@@ -2337,7 +2335,7 @@ namespace C1.Excel
 
 		static char[] InvalidNameChars = new char[] { ':', '*', '?', '\\', '/', '[', ']' };
 
-		internal static SheetOptions DefaultSheetOptions = SheetOptions.ShowGridLines2 | SheetOptions.ShowHeaders2 | SheetOptions.ShowZeros2 | SheetOptions.CustomGridColor | SheetOptions.ShowOutlineSymbols;
+		internal static SheetOptions DefaultSheetOptions = SheetOptions.ShowGridLines | SheetOptions.ShowHeaders | SheetOptions.ShowZeros | SheetOptions.CustomGridColor | SheetOptions.ShowOutlineSymbols;
 
 		internal enum PaneRegion : byte
 		{
@@ -2357,10 +2355,10 @@ namespace C1.Excel
 		internal enum SheetOptions : short
 		{
 			Hidden = 0x0001,
-			ShowGridLines2 = 0x0002,
-			ShowHeaders2 = 0x0004,
+			ShowGridLines = 0x0002,
+			ShowHeaders = 0x0004,
 			FrozenPanes = 0x0008,
-			ShowZeros2 = 0x0010,
+			ShowZeros = 0x0010,
 			CustomGridColor = 0x0020,
 			Unused64 = 0x0040,
 			ShowOutlineSymbols = 0x0080,

@@ -202,9 +202,9 @@ namespace C1.Excel.Tests
                 reader.StreamPosition = 14;
                 var codec = new FormulaCodec(sheet, reader) { SourceRow = row, SourceCol = 0 };
                 if (codec.IsFill)
-                    sheet.AutoFilterStore.Add(codec);
+                    sheet.SharedFormulas.Add(codec);
                 if (codec.IsTable)
-                    sheet.SortStore.Add(codec);
+                    sheet.TableFormulas.Add(codec);
                 return codec;
             };
         }
@@ -250,7 +250,7 @@ namespace C1.Excel.Tests
             anchor.Clone(sheet);
             var member = read(2);
 
-            Assert.Equal(2, sheet.SortStore.Count);
+            Assert.Equal(2, sheet.TableFormulas.Count);
             Assert.Equal("TABLE(,B1)", anchor.Formula);
             Assert.Equal("TABLE(,B1)", member.Formula);
         }
