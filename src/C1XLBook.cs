@@ -37,7 +37,7 @@ namespace C1.Excel
 
 		// external sheet references and external names
 		internal List<TripleIndex> externSheets;
-		internal List<DefinedName> drawingRecords;
+		internal List<DefinedName> externNames;
 
 		// fonts
 		internal XLFontCollection fontTable;
@@ -208,9 +208,9 @@ namespace C1.Excel
 	            { 
                     for (int i = 0; i < sheet.Columns.Count; i++)
                     {
-                        var t = sheet.Columns[i].width;
-                        if (t > 0)
-                            sheet.Columns[i].width = (ushort)(t * twipsPerChar / charWidthTwips);
+                        var width = sheet.Columns[i].width;
+                        if (width > 0)
+                            sheet.Columns[i].width = (ushort)(width * twipsPerChar / charWidthTwips);
                     }
 	                for (int iy = 0; iy < sheet.Rows.Count; iy++)
 	                {
@@ -534,9 +534,9 @@ namespace C1.Excel
 
         internal void EnsureScriptFonts()
         {
-            var isSet1 = this.fontSchemeMap != null && this.fontSchemeMap.Count > 0;
-            var isSet2 = this.fontSchemeMapAsian != null && this.fontSchemeMapAsian.Count > 0;
-            if (isSet1 && isSet2)
+            var hasSchemeMap = this.fontSchemeMap != null && this.fontSchemeMap.Count > 0;
+            var hasAsianSchemeMap = this.fontSchemeMapAsian != null && this.fontSchemeMapAsian.Count > 0;
+            if (hasSchemeMap && hasAsianSchemeMap)
                 return;
 
             string[,] schemes = new string[,]
@@ -1193,8 +1193,8 @@ namespace C1.Excel
         /// </summary>
         public static int PixelsToTwips(double pix)
         {
-            var textToPixel = GetDpi();
-            return (int)(pix * 1440 / textToPixel.X);
+            var dpiValue = GetDpi();
+            return (int)(pix * 1440 / dpiValue.X);
         }
 
         /// <summary>
@@ -1202,8 +1202,8 @@ namespace C1.Excel
         /// </summary>
         public static int TwipsToPixels(double twip)
         {
-            var textToPixel = GetDpi();
-            return (int)(twip / 1440 * textToPixel.X);
+            var dpiValue = GetDpi();
+            return (int)(twip / 1440 * dpiValue.X);
         }
         internal static PointF GetDpi()
         {
@@ -1271,7 +1271,7 @@ namespace C1.Excel
             styleTable = new StyleCollection();
             formatRecords = new List<IndexEntry>();
             externSheets = new List<TripleIndex>();
-            drawingRecords = new List<DefinedName>();
+            externNames = new List<DefinedName>();
             images = new List<GrapeCity.Documents.Drawing.Image>();
             previewImages = new List<GrapeCity.Documents.Drawing.Image>();
             externCacheRecords = null;
@@ -1328,19 +1328,19 @@ namespace C1.Excel
         // return the color from a color index (ex. 8)
         internal Color IndexToColor(int idx)
         {
-            if (idx == 64)
+            if (idx == XLStyle.WhiteIndex)
             {
                 return XLStyle.ToIndexedColor(System.Drawing.Color.FromArgb(255, 255, 255, 255));
             }
-            if (idx == 65)
+            if (idx == XLStyle.DarkBlueIndex)
             {
                 return XLStyle.ToIndexedColor(System.Drawing.Color.FromArgb(255, 0, 65, 127));
             }
-            if (idx == 32767)
+            if (idx == XLStyle.BlackIndex)
             {
                 return XLStyle.ToIndexedColor(System.Drawing.Color.FromArgb(255, 0, 0, 0));
             }
-            if (idx == 80)
+            if (idx == XLStyle.InfoBackgroundIndex)
             {
                 return XLStyle.ToIndexedColor(System.Drawing.Color.FromArgb(255, 255, 255, 224));
             }
@@ -1359,24 +1359,24 @@ namespace C1.Excel
         {
             if (XLStyle.MatchesIndexedColor(c, System.Drawing.Color.FromArgb(255, 255, 255, 255)))
             {
-                return 64;
+                return XLStyle.WhiteIndex;
             }
             if (XLStyle.MatchesIndexedColor(c, System.Drawing.Color.FromArgb(255, 0, 65, 127)))
             {
-                return 65;
+                return XLStyle.DarkBlueIndex;
             }
             if (XLStyle.MatchesIndexedColor(c, System.Drawing.Color.FromArgb(255, 0, 0, 0)))
             {
-                return 32767;
+                return XLStyle.BlackIndex;
             }
             if (XLStyle.MatchesIndexedColor(c, System.Drawing.Color.FromArgb(255, 255, 255, 224)))
             {
-                return 80;
+                return XLStyle.InfoBackgroundIndex;
             }
 
             if (XLStyle.IsTransparent(c)) // transparent color for autofill
             {
-                return 64;
+                return XLStyle.WhiteIndex;
             }
             if (Palette != null && Palette.Count > 8)
             {
@@ -1439,66 +1439,66 @@ namespace C1.Excel
             {
                 if (!XLStyle.IsTransparent(style.ForeColor))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.ForeColor);
-                    if (style.ForeColor == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.ForeColor);
+                    if (style.ForeColor == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.ForeColor = IndexToColor(colIndex);
+                        style.ForeColor = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.fillColor))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.fillColor);
-                    if (style.fillColor == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.fillColor);
+                    if (style.fillColor == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.fillColor = IndexToColor(colIndex);
+                        style.fillColor = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.solidFillColor))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.solidFillColor);
-                    if (style.solidFillColor == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.solidFillColor);
+                    if (style.solidFillColor == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.solidFillColor = IndexToColor(colIndex);
+                        style.solidFillColor = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.BorderColorLeft))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.BorderColorLeft);
-                    if (style.BorderColorLeft == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.BorderColorLeft);
+                    if (style.BorderColorLeft == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.BorderColorLeft = IndexToColor(colIndex);
+                        style.BorderColorLeft = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.BorderColorRight))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.BorderColorRight);
-                    if (style.BorderColorRight == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.BorderColorRight);
+                    if (style.BorderColorRight == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.BorderColorRight = IndexToColor(colIndex);
+                        style.BorderColorRight = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.BorderColorTop))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.BorderColorTop);
-                    if (style.BorderColorTop == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.BorderColorTop);
+                    if (style.BorderColorTop == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.BorderColorTop = IndexToColor(colIndex);
+                        style.BorderColorTop = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.BorderColorBottom))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.BorderColorBottom);
-                    if (style.BorderColorBottom == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.BorderColorBottom);
+                    if (style.BorderColorBottom == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.BorderColorBottom = IndexToColor(colIndex);
+                        style.BorderColorBottom = IndexToColor(colorIndex);
                     }
                 }
                 if (!XLStyle.IsTransparent(style.DiagonalColor))
                 {
-                    short colIndex = XLStyle.IndexFromColor(style.DiagonalColor);
-                    if (style.DiagonalColor == XLStyle.ColorFromIndex(colIndex))
+                    short colorIndex = XLStyle.IndexFromColor(style.DiagonalColor);
+                    if (style.DiagonalColor == XLStyle.ColorFromIndex(colorIndex))
                     {
-                        style.DiagonalColor = IndexToColor(colIndex);
+                        style.DiagonalColor = IndexToColor(colorIndex);
                     }
                 }
             }
@@ -1840,7 +1840,7 @@ namespace C1.Excel
                     case WorksheetFunction.DefinedNameRecord:
                         try
                         {
-                            drawingRecords.Add(new DefinedName(this, reader, supBookFlags == 14849));
+                            externNames.Add(new DefinedName(this, reader, supBookFlags == 14849));
                         }
                         catch
                         {
@@ -2392,9 +2392,9 @@ namespace C1.Excel
             }
 
             // external names
-            if (drawingRecords.Count > 0)
+            if (externNames.Count > 0)
             {
-                foreach (DefinedName name in drawingRecords)
+                foreach (DefinedName name in externNames)
                 {
                     if (name.IsHidden)
                     {

@@ -612,8 +612,8 @@ namespace C1.Excel
 			foreach (short i in _book.builtinFormatNames.Keys)
 			{
 				highest = Math.Max(highest, i);
-				if ((i >= 176 || i == 1 || i == 2 || i == 9 || i == 10 || i == 11 || i == 14)
-					 || (formatIndex > 0 && formatIndex < 176))
+				if ((i >= C1XLBook.FirstUserFormatIndex || i == 1 || i == 2 || i == 9 || i == 10 || i == 11 || i == 14)
+					 || (formatIndex > 0 && formatIndex < C1XLBook.FirstUserFormatIndex))
 				{
 					if (_book.builtinFormatNames[i].Equals(format))
 					{
@@ -624,7 +624,7 @@ namespace C1.Excel
 			}
 			if (fmt < 0)
 			{
-				fmt = (short)Math.Max(176, highest + 1);
+				fmt = (short)Math.Max(C1XLBook.FirstUserFormatIndex, highest + 1);
 				_book.builtinFormatNames[fmt] = format;
 			}
 			if (fmt >= 0)

@@ -98,9 +98,9 @@ internal class NameXToken : SheetRefToken
 
 	public override string ToString()
 	{
-		if (this.NameIndex >= 0 && this.NameIndex < this.Workbook.drawingRecords.Count)
+		if (this.NameIndex >= 0 && this.NameIndex < this.Workbook.externNames.Count)
 		{
-			DefinedName definedName = this.Workbook.drawingRecords[this.NameIndex];
+			DefinedName definedName = this.Workbook.externNames[this.NameIndex];
 			StringBuilder stringBuilder = new StringBuilder();
 			if (definedName.Formula.Equals("#REF!"))
 			{
