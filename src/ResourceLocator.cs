@@ -106,7 +106,7 @@ internal static class ResourceLocator
             }
             for (var name = cultureName; name != null; name = ResourceLocator.GetParentCultureName(name))
             {
-                var resourceSet = ResourceLocator.GetEntryAssemblyResourceSet(type, name) as ResourceSet;
+                var resourceSet = ResourceLocator.GetEntryAssemblyResourceSet(type, name);
                 if (resourceSet != null)
                 {
                     result = resourceSet.GetString(stringName);

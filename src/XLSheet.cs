@@ -80,7 +80,7 @@ namespace C1.Excel
 		private void Initialize()
 		{
 			DefaultColumnWidthValue = (ushort)Math.Round((double)(8 * WidthUnitScale * 120f / Workbook.TwipsPerChar));
-			DefaultRowHeightValue = Book != null && Book.CompatibilityMode == CompatibilityMode.Excel2003 ? (ushort)255 : (ushort)XLSheet.Excel2007DefaultRowHeight;
+			DefaultRowHeightValue = Book != null && Book.CompatibilityMode == CompatibilityMode.Excel2003 ? (ushort)255 : XLSheet.Excel2007DefaultRowHeight;
 			ZoomPercent = 100;
 			SheetTypeCode = 0;
 			GridColorIndex = 64;
