@@ -1743,8 +1743,7 @@ namespace C1.Excel
                 {
                     case WorksheetFunction.Format:
                         short idx = reader.ReadInt16();
-                        string name = reader.ReadString();
-                        builtinFormatNames[idx] = name;
+                        builtinFormatNames[idx] = reader.ReadString();
                         break;
                     case WorksheetFunction.Style:
                         formatRecords.Add(new IndexEntry(reader));
@@ -1805,8 +1804,7 @@ namespace C1.Excel
                             fontTable.Add(font);
                         break;
                     case WorksheetFunction.XF:
-                        XLStyle style = new XLStyle(this, reader);
-                        styleTable.Add(style);
+                        styleTable.Add(new XLStyle(this, reader));
                         if (styleTable.Count == 1)
                             DefaultFont = styleTable[0].Font;
                         break;

@@ -153,8 +153,7 @@ namespace C1.Excel {
 			var refs = str.Split(new char[] { ' ' });
 			foreach (var r in refs) {
 				if (r.Length > 0) {
-					var range = new XLRange(r, mode);
-					xlRanges.Add(range);
+					xlRanges.Add(new XLRange(r, mode));
 				}
 			}
 			return xlRanges.ToArray();

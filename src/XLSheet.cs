@@ -1429,8 +1429,7 @@ namespace C1.Excel
 							int nCount = rec.ReadUInt16();
 							for (int i = 0; i < nCount; i++)
 							{
-								XLCellRange range = new XLCellRange(rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadUInt16());
-								MergedCellRanges.Add(range);
+								MergedCellRanges.Add(new XLCellRange(rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadUInt16()));
 							}
 						}
 						break;
@@ -1444,8 +1443,7 @@ namespace C1.Excel
 							SelectedCellRanges.Clear();
 							for (int i = 0; i < cRefs; i++)
 							{
-								XLCellRange range = new XLCellRange(this, rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadByte(), rec.ReadByte());
-								SelectedCellRanges.Add(range);
+								SelectedCellRanges.Add(new XLCellRange(this, rec.ReadUInt16(), rec.ReadUInt16(), rec.ReadByte(), rec.ReadByte()));
 							}
 							SelectedCellRanges.ActiveIndex = activeIndex;
 						}
