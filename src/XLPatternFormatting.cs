@@ -48,12 +48,12 @@ namespace C1.Excel
 
         internal void Read(BiffReader reader)
 		{
-			ushort data1 = reader.ReadUInt16();
-			ushort data2 = reader.ReadUInt16();
+			ushort patternBits = reader.ReadUInt16();
+			ushort colorBits = reader.ReadUInt16();
 
-			Pattern	= (XLPattern)(short)((data1 & 0xFC00) >> 10);
-			int backColor = (data2 & 0x3F80) >> 7;
-			int patternColor = data2 & 0x007F;
+			Pattern	= (XLPattern)(short)((patternBits & 0xFC00) >> 10);
+			int backColor = (colorBits & 0x3F80) >> 7;
+			int patternColor = colorBits & 0x007F;
             BackColor = backColor > 0 ? XLStyle.ColorFromIndex(backColor) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
             ForeColor = patternColor > 0 ? XLStyle.ColorFromIndex(patternColor) : System.Drawing.Color.FromArgb(0, 255, 255, 255);
         }
@@ -62,12 +62,12 @@ namespace C1.Excel
 		{
 			int back = XLStyle.IsTransparent(BackColor) ? 65 : XLStyle.IndexFromColor(BackColor);
 			int fore = XLStyle.IsTransparent(ForeColor) ? 64 : XLStyle.IndexFromColor(ForeColor);
-			ushort data1 = (ushort)((short)Pattern << 10);
-			ushort data2 = (ushort)fore;
-			data2 |= (ushort)(back << 7);
+			ushort patternBits = (ushort)((short)Pattern << 10);
+			ushort colorBits = (ushort)fore;
+			colorBits |= (ushort)(back << 7);
 
-			writer.WriteUInt16(data1);
-			writer.WriteUInt16(data2);
+			writer.WriteUInt16(patternBits);
+			writer.WriteUInt16(colorBits);
 		}
     }
 }
