@@ -3,15 +3,16 @@ using System.Collections.Generic;
 
 namespace C1.Excel
 {
-  public class XLColumn : ICloneable
+  public class XLRow : ICloneable
   {
     internal XLSheet sheet;
-    internal ushort width;
+    internal ushort height;
     private PriorityLevel flags;
     internal XLStyle style;
     internal ushort outlineLevel;
+    internal List<XLCell> cells;
 
-        public XLColumn()
+        public XLRow()
         {
         }
 
@@ -19,33 +20,34 @@ namespace C1.Excel
         {
             return this.Clone();
         }
-        
-        public XLColumn Clone()
+
+        public XLRow Clone()
         {
-            XLColumn col = (XLColumn)this.MemberwiseClone();
-            col.sheet = null;
-            return col;
+            XLRow row = this.CloneForSheet(this.sheet);
+            row.sheet = null;
+            return row;
         }
 
-        public XLColumn Clone(out XLCell[] cells)
+        internal XLRow CloneForSheet(XLSheet sheet)
         {
-            XLColumn col = (XLColumn)this.MemberwiseClone();
-            List<XLCell> cellList = new List<XLCell>();
-            if (this.Sheet != null)
+            XLRow row = (XLRow)this.MemberwiseClone();
+            row.sheet = sheet;
+            if (this.cells != null)
             {
-                int index1 = this.Sheet.Columns.IndexOf(this);
-                for (int index2 = 0; index2 < this.Sheet.Rows.Count; ++index2)
+                row.cells = new List<XLCell>();
+                foreach (XLCell item in this.cells)
                 {
-                    XLRow row = this.Sheet.Rows[index2];
-                    if (row != null && row.cells != null && index1 < row.cells.Count)
-                        cellList.Add(row.cells[index1]);
+                    if (item == null)
+                    {
+                        row.cells.Add(null);
+                    }
                     else
-                        cellList.Add(null);
+                    {
+                        row.cells.Add(item.CloneForSheet(sheet));
+                    }
                 }
             }
-            cells = cellList.ToArray();
-            col.sheet = null;
-            return col;
+            return row;
         }
 
         public bool Visible
@@ -56,12 +58,12 @@ namespace C1.Excel
             }
             set
             {
-                if (value && (int)this.width == 0)
-                    this.WidthSet = false;
+                if (value && this.height == 0)
+                    this.HeightSet = false;
                 this.Hidden = !value;
             }
         }
-        
+
         public bool PageBreak
         {
             get
@@ -79,22 +81,18 @@ namespace C1.Excel
             }
         }
         
-        public int Width
+        public int Height
         {
             get
             {
-                if ((this.WidthSet || this.CustomWidth) && this.Book != null)
-                    return (int)Math.Round((double)(this.width * this.Book.TwipsPerChar / 256f), 0);
-                return -1;
+                if (!this.HeightSet)
+                    return -1;
+                return (int)this.height;
             }
             set
             {
-                this.WidthSet = false;
-                if (value >= 0 && this.Book != null)
-                {
-                    this.width = (ushort)Math.Round((double)(value * 256f / this.Book.TwipsPerChar), 0);
-                    this.WidthSet = true;
-                }
+                this.HeightSet = value != -1;
+                this.height = (value < 0 ? (ushort)0 : (ushort)value);
             }
         }
         
@@ -127,12 +125,24 @@ namespace C1.Excel
                 return this.sheet.Book;
             }
         }
+
+        public bool IsCustomHeight
+        {
+            get
+            {
+                return (int)this.height >= 0 && (this.CustomHeightFlag || this.HeightSet);
+            }
+            set
+            {
+                this.CustomHeightFlag = value;
+            }
+        }
         
         public bool IsSubtotal
         {
             get
             {
-                return (int)this.outlineLevel > 0;
+                return this.outlineLevel > 0;
             }
         }
         
@@ -164,7 +174,41 @@ namespace C1.Excel
                 this.flags &= ~PriorityLevel.Low;
             }
         }
+        
+        public int CellCount
+        {
+            get
+            {
+                if (this.cells == null)
+                    return 0;
+                return this.cells.Count;
+            }
+        }
 
+        public XLCell GetCell(int colIndex)
+        {
+            if (this.cells == null || colIndex >= this.cells.Count)
+                return null;
+            return this.cells[colIndex];
+        }
+
+        internal bool CustomHeightFlag
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.High) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.High;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.High;
+            }
+        }
+        
         internal bool Hidden
         {
             get
@@ -182,24 +226,7 @@ namespace C1.Excel
             }
         }
         
-        internal bool CustomWidth
-        {
-            get
-            {
-                return (this.flags & PriorityLevel.High) != 0;
-            }
-            set
-            {
-                if (value)
-                {
-                    this.flags |= PriorityLevel.High;
-                    return;
-                }
-                this.flags &= ~PriorityLevel.High;
-            }
-        }
-        
-        internal bool WidthSet
+        internal bool HeightSet
         {
             get
             {

@@ -3,16 +3,15 @@ using System.Collections.Generic;
 
 namespace C1.Excel
 {
-  public class XLRow : ICloneable
+  public class XLColumn : ICloneable
   {
     internal XLSheet sheet;
-    internal ushort height;
+    internal ushort width;
     private PriorityLevel flags;
     internal XLStyle style;
     internal ushort outlineLevel;
-    internal List<XLCell> cells;
 
-        public XLRow()
+        public XLColumn()
         {
         }
 
@@ -20,35 +19,33 @@ namespace C1.Excel
         {
             return this.Clone();
         }
-
-        public XLRow Clone()
+        
+        public XLColumn Clone()
         {
-            XLRow row = this.CloneForSheet(this.sheet);
-            row.sheet = null;
-            return row;
+            XLColumn col = (XLColumn)this.MemberwiseClone();
+            col.sheet = null;
+            return col;
         }
 
-        internal XLRow CloneForSheet(XLSheet sheet)
+        public XLColumn Clone(out XLCell[] cells)
         {
-            XLRow row = (XLRow)this.MemberwiseClone();
-            row.sheet = sheet;
-            if (this.cells != null)
+            XLColumn col = (XLColumn)this.MemberwiseClone();
+            List<XLCell> cellList = new List<XLCell>();
+            if (this.Sheet != null)
             {
-                row.cells = new List<XLCell>();
-                foreach (XLCell item in this.cells)
+                int colIndex = this.Sheet.Columns.IndexOf(this);
+                for (int rowIndex = 0; rowIndex < this.Sheet.Rows.Count; ++rowIndex)
                 {
-                    if (item == null)
-                    {
-                        row.cells.Add(null);
-                    }
+                    XLRow row = this.Sheet.Rows[rowIndex];
+                    if (row != null && row.cells != null && colIndex < row.cells.Count)
+                        cellList.Add(row.cells[colIndex]);
                     else
-                    {
-                        XLCell cell = item.CloneForSheet(sheet);
-                        row.cells.Add(cell);
-                    }
+                        cellList.Add(null);
                 }
             }
-            return row;
+            cells = cellList.ToArray();
+            col.sheet = null;
+            return col;
         }
 
         public bool Visible
@@ -59,12 +56,12 @@ namespace C1.Excel
             }
             set
             {
-                if (value && this.height == 0)
-                    this.HeightSet = false;
+                if (value && (int)this.width == 0)
+                    this.WidthSet = false;
                 this.Hidden = !value;
             }
         }
-
+        
         public bool PageBreak
         {
             get
@@ -82,18 +79,22 @@ namespace C1.Excel
             }
         }
         
-        public int Height
+        public int Width
         {
             get
             {
-                if (!this.HeightSet)
-                    return -1;
-                return (int)this.height;
+                if ((this.WidthSet || this.CustomWidth) && this.Book != null)
+                    return (int)Math.Round((double)(this.width * this.Book.TwipsPerChar / 256f), 0);
+                return -1;
             }
             set
             {
-                this.HeightSet = value != -1;
-                this.height = (value < 0 ? (ushort)0 : (ushort)value);
+                this.WidthSet = false;
+                if (value >= 0 && this.Book != null)
+                {
+                    this.width = (ushort)Math.Round((double)(value * 256f / this.Book.TwipsPerChar), 0);
+                    this.WidthSet = true;
+                }
             }
         }
         
@@ -126,24 +127,12 @@ namespace C1.Excel
                 return this.sheet.Book;
             }
         }
-
-        public bool IsCustomHeight
-        {
-            get
-            {
-                return (int)this.height >= 0 && (this.CustomHeightFlag || this.HeightSet);
-            }
-            set
-            {
-                this.CustomHeightFlag = value;
-            }
-        }
         
         public bool IsSubtotal
         {
             get
             {
-                return this.outlineLevel > 0;
+                return (int)this.outlineLevel > 0;
             }
         }
         
@@ -175,41 +164,7 @@ namespace C1.Excel
                 this.flags &= ~PriorityLevel.Low;
             }
         }
-        
-        public int CellCount
-        {
-            get
-            {
-                if (this.cells == null)
-                    return 0;
-                return this.cells.Count;
-            }
-        }
 
-        public XLCell GetCell(int colIndex)
-        {
-            if (this.cells == null || colIndex >= this.cells.Count)
-                return null;
-            return this.cells[colIndex];
-        }
-
-        internal bool CustomHeightFlag
-        {
-            get
-            {
-                return (this.flags & PriorityLevel.High) != 0;
-            }
-            set
-            {
-                if (value)
-                {
-                    this.flags |= PriorityLevel.High;
-                    return;
-                }
-                this.flags &= ~PriorityLevel.High;
-            }
-        }
-        
         internal bool Hidden
         {
             get
@@ -227,7 +182,24 @@ namespace C1.Excel
             }
         }
         
-        internal bool HeightSet
+        internal bool CustomWidth
+        {
+            get
+            {
+                return (this.flags & PriorityLevel.High) != 0;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.flags |= PriorityLevel.High;
+                    return;
+                }
+                this.flags &= ~PriorityLevel.High;
+            }
+        }
+        
+        internal bool WidthSet
         {
             get
             {
