@@ -85,7 +85,7 @@ internal class FormulaCodec : ISheetNamed
 
 		switch (reader.PeekRecordType())
 		{
-			case WorksheetFunction.SharedFormula:
+			case RecordType.SharedFormula:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				reader.ReadByte();
@@ -93,7 +93,7 @@ internal class FormulaCodec : ISheetNamed
 				ReadSharedTokens(reader);
 				_isFill = true;
 				break;
-			case WorksheetFunction.Array:
+			case RecordType.Array:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				reader.ReadUInt16();
@@ -102,7 +102,7 @@ internal class FormulaCodec : ISheetNamed
 				_isFill = true;
 				_isArray = true;
 				break;
-			case WorksheetFunction.Table:
+			case RecordType.Table:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				_flags |= (CellFlags)(reader.ReadUInt16() << 16);

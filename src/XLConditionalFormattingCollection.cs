@@ -40,13 +40,13 @@ namespace C1.Excel
         {
             switch (xls.RecordType)
             {
-                case WorksheetFunction.CondFmt:
+                case RecordType.CondFmt:
                     var cf = new XLConditionalFormatting();
                     cf.Read(xls);
                     this.Add(cf);
                     break;
 
-                case WorksheetFunction.CF:
+                case RecordType.CF:
                     var count = this.Count;
                     if (count > 0)
                     {

@@ -320,7 +320,7 @@ namespace C1.Excel
 					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternBackground);
 			}
 
-			writer.BeginRecord(WorksheetFunction.CF);
+			writer.BeginRecord(RecordType.CF);
 			writer.WriteByte((byte)Math.Min((byte)2, (byte)Type));
 			writer.WriteByte((byte)Operator);
 			writer.WriteUInt16((ushort)(formula1Content.Length == 0 ? 0 : formula1Content.Length));

@@ -669,7 +669,7 @@ namespace C1.Excel
 			}
 
 			// write NAME (18h)
-			bw.BeginRecord(WorksheetFunction.Lbl);
+			bw.BeginRecord(RecordType.Lbl);
 			bw.WriteInt16((short)flags);
 			bw.WriteByte(shortcut);																	// keyboard shortcut
 
@@ -743,7 +743,7 @@ namespace C1.Excel
 			// write the comment text of the name
 			if (!string.IsNullOrEmpty(comment))
 			{
-				bw.BeginRecord(WorksheetFunction.NameComment);
+				bw.BeginRecord(RecordType.NameComment);
 				bw.WriteUInt16(0x894);
 				bw.WriteInt32(0);
 				bw.WriteInt32(0);

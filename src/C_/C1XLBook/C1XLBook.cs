@@ -1713,7 +1713,7 @@ namespace C1.Excel
             // open workbook stream and check header
             BiffReader reader = new BiffReader(stream, this.FileLength);
             reader.LoadNextRecord();
-            if (reader.RecordType != WorksheetFunction.Bof)
+            if (reader.RecordType != RecordType.Bof)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
@@ -1735,21 +1735,21 @@ namespace C1.Excel
             while (true)
             {
                 reader.LoadNextRecord();
-                if (reader.RecordType == WorksheetFunction.Eof)
+                if (reader.RecordType == RecordType.Eof)
                 {
                     break;
                 }
                 switch (reader.RecordType)
                 {
-                    case WorksheetFunction.Format:
+                    case RecordType.Format:
                         short idx = reader.ReadInt16();
                         string name = reader.ReadString();
                         builtinFormatNames[idx] = name;
                         break;
-                    case WorksheetFunction.Style:
+                    case RecordType.Style:
                         formatRecords.Add(new IndexEntry(reader));
                         break;
-                    case WorksheetFunction.Bof:
+                    case RecordType.Bof:
                         // embedded substream: keep charts as opaque data, skip the rest
                         header = new FileHeader(reader);
                         RecordSequence substream = null;
@@ -1758,14 +1758,14 @@ namespace C1.Excel
                             substream = new RecordSequence();
                             sheetOpaqueRecords.Add(substream);
                         }
-                        while (reader.RecordType != WorksheetFunction.Eof)
+                        while (reader.RecordType != RecordType.Eof)
                         {
                             if (substream != null)
                                 substream.ReadRecord(reader);
                             reader.LoadNextRecord();
                         }
                         break;
-                    case WorksheetFunction.NameComment:
+                    case RecordType.NameComment:
                         reader.ReadUInt16();
                         reader.StreamPosition += 10L;
                         int nameLength = reader.ReadUInt16();
@@ -1776,9 +1776,9 @@ namespace C1.Excel
                             namedRangeStore[rangeIndex].Comment = reader.ReadStringOfLength(commentLength);
                         }
                         break;
-                    case WorksheetFunction.FilePass:
+                    case RecordType.FilePass:
                         throw new FileLoadException(ExceptionMessages.PasswordProtected);
-                    case WorksheetFunction.WriteAccess:
+                    case RecordType.WriteAccess:
                         if (reader.RecordSize != 112)
                             break;
                         short authorLength = reader.ReadInt16();
@@ -1788,7 +1788,7 @@ namespace C1.Excel
                         reader.StreamPosition = 0L;
                         authorName = reader.ReadString().TrimEnd();
                         break;
-                    case WorksheetFunction.Window1:
+                    case RecordType.Window1:
                         reader.ReadInt16();
                         reader.ReadInt16();
                         reader.ReadInt16();
@@ -1797,47 +1797,47 @@ namespace C1.Excel
                         activeSheetIndex = reader.ReadInt16();
                         firstSheetIndex = reader.ReadInt16();
                         break;
-                    case WorksheetFunction.Font:
+                    case RecordType.Font:
                         XLFont font = new XLFont(reader);
                         fontTable.Add(font);
                         // font index 4 does not exist: repeat the fifth font
                         if (fontTable.Count == 5)
                             fontTable.Add(font);
                         break;
-                    case WorksheetFunction.XF:
+                    case RecordType.XF:
                         XLStyle style = new XLStyle(this, reader);
                         styleTable.Add(style);
                         if (styleTable.Count == 1)
                             DefaultFont = styleTable[0].Font;
                         break;
-                    case WorksheetFunction.Sst:
+                    case RecordType.Sst:
                         sharedStrings.Load(reader);
                         break;
-                    case WorksheetFunction.BoundSheet:
+                    case RecordType.BoundSheet:
                         var sheet = new XLSheet(this, reader);
                         if (sheet.IsVisibleState)
                         {
                             sheets.Add(sheet);
                         }
                         break;
-                    case WorksheetFunction.Date1904:
+                    case RecordType.Date1904:
                         date1904 = reader.ReadInt16() == 1;
                         break;
-                    case WorksheetFunction.SupBook:
+                    case RecordType.SupBook:
                         reader.ReadInt16();
                         if (reader.RecordSize <= 4)
                         {
                             supBookFlags = reader.ReadInt16();
                         }
                         break;
-                    case WorksheetFunction.ExternSheet:
+                    case RecordType.ExternSheet:
                         int count = reader.ReadUInt16();
                         for (int i = 0; i < count; i++)
                         {
                             externSheets.Add(new TripleIndex(reader.ReadInt16(), reader.ReadInt16(), reader.ReadInt16()));
                         }
                         break;
-                    case WorksheetFunction.DefinedNameRecord:
+                    case RecordType.DefinedNameRecord:
                         try
                         {
                             drawingRecords.Add(new DefinedName(this, reader, supBookFlags == 14849));
@@ -1846,20 +1846,20 @@ namespace C1.Excel
                         {
                         } // non supported external link
                         break;
-                    case WorksheetFunction.Xct:
-                    case WorksheetFunction.Crn:
+                    case RecordType.Xct:
+                    case RecordType.Crn:
                         if (externCacheRecords == null)
                         {
                             externCacheRecords = new RecordSequence();
                         }
                         externCacheRecords.ReadRecord(reader);
                         break;
-                    case WorksheetFunction.Lbl:
+                    case RecordType.Lbl:
                         XLNamedRange namedRange = new XLNamedRange(this, reader);
                         if (!namedRangeStore.IsDuplicate(namedRange))
                             namedRangeStore.Add(namedRange);
                         break;
-                    case WorksheetFunction.Palette:
+                    case RecordType.Palette:
                         List<Color> colors = new List<Color>();
                         ushort colorCount = reader.ReadUInt16();
 
@@ -1911,16 +1911,16 @@ namespace C1.Excel
                         }
                         SetCustomPalette(colors, false);
                         break;
-                    case WorksheetFunction.MsoDrawingGroup:
-                    case WorksheetFunction.HFPicture:
-                    case WorksheetFunction.MsoDrawingSelection:
-                    case WorksheetFunction.Excel9File:
-                    case WorksheetFunction.RecalcId:
-                    case WorksheetFunction.Theme:
-                    case WorksheetFunction.ForceFullCalculation:
-                    case WorksheetFunction.BookExt:
+                    case RecordType.MsoDrawingGroup:
+                    case RecordType.HFPicture:
+                    case RecordType.MsoDrawingSelection:
+                    case RecordType.Excel9File:
+                    case RecordType.RecalcId:
+                    case RecordType.Theme:
+                    case RecordType.ForceFullCalculation:
+                    case RecordType.BookExt:
                         // opaque workbook records
-                        if (reader.RecordType == WorksheetFunction.BookExt)
+                        if (reader.RecordType == RecordType.BookExt)
                         {
                             customXml = string.Empty;
                         }
@@ -1989,11 +1989,11 @@ namespace C1.Excel
             // create reader and read first record (should be BOF)
             BiffReader substream = new BiffReader(stream, -1L);
             substream.LoadNextRecord();
-            if (substream.RecordType != WorksheetFunction.Bof)
+            if (substream.RecordType != RecordType.Bof)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
-            while (substream.RecordType != WorksheetFunction.Eof)
+            while (substream.RecordType != RecordType.Eof)
             {
                 records.ReadRecord(substream);
                 substream.LoadNextRecord();
@@ -2007,7 +2007,7 @@ namespace C1.Excel
                 return;
             for (int i = 0; i < externCacheRecords.Count; i++)
             {
-                if (externCacheRecords[i].RecordType == WorksheetFunction.Xct)
+                if (externCacheRecords[i].RecordType == RecordType.Xct)
                 {
                     byte[] data = externCacheRecords[i].Data;
                     int count = (data[1] << 8) + data[0];
@@ -2017,7 +2017,7 @@ namespace C1.Excel
                     if (sheetIndex < 0 || sheetIndex >= Sheets.Count || count == 0)
                     {
                         externCacheRecords.RemoveAt(i);
-                        for (; count > 0 && externCacheRecords[i].RecordType == WorksheetFunction.Crn; count--)
+                        for (; count > 0 && externCacheRecords[i].RecordType == RecordType.Crn; count--)
                             externCacheRecords.RemoveAt(i);
                         i--;
                     }
@@ -2300,7 +2300,7 @@ namespace C1.Excel
             // author, padded to the fixed record size
             if (authorName != null && authorName.Length > 0)
             {
-                writer.BeginRecord(WorksheetFunction.WriteAccess);
+                writer.BeginRecord(RecordType.WriteAccess);
                 writer.WriteString(authorName);
                 for (int i = authorName.Length; i < 109; i++)
                 {
@@ -2315,7 +2315,7 @@ namespace C1.Excel
             {
             }
             int activeSheet = Math.Max((int)firstSheet, Sheets.FirstSelectedIndex());
-            writer.BeginRecord(WorksheetFunction.Window1);
+            writer.BeginRecord(RecordType.Window1);
             writer.WriteInt16(100);
             writer.WriteInt16(100);
             writer.WriteInt16(9000);
@@ -2341,7 +2341,7 @@ namespace C1.Excel
             {
                 if (key >= FirstUserFormatIndex)
                 {
-                    writer.BeginRecord(WorksheetFunction.Format);
+                    writer.BeginRecord(RecordType.Format);
                     writer.WriteInt16(key);
                     writer.WriteString(builtinFormatNames[key]);
                     writer.EndRecord();
@@ -2372,7 +2372,7 @@ namespace C1.Excel
             int paletteCount = Palette != null ? paletteColors.Count : 0;
             if (paletteCount > 8)
             {
-                writer.BeginRecord(WorksheetFunction.Palette);
+                writer.BeginRecord(RecordType.Palette);
                 writer.WriteUInt16((ushort)(paletteCount - 8));
                 for (int i = 8; i < paletteCount; i++)
                 {
@@ -2398,7 +2398,7 @@ namespace C1.Excel
                 {
                     if (name.IsHidden)
                     {
-                        writer.BeginRecord(WorksheetFunction.SupBook);
+                        writer.BeginRecord(RecordType.SupBook);
                         writer.WriteInt16(1);
                         writer.WriteUInt16(14849);
                         writer.EndRecord();
@@ -2406,14 +2406,14 @@ namespace C1.Excel
                     name.Write(writer);
                 }
             }
-            writer.BeginRecord(WorksheetFunction.SupBook);
+            writer.BeginRecord(RecordType.SupBook);
             writer.WriteInt16((short)sheets.Count);
             writer.WriteUInt16(1025);
             writer.EndRecord();
 
             if (externSheets.Count > 0)
             {
-                writer.BeginRecord(WorksheetFunction.ExternSheet);
+                writer.BeginRecord(RecordType.ExternSheet);
                 writer.WriteUInt16((ushort)externSheets.Count);
                 foreach (TripleIndex externSheet in externSheets)
                 {
@@ -2431,7 +2431,7 @@ namespace C1.Excel
             {
                 sharedStrings.Save(writer);
             }
-            writer.BeginRecord(WorksheetFunction.Eof);
+            writer.BeginRecord(RecordType.Eof);
             writer.EndRecord();
 
             // sheets

@@ -1335,7 +1335,7 @@ namespace C1.Excel
 			fs.Position = BiffOffset;
 			BiffReader rec = new BiffReader(fs, -1L);
 			rec.LoadNextRecord();
-			if (rec.RecordType == WorksheetFunction.Bof)
+			if (rec.RecordType == RecordType.Bof)
 			{
 				FileHeader header = new FileHeader(rec);
 				if (header.IsBiff8)
@@ -1352,7 +1352,7 @@ namespace C1.Excel
 			fs.Position = BiffOffset;
 			BiffReader rec = new BiffReader(fs, nStreamSize);
 			rec.LoadNextRecord();
-			if (rec.RecordType != WorksheetFunction.Bof)
+			if (rec.RecordType != RecordType.Bof)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			FileHeader header = new FileHeader(rec);
@@ -1365,11 +1365,11 @@ namespace C1.Excel
 			while (true)
 			{
 				rec.LoadNextRecord();
-				if (rec.RecordType == WorksheetFunction.Eof || (ushort)rec.RecordType == 0)
+				if (rec.RecordType == RecordType.Eof || (ushort)rec.RecordType == 0)
 					break;
 				switch (rec.RecordType)
 				{
-					case WorksheetFunction.DefaultRowHeight:
+					case RecordType.DefaultRowHeight:
 						StoredDefaultRowHeight = rec.ReadUInt16();
 						DefaultRowHeightValue = rec.ReadUInt16();
 						if (Book != null)
@@ -1379,54 +1379,54 @@ namespace C1.Excel
 									Book.compatibilityModeValue = CompatibilityMode.Excel2007;
 						}
 						break;
-					case WorksheetFunction.DefColWidth:
+					case RecordType.DefColWidth:
 						DefaultColumnWidthValue = (ushort)Math.Round((double)(rec.ReadUInt16() * 256 * 120f / Workbook.TwipsPerChar));
 						break;
-					case WorksheetFunction.StandardWidth:
+					case RecordType.StandardWidth:
 						DefaultColumnWidthValue = rec.ReadUInt16();
 						break;
-					case WorksheetFunction.ColInfo:
+					case RecordType.ColInfo:
 						Columns.ReadColumns(rec);
 						break;
-					case WorksheetFunction.Row:
+					case RecordType.Row:
 						Rows.ReadRows(rec);
 						break;
-					case WorksheetFunction.CalcMode:
+					case RecordType.CalcMode:
 						Book.CalculationMode = (CalculationMode)rec.ReadInt16();
 						break;
-					case WorksheetFunction.RefMode:
+					case RecordType.RefMode:
 						if (rec.ReadInt16() == 0)
 							Book.ReferenceMode = XLReferenceMode.R1C1;
 						else
 							Book.ReferenceMode = XLReferenceMode.A1;
 						break;
-					case WorksheetFunction.Formula:
-					case WorksheetFunction.MulRK:
-					case WorksheetFunction.MulBlank:
-					case WorksheetFunction.LabelSst:
-					case WorksheetFunction.Blank:
-					case WorksheetFunction.Number:
-					case WorksheetFunction.Label:
-					case WorksheetFunction.BoolErr:
-					case WorksheetFunction.RK:
+					case RecordType.Formula:
+					case RecordType.MulRK:
+					case RecordType.MulBlank:
+					case RecordType.LabelSst:
+					case RecordType.Blank:
+					case RecordType.Number:
+					case RecordType.Label:
+					case RecordType.BoolErr:
+					case RecordType.RK:
 						XLCell.ReadRecord(this, rec);
 						break;
-					case WorksheetFunction.Header:
-					case WorksheetFunction.Footer:
-					case WorksheetFunction.LeftMargin:
-					case WorksheetFunction.RightMargin:
-					case WorksheetFunction.TopMargin:
-					case WorksheetFunction.BottomMargin:
-					case WorksheetFunction.PrintHeaders:
-					case WorksheetFunction.PrintGridlines:
-					case WorksheetFunction.WsBool:
-					case WorksheetFunction.HCenter:
-					case WorksheetFunction.VCenter:
-					case WorksheetFunction.Setup:
-					case WorksheetFunction.HeaderFooter:
+					case RecordType.Header:
+					case RecordType.Footer:
+					case RecordType.LeftMargin:
+					case RecordType.RightMargin:
+					case RecordType.TopMargin:
+					case RecordType.BottomMargin:
+					case RecordType.PrintHeaders:
+					case RecordType.PrintGridlines:
+					case RecordType.WsBool:
+					case RecordType.HCenter:
+					case RecordType.VCenter:
+					case RecordType.Setup:
+					case RecordType.HeaderFooter:
 						PrintSettings.ReadSettings(rec);
 						break;
-					case WorksheetFunction.MergeCells:
+					case RecordType.MergeCells:
 						{
 							int nCount = rec.ReadUInt16();
 							for (int i = 0; i < nCount; i++)
@@ -1436,7 +1436,7 @@ namespace C1.Excel
 							}
 						}
 						break;
-					case WorksheetFunction.Selection:
+					case RecordType.Selection:
 						{
 							rec.ReadByte();
 							rec.ReadUInt16();
@@ -1452,7 +1452,7 @@ namespace C1.Excel
 							SelectedCellRanges.ActiveIndex = ActiveList;
 						}
 						break;
-					case WorksheetFunction.Hyperlink:
+					case RecordType.Hyperlink:
 						{
 							HyperlinkRecord hyperlinks = new HyperlinkRecord(rec);
 							for (int row = hyperlinks.RowFirst; row <= hyperlinks.RowLast; row++)
@@ -1460,15 +1460,15 @@ namespace C1.Excel
 									this[row, col].Hyperlink = hyperlinks.Address;
 						}
 						break;
-					case WorksheetFunction.Bof:
+					case RecordType.Bof:
 						// skip the embedded substream
-						while (rec.RecordType != WorksheetFunction.Eof)
+						while (rec.RecordType != RecordType.Eof)
 							rec.LoadNextRecord();
 						break;
-					case WorksheetFunction.Protect:
+					case RecordType.Protect:
 						Locked = rec.ReadInt16() != 0;
 						break;
-					case WorksheetFunction.Window2:
+					case RecordType.Window2:
 						{
 							short nFlag = rec.ReadInt16();
 							if ((nFlag & 512) != 0)
@@ -1486,16 +1486,16 @@ namespace C1.Excel
 							GridColorIndex = rec.ReadInt16();
 						}
 						break;
-					case WorksheetFunction.Scl:
+					case RecordType.Scl:
 						Scale = 100 * rec.ReadInt16() / rec.ReadInt16();
 						break;
-					case WorksheetFunction.Pane:
+					case RecordType.Pane:
 						if (!hasFrozenPanes)
 							break;
 						Columns.Frozen = rec.ReadInt16();
 						Rows.Frozen = rec.ReadInt16();
 						break;
-					case WorksheetFunction.SheetExt:
+					case RecordType.SheetExt:
 						{
 							rec.ReadInt16();
 							rec.ReadInt16();
@@ -1505,37 +1505,37 @@ namespace C1.Excel
 							TabColorValue = (nColor != 0x7F) ? XLStyle.ColorFromIndex(nColor) : Color.Transparent;
 						}
 						break;
-					case WorksheetFunction.Guts:
+					case RecordType.Guts:
 						RowOutlineSetting = rec.ReadUInt16();
 						ColumnOutlineSetting = rec.ReadUInt16();
 						rec.ReadUInt16();
 						rec.ReadUInt16();
 						break;
-					case WorksheetFunction.TxO:
+					case RecordType.TxO:
 						if (SheetObjects == null)
 							SheetObjects = new RecordSequence();
 						SheetObjects.ReadRecords(rec, 2);
-						if (rec.PeekRecordType() != WorksheetFunction.Continue)
+						if (rec.PeekRecordType() != RecordType.Continue)
 							break;
 						for (int i = 0; i < 3; i++)
 						{
 							rec.LoadNextRecord();
-							WorksheetFunction type = rec.RecordType;
+							RecordType type = rec.RecordType;
 							byte[] data = rec.CopyRecordBytes();
-							if (type == WorksheetFunction.Continue)
-								type = WorksheetFunction.MsoDrawing;
+							if (type == RecordType.Continue)
+								type = RecordType.MsoDrawing;
 							SheetObjects.Add(new RecordEntry(type, data));
 						}
 						break;
-					case WorksheetFunction.CondFmt:
-					case WorksheetFunction.CF:
+					case RecordType.CondFmt:
+					case RecordType.CF:
 						ConditionalFormattings.ReadRecord(rec);
 						break;
-					case WorksheetFunction.DVal:
-					case WorksheetFunction.DV:
+					case RecordType.DVal:
+					case RecordType.DV:
 						DataValidations.ReadRecords(rec);
 						break;
-					case WorksheetFunction.BackgroundImage:
+					case RecordType.BackgroundImage:
 						{
 							rec.ReadInt16();
 							rec.ReadInt16();
@@ -1565,42 +1565,42 @@ namespace C1.Excel
 							Background = bmp;
 						}
 						break;
-					case WorksheetFunction.Password:
-					case WorksheetFunction.Note:
-					case WorksheetFunction.Obj:
-					case WorksheetFunction.ObjectProtect:
-					case WorksheetFunction.ImageData:
-					case WorksheetFunction.FilterMode:
-					case WorksheetFunction.AutoFilterInfo:
-					case WorksheetFunction.AutoFilter:
-					case WorksheetFunction.SxString:
-					case WorksheetFunction.ParamQry:
-					case WorksheetFunction.ScenarioProtect:
-					case WorksheetFunction.MsoDrawingGroup:
-					case WorksheetFunction.MsoDrawing:
-					case WorksheetFunction.HFPicture:
-					case WorksheetFunction.MsoDrawingSelection:
-					case WorksheetFunction.Qsi:
-					case WorksheetFunction.HyperlinkTooltip:
-					case WorksheetFunction.QsiSxTag:
-					case WorksheetFunction.DbQueryExt:
-					case WorksheetFunction.ExtString:
-					case WorksheetFunction.TxtQuery:
-					case WorksheetFunction.Qsir:
-					case WorksheetFunction.Qsif:
-					case WorksheetFunction.OleDbConn:
-					case WorksheetFunction.BookExt:
-					case WorksheetFunction.FeatHdr11:
-					case WorksheetFunction.Feature11:
-					case WorksheetFunction.DropDownObjIds:
-					case WorksheetFunction.ContinueFrt11:
-					case WorksheetFunction.List12:
-					case WorksheetFunction.Feature12:
+					case RecordType.Password:
+					case RecordType.Note:
+					case RecordType.Obj:
+					case RecordType.ObjectProtect:
+					case RecordType.ImageData:
+					case RecordType.FilterMode:
+					case RecordType.AutoFilterInfo:
+					case RecordType.AutoFilter:
+					case RecordType.SxString:
+					case RecordType.ParamQry:
+					case RecordType.ScenarioProtect:
+					case RecordType.MsoDrawingGroup:
+					case RecordType.MsoDrawing:
+					case RecordType.HFPicture:
+					case RecordType.MsoDrawingSelection:
+					case RecordType.Qsi:
+					case RecordType.HyperlinkTooltip:
+					case RecordType.QsiSxTag:
+					case RecordType.DbQueryExt:
+					case RecordType.ExtString:
+					case RecordType.TxtQuery:
+					case RecordType.Qsir:
+					case RecordType.Qsif:
+					case RecordType.OleDbConn:
+					case RecordType.BookExt:
+					case RecordType.FeatHdr11:
+					case RecordType.Feature11:
+					case RecordType.DropDownObjIds:
+					case RecordType.ContinueFrt11:
+					case RecordType.List12:
+					case RecordType.Feature12:
 						if (SheetObjects == null)
 							SheetObjects = new RecordSequence();
 						SheetObjects.ReadRecord(rec);
 						break;
-					case WorksheetFunction.HorizontalPageBreaks:
+					case RecordType.HorizontalPageBreaks:
 						{
 							int cbrk = rec.ReadInt16();
 							for (int i = 0; i < cbrk; i++)
@@ -1617,7 +1617,7 @@ namespace C1.Excel
 							}
 						}
 						break;
-					case WorksheetFunction.VerticalPageBreaks:
+					case RecordType.VerticalPageBreaks:
 						{
 							int cbrk2 = rec.ReadInt16();
 							for (int i = 0; i < cbrk2; i++)
@@ -1666,7 +1666,7 @@ namespace C1.Excel
 
 		internal void WriteBiffSheetHeader(BiffWriter list)
 		{
-			list.BeginRecord(WorksheetFunction.BoundSheet);
+			list.BeginRecord(RecordType.BoundSheet);
 			list.WriteUInt32(BiffOffset);
 			list.WriteByte(VisibilityCode);
 			list.WriteByte(SheetTypeCode);
@@ -1685,10 +1685,10 @@ namespace C1.Excel
 			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
 			save_bof.WriteTo(list);
 
-			list.BeginRecord(WorksheetFunction.CalcMode);
+			list.BeginRecord(RecordType.CalcMode);
 			list.WriteInt16((short)Book.CalculationMode);
 			list.EndRecord();
-			list.BeginRecord(WorksheetFunction.RefMode);
+			list.BeginRecord(RecordType.RefMode);
 			list.WriteInt16((short)(Book.ReferenceMode == XLReferenceMode.R1C1 ? 0 : 1));
 			list.EndRecord();
 
@@ -1696,13 +1696,13 @@ namespace C1.Excel
 			{
 				if (PrintSettings.PrintHeaders)
 				{
-					list.BeginRecord(WorksheetFunction.PrintHeaders);
+					list.BeginRecord(RecordType.PrintHeaders);
 					list.WriteInt16(1);
 					list.EndRecord();
 				}
 				if (PrintSettings.PrintGridlines)
 				{
-					list.BeginRecord(WorksheetFunction.PrintGridlines);
+					list.BeginRecord(RecordType.PrintGridlines);
 					list.WriteInt16(1);
 					list.EndRecord();
 				}
@@ -1713,7 +1713,7 @@ namespace C1.Excel
 			if (val == 0 && DefaultRowHeightValue != 255)
 				val = 13;
 
-			list.BeginRecord(WorksheetFunction.DefaultRowHeight);
+			list.BeginRecord(RecordType.DefaultRowHeight);
 			list.WriteUInt16((ushort)(val & 0x0FFF));
 			list.WriteUInt16(DefaultRowHeightValue);
 			list.EndRecord();
@@ -1731,7 +1731,7 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(WorksheetFunction.HorizontalPageBreaks);
+				list.BeginRecord(RecordType.HorizontalPageBreaks);
 				list.WriteInt16((short)cbrk);
 				for (i = 0; i < Rows.Count; i++)
 				{
@@ -1752,7 +1752,7 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(WorksheetFunction.VerticalPageBreaks);
+				list.BeginRecord(RecordType.VerticalPageBreaks);
 				list.WriteInt16((short)cbrk);
 				for (i = 0; i < Columns.Count; i++)
 				{
@@ -1768,13 +1768,13 @@ namespace C1.Excel
 
 			if (Locked)
 			{
-				list.BeginRecord(WorksheetFunction.Protect);
+				list.BeginRecord(RecordType.Protect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ObjectProtect);
+				list.BeginRecord(RecordType.ObjectProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(WorksheetFunction.ScenarioProtect);
+				list.BeginRecord(RecordType.ScenarioProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
 			}
@@ -1803,7 +1803,7 @@ namespace C1.Excel
 					}
 					n -= nb;
 				}
-				list.BeginRecord(WorksheetFunction.BackgroundImage);
+				list.BeginRecord(RecordType.BackgroundImage);
 				list.WriteInt16(9);
 				list.WriteInt16(1);
 				list.WriteInt32(bmpBytes.Length + 12);
@@ -1819,12 +1819,12 @@ namespace C1.Excel
 
 			//width of columns
 			ushort nColWidth = (ushort)Math.Round((double)((float)DefaultColumnWidthValue * (float)Workbook.TwipsPerChar / 256f / 120f));
-			list.BeginRecord(WorksheetFunction.DefColWidth);
+			list.BeginRecord(RecordType.DefColWidth);
 			list.WriteUInt16(nColWidth);
 			list.EndRecord();
 			if (nColWidth != 8)
 			{
-				list.BeginRecord(WorksheetFunction.StandardWidth);
+				list.BeginRecord(RecordType.StandardWidth);
 				list.WriteUInt16(DefaultColumnWidthValue);
 				list.EndRecord();
 			}
@@ -1840,7 +1840,7 @@ namespace C1.Excel
 				nc = Math.Max(nc, range.ColumnTo + 1);
 			}
 
-			list.BeginRecord(WorksheetFunction.Dimensions);
+			list.BeginRecord(RecordType.Dimensions);
 			list.WriteInt32(0);
 			list.WriteInt32(nr);
 			list.WriteInt16(0);
@@ -1892,7 +1892,7 @@ namespace C1.Excel
 			int viewTop = VisibleFrozenRowCount;
 			int viewLeft = VisibleFrozenColumnCount;
 
-			list.BeginRecord(WorksheetFunction.Window2);
+			list.BeginRecord(RecordType.Window2);
 			list.WriteInt16((short)OFlags);
 			if (topRow < viewTop || topCol < viewLeft)
 			{
@@ -1915,7 +1915,7 @@ namespace C1.Excel
 			//scale
 			if (ZoomPercent != 100)
 			{
-				list.BeginRecord(WorksheetFunction.Scl);
+				list.BeginRecord(RecordType.Scl);
 				int gcd = GreatestCommonDivisor(ZoomPercent, 100);
 				list.WriteInt16((short)(ZoomPercent / gcd));
 				list.WriteInt16((short)(100 / gcd));
@@ -1925,7 +1925,7 @@ namespace C1.Excel
 			if (Rows.Frozen > 0 || Columns.Frozen > 0)
 			{
 				byte ActivePane = (byte)FrozenPaneState;
-				list.BeginRecord(WorksheetFunction.Pane);
+				list.BeginRecord(RecordType.Pane);
 				list.WriteInt16((short)topCol);
 				list.WriteInt16((short)topRow);
 				list.WriteInt16((short)viewTop);
@@ -1938,7 +1938,7 @@ namespace C1.Excel
 			//color of tab
 			if (!XLStyle.IsTransparentBlack(TabColorValue))
 			{
-				list.BeginRecord(WorksheetFunction.SheetExt);
+				list.BeginRecord(RecordType.SheetExt);
 				list.WriteInt16(0x0862);
 				list.WriteInt16(0);
 				list.WriteInt32(0);
@@ -1949,7 +1949,7 @@ namespace C1.Excel
 			}
 
 			//selection
-			list.BeginRecord(WorksheetFunction.Selection);
+			list.BeginRecord(RecordType.Selection);
 			list.WriteByte(3);//panel
 			int ActiveCell = SelectedCellRanges.ActiveIndex;
 			XLCellRange range2 = SelectedCellRanges.Count > 0 ? SelectedCellRanges[ActiveCell] : new XLCellRange(this, Book.ReferenceMode == XLReferenceMode.R1C1 ? "R1C1" : "A1");
@@ -1976,7 +1976,7 @@ namespace C1.Excel
 				while (countToSave > 0)
 				{
 					int size = Math.Min(countToSave, 1024);
-					list.BeginRecord(WorksheetFunction.MergeCells);
+					list.BeginRecord(RecordType.MergeCells);
 					list.WriteInt16((short)size);
 					for (int i2 = processed; i2 < processed + size; i2++)
 					{
@@ -1992,7 +1992,7 @@ namespace C1.Excel
 				}
 			}
 			//outline
-			list.BeginRecord(WorksheetFunction.Guts);
+			list.BeginRecord(RecordType.Guts);
 			int rowm = RowMaxLevel;
 			int colm = ColumnMaxLevel;
 			list.WriteUInt16((ushort)(rowm > 0 ? (RowOutlineSetting == 0 ? 0x29 : RowOutlineSetting) : 0));
@@ -2012,7 +2012,7 @@ namespace C1.Excel
 			if (SheetObjects != null)
 				SheetObjects.WriteTo(list);
 
-			list.BeginRecord(WorksheetFunction.Eof);
+			list.BeginRecord(RecordType.Eof);
 			list.EndRecord();
 		}
 

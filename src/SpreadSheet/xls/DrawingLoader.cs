@@ -84,7 +84,7 @@ internal class DrawingLoader
 
                 switch (rec.RecordType)
                 {
-                    case WorksheetFunction.Obj:
+                    case RecordType.Obj:
                         if (gotImages && ReadOpaqueRecord(rec))
                         {
                             _dataObj.RemoveFromPosition();
@@ -95,15 +95,15 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case WorksheetFunction.MsoDrawingSelection:
+                    case RecordType.MsoDrawingSelection:
                         _dataObj.RemoveFromPosition();
                         break;
 
-                    case WorksheetFunction.Continue:
-                    case WorksheetFunction.MsoDrawingGroup:
-                    case WorksheetFunction.MsoDrawing:
-                    case WorksheetFunction.HFPicture:
-                        if (rec.RecordType == WorksheetFunction.Continue)
+                    case RecordType.Continue:
+                    case RecordType.MsoDrawingGroup:
+                    case RecordType.MsoDrawing:
+                    case RecordType.HFPicture:
+                        if (rec.RecordType == RecordType.Continue)
                         {
                             if (!gotImages)
                             {
@@ -115,21 +115,21 @@ internal class DrawingLoader
                                 byte[] b = dData.Data;
                                 RecordEntry nextDd = _dataObj.Next;
                                 UInt32 recType = (((UInt32)(b[3]) << 24) + ((UInt32)(b[2]) << 16) + ((UInt32)(b[1]) << 8) + b[0]);
-                                if (!(nextDd.RecordType == WorksheetFunction.Obj && recType == 0xF004000F ||
-                                      nextDd.RecordType == WorksheetFunction.TxO && recType == 0xF00D0000))
+                                if (!(nextDd.RecordType == RecordType.Obj && recType == 0xF004000F ||
+                                      nextDd.RecordType == RecordType.TxO && recType == 0xF00D0000))
                                 {
                                     _dataObj.MoveNext();
                                     continue;
                                 }
                             }
                         }
-                        else if (rec.RecordType == WorksheetFunction.HFPicture && dData.Data.Length >= 14)
+                        else if (rec.RecordType == RecordType.HFPicture && dData.Data.Length >= 14)
                         {
                             // skip the future record header and its flags
                             rec.ReadBytes(14);
                         }
 
-                        if (ParseOfficeDrawing(rec, rec.RecordType == WorksheetFunction.HFPicture))
+                        if (ParseOfficeDrawing(rec, rec.RecordType == RecordType.HFPicture))
                         {
                             _dataObj.RemoveFromPosition();
                             firstIteration = false;
@@ -145,7 +145,7 @@ internal class DrawingLoader
                             _dataObj.MoveNext();
                         }
                         dData = _dataObj.Current;
-                        if (dData != null && dData.RecordType == WorksheetFunction.Obj)
+                        if (dData != null && dData.RecordType == RecordType.Obj)
                         {
                             if (gotImages)
                             {
@@ -158,7 +158,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case WorksheetFunction.Note:
+                    case RecordType.Note:
                         {
                             bool haveMessage = false;
                             XLComment comment = new XLComment(rec);
@@ -196,7 +196,7 @@ internal class DrawingLoader
                         break;
 
                     // cache images
-                    case WorksheetFunction.ImageData:
+                    case RecordType.ImageData:
                         {
                             rec.ReadInt16(); // format
                             rec.ReadInt16(); // environment
@@ -226,7 +226,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case WorksheetFunction.TxO:
+                    case RecordType.TxO:
                         if (gotImages)
                         {
                             _dataObj.RemoveRecord(_dataObj.Position);
@@ -765,14 +765,14 @@ internal class DrawingLoader
                                 int msoDrawingCount = 0;
                                 for (int idx = _dataObj.Position + 1; idx < _dataObj.Count; ++idx)
                                 {
-                                    if (_dataObj[idx].RecordType == WorksheetFunction.TxO)
+                                    if (_dataObj[idx].RecordType == RecordType.TxO)
                                     {
                                         _go.ObjectData = _dataObj[idx];
                                     }
-                                    if (_dataObj[idx].RecordType != WorksheetFunction.Continue)
+                                    if (_dataObj[idx].RecordType != RecordType.Continue)
                                     {
                                         ++msoDrawingCount;
-                                        if (_dataObj[idx].RecordType == WorksheetFunction.TxO)
+                                        if (_dataObj[idx].RecordType == RecordType.TxO)
                                         {
                                             // It is a comment
                                             XLCommentShape msg = new XLCommentShape(Sheet, (string)null);
@@ -799,7 +799,7 @@ internal class DrawingLoader
                                             _go = msg;
 
                                             int i = _dataObj.Position;
-                                            while (i < _dataObj.Count && (i <= idx || _dataObj[i].RecordType == WorksheetFunction.Continue))
+                                            while (i < _dataObj.Count && (i <= idx || _dataObj[i].RecordType == RecordType.Continue))
                                             {
                                                 msg.Fragments.Add(_dataObj[i]);
                                                 i++;
@@ -812,8 +812,8 @@ internal class DrawingLoader
 
                                             break;
                                         }
-                                        if ((msoDrawingCount != 1 && _dataObj[idx].RecordType == WorksheetFunction.Obj) ||
-                                            (msoDrawingCount != 2 && _dataObj[idx].RecordType == WorksheetFunction.MsoDrawing))
+                                        if ((msoDrawingCount != 1 && _dataObj[idx].RecordType == RecordType.Obj) ||
+                                            (msoDrawingCount != 2 && _dataObj[idx].RecordType == RecordType.MsoDrawing))
                                             break;
                                     }
                                 }

@@ -31,13 +31,13 @@ internal class RecordSequence : Collection<RecordEntry>
     {
         Add(new RecordEntry(rec));
 
-        if (rec.PeekRecordType() == WorksheetFunction.Bof)
+        if (rec.PeekRecordType() == RecordType.Bof)
         {
             int cur = System.Math.Max(0, this.Count - 2);
             RemoveAt(cur);
             if (cur < this.Count)
                 RemoveAt(cur);
-            while (rec.RecordType != WorksheetFunction.Eof)
+            while (rec.RecordType != RecordType.Eof)
             {
                 rec.LoadNextRecord();
             }
@@ -45,7 +45,7 @@ internal class RecordSequence : Collection<RecordEntry>
         }
 
         int dataCount = 0;
-        while (rec.PeekRecordType() == WorksheetFunction.Continue)
+        while (rec.PeekRecordType() == RecordType.Continue)
         {
             rec.LoadNextRecord();
             Add(new RecordEntry(rec));
@@ -117,7 +117,7 @@ internal class RecordSequence : Collection<RecordEntry>
 
         while (index < Count)
         {
-            if (this[index].RecordType != WorksheetFunction.Continue)
+            if (this[index].RecordType != RecordType.Continue)
             {
                 break;
             }
@@ -136,32 +136,32 @@ internal class RecordSequence : Collection<RecordEntry>
 
         for (; startIndex > 0; --startIndex)
         {
-            if (this[startIndex].RecordType == WorksheetFunction.MsoDrawingGroup && this[startIndex - 1].RecordType == WorksheetFunction.MsoDrawingGroup)
+            if (this[startIndex].RecordType == RecordType.MsoDrawingGroup && this[startIndex - 1].RecordType == RecordType.MsoDrawingGroup)
             {
                 RemoveAt(startIndex);
                 continue;
             }
 
-            if (this[startIndex].RecordType == WorksheetFunction.HFPicture && this[startIndex - 1].RecordType == WorksheetFunction.HFPicture)
+            if (this[startIndex].RecordType == RecordType.HFPicture && this[startIndex - 1].RecordType == RecordType.HFPicture)
             {
                 RemoveAt(startIndex);
                 continue;
             }
 
-            if (this[startIndex].RecordType == WorksheetFunction.Continue && startIndex + 1 < Count)
+            if (this[startIndex].RecordType == RecordType.Continue && startIndex + 1 < Count)
             {
                 byte[] b = this[startIndex].Data;
                 UInt32 recType = (((UInt32)(b[3]) << 24) + ((UInt32)(b[2]) << 16) + ((UInt32)(b[1]) << 8) + b[0]);
-                if (this[startIndex + 1].RecordType == WorksheetFunction.Obj && recType == 0xF004000F)
+                if (this[startIndex + 1].RecordType == RecordType.Obj && recType == 0xF004000F)
                 {
                     break;
                 }
-                if (this[startIndex + 1].RecordType == WorksheetFunction.TxO && recType == 0xF00D0000)
+                if (this[startIndex + 1].RecordType == RecordType.TxO && recType == 0xF00D0000)
                 {
                     break;
                 }
             }
-            else if (this[startIndex].RecordType != WorksheetFunction.Continue)
+            else if (this[startIndex].RecordType != RecordType.Continue)
             {
                 break;
             }
@@ -200,7 +200,7 @@ internal class RecordSequence : Collection<RecordEntry>
         return end;
     }
 
-    internal void InsertAfterType(WorksheetFunction recId, byte[] data, WorksheetFunction tmpRecId)
+    internal void InsertAfterType(RecordType recId, byte[] data, RecordType tmpRecId)
     {
         RecordEntry tmpData = null;
 
@@ -210,7 +210,7 @@ internal class RecordSequence : Collection<RecordEntry>
             if (dData.RecordType == tmpRecId)
             {
                 // insert before the first record past the match and its continuations
-                while (i + 1 < this.Count && (this[i + 1].RecordType == tmpRecId || this[i + 1].RecordType == WorksheetFunction.Continue))
+                while (i + 1 < this.Count && (this[i + 1].RecordType == tmpRecId || this[i + 1].RecordType == RecordType.Continue))
                     i++;
                 tmpData = i + 1 < this.Count ? this[i + 1] : null;
                 break;
@@ -220,7 +220,7 @@ internal class RecordSequence : Collection<RecordEntry>
         InsertData(recId, data, tmpData);
     }
 
-    internal void InsertData(WorksheetFunction recId, byte[] data, RecordEntry compareData)
+    internal void InsertData(RecordType recId, byte[] data, RecordEntry compareData)
     {
         int idx = FindInsertIndex(compareData);
         Position = idx;
@@ -241,7 +241,7 @@ internal class RecordSequence : Collection<RecordEntry>
                 using (BinaryWriter bw = new BinaryWriter(stm))
                 {
                     int blockSize = System.Math.Min(8224, dataLength);
-                    if (dataLength != data.Length && recId == WorksheetFunction.HFPicture)
+                    if (dataLength != data.Length && recId == RecordType.HFPicture)
                     {
                         // future record header of a continued header/footer picture
                         bw.Write((UInt16)0x866);
@@ -259,9 +259,9 @@ internal class RecordSequence : Collection<RecordEntry>
 
                     idx++;
 
-                    if (data.Length - dataLength > 0 || recId != WorksheetFunction.MsoDrawingGroup)
+                    if (data.Length - dataLength > 0 || recId != RecordType.MsoDrawingGroup)
                     {
-                        recId = (recId != WorksheetFunction.HFPicture) ? WorksheetFunction.Continue : recId;
+                        recId = (recId != RecordType.HFPicture) ? RecordType.Continue : recId;
                     }
 
                     dataLength -= blockSize;
@@ -292,7 +292,7 @@ internal class RecordSequence : Collection<RecordEntry>
 
                 index++;
             }
-            while (index < Count && this[index].RecordType == WorksheetFunction.Continue);
+            while (index < Count && this[index].RecordType == RecordType.Continue);
 
             return ms.ToArray();
         }

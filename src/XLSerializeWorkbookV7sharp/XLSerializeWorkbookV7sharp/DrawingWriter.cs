@@ -74,7 +74,7 @@ namespace C1.Excel
           if (sheet.SheetObjects != null)
           foreach (RecordEntry i in sheet.SheetObjects)
           {
-            if (i.RecordType == WorksheetFunction.MsoDrawing)
+            if (i.RecordType == RecordType.MsoDrawing)
               ++imgObjs;
           }
 
@@ -89,7 +89,7 @@ namespace C1.Excel
         {
           // imgObjs will serve as OBJS count...
           foreach (RecordEntry i in m_dirtyState)
-            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
+            if (i.RecordType == RecordType.MsoDrawingGroup)
               imgObjs = 0;
         }
 
@@ -97,7 +97,7 @@ namespace C1.Excel
         if (shapeCount > 0 || imgObjs > 0)
         {
           foreach (RecordEntry i in m_dirtyState)
-            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
+            if (i.RecordType == RecordType.MsoDrawingGroup)
             {
               m_dirtyState.Remove(i);
               break;
@@ -109,7 +109,7 @@ namespace C1.Excel
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
               internalCreateObjectsRecords(bw, false);
-              m_dirtyState.InsertData(WorksheetFunction.MsoDrawingGroup, mem.ToArray(), null);
+              m_dirtyState.InsertData(RecordType.MsoDrawingGroup, mem.ToArray(), null);
             }
           }
         }
@@ -126,7 +126,7 @@ namespace C1.Excel
               bw.Write((ushort)0);
               bw.Write((ushort)2);
               internalCreateObjectsRecords(bw, true);
-              m_dirtyState.InsertAfterType(WorksheetFunction.HFPicture, mem.ToArray(), WorksheetFunction.MsoDrawingGroup);
+              m_dirtyState.InsertAfterType(RecordType.HFPicture, mem.ToArray(), RecordType.MsoDrawingGroup);
             }
           }
         }
@@ -143,9 +143,9 @@ namespace C1.Excel
         int groupSkip = 0;
         foreach (RecordEntry r in sheet16.SheetObjects)
         {
-          if (r.RecordType == WorksheetFunction.TxO)
+          if (r.RecordType == RecordType.TxO)
             groupSkip = 0;
-          if (r.RecordType == WorksheetFunction.MsoDrawing)
+          if (r.RecordType == RecordType.MsoDrawing)
             groupSkip += r.Data.Length;
         }
 
@@ -215,7 +215,7 @@ namespace C1.Excel
                             }
 
                             hackCount += (int)mem.Length;
-                            m_dirtyState.InsertData(WorksheetFunction.HFPicture, mem.ToArray(), null);
+                            m_dirtyState.InsertData(RecordType.HFPicture, mem.ToArray(), null);
                             cbPatches.Add(m_dirtyState.Current, patches);
                         }
                     }
@@ -243,7 +243,7 @@ namespace C1.Excel
                 List<int> patches = new List<int>();
                 internalCreateHeaderFooterRecords(bw, patches, ii == 0, false);
                 hackCount += (int)mem.Length;
-                m_dirtyState.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                m_dirtyState.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 cbPatches.Add(m_dirtyState.Current, patches);
               }
             }
@@ -253,7 +253,7 @@ namespace C1.Excel
               using (BinaryWriter bw = new BinaryWriter(mem))
               {
                 WriteShapeHeader(bw);
-                m_dirtyState.InsertData(WorksheetFunction.Obj, mem.ToArray(), m_shape.ObjectData);
+                m_dirtyState.InsertData(RecordType.Obj, mem.ToArray(), m_shape.ObjectData);
               }
             }
 
@@ -268,7 +268,7 @@ namespace C1.Excel
                   bw.Write(0);
 
                   hackCount += (int)mem.Length;
-                  m_dirtyState.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                  m_dirtyState.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 }
               }
 
@@ -292,7 +292,7 @@ namespace C1.Excel
               byte[] bytes = mem.ToArray();
               byte[] buf = new byte[bytes.Length - 4];
               Array.Copy(bytes, 4, buf, 0, buf.Length);
-              m_dirtyState.InsertData(WorksheetFunction.Note, buf, null);
+              m_dirtyState.InsertData(RecordType.Note, buf, null);
             }
           }
 
@@ -343,20 +343,20 @@ namespace C1.Excel
                     bw.Write((ushort)buf.PlainText.Length);
                     bw.Write((ushort)((buf.FontIndexes.Count + (buf.FontIndexes.ContainsKey(0) ? 1 : 2)) * 8)); // runs, a dummy first run if none starts at 0, and the last run
                     bw.Write(0);
-                    m_dirtyState.InsertData(WorksheetFunction.TxO, ms1.ToArray(), shapeState);
+                    m_dirtyState.InsertData(RecordType.TxO, ms1.ToArray(), shapeState);
                 }
             }
       using (MemoryStream mem = new MemoryStream())
       {
         BiffWriter ftm = new BiffWriter(mem, -1L);
-        ftm.BeginRecord(WorksheetFunction.Continue);
+        ftm.BeginRecord(RecordType.Continue);
         ftm.WriteValue(Book, buf.PlainText);
         ftm.EndRecord();
 
         byte[] bytes = mem.ToArray();
         byte[] buf2 = new byte[bytes.Length - 6];
         Array.Copy(bytes, 6, buf2, 0, buf2.Length);
-        m_dirtyState.InsertData(WorksheetFunction.Continue, buf2, shapeState);
+        m_dirtyState.InsertData(RecordType.Continue, buf2, shapeState);
       }
 
       using (MemoryStream ms2 = new MemoryStream())
@@ -380,7 +380,7 @@ namespace C1.Excel
           bw.Write((ushort)0x7FFF);
           bw.Write((uint)0);
 
-          m_dirtyState.InsertData(WorksheetFunction.Continue, ms2.ToArray(), shapeState);
+          m_dirtyState.InsertData(RecordType.Continue, ms2.ToArray(), shapeState);
         }
       }
     }
@@ -527,7 +527,7 @@ namespace C1.Excel
           {
             foreach (RecordEntry r in sht.SheetObjects)
             {
-              if (r.RecordType == WorksheetFunction.MsoDrawing)
+              if (r.RecordType == RecordType.MsoDrawing)
               {
                 foreach (XLShape blah in r.Shapes)
                 {
@@ -706,7 +706,7 @@ namespace C1.Excel
       {
         foreach (RecordEntry i in sheet.SheetObjects)
         {
-          if (i.RecordType == WorksheetFunction.MsoDrawing)
+          if (i.RecordType == RecordType.MsoDrawing)
             shapeCount += i.Shapes.Count;
         }
       }

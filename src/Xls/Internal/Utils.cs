@@ -40,7 +40,7 @@ internal class BiffReader
     InputStream = RecordStream = stream;
     ContinueLimit = length;
   }
-  internal BiffReader(Stream stream, WorksheetFunction recordType)
+  internal BiffReader(Stream stream, RecordType recordType)
   {
     RecordStream = stream;
     RecordTypeCode = (ushort)recordType;
@@ -99,7 +99,7 @@ internal class BiffReader
   /// </summary>
   /// <returns>RecordType of the next record in the stream.</returns>
   /// <remarks>Use the method when reading the spreadsheet bytes to peek the next record type and change the behavior of reading the stream accordingly.</remarks>
-  internal WorksheetFunction PeekRecordType()
+  internal RecordType PeekRecordType()
   {
     if (Context != null)
     {
@@ -107,18 +107,18 @@ internal class BiffReader
       var rec = Context.MoveNext();
       Context.Position = pos;
       if (rec == null)
-        return WorksheetFunction.Bof;
+        return RecordType.Bof;
       return rec.RecordType;
     }
     ushort code = (ushort)(InputStream.ReadByte() + (InputStream.ReadByte() << 8));
     InputStream.Position -= 2; // move back
-    return (WorksheetFunction)code;
+    return (RecordType)code;
   }
-  internal WorksheetFunction RecordType
+  internal RecordType RecordType
   {
     get
     {
-      return (WorksheetFunction)RecordTypeCode;
+      return (RecordType)RecordTypeCode;
     }
   }
   internal short RecordSize
@@ -345,7 +345,7 @@ internal class BiffWriter
     ContinueLimit = length;
     OutputStream = stream;
   }
-  internal void BeginRecord(WorksheetFunction recType)
+  internal void BeginRecord(RecordType recType)
   {
     MemoryStream mem = new MemoryStream();
     this.RecordWriter = new BinaryWriter(mem);
@@ -426,7 +426,7 @@ internal class BiffWriter
       if (startIdx > 0)
       { // new record, no extra value
         EndRecord();
-        BeginRecord(WorksheetFunction.Continue);
+        BeginRecord(RecordType.Continue);
       }
       else
         chunk += 8 - (int)RecordWriter.BaseStream.Position; // fill full block if writing the first chunk
@@ -458,7 +458,7 @@ internal class BiffWriter
     if ((int)RecordWriter.BaseStream.Length + totalReqLen > 8214)
     {
       EndRecord();
-      BeginRecord(WorksheetFunction.Continue);
+      BeginRecord(RecordType.Continue);
     }
     // length
     if (firstByteLen)
@@ -474,7 +474,7 @@ internal class BiffWriter
       if (startIdx > 0)
       {
         EndRecord();
-        BeginRecord(WorksheetFunction.Continue);
+        BeginRecord(RecordType.Continue);
       }
       int length = Math.Min(chunkSize, strBytes.Length - startIdx);
       // flags
@@ -570,7 +570,7 @@ internal class FileHeader
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(WorksheetFunction.Bof);
+    writer.BeginRecord(RecordType.Bof);
     writer.WriteInt16(_version);
     writer.WriteInt16(_kind);
     writer.WriteInt16(_build);
@@ -609,7 +609,7 @@ internal class IndexEntry
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(WorksheetFunction.Style);
+    writer.BeginRecord(RecordType.Style);
     writer.WriteUInt16(this.Index);
     writer.WriteByte(this.Level);
     writer.WriteByte(this.Flags);

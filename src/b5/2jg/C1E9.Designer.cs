@@ -846,40 +846,40 @@ namespace C1.Excel
         {
             switch (br.RecordType)
             {
-                case WorksheetFunction.Header:
+                case RecordType.Header:
                     _header = br.ReadString();
                     break;
-                case WorksheetFunction.Footer:
+                case RecordType.Footer:
                     _footer = br.ReadString();
                     break;
-                case WorksheetFunction.HCenter:
+                case RecordType.HCenter:
                     _centerHorizontal = br.ReadInt16() != 0;
                     break;
-                case WorksheetFunction.VCenter:
+                case RecordType.VCenter:
                     _centerVertical = br.ReadInt16() != 0;
                     break;
-                case WorksheetFunction.LeftMargin:
+                case RecordType.LeftMargin:
                     _leftMargin = br.ReadDouble2();
                     break;
-                case WorksheetFunction.RightMargin:
+                case RecordType.RightMargin:
                     _rightMargin = br.ReadDouble2();
                     break;
-                case WorksheetFunction.TopMargin:
+                case RecordType.TopMargin:
                     _topMargin = br.ReadDouble2();
                     break;
-                case WorksheetFunction.BottomMargin:
+                case RecordType.BottomMargin:
                     _bottomMargin = br.ReadDouble2();
                     break;
-                case WorksheetFunction.PrintHeaders:
+                case RecordType.PrintHeaders:
                     _printHeaders = br.ReadInt16() != 0;
                     break;
-                case WorksheetFunction.PrintGridlines:
+                case RecordType.PrintGridlines:
                     _printGridlines = br.ReadInt16() != 0;
                     break;
-                case WorksheetFunction.WsBool:
+                case RecordType.WsBool:
                     _print1 = br.ReadInt16();
                     break;
-                case WorksheetFunction.Setup:
+                case RecordType.Setup:
                     {
                         paperKind = br.ReadInt16();
                         _scalingFactorPercent = br.ReadInt16();
@@ -900,7 +900,7 @@ namespace C1.Excel
 
                     }
                     break;
-                case WorksheetFunction.HeaderFooter:
+                case RecordType.HeaderFooter:
                     {
                         br.ReadInt16();
                         br.ReadInt16();
@@ -931,55 +931,55 @@ namespace C1.Excel
         {
             RefreshPictureCodes();
 
-            bw.BeginRecord(WorksheetFunction.WsBool);
+            bw.BeginRecord(RecordType.WsBool);
             bw.WriteInt16(_print1);
             bw.EndRecord();
 
             if (Header != null && Header.Length > 0)
             {
-                bw.BeginRecord(WorksheetFunction.Header);
+                bw.BeginRecord(RecordType.Header);
                 bw.WriteString(Header);
                 bw.EndRecord();
             }
             if (Footer != null && Footer.Length > 0)
             {
-                bw.BeginRecord(WorksheetFunction.Footer);
+                bw.BeginRecord(RecordType.Footer);
                 bw.WriteString(Footer);
                 bw.EndRecord();
             }
             if (CenterHorizontal)
             {
-                bw.BeginRecord(WorksheetFunction.HCenter);
+                bw.BeginRecord(RecordType.HCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (CenterVertical)
             {
-                bw.BeginRecord(WorksheetFunction.VCenter);
+                bw.BeginRecord(RecordType.VCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (MarginLeft >= 0)
             {
-                bw.BeginRecord(WorksheetFunction.LeftMargin);
+                bw.BeginRecord(RecordType.LeftMargin);
                 bw.WriteDouble(MarginLeft);
                 bw.EndRecord();
             }
             if (MarginRight >= 0)
             {
-                bw.BeginRecord(WorksheetFunction.RightMargin);
+                bw.BeginRecord(RecordType.RightMargin);
                 bw.WriteDouble(MarginRight);
                 bw.EndRecord();
             }
             if (MarginTop >= 0)
             {
-                bw.BeginRecord(WorksheetFunction.TopMargin);
+                bw.BeginRecord(RecordType.TopMargin);
                 bw.WriteDouble(MarginTop);
                 bw.EndRecord();
             }
             if (MarginBottom >= 0)
             {
-                bw.BeginRecord(WorksheetFunction.BottomMargin);
+                bw.BeginRecord(RecordType.BottomMargin);
                 bw.WriteDouble(MarginBottom);
                 bw.EndRecord();
             }
@@ -1008,7 +1008,7 @@ namespace C1.Excel
             }
             // the settings written are valid, so the reset bit is cleared
             SetPrint2Options(PrintFlags.ResetDefaults, false);
-            bw.BeginRecord(WorksheetFunction.Setup);
+            bw.BeginRecord(RecordType.Setup);
             bw.WriteInt16(PaperKind);
             bw.WriteInt16((short)ScalingFactor);
             bw.WriteInt16((short)StartPage);
@@ -1025,7 +1025,7 @@ namespace C1.Excel
             if (_pageHeaderUse != 0x04)
             {
                 Guid gFeaturePageHeaderFooter = Guid.Empty;
-                bw.BeginRecord(WorksheetFunction.HeaderFooter);
+                bw.BeginRecord(RecordType.HeaderFooter);
                 bw.WriteInt16((short)0x089C);
                 bw.WriteInt16((short)0);
                 bw.WriteInt32(0);

@@ -273,7 +273,7 @@ namespace C1.Excel
 		}
 		internal void WriteRecord(BiffWriter recorder)
 		{
-			recorder.BeginRecord(WorksheetFunction.DV);
+			recorder.BeginRecord(RecordType.DV);
 			int options = (byte)ValidationType;
 			options |= ((byte)ErrorStyle << 4);
 			if (TextLookup)

@@ -290,7 +290,7 @@ internal class ArrayToken : TokenBase
 
 	private string ReadText(BinaryReader reader)
 	{
-		BiffReader biffReader = new BiffReader(reader.BaseStream, WorksheetFunction.Blank);
+		BiffReader biffReader = new BiffReader(reader.BaseStream, RecordType.Blank);
 		return biffReader.ReadString();
 	}
 
@@ -300,7 +300,7 @@ internal class ArrayToken : TokenBase
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			BiffWriter biffWriter = new BiffWriter(memoryStream, -1L);
-			biffWriter.BeginRecord(WorksheetFunction.String);
+			biffWriter.BeginRecord(RecordType.String);
 			biffWriter.WriteEncodedString(text, true);
 			biffWriter.EndRecord();
 			size = (int)memoryStream.Length;

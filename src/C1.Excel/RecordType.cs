@@ -1,6 +1,6 @@
 using System;
 
-internal enum WorksheetFunction : ushort
+internal enum RecordType : ushort
 {
 	None = 0x0000,
 	Bof = 0x0809,
