@@ -1718,7 +1718,7 @@ namespace C1.Excel
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
             FileHeader header = new FileHeader(reader);
-            if (header.Kind != ColumnFlags.WorkbookGlobals || !header.IsBiff8)
+            if (header.Kind != SubstreamType.WorkbookGlobals || !header.IsBiff8)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
@@ -1753,7 +1753,7 @@ namespace C1.Excel
                         // embedded substream: keep charts as opaque data, skip the rest
                         header = new FileHeader(reader);
                         RecordSequence substream = null;
-                        if (header.Kind == ColumnFlags.Chart)
+                        if (header.Kind == SubstreamType.Chart)
                         {
                             substream = new RecordSequence();
                             sheetOpaqueRecords.Add(substream);
@@ -1941,13 +1941,13 @@ namespace C1.Excel
             var removed = new List<XLSheet>();
             foreach (XLSheet sheet in sheets)
             {
-                ColumnFlags kind = sheet.ReadBiffSheetInfo(stream);
-                if (kind == ColumnFlags.Worksheet)
+                SubstreamType kind = sheet.ReadBiffSheetInfo(stream);
+                if (kind == SubstreamType.Worksheet)
                 {
                     if (fillSheets)
                         sheet.ReadBiffRecords(stream, this.FileLength);
                 }
-                else if (kind == ColumnFlags.Chart)
+                else if (kind == SubstreamType.Chart)
                 {
                     if (fillSheets)
                         LoadOpaqueSheet(sheet, stream);
@@ -2294,7 +2294,7 @@ namespace C1.Excel
             {
                 writer.SerializeProgress += new TokenChangedHandler(OnReaderProgress);
             }
-            FileHeader header = new FileHeader(ColumnFlags.WorkbookGlobals);
+            FileHeader header = new FileHeader(SubstreamType.WorkbookGlobals);
             header.WriteTo(writer);
 
             // author, padded to the fixed record size

@@ -1330,7 +1330,7 @@ namespace C1.Excel
 		internal bool IsVisibleState { get { return SheetTypeCode == 0; } }
 		internal string RawCodeName { get { return rawCodeName; } set { rawCodeName = value; } }
 
-		internal ColumnFlags ReadBiffSheetInfo(Stream fs)
+		internal SubstreamType ReadBiffSheetInfo(Stream fs)
 		{
 			fs.Position = BiffOffset;
 			BiffReader rec = new BiffReader(fs, -1L);
@@ -1341,7 +1341,7 @@ namespace C1.Excel
 				if (header.IsBiff8)
 					return header.Kind;
 			}
-			return default(ColumnFlags);
+			return default(SubstreamType);
 		}
 
 		internal void ReadBiffRecords(System.IO.Stream fs, long nStreamSize)
@@ -1356,7 +1356,7 @@ namespace C1.Excel
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			FileHeader header = new FileHeader(rec);
-			if (!header.IsBiff8 || header.Kind != ColumnFlags.Worksheet)
+			if (!header.IsBiff8 || header.Kind != SubstreamType.Worksheet)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			if (Workbook.IsProgressSubscribed)
@@ -1682,7 +1682,7 @@ namespace C1.Excel
 			BiffOffset = (uint)fs.Position;//will update the BOUNDSHEET record when finished
 
 			BiffWriter list = new BiffWriter(fs, -1L);
-			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
+			FileHeader save_bof = new FileHeader(SubstreamType.Worksheet);
 			save_bof.WriteTo(list);
 
 			list.BeginRecord(RecordType.CalcMode);

@@ -544,7 +544,7 @@ internal class FileHeader
   uint _historyFlags;
   uint _lowestVersion;
 
-  internal FileHeader(ColumnFlags kind)
+  internal FileHeader(SubstreamType kind)
   {
     _version = 0x600;
     _kind = (short)kind;
@@ -579,9 +579,9 @@ internal class FileHeader
     writer.WriteUInt32(_lowestVersion);
     writer.EndRecord();
   }
-  internal ColumnFlags Kind
+  internal SubstreamType Kind
   {
-    get { return (ColumnFlags)_kind; }
+    get { return (SubstreamType)_kind; }
   }
   internal bool IsBiff8
   {

@@ -1,4 +1,4 @@
-internal enum ColumnFlags
+internal enum SubstreamType
 {
 	WorkbookGlobals = 5,
 	ColumnNumber = 6,
