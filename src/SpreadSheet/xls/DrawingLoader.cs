@@ -276,7 +276,7 @@ internal class DrawingLoader
                         if (_go != null)
                         {
                             _go.shapeId = rec.ReadInt16();
-                            _go.Options = (BorderFlags)rec.ReadInt16();
+                            _go.Options = (ObjectFlags)rec.ReadInt16();
                             _go.ClassId = ((long)rec.ReadInt32() << 32) + rec.ReadInt32();
                             parsedProperty = true;
                         }

@@ -51,7 +51,7 @@ namespace C1.Excel
         private string _macroName;
         private string _scriptExtRef;
         private byte[] _frtHeaderOldData;
-        private BorderFlags _flags;
+        private ObjectFlags _flags;
         private long _spid;
         private Dictionary<ushort, int> _backupProps;
         private RecordEntry _objectData;
@@ -68,8 +68,8 @@ namespace C1.Excel
 
         internal XLShape()
         {
-            _flags = BorderFlags.VisibleFlag | BorderFlags.DefaultFormattedFlag | 
-                BorderFlags.HaveSpt | BorderFlags.HaveAnchor;
+            _flags = ObjectFlags.VisibleFlag | ObjectFlags.DefaultFormattedFlag | 
+                ObjectFlags.HaveSpt | ObjectFlags.HaveAnchor;
             _backupProps = new Dictionary<ushort, int>();
             Anchor = AnchorType.Default;
             
@@ -444,7 +444,7 @@ namespace C1.Excel
             }
         }
 
-        internal BorderFlags Options
+        internal ObjectFlags Options
         {
             get
             {
