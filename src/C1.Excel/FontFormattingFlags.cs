@@ -1,7 +1,7 @@
 using System;
 
 [Flags]
-internal enum PatternFlags : byte
+internal enum FontFormattingFlags : byte
 {
 	Italic = 2,
 	MarginRight = 8,
