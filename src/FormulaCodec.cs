@@ -943,9 +943,9 @@ internal class FormulaCodec : ISheetNamed
 			return string.Empty;
 		string first = new CellReference(table._firstInputRow, table._firstInputColumn).ToString();
 		string second = new CellReference(table._sourceRow, table._sourceCol).ToString();
-		if (((int)table._flags & (int)CellFlags.Flag19) != 0)
+		if (((int)table._flags & (int)CellFlags.TableTwoInputs) != 0)
 			return "TABLE(" + first + "," + second + ")";
-		if (((int)table._flags & (int)CellFlags.Flag18) != 0)
+		if (((int)table._flags & (int)CellFlags.TableRowInput) != 0)
 			return "TABLE(" + first + ",)";
 		return "TABLE(," + first + ")";
 	}

@@ -8,8 +8,8 @@ internal enum CellFlags
 	FontNotExists = 0x0008,
 	Changed = 0x0020,
 	ChartElement = 0x2000,
-	Flag18 = 0x040000,
-	Flag19 = 0x080000,
+	TableRowInput = 0x040000,
+	TableTwoInputs = 0x080000,
 	Flag20 = 0x100000,
 	Flag21 = 0x200000,
 }
