@@ -262,21 +262,21 @@ namespace C1.Excel
 			int formula1Length = reader.ReadUInt16();
 			int formula2Length = reader.ReadUInt16();
 
-			AccessFlags flags = (AccessFlags)(uint)reader.ReadInt32();
+			ConditionalFormatFlags flags = (ConditionalFormatFlags)(uint)reader.ReadInt32();
 			reader.ReadInt16();
 			Priority = (int)((uint)flags & 0x00060000) >> 17;
 
-			if ((flags & AccessFlags.Flag20) != 0)
+			if ((flags & ConditionalFormatFlags.HasFont) != 0)
 			{
 				Font = new XLFontFormatting();
 				Font.Read(reader);
 			}
-			if ((flags & AccessFlags.Flag22) != 0)
+			if ((flags & ConditionalFormatFlags.HasBorder) != 0)
 			{
 				Border = new XLBorderFormatting();
 				Border.Read(reader);
 			}
-			if ((flags & AccessFlags.Flag23) != 0)
+			if ((flags & ConditionalFormatFlags.HasPattern) != 0)
 			{
 				Pattern = new XLPatternFormatting();
 				Pattern.Read(reader);
@@ -298,26 +298,26 @@ namespace C1.Excel
             formula1Content = CalcRPNTokenArray(book, FirstFormula, rowsOffset, colsOffset);
             formula2Content = CalcRPNTokenArray(book, SecondFormula, rowsOffset, colsOffset);
 
-            AccessFlags flag = AccessFlags.Defaults;
-			flag = (AccessFlags)(((uint)flag) | (((uint)Priority) << 17));
+            ConditionalFormatFlags flag = ConditionalFormatFlags.Defaults;
+			flag = (ConditionalFormatFlags)(((uint)flag) | (((uint)Priority) << 17));
 			if (Font != null)
-				flag |= AccessFlags.Flag20;
+				flag |= ConditionalFormatFlags.HasFont;
 			if (Border != null)
 			{
-				flag |= AccessFlags.Flag22;
-				flag &= (AccessFlags)~((uint)AccessFlags.CondFmtCFExBit);
+				flag |= ConditionalFormatFlags.HasBorder;
+				flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUseBorderSides);
 				if ((byte)Border.DiagonalStyle != 0 || !XLStyle.IsTransparent(Border.DiagonalColor))
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUseBorderLine);
+					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUseBorderLine);
 			}
 			if (Pattern != null)
 			{
-				flag |= AccessFlags.Flag23;
+				flag |= ConditionalFormatFlags.HasPattern;
 				if ((short)Pattern.Pattern != 0)
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternStyle);
+					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternStyle);
 				if (!XLStyle.IsTransparent(Pattern.ForeColor) && !XLStyle.MatchesRgbIndexed(Pattern.ForeColor, 255, 255, 255))
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternColor);
+					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternColor);
 				if (!XLStyle.IsTransparent(Pattern.BackColor))
-					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternBackground);
+					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternBackground);
 			}
 
 			writer.BeginRecord(RecordType.CF);
@@ -327,11 +327,11 @@ namespace C1.Excel
 			writer.WriteUInt16((ushort)(formula2Content.Length == 0 ? 0 : formula2Content.Length));
 			writer.WriteInt32((int)(uint)flag);
 			writer.WriteUInt16(0x8002);
-			if ((flag & AccessFlags.Flag20) != 0)
+			if ((flag & ConditionalFormatFlags.HasFont) != 0)
 				Font.Write(writer);
-			if ((flag & AccessFlags.Flag22) != 0)
+			if ((flag & ConditionalFormatFlags.HasBorder) != 0)
 				Border.Write(writer);
-			if ((flag & AccessFlags.Flag23) != 0)
+			if ((flag & ConditionalFormatFlags.HasPattern) != 0)
 				Pattern.Write(writer);
 			if (formula1Content.Length != 0)
 				writer.WriteByteRange(formula1Content, 0, formula1Content.Length);

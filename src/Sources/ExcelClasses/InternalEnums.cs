@@ -1,5 +1,5 @@
 [System.Flags]
-internal enum AccessFlags : uint
+internal enum ConditionalFormatFlags : uint
 {
     Flag1 = 1u,
     Flag2 = 2u,
@@ -23,14 +23,14 @@ internal enum AccessFlags : uint
     MidMask = 393216u,
     HighMaskA = 62914560u,
     HighMaskB = 2080374784u,
-    Flag20 = 67108864u,
+    HasFont = 67108864u,
     Flag21 = 134217728u,
-    Flag22 = 268435456u,
-    Flag23 = 536870912u,
+    HasBorder = 268435456u,
+    HasPattern = 536870912u,
     Flag24 = 1073741824u,
     Flag25 = 2147483648u,
     Defaults = 0x003FFFFFu,
-    CondFmtCFExBit = 0x3C00u,
+    DontUseBorderSides = 0x3C00u,
     DontUseBorderLine = 0xC000u,
 }
 
