@@ -931,13 +931,13 @@ namespace C1.Excel
                         nr.MenuText = Unescape((string)dn.Attribute("customMenu"));
                     var flags = nr.Flags;
                     if (Bool(dn, "hidden", false))
-                        flags |= OptionFlags.Option1;
+                        flags |= OptionFlags.Hidden;
                     if (Bool(dn, "function", false))
-                        flags |= OptionFlags.Option2;
+                        flags |= OptionFlags.Function;
                     if (Bool(dn, "vbProcedure", false))
-                        flags |= OptionFlags.Option3;
+                        flags |= OptionFlags.VbProcedure;
                     if (Bool(dn, "xlm", false))
-                        flags |= OptionFlags.Option4;
+                        flags |= OptionFlags.Xlm;
                     nr.Flags = flags;
                 }
                 catch (Exception)

@@ -636,13 +636,13 @@ namespace C1.Excel
                 WriteOptionalAttribute(w, "statusBar", item[6]);
                 WriteOptionalAttribute(w, "customMenu", item[7]);
                 int flags = int.Parse(item[8], CultureInfo.InvariantCulture);
-                if ((flags & (int)OptionFlags.Option1) != 0)
+                if ((flags & (int)OptionFlags.Hidden) != 0)
                     w.WriteAttributeString("hidden", "1");
-                if ((flags & (int)OptionFlags.Option2) != 0)
+                if ((flags & (int)OptionFlags.Function) != 0)
                     w.WriteAttributeString("function", "1");
-                if ((flags & (int)OptionFlags.Option3) != 0)
+                if ((flags & (int)OptionFlags.VbProcedure) != 0)
                     w.WriteAttributeString("vbProcedure", "1");
-                if ((flags & (int)OptionFlags.Option4) != 0)
+                if ((flags & (int)OptionFlags.Xlm) != 0)
                     w.WriteAttributeString("xlm", "1");
                 w.WriteString(Escape(item[2]));
                 w.WriteEndElement();

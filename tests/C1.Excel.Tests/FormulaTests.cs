@@ -170,7 +170,7 @@ namespace C1.Excel.Tests
             Assert.Throws<ArgumentException>(() => book.NamedRanges.Add(book.NamedRanges["MyName"].Clone()));
 
             // a hidden name with no formula is written with an empty one
-            var hidden = new XLNamedRange(book, "_xlfn.X", new Stack<ParsedToken>()) { Flags = OptionFlags.Option1 };
+            var hidden = new XLNamedRange(book, "_xlfn.X", new Stack<ParsedToken>()) { Flags = OptionFlags.Hidden };
             book.NamedRanges.Add(hidden);
             hidden.WriteTo(new BiffWriter(new System.IO.MemoryStream()));
 

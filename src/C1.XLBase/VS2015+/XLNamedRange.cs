@@ -102,7 +102,7 @@ namespace C1.Excel
 			bool fStr = br.ReadByte() > 0;		// !fStr - 0: compressed, 1: uncompressed
 
 			// create name
-			if ((flags & OptionFlags.Option6) != 0)
+			if ((flags & OptionFlags.BuiltIn) != 0)
 			{
 				// the name is built-in
 				builtInId = br.ReadByte(); // built-in type
@@ -243,7 +243,7 @@ namespace C1.Excel
 		{
 			get
 			{
-				return (flags & OptionFlags.Option6) != 0;
+				return (flags & OptionFlags.BuiltIn) != 0;
 			}
 		}
 
@@ -254,7 +254,7 @@ namespace C1.Excel
 		{
 			get
 			{
-				return Name.Length > 6 && Name.StartsWith("_xlfn.") && (flags & OptionFlags.Option1) != 0;
+				return Name.Length > 6 && Name.StartsWith("_xlfn.") && (flags & OptionFlags.Hidden) != 0;
 			}
 		}
 
@@ -362,7 +362,7 @@ namespace C1.Excel
 					if (id > 0)
 					{
 						// built-in name found
-						flags |= OptionFlags.Option6;
+						flags |= OptionFlags.BuiltIn;
 						builtInId = (byte)id;
 						return;
 					}
@@ -528,7 +528,7 @@ namespace C1.Excel
 				}
 
 				// all the definitions sent in NAMEBIN record
-				if (cellRanges.Count > 0 && (Flags & OptionFlags.Option3) != 0)
+				if (cellRanges.Count > 0 && (Flags & OptionFlags.VbProcedure) != 0)
 				{
 					return true;
 				}

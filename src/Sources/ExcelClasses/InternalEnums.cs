@@ -50,12 +50,12 @@ internal enum PropertyValueType
 internal enum OptionFlags : short
 {
     None = 0,
-    Option1 = 1,
-    Option2 = 2,
-    Option3 = 4,
-    Option4 = 8,
+    Hidden = 1,
+    Function = 2,
+    VbProcedure = 4,
+    Xlm = 8,
     Option5 = 16,
-    Option6 = 32,
+    BuiltIn = 32,
     Option13 = 4096,
 }
 
