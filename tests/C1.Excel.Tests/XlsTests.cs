@@ -611,8 +611,8 @@ namespace C1.Excel.Tests
             var xls = new MemoryStream();
             using (var root = new CompoundFile())
             {
-                root.AddEntry("Root Entry", SelectionKind.Multiple).Child = 1;
-                root.AddEntry("Workbook", SelectionKind.Pair).Content = new MemoryStream(bytes);
+                root.AddEntry("Root Entry", DirectoryEntryType.RootStorage).Child = 1;
+                root.AddEntry("Workbook", DirectoryEntryType.Stream).Content = new MemoryStream(bytes);
                 root.Entries.RefreshOrdering(false);
                 root.Save(xls);
             }
@@ -630,10 +630,10 @@ namespace C1.Excel.Tests
             var saved = new MemoryStream();
             using (var root = new CompoundFile())
             {
-                root.AddEntry("Root Entry", SelectionKind.Multiple).Child = 1;
+                root.AddEntry("Root Entry", DirectoryEntryType.RootStorage).Child = 1;
                 var small = new MemoryStream();
                 small.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
-                root.AddEntry("Small", SelectionKind.Pair).Content = small;
+                root.AddEntry("Small", DirectoryEntryType.Stream).Content = small;
                 root.Entries.RefreshOrdering(false);
                 root.Save(saved);
             }

@@ -2109,15 +2109,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", SelectionKind.Multiple);
-                var streamBook = root.AddEntry("Workbook", SelectionKind.Pair);
-                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Pair);
+                var entryRoot = root.AddEntry("Root Entry", DirectoryEntryType.RootStorage);
+                var streamBook = root.AddEntry("Workbook", DirectoryEntryType.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", DirectoryEntryType.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Pair);
+                root.AddEntry("\u0005DocumentSummaryInformation", DirectoryEntryType.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", SelectionKind.Pair);
+                    root.AddEntry("XML", DirectoryEntryType.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;
@@ -2169,15 +2169,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", SelectionKind.Multiple);
-                var streamBook = root.AddEntry("Workbook", SelectionKind.Pair);
-                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Pair);
+                var entryRoot = root.AddEntry("Root Entry", DirectoryEntryType.RootStorage);
+                var streamBook = root.AddEntry("Workbook", DirectoryEntryType.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", DirectoryEntryType.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Pair);
+                root.AddEntry("\u0005DocumentSummaryInformation", DirectoryEntryType.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", SelectionKind.Pair);
+                    root.AddEntry("XML", DirectoryEntryType.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;

@@ -59,11 +59,11 @@ internal enum OptionFlags : short
     Option13 = 4096,
 }
 
-internal enum SelectionKind : byte
+internal enum DirectoryEntryType : byte
 {
-    Single = 1,
-    Pair = 2,
-    Multiple = 5,
+    Storage = 1,
+    Stream = 2,
+    RootStorage = 5,
 }
 
 internal enum PriorityLevel : byte

@@ -84,7 +84,7 @@ internal class CompoundFile : IDisposable
     {
     }
 
-    public DirectoryEntry AddEntry(string name, SelectionKind kind)
+    public DirectoryEntry AddEntry(string name, DirectoryEntryType kind)
     {
         DirectoryEntry entry = new DirectoryEntry(this, name, kind);
         _entries.Add(entry);
@@ -388,7 +388,7 @@ internal class CompoundFile : IDisposable
         {
             DirectoryEntry entry = _entries.FindBySid(i);
             entry.UpdateSize();
-            if (entry.EntryType == SelectionKind.Pair)
+            if (entry.EntryType == DirectoryEntryType.Stream)
             {
                 if (entry.IsLarge)
                     dataSegments += SegmentCount(entry.Size, GeneralSegmentSize);
@@ -435,7 +435,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
                 {
                     entry.StartSector = sector;
                     int count = SegmentCount(entry.Size, GeneralSegmentSize);
@@ -518,7 +518,7 @@ internal class CompoundFile : IDisposable
                 for (int i = 0; i < _entries.Count; i++)
                 {
                     DirectoryEntry entry = _entries.FindBySid(i);
-                    if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                    if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
                     {
                         entry.StartSector = miniSector;
                         int count = SegmentCount(entry.Size, MiniSegmentSize);
@@ -635,7 +635,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Pair)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == DirectoryEntryType.Stream)
             {
                 await SaveStreamToMemoryAsync(entry.Content, stream, false);
             }
@@ -703,7 +703,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -773,7 +773,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Pair)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == DirectoryEntryType.Stream)
             {
                 SaveStreamToMemory(entry.Content, stream, false);
             }
@@ -841,7 +841,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -1025,7 +1025,7 @@ internal class CompoundFile : IDisposable
         #region public methods
         public void Add(DirectoryEntry e)
         {
-            if (e.EntryType == SelectionKind.Multiple && Root != null)
+            if (e.EntryType == DirectoryEntryType.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Add(e);
@@ -1061,7 +1061,7 @@ internal class CompoundFile : IDisposable
 
         public void Insert(int index, DirectoryEntry value)
         {
-            if (value.EntryType == SelectionKind.Multiple && Root != null)
+            if (value.EntryType == DirectoryEntryType.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Insert(index, value);
@@ -1099,7 +1099,7 @@ internal class CompoundFile : IDisposable
                     for (int i = 0; i < _entries.Count; i++)
                     {
                         DirectoryEntry entry = _entries[i];
-                        if (entry.Name == "" || entry.EntryType == SelectionKind.Multiple)
+                        if (entry.Name == "" || entry.EntryType == DirectoryEntryType.RootStorage)
                             continue;
 
                         if (lastStorage != null)
@@ -1156,7 +1156,7 @@ internal class CompoundFile : IDisposable
 
             foreach (DirectoryEntry entry in _entries)
             {
-                if (entry.EntryType == SelectionKind.Multiple)
+                if (entry.EntryType == DirectoryEntryType.RootStorage)
                 {
                     entry.Sid = 0;
                 }
@@ -1253,7 +1253,7 @@ internal class CompoundFile : IDisposable
 
         private CompoundFile _document;
         private string _name;
-        private SelectionKind _type;
+        private DirectoryEntryType _type;
         private int _startSegment;
         private int _depth;
         private int _right;
@@ -1269,11 +1269,11 @@ internal class CompoundFile : IDisposable
         #endregion
 
         #region ctor
-        public DirectoryEntry(CompoundFile root, string name, SelectionKind type)
+        public DirectoryEntry(CompoundFile root, string name, DirectoryEntryType type)
         {
             _document = root;
             this.Clear();
-            if (type == SelectionKind.Multiple)
+            if (type == DirectoryEntryType.RootStorage)
             {
                 _center = 2;
             }
@@ -1305,7 +1305,7 @@ internal class CompoundFile : IDisposable
 
                 _name = sb.ToString();
                 memoryStream.Position = DirEntryTypeOffset;
-                _type = (SelectionKind)reader.ReadByte();
+                _type = (DirectoryEntryType)reader.ReadByte();
                 memoryStream.Position = DirStartSectorOffset;
                 _startSegment = reader.ReadInt32();
                 memoryStream.Position = DirSizeOffset;
@@ -1330,7 +1330,7 @@ internal class CompoundFile : IDisposable
         private void Clear()
         {
             _right = _left = _center = _sid = -1;
-            _type = SelectionKind.Pair;
+            _type = DirectoryEntryType.Stream;
             _startSegment = -2;
         }
         #endregion
@@ -1352,7 +1352,7 @@ internal class CompoundFile : IDisposable
 
         public bool IsLarge
         {
-            get { return _size >= 4096 || _type == SelectionKind.Multiple; }
+            get { return _size >= 4096 || _type == DirectoryEntryType.RootStorage; }
         }
 
         /// <summary>
@@ -1362,13 +1362,13 @@ internal class CompoundFile : IDisposable
         {
             get
             {
-                if (_type == SelectionKind.Multiple)
+                if (_type == DirectoryEntryType.RootStorage)
                     return Math.Max(_center, 1);
                 return _center;
             }
             set
             {
-                if (_type == SelectionKind.Pair)
+                if (_type == DirectoryEntryType.Stream)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1394,7 +1394,7 @@ internal class CompoundFile : IDisposable
             }
         }
 
-        public SelectionKind EntryType
+        public DirectoryEntryType EntryType
         {
             get { return _type; }
             set { _type = value; }
@@ -1410,7 +1410,7 @@ internal class CompoundFile : IDisposable
             }
             set
             {
-                if (_type != SelectionKind.Multiple)
+                if (_type != DirectoryEntryType.RootStorage)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1445,7 +1445,7 @@ internal class CompoundFile : IDisposable
             {
                 if (!object.ReferenceEquals(_contents, value))
                 {
-                    if (_type == SelectionKind.Multiple)
+                    if (_type == DirectoryEntryType.RootStorage)
                         throw new ArgumentException(ExceptionMessages.FailedToOpenStream);
 
                     _contents = value;
@@ -1491,7 +1491,7 @@ internal class CompoundFile : IDisposable
             if (_contents == null)
                 _contents = Content;
 
-            if (_contents != null && _type == SelectionKind.Pair)
+            if (_contents != null && _type == DirectoryEntryType.Stream)
             {
                 _size = (int)_contents.Length;
                 return;
