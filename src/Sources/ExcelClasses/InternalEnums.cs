@@ -66,13 +66,13 @@ internal enum DirectoryEntryType : byte
     RootStorage = 5,
 }
 
-internal enum PriorityLevel : byte
+internal enum RowColumnFlags : byte
 {
-    Lowest = 1,
-    Low = 2,
-    Medium = 4,
-    High = 8,
-    Highest = 16,
+    Hidden = 1,
+    Collapsed = 2,
+    PageBreak = 4,
+    CustomSize = 8,
+    SizeSet = 16,
 }
 
 [System.Flags]

@@ -7,7 +7,7 @@ namespace C1.Excel
   {
     internal XLSheet sheet;
     internal ushort width;
-    private PriorityLevel flags;
+    private RowColumnFlags flags;
     internal XLStyle style;
     internal ushort outlineLevel;
 
@@ -66,16 +66,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Medium) != 0;
+                return (this.flags & RowColumnFlags.PageBreak) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Medium;
+                    this.flags |= RowColumnFlags.PageBreak;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Medium;
+                this.flags &= ~RowColumnFlags.PageBreak;
             }
         }
         
@@ -152,16 +152,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Low) != 0;
+                return (this.flags & RowColumnFlags.Collapsed) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Low;
+                    this.flags |= RowColumnFlags.Collapsed;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Low;
+                this.flags &= ~RowColumnFlags.Collapsed;
             }
         }
 
@@ -169,16 +169,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Lowest) != 0;
+                return (this.flags & RowColumnFlags.Hidden) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Lowest;
+                    this.flags |= RowColumnFlags.Hidden;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Lowest;
+                this.flags &= ~RowColumnFlags.Hidden;
             }
         }
         
@@ -186,16 +186,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.High) != 0;
+                return (this.flags & RowColumnFlags.CustomSize) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.High;
+                    this.flags |= RowColumnFlags.CustomSize;
                     return;
                 }
-                this.flags &= ~PriorityLevel.High;
+                this.flags &= ~RowColumnFlags.CustomSize;
             }
         }
         
@@ -203,16 +203,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Highest) != 0;
+                return (this.flags & RowColumnFlags.SizeSet) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Highest;
+                    this.flags |= RowColumnFlags.SizeSet;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Highest;
+                this.flags &= ~RowColumnFlags.SizeSet;
             }
         }
     }

@@ -7,7 +7,7 @@ namespace C1.Excel
   {
     internal XLSheet sheet;
     internal ushort height;
-    private PriorityLevel flags;
+    private RowColumnFlags flags;
     internal XLStyle style;
     internal ushort outlineLevel;
     internal List<XLCell> cells;
@@ -69,16 +69,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Medium) != 0;
+                return (this.flags & RowColumnFlags.PageBreak) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Medium;
+                    this.flags |= RowColumnFlags.PageBreak;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Medium;
+                this.flags &= ~RowColumnFlags.PageBreak;
             }
         }
         
@@ -163,16 +163,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Low) != 0;
+                return (this.flags & RowColumnFlags.Collapsed) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Low;
+                    this.flags |= RowColumnFlags.Collapsed;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Low;
+                this.flags &= ~RowColumnFlags.Collapsed;
             }
         }
         
@@ -197,16 +197,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.High) != 0;
+                return (this.flags & RowColumnFlags.CustomSize) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.High;
+                    this.flags |= RowColumnFlags.CustomSize;
                     return;
                 }
-                this.flags &= ~PriorityLevel.High;
+                this.flags &= ~RowColumnFlags.CustomSize;
             }
         }
         
@@ -214,16 +214,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Lowest) != 0;
+                return (this.flags & RowColumnFlags.Hidden) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Lowest;
+                    this.flags |= RowColumnFlags.Hidden;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Lowest;
+                this.flags &= ~RowColumnFlags.Hidden;
             }
         }
         
@@ -231,16 +231,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Highest) != 0;
+                return (this.flags & RowColumnFlags.SizeSet) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Highest;
+                    this.flags |= RowColumnFlags.SizeSet;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Highest;
+                this.flags &= ~RowColumnFlags.SizeSet;
             }
         }
     }
