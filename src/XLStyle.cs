@@ -447,7 +447,7 @@ namespace C1.Excel
 			{
 				if (ParentStyle != null
 					&& !IsTransparent(ParentStyle.BackColor)
-					&& (HasApplyFlag(StyleFlags2.Flag1) && !HasApplyFlag(StyleFlags2.Flag6)
+					&& (HasApplyFlag(StyleApplyFlags.Flag1) && !HasApplyFlag(StyleApplyFlags.Fill)
 					|| pattern == 0))
 				{
 					this.fillColor = ParentStyle.fillColor;
@@ -457,17 +457,17 @@ namespace C1.Excel
 			}
 			else
 			{
-				if (!HasApplyFlag(StyleFlags2.Flag6) || pattern == 0)
+				if (!HasApplyFlag(StyleApplyFlags.Fill) || pattern == 0)
 				{
 					this.fillColor = System.Drawing.Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
 					this.solidFillColor = System.Drawing.Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
 				}
-				if (!HasApplyFlag(StyleFlags2.Flag3))
+				if (!HasApplyFlag(StyleApplyFlags.Font))
 				{
 					this.Font = null;
 					this.ForeColor = System.Drawing.Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF);
 				}
-				if (!HasApplyFlag(StyleFlags2.Flag4))
+				if (!HasApplyFlag(StyleApplyFlags.Alignment))
 				{
 					this.AlignHorz = XLAlignHorz.Undefined;
 					this.AlignVert = XLAlignVert.Undefined;
@@ -576,27 +576,27 @@ namespace C1.Excel
 
 		private void Reliteral()
 		{
-			this.SetApplyFlag(StyleFlags2.Flag7, true);
-			this.SetApplyFlag(StyleFlags2.Flag2, false);
+			this.SetApplyFlag(StyleApplyFlags.Flag7, true);
+			this.SetApplyFlag(StyleApplyFlags.Format, false);
 			if (!string.IsNullOrEmpty(this.Format))
 			{
-				this.SetApplyFlag(StyleFlags2.Flag2, true);
+				this.SetApplyFlag(StyleApplyFlags.Format, true);
 			}
-			this.SetApplyFlag(StyleFlags2.Flag3, false);
+			this.SetApplyFlag(StyleApplyFlags.Font, false);
 			if (font != null && !_book.baseFont.Equals(font))
 			{
-				this.SetApplyFlag(StyleFlags2.Flag3, true);
+				this.SetApplyFlag(StyleApplyFlags.Font, true);
 			}
-			this.SetApplyFlag(StyleFlags2.Flag4, false);
+			this.SetApplyFlag(StyleApplyFlags.Alignment, false);
 			if (AlignHorz != XLAlignHorz.Undefined || AlignVert != XLAlignVert.Undefined || WordWrap)
 			{
-				this.SetApplyFlag(StyleFlags2.Flag4, true);
+				this.SetApplyFlag(StyleApplyFlags.Alignment, true);
 			}
 			if (Indent > 0 || ShrinkToFit || IsJustified || (byte)Direction != 0)
 			{
-				this.SetApplyFlag(StyleFlags2.Flag4, true);
+				this.SetApplyFlag(StyleApplyFlags.Alignment, true);
 			}
-			this.SetApplyFlag(StyleFlags2.Flag6, !IsTransparent(solidFillColor) || !IsTransparent(fillColor));
+			this.SetApplyFlag(StyleApplyFlags.Fill, !IsTransparent(solidFillColor) || !IsTransparent(fillColor));
 			_ncUsed &= 0xFC;
 		}
 
@@ -661,9 +661,9 @@ namespace C1.Excel
 			}
 		}
 
-		internal void SetApplyFlag(StyleFlags2 flag, bool value)
+		internal void SetApplyFlag(StyleApplyFlags flag, bool value)
 		{
-			if (this.HasApplyFlag(StyleFlags2.Flag1))
+			if (this.HasApplyFlag(StyleApplyFlags.Flag1))
 			{
 				if (value)
 				{
@@ -676,7 +676,7 @@ namespace C1.Excel
 			}
 		}
 
-		internal bool HasApplyFlag(StyleFlags2 flag)
+		internal bool HasApplyFlag(StyleApplyFlags flag)
 		{
 			return (_ncUsed & (byte)flag) != 0;
 		}
@@ -684,24 +684,24 @@ namespace C1.Excel
 		internal void WriteBinary(BiffWriter stream)
 		{
 			// format
-			this.SetApplyFlag(StyleFlags2.Flag7, true);
-			this.SetApplyFlag(StyleFlags2.Flag2, false);
+			this.SetApplyFlag(StyleApplyFlags.Flag7, true);
+			this.SetApplyFlag(StyleApplyFlags.Format, false);
 			if (!string.IsNullOrEmpty(this.Format))
 			{
-				this.SetApplyFlag(StyleFlags2.Flag2, true);
+				this.SetApplyFlag(StyleApplyFlags.Format, true);
 			}
 			// font
-			this.SetApplyFlag(StyleFlags2.Flag3, false);
+			this.SetApplyFlag(StyleApplyFlags.Font, false);
 			if (font != null)
 			{
-				this.SetApplyFlag(StyleFlags2.Flag3, true);
+				this.SetApplyFlag(StyleApplyFlags.Font, true);
 			}
 			// alignment
 			byte alignment = 0x20;
-			this.SetApplyFlag(StyleFlags2.Flag4, false);
+			this.SetApplyFlag(StyleApplyFlags.Alignment, false);
 			if (AlignHorz != XLAlignHorz.Undefined || AlignVert != XLAlignVert.Undefined || WordWrap)
 			{
-				this.SetApplyFlag(StyleFlags2.Flag4, true);
+				this.SetApplyFlag(StyleApplyFlags.Alignment, true);
 				alignment = (byte)(WordWrap ? 8 : 0);
 				XLAlignHorz horz = AlignHorz != XLAlignHorz.Undefined ? AlignHorz : XLAlignHorz.General;
 				alignment |= (byte)(((byte)horz) & 0x07);
@@ -711,22 +711,22 @@ namespace C1.Excel
 			byte hoharotat = 0;
 			if (Indent > 0 || ShrinkToFit || IsJustified || (byte)Direction != 0)
 			{
-				this.SetApplyFlag(StyleFlags2.Flag4, true);
+				this.SetApplyFlag(StyleApplyFlags.Alignment, true);
 				hoharotat = (byte)(Indent & 0x0F);
 				hoharotat |= (byte)(this.ShrinkToFit ? 0x10 : 0);
 				hoharotat |= (byte)(this.IsJustified ? 0x20 : 0);
 				hoharotat |= (byte)(((byte)this.Direction) << 6);
 			}
 			int back = WhiteIndex, pattcolor = DarkBlueIndex, colors = 0;
-			this.SetApplyFlag(StyleFlags2.Flag6, false);
+			this.SetApplyFlag(StyleApplyFlags.Fill, false);
 			if (!IsTransparent(solidFillColor))
 			{
-				this.SetApplyFlag(StyleFlags2.Flag6, true);
+				this.SetApplyFlag(StyleApplyFlags.Fill, true);
 				back = _book.ColorToIndex(solidFillColor);
 			}
 			if (!IsTransparent(fillColor))
 			{
-				this.SetApplyFlag(StyleFlags2.Flag6, true);
+				this.SetApplyFlag(StyleApplyFlags.Fill, true);
 				pattcolor = _book.ColorToIndex(fillColor);
 			}
 			colors = ((back & 0x7F) | (pattcolor << 7 & 0x3F80));
@@ -1096,7 +1096,7 @@ namespace C1.Excel
 					value = 0;
 				}
 				_rotated = (byte)value;
-				SetApplyFlag(StyleFlags2.Flag4, true);
+				SetApplyFlag(StyleApplyFlags.Alignment, true);
 			}
 		}
 
@@ -1171,7 +1171,7 @@ namespace C1.Excel
 		{
 			bool allNone = this.BorderLeft == 0 && this.BorderRight == 0
 				&& this.BorderTop == 0 && this.BorderBottom == XLLineStyle.None;
-			this.SetApplyFlag(StyleFlags2.Flag5, !allNone);
+			this.SetApplyFlag(StyleApplyFlags.Border, !allNone);
 		}
 
 		/// <summary>

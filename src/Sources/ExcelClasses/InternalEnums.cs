@@ -76,14 +76,14 @@ internal enum RowColumnFlags : byte
 }
 
 [System.Flags]
-internal enum StyleFlags2 : byte
+internal enum StyleApplyFlags : byte
 {
     Flag1 = 1,
-    Flag2 = 4,
-    Flag3 = 8,
-    Flag4 = 16,
-    Flag5 = 32,
-    Flag6 = 64,
+    Format = 4,
+    Font = 8,
+    Alignment = 16,
+    Border = 32,
+    Fill = 64,
     Flag7 = 128,
     None = 0,
     FlagsMask = 252,
