@@ -619,7 +619,7 @@ internal class FormulaCodec : ISheetNamed
 	/// <param name="form">The tokens, pushed in RPN order; changed in place.</param>
 	/// <param name="start">RPN index of the PtgMemFunc.</param>
 	/// <param name="cls">Class of the PtgMemFunc.</param>
-	internal static void InsertMemFunc(C1XLBook book, Stack<ParsedToken> form, int start, StepKind cls)
+	internal static void InsertMemFunc(C1XLBook book, Stack<ParsedToken> form, int start, TokenClass cls)
 	{
 		List<ParsedToken> rpn = new List<ParsedToken>(ToRpn(form));
 		MemFuncToken mem = start < rpn.Count ? rpn[start] as MemFuncToken : null;
@@ -740,18 +740,18 @@ internal class FormulaCodec : ISheetNamed
 		{
 			// the area list of rgcb is not kept: write the same subexpression as PtgMemFunc
 			MemFuncToken mem = new MemFuncToken(token.Workbook, memArea.ExpressionLength);
-			((ParsedToken)mem).Class = token.Class == StepKind.First ? StepKind.Second : token.Class;
+			((ParsedToken)mem).Class = token.Class == TokenClass.None ? TokenClass.Reference : token.Class;
 			return mem;
 		}
 		if ((byte)token.Kind < 0x20)
 		{
-			token.Class = StepKind.First;
+			token.Class = TokenClass.None;
 		}
-		else if (token.Class == StepKind.First)
+		else if (token.Class == TokenClass.None)
 		{
-			token.Class = token is ArrayToken ? StepKind.Fourth
-				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? StepKind.Second
-				: StepKind.Third;
+			token.Class = token is ArrayToken ? TokenClass.Array
+				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? TokenClass.Reference
+				: TokenClass.Value;
 		}
 		Ref3dToken reference = token as Ref3dToken;
 		if (reference != null && reference.SheetIndex >= 0 && token.Workbook != null)
@@ -995,7 +995,7 @@ internal class FormulaCodec : ISheetNamed
 			Node root = ParseComparison();
 			if (_lex != Lex.End)
 				throw Error("Unexpected '" + _value + "'");
-			Emit(root, _nameContext ? StepKind.Second : StepKind.Third, rpn);
+			Emit(root, _nameContext ? TokenClass.Reference : TokenClass.Value, rpn);
 			return rpn;
 		}
 
@@ -1148,7 +1148,7 @@ internal class FormulaCodec : ISheetNamed
 					int index = _book.NamedRanges.IndexOf(_value);
 					if (index < 0)
 						throw Error("Unknown name '" + _value + "'");
-					node = Operand(new NameToken(_book, index + 1, StepKind.Second));
+					node = Operand(new NameToken(_book, index + 1, TokenClass.Reference));
 					Next();
 					return node;
 				case Lex.Function:
@@ -1319,18 +1319,18 @@ internal class FormulaCodec : ISheetNamed
 		}
 
 		// writes the tokens of node in RPN order, giving classed tokens the class of their context
-		static void Emit(Node node, StepKind cls, List<ParsedToken> rpn)
+		static void Emit(Node node, TokenClass cls, List<ParsedToken> rpn)
 		{
 			switch (node.Kind)
 			{
 				case NodeKind.ValueOperator:
 				case NodeKind.Unary:
 					foreach (Node arg in node.Args)
-						Emit(arg, StepKind.Third, rpn);
+						Emit(arg, TokenClass.Value, rpn);
 					break;
 				case NodeKind.ReferenceOperator:
 					foreach (Node arg in node.Args)
-						Emit(arg, StepKind.Second, rpn);
+						Emit(arg, TokenClass.Reference, rpn);
 					break;
 				case NodeKind.Paren:
 					Emit(node.Args[0], cls, rpn);
@@ -1344,20 +1344,20 @@ internal class FormulaCodec : ISheetNamed
 			}
 			ParsedToken token = node.Token;
 			if ((byte)token.Kind < 0x20)
-				token.Class = StepKind.First;
+				token.Class = TokenClass.None;
 			else
-				token.Class = token is ArrayToken ? StepKind.Fourth : cls;
+				token.Class = token is ArrayToken ? TokenClass.Array : cls;
 			rpn.Add(token);
 		}
 
-		static StepKind ArgumentClass(FuncItemType id, FunctionInfo info, int index)
+		static TokenClass ArgumentClass(FuncItemType id, FunctionInfo info, int index)
 		{
 			if (id == FuncItemType.SPECIAL)
-				return index == 0 ? StepKind.Third : StepKind.Second;
+				return index == 0 ? TokenClass.Value : TokenClass.Reference;
 			if (info.ArgTypes == null || info.ArgTypes.Length == 0)
-				return StepKind.Third;
-			StepKind cls = info.ArgTypes[Math.Min(index, info.ArgTypes.Length - 1)];
-			return cls == StepKind.First ? StepKind.Third : cls;
+				return TokenClass.Value;
+			TokenClass cls = info.ArgTypes[Math.Min(index, info.ArgTypes.Length - 1)];
+			return cls == TokenClass.None ? TokenClass.Value : cls;
 		}
 
 		static byte ErrorCode(string text)

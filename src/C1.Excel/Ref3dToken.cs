@@ -24,7 +24,7 @@ internal class Ref3dToken : SheetRefToken
 		m_column = -1;
 		m_rowRefType = XLReferenceType.Relative;
 		m_columnRefType = XLReferenceType.Relative;
-		this.Class = StepKind.Second;
+		this.Class = TokenClass.Reference;
 	}
 
 	public Ref3dToken(C1XLBook book, string sheetName, string address)
@@ -182,42 +182,42 @@ internal class Ref3dToken : SheetRefToken
 	protected void UpdateReferenceType()
 	{
 		if (this.Class != 0) return;
-		this.Class = StepKind.Second;
+		this.Class = TokenClass.Reference;
 		XLSheet sheet = null;
 		if (m_sheetIndex >= 0 && m_sheetIndex < this.Workbook.Sheets.Count)
 			sheet = this.Workbook.Sheets[m_sheetIndex];
 		XLCell cell = sheet != null ? sheet.GetCell(m_row, m_column) : null;
 		if (cell != null && cell.FormulaData != null)
 		{
-			StepKind cls = StepKind.First;
+			TokenClass cls = TokenClass.None;
 			ParsedToken[] formula = cell.FormulaData.Tokens;
 			for (int i = 0; i < formula.Length; i++)
 			{
 				if (formula[i].Class == cls)
 				{
 					if (formula[i] is SharedFormulaToken)
-						cls = StepKind.Third;
+						cls = TokenClass.Value;
 				}
 				else
 				{
 					if (cls != 0)
 					{
-						cls = StepKind.Second;
+						cls = TokenClass.Reference;
 						break;
 					}
 					cls = formula[i].Class;
 					i += formula[i].NodeCount;
 				}
 			}
-			this.Class = cls != 0 ? cls : StepKind.Second;
+			this.Class = cls != 0 ? cls : TokenClass.Reference;
 		}
 		else if (cell != null && cell.Value != null)
 		{
-			this.Class = StepKind.Third;
+			this.Class = TokenClass.Value;
 		}
 		else if (sheet != null && cell == null)
 		{
-			this.Class = StepKind.Third;
+			this.Class = TokenClass.Value;
 		}
 	}
 }

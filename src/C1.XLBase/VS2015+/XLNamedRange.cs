@@ -857,13 +857,13 @@ namespace C1.Excel
 					if (form.Count > 1)
 					{
 						form.Push(new UnionOperator(book));				// add comma between refs
-						FormulaCodec.InsertMemFunc(book, form, 0, StepKind.Second);				// add the UNION function	add the REF class token
+						FormulaCodec.InsertMemFunc(book, form, 0, TokenClass.Reference);				// add the UNION function	add the REF class token
 					}
 
 					// generate DateTime base
 					if (range.Value is DateTime)
 					{
-						form.Peek().Class = StepKind.Second;
+						form.Peek().Class = TokenClass.Reference;
 					}
 				}
 			}

@@ -89,12 +89,12 @@ internal enum StyleApplyFlags : byte
     FlagsMask = 252,
 }
 
-internal enum StepKind : byte
+internal enum TokenClass : byte
 {
-    First = 0,
-    Second = 1,
-    Third = 2,
-    Fourth = 3,
+    None = 0,
+    Reference = 1,
+    Value = 2,
+    Array = 3,
 }
 
 internal enum Position : byte

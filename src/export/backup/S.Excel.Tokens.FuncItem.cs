@@ -142,711 +142,711 @@ internal abstract class FunctionToken2 : OperatorToken2
 		switch ( (int)funcType )
 		{
 			case 0:
-				return new FunctionInfo( funcType, "COUNT", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "COUNT", TokenClass.Value, -1, TokenClass.Reference );
 			case 1:
 				return FunctionInfo.Special;
 			case 2:
-				return new FunctionInfo( funcType, "ISNA", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISNA", TokenClass.Value, 1, TokenClass.Value );
 			case 3:
-				return new FunctionInfo( funcType, "ISERROR", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISERROR", true, TokenClass.Value, 1, TokenClass.Value );
 			case 4:
-				return new FunctionInfo( funcType, "SUM", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "SUM", TokenClass.Value, -1, TokenClass.Reference );
 			case 5:
-				return new FunctionInfo( funcType, "AVERAGE", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "AVERAGE", TokenClass.Value, -1, TokenClass.Reference );
 			case 6:
-				return new FunctionInfo( funcType, "MIN", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MIN", TokenClass.Value, -1, TokenClass.Reference );
 			case 7:
-				return new FunctionInfo( funcType, "MAX", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MAX", TokenClass.Value, -1, TokenClass.Reference );
 			case 8:
-				return new FunctionInfo( funcType, "ROW", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "ROW", TokenClass.Value, -1, TokenClass.Reference );
 			case 9:
-				return new FunctionInfo( funcType, "COLUMN", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "COLUMN", TokenClass.Value, -1, TokenClass.Reference );
 			case 10:
-				return new FunctionInfo( funcType, "NA", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "NA", true, TokenClass.Value, 0, TokenClass.None );
 			case 11:
-				return new FunctionInfo( funcType, "NPV", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "NPV", TokenClass.Value, -1, TokenClass.Reference );
 			case 12:
-				return new FunctionInfo( funcType, "STDEV", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "STDEV", TokenClass.Value, -1, TokenClass.Reference );
 			case 13:
-				return new FunctionInfo( funcType, "DOLLAR", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "DOLLAR", TokenClass.Value, -1, TokenClass.Value );
 			case 14:
-				return new FunctionInfo( funcType, "FIXED", true, StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FIXED", true, TokenClass.Value, -1, TokenClass.Value );
 			case 15:
-				return new FunctionInfo( funcType, "SIN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SIN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 16:
-				return new FunctionInfo( funcType, "COS", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "COS", true, TokenClass.Value, 1, TokenClass.Value );
 			case 17:
-				return new FunctionInfo( funcType, "TAN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TAN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 18:
-				return new FunctionInfo( funcType, "ATAN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ATAN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 19:
-				return new FunctionInfo( funcType, "PI", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "PI", true, TokenClass.Value, 0, TokenClass.None );
 			case 20:
-				return new FunctionInfo( funcType, "SQRT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SQRT", TokenClass.Value, 1, TokenClass.Value );
 			case 21:
-				return new FunctionInfo( funcType, "EXP", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "EXP", true, TokenClass.Value, 1, TokenClass.Value );
 			case 22:
-				return new FunctionInfo( funcType, "LN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 23:
-				return new FunctionInfo( funcType, "LOG10", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LOG10", true, TokenClass.Value, 1, TokenClass.Value );
 			case 24:
-				return new FunctionInfo( funcType, "ABS", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ABS", true, TokenClass.Value, 1, TokenClass.Value );
 			case 25:
-				return new FunctionInfo( funcType, "INT", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "INT", true, TokenClass.Value, 1, TokenClass.Value );
 			case 26:
-				return new FunctionInfo( funcType, "SIGN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SIGN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 27:
-				return new FunctionInfo( funcType, "ROUND", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "ROUND", TokenClass.Value, 2, TokenClass.Value );
 			case 28:
-				return new FunctionInfo( funcType, "LOOKUP", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "LOOKUP", TokenClass.Value, -1, TokenClass.Reference );
 			case 29:
-				return new FunctionInfo( funcType, "INDEX", StepKind.Third, -1, new StepKind[] { StepKind.Second, StepKind.Third } );
+				return new FunctionInfo( funcType, "INDEX", TokenClass.Value, -1, new TokenClass[] { TokenClass.Reference, TokenClass.Value } );
 			case 30:
-				return new FunctionInfo( funcType, "REPT", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "REPT", TokenClass.Value, 2, TokenClass.Value );
 			case 31:
-				return new FunctionInfo( funcType, "MID", true, StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "MID", true, TokenClass.Value, 3, TokenClass.Value );
 			case 32:
-				return new FunctionInfo( funcType, "LEN", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LEN", true, TokenClass.Value, 1, TokenClass.Value );
 			case 33:
-				return new FunctionInfo( funcType, "VALUE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "VALUE", TokenClass.Value, 1, TokenClass.Value );
 			case 34:
-				return new FunctionInfo( funcType, "TRUE", StepKind.Third, 0, StepKind.Third );
+				return new FunctionInfo( funcType, "TRUE", TokenClass.Value, 0, TokenClass.Value );
 			case 35:
-				return new FunctionInfo( funcType, "FALSE", StepKind.Third, 0, StepKind.Third );
+				return new FunctionInfo( funcType, "FALSE", TokenClass.Value, 0, TokenClass.Value );
 			case 36:
-				return new FunctionInfo( funcType, "AND", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "AND", TokenClass.Value, -1, TokenClass.Value );
 			case 37:
-				return new FunctionInfo( funcType, "OR", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "OR", TokenClass.Value, -1, TokenClass.Value );
 			case 38:
-				return new FunctionInfo( funcType, "NOT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "NOT", TokenClass.Value, 1, TokenClass.Value );
 			case 39:
-				return new FunctionInfo( funcType, "MOD", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "MOD", TokenClass.Value, 2, TokenClass.Value );
 			case 40:
-				return new FunctionInfo( funcType, "DCOUNT", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DCOUNT", TokenClass.Value, 3, TokenClass.Reference );
 			case 41:
-				return new FunctionInfo( funcType, "DSUM", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DSUM", TokenClass.Value, 3, TokenClass.Reference );
 			case 42:
-				return new FunctionInfo( funcType, "DAVERAGE", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DAVERAGE", TokenClass.Value, 3, TokenClass.Reference );
 			case 43:
-				return new FunctionInfo( funcType, "DMIN", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DMIN", TokenClass.Value, 3, TokenClass.Reference );
 			case 44:
-				return new FunctionInfo( funcType, "DMAX", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DMAX", TokenClass.Value, 3, TokenClass.Reference );
 			case 45:
-				return new FunctionInfo( funcType, "DSTDEV", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DSTDEV", TokenClass.Value, 3, TokenClass.Reference );
 			case 46:
-				return new FunctionInfo( funcType, "VAR", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "VAR", TokenClass.Value, -1, TokenClass.Reference );
 			case 47:
-				return new FunctionInfo( funcType, "DVAR", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DVAR", TokenClass.Value, 3, TokenClass.Reference );
 			case 48:
-				return new FunctionInfo( funcType, "TEXT", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "TEXT", TokenClass.Value, 2, TokenClass.Value );
 			case 49:
-				return new FunctionInfo( funcType, "LINEST", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "LINEST", TokenClass.Value, -1, TokenClass.Reference );
 			case 50:
-				return new FunctionInfo( funcType, "TREND", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "TREND", TokenClass.Value, -1, TokenClass.Reference );
 			case 51:
-				return new FunctionInfo( funcType, "LOGEST", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "LOGEST", TokenClass.Value, -1, TokenClass.Reference );
 			case 52:
-				return new FunctionInfo( funcType, "GROWTH", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "GROWTH", TokenClass.Value, -1, TokenClass.Reference );
 			case 53:
-				return new FunctionInfo( funcType, "GOTO", StepKind.First, 0, StepKind.First );
+				return new FunctionInfo( funcType, "GOTO", TokenClass.None, 0, TokenClass.None );
 			case 54:
-				return new FunctionInfo( funcType, "HALT", StepKind.First, 0, StepKind.First );
+				return new FunctionInfo( funcType, "HALT", TokenClass.None, 0, TokenClass.None );
 			case 56:
-				return new FunctionInfo( funcType, "PV", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "PV", TokenClass.Value, -1, TokenClass.Value );
 			case 57:
-				return new FunctionInfo( funcType, "FV", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FV", TokenClass.Value, -1, TokenClass.Value );
 			case 58:
-				return new FunctionInfo( funcType, "NPER", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "NPER", TokenClass.Value, -1, TokenClass.Value );
 			case 59:
-				return new FunctionInfo( funcType, "PMT", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "PMT", TokenClass.Value, -1, TokenClass.Value );
 			case 60:
-				return new FunctionInfo( funcType, "RATE", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "RATE", TokenClass.Value, -1, TokenClass.Value );
 			case 61:
-				return new FunctionInfo( funcType, "MIRR", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "MIRR", TokenClass.Value, 3, TokenClass.Value );
 			case 62:
-				return new FunctionInfo( funcType, "IRR", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "IRR", TokenClass.Value, -1, TokenClass.Reference );
 			case 63:
-				return new FunctionInfo( funcType, "RAND", StepKind.Third, 0, StepKind.Second );
+				return new FunctionInfo( funcType, "RAND", TokenClass.Value, 0, TokenClass.Reference );
 			case 64:
-				return new FunctionInfo( funcType, "MATCH", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MATCH", TokenClass.Value, -1, TokenClass.Reference );
 			case 65:
-				return new FunctionInfo( funcType, "DATE", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "DATE", TokenClass.Value, 3, TokenClass.Value );
 			case 66:
-				return new FunctionInfo( funcType, "TIME", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "TIME", TokenClass.Value, 3, TokenClass.Value );
 			case 67:
-				return new FunctionInfo( funcType, "DAY", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DAY", TokenClass.Value, 1, TokenClass.Value );
 			case 68:
-				return new FunctionInfo( funcType, "MONTH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "MONTH", TokenClass.Value, 1, TokenClass.Value );
 			case 69:
-				return new FunctionInfo( funcType, "YEAR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "YEAR", TokenClass.Value, 1, TokenClass.Value );
 			case 70:
-				return new FunctionInfo( funcType, "WEEKDAY", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "WEEKDAY", TokenClass.Value, -1, TokenClass.Value );
 			case 71:
-				return new FunctionInfo( funcType, "HOUR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "HOUR", TokenClass.Value, 1, TokenClass.Value );
 			case 72:
-				return new FunctionInfo( funcType, "MINUTE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "MINUTE", TokenClass.Value, 1, TokenClass.Value );
 			case 73:
-				return new FunctionInfo( funcType, "SECOND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SECOND", TokenClass.Value, 1, TokenClass.Value );
 			case 74:
-				return new FunctionInfo( funcType, "NOW", StepKind.Third, 0, StepKind.Second );
+				return new FunctionInfo( funcType, "NOW", TokenClass.Value, 0, TokenClass.Reference );
 			case 75:
-				return new FunctionInfo( funcType, "AREAS", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "AREAS", TokenClass.Value, 1, TokenClass.Reference );
 			case 76:
-				return new FunctionInfo( funcType, "ROWS", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "ROWS", TokenClass.Value, 1, TokenClass.Reference );
 			case 77:
-				return new FunctionInfo( funcType, "COLUMNS", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "COLUMNS", TokenClass.Value, 1, TokenClass.Reference );
 			case 78:
-				return new FunctionInfo( funcType, "OFFSET", StepKind.Second, -1, new StepKind[] { StepKind.Second, StepKind.Third, StepKind.Second } );
+				return new FunctionInfo( funcType, "OFFSET", TokenClass.Reference, -1, new TokenClass[] { TokenClass.Reference, TokenClass.Value, TokenClass.Reference } );
 			case 79:
-				return new FunctionInfo( funcType, "ABSREF", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "ABSREF", TokenClass.Reference, 0, TokenClass.None );
 			case 80:
-				return new FunctionInfo( funcType, "RELREF", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "RELREF", TokenClass.Reference, 0, TokenClass.None );
 			case 81:
-				return new FunctionInfo( funcType, "ARGUMENT", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "ARGUMENT", true, TokenClass.Value, 0, TokenClass.None );
 			case 82:
-				return new FunctionInfo( funcType, "SEARCH", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "SEARCH", TokenClass.Value, -1, TokenClass.Value );
 			case 83:
-				return new FunctionInfo( funcType, "TRANSPOSE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TRANSPOSE", TokenClass.Value, 1, TokenClass.Value );
 			case 84:
-				return new FunctionInfo( funcType, "ERROR", StepKind.First, 0, StepKind.First );
+				return new FunctionInfo( funcType, "ERROR", TokenClass.None, 0, TokenClass.None );
 			case 85:
-				return new FunctionInfo( funcType, "STEP", StepKind.First, 0, StepKind.First );
+				return new FunctionInfo( funcType, "STEP", TokenClass.None, 0, TokenClass.None );
 			case 86:
-				return new FunctionInfo( funcType, "TYPE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TYPE", TokenClass.Value, 1, TokenClass.Value );
 			case 87:
-				return new FunctionInfo( funcType, "ECHO", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ECHO", TokenClass.Value, 1, TokenClass.Value );
 			case 88:
-				return new FunctionInfo( funcType, "SETNAME", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SETNAME", TokenClass.Value, 1, TokenClass.Value );
 			case 89:
-				return new FunctionInfo( funcType, "CALLER", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "CALLER", true, TokenClass.Value, 0, TokenClass.None );
 			case 90:
-				return new FunctionInfo( funcType, "DEREF", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "DEREF", true, TokenClass.Value, 0, TokenClass.None );
 			case 91:
-				return new FunctionInfo( funcType, "WINDOWS", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "WINDOWS", TokenClass.Reference, 0, TokenClass.None );
 			case 92:
-				return new FunctionInfo( funcType, "SERIES", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "SERIES", TokenClass.Reference, 0, TokenClass.None );
 			case 93:
-				return new FunctionInfo( funcType, "DOCUMENTS", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "DOCUMENTS", TokenClass.Reference, 0, TokenClass.None );
 			case 94:
-				return new FunctionInfo( funcType, "ACTIVECELL", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "ACTIVECELL", TokenClass.Reference, 0, TokenClass.None );
 			case 95:
-				return new FunctionInfo( funcType, "SELECTION", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "SELECTION", TokenClass.Reference, 0, TokenClass.None );
 			case 96:
-				return new FunctionInfo( funcType, "RESULT", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "RESULT", TokenClass.Reference, 0, TokenClass.None );
 			case 97:
-				return new FunctionInfo( funcType, "ATAN2", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "ATAN2", TokenClass.Value, 2, TokenClass.Value );
 			case 98:
-				return new FunctionInfo( funcType, "ASIN", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ASIN", TokenClass.Value, 1, TokenClass.Value );
 			case 99:
-				return new FunctionInfo( funcType, "ACOS", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ACOS", TokenClass.Value, 1, TokenClass.Value );
 			case 100:
-				return new FunctionInfo( funcType, "CHOOSE", StepKind.Second, -1, StepKind.First );
+				return new FunctionInfo( funcType, "CHOOSE", TokenClass.Reference, -1, TokenClass.None );
 			case 101:
-				return new FunctionInfo( funcType, "HLOOKUP", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "HLOOKUP", TokenClass.Value, -1, TokenClass.Reference );
 			case 102:
-				return new FunctionInfo( funcType, "VLOOKUP", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "VLOOKUP", TokenClass.Value, -1, TokenClass.Reference );
 			case 103:
-				return new FunctionInfo( funcType, "LINKS", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "LINKS", TokenClass.Reference, 0, TokenClass.None );
 			case 104:
-				return new FunctionInfo( funcType, "INPUT", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "INPUT", TokenClass.Reference, 0, TokenClass.None );
 			case 105:
-				return new FunctionInfo( funcType, "ISREF", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "ISREF", TokenClass.Value, 1, TokenClass.Reference );
 			case 106:
-				return new FunctionInfo( funcType, "GETFORMULA", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "GETFORMULA", TokenClass.Reference, 0, TokenClass.None );
 			case 107:
-				return new FunctionInfo( funcType, "GETNAME", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "GETNAME", TokenClass.Reference, 0, TokenClass.None );
 			case 108:
-				return new FunctionInfo( funcType, "SETVALUE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SETVALUE", TokenClass.Value, 1, TokenClass.Value );
 			case 109:
-				return new FunctionInfo( funcType, "LOG", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "LOG", TokenClass.Value, -1, TokenClass.Value );
 			case 110:
-				return new FunctionInfo( funcType, "EXEC", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "EXEC", TokenClass.Value, -1, TokenClass.Value );
 			case 111:
-				return new FunctionInfo( funcType, "CHAR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "CHAR", TokenClass.Value, 1, TokenClass.Value );
 			case 112:
-				return new FunctionInfo( funcType, "LOWER", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LOWER", true, TokenClass.Value, 1, TokenClass.Value );
 			case 113:
-				return new FunctionInfo( funcType, "UPPER", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "UPPER", true, TokenClass.Value, 1, TokenClass.Value );
 			case 114:
-				return new FunctionInfo( funcType, "PROPER", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "PROPER", TokenClass.Value, 1, TokenClass.Value );
 			case 115:
-				return new FunctionInfo( funcType, "LEFT", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "LEFT", TokenClass.Value, -1, TokenClass.Value );
 			case 116:
-				return new FunctionInfo( funcType, "RIGHT", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "RIGHT", TokenClass.Value, -1, TokenClass.Value );
 			case 117:
-				return new FunctionInfo( funcType, "EXACT", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "EXACT", TokenClass.Value, 2, TokenClass.Value );
 			case 118:
-				return new FunctionInfo( funcType, "TRIM", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TRIM", true, TokenClass.Value, 1, TokenClass.Value );
 			case 119:
-				return new FunctionInfo( funcType, "REPLACE", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "REPLACE", TokenClass.Value, 4, TokenClass.Value );
 			case 120:
-				return new FunctionInfo( funcType, "SUBSTITUTE", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "SUBSTITUTE", TokenClass.Value, -1, TokenClass.Value );
 			case 121:
-				return new FunctionInfo( funcType, "CODE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "CODE", TokenClass.Value, 1, TokenClass.Value );
 			case 122:
-				return new FunctionInfo( funcType, "NAMES", StepKind.Second, 0, StepKind.First );
+				return new FunctionInfo( funcType, "NAMES", TokenClass.Reference, 0, TokenClass.None );
 			case 123:
-				return new FunctionInfo( funcType, "DIRECTORY", true, StepKind.Third, 0, StepKind.First );
+				return new FunctionInfo( funcType, "DIRECTORY", true, TokenClass.Value, 0, TokenClass.None );
 			case 124:
-				return new FunctionInfo( funcType, "FIND", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FIND", TokenClass.Value, -1, TokenClass.Value );
 			case 125:
-				return new FunctionInfo( funcType, "CELL", StepKind.Third, -2, new StepKind[] { StepKind.Third, StepKind.Second } );
+				return new FunctionInfo( funcType, "CELL", TokenClass.Value, -2, new TokenClass[] { TokenClass.Value, TokenClass.Reference } );
 			case 126:
-				return new FunctionInfo( funcType, "ISERR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISERR", TokenClass.Value, 1, TokenClass.Value );
 			case 127:
-				return new FunctionInfo( funcType, "ISTEXT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISTEXT", TokenClass.Value, 1, TokenClass.Value );
 			case 128:
-				return new FunctionInfo( funcType, "ISNUMBER", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISNUMBER", true, TokenClass.Value, 1, TokenClass.Value );
 			case 129:
-				return new FunctionInfo( funcType, "ISBLANK", true, StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISBLANK", true, TokenClass.Value, 1, TokenClass.Value );
 			case 130:
-				return new FunctionInfo( funcType, "T", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "T", TokenClass.Value, 1, TokenClass.Reference );
 			case 131:
-				return new FunctionInfo( funcType, "N", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "N", TokenClass.Value, 1, TokenClass.Reference );
 			case 132:
-				return new FunctionInfo( funcType, "FOPEN", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FOPEN", TokenClass.Value, -1, TokenClass.Value );
 			case 133:
-				return new FunctionInfo( funcType, "FCLOSE", StepKind.First, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FCLOSE", TokenClass.None, 1, TokenClass.Value );
 			case 134:
-				return new FunctionInfo( funcType, "FSIZE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FSIZE", TokenClass.Value, 1, TokenClass.Value );
 			case 135:
-				return new FunctionInfo( funcType, "FREADLN", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FREADLN", TokenClass.Value, 1, TokenClass.Value );
 			case 136:
-				return new FunctionInfo( funcType, "FREAD", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FREAD", TokenClass.Value, 1, TokenClass.Value );
 			case 137:
-				return new FunctionInfo( funcType, "FWRITELN", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FWRITELN", TokenClass.Value, -1, TokenClass.Value );
 			case 138:
-				return new FunctionInfo( funcType, "FWRITE", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FWRITE", TokenClass.Value, -1, TokenClass.Value );
 			case 139:
-				return new FunctionInfo( funcType, "FPOS", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FPOS", TokenClass.Value, -1, TokenClass.Value );
 			case 140:
-				return new FunctionInfo( funcType, "DATEVALUE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DATEVALUE", TokenClass.Value, 1, TokenClass.Value );
 			case 141:
-				return new FunctionInfo( funcType, "TIMEVALUE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TIMEVALUE", TokenClass.Value, 1, TokenClass.Value );
 			case 142:
-				return new FunctionInfo( funcType, "SLN", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "SLN", TokenClass.Value, 3, TokenClass.Value );
 			case 143:
-				return new FunctionInfo( funcType, "SYD", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "SYD", TokenClass.Value, 4, TokenClass.Value );
 			case 144:
-				return new FunctionInfo( funcType, "DDB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "DDB", TokenClass.Value, -1, TokenClass.Value );
 			case 145:
-				return new FunctionInfo( funcType, "GETDEF", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "GETDEF", TokenClass.Value, 1, TokenClass.Value );
 			case 146:
-				return new FunctionInfo( funcType, "REFTEXT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "REFTEXT", TokenClass.Value, 1, TokenClass.Value );
 			case 147:
-				return new FunctionInfo( funcType, "TEXTREF", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TEXTREF", TokenClass.Value, 1, TokenClass.Value );
 			case 148:
-				return new FunctionInfo( funcType, "INDIRECT", StepKind.Second, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "INDIRECT", TokenClass.Reference, -1, TokenClass.Value );
 			case 149:
-				return new FunctionInfo( funcType, "REGISTER", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "REGISTER", TokenClass.Value, 1, TokenClass.Value );
 			case 150:
-				return new FunctionInfo( funcType, "CALL", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "CALL", TokenClass.Value, -1, TokenClass.Value );
 			case 151:
-				return new FunctionInfo( funcType, "ADDBAR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ADDBAR", TokenClass.Value, 1, TokenClass.Value );
 			case 152:
-				return new FunctionInfo( funcType, "ADDMENU", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ADDMENU", TokenClass.Value, 1, TokenClass.Value );
 			case 153:
-				return new FunctionInfo( funcType, "ADDCOMMAND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ADDCOMMAND", TokenClass.Value, 1, TokenClass.Value );
 			case 154:
-				return new FunctionInfo( funcType, "ENABLECOMMAND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ENABLECOMMAND", TokenClass.Value, 1, TokenClass.Value );
 			case 155:
-				return new FunctionInfo( funcType, "CHECKCOMMAND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "CHECKCOMMAND", TokenClass.Value, 1, TokenClass.Value );
 			case 156:
-				return new FunctionInfo( funcType, "RENAMECOMMAND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "RENAMECOMMAND", TokenClass.Value, 1, TokenClass.Value );
 			case 157:
-				return new FunctionInfo( funcType, "SHOWBAR", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SHOWBAR", TokenClass.Value, 1, TokenClass.Value );
 			case 158:
-				return new FunctionInfo( funcType, "DELETEMENU", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DELETEMENU", TokenClass.Value, 1, TokenClass.Value );
 			case 159:
-				return new FunctionInfo( funcType, "DELETECOMMAND", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DELETECOMMAND", TokenClass.Value, 1, TokenClass.Value );
 			case 160:
-				return new FunctionInfo( funcType, "GETCHARTITEM", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "GETCHARTITEM", TokenClass.Value, 1, TokenClass.Value );
 			case 161:
-				return new FunctionInfo( funcType, "DIALOGBOX", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DIALOGBOX", TokenClass.Value, 1, TokenClass.Value );
 			case 162:
-				return new FunctionInfo( funcType, "CLEAN", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "CLEAN", TokenClass.Value, 1, TokenClass.Value );
 			case 163:
-				return new FunctionInfo( funcType, "MDETERM", StepKind.Third, 1, StepKind.Fourth );
+				return new FunctionInfo( funcType, "MDETERM", TokenClass.Value, 1, TokenClass.Array );
 			case 164:
-				return new FunctionInfo( funcType, "MINVERSE", StepKind.Third, 1, StepKind.Fourth );
+				return new FunctionInfo( funcType, "MINVERSE", TokenClass.Value, 1, TokenClass.Array );
 			case 165:
-				return new FunctionInfo( funcType, "MMULT", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "MMULT", TokenClass.Value, 2, TokenClass.Array );
 			case 166:
-				return new FunctionInfo( funcType, "FILES", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FILES", TokenClass.Value, -1, TokenClass.Value );
 			case 167:
-				return new FunctionInfo( funcType, "IPMT", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "IPMT", TokenClass.Value, -1, TokenClass.Value );
 			case 168:
-				return new FunctionInfo( funcType, "PPMT", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "PPMT", TokenClass.Value, -1, TokenClass.Reference );
 			case 169:
-				return new FunctionInfo( funcType, "COUNTA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "COUNTA", TokenClass.Value, -1, TokenClass.Reference );
 			case 170:
-				return new FunctionInfo( funcType, "CANCELKEY", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "CANCELKEY", TokenClass.Value, -2, TokenClass.Value );
 			case 175:
-				return new FunctionInfo( funcType, "INITIATE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "INITIATE", TokenClass.Value, -2, TokenClass.Value );
 			case 176:
-				return new FunctionInfo( funcType, "REQUEST", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "REQUEST", TokenClass.Value, -2, TokenClass.Value );
 			case 177:
-				return new FunctionInfo( funcType, "POKE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "POKE", TokenClass.Value, -2, TokenClass.Value );
 			case 178:
-				return new FunctionInfo( funcType, "EXECUTE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "EXECUTE", TokenClass.Value, -2, TokenClass.Value );
 			case 179:
-				return new FunctionInfo( funcType, "TERMINATE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "TERMINATE", TokenClass.Value, -2, TokenClass.Value );
 			case 180:
-				return new FunctionInfo( funcType, "RESTART", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "RESTART", TokenClass.Value, -2, TokenClass.Value );
 			case 181:
-				return new FunctionInfo( funcType, "HELP", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "HELP", TokenClass.Value, -2, TokenClass.Value );
 			case 182:
-				return new FunctionInfo( funcType, "GETBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 183:
-				return new FunctionInfo( funcType, "PRODUCT", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "PRODUCT", TokenClass.Value, -1, TokenClass.Reference );
 			case 184:
-				return new FunctionInfo( funcType, "FACT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FACT", TokenClass.Value, 1, TokenClass.Value );
 			case 185:
-				return new FunctionInfo( funcType, "GETCELL", StepKind.Second, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETCELL", TokenClass.Reference, -2, TokenClass.Value );
 			case 186:
-				return new FunctionInfo( funcType, "GETWORKSPACE", StepKind.Second, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETWORKSPACE", TokenClass.Reference, -2, TokenClass.Value );
 			case 187:
-				return new FunctionInfo( funcType, "GETWINDOW", StepKind.Second, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETWINDOW", TokenClass.Reference, -2, TokenClass.Value );
 			case 188:
-				return new FunctionInfo( funcType, "GETDOCUMENT", StepKind.Second, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETDOCUMENT", TokenClass.Reference, -2, TokenClass.Value );
 			case 189:
-				return new FunctionInfo( funcType, "DPRODUCT", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DPRODUCT", TokenClass.Value, 3, TokenClass.Reference );
 			case 190:
-				return new FunctionInfo( funcType, "ISNONTEXT", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISNONTEXT", TokenClass.Value, 1, TokenClass.Value );
 			case 191:
-				return new FunctionInfo( funcType, "GETNOTE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETNOTE", TokenClass.Value, -2, TokenClass.Value );
 			case 192:
-				return new FunctionInfo( funcType, "NOTE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "NOTE", TokenClass.Value, -2, TokenClass.Value );
 			case 193:
-				return new FunctionInfo( funcType, "STDEVP", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "STDEVP", TokenClass.Value, -1, TokenClass.Reference );
 			case 194:
-				return new FunctionInfo( funcType, "VARP", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "VARP", TokenClass.Value, -1, TokenClass.Reference );
 			case 195:
-				return new FunctionInfo( funcType, "DSTDEVP", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DSTDEVP", TokenClass.Value, 3, TokenClass.Reference );
 			case 196:
-				return new FunctionInfo( funcType, "DVARP", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DVARP", TokenClass.Value, 3, TokenClass.Reference );
 			case 197:
-				return new FunctionInfo( funcType, "TRUNC", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "TRUNC", TokenClass.Value, -1, TokenClass.Value );
 			case 198:
-				return new FunctionInfo( funcType, "ISLOGICAL", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ISLOGICAL", TokenClass.Value, 1, TokenClass.Value );
 			case 199:
-				return new FunctionInfo( funcType, "DCOUNTA", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DCOUNTA", TokenClass.Value, 3, TokenClass.Reference );
 			case 200:
-				return new FunctionInfo( funcType, "DELETEBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DELETEBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 201:
-				return new FunctionInfo( funcType, "UNREGISTER", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "UNREGISTER", TokenClass.Value, -2, TokenClass.Value );
 			case 204:
-				return new FunctionInfo( funcType, "USDOLLAR", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "USDOLLAR", TokenClass.Value, -1, TokenClass.Value );
 			case 205:
-				return new FunctionInfo( funcType, "FINDB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "FINDB", TokenClass.Value, -1, TokenClass.Value );
 			case 206:
-				return new FunctionInfo( funcType, "SEARCHB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "SEARCHB", TokenClass.Value, -1, TokenClass.Value );
 			case 207:
-				return new FunctionInfo( funcType, "REPLACEB", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "REPLACEB", TokenClass.Value, 4, TokenClass.Value );
 			case 208:
-				return new FunctionInfo( funcType, "LEFTB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "LEFTB", TokenClass.Value, -1, TokenClass.Value );
 			case 209:
-				return new FunctionInfo( funcType, "RIGHTB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "RIGHTB", TokenClass.Value, -1, TokenClass.Value );
 			case 210:
-				return new FunctionInfo( funcType, "MIDB", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "MIDB", TokenClass.Value, 3, TokenClass.Value );
 			case 211:
-				return new FunctionInfo( funcType, "LENB", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "LENB", TokenClass.Value, 1, TokenClass.Value );
 			case 212:
-				return new FunctionInfo( funcType, "ROUNDUP", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "ROUNDUP", TokenClass.Value, 2, TokenClass.Value );
 			case 213:
-				return new FunctionInfo( funcType, "ROUNDDOWN", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "ROUNDDOWN", TokenClass.Value, 2, TokenClass.Value );
 			case 214:
-				return new FunctionInfo( funcType, "ASC", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ASC", TokenClass.Value, 1, TokenClass.Value );
 			case 215:
-				return new FunctionInfo( funcType, "DBCS", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DBCS", TokenClass.Value, 1, TokenClass.Value );
 			case 216:
-				return new FunctionInfo( funcType, "RANK", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "RANK", TokenClass.Value, -2, TokenClass.Value );
 			case 219:
-				return new FunctionInfo( funcType, "ADDRESS", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "ADDRESS", TokenClass.Value, -1, TokenClass.Value );
 			case 220:
-				return new FunctionInfo( funcType, "DAYS360", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DAYS360", TokenClass.Value, -2, TokenClass.Value );
 			case 221:
-				return new FunctionInfo( funcType, "TODAY", StepKind.Third, 0, StepKind.Second );
+				return new FunctionInfo( funcType, "TODAY", TokenClass.Value, 0, TokenClass.Reference );
 			case 222:
-				return new FunctionInfo( funcType, "VDB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "VDB", TokenClass.Value, -1, TokenClass.Value );
 			case 227:
-				return new FunctionInfo( funcType, "MEDIAN", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MEDIAN", TokenClass.Value, -1, TokenClass.Reference );
 			case 228:
-				return new FunctionInfo( funcType, "SUMPRODUCT", StepKind.Third, -1, StepKind.Fourth );
+				return new FunctionInfo( funcType, "SUMPRODUCT", TokenClass.Value, -1, TokenClass.Array );
 			case 229:
-				return new FunctionInfo( funcType, "SINH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "SINH", TokenClass.Value, 1, TokenClass.Value );
 			case 230:
-				return new FunctionInfo( funcType, "COSH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "COSH", TokenClass.Value, 1, TokenClass.Value );
 			case 231:
-				return new FunctionInfo( funcType, "TANH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "TANH", TokenClass.Value, 1, TokenClass.Value );
 			case 232:
-				return new FunctionInfo( funcType, "ASINH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ASINH", TokenClass.Value, 1, TokenClass.Value );
 			case 233:
-				return new FunctionInfo( funcType, "ACOSH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ACOSH", TokenClass.Value, 1, TokenClass.Value );
 			case 234:
-				return new FunctionInfo( funcType, "ATANH", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ATANH", TokenClass.Value, 1, TokenClass.Value );
 			case 235:
-				return new FunctionInfo( funcType, "DGET", StepKind.Third, 3, StepKind.Second );
+				return new FunctionInfo( funcType, "DGET", TokenClass.Value, 3, TokenClass.Reference );
 			case 236:
-				return new FunctionInfo( funcType, "CREATEOBJECT", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "CREATEOBJECT", TokenClass.Value, -2, TokenClass.Value );
 			case 237:
-				return new FunctionInfo( funcType, "VOLATILE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "VOLATILE", TokenClass.Value, -2, TokenClass.Value );
 			case 238:
-				return new FunctionInfo( funcType, "LASTERROR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "LASTERROR", TokenClass.Value, -2, TokenClass.Value );
 			case 239:
-				return new FunctionInfo( funcType, "CUSTOMUNDO", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "CUSTOMUNDO", TokenClass.Value, -2, TokenClass.Value );
 			case 240:
-				return new FunctionInfo( funcType, "CUSTOMREPEAT", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "CUSTOMREPEAT", TokenClass.Value, -2, TokenClass.Value );
 			case 241:
-				return new FunctionInfo( funcType, "FORMULACONVERT", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "FORMULACONVERT", TokenClass.Value, -2, TokenClass.Value );
 			case 242:
-				return new FunctionInfo( funcType, "GETLINKINFO", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETLINKINFO", TokenClass.Value, -2, TokenClass.Value );
 			case 243:
-				return new FunctionInfo( funcType, "TEXTBOX", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "TEXTBOX", TokenClass.Value, -2, TokenClass.Value );
 			case 244:
-				return new FunctionInfo( funcType, "INFO", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "INFO", TokenClass.Value, 1, TokenClass.Value );
 			case 245:
-				return new FunctionInfo( funcType, "GROUP", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GROUP", TokenClass.Value, -2, TokenClass.Value );
 			case 246:
-				return new FunctionInfo( funcType, "GETOBJECT", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETOBJECT", TokenClass.Value, -2, TokenClass.Value );
 			case 247:
-				return new FunctionInfo( funcType, "DB", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DB", TokenClass.Value, -2, TokenClass.Value );
 			case 248:
-				return new FunctionInfo( funcType, "PAUSE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "PAUSE", TokenClass.Value, -2, TokenClass.Value );
 			case 250:
-				return new FunctionInfo( funcType, "RESUME", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "RESUME", TokenClass.Value, -2, TokenClass.Value );
 			case 251:
-				return new FunctionInfo( funcType, "REQUENCY", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "REQUENCY", TokenClass.Value, -2, TokenClass.Value );
 			case 252:
-				return new FunctionInfo( funcType, "FREQUENCY", StepKind.Third, 2, StepKind.Second );
+				return new FunctionInfo( funcType, "FREQUENCY", TokenClass.Value, 2, TokenClass.Reference );
 			case 253:
-				return new FunctionInfo( funcType, "ADDTOOLBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "ADDTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 254:
-				return new FunctionInfo( funcType, "DELETETOOLBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "DELETETOOLBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 255:
-				return new FunctionInfo( funcType, "EXTERNAL", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "EXTERNAL", TokenClass.Value, -1, TokenClass.Value );
 			case 256:
-				return new FunctionInfo( funcType, "RESETTOOLBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "RESETTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 257:
-				return new FunctionInfo( funcType, "EVALUATE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "EVALUATE", TokenClass.Value, -2, TokenClass.Value );
 			case 258:
-				return new FunctionInfo( funcType, "GETTOOLBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 259:
-				return new FunctionInfo( funcType, "GETTOOL", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETTOOL", TokenClass.Value, -2, TokenClass.Value );
 			case 260:
-				return new FunctionInfo( funcType, "SPELLINGCHECK", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "SPELLINGCHECK", TokenClass.Value, -2, TokenClass.Value );
 			case 261:
-				return new FunctionInfo( funcType, "ERRORTYPE", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ERRORTYPE", TokenClass.Value, 1, TokenClass.Value );
 			case 262:
-				return new FunctionInfo( funcType, "APPTITLE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "APPTITLE", TokenClass.Value, -2, TokenClass.Value );
 			case 263:
-				return new FunctionInfo( funcType, "WINDOWTITLE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "WINDOWTITLE", TokenClass.Value, -2, TokenClass.Value );
 			case 264:
-				return new FunctionInfo( funcType, "SAVETOOLBAR", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "SAVETOOLBAR", TokenClass.Value, -2, TokenClass.Value );
 			case 265:
-				return new FunctionInfo( funcType, "ENABLETOOL", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "ENABLETOOL", TokenClass.Value, -2, TokenClass.Value );
 			case 266:
-				return new FunctionInfo( funcType, "PRESSTOOL", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "PRESSTOOL", TokenClass.Value, -2, TokenClass.Value );
 			case 267:
-				return new FunctionInfo( funcType, "REGISTERID", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "REGISTERID", TokenClass.Value, -2, TokenClass.Value );
 			case 268:
-				return new FunctionInfo( funcType, "GETWORKBOOK", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETWORKBOOK", TokenClass.Value, -2, TokenClass.Value );
 			case 269:
-				return new FunctionInfo( funcType, "AVEDEV", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "AVEDEV", TokenClass.Value, -1, TokenClass.Reference );
 			case 270:
-				return new FunctionInfo( funcType, "BETADIST", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "BETADIST", TokenClass.Value, -1, TokenClass.Value );
 			case 271:
-				return new FunctionInfo( funcType, "GAMMALN", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "GAMMALN", TokenClass.Value, 1, TokenClass.Value );
 			case 272:
-				return new FunctionInfo( funcType, "BETAINV", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "BETAINV", TokenClass.Value, -1, TokenClass.Value );
 			case 273:
-				return new FunctionInfo( funcType, "BINOMDIST", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "BINOMDIST", TokenClass.Value, 4, TokenClass.Value );
 			case 274:
-				return new FunctionInfo( funcType, "CHIDIST", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "CHIDIST", TokenClass.Value, 2, TokenClass.Value );
 			case 275:
-				return new FunctionInfo( funcType, "CHIINV", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "CHIINV", TokenClass.Value, 2, TokenClass.Value );
 			case 276:
-				return new FunctionInfo( funcType, "COMBIN", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "COMBIN", TokenClass.Value, 2, TokenClass.Value );
 			case 277:
-				return new FunctionInfo( funcType, "CONFIDENCE", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "CONFIDENCE", TokenClass.Value, 3, TokenClass.Value );
 			case 278:
-				return new FunctionInfo( funcType, "CRITBINOM", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "CRITBINOM", TokenClass.Value, 3, TokenClass.Value );
 			case 279:
-				return new FunctionInfo( funcType, "EVEN", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "EVEN", TokenClass.Value, 1, TokenClass.Value );
 			case 280:
-				return new FunctionInfo( funcType, "EXPONDIST", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "EXPONDIST", TokenClass.Value, 3, TokenClass.Value );
 			case 281:
-				return new FunctionInfo( funcType, "FDIST", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "FDIST", TokenClass.Value, 3, TokenClass.Value );
 			case 282:
-				return new FunctionInfo( funcType, "FINV", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "FINV", TokenClass.Value, 3, TokenClass.Value );
 			case 283:
-				return new FunctionInfo( funcType, "FISHER", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FISHER", TokenClass.Value, 1, TokenClass.Value );
 			case 284:
-				return new FunctionInfo( funcType, "FISHERINV", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "FISHERINV", TokenClass.Value, 1, TokenClass.Value );
 			case 285:
-				return new FunctionInfo( funcType, "FLOOR", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "FLOOR", TokenClass.Value, 2, TokenClass.Value );
 			case 286:
-				return new FunctionInfo( funcType, "GAMMADIST", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "GAMMADIST", TokenClass.Value, 4, TokenClass.Value );
 			case 287:
-				return new FunctionInfo( funcType, "GAMMAINV", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "GAMMAINV", TokenClass.Value, 3, TokenClass.Value );
 			case 288:
-				return new FunctionInfo( funcType, "CEILING", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "CEILING", TokenClass.Value, 2, TokenClass.Value );
 			case 289:
-				return new FunctionInfo( funcType, "HYPGEOMDIST", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "HYPGEOMDIST", TokenClass.Value, 4, TokenClass.Value );
 			case 290:
-				return new FunctionInfo( funcType, "LOGNORMDIST", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "LOGNORMDIST", TokenClass.Value, 3, TokenClass.Value );
 			case 291:
-				return new FunctionInfo( funcType, "LOGINV", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "LOGINV", TokenClass.Value, 3, TokenClass.Value );
 			case 292:
-				return new FunctionInfo( funcType, "NEGBINOMDIST", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "NEGBINOMDIST", TokenClass.Value, 3, TokenClass.Value );
 			case 293:
-				return new FunctionInfo( funcType, "NORMDIST", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "NORMDIST", TokenClass.Value, 4, TokenClass.Value );
 			case 294:
-				return new FunctionInfo( funcType, "NORMSDIST", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "NORMSDIST", TokenClass.Value, 1, TokenClass.Value );
 			case 295:
-				return new FunctionInfo( funcType, "NORMINV", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "NORMINV", TokenClass.Value, 3, TokenClass.Value );
 			case 296:
-				return new FunctionInfo( funcType, "NORMSINV", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "NORMSINV", TokenClass.Value, 1, TokenClass.Value );
 			case 297:
-				return new FunctionInfo( funcType, "STANDARDIZE", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "STANDARDIZE", TokenClass.Value, 3, TokenClass.Value );
 			case 298:
-				return new FunctionInfo( funcType, "ODD", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "ODD", TokenClass.Value, 1, TokenClass.Value );
 			case 299:
-				return new FunctionInfo( funcType, "PERMUT", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "PERMUT", TokenClass.Value, 2, TokenClass.Value );
 			case 300:
-				return new FunctionInfo( funcType, "POISSON", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "POISSON", TokenClass.Value, 3, TokenClass.Value );
 			case 301:
-				return new FunctionInfo( funcType, "TDIST", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "TDIST", TokenClass.Value, 3, TokenClass.Value );
 			case 302:
-				return new FunctionInfo( funcType, "WEIBULL", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "WEIBULL", TokenClass.Value, 4, TokenClass.Value );
 			case 303:
-				return new FunctionInfo( funcType, "SUMXMY2", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "SUMXMY2", TokenClass.Value, 2, TokenClass.Array );
 			case 304:
-				return new FunctionInfo( funcType, "SUMX2MY2", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "SUMX2MY2", TokenClass.Value, 2, TokenClass.Array );
 			case 305:
-				return new FunctionInfo( funcType, "SUMX2PY2", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "SUMX2PY2", TokenClass.Value, 2, TokenClass.Array );
 			case 306:
-				return new FunctionInfo( funcType, "CHITEST", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "CHITEST", TokenClass.Value, 2, TokenClass.Array );
 			case 307:
-				return new FunctionInfo( funcType, "CORREL", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "CORREL", TokenClass.Value, 2, TokenClass.Array );
 			case 308:
-				return new FunctionInfo( funcType, "COVAR", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "COVAR", TokenClass.Value, 2, TokenClass.Array );
 			case 309:
-				return new FunctionInfo( funcType, "FORECAST", StepKind.Third, 3, StepKind.Fourth );
+				return new FunctionInfo( funcType, "FORECAST", TokenClass.Value, 3, TokenClass.Array );
 			case 310:
-				return new FunctionInfo( funcType, "FTEST", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "FTEST", TokenClass.Value, 2, TokenClass.Array );
 			case 311:
-				return new FunctionInfo( funcType, "INTERCEPT", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "INTERCEPT", TokenClass.Value, 2, TokenClass.Array );
 			case 312:
-				return new FunctionInfo( funcType, "PEARSON", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "PEARSON", TokenClass.Value, 2, TokenClass.Array );
 			case 313:
-				return new FunctionInfo( funcType, "RSQ", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "RSQ", TokenClass.Value, 2, TokenClass.Array );
 			case 314:
-				return new FunctionInfo( funcType, "STEYX", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "STEYX", TokenClass.Value, 2, TokenClass.Array );
 			case 315:
-				return new FunctionInfo( funcType, "SLOPE", StepKind.Third, 2, StepKind.Fourth );
+				return new FunctionInfo( funcType, "SLOPE", TokenClass.Value, 2, TokenClass.Array );
 			case 316:
-				return new FunctionInfo( funcType, "TTEST", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "TTEST", TokenClass.Value, 4, TokenClass.Value );
 			case 317:
-				return new FunctionInfo( funcType, "PROB", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "PROB", TokenClass.Value, -1, TokenClass.Value );
 			case 318:
-				return new FunctionInfo( funcType, "DEVSQ", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "DEVSQ", TokenClass.Value, -1, TokenClass.Reference );
 			case 319:
-				return new FunctionInfo( funcType, "GEOMEAN", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "GEOMEAN", TokenClass.Value, -1, TokenClass.Reference );
 			case 320:
-				return new FunctionInfo( funcType, "HARMEAN", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "HARMEAN", TokenClass.Value, -1, TokenClass.Reference );
 			case 321:
-				return new FunctionInfo( funcType, "SUMSQ", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "SUMSQ", TokenClass.Value, -1, TokenClass.Reference );
 			case 322:
-				return new FunctionInfo( funcType, "KURT", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "KURT", TokenClass.Value, -1, TokenClass.Reference );
 			case 323:
-				return new FunctionInfo( funcType, "SKEW", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "SKEW", TokenClass.Value, -1, TokenClass.Reference );
 			case 324:
-				return new FunctionInfo( funcType, "ZTEST", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "ZTEST", TokenClass.Value, -1, TokenClass.Value );
 			case 325:
-				return new FunctionInfo( funcType, "LARGE", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "LARGE", TokenClass.Value, 2, TokenClass.Value );
 			case 326:
-				return new FunctionInfo( funcType, "SMALL", true, StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "SMALL", true, TokenClass.Value, 2, TokenClass.Value );
 			case 327:
-				return new FunctionInfo( funcType, "QUARTILE", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "QUARTILE", TokenClass.Value, 2, TokenClass.Value );
 			case 328:
-				return new FunctionInfo( funcType, "PERCENTILE", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "PERCENTILE", TokenClass.Value, 2, TokenClass.Value );
 			case 329:
-				return new FunctionInfo( funcType, "PERCENTRANK", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "PERCENTRANK", TokenClass.Value, -1, TokenClass.Value );
 			case 330:
-				return new FunctionInfo( funcType, "MODE", StepKind.Third, -1, StepKind.Fourth );
+				return new FunctionInfo( funcType, "MODE", TokenClass.Value, -1, TokenClass.Array );
 			case 331:
-				return new FunctionInfo( funcType, "TRIMMEAN", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "TRIMMEAN", TokenClass.Value, 2, TokenClass.Value );
 			case 332:
-				return new FunctionInfo( funcType, "TINV", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "TINV", TokenClass.Value, 2, TokenClass.Value );
 			case 334:
-				return new FunctionInfo( funcType, "MOVIECOMMAND", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "MOVIECOMMAND", TokenClass.Value, -2, TokenClass.Value );
 			case 335:
-				return new FunctionInfo( funcType, "GETMOVIE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETMOVIE", TokenClass.Value, -2, TokenClass.Value );
 			case 336:
-				return new FunctionInfo( funcType, "CONCATENATE", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "CONCATENATE", TokenClass.Value, -1, TokenClass.Value );
 			case 337:
-				return new FunctionInfo( funcType, "POWER", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "POWER", TokenClass.Value, 2, TokenClass.Value );
 			case 338:
-				return new FunctionInfo( funcType, "PIVOTADDDATA", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "PIVOTADDDATA", TokenClass.Value, -2, TokenClass.Value );
 			case 339:
-				return new FunctionInfo( funcType, "GETPIVOTTABLE", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETPIVOTTABLE", TokenClass.Value, -2, TokenClass.Value );
 			case 340:
-				return new FunctionInfo( funcType, "GETPIVOTFIELD", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETPIVOTFIELD", TokenClass.Value, -2, TokenClass.Value );
 			case 341:
-				return new FunctionInfo( funcType, "GETPIVOTITEM", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "GETPIVOTITEM", TokenClass.Value, -2, TokenClass.Value );
 			case 342:
-				return new FunctionInfo( funcType, "RADIANS", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "RADIANS", TokenClass.Value, 1, TokenClass.Value );
 			case 343:
-				return new FunctionInfo( funcType, "DEGREES", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DEGREES", TokenClass.Value, 1, TokenClass.Value );
 			case 344:
-				return new FunctionInfo( funcType, "SUBTOTAL", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "SUBTOTAL", TokenClass.Value, -1, TokenClass.Reference );
 			case 345:
-				return new FunctionInfo( funcType, "SUMIF", false, StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "SUMIF", false, TokenClass.Value, -1, TokenClass.Value );
 			case 346:
-				return new FunctionInfo( funcType, "COUNTIF", true, StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "COUNTIF", true, TokenClass.Value, 2, TokenClass.Value );
 			case 347:
-				return new FunctionInfo( funcType, "COUNTBLANK", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "COUNTBLANK", TokenClass.Value, 1, TokenClass.Reference );
 			case 348:
-				return new FunctionInfo( funcType, "SCENARIOGET", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "SCENARIOGET", TokenClass.Value, -2, TokenClass.Value );
 			case 349:
-				return new FunctionInfo( funcType, "OPTIONSLISTSGET", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "OPTIONSLISTSGET", TokenClass.Value, -2, TokenClass.Value );
 			case 350:
-				return new FunctionInfo( funcType, "ISPMT", StepKind.Third, 4, StepKind.Third );
+				return new FunctionInfo( funcType, "ISPMT", TokenClass.Value, 4, TokenClass.Value );
 			case 351:
-				return new FunctionInfo( funcType, "DATEDIF", StepKind.Third, 3, StepKind.Third );
+				return new FunctionInfo( funcType, "DATEDIF", TokenClass.Value, 3, TokenClass.Value );
 			case 352:
-				return new FunctionInfo( funcType, "DATESTRING", StepKind.Third, 1, StepKind.Third );
+				return new FunctionInfo( funcType, "DATESTRING", TokenClass.Value, 1, TokenClass.Value );
 			case 353:
-				return new FunctionInfo( funcType, "NUMBERSTRING", StepKind.Third, 2, StepKind.Third );
+				return new FunctionInfo( funcType, "NUMBERSTRING", TokenClass.Value, 2, TokenClass.Value );
 			case 354:
-				return new FunctionInfo( funcType, "ROMAN", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "ROMAN", TokenClass.Value, -1, TokenClass.Value );
 			case 355:
-				return new FunctionInfo( funcType, "OPENDIALOG", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "OPENDIALOG", TokenClass.Value, -2, TokenClass.Value );
 			case 356:
-				return new FunctionInfo( funcType, "SAVEDIALOG", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "SAVEDIALOG", TokenClass.Value, -2, TokenClass.Value );
 			case 357:
-				return new FunctionInfo( funcType, "VIEWGET", StepKind.Third, -2, StepKind.Third );
+				return new FunctionInfo( funcType, "VIEWGET", TokenClass.Value, -2, TokenClass.Value );
 			case 358:
-				return new FunctionInfo( funcType, "GETPIVOTDATA", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "GETPIVOTDATA", TokenClass.Value, -1, TokenClass.Value );
 			case 359:
-				return new FunctionInfo( funcType, "HYPERLINK", StepKind.Third, -1, StepKind.Third );
+				return new FunctionInfo( funcType, "HYPERLINK", TokenClass.Value, -1, TokenClass.Value );
 			case 360:
-				return new FunctionInfo( funcType, "PHONETIC", StepKind.Third, 1, StepKind.Second );
+				return new FunctionInfo( funcType, "PHONETIC", TokenClass.Value, 1, TokenClass.Reference );
 			case 361:
-				return new FunctionInfo( funcType, "AVERAGEA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "AVERAGEA", TokenClass.Value, -1, TokenClass.Reference );
 			case 362:
-				return new FunctionInfo( funcType, "MAXA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MAXA", TokenClass.Value, -1, TokenClass.Reference );
 			case 363:
-				return new FunctionInfo( funcType, "MINA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "MINA", TokenClass.Value, -1, TokenClass.Reference );
 			case 364:
-				return new FunctionInfo( funcType, "STDEVPA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "STDEVPA", TokenClass.Value, -1, TokenClass.Reference );
 			case 365:
-				return new FunctionInfo( funcType, "VARPA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "VARPA", TokenClass.Value, -1, TokenClass.Reference );
 			case 366:
-				return new FunctionInfo( funcType, "STDEVA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "STDEVA", TokenClass.Value, -1, TokenClass.Reference );
 			case 367:
-				return new FunctionInfo( funcType, "VARA", StepKind.Third, -1, StepKind.Second );
+				return new FunctionInfo( funcType, "VARA", TokenClass.Value, -1, TokenClass.Reference );
 			default:
 				return FunctionInfo.Empty;
 		}

@@ -16,7 +16,7 @@ internal class ArrayToken : TokenBase
 	public ArrayToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = StepKind.Fourth;
+		base.Class = TokenClass.Array;
 		this.values = new List<object>();
 		this.Columns = 1;
 		this.Rows = 1;

@@ -10,7 +10,7 @@ internal class MemAreaToken : TokenBase
 	public MemAreaToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = StepKind.Third;
+		base.Class = TokenClass.Value;
 	}
 
 	public int ExpressionLength

@@ -8,16 +8,16 @@ internal class NameToken : TokenBase
 	private int index;
 
 	public NameToken(C1XLBook book)
-	  : this(book, -1, StepKind.Second)
+	  : this(book, -1, TokenClass.Reference)
 	{
 	}
 
 	public NameToken(C1XLBook book, int index)
-	  : this(book, index, StepKind.Second)
+	  : this(book, index, TokenClass.Reference)
 	{
 	}
 
-	public NameToken(C1XLBook book, int index, StepKind stepKind)
+	public NameToken(C1XLBook book, int index, TokenClass stepKind)
 	  : base(book)
 	{
 		this.Index = index;

@@ -16,7 +16,7 @@ internal class RefToken : TokenBase
 		this.Column = -1;
 		this.RowType = XLReferenceType.Relative;
 		this.ColumnType = XLReferenceType.Relative;
-		base.Class = StepKind.Third;
+		base.Class = TokenClass.Value;
 	}
 
 	public RefToken(C1XLBook book, string reference)
@@ -27,7 +27,7 @@ internal class RefToken : TokenBase
 		this.Column = cellReference.Column;
 		this.RowType = cellReference.RowType;
 		this.ColumnType = cellReference.ColumnType;
-		base.Class = StepKind.Third;
+		base.Class = TokenClass.Value;
 	}
 
 	public int Row
