@@ -105,13 +105,13 @@ internal enum Position : byte
 }
 
 [System.Flags]
-internal enum Options : byte
+internal enum ArrayValueType : byte
 {
     None = 0,
-    Option1 = 1,
-    Option2 = 2,
-    Option3 = 4,
-    Option4 = 16,
+    Number = 1,
+    String = 2,
+    Boolean = 4,
+    Error = 16,
 }
 
 internal enum Stage : byte

@@ -207,22 +207,22 @@ internal class ArrayToken : TokenBase
 	internal bool ReadValue(int index, BinaryReader reader)
 	{
 		object value = null;
-		switch ((Options)reader.ReadByte())
+		switch ((ArrayValueType)reader.ReadByte())
 		{
-			case Options.None:
+			case ArrayValueType.None:
 				reader.BaseStream.Position += 8;
 				break;
-			case Options.Option1:
+			case ArrayValueType.Number:
 				value = reader.ReadDouble();
 				break;
-			case Options.Option2:
+			case ArrayValueType.String:
 				value = this.ReadText(reader);
 				break;
-			case Options.Option3:
+			case ArrayValueType.Boolean:
 				value = reader.ReadBoolean();
 				reader.BaseStream.Position += 7;
 				break;
-			case Options.Option4:
+			case ArrayValueType.Error:
 				value = reader.ReadByte();
 				reader.BaseStream.Position += 7;
 				break;
