@@ -434,7 +434,7 @@ namespace C1.Excel.Tests
                     set.Read(reader);
                     // FMTID_SummaryInformation, and PIDSI_AUTHOR = 4
                     Assert.Equal(new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9"), new Guid(set.Sections[0].FormatId));
-                    Assert.Contains(set.Sections[0].Entries, e => e.Position == 4 && e.State.ToString().TrimEnd('\0') == "Jane Doe");
+                    Assert.Contains(set.Sections[0].Entries, e => e.Id == 4 && e.Value.ToString().TrimEnd('\0') == "Jane Doe");
                 }
             }
         }
@@ -695,12 +695,12 @@ namespace C1.Excel.Tests
                 return set;
             };
             var summary = read(new PropertySetStream(book), write(new PropertySetStream(book)));
-            Assert.Contains(summary.Sections[0].Entries, e => e.Position == 4 && e.State.ToString() == book.Author + "\0");
+            Assert.Contains(summary.Sections[0].Entries, e => e.Id == 4 && e.Value.ToString() == book.Author + "\0");
             byte[] document = write(new WorkbookWriter(book));
             foreach (var set in new[] { read(new PropertySetStream(book), write(read(new PropertySetStream(book), document))),
                 read(new WorkbookWriter(book), write(read(new WorkbookWriter(book), document))) })
             {
-                var pairs = (List<object>)set.Sections[0].Entries.Single(e => e.Position == 12).State;
+                var pairs = (List<object>)set.Sections[0].Entries.Single(e => e.Id == 12).Value;
                 Assert.Equal(new object[] { "Sheets", 1 }, pairs.Select(v => v is System.Text.StringBuilder ? v.ToString() : v));
             }
         }

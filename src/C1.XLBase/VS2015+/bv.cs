@@ -13,7 +13,7 @@ internal class PropertySection
 
 	byte[] formatId;
 
-	LinkRecord[] entries;
+	PropertyEntry[] entries;
 
 	int offset = -1;
 
@@ -37,7 +37,7 @@ internal class PropertySection
 	public int EntryCount
 	{
 		get { return entries == null ? 0 : entries.Length; }
-		set { entries = new LinkRecord[value]; }
+		set { entries = new PropertyEntry[value]; }
 	}
 
 	/// <summary>
@@ -52,7 +52,7 @@ internal class PropertySection
 	/// <summary>
 	/// Gets the properties.
 	/// </summary>
-	public LinkRecord[] Entries
+	public PropertyEntry[] Entries
 	{
 		get { return entries; }
 	}
@@ -217,9 +217,9 @@ internal class PropertySetStream
 						value = ReadValue(reader, idType);
 					}
 				}
-				sections[i].Entries[j].Position = id;
-				sections[i].Entries[j].Handler = idType;
-				sections[i].Entries[j].State = value;
+				sections[i].Entries[j].Id = id;
+				sections[i].Entries[j].Type = idType;
+				sections[i].Entries[j].Value = value;
 			}
 			reader.BaseStream.Position = reader.BaseStream.Position + 20;
 		}
@@ -297,9 +297,9 @@ internal class PropertySetStream
 			{
 				AlignToFourBytes(writer);
 			}
-			int id = section.Entries[j].Position;
-			PropertyValueType idType = section.Entries[j].Handler;
-			object value = section.Entries[j].State;
+			int id = section.Entries[j].Id;
+			PropertyValueType idType = section.Entries[j].Type;
+			object value = section.Entries[j].Value;
 			if (id == 0)
 			{
 				WriteSectionEntry(section, writer, j, id);

@@ -1,6 +1,0 @@
-internal struct LinkRecord
-{
-    public int Position;
-    public PropertyValueType Handler;
-    public object State;
-}

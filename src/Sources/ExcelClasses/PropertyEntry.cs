@@ -1,0 +1,6 @@
+internal struct PropertyEntry
+{
+    public int Id;
+    public PropertyValueType Type;
+    public object Value;
+}
