@@ -696,9 +696,9 @@ namespace C1.Excel.Tests
             };
             var summary = read(new PropertySetStream(book), write(new PropertySetStream(book)));
             Assert.Contains(summary.Sections[0].Entries, e => e.Id == 4 && e.Value.ToString() == book.Author + "\0");
-            byte[] document = write(new WorkbookWriter(book));
+            byte[] document = write(new DocumentSummaryStream(book));
             foreach (var set in new[] { read(new PropertySetStream(book), write(read(new PropertySetStream(book), document))),
-                read(new WorkbookWriter(book), write(read(new WorkbookWriter(book), document))) })
+                read(new DocumentSummaryStream(book), write(read(new DocumentSummaryStream(book), document))) })
             {
                 var pairs = (List<object>)set.Sections[0].Entries.Single(e => e.Id == 12).Value;
                 Assert.Equal(new object[] { "Sheets", 1 }, pairs.Select(v => v is System.Text.StringBuilder ? v.ToString() : v));

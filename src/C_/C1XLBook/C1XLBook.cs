@@ -1696,7 +1696,7 @@ namespace C1.Excel
                     }
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
-                        new WorkbookWriter(this).Read(reader);
+                        new DocumentSummaryStream(this).Read(reader);
                     }
                 }
             }
@@ -2137,7 +2137,7 @@ namespace C1.Excel
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
                         siBook.Content = WritePropertySet(new PropertySetStream(this));
-                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new DocumentSummaryStream(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))
@@ -2199,7 +2199,7 @@ namespace C1.Excel
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
                         siBook.Content = WritePropertySet(new PropertySetStream(this));
-                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new DocumentSummaryStream(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))

@@ -4,63 +4,63 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-internal class WorkbookWriter : PropertySetStream
+internal class DocumentSummaryStream : PropertySetStream
 {
-	public WorkbookWriter(C1XLBook book) : base(book)
+	public DocumentSummaryStream(C1XLBook book) : base(book)
 	{
 	}
 
-	protected override void WriteDefaultProperties(PropertySection nodeInfo, BinaryWriter writer)
+	protected override void WriteDefaultProperties(PropertySection section, BinaryWriter writer)
 	{
 		// Code page
-		this.WriteSectionEntry(nodeInfo, writer, 0, 1);
+		this.WriteSectionEntry(section, writer, 0, 1);
 		this.WriteProperty(writer, PropertyValueType.I2, (short)Encoding.Default.CodePage);
 
 		// Author
-		this.WriteSectionEntry(nodeInfo, writer, 1, 15);
+		this.WriteSectionEntry(section, writer, 1, 15);
 		this.WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder(this.Book.Author));
 
-		this.WriteSectionEntry(nodeInfo, writer, 2, 23);
+		this.WriteSectionEntry(section, writer, 2, 23);
 		this.WriteProperty(writer, PropertyValueType.I4, (int)657985);
 
-		this.WriteSectionEntry(nodeInfo, writer, 3, 1);
+		this.WriteSectionEntry(section, writer, 3, 1);
 		this.WriteProperty(writer, PropertyValueType.Bool, false);
 
-		this.WriteSectionEntry(nodeInfo, writer, 4, 16);
+		this.WriteSectionEntry(section, writer, 4, 16);
 		this.WriteProperty(writer, PropertyValueType.Bool, false);
 
-		this.WriteSectionEntry(nodeInfo, writer, 5, 19);
+		this.WriteSectionEntry(section, writer, 5, 19);
 		this.WriteProperty(writer, PropertyValueType.Bool, false);
 
-		this.WriteSectionEntry(nodeInfo, writer, 6, 22);
+		this.WriteSectionEntry(section, writer, 6, 22);
 		this.WriteProperty(writer, PropertyValueType.Bool, false);
 
 		// Sheet names
-		this.WriteSectionEntry(nodeInfo, writer, 7, 13);
+		this.WriteSectionEntry(section, writer, 7, 13);
 		writer.Write(4126);
-		int cp = this.Book.Sheets.Count;
-		writer.Write(cp);
-		for (int i = 0; i < cp; i++)
+		int sheetCount = this.Book.Sheets.Count;
+		writer.Write(sheetCount);
+		for (int i = 0; i < sheetCount; i++)
 		{
 			this.WriteString(writer, new StringBuilder(this.Book.Sheets[i].Name + "\0"));
 		}
 
 		// Heading pairs
-		this.WriteSectionEntry(nodeInfo, writer, 8, 12);
+		this.WriteSectionEntry(section, writer, 8, 12);
 		writer.Write(4108);
 		writer.Write(2);
 		this.WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder("Sheets"));
-		this.WriteProperty(writer, PropertyValueType.I4, cp);
+		this.WriteProperty(writer, PropertyValueType.I4, sheetCount);
 	}
 
-	protected override bool TryWriteSpecialProperty(PropertySection nodeInfo, BinaryWriter writer, int treeId, int nodeId, object elementInfo)
+	protected override bool TryWriteSpecialProperty(PropertySection section, BinaryWriter writer, int id, int index, object value)
 	{
 		// Specific case code
-		if (treeId == 12)
+		if (id == 12)
 		{
-			this.WriteSectionEntry(nodeInfo, writer, nodeId, treeId);
+			this.WriteSectionEntry(section, writer, index, id);
 			writer.Write(4108);
-			List<object> values = elementInfo as List<object>;
+			List<object> values = value as List<object>;
 			writer.Write(values.Count);
 			for (int i = 0; i < values.Count; ++i)
 			{
@@ -75,13 +75,13 @@ internal class WorkbookWriter : PropertySetStream
 			}
 			return true;
 		}
-		else if (treeId == 13)
+		else if (id == 13)
 		{
-			this.WriteSectionEntry(nodeInfo, writer, nodeId, treeId);
+			this.WriteSectionEntry(section, writer, index, id);
 			writer.Write(4126);
-			int cp = this.Book.Sheets.Count;
-			writer.Write(cp);
-			for (int i = 0; i < cp; i++)
+			int sheetCount = this.Book.Sheets.Count;
+			writer.Write(sheetCount);
+			for (int i = 0; i < sheetCount; i++)
 			{
 				this.WriteString(writer, new StringBuilder(this.Book.Sheets[i].Name + "\0"));
 			}
@@ -93,13 +93,13 @@ internal class WorkbookWriter : PropertySetStream
 		return false;
 	}
 
-	protected override PropertySection CreateSection(int serSortPos)
+	protected override PropertySection CreateSection(int index)
 	{
 		PropertySection result;
 
 		result = new PropertySection(this);
 
-		if(serSortPos == 0)
+		if(index == 0)
 		{
 			result.EntryCount = 9;
 		}
