@@ -21,7 +21,7 @@ internal class DocumentSummaryStream : PropertySetStream
 		this.WriteProperty(writer, PropertyValueType.LPStr, new StringBuilder(this.Book.Author));
 
 		this.WriteSectionEntry(section, writer, 2, 23);
-		this.WriteProperty(writer, PropertyValueType.I4, (int)657985);
+		this.WriteProperty(writer, PropertyValueType.I4, 657985);
 
 		this.WriteSectionEntry(section, writer, 3, 1);
 		this.WriteProperty(writer, PropertyValueType.Bool, false);
@@ -66,7 +66,7 @@ internal class DocumentSummaryStream : PropertySetStream
 			{
 				if (i == 1)
 				{
-					this.WriteProperty(writer, PropertyValueType.I4, (int)this.Book.Sheets.Count);
+					this.WriteProperty(writer, PropertyValueType.I4, this.Book.Sheets.Count);
 				}
 				else
 				{
