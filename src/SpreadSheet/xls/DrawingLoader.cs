@@ -677,7 +677,7 @@ internal class DrawingLoader
                                 {
                                     shapes.Remove(_go);
                                 }
-                                _go = msg.TextColor;
+                                _go = msg.Parent;
                             }
                         }
                         else
@@ -776,7 +776,7 @@ internal class DrawingLoader
                                         {
                                             // It is a comment
                                             XLCommentShape msg = new XLCommentShape(Sheet, (string)null);
-                                            msg.TextColor = _go;
+                                            msg.Parent = _go;
                                             using (MemoryStream stm = new MemoryStream(_dataObj.GetCombinedData(idx)))
                                             {
                                                 BiffReader msgRec = new BiffReader(stm, _dataObj[idx].RecordType);

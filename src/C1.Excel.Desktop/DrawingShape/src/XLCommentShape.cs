@@ -73,7 +73,7 @@ namespace C1.Excel
 
         private void Init()
         {
-            base.TextColor = Color.Black;
+            base.ShadowColor = Color.Black;
             FillColor = XLStyle.ToIndexedColor(Color.LightYellow);
             BackColor = XLStyle.ToIndexedColor(Color.LightYellow);
             TextToFit = true;
@@ -133,7 +133,7 @@ namespace C1.Excel
                 return _fragments;
             }
         }
-        internal new XLShape TextColor
+        internal XLShape Parent
         {
             get
             {
@@ -162,7 +162,7 @@ namespace C1.Excel
                 switch (key & PropertyIdMask)
                 {
                     case ShadowColorProperty:
-                        base.TextColor = Color.FromArgb(value);
+                        base.ShadowColor = Color.FromArgb(value);
                         break;
                     
                     case GroupFlagsProperty:
@@ -193,7 +193,7 @@ namespace C1.Excel
             properties.Add(
                 ShadowFlagsProperty, 
                 ShadowFlagsValue);
-            properties.Add(ShadowColorProperty, base.TextColor.ToArgb() & 0xffffff);
+            properties.Add(ShadowColorProperty, base.ShadowColor.ToArgb() & 0xffffff);
             properties.Add(ConnectionSiteTypeProperty, 0);
 
             base.CreateProperties(properties);

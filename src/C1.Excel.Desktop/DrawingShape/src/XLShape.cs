@@ -44,13 +44,13 @@ namespace C1.Excel
         private XLShapeLineStyle _lineStyle;
         private XLShapeDashedLineStyle _lineDashStyle;
         private Color _fillColor;
-        private Color _fillColor2;
+        private Color _backColor;
         private int _fillOpacity;
         private int _fillFlag;
-        private Color _patternColor;
-        private string _macroName;
-        private string _scriptExtRef;
-        private byte[] _frtHeaderOldData;
+        private Color _shadowColor;
+        private string _name;
+        private string _alternateText;
+        private byte[] _imageData;
         private ObjectFlags _flags;
         private long _spid;
         private Dictionary<ushort, int> _backupProps;
@@ -74,9 +74,9 @@ namespace C1.Excel
             Anchor = AnchorType.Default;
             
             _fillColor = Color.Transparent;
-            _fillColor2 = Color.Transparent;
+            _backColor = Color.Transparent;
 
-            _patternColor = Color.Black;
+            _shadowColor = Color.Black;
             _lineColor = Color.Black;
             _fillOpacity = DefaultOpacity;
             _spid = -1;
@@ -278,15 +278,15 @@ namespace C1.Excel
             }
         }
 
-        internal Color TextColor
+        internal Color ShadowColor
         {
             get
             {
-                return _patternColor;
+                return _shadowColor;
             }
             set
             {
-                _patternColor = value;
+                _shadowColor = value;
             }
         }
 
@@ -294,12 +294,12 @@ namespace C1.Excel
         {
             get
             {
-                return _fillColor2;
+                return _backColor;
             }
             set
             {
                 _fillFlag = XLStyle.IsTransparent(value) ? TransparentFillFlags : 0;
-                _fillColor2 = value;
+                _backColor = value;
             }
         }
 
@@ -388,11 +388,11 @@ namespace C1.Excel
         {
             get
             {
-                return _macroName != null ? _macroName : String.Empty;
+                return _name != null ? _name : String.Empty;
             }
             set
             {
-                _macroName = value;
+                _name = value;
             }
         }
 
@@ -400,11 +400,11 @@ namespace C1.Excel
         {
             get
             {
-                return _scriptExtRef != null ? _scriptExtRef : String.Empty;
+                return _alternateText != null ? _alternateText : String.Empty;
             }
             set
             {
-                _scriptExtRef = value;
+                _alternateText = value;
             }
         }
 
@@ -436,11 +436,11 @@ namespace C1.Excel
         {
             get
             {
-                return _frtHeaderOldData;
+                return _imageData;
             }
             set
             {
-                _frtHeaderOldData = value;
+                _imageData = value;
             }
         }
 
@@ -520,7 +520,7 @@ namespace C1.Excel
                         {
                             value = 0x50;
                         }
-                        _fillColor2 = Sheet == null || Sheet.Book == null ?
+                        _backColor = Sheet == null || Sheet.Book == null ?
                             XLStyle.ColorFromIndex(value & 0xffff) : Sheet.Book.IndexToColor(value & 0xffff);
                         break;
 
@@ -582,10 +582,10 @@ namespace C1.Excel
             {
                 properties.Add(FillOpacityProperty, _fillOpacity);
             }
-            if (_fillColor2 != Color.Transparent)
+            if (_backColor != Color.Transparent)
             {
                 int color = Sheet != null && Sheet.Book != null ?
-                    Sheet.Book.ColorToIndex(_fillColor2) : XLStyle.IndexFromColor(_fillColor2);
+                    Sheet.Book.ColorToIndex(_backColor) : XLStyle.IndexFromColor(_backColor);
                 properties.Add(FillBackColorProperty, color | ColorIndexFlag);
             }
             if (_fillFlag != 0)
