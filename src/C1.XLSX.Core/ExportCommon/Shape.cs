@@ -19,8 +19,8 @@ namespace C1.Excel
 	public class XLOpaqueShape : XLShape
 	{
 		private Dictionary<UInt16, int> _properties;
-		private ShapeType _sType;
-		private Dictionary<NumericFormat, byte[]> _options;
+		private ShapeType _shapeType;
+		private Dictionary<NumericFormat, byte[]> _subRecords;
 		private byte[] _data;
 
 		internal XLOpaqueShape() : this(null)
@@ -31,8 +31,8 @@ namespace C1.Excel
 			: base(sheet)
 		{
 			_properties = new Dictionary<UInt16, int>();
-			_options = new Dictionary<NumericFormat, byte[]>();
-			_sType = ShapeType.None;
+			_subRecords = new Dictionary<NumericFormat, byte[]>();
+			_shapeType = ShapeType.None;
 		}
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace C1.Excel
             }
         }
 
-        internal Dictionary<UInt16, int> Tag
+        internal Dictionary<UInt16, int> Properties
 		{
 			get
 			{
@@ -59,7 +59,7 @@ namespace C1.Excel
 		{
 			get
 			{
-				return _sType;
+				return _shapeType;
 			}
 		}
 
@@ -75,7 +75,7 @@ namespace C1.Excel
             }
         }
 
-        internal byte[] Name
+        internal byte[] ComplexData
         {
             get
             {
@@ -87,17 +87,17 @@ namespace C1.Excel
             }
         }
 
-        internal Dictionary<NumericFormat, byte[]> AlternateText
+        internal Dictionary<NumericFormat, byte[]> SubRecords
         {
             get
             {
-                return _options;
+                return _subRecords;
             }
         }
 
 		internal void SetShapeType(ShapeType value)
 		{
-			_sType = value;
+			_shapeType = value;
 		}
 
         protected internal override IDictionary ParseProperties(IDictionary properties)

@@ -362,11 +362,11 @@ internal class DrawingLoader
         }
         finally
         {
-            if (_parsedProperties.Count > 0 && _go is XLOpaqueShape && ((XLOpaqueShape)_go).AlternateText.Count == 0)
+            if (_parsedProperties.Count > 0 && _go is XLOpaqueShape && ((XLOpaqueShape)_go).SubRecords.Count == 0)
             {
                 foreach (NumericFormat key in _parsedProperties.Keys)
                 {
-                    ((XLOpaqueShape)_go).AlternateText.Add(key, _parsedProperties[key]);
+                    ((XLOpaqueShape)_go).SubRecords.Add(key, _parsedProperties[key]);
                 }
                 _parsedProperties.Clear();
             }
@@ -717,7 +717,7 @@ internal class DrawingLoader
 
                         if (_go is XLOpaqueShape && recId == 0xF122)
                         {
-                            ((XLOpaqueShape)_go).Name = rec.ReadBytes(toRead);
+                            ((XLOpaqueShape)_go).ComplexData = rec.ReadBytes(toRead);
                         }
 
                         rec.StreamPosition = pos3;

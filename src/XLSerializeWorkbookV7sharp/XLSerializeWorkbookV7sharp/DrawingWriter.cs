@@ -465,7 +465,7 @@ namespace C1.Excel
       }
       else if (m_shape is XLOpaqueShape)
       {
-        Dictionary<NumericFormat, byte[]> subRecords = ((XLOpaqueShape)m_shape).AlternateText;
+        Dictionary<NumericFormat, byte[]> subRecords = ((XLOpaqueShape)m_shape).SubRecords;
         foreach (NumericFormat key in subRecords.Keys)
         {
           byte[] data = subRecords[key];
