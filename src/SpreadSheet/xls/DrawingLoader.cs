@@ -10,22 +10,22 @@ using C1.Zip;
 internal class DrawingLoader
 {
     // comment shapes waiting for their note records
-    private List<XLCommentShape> _messageShapes = new List<XLCommentShape>();
+    private List<XLCommentShape> _commentShapes = new List<XLCommentShape>();
 
     // drawing records of the book or the sheet
-    private RecordSequence _dataObj;
+    private RecordSequence _records;
 
     // object sub-records kept for opaque shapes
-    private Dictionary<NumericFormat, byte[]> _parsedProperties = new Dictionary<NumericFormat, byte[]>();
+    private Dictionary<NumericFormat, byte[]> _subRecords = new Dictionary<NumericFormat, byte[]>();
 
     // the shape currently being read
-    private XLShape _go;
+    private XLShape _currentShape;
     private object _parentObject;
 
-    internal DrawingLoader(RecordSequence data, object dataParent)
+    internal DrawingLoader(RecordSequence records, object parent)
     {
-        _dataObj = data;
-        _parentObject = dataParent;
+        _records = records;
+        _parentObject = parent;
     }
 
     internal C1XLBook Book
@@ -58,7 +58,7 @@ internal class DrawingLoader
 
     internal XLShape CurrentShape
     {
-        get { return _go; }
+        get { return _currentShape; }
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ internal class DrawingLoader
     /// </summary>
     internal void LoadShapes()
     {
-        if (_dataObj == null || _dataObj.Count == 0)
+        if (_records == null || _records.Count == 0)
         {
             return;
         }
@@ -74,29 +74,29 @@ internal class DrawingLoader
         bool gotImages = Book.images.Count > 0;
         bool firstIteration = true;
 
-        while (_dataObj.Current != null)
+        while (_records.Current != null)
         {
-            RecordEntry dData = _dataObj.Current;
+            RecordEntry record = _records.Current;
 
-            using (MemoryStream stm = new MemoryStream(dData.Data))
+            using (MemoryStream stm = new MemoryStream(record.Data))
             {
-                BiffReader rec = new BiffReader(stm, _dataObj);
+                BiffReader rec = new BiffReader(stm, _records);
 
                 switch (rec.RecordType)
                 {
                     case RecordType.Obj:
                         if (gotImages && ReadOpaqueRecord(rec))
                         {
-                            _dataObj.RemoveFromPosition();
+                            _records.RemoveFromPosition();
                         }
                         else
                         {
-                            _dataObj.MoveNext();
+                            _records.MoveNext();
                         }
                         break;
 
                     case RecordType.MsoDrawingSelection:
-                        _dataObj.RemoveFromPosition();
+                        _records.RemoveFromPosition();
                         break;
 
                     case RecordType.Continue:
@@ -107,23 +107,23 @@ internal class DrawingLoader
                         {
                             if (!gotImages)
                             {
-                                _dataObj.MoveNext();
+                                _records.MoveNext();
                                 continue;
                             }
-                            if (_dataObj.Next != null && dData.Data.Length >= 4)
+                            if (_records.Next != null && record.Data.Length >= 4)
                             {
-                                byte[] b = dData.Data;
-                                RecordEntry nextDd = _dataObj.Next;
+                                byte[] b = record.Data;
+                                RecordEntry next = _records.Next;
                                 UInt32 recType = (((UInt32)(b[3]) << 24) + ((UInt32)(b[2]) << 16) + ((UInt32)(b[1]) << 8) + b[0]);
-                                if (!(nextDd.RecordType == RecordType.Obj && recType == 0xF004000F ||
-                                      nextDd.RecordType == RecordType.TxO && recType == 0xF00D0000))
+                                if (!(next.RecordType == RecordType.Obj && recType == 0xF004000F ||
+                                      next.RecordType == RecordType.TxO && recType == 0xF00D0000))
                                 {
-                                    _dataObj.MoveNext();
+                                    _records.MoveNext();
                                     continue;
                                 }
                             }
                         }
-                        else if (rec.RecordType == RecordType.HFPicture && dData.Data.Length >= 14)
+                        else if (rec.RecordType == RecordType.HFPicture && record.Data.Length >= 14)
                         {
                             // skip the future record header and its flags
                             rec.ReadBytes(14);
@@ -131,29 +131,29 @@ internal class DrawingLoader
 
                         if (ParseOfficeDrawing(rec, rec.RecordType == RecordType.HFPicture))
                         {
-                            _dataObj.RemoveFromPosition();
+                            _records.RemoveFromPosition();
                             firstIteration = false;
                             gotImages = true;
                             continue;
                         }
                         if (gotImages)
                         {
-                            _dataObj.RemoveFromPosition();
+                            _records.RemoveFromPosition();
                         }
                         else
                         {
-                            _dataObj.MoveNext();
+                            _records.MoveNext();
                         }
-                        dData = _dataObj.Current;
-                        if (dData != null && dData.RecordType == RecordType.Obj)
+                        record = _records.Current;
+                        if (record != null && record.RecordType == RecordType.Obj)
                         {
                             if (gotImages)
                             {
-                                _dataObj.RemoveFromPosition();
+                                _records.RemoveFromPosition();
                             }
                             else
                             {
-                                _dataObj.MoveNext();
+                                _records.MoveNext();
                             }
                         }
                         break;
@@ -163,23 +163,23 @@ internal class DrawingLoader
                             bool haveMessage = false;
                             XLComment comment = new XLComment(rec);
 
-                            foreach (XLCommentShape msg in _messageShapes)
+                            foreach (XLCommentShape commentShape in _commentShapes)
                             {
-                                if (msg.Id == (1023 & comment.ShapeId))
+                                if (commentShape.Id == (1023 & comment.ShapeId))
                                 {
-                                    comment.TextBox = msg;
+                                    comment.TextBox = commentShape;
                                     Sheet.Comments.Add(comment);
-                                    _messageShapes.Remove(msg);
-                                    _dataObj.RemoveFromPosition();
-                                    foreach (RecordEntry item in msg.Fragments)
+                                    _commentShapes.Remove(commentShape);
+                                    _records.RemoveFromPosition();
+                                    foreach (RecordEntry item in commentShape.Fragments)
                                     {
-                                        int idx = _dataObj.IndexOf(item);
+                                        int idx = _records.IndexOf(item);
                                         if (idx >= 0)
                                         {
-                                            _dataObj.RemoveAt(idx);
-                                            if (idx < _dataObj.Position)
+                                            _records.RemoveAt(idx);
+                                            if (idx < _records.Position)
                                             {
-                                                _dataObj.Position--;
+                                                _records.Position--;
                                             }
                                         }
                                     }
@@ -190,7 +190,7 @@ internal class DrawingLoader
 
                             if (!haveMessage)
                             {
-                                _dataObj.MoveNext();
+                                _records.MoveNext();
                             }
                         }
                         break;
@@ -202,7 +202,7 @@ internal class DrawingLoader
                             rec.ReadInt16(); // environment
                             int size = rec.ReadInt32();
                             GrapeCity.Documents.Drawing.Image img = null;
-                            if (size >= 0 && size <= _dataObj.GetCombinedData(_dataObj.Position).Length)
+                            if (size >= 0 && size <= _records.GetCombinedData(_records.Position).Length)
                             {
                                 using (MemoryStream bitmapStm = new MemoryStream(rec.ReadBytes(size)))
                                 {
@@ -212,33 +212,33 @@ internal class DrawingLoader
                             if (img != null)
                             {
                                 Book.images.Add(img);
-                                if (_go is XLPictureShape)
+                                if (_currentShape is XLPictureShape)
                                 {
-                                    ((XLPictureShape)_go).image = img;
-                                    if (!Sheet.Shapes.Contains(_go))
+                                    ((XLPictureShape)_currentShape).image = img;
+                                    if (!Sheet.Shapes.Contains(_currentShape))
                                     {
-                                        Sheet.Shapes.Add(_go);
+                                        Sheet.Shapes.Add(_currentShape);
                                     }
                                 }
                             }
 
-                            _dataObj.MoveNext();
+                            _records.MoveNext();
                         }
                         break;
 
                     case RecordType.TxO:
                         if (gotImages)
                         {
-                            _dataObj.RemoveRecord(_dataObj.Position);
+                            _records.RemoveRecord(_records.Position);
                         }
                         else
                         {
-                            _dataObj.MoveNext();
+                            _records.MoveNext();
                         }
                         break;
 
                     default:
-                        _dataObj.MoveNext();
+                        _records.MoveNext();
                         if (firstIteration == false)
                         {
                             gotImages = false;
@@ -257,7 +257,7 @@ internal class DrawingLoader
     internal bool ReadOpaqueRecord(BiffReader rec)
     {
         bool parsedProperty = false;
-        _parsedProperties.Clear();
+        _subRecords.Clear();
         NumericFormat kind;
         int length;
         long offset;
@@ -273,11 +273,11 @@ internal class DrawingLoader
                 {
                     case NumericFormat.Cmo:
                         rec.ReadInt16(); // object type
-                        if (_go != null)
+                        if (_currentShape != null)
                         {
-                            _go.shapeId = rec.ReadInt16();
-                            _go.Options = (ObjectFlags)rec.ReadInt16();
-                            _go.ClassId = ((long)rec.ReadInt32() << 32) + rec.ReadInt32();
+                            _currentShape.shapeId = rec.ReadInt16();
+                            _currentShape.Options = (ObjectFlags)rec.ReadInt16();
+                            _currentShape.ClassId = ((long)rec.ReadInt32() << 32) + rec.ReadInt32();
                             parsedProperty = true;
                         }
                         break;
@@ -308,17 +308,17 @@ internal class DrawingLoader
                                     img = Book.images[lastIdx - 1];
                                 }
                                 XLPictureShape picture = new XLPictureShape(Sheet, img);
-                                _go = picture;
-                                _go.shapeId = 1 + Sheet.Shapes.Count;
-                                Sheet.Shapes.Add(_go);
-                                _go.columnIndex = col1;
-                                _go.rowIndex = row1;
-                                _go.StartPoint = new System.Drawing.Point(dx1, dy1);
+                                _currentShape = picture;
+                                _currentShape.shapeId = 1 + Sheet.Shapes.Count;
+                                Sheet.Shapes.Add(_currentShape);
+                                _currentShape.columnIndex = col1;
+                                _currentShape.rowIndex = row1;
+                                _currentShape.StartPoint = new System.Drawing.Point(dx1, dy1);
                                 int x = sheet.GetColumnWidth(col2) - sheet.GetColumnWidth(col1);
                                 int y = sheet.GetRowHeight(row2) - sheet.GetRowHeight(row1);
                                 x += dx2;
                                 y += dy2;
-                                _go.EndPoint = new System.Drawing.Point(x, y);
+                                _currentShape.EndPoint = new System.Drawing.Point(x, y);
                                 rec.StreamPosition += 6;
                                 XLStyle.ColorFromIndex(rec.ReadByte()); // back color
                                 XLStyle.ColorFromIndex(rec.ReadByte()); // fore color
@@ -333,7 +333,7 @@ internal class DrawingLoader
                             }
                             return true;
                         }
-                        _parsedProperties.Add(kind, rec.ReadBytes(length));
+                        _subRecords.Add(kind, rec.ReadBytes(length));
                         break;
 
                     case NumericFormat.Macro:
@@ -348,7 +348,7 @@ internal class DrawingLoader
                     case NumericFormat.RboData:
                     case NumericFormat.CblsData:
                     case NumericFormat.CblsFmla:
-                        _parsedProperties.Add(kind, rec.ReadBytes(length));
+                        _subRecords.Add(kind, rec.ReadBytes(length));
                         break;
 
                     case NumericFormat.LbsData:
@@ -362,13 +362,13 @@ internal class DrawingLoader
         }
         finally
         {
-            if (_parsedProperties.Count > 0 && _go is XLOpaqueShape && ((XLOpaqueShape)_go).SubRecords.Count == 0)
+            if (_subRecords.Count > 0 && _currentShape is XLOpaqueShape && ((XLOpaqueShape)_currentShape).SubRecords.Count == 0)
             {
-                foreach (NumericFormat key in _parsedProperties.Keys)
+                foreach (NumericFormat key in _subRecords.Keys)
                 {
-                    ((XLOpaqueShape)_go).SubRecords.Add(key, _parsedProperties[key]);
+                    ((XLOpaqueShape)_currentShape).SubRecords.Add(key, _subRecords[key]);
                 }
-                _parsedProperties.Clear();
+                _subRecords.Clear();
             }
         }
     }
@@ -391,7 +391,7 @@ internal class DrawingLoader
         int recLen = rec.RecordSize;
         int lastPos = 0;
         bool parsedProperty = false;
-        _go = null;
+        _currentShape = null;
 
         while (recLen > 0 && rec.StreamPosition < rec.RecordSize)
         {
@@ -508,7 +508,7 @@ internal class DrawingLoader
                     }
                     else
                     {
-                        int nTags = 0;
+                        int replaced = 0;
                         for (int i = Book.images.Count; i > 0; --i)
                         {
                             if (Book.images[i - 1] != null)
@@ -516,15 +516,15 @@ internal class DrawingLoader
                                 break;
                             }
                             Book.images[i - 1] = img;
-                            ++nTags;
+                            ++replaced;
                         }
-                        if (nTags == 0)
+                        if (replaced == 0)
                         {
                             Book.images.Add(img);
                         }
-                        if (_go is XLPictureShape && ((XLPictureShape)_go).Image == null)
+                        if (_currentShape is XLPictureShape && ((XLPictureShape)_currentShape).Image == null)
                         {
-                            ((XLPictureShape)_go).image = img;
+                            ((XLPictureShape)_currentShape).image = img;
                         }
                     }
                 }
@@ -566,9 +566,9 @@ internal class DrawingLoader
                     long pos2 = rec.StreamPosition;
                     XLSheet sheet = this._parentObject as XLSheet;
                     short flags = rec.ReadInt16();
-                    if (_go != null)
+                    if (_currentShape != null)
                     {
-                        _go.Anchor = (AnchorType)(ushort)(flags & 7);
+                        _currentShape.Anchor = (AnchorType)(ushort)(flags & 7);
                     }
                     int col = rec.ReadInt16();
                     int col_off = rec.ReadInt16();
@@ -579,19 +579,19 @@ internal class DrawingLoader
                     int row2 = rec.ReadInt16();
                     int row2_off = rec.ReadInt16();
 
-                    if (_go != null)
+                    if (_currentShape != null)
                     {
-                        _go.columnIndex = col;
-                        _go.rowIndex = row;
+                        _currentShape.columnIndex = col;
+                        _currentShape.rowIndex = row;
                         int x = sheet.ScaleColumnWidth(col, col_off);
                         int y = sheet.ScaleRowHeight(row, row_off);
-                        _go.StartPoint = new System.Drawing.Point(x, y);
+                        _currentShape.StartPoint = new System.Drawing.Point(x, y);
 
                         x = sheet.GetColumnWidth(col2) - sheet.GetColumnWidth(col);
                         y = sheet.GetRowHeight(row2) - sheet.GetRowHeight(row);
                         x += sheet.ScaleColumnWidth(col2, col2_off);
                         y += sheet.ScaleRowHeight(row2, row2_off);
-                        _go.EndPoint = new System.Drawing.Point(x, y);
+                        _currentShape.EndPoint = new System.Drawing.Point(x, y);
                     }
 
                     long parsed = rec.StreamPosition - pos2;
@@ -604,10 +604,10 @@ internal class DrawingLoader
 
                     int x = rec.ReadInt32();
                     int y = rec.ReadInt32();
-                    if (_go != null)
+                    if (_currentShape != null)
                     {
-                        _go.StartPoint = new System.Drawing.Point(0, 0);
-                        _go.EndPoint = new System.Drawing.Point(C1XLBook.PixelsToTwips(x), C1XLBook.PixelsToTwips(y));
+                        _currentShape.StartPoint = new System.Drawing.Point(0, 0);
+                        _currentShape.EndPoint = new System.Drawing.Point(C1XLBook.PixelsToTwips(x), C1XLBook.PixelsToTwips(y));
                     }
 
                     long parsed = rec.StreamPosition - pos2;
@@ -620,7 +620,7 @@ internal class DrawingLoader
                 }
                 else if (recId == 0xF00B || recId == 0xF122) // shape properties
                 {
-                    int nameSize = 0, cmpSize = 0, nBytes = 0;
+                    int nameSize = 0, cmpSize = 0, hyperlinkSize = 0;
                     Dictionary<ushort, int> props = new Dictionary<ushort, int>();
                     while (sz >= 6 + cmpSize && recLen >= 6 + cmpSize)
                     {
@@ -644,45 +644,45 @@ internal class DrawingLoader
                             }
                             else if ((propId & 0x0FFF) == 0x382) // hyperlink
                             {
-                                nBytes = complexPropSize;
+                                hyperlinkSize = complexPropSize;
                             }
                             cmpSize += complexPropSize;
                         }
                     }
 
-                    if (_go != null && recId == 0xF00B)
+                    if (_currentShape != null && recId == 0xF00B)
                     {
                         if (isPreview)
                         {
                             List<GrapeCity.Documents.Drawing.Image> savedImages = Book.images;
                             Book.images = Book.previewImages;
-                            _go.ParseProperties(props);
+                            _currentShape.ParseProperties(props);
                             Book.images = savedImages;
                         }
                         else
                         {
-                            _go.ParseProperties(props);
+                            _currentShape.ParseProperties(props);
                         }
 
-                        if (_go is XLCommentShape)
+                        if (_currentShape is XLCommentShape)
                         {
-                            XLCommentShape msg = (XLCommentShape)_go;
-                            if (msg.Visible)
+                            XLCommentShape commentShape = (XLCommentShape)_currentShape;
+                            if (commentShape.Visible)
                             {
-                                if (_messageShapes.Contains(msg))
+                                if (_commentShapes.Contains(commentShape))
                                 {
-                                    _messageShapes.Remove(msg);
+                                    _commentShapes.Remove(commentShape);
                                 }
-                                if (shapes.Contains(_go))
+                                if (shapes.Contains(_currentShape))
                                 {
-                                    shapes.Remove(_go);
+                                    shapes.Remove(_currentShape);
                                 }
-                                _go = msg.Parent;
+                                _currentShape = commentShape.Parent;
                             }
                         }
                         else
                         {
-                            parsedProperty = !(_go is XLOpaqueShape);
+                            parsedProperty = !(_currentShape is XLOpaqueShape);
                         }
                     }
 
@@ -697,27 +697,27 @@ internal class DrawingLoader
                             if (nameSize > 0)
                             {
                                 string[] names = rec.DecodeString(true, nameSize / 2).Split('\0');
-                                if (_go is XLPictureShape)
+                                if (_currentShape is XLPictureShape)
                                 {
-                                    ((XLPictureShape)_go).FileName = names[0];
-                                    _go.Name = names.Length >= 2 ? names[1] : string.Empty;
-                                    _go.AlternateText = names.Length >= 3 ? names[2] : string.Empty;
+                                    ((XLPictureShape)_currentShape).FileName = names[0];
+                                    _currentShape.Name = names.Length >= 2 ? names[1] : string.Empty;
+                                    _currentShape.AlternateText = names.Length >= 3 ? names[2] : string.Empty;
                                 }
-                                else if (_go != null)
+                                else if (_currentShape != null)
                                 {
-                                    _go.AlternateText = names.Length >= 2 ? names[1] : string.Empty;
-                                    _go.Name = names.Length >= 1 ? names[0] : string.Empty;
+                                    _currentShape.AlternateText = names.Length >= 2 ? names[1] : string.Empty;
+                                    _currentShape.Name = names.Length >= 1 ? names[0] : string.Empty;
                                 }
                             }
-                            if (_go != null && nBytes > 0)
+                            if (_currentShape != null && hyperlinkSize > 0)
                             {
-                                _go.Hyperlink = HyperlinkRecord.ReadAddress(rec);
+                                _currentShape.Hyperlink = HyperlinkRecord.ReadAddress(rec);
                             }
                         }
 
-                        if (_go is XLOpaqueShape && recId == 0xF122)
+                        if (_currentShape is XLOpaqueShape && recId == 0xF122)
                         {
-                            ((XLOpaqueShape)_go).ComplexData = rec.ReadBytes(toRead);
+                            ((XLOpaqueShape)_currentShape).ComplexData = rec.ReadBytes(toRead);
                         }
 
                         rec.StreamPosition = pos3;
@@ -727,14 +727,14 @@ internal class DrawingLoader
                         recLen -= toRead;
                     }
 
-                    if (_go != null && isPreview)
+                    if (_currentShape != null && isPreview)
                     {
-                        Sheet.PrintSettings.AssignPicture(_go as XLPictureShape);
+                        Sheet.PrintSettings.AssignPicture(_currentShape as XLPictureShape);
                     }
-                    else if (!(_go is XLCommentShape) &&
-                     _go != null && !shapes.Contains(_go))
+                    else if (!(_currentShape is XLCommentShape) &&
+                     _currentShape != null && !shapes.Contains(_currentShape))
                     {
-                        shapes.Add(_go);
+                        shapes.Add(_currentShape);
                     }
                 }
                 else if (recId == 0xF00A) // shape
@@ -744,76 +744,76 @@ internal class DrawingLoader
                     switch (shapeType)
                     {
                         case ShapeType.PictureFrame:
-                            _go = new XLPictureShape(this.Sheet);
+                            _currentShape = new XLPictureShape(this.Sheet);
                             break;
 
                         case ShapeType.HostControl:
                             return false;
 
                         case ShapeType.None:
-                            _go = null;
+                            _currentShape = null;
                             break;
 
                         // Other shapes
                         default:
-                            _go = new XLOpaqueShape(Sheet);
-                            ((XLOpaqueShape)_go).SetShapeType(shapeType);
+                            _currentShape = new XLOpaqueShape(Sheet);
+                            ((XLOpaqueShape)_currentShape).SetShapeType(shapeType);
 
                             // a shape with text may be a comment
-                            if (_go.HasText)
+                            if (_currentShape.HasText)
                             {
                                 int msoDrawingCount = 0;
-                                for (int idx = _dataObj.Position + 1; idx < _dataObj.Count; ++idx)
+                                for (int idx = _records.Position + 1; idx < _records.Count; ++idx)
                                 {
-                                    if (_dataObj[idx].RecordType == RecordType.TxO)
+                                    if (_records[idx].RecordType == RecordType.TxO)
                                     {
-                                        _go.ObjectData = _dataObj[idx];
+                                        _currentShape.ObjectData = _records[idx];
                                     }
-                                    if (_dataObj[idx].RecordType != RecordType.Continue)
+                                    if (_records[idx].RecordType != RecordType.Continue)
                                     {
                                         ++msoDrawingCount;
-                                        if (_dataObj[idx].RecordType == RecordType.TxO)
+                                        if (_records[idx].RecordType == RecordType.TxO)
                                         {
                                             // It is a comment
-                                            XLCommentShape msg = new XLCommentShape(Sheet, (string)null);
-                                            msg.Parent = _go;
-                                            using (MemoryStream stm = new MemoryStream(_dataObj.GetCombinedData(idx)))
+                                            XLCommentShape commentShape = new XLCommentShape(Sheet, (string)null);
+                                            commentShape.Parent = _currentShape;
+                                            using (MemoryStream stm = new MemoryStream(_records.GetCombinedData(idx)))
                                             {
-                                                BiffReader msgRec = new BiffReader(stm, _dataObj[idx].RecordType);
+                                                BiffReader textReader = new BiffReader(stm, _records[idx].RecordType);
                                                 try
                                                 {
-                                                    msg.ReadTextRecord(msgRec);
+                                                    commentShape.ReadTextRecord(textReader);
                                                 }
                                                 catch (Exception)
                                                 {
-                                                    msg = null;
+                                                    commentShape = null;
                                                 }
                                             }
 
-                                            if (msg == null)
+                                            if (commentShape == null)
                                             {
                                                 break;
                                             }
 
-                                            _messageShapes.Add(msg);
-                                            _go = msg;
+                                            _commentShapes.Add(commentShape);
+                                            _currentShape = commentShape;
 
-                                            int i = _dataObj.Position;
-                                            while (i < _dataObj.Count && (i <= idx || _dataObj[i].RecordType == RecordType.Continue))
+                                            int i = _records.Position;
+                                            while (i < _records.Count && (i <= idx || _records[i].RecordType == RecordType.Continue))
                                             {
-                                                msg.Fragments.Add(_dataObj[i]);
+                                                commentShape.Fragments.Add(_records[i]);
                                                 i++;
                                             }
 
-                                            if (i < _dataObj.Count)
+                                            if (i < _records.Count)
                                             {
-                                                msg.ObjectData = _dataObj[i];
+                                                commentShape.ObjectData = _records[i];
                                             }
 
                                             break;
                                         }
-                                        if ((msoDrawingCount != 1 && _dataObj[idx].RecordType == RecordType.Obj) ||
-                                            (msoDrawingCount != 2 && _dataObj[idx].RecordType == RecordType.MsoDrawing))
+                                        if ((msoDrawingCount != 1 && _records[idx].RecordType == RecordType.Obj) ||
+                                            (msoDrawingCount != 2 && _records[idx].RecordType == RecordType.MsoDrawing))
                                             break;
                                     }
                                 }
@@ -822,21 +822,21 @@ internal class DrawingLoader
                     }
 
                     UInt16 shapeId = rec.ReadUInt16();
-                    if (_go != null)
+                    if (_currentShape != null)
                     {
-                        int _id = 1023 & (int)shapeId;
-                        if (_id == Sheet.Shapes.Count + 1)
+                        int id = 1023 & (int)shapeId;
+                        if (id == Sheet.Shapes.Count + 1)
                         {
-                            _go.shapeId = 1 + Sheet.Shapes.Count;
+                            _currentShape.shapeId = 1 + Sheet.Shapes.Count;
                         }
                         else
                         {
-                            _go.shapeId = _id;
+                            _currentShape.shapeId = id;
                         }
 
-                        if (rec.Context != null && !rec.Context.Current.Shapes.Contains(_go.shapeId))
+                        if (rec.Context != null && !rec.Context.Current.Shapes.Contains(_currentShape.shapeId))
                         {
-                            rec.Context.Current.Shapes.Add(_go);
+                            rec.Context.Current.Shapes.Add(_currentShape);
                         }
                     }
                     rec.ReadInt32();
