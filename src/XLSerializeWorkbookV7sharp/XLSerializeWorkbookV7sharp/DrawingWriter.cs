@@ -12,16 +12,16 @@ namespace C1.Excel
   {
     #region fields
 
-    private RecordSequence m_dirtyState;   // just a local reference
+    private RecordSequence m_records;   // just a local reference
     private object m_owner;    // C1XLBook or XLSheet
     private C1.Excel.XLShape m_shape;   // shape being written
     private int m_maxShapeId;
     #endregion fields
     #region ctors
 
-    internal DrawingWriter(RecordSequence dirtyState, object owner)
+    internal DrawingWriter(RecordSequence records, object owner)
     {
-      m_dirtyState = dirtyState;
+      m_records = records;
       m_owner = owner;
     }
 
@@ -59,7 +59,7 @@ namespace C1.Excel
 
     internal void SaveDrawings()
     {
-      if (m_dirtyState == null)
+      if (m_records == null)
         return;
 
       // serialize records for each workbook or sheet...
@@ -88,7 +88,7 @@ namespace C1.Excel
         if (shapeCount == 0 && imgObjs > 0)
         {
           // imgObjs will serve as OBJS count...
-          foreach (RecordEntry i in m_dirtyState)
+          foreach (RecordEntry i in m_records)
             if (i.RecordType == RecordType.MsoDrawingGroup)
               imgObjs = 0;
         }
@@ -96,10 +96,10 @@ namespace C1.Excel
         // OBJECTS
         if (shapeCount > 0 || imgObjs > 0)
         {
-          foreach (RecordEntry i in m_dirtyState)
+          foreach (RecordEntry i in m_records)
             if (i.RecordType == RecordType.MsoDrawingGroup)
             {
-              m_dirtyState.Remove(i);
+              m_records.Remove(i);
               break;
             }
 
@@ -109,7 +109,7 @@ namespace C1.Excel
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
               internalCreateObjectsRecords(bw, false);
-              m_dirtyState.InsertData(RecordType.MsoDrawingGroup, mem.ToArray(), null);
+              m_records.InsertData(RecordType.MsoDrawingGroup, mem.ToArray(), null);
             }
           }
         }
@@ -126,7 +126,7 @@ namespace C1.Excel
               bw.Write((ushort)0);
               bw.Write((ushort)2);
               internalCreateObjectsRecords(bw, true);
-              m_dirtyState.InsertAfterType(RecordType.HFPicture, mem.ToArray(), RecordType.MsoDrawingGroup);
+              m_records.InsertAfterType(RecordType.HFPicture, mem.ToArray(), RecordType.MsoDrawingGroup);
             }
           }
         }
@@ -135,13 +135,13 @@ namespace C1.Excel
       {
         int lastId = 1;
 
-        XLSheet sheet16 = (XLSheet)m_owner;
+        XLSheet sheet = (XLSheet)m_owner;
         List<XLShape> shapes = new List<XLShape>();
-        foreach (XLShape shape in sheet16.Shapes)
+        foreach (XLShape shape in sheet.Shapes)
           lastId = Math.Max(lastId, shape.Id + 1); // comments take the ids after the shapes'
 
         int groupSkip = 0;
-        foreach (RecordEntry r in sheet16.SheetObjects)
+        foreach (RecordEntry r in sheet.SheetObjects)
         {
           if (r.RecordType == RecordType.TxO)
             groupSkip = 0;
@@ -150,11 +150,11 @@ namespace C1.Excel
         }
 
         // fix comments without text box ids
-        if (sheet16.Comments.Count > 0)
+        if (sheet.Comments.Count > 0)
         {
-          for (int ii = 0; ii < sheet16.Comments.Count; ++ii)
+          for (int ii = 0; ii < sheet.Comments.Count; ++ii)
           {
-            XLComment cmnt = sheet16.Comments[ii];
+            XLComment cmnt = sheet.Comments[ii];
             if (cmnt.TextBox.shapeId <= 0)
               cmnt.TextBox.shapeId = lastId;
 
@@ -167,19 +167,19 @@ namespace C1.Excel
         }
         m_maxShapeId = lastId - 1; // new shapes take the ids after the comments'
 
-        for (int ii = 0; ii < sheet16.Shapes.Count; ++ii)
+        for (int ii = 0; ii < sheet.Shapes.Count; ++ii)
         {
-          shapes.Add(sheet16.Shapes[ii]);
+          shapes.Add(sheet.Shapes[ii]);
         }
 
                 // header/footer pictures...
-                if (sheet16.HasPrintSettingsFlags)
+                if (sheet.HasPrintSettingsFlags)
                 {
-                    int hackCount = 0;
+                    int totalSize = 0;
                     List<object> imgs = new List<object>();
                     Dictionary<RecordEntry, List<int>> cbPatches = new Dictionary<RecordEntry, List<int>>();
 
-                    XLPrintSettings ps = sheet16.PrintSettings;
+                    XLPrintSettings ps = sheet.PrintSettings;
                     if (ps != null)
                     {
                         if (ps.HeaderPictureLeft is XLPictureShape && ((XLPictureShape)ps.HeaderPictureLeft).Image != null)
@@ -211,20 +211,20 @@ namespace C1.Excel
                                 m_shape = (XLShape)imgs[ii];
                                 m_shape.shapeId = lastId + ii;
 
-                                internalCreateHeaderFooterRecords(bw, patches, ii == 0, true);
+                                internalCreateShapeRecords(bw, patches, ii == 0, true);
                             }
 
-                            hackCount += (int)mem.Length;
-                            m_dirtyState.InsertData(RecordType.HFPicture, mem.ToArray(), null);
-                            cbPatches.Add(m_dirtyState.Current, patches);
+                            totalSize += (int)mem.Length;
+                            m_records.InsertData(RecordType.HFPicture, mem.ToArray(), null);
+                            cbPatches.Add(m_records.Current, patches);
                         }
                     }
-                    internalApplyCbPatches(cbPatches, hackCount);
+                    internalApplyCbPatches(cbPatches, totalSize);
                 }
 
                 if (shapes.Count > 0)
         {
-          int hackCount = 0;
+          int totalSize = 0;
           Dictionary<RecordEntry, List<int>> cbPatches = new Dictionary<RecordEntry, List<int>>();
           List<XLComment> cmnts = new List<XLComment>();
           for (int ii = 0; ii < shapes.Count; ++ii)
@@ -241,10 +241,10 @@ namespace C1.Excel
               using (BinaryWriter bw = new BinaryWriter(mem))
               {
                 List<int> patches = new List<int>();
-                internalCreateHeaderFooterRecords(bw, patches, ii == 0, false);
-                hackCount += (int)mem.Length;
-                m_dirtyState.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
-                cbPatches.Add(m_dirtyState.Current, patches);
+                internalCreateShapeRecords(bw, patches, ii == 0, false);
+                totalSize += (int)mem.Length;
+                m_records.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                cbPatches.Add(m_records.Current, patches);
               }
             }
 
@@ -253,7 +253,7 @@ namespace C1.Excel
               using (BinaryWriter bw = new BinaryWriter(mem))
               {
                 WriteShapeHeader(bw);
-                m_dirtyState.InsertData(RecordType.Obj, mem.ToArray(), m_shape.ObjectData);
+                m_records.InsertData(RecordType.Obj, mem.ToArray(), m_shape.ObjectData);
               }
             }
 
@@ -267,14 +267,14 @@ namespace C1.Excel
                   bw.Write((ushort)0xF00D);
                   bw.Write(0);
 
-                  hackCount += (int)mem.Length;
-                  m_dirtyState.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                  totalSize += (int)mem.Length;
+                  m_records.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 }
               }
 
-              if (ii < sheet16.Comments.Count)
+              if (ii < sheet.Comments.Count)
               {
-                XLComment comment = sheet16.Comments[ii];
+                XLComment comment = sheet.Comments[ii];
                 cmnts.Add(comment);
                 internalCreateTxObj(comment);
               }
@@ -285,18 +285,18 @@ namespace C1.Excel
           {
             using (MemoryStream mem = new MemoryStream())
             {
-              BiffWriter ftm = new BiffWriter(mem, -1L);
-              comment.WriteRecord(ftm);
+              BiffWriter writer = new BiffWriter(mem, -1L);
+              comment.WriteRecord(writer);
 
               // just skip the first 4 bytes.
               byte[] bytes = mem.ToArray();
               byte[] buf = new byte[bytes.Length - 4];
               Array.Copy(bytes, 4, buf, 0, buf.Length);
-              m_dirtyState.InsertData(RecordType.Note, buf, null);
+              m_records.InsertData(RecordType.Note, buf, null);
             }
           }
 
-          internalApplyCbPatches(cbPatches, hackCount + groupSkip);
+          internalApplyCbPatches(cbPatches, totalSize + groupSkip);
         }
       }
     }
@@ -308,18 +308,18 @@ namespace C1.Excel
     private void internalCreateTxObj(XLComment cmnt)
     {
       RecordEntry shapeState = cmnt.TextBox.ObjectData;
-      RtfConverter buf = new RtfConverter(Book);
+      RtfConverter converter = new RtfConverter(Book);
       string txt = cmnt.TextBox.Text;
       if (txt.StartsWith(@"{\rtf1"))
       {
-        buf.Rtf = txt;
+        converter.Rtf = txt;
       }
       else
       {
-        buf.PlainText = txt;
+        converter.PlainText = txt;
       }
-      if (buf.FontIndexes.Count == 0)
-        buf.FontIndexes.Add(0, 0);
+      if (converter.FontIndexes.Count == 0)
+        converter.FontIndexes.Add(0, 0);
 
             using (MemoryStream ms1 = new MemoryStream())
             {
@@ -340,30 +340,30 @@ namespace C1.Excel
                     bw.Write((ushort)0);
                     bw.Write((ushort)0);
                     bw.Write((ushort)0);
-                    bw.Write((ushort)buf.PlainText.Length);
-                    bw.Write((ushort)((buf.FontIndexes.Count + (buf.FontIndexes.ContainsKey(0) ? 1 : 2)) * 8)); // runs, a dummy first run if none starts at 0, and the last run
+                    bw.Write((ushort)converter.PlainText.Length);
+                    bw.Write((ushort)((converter.FontIndexes.Count + (converter.FontIndexes.ContainsKey(0) ? 1 : 2)) * 8)); // runs, a dummy first run if none starts at 0, and the last run
                     bw.Write(0);
-                    m_dirtyState.InsertData(RecordType.TxO, ms1.ToArray(), shapeState);
+                    m_records.InsertData(RecordType.TxO, ms1.ToArray(), shapeState);
                 }
             }
       using (MemoryStream mem = new MemoryStream())
       {
-        BiffWriter ftm = new BiffWriter(mem, -1L);
-        ftm.BeginRecord(RecordType.Continue);
-        ftm.WriteValue(Book, buf.PlainText);
-        ftm.EndRecord();
+        BiffWriter writer = new BiffWriter(mem, -1L);
+        writer.BeginRecord(RecordType.Continue);
+        writer.WriteValue(Book, converter.PlainText);
+        writer.EndRecord();
 
         byte[] bytes = mem.ToArray();
         byte[] buf2 = new byte[bytes.Length - 6];
         Array.Copy(bytes, 6, buf2, 0, buf2.Length);
-        m_dirtyState.InsertData(RecordType.Continue, buf2, shapeState);
+        m_records.InsertData(RecordType.Continue, buf2, shapeState);
       }
 
       using (MemoryStream ms2 = new MemoryStream())
       {
         using (BinaryWriter bw = new BinaryWriter(ms2))
         {
-          foreach (int key in buf.FontIndexes.Keys)
+          foreach (int key in converter.FontIndexes.Keys)
           {
             if ((ms2.Length == 0) && (key != 0))
             {
@@ -372,15 +372,15 @@ namespace C1.Excel
               bw.Write((uint)0);
             }
             bw.Write((ushort)key);
-            bw.Write((ushort)buf.FontIndexes[key]);
+            bw.Write((ushort)converter.FontIndexes[key]);
             bw.Write((uint)0);
           }
           //apply fixup data to past the end of runs
-          bw.Write((ushort)buf.PlainText.Length);
+          bw.Write((ushort)converter.PlainText.Length);
           bw.Write((ushort)0x7FFF);
           bw.Write((uint)0);
 
-          m_dirtyState.InsertData(RecordType.Continue, ms2.ToArray(), shapeState);
+          m_records.InsertData(RecordType.Continue, ms2.ToArray(), shapeState);
         }
       }
     }
@@ -481,7 +481,7 @@ namespace C1.Excel
     {
       int shapeCount = header ? 1 : 0;
       int sheetCount = 0;
-      List<int> shapesPerSheet = new List<int>();
+      List<int> sizePatches = new List<int>();
       Dictionary<int, int> shapesPerSheetAdj = new Dictionary<int, int>();
 
       // enumerate all the images...
@@ -529,9 +529,9 @@ namespace C1.Excel
             {
               if (r.RecordType == RecordType.MsoDrawing)
               {
-                foreach (XLShape blah in r.Shapes)
+                foreach (XLShape shape in r.Shapes)
                 {
-                  m_maxShapeId = Math.Max(blah.Id, m_maxShapeId);
+                  m_maxShapeId = Math.Max(shape.Id, m_maxShapeId);
                   shapesPerSheetAdj[sheetCount] = shapesPerSheetAdj[sheetCount] + 1;
                   ++shapeCount;
                 }
@@ -579,7 +579,7 @@ namespace C1.Excel
       // create Dgg...
       bw.Write((ushort)0x0F);
       bw.Write((ushort)0xF000);
-      shapesPerSheet.Add((int)bw.BaseStream.Position);
+      sizePatches.Add((int)bw.BaseStream.Position);
       bw.Write(50);   // patched below
 
       bw.Write((ushort)0);
@@ -607,7 +607,7 @@ namespace C1.Excel
       {
         bw.Write((ushort)((imgs.Count << 4) | 0xF)); //new style value is 15
         bw.Write((ushort)0xF001);
-        shapesPerSheet.Add((int)bw.BaseStream.Position);
+        sizePatches.Add((int)bw.BaseStream.Position);
         bw.Write(header ? (int)26 : 0);
         foreach (GrapeCity.Documents.Drawing.Image i in imgs)
         {
@@ -618,14 +618,14 @@ namespace C1.Excel
 
           bw.Write((ushort)((GetBlipType(fmt) << 4) | 0x2));
           bw.Write((ushort)0xF007);
-          shapesPerSheet.Add((int)bw.BaseStream.Position);
+          sizePatches.Add((int)bw.BaseStream.Position);
           bw.Write((Int32)(-size - start));
           bw.Write(GetBlipType(fmt));
           bw.Write(GetBlipType(fmt));
           Guid guid = Guid.NewGuid();
           bw.Write(guid.ToByteArray());
           bw.Write((ushort)0xFF);
-          shapesPerSheet.Add((int)bw.BaseStream.Position);
+          sizePatches.Add((int)bw.BaseStream.Position);
           bw.Write((Int32)(-size - start + 12));
           bw.Write((Int32)dupes[i]);
           bw.Write(0);
@@ -682,7 +682,7 @@ namespace C1.Excel
         Book.images = imgs;
 
       int end = (int)bw.BaseStream.Length;
-      foreach (int i in shapesPerSheet)
+      foreach (int i in sizePatches)
       {
         BinaryReader br = new BinaryReader(bw.BaseStream);
         br.BaseStream.Position = i;
@@ -695,7 +695,7 @@ namespace C1.Excel
       }
     }
 
-    private void internalCreateHeaderFooterRecords(BinaryWriter bw, List<int> cbPatches, bool isFirst, bool isBackground)
+    private void internalCreateShapeRecords(BinaryWriter bw, List<int> cbPatches, bool isFirst, bool isBackground)
     {
       XLSheet sheet = m_owner as XLSheet;
 
@@ -715,7 +715,7 @@ namespace C1.Excel
 
       // do the actual shape
       int sz = 0;
-      byte[] msObjOpts = null;
+      byte[] hyperlinkBytes = null;
       SortedList spOpts = new SortedList();
       if (m_shape != null)
       {
@@ -759,10 +759,10 @@ namespace C1.Excel
         }
         if (m_shape.Hyperlink != String.Empty)
         {
-          msObjOpts = HyperlinkRecord.ToBytes(m_shape.Hyperlink);
-          sz += msObjOpts.Length;
+          hyperlinkBytes = HyperlinkRecord.ToBytes(m_shape.Hyperlink);
+          sz += hyperlinkBytes.Length;
           UInt16 fldOpts = 0x382;
-          spOpts.Add(fldOpts, msObjOpts.Length);  //0x0382	pihlShape
+          spOpts.Add(fldOpts, hyperlinkBytes.Length);  //0x0382	pihlShape
           if (!spOpts.ContainsKey((ushort)0x3BF))  // Bool properties
             spOpts.Add((ushort)0x3BF, 0x80008);   //fPrint, fTwoDInMind  
         }
@@ -882,9 +882,9 @@ namespace C1.Excel
               bw2.Write(System.Text.Encoding.Unicode.GetBytes(m_shape.AlternateText));
               bw2.Write((ushort)0);
             }
-            if (msObjOpts != null && msObjOpts.Length > 0)
+            if (hyperlinkBytes != null && hyperlinkBytes.Length > 0)
             {
-              bw2.Write(msObjOpts);
+              bw2.Write(hyperlinkBytes);
             }
 
             long testLen = bw2.BaseStream.Length;
@@ -920,28 +920,28 @@ namespace C1.Excel
           int y2 = (int)((m_shape.EndPoint.Y + curRowHeight));
           ushort x1 = (ushort)Math.Min(sheet.FindColumnAtOffset(0, (int)(m_shape.StartPoint.X + curColWidth), out curColWidth), maxColumn);
           ushort y1 = (ushort)Math.Min(sheet.FindRowAtOffset(0, (int)(m_shape.StartPoint.Y + curRowHeight), out curRowHeight), maxRow);
-          ushort temp1 = sheet.UnscaleColumnWidth(x1, curColWidth);
-          ushort temp2 = sheet.UnscaleRowHeight(y1, curRowHeight);
+          ushort dx1 = sheet.UnscaleColumnWidth(x1, curColWidth);
+          ushort dy1 = sheet.UnscaleRowHeight(y1, curRowHeight);
 
           x2 -= sheet.GetColumnWidth(x1);
           y2 -= sheet.GetRowHeight(y1);
 
           ushort x3 = (ushort)Math.Min(sheet.FindColumnAtOffset(x1, x2, out curColWidth), maxColumn);
           ushort y3 = (ushort)Math.Min(sheet.FindRowAtOffset(y1, y2, out curRowHeight), maxRow);
-          ushort temp3 = sheet.UnscaleColumnWidth(x3, curColWidth);
-          ushort temp4 = sheet.UnscaleRowHeight(y3, curRowHeight);
+          ushort dx2 = sheet.UnscaleColumnWidth(x3, curColWidth);
+          ushort dy2 = sheet.UnscaleRowHeight(y3, curRowHeight);
 
           const int SIZE_OF_FLAGS_AND_POSITION = 18;
           bw.Write(SIZE_OF_FLAGS_AND_POSITION);
           bw.Write((Int16)(ushort)m_shape.Anchor);
           bw.Write(x1);
-          bw.Write(temp1);
+          bw.Write(dx1);
           bw.Write(y1);
-          bw.Write(temp2);
+          bw.Write(dy1);
           bw.Write(x3);
-          bw.Write(temp3);
+          bw.Write(dx2);
           bw.Write(y3);
-          bw.Write(temp4);
+          bw.Write(dy2);
         }
         if (!isBackground)
         {
