@@ -120,7 +120,7 @@ namespace C1.Excel
           {
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
-              bw.Write((ushort)0x866);
+              bw.Write((ushort)RecordType.HFPicture);
               bw.Write(0);
               bw.Write(0);
               bw.Write((ushort)0);
@@ -200,7 +200,7 @@ namespace C1.Excel
                     {
                         using (BinaryWriter bw = new BinaryWriter(mem))
                         {
-                            bw.Write((ushort)0x866);
+                            bw.Write((ushort)RecordType.HFPicture);
                             bw.Write(0);
                             bw.Write(0);
                             bw.Write((ushort)0);
@@ -405,11 +405,11 @@ namespace C1.Excel
                 bw.BaseStream.Position = i;
 
                 if (cbVal == -1)
-                  bw.Write((Int32)((Int32)mem.Length - i - 4));
+                  bw.Write((Int32)mem.Length - i - 4);
                 else if (cbVal == -2)
-                  bw.Write((Int32)((Int32)mem.Length - i + 4));
+                  bw.Write((Int32)mem.Length - i + 4);
                 else
-                  bw.Write((Int32)(curTotalSize - i - 4 + cbVal));
+                  bw.Write(curTotalSize - i - 4 + cbVal);
               }
               curTotalSize -= (int)mem.Length;
             }
@@ -608,7 +608,7 @@ namespace C1.Excel
         bw.Write((ushort)((imgs.Count << 4) | 0xF)); //new style value is 15
         bw.Write((ushort)0xF001);
         sizePatches.Add((int)bw.BaseStream.Position);
-        bw.Write(header ? (int)26 : 0);
+        bw.Write(header ? 26 : 0);
         foreach (GrapeCity.Documents.Drawing.Image i in imgs)
         {
           int start = (int)bw.BaseStream.Position;
@@ -619,15 +619,15 @@ namespace C1.Excel
           bw.Write((ushort)((GetBlipType(fmt) << 4) | 0x2));
           bw.Write((ushort)0xF007);
           sizePatches.Add((int)bw.BaseStream.Position);
-          bw.Write((Int32)(-size - start));
+          bw.Write(-size - start);
           bw.Write(GetBlipType(fmt));
           bw.Write(GetBlipType(fmt));
           Guid guid = Guid.NewGuid();
           bw.Write(guid.ToByteArray());
           bw.Write((ushort)0xFF);
           sizePatches.Add((int)bw.BaseStream.Position);
-          bw.Write((Int32)(-size - start + 12));
-          bw.Write((Int32)dupes[i]);
+          bw.Write(-size - start + 12);
+          bw.Write(dupes[i]);
           bw.Write(0);
           bw.Write((byte)0);
           bw.Write((byte)0);              //all unused
@@ -664,7 +664,7 @@ namespace C1.Excel
       bw.Write(16);
       if (header)
       {
-        bw.Write((int)0xFFFF);
+        bw.Write(0xFFFF);
         bw.Write(0);
         bw.Write(0x808080);
       }
@@ -689,9 +689,9 @@ namespace C1.Excel
         int cbv = br.ReadInt32();
         bw.BaseStream.Position = i;
         if (cbv < 0)
-          bw.Write((Int32)(-cbv - i + 0x41));
+          bw.Write(-cbv - i + 0x41);
         else
-          bw.Write((Int32)(end - i - 42 - 12 + cbv));
+          bw.Write(end - i - 42 - 12 + cbv);
       }
     }
 
@@ -726,7 +726,7 @@ namespace C1.Excel
           m_shape.CreateProperties(spOpts);
           Book.images = tmp;
           if (!spOpts.ContainsKey((ushort)0x7F))
-            spOpts.Add((ushort)0x7F, (int)0x1000100);  //fNoFillHitTest, fFitTextToShape
+            spOpts.Add((ushort)0x7F, 0x1000100);  //fNoFillHitTest, fFitTextToShape
         }
         else
           m_shape.CreateProperties(spOpts);
@@ -761,8 +761,7 @@ namespace C1.Excel
         {
           hyperlinkBytes = HyperlinkRecord.ToBytes(m_shape.Hyperlink);
           sz += hyperlinkBytes.Length;
-          UInt16 fldOpts = 0x382;
-          spOpts.Add(fldOpts, hyperlinkBytes.Length);  //0x0382	pihlShape
+          spOpts.Add((ushort)0x382, hyperlinkBytes.Length);  //0x0382	pihlShape
           if (!spOpts.ContainsKey((ushort)0x3BF))  // Bool properties
             spOpts.Add((ushort)0x3BF, 0x80008);   //fPrint, fTwoDInMind  
         }
@@ -773,7 +772,7 @@ namespace C1.Excel
         bw.Write((ushort)0x0F);
         bw.Write((ushort)0xF002);
         cbPatches.Add((int)bw.BaseStream.Position);
-        bw.Write((Int32)0);          // patch
+        bw.Write(0);          // patch
 
         bw.Write((ushort)0x10);
         bw.Write((ushort)0xF008);
@@ -784,7 +783,7 @@ namespace C1.Excel
         bw.Write((ushort)0x0F);
         bw.Write((ushort)0xF003);
         cbPatches.Add((int)bw.BaseStream.Position);
-        bw.Write((Int32)0);          // patch
+        bw.Write(0);          // patch
       }
 
       bw.Write((ushort)0x0F);
@@ -836,9 +835,9 @@ namespace C1.Excel
       {
         bw.Write((ushort)(((ushort)m_shape.ShapeKind << 4) | 0x002));  // add 2 for shbody bswBugInRec
         bw.Write((ushort)0xF00A);
-        bw.Write((Int32)8);
+        bw.Write(8);
         bw.Write((ushort)(0x400 | m_shape.Id));
-        bw.Write((int)0x0A000000);
+        bw.Write(0x0A000000);
         bw.Write((ushort)0);
 
         using (MemoryStream mem = new MemoryStream())
@@ -864,8 +863,7 @@ namespace C1.Excel
                   bw2.Write(s);
                   break;
               }
-              int temp = (int)spOpts[s];
-              bw2.Write((int)temp);
+              bw2.Write((int)spOpts[s]);
             }
             if (m_shape is XLPictureShape)
             {
