@@ -57,13 +57,13 @@ internal class RecordSequence : Collection<RecordEntry>
         }
     }
 
-    internal void WriteTo(BiffWriter bs)
+    internal void WriteTo(BiffWriter writer)
     {
-        foreach (RecordEntry dData in this)
+        foreach (RecordEntry entry in this)
         {
-            bs.BeginRecord(dData.RecordType);
-            bs.WriteBytes(dData.Data);
-            bs.EndRecord();
+            writer.BeginRecord(entry.RecordType);
+            writer.WriteBytes(entry.Data);
+            writer.EndRecord();
         }
 
         // remove records that were added for writing
@@ -200,36 +200,36 @@ internal class RecordSequence : Collection<RecordEntry>
         return end;
     }
 
-    internal void InsertAfterType(RecordType recId, byte[] data, RecordType tmpRecId)
+    internal void InsertAfterType(RecordType recId, byte[] data, RecordType afterType)
     {
-        RecordEntry tmpData = null;
+        RecordEntry before = null;
 
         for (int i = 0; i < this.Count; ++i)
         {
-            RecordEntry dData = this[i];
-            if (dData.RecordType == tmpRecId)
+            RecordEntry entry = this[i];
+            if (entry.RecordType == afterType)
             {
                 // insert before the first record past the match and its continuations
-                while (i + 1 < this.Count && (this[i + 1].RecordType == tmpRecId || this[i + 1].RecordType == RecordType.Continue))
+                while (i + 1 < this.Count && (this[i + 1].RecordType == afterType || this[i + 1].RecordType == RecordType.Continue))
                     i++;
-                tmpData = i + 1 < this.Count ? this[i + 1] : null;
+                before = i + 1 < this.Count ? this[i + 1] : null;
                 break;
             }
         }
 
-        InsertData(recId, data, tmpData);
+        InsertData(recId, data, before);
     }
 
-    internal void InsertData(RecordType recId, byte[] data, RecordEntry compareData)
+    internal void InsertData(RecordType recId, byte[] data, RecordEntry before)
     {
-        int idx = FindInsertIndex(compareData);
+        int idx = FindInsertIndex(before);
         Position = idx;
 
         int dataLength;
         if (data.Length <= 8224)
         {
-            RecordEntry tData = new RecordEntry(recId, data);
-            Insert(idx, tData);
+            RecordEntry entry = new RecordEntry(recId, data);
+            Insert(idx, entry);
             return;
         }
 
@@ -254,8 +254,8 @@ internal class RecordSequence : Collection<RecordEntry>
                     byte[] buffer = new byte[blockSize];
                     Array.Copy(data, data.Length - dataLength, buffer, 0, buffer.Length);
                     bw.Write(buffer);
-                    RecordEntry tData = new RecordEntry(recId, stm.ToArray());
-                    Insert(idx, tData);
+                    RecordEntry entry = new RecordEntry(recId, stm.ToArray());
+                    Insert(idx, entry);
 
                     idx++;
 
@@ -272,13 +272,13 @@ internal class RecordSequence : Collection<RecordEntry>
 
     public object Clone()
     {
-        RecordSequence idp = new RecordSequence();
+        RecordSequence copy = new RecordSequence();
         foreach (RecordEntry data in this)
         {
-            idp.Add(data);
+            copy.Add(data);
         }
 
-        return idp;
+        return copy;
     }
 
     public byte[] GetCombinedData(int index)
