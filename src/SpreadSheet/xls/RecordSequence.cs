@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using C1.Excel;
 
 /// <summary>
 /// Represents list data when parsing Microsoft Office drawing.
@@ -226,10 +227,9 @@ internal class RecordSequence : Collection<RecordEntry>
         Position = idx;
 
         int dataLength;
-        if (data.Length <= 8224)
+        if (data.Length <= C1XLBook.MaxRecordLength)
         {
-            RecordEntry entry = new RecordEntry(recId, data);
-            Insert(idx, entry);
+            Insert(idx, new RecordEntry(recId, data));
             return;
         }
 
@@ -240,11 +240,11 @@ internal class RecordSequence : Collection<RecordEntry>
             {
                 using (BinaryWriter bw = new BinaryWriter(stm))
                 {
-                    int blockSize = System.Math.Min(8224, dataLength);
+                    int blockSize = System.Math.Min(C1XLBook.MaxRecordLength, dataLength);
                     if (dataLength != data.Length && recId == RecordType.HFPicture)
                     {
                         // future record header of a continued header/footer picture
-                        bw.Write((UInt16)0x866);
+                        bw.Write((UInt16)RecordType.HFPicture);
                         bw.Write(0);
                         bw.Write(0);
                         bw.Write((UInt16)0);
@@ -254,8 +254,7 @@ internal class RecordSequence : Collection<RecordEntry>
                     byte[] buffer = new byte[blockSize];
                     Array.Copy(data, data.Length - dataLength, buffer, 0, buffer.Length);
                     bw.Write(buffer);
-                    RecordEntry entry = new RecordEntry(recId, stm.ToArray());
-                    Insert(idx, entry);
+                    Insert(idx, new RecordEntry(recId, stm.ToArray()));
 
                     idx++;
 

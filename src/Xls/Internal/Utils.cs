@@ -59,7 +59,7 @@ internal class BiffReader
     {
       var rec = Context.MoveNext();
       RecordTypeCode = (ushort)rec.RecordType;
-      if (RecordTypeCode == 0x0866)
+      if (RecordTypeCode == (ushort)RecordType.HFPicture)
       {
         RecordLength = (short)Math.Max(0, rec.Data.Length - 14);
         RecordBuffer = new byte[RecordLength];
@@ -152,7 +152,7 @@ internal class BiffReader
   {
     if (count <= 0)
       return new byte[0];
-    using (MemoryStream mem = new MemoryStream(Math.Min(count, 8224)))
+    using (MemoryStream mem = new MemoryStream(Math.Min(count, C1XLBook.MaxRecordLength)))
     {
       byte[] buffer = new byte[Math.Min(count, (int)short.MaxValue)];
       while (true)
@@ -418,7 +418,7 @@ internal class BiffWriter
   }
   internal void WriteChunked(byte[] bytes, int offset)
   {
-    var bufSize = 8224 - offset;
+    var bufSize = C1XLBook.MaxRecordLength - offset;
     int startIdx = 0;
     while (startIdx < bytes.Length)
     {
