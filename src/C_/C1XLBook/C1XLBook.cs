@@ -33,7 +33,7 @@ namespace C1.Excel
 
 		// styles
 		internal StyleCollection styleTable;
-		internal List<IndexEntry> formatRecords;
+		internal List<StyleRecord> formatRecords;
 
 		// external sheet references and external names
 		internal List<TripleIndex> externSheets;
@@ -1269,7 +1269,7 @@ namespace C1.Excel
             // the main data structures
             sharedStrings = new SharedStringTable(this);
             styleTable = new StyleCollection();
-            formatRecords = new List<IndexEntry>();
+            formatRecords = new List<StyleRecord>();
             externSheets = new List<TripleIndex>();
             drawingRecords = new List<DefinedName>();
             images = new List<GrapeCity.Documents.Drawing.Image>();
@@ -1747,7 +1747,7 @@ namespace C1.Excel
                         builtinFormatNames[idx] = name;
                         break;
                     case RecordType.Style:
-                        formatRecords.Add(new IndexEntry(reader));
+                        formatRecords.Add(new StyleRecord(reader));
                         break;
                     case RecordType.Bof:
                         // embedded substream: keep charts as opaque data, skip the rest
@@ -2352,7 +2352,7 @@ namespace C1.Excel
             {
                 style.WriteBinary(writer);
             }
-            foreach (IndexEntry entry in formatRecords)
+            foreach (StyleRecord entry in formatRecords)
             {
                 entry.WriteTo(writer);
             }
@@ -2516,12 +2516,12 @@ namespace C1.Excel
 
             // built-in styles
             formatRecords.Clear();
-            formatRecords.Add(new IndexEntry(4294934544u, 3, 255));
-            formatRecords.Add(new IndexEntry(4294934545u, 6, 255));
-            formatRecords.Add(new IndexEntry(4294934546u, 4, 255));
-            formatRecords.Add(new IndexEntry(4294934547u, 7, 255));
-            formatRecords.Add(new IndexEntry(4294934528u, 0, 255));
-            formatRecords.Add(new IndexEntry(4294934548u, 5, 255));
+            formatRecords.Add(new StyleRecord(4294934544u, 3, 255));
+            formatRecords.Add(new StyleRecord(4294934545u, 6, 255));
+            formatRecords.Add(new StyleRecord(4294934546u, 4, 255));
+            formatRecords.Add(new StyleRecord(4294934547u, 7, 255));
+            formatRecords.Add(new StyleRecord(4294934528u, 0, 255));
+            formatRecords.Add(new StyleRecord(4294934548u, 5, 255));
 
             // style records
             styleTable.Clear();

@@ -332,7 +332,7 @@ namespace C1.Excel
                     }
                     break;
                 case RecordType.Number:
-                    val = reader.ReadDouble2();
+                    val = reader.ReadDouble();
                     break;
                 case RecordType.RK:
                     val = reader.ReadRk();
@@ -345,7 +345,7 @@ namespace C1.Excel
                     if (more != 0xffff)
                     {
                         reader.StreamPosition = 6;
-                        val = reader.ReadDouble2();
+                        val = reader.ReadDouble();
                     }
                     else
                     {

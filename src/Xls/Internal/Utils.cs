@@ -31,14 +31,14 @@ internal class BiffReader
   internal short RecordLength;
   internal byte[] RecordBuffer;
   internal RecordSequence Context;
-  internal long ContinueLimit;
+  internal long ProgressLimit;
 
   internal event TokenChangedHandler DeserializeProgress;
 
   internal BiffReader(Stream stream, long length = -1)
   {
     InputStream = RecordStream = stream;
-    ContinueLimit = length;
+    ProgressLimit = length;
   }
   internal BiffReader(Stream stream, RecordType recordType)
   {
@@ -84,8 +84,8 @@ internal class BiffReader
         RecordBuffer = new byte[RecordLength];
       InputStream.Read(RecordBuffer, 0, RecordLength);
       RecordStream = new MemoryStream(RecordBuffer, 0, RecordLength);
-      if (DeserializeProgress != null && ContinueLimit > 0)
-        DeserializeProgress(this, new PositionEventArgs(InputStream.Position, ContinueLimit));
+      if (DeserializeProgress != null && ProgressLimit > 0)
+        DeserializeProgress(this, new PositionEventArgs(InputStream.Position, ProgressLimit));
     }
   }
   internal byte[] CopyRecordBytes()
@@ -214,7 +214,7 @@ internal class BiffReader
     }
   }
 
-  internal double ReadDouble2()
+  internal double ReadDouble()
   {
     using (MemoryStream mem = new MemoryStream(ReadBytes(8)))
     {
@@ -336,13 +336,13 @@ internal class BiffWriter
   internal Stream OutputStream;
   internal BinaryWriter RecordWriter;
   internal ushort RecordTypeCode;
-  internal long ContinueLimit;
+  internal long ProgressLimit;
 
   internal event TokenChangedHandler SerializeProgress;
 
   internal BiffWriter(Stream stream, long length = -1)
   {
-    ContinueLimit = length;
+    ProgressLimit = length;
     OutputStream = stream;
   }
   internal void BeginRecord(RecordType recType)
@@ -365,7 +365,7 @@ internal class BiffWriter
     mem.Dispose();
     if (SerializeProgress != null)
     {
-      var ep = ContinueLimit;
+      var ep = ProgressLimit;
       if (ep <= 0)
         ep = OutputStream.Position + 16384L;
       SerializeProgress(this, new PositionEventArgs(OutputStream.Position, ep));
@@ -499,7 +499,7 @@ internal class BiffWriter
       }
     }
   }
-  static byte[] ConvertStringToExcelStringBytes(string str, bool barelyUCS2, out bool noUnicode)
+  static byte[] ConvertStringToExcelStringBytes(string str, bool forceUCS2, out bool noUnicode)
   {
     var strBytesU = System.Text.Encoding.Unicode.GetBytes(str);
     var strBytesA = new byte[str.Length];
@@ -507,7 +507,7 @@ internal class BiffWriter
       strBytesA[i] = (byte)str[i];
 
     noUnicode = false;
-    if (barelyUCS2 == false && strBytesU.Length == (2 * strBytesA.Length))
+    if (forceUCS2 == false && strBytesU.Length == (2 * strBytesA.Length))
     {
       noUnicode = true;
       for (int i = 0; i < strBytesA.Length; i++)
@@ -527,10 +527,10 @@ internal class BiffWriter
     ConvertStringToExcelStringBytes(str, false, out noUnicode);
     return noUnicode;
   }
-  internal void WriteEncodedString(string str, bool barelyUCS2)
+  internal void WriteEncodedString(string str, bool forceUCS2)
   {
     bool noUnicode;
-    var realBytes = ConvertStringToExcelStringBytes(str, barelyUCS2, out noUnicode);
+    var realBytes = ConvertStringToExcelStringBytes(str, forceUCS2, out noUnicode);
     RecordWriter.Write(realBytes, 0, realBytes.Length);
   }
 }
@@ -589,19 +589,19 @@ internal class FileHeader
   }
 }
 
-internal class IndexEntry
+internal class StyleRecord
 {
   internal ushort Index;
   internal byte Level;
   internal byte Flags;
 
-  internal IndexEntry(BiffReader reader)
+  internal StyleRecord(BiffReader reader)
   {
     Index = reader.ReadIndex();
     this.Level = reader.ReadByte();
     this.Flags = reader.ReadByte();
   }
-  internal IndexEntry(uint index, int level, int flags)
+  internal StyleRecord(uint index, int level, int flags)
   {
     Index = (ushort)index;
     this.Level = (byte)level;

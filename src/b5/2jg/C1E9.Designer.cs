@@ -859,16 +859,16 @@ namespace C1.Excel
                     _centerVertical = br.ReadInt16() != 0;
                     break;
                 case RecordType.LeftMargin:
-                    _leftMargin = br.ReadDouble2();
+                    _leftMargin = br.ReadDouble();
                     break;
                 case RecordType.RightMargin:
-                    _rightMargin = br.ReadDouble2();
+                    _rightMargin = br.ReadDouble();
                     break;
                 case RecordType.TopMargin:
-                    _topMargin = br.ReadDouble2();
+                    _topMargin = br.ReadDouble();
                     break;
                 case RecordType.BottomMargin:
-                    _bottomMargin = br.ReadDouble2();
+                    _bottomMargin = br.ReadDouble();
                     break;
                 case RecordType.PrintHeaders:
                     _printHeaders = br.ReadInt16() != 0;
@@ -889,8 +889,8 @@ namespace C1.Excel
                         _print2 = (PrintFlags)br.ReadUInt16();
                         _resolutionX = br.ReadInt16();
                         _resolutionY = br.ReadInt16();
-                        _headerMargin = br.ReadDouble2();
-                        _footerMargin = br.ReadDouble2();
+                        _headerMargin = br.ReadDouble();
+                        _footerMargin = br.ReadDouble();
                         _copies = br.ReadInt16();
                         if (GetPrint2Options(PrintFlags.ResetDefaults))
                         {
