@@ -76,21 +76,21 @@ internal class HyperlinkRecord
         // Location
         if ((flags & HyperlinkFlags.HasLocation) == HyperlinkFlags.HasLocation)
         {
-            szLoc = hlstmfValue(xls, xls.ReadInt32(), true);
+            szLoc = ReadHyperlinkString(xls, xls.ReadInt32(), true);
         }
 
         // Target frame
         if ((flags & HyperlinkFlags.HasTargetFrame) == HyperlinkFlags.HasTargetFrame)
         {
-            szFrame = hlstmfValue(xls, xls.ReadInt32(), true);
+            szFrame = ReadHyperlinkString(xls, xls.ReadInt32(), true);
         }
 
         // url
         if ((flags & HyperlinkFlags.IsUnc) == HyperlinkFlags.IsUnc)
         {
-            url = hlstmfValue(xls, xls.ReadInt32(), true);
+            url = ReadHyperlinkString(xls, xls.ReadInt32(), true);
         }
-        else if ((flags & HyperlinkFlags.IsRelative) == HyperlinkFlags.IsRelative)
+        else if ((flags & HyperlinkFlags.HasMoniker) == HyperlinkFlags.HasMoniker)
         {
             clsid = xls.ReadBytes(16);
             if (compareGuids(clsid, FileMonikerClsid))
@@ -103,7 +103,7 @@ internal class HyperlinkRecord
                 {
                     int iLen2 = xls.ReadInt32();
                     xls.ReadInt16();
-                    url = "file:///" + hlstmfValue(xls, iLen2 / 2, false);
+                    url = "file:///" + ReadHyperlinkString(xls, iLen2 / 2, false);
                 }
                 else
                 {
@@ -112,7 +112,7 @@ internal class HyperlinkRecord
             }
             else if (compareGuids(clsid, URLMonikerClsid))
             {
-                url = hlstmfValue(xls, (xls.ReadInt32()) / 2, true);
+                url = ReadHyperlinkString(xls, (xls.ReadInt32()) / 2, true);
                 url = url.Split(new char[] { '\0' })[0];
             }
         }
@@ -120,7 +120,7 @@ internal class HyperlinkRecord
         // text mark
         if ((flags & HyperlinkFlags.HasTextMark) == HyperlinkFlags.HasTextMark)
         {
-            url += "#" + hlstmfValue(xls, xls.ReadInt32(), true);
+            url += "#" + ReadHyperlinkString(xls, xls.ReadInt32(), true);
         }
 
         return url;
@@ -156,12 +156,12 @@ internal class HyperlinkRecord
         if ((flags & HyperlinkFlags.HasLocation) == HyperlinkFlags.HasLocation)
         {
             xls.WriteInt32(szLoc.Length + 1);
-            write_hlstmfValue(xls, szLoc, true);
+            WriteHyperlinkString(xls, szLoc, true);
         }
         if ((flags & HyperlinkFlags.HasTargetFrame) == HyperlinkFlags.HasTargetFrame)
         {
             xls.WriteInt32(szFrame.Length + 1);
-            write_hlstmfValue(xls, szFrame, true);
+            WriteHyperlinkString(xls, szFrame, true);
         }
 
         if (url == null)
@@ -180,15 +180,15 @@ internal class HyperlinkRecord
         if ((flags & HyperlinkFlags.IsUnc) == HyperlinkFlags.IsUnc)
         {
             xls.WriteInt32(url.Length + 1);
-            write_hlstmfValue(xls, url, true);
+            WriteHyperlinkString(xls, url, true);
         }
-        else if ((flags & HyperlinkFlags.IsRelative) == HyperlinkFlags.IsRelative)
+        else if ((flags & HyperlinkFlags.HasMoniker) == HyperlinkFlags.HasMoniker)
         {
             if (isValidUrl(url))
             {
                 xls.WriteBytes(URLMonikerClsid);
                 xls.WriteInt32(2 * (url.Length + 1));
-                write_hlstmfValue(xls, url, true);
+                WriteHyperlinkString(xls, url, true);
             }
             else if (url.Length > 0)
             {
@@ -219,13 +219,13 @@ internal class HyperlinkRecord
                 xls.WriteInt32(6 + 2 * szTemp.Length);
                 xls.WriteInt32(2 * szTemp.Length);
                 xls.WriteInt16(3);
-                write_hlstmfValue(xls, szTemp, false);
+                WriteHyperlinkString(xls, szTemp, false);
             }
         }
         if (iMark > -1)
         {
             xls.WriteInt32(szTextMark.Length + 1);
-            write_hlstmfValue(xls, szTextMark, true);
+            WriteHyperlinkString(xls, szTextMark, true);
         }
 
         MemoryStream stream = xls.RecordWriter.BaseStream as MemoryStream;
@@ -250,7 +250,7 @@ internal class HyperlinkRecord
         return true;
     }
 
-    private static string hlstmfValue(BiffReader xls, int cch, bool hasTerminator)
+    private static string ReadHyperlinkString(BiffReader xls, int cch, bool hasTerminator)
     {
         if (cch < (hasTerminator ? 1 : 0))
         {
@@ -291,7 +291,7 @@ internal class HyperlinkRecord
         }
     }
 
-    private static void write_hlstmfValue(BiffWriter xls, string s, bool hasTerminator)
+    private static void WriteHyperlinkString(BiffWriter xls, string s, bool hasTerminator)
     {
         char[] cs = s.ToCharArray();
         for (int i = 0; i < cs.Length; i++)
@@ -331,7 +331,7 @@ internal class HyperlinkRecord
         HyperlinkFlags flags = 0;
         if (!url.StartsWith("#"))
         {
-            flags |= HyperlinkFlags.IsRelative;
+            flags |= HyperlinkFlags.HasMoniker;
         }
         if (url.StartsWith("\\\\"))
         {
@@ -377,7 +377,7 @@ internal class HyperlinkRecord
     [System.Flags]
     private enum HyperlinkFlags
     {
-        IsRelative = 1,
+        HasMoniker = 1,
         IsAbsolute = 2,
         HasLocation = 0x14,
         HasTextMark = 0x08,
