@@ -7,8 +7,8 @@ internal class SharedStringTable
 {
     internal int ReferenceCount;
     private readonly C1.Excel.C1XLBook book;
-    private Dictionary<string, int> rowIndexMapping = new Dictionary<string, int>();
-    private List<object> rows = new List<object>();
+    private Dictionary<string, int> itemIndexMapping = new Dictionary<string, int>();
+    private List<object> items = new List<object>();
 
     public SharedStringTable(C1.Excel.C1XLBook book)
     {
@@ -22,7 +22,7 @@ internal class SharedStringTable
     {
         get
         {
-            return rows.Count;
+            return items.Count;
         }
     }
 
@@ -44,7 +44,7 @@ internal class SharedStringTable
     {
         get
         {
-            return rows[index];
+            return items[index];
         }
     }
 
@@ -54,8 +54,8 @@ internal class SharedStringTable
     public void Reset()
     {
         ReferenceCount = 0;
-        rows.Clear();
-        rowIndexMapping.Clear();
+        items.Clear();
+        itemIndexMapping.Clear();
     }
 
     /// <summary>
@@ -75,10 +75,10 @@ internal class SharedStringTable
             key = item.ToString();
         }
 
-        if (!rowIndexMapping.ContainsKey(key))
+        if (!itemIndexMapping.ContainsKey(key))
         {
-            rowIndexMapping.Add(key, this.UniqueCount);
-            rows.Add(item);
+            itemIndexMapping.Add(key, this.UniqueCount);
+            items.Add(item);
         }
 
         ReferenceCount++;
@@ -91,7 +91,7 @@ internal class SharedStringTable
     /// <returns>The index of the entry.</returns>
     public int FindIndex(string key)
     {
-        return rowIndexMapping[key];
+        return itemIndexMapping[key];
     }
 
     /// <summary>
@@ -107,8 +107,8 @@ internal class SharedStringTable
         for (int i = 0; i < count; i++)
         {
             string key = stm.ReadStringWithBook(book);
-            rowIndexMapping[key] = this.UniqueCount;
-            rows.Add(key);
+            itemIndexMapping[key] = this.UniqueCount;
+            items.Add(key);
         }
     }
 
