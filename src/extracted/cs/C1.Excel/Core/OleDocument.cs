@@ -29,8 +29,8 @@ internal class CompoundFile : IDisposable
     private int _firstMiniFATSector; //SecID of first sector of the MiniFAT chain, -2 if no MiniFAT allocated
     private int _firstDirectorySector; //First SecID of directory chain
     private int _firstFATSector; //First SecID of the FAT
-    private byte[] _dataArray; // FAT data
-    private byte[] _dataArrayForMiniStreams; // MiniFAT data
+    private byte[] _fatData; // FAT data
+    private byte[] _miniFatData; // MiniFAT data
     private DirectoryEntryCollection _entries;
 
     private static readonly byte[] HEADER_SIGNATURE =
@@ -167,7 +167,7 @@ internal class CompoundFile : IDisposable
             memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET;
             _firstFATSector = memoryReader.ReadInt32();
 
-            _dataArray = new byte[_fatSectorCount * GeneralSegmentSize];
+            _fatData = new byte[_fatSectorCount * GeneralSegmentSize];
 
             int num = Math.Min(_fatSectorCount, 109);
             int fsId;
@@ -176,7 +176,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET + i * 4;
                 fsId = memoryReader.ReadInt32();
                 _baseStream.Position = GeneralSegmentSize * (1 + fsId);
-                Check(await _baseStream.ReadAsync(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                Check(await _baseStream.ReadAsync(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                 read1 += GeneralSegmentSize;
             }
 
@@ -194,7 +194,7 @@ internal class CompoundFile : IDisposable
                         break;
                     }
                     _baseStream.Position = GeneralSegmentSize * (1 + sectorId);
-                    Check(await _baseStream.ReadAsync(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                    Check(await _baseStream.ReadAsync(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                     read1 += GeneralSegmentSize;
                 }
                 memoryStream.Position = 508;
@@ -249,7 +249,7 @@ internal class CompoundFile : IDisposable
             memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET;
             _firstFATSector = memoryReader.ReadInt32();
 
-            _dataArray = new byte[_fatSectorCount * GeneralSegmentSize];
+            _fatData = new byte[_fatSectorCount * GeneralSegmentSize];
 
             int num = Math.Min(_fatSectorCount, 109);
             int fsId;
@@ -258,7 +258,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET + i * 4;
                 fsId = memoryReader.ReadInt32();
                 _baseStream.Position = GeneralSegmentSize * (1 + fsId);
-                Check(_baseStream.Read(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                Check(_baseStream.Read(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                 read1 += GeneralSegmentSize;
             }
 
@@ -276,7 +276,7 @@ internal class CompoundFile : IDisposable
                         break;
                     }
                     _baseStream.Position = GeneralSegmentSize * (1 + sectorId);
-                    Check(_baseStream.Read(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                    Check(_baseStream.Read(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                     read1 += GeneralSegmentSize;
                 }
                 memoryStream.Position = 508;
@@ -288,7 +288,7 @@ internal class CompoundFile : IDisposable
 
     private void ReadEntries()
     {
-        TakeChain(_firstMiniFATSector, out _, out _dataArrayForMiniStreams);
+        TakeChain(_firstMiniFATSector, out _, out _miniFatData);
         TakeChain(_firstDirectorySector, out _, out byte[] dataArray);
 
         int count = dataArray.Length / DIRECTORY_ENTRY_SIZE;
@@ -308,7 +308,7 @@ internal class CompoundFile : IDisposable
         if (start == -2)
             return;
 
-        using (MemoryStream memory = new MemoryStream(_dataArray))
+        using (MemoryStream memory = new MemoryStream(_fatData))
         using (BinaryReader reader = new BinaryReader(memory))
         {
             sectorArray = new int[SectorArrayLengthStep];
@@ -418,17 +418,17 @@ internal class CompoundFile : IDisposable
         _firstFATSector = dataSegments + difatCount;
 
         // correct the FAT
-        if (_dataArray == null || _dataArray.Length < (dataSegments + miniStreamCount + 1) * 4 + 2)
+        if (_fatData == null || _fatData.Length < (dataSegments + miniStreamCount + 1) * 4 + 2)
         {
             fatCount = SegmentCount((dataSegments + fatCount + difatCount + miniFatCount + directoryCount + miniStreamCount) * 4, GeneralSegmentSize);
-            _dataArray = new byte[fatCount * GeneralSegmentSize];
+            _fatData = new byte[fatCount * GeneralSegmentSize];
         }
-        ClearArray(_dataArray);
+        ClearArray(_fatData);
         _firstDirectorySector = dataSegments + difatCount + fatCount;
         _fatSectorCount = fatCount;
 
         // fill the FAT
-        using (MemoryStream memoryStream = new MemoryStream(_dataArray))
+        using (MemoryStream memoryStream = new MemoryStream(_fatData))
         using (BinaryWriter writer = new BinaryWriter(memoryStream))
         {
             int sector = 0;
@@ -506,12 +506,12 @@ internal class CompoundFile : IDisposable
         // fill the MiniFAT
         if (miniSegments > 0)
         {
-            if (_dataArrayForMiniStreams == null || _dataArrayForMiniStreams.Length < miniSegments * 4)
+            if (_miniFatData == null || _miniFatData.Length < miniSegments * 4)
             {
-                _dataArrayForMiniStreams = new byte[miniSegments * 4];
+                _miniFatData = new byte[miniSegments * 4];
             }
-            ClearArray(_dataArrayForMiniStreams);
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            ClearArray(_miniFatData);
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
             using (BinaryWriter writer = new BinaryWriter(memoryStream))
             {
                 int miniSector = 0;
@@ -538,7 +538,7 @@ internal class CompoundFile : IDisposable
 
         // build the header
         header = new byte[GeneralSegmentSize];
-        WriteTo(header, 0x0050, byte.MaxValue);
+        FillArray(header, 0x0050, byte.MaxValue);
 
         difatSectorId = _firstFATSector;
         for (int i = 0; i < HEADER_SIGNATURE.Length; i++)
@@ -676,7 +676,7 @@ internal class CompoundFile : IDisposable
         }
 
         // write FAT
-        using (MemoryStream ms = new MemoryStream(_dataArray))
+        using (MemoryStream ms = new MemoryStream(_fatData))
             await SaveStreamToMemoryAsync(ms, stream, true);
 
         // write directory entries
@@ -689,9 +689,9 @@ internal class CompoundFile : IDisposable
             await SaveStreamToMemoryAsync(ms, stream, true);
 
         // write MiniFAT
-        if (_dataArrayForMiniStreams != null)
+        if (_miniFatData != null)
         {
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
                 await SaveStreamToMemoryAsync(memoryStream, stream, true);
         }
 
@@ -737,7 +737,7 @@ internal class CompoundFile : IDisposable
             }
             else
             {
-                WriteTo(array, 0, 0);
+                FillArray(array, 0, 0);
             }
             await source.ReadAsync(array, 0, Math.Min(len - read, GeneralSegmentSize));
             await destination.WriteAsync(array, 0, GeneralSegmentSize);
@@ -814,7 +814,7 @@ internal class CompoundFile : IDisposable
         }
 
         // write FAT
-        using (MemoryStream ms = new MemoryStream(_dataArray))
+        using (MemoryStream ms = new MemoryStream(_fatData))
             SaveStreamToMemory(ms, stream, true);
 
         // write directory entries
@@ -827,9 +827,9 @@ internal class CompoundFile : IDisposable
             SaveStreamToMemory(ms, stream, true);
 
         // write MiniFAT
-        if (_dataArrayForMiniStreams != null)
+        if (_miniFatData != null)
         {
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
                 SaveStreamToMemory(memoryStream, stream, true);
         }
 
@@ -875,7 +875,7 @@ internal class CompoundFile : IDisposable
             }
             else
             {
-                WriteTo(array, 0, 0);
+                FillArray(array, 0, 0);
             }
             source.Read(array, 0, Math.Min(len - read, GeneralSegmentSize));
             destination.Write(array, 0, GeneralSegmentSize);
@@ -888,10 +888,10 @@ internal class CompoundFile : IDisposable
 
     private static void ClearArray(byte[] dataArray)
     {
-        WriteTo(dataArray, 0, 255);
+        FillArray(dataArray, 0, 255);
     }
 
-    private static void WriteTo(byte[] array, int fromIndex, byte value)
+    private static void FillArray(byte[] array, int fromIndex, byte value)
     {
         for (int i = fromIndex; i < array.Length; i++)
         {
@@ -914,7 +914,7 @@ internal class CompoundFile : IDisposable
     /// <returns>The id of the item on the position requested</returns>
     private int FATItemValue(int itemId)
     {
-        using (var stream = new MemoryStream(_dataArray))
+        using (var stream = new MemoryStream(_fatData))
         using (var reader = new BinaryReader(stream))
         {
             stream.Position = itemId * 4;
@@ -927,7 +927,7 @@ internal class CompoundFile : IDisposable
     /// </summary>
     private int MiniFATItemValue(int id)
     {
-        using (var ms = new MemoryStream(_dataArrayForMiniStreams))
+        using (var ms = new MemoryStream(_miniFatData))
         using (var br = new BinaryReader(ms))
         {
             ms.Position = id * 4;
@@ -1258,7 +1258,7 @@ internal class CompoundFile : IDisposable
         private int _depth;
         private int _right;
         private int _left;
-        private int _center;
+        private int _child;
         private int _timestamp1;
         private int _timestamp2;
         private int _timestamp3;
@@ -1269,13 +1269,13 @@ internal class CompoundFile : IDisposable
         #endregion
 
         #region ctor
-        public DirectoryEntry(CompoundFile root, string name, DirectoryEntryType type)
+        public DirectoryEntry(CompoundFile doc, string name, DirectoryEntryType type)
         {
-            _document = root;
+            _document = doc;
             this.Clear();
             if (type == DirectoryEntryType.RootStorage)
             {
-                _center = 2;
+                _child = 2;
             }
             _name = name;
             _type = type;
@@ -1315,7 +1315,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DirRightSiblingOffset;
                 _right = reader.ReadInt32();
                 memoryStream.Position = DirChildOffset;
-                _center = reader.ReadInt32();
+                _child = reader.ReadInt32();
                 memoryStream.Position = DirFirstTimestampOffset;
                 _timestamp1 = reader.ReadInt32();
                 memoryStream.Position = DirFirstTimestampOffset + 4;
@@ -1329,7 +1329,7 @@ internal class CompoundFile : IDisposable
 
         private void Clear()
         {
-            _right = _left = _center = _sid = -1;
+            _right = _left = _child = _sid = -1;
             _type = DirectoryEntryType.Stream;
             _startSegment = -2;
         }
@@ -1363,8 +1363,8 @@ internal class CompoundFile : IDisposable
             get
             {
                 if (_type == DirectoryEntryType.RootStorage)
-                    return Math.Max(_center, 1);
-                return _center;
+                    return Math.Max(_child, 1);
+                return _child;
             }
             set
             {
@@ -1376,7 +1376,7 @@ internal class CompoundFile : IDisposable
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
-                _center = value;
+                _child = value;
             }
         }
 
@@ -1531,7 +1531,7 @@ internal class CompoundFile : IDisposable
                 memoryWriter.Write(_right);
 
                 memoryStream.Position = DirChildOffset;
-                memoryWriter.Write(_center);
+                memoryWriter.Write(_child);
 
                 memoryStream.Position = DirFirstTimestampOffset;
                 memoryWriter.Write(_timestamp1);
