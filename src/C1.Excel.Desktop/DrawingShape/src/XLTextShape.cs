@@ -406,25 +406,25 @@ namespace C1.Excel
             reader.ReadUInt16();
             reader.ReadUInt16();
             int cchText = reader.ReadUInt16();
-            int cbFmla = reader.ReadUInt16();
+            int cbRuns = reader.ReadUInt16();
             reader.ReadInt32();
             string text = cchText > 0 ? reader.ReadStringOfLength(cchText) : String.Empty;
 
             RtfConverter converter = new RtfConverter(Workbook);
-            if (cbFmla > 0)
+            if (cbRuns > 0)
             {
-                if (cbFmla % _RtfRunLength != 0)
+                if (cbRuns % _RtfRunLength != 0)
                 {
                     throw new FormatException(
-                        String.Format(ExceptionMessages.BadFormatRunLength, cbFmla));
+                        String.Format(ExceptionMessages.BadFormatRunLength, cbRuns));
                 }
 
-                for (int i = 0; i < cbFmla / _RtfRunLength; i++)
+                for (int i = 0; i < cbRuns / _RtfRunLength; i++)
                 {
+                    int charIndex = reader.ReadUInt16();
                     int fontIndex = reader.ReadUInt16();
-                    int formatIndex = reader.ReadUInt16();
                     reader.ReadInt32();
-                    converter.FontIndexes.Add(fontIndex, formatIndex);
+                    converter.FontIndexes.Add(charIndex, fontIndex);
                 }
             }
 
