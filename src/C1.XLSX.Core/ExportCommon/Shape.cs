@@ -922,7 +922,7 @@ namespace C1.Excel
                 // value of option
                 int value = (int)properties[id];
                 // id of option
-                int key = id & 0x3FFF;
+                int key = id & PropertyIdMask;
                 switch (key)
                 {
                     case 0x0100:    // Shape Top Crop

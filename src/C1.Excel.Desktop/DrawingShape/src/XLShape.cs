@@ -505,7 +505,7 @@ namespace C1.Excel
                     case FillColorProperty:
                         if (value == 0x00E1FFFF)
                         {
-                            value = 0x50;
+                            value = XLStyle.InfoBackgroundIndex;
                         }
                         _fillColor = Sheet == null || Sheet.Book == null ?
                             XLStyle.ColorFromIndex(value & 0xffff) : Sheet.Book.IndexToColor(value & 0xffff);
@@ -518,7 +518,7 @@ namespace C1.Excel
                     case FillBackColorProperty:
                         if (value == 0x00E1FFFF)
                         {
-                            value = 0x50;
+                            value = XLStyle.InfoBackgroundIndex;
                         }
                         _backColor = Sheet == null || Sheet.Book == null ?
                             XLStyle.ColorFromIndex(value & 0xffff) : Sheet.Book.IndexToColor(value & 0xffff);
@@ -534,7 +534,7 @@ namespace C1.Excel
                         break;
 
                     case LineWidthProperty:
-                        _lineWidth = (int)Math.Round(value / 635F);
+                        _lineWidth = (int)Math.Round(value / (float)EmuPerTwip);
                         break;
 
                     case LineStyleProperty:
