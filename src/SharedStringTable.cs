@@ -137,21 +137,21 @@ internal class SharedStringTable
 
 internal class StyleCollection : System.Collections.ObjectModel.Collection<XLStyle>
 {
-    private Dictionary<string, int> nameIndexMapping;
+    private Dictionary<string, int> keyIndexMapping;
 
     internal StyleCollection()
     {
-        nameIndexMapping = new Dictionary<string, int>();
+        keyIndexMapping = new Dictionary<string, int>();
     }
 
     /// <summary>
     /// Gets the index of the style with the specified key, or -1 if not found.
     /// </summary>
-    public int IndexOfName(string item)
+    public int IndexOfKey(string key)
     {
-        if (nameIndexMapping.ContainsKey(item))
+        if (keyIndexMapping.ContainsKey(key))
         {
-            return nameIndexMapping[item];
+            return keyIndexMapping[key];
         }
 
         return -1;
@@ -161,37 +161,37 @@ internal class StyleCollection : System.Collections.ObjectModel.Collection<XLSty
     {
         string key = item.CacheKey;
         base.InsertItem(index, item);
-        if (!nameIndexMapping.ContainsKey(key))
+        if (!keyIndexMapping.ContainsKey(key))
         {
-            nameIndexMapping.Add(key, index);
+            keyIndexMapping.Add(key, index);
         }
     }
 
     protected override void SetItem(int index, XLStyle item)
     {
         string key = Items[index].CacheKey;
-        if (nameIndexMapping.ContainsKey(key))
+        if (keyIndexMapping.ContainsKey(key))
         {
-            nameIndexMapping.Remove(key);
+            keyIndexMapping.Remove(key);
         }
 
         base.SetItem(index, item);
-        nameIndexMapping.Add(item.CacheKey, index);
+        keyIndexMapping.Add(item.CacheKey, index);
     }
 
     protected override void RemoveItem(int index)
     {
         string key = Items[index].CacheKey;
         base.RemoveItem(index);
-        if (nameIndexMapping.ContainsKey(key))
+        if (keyIndexMapping.ContainsKey(key))
         {
-            nameIndexMapping.Remove(key);
+            keyIndexMapping.Remove(key);
         }
     }
 
     protected override void ClearItems()
     {
         base.ClearItems();
-        nameIndexMapping.Clear();
+        keyIndexMapping.Clear();
     }
 }

@@ -2960,7 +2960,7 @@ namespace C1.Excel
             if (style == null)
                 return 0;
             style.Rebind(this);
-            return styleTable.IndexOfName(style.CacheKey);
+            return styleTable.IndexOfKey(style.CacheKey);
         }
 
         private static void AttachHeaderPicture(XLPictureShape picture, XLSheet sheet, string code)
