@@ -21,7 +21,7 @@ internal class CompoundFile : IDisposable
     private const int DIFAT_FAT_ENTRIES_OFFSET = 76;
     internal const string RootEntryName = "Root Entry";
 
-    private bool _needCloseStream;
+    private bool _leaveStreamOpen;
     private Stream _baseStream;
     private int _fatSectorCount; //total number of sectors allocated for File Allocation Table
     private int _DIFATSectorCount; //number of sectors comprising DIFAT
@@ -58,7 +58,7 @@ internal class CompoundFile : IDisposable
 
     public CompoundFile(Stream stream) : this()
     {
-        _needCloseStream = true;
+        _leaveStreamOpen = true;
         Load(stream);
     }
 
@@ -103,7 +103,7 @@ internal class CompoundFile : IDisposable
 
     public virtual void Close()
     {
-        if (_baseStream != null && !_needCloseStream)
+        if (_baseStream != null && !_leaveStreamOpen)
         {
             _baseStream.Close();
         }
@@ -124,12 +124,12 @@ internal class CompoundFile : IDisposable
     {
         var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         await LoadAsync(stream);
-        _needCloseStream = false; // our own file stream is closed with the document
+        _leaveStreamOpen = false; // our own file stream is closed with the document
     }
 
     internal async Task LoadAsync(Stream stream)
     {
-        _needCloseStream = true; // as the constructor taking a stream: the caller's stream stays open
+        _leaveStreamOpen = true; // as the constructor taking a stream: the caller's stream stays open
         if (_baseStream != null)
             _baseStream.Close();
 
@@ -600,10 +600,10 @@ internal class CompoundFile : IDisposable
                     ((SubStream)entry.Content).Initialize(newStream, (1 + entry.StartSector) * GeneralSegmentSize, entry.Size);
                 }
             }
-            if (!_needCloseStream)
+            if (!_leaveStreamOpen)
                 _baseStream.Close();
             _baseStream = newStream;
-            _needCloseStream = true; // the stream saved to stays open for its owner
+            _leaveStreamOpen = true; // the stream saved to stays open for its owner
         }
     }
 
@@ -617,7 +617,7 @@ internal class CompoundFile : IDisposable
         finally
         {
             if (_baseStream == stream)
-                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+                _leaveStreamOpen = false; // the entries now read our own file stream, closed with the document
             else
                 stream.Dispose();
         }
@@ -755,7 +755,7 @@ internal class CompoundFile : IDisposable
         finally
         {
             if (_baseStream == stream)
-                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+                _leaveStreamOpen = false; // the entries now read our own file stream, closed with the document
             else
                 stream.Dispose();
         }
