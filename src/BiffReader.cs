@@ -40,7 +40,7 @@ internal class BiffReader
     InputStream = RecordStream = stream;
     ProgressLimit = length;
   }
-  internal BiffReader(Stream stream, RecordType recordType)
+  internal BiffReader(Stream stream, WorksheetFunction recordType)
   {
     RecordStream = stream;
     RecordTypeCode = (ushort)recordType;
@@ -59,7 +59,7 @@ internal class BiffReader
     {
       var rec = Context.MoveNext();
       RecordTypeCode = (ushort)rec.RecordType;
-      if (RecordTypeCode == (ushort)RecordType.HFPicture)
+      if (RecordTypeCode == (ushort)WorksheetFunction.HFPicture)
       {
         RecordLength = (short)Math.Max(0, rec.Data.Length - 14);
         RecordBuffer = new byte[RecordLength];
@@ -99,7 +99,7 @@ internal class BiffReader
   /// </summary>
   /// <returns>RecordType of the next record in the stream.</returns>
   /// <remarks>Use the method when reading the spreadsheet bytes to peek the next record type and change the behavior of reading the stream accordingly.</remarks>
-  internal RecordType PeekRecordType()
+  internal WorksheetFunction PeekRecordType()
   {
     if (Context != null)
     {
@@ -107,18 +107,18 @@ internal class BiffReader
       var rec = Context.MoveNext();
       Context.Position = pos;
       if (rec == null)
-        return RecordType.Bof;
+        return WorksheetFunction.Bof;
       return rec.RecordType;
     }
     ushort code = (ushort)(InputStream.ReadByte() + (InputStream.ReadByte() << 8));
     InputStream.Position -= 2; // move back
-    return (RecordType)code;
+    return (WorksheetFunction)code;
   }
-  internal RecordType RecordType
+  internal WorksheetFunction RecordType
   {
     get
     {
-      return (RecordType)RecordTypeCode;
+      return (WorksheetFunction)RecordTypeCode;
     }
   }
   internal short RecordSize
@@ -345,7 +345,7 @@ internal class BiffWriter
     ProgressLimit = length;
     OutputStream = stream;
   }
-  internal void BeginRecord(RecordType recType)
+  internal void BeginRecord(WorksheetFunction recType)
   {
     MemoryStream mem = new MemoryStream();
     this.RecordWriter = new BinaryWriter(mem);
@@ -426,7 +426,7 @@ internal class BiffWriter
       if (startIdx > 0)
       { // new record, no extra value
         EndRecord();
-        BeginRecord(RecordType.Continue);
+        BeginRecord(WorksheetFunction.Continue);
       }
       else
         chunk += 8 - (int)RecordWriter.BaseStream.Position; // fill full block if writing the first chunk
@@ -458,7 +458,7 @@ internal class BiffWriter
     if ((int)RecordWriter.BaseStream.Length + totalReqLen > 8214)
     {
       EndRecord();
-      BeginRecord(RecordType.Continue);
+      BeginRecord(WorksheetFunction.Continue);
     }
     // length
     if (firstByteLen)
@@ -474,7 +474,7 @@ internal class BiffWriter
       if (startIdx > 0)
       {
         EndRecord();
-        BeginRecord(RecordType.Continue);
+        BeginRecord(WorksheetFunction.Continue);
       }
       int length = Math.Min(chunkSize, strBytes.Length - startIdx);
       // flags
@@ -544,7 +544,7 @@ internal class FileHeader
   uint _historyFlags;
   uint _lowestVersion;
 
-  internal FileHeader(SubstreamType kind)
+  internal FileHeader(ColumnFlags kind)
   {
     _version = 0x600;
     _kind = (short)kind;
@@ -570,7 +570,7 @@ internal class FileHeader
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(RecordType.Bof);
+    writer.BeginRecord(WorksheetFunction.Bof);
     writer.WriteInt16(_version);
     writer.WriteInt16(_kind);
     writer.WriteInt16(_build);
@@ -579,9 +579,9 @@ internal class FileHeader
     writer.WriteUInt32(_lowestVersion);
     writer.EndRecord();
   }
-  internal SubstreamType Kind
+  internal ColumnFlags Kind
   {
-    get { return (SubstreamType)_kind; }
+    get { return (ColumnFlags)_kind; }
   }
   internal bool IsBiff8
   {
@@ -589,19 +589,19 @@ internal class FileHeader
   }
 }
 
-internal class StyleRecord
+internal class IndexEntry
 {
   internal ushort Index;
   internal byte Level;
   internal byte Flags;
 
-  internal StyleRecord(BiffReader reader)
+  internal IndexEntry(BiffReader reader)
   {
     Index = reader.ReadIndex();
     this.Level = reader.ReadByte();
     this.Flags = reader.ReadByte();
   }
-  internal StyleRecord(uint index, int level, int flags)
+  internal IndexEntry(uint index, int level, int flags)
   {
     Index = (ushort)index;
     this.Level = (byte)level;
@@ -609,7 +609,7 @@ internal class StyleRecord
   }
   internal void WriteTo(BiffWriter writer)
   {
-    writer.BeginRecord(RecordType.Style);
+    writer.BeginRecord(WorksheetFunction.Style);
     writer.WriteUInt16(this.Index);
     writer.WriteByte(this.Level);
     writer.WriteByte(this.Flags);

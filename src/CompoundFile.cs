@@ -84,7 +84,7 @@ internal class CompoundFile : IDisposable
     {
     }
 
-    public DirectoryEntry AddEntry(string name, DirectoryEntryType kind)
+    public DirectoryEntry AddEntry(string name, SelectionKind kind)
     {
         DirectoryEntry entry = new DirectoryEntry(this, name, kind);
         _entries.Add(entry);
@@ -388,7 +388,7 @@ internal class CompoundFile : IDisposable
         {
             DirectoryEntry entry = _entries.FindBySid(i);
             entry.UpdateSize();
-            if (entry.EntryType == DirectoryEntryType.Stream)
+            if (entry.EntryType == SelectionKind.Stream)
             {
                 if (entry.IsLarge)
                     dataSegments += SegmentCount(entry.Size, GeneralSegmentSize);
@@ -435,7 +435,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
+                if (entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     entry.StartSector = sector;
                     int count = SegmentCount(entry.Size, GeneralSegmentSize);
@@ -518,7 +518,7 @@ internal class CompoundFile : IDisposable
                 for (int i = 0; i < _entries.Count; i++)
                 {
                     DirectoryEntry entry = _entries.FindBySid(i);
-                    if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
+                    if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                     {
                         entry.StartSector = miniSector;
                         int count = SegmentCount(entry.Size, MiniSegmentSize);
@@ -635,7 +635,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == DirectoryEntryType.Stream)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Stream)
             {
                 await SaveStreamToMemoryAsync(entry.Content, stream, false);
             }
@@ -703,7 +703,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
+                if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -773,7 +773,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == DirectoryEntryType.Stream)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Stream)
             {
                 SaveStreamToMemory(entry.Content, stream, false);
             }
@@ -841,7 +841,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == DirectoryEntryType.Stream)
+                if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -1025,7 +1025,7 @@ internal class CompoundFile : IDisposable
         #region public methods
         public void Add(DirectoryEntry e)
         {
-            if (e.EntryType == DirectoryEntryType.RootStorage && Root != null)
+            if (e.EntryType == SelectionKind.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Add(e);
@@ -1061,7 +1061,7 @@ internal class CompoundFile : IDisposable
 
         public void Insert(int index, DirectoryEntry value)
         {
-            if (value.EntryType == DirectoryEntryType.RootStorage && Root != null)
+            if (value.EntryType == SelectionKind.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Insert(index, value);
@@ -1099,7 +1099,7 @@ internal class CompoundFile : IDisposable
                     for (int i = 0; i < _entries.Count; i++)
                     {
                         DirectoryEntry entry = _entries[i];
-                        if (entry.Name == "" || entry.EntryType == DirectoryEntryType.RootStorage)
+                        if (entry.Name == "" || entry.EntryType == SelectionKind.RootStorage)
                             continue;
 
                         if (lastStorage != null)
@@ -1156,7 +1156,7 @@ internal class CompoundFile : IDisposable
 
             foreach (DirectoryEntry entry in _entries)
             {
-                if (entry.EntryType == DirectoryEntryType.RootStorage)
+                if (entry.EntryType == SelectionKind.RootStorage)
                 {
                     entry.Sid = 0;
                 }
@@ -1253,7 +1253,7 @@ internal class CompoundFile : IDisposable
 
         private CompoundFile _document;
         private string _name;
-        private DirectoryEntryType _type;
+        private SelectionKind _type;
         private int _startSegment;
         private int _depth;
         private int _right;
@@ -1269,11 +1269,11 @@ internal class CompoundFile : IDisposable
         #endregion
 
         #region ctor
-        public DirectoryEntry(CompoundFile doc, string name, DirectoryEntryType type)
+        public DirectoryEntry(CompoundFile doc, string name, SelectionKind type)
         {
             _document = doc;
             this.Clear();
-            if (type == DirectoryEntryType.RootStorage)
+            if (type == SelectionKind.RootStorage)
             {
                 _child = 2;
             }
@@ -1305,7 +1305,7 @@ internal class CompoundFile : IDisposable
 
                 _name = sb.ToString();
                 memoryStream.Position = DirEntryTypeOffset;
-                _type = (DirectoryEntryType)reader.ReadByte();
+                _type = (SelectionKind)reader.ReadByte();
                 memoryStream.Position = DirStartSectorOffset;
                 _startSegment = reader.ReadInt32();
                 memoryStream.Position = DirSizeOffset;
@@ -1330,7 +1330,7 @@ internal class CompoundFile : IDisposable
         private void Clear()
         {
             _right = _left = _child = _sid = -1;
-            _type = DirectoryEntryType.Stream;
+            _type = SelectionKind.Stream;
             _startSegment = -2;
         }
         #endregion
@@ -1352,7 +1352,7 @@ internal class CompoundFile : IDisposable
 
         public bool IsLarge
         {
-            get { return _size >= 4096 || _type == DirectoryEntryType.RootStorage; }
+            get { return _size >= 4096 || _type == SelectionKind.RootStorage; }
         }
 
         /// <summary>
@@ -1362,13 +1362,13 @@ internal class CompoundFile : IDisposable
         {
             get
             {
-                if (_type == DirectoryEntryType.RootStorage)
+                if (_type == SelectionKind.RootStorage)
                     return Math.Max(_child, 1);
                 return _child;
             }
             set
             {
-                if (_type == DirectoryEntryType.Stream)
+                if (_type == SelectionKind.Stream)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1394,7 +1394,7 @@ internal class CompoundFile : IDisposable
             }
         }
 
-        public DirectoryEntryType EntryType
+        public SelectionKind EntryType
         {
             get { return _type; }
             set { _type = value; }
@@ -1410,7 +1410,7 @@ internal class CompoundFile : IDisposable
             }
             set
             {
-                if (_type != DirectoryEntryType.RootStorage)
+                if (_type != SelectionKind.RootStorage)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1445,7 +1445,7 @@ internal class CompoundFile : IDisposable
             {
                 if (!object.ReferenceEquals(_contents, value))
                 {
-                    if (_type == DirectoryEntryType.RootStorage)
+                    if (_type == SelectionKind.RootStorage)
                         throw new ArgumentException(ExceptionMessages.FailedToOpenStream);
 
                     _contents = value;
@@ -1491,7 +1491,7 @@ internal class CompoundFile : IDisposable
             if (_contents == null)
                 _contents = Content;
 
-            if (_contents != null && _type == DirectoryEntryType.Stream)
+            if (_contents != null && _type == SelectionKind.Stream)
             {
                 _size = (int)_contents.Length;
                 return;

@@ -84,7 +84,7 @@ internal class DrawingLoader
 
                 switch (rec.RecordType)
                 {
-                    case RecordType.Obj:
+                    case WorksheetFunction.Obj:
                         if (gotImages && ReadOpaqueRecord(rec))
                         {
                             _records.RemoveFromPosition();
@@ -95,15 +95,15 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case RecordType.MsoDrawingSelection:
+                    case WorksheetFunction.MsoDrawingSelection:
                         _records.RemoveFromPosition();
                         break;
 
-                    case RecordType.Continue:
-                    case RecordType.MsoDrawingGroup:
-                    case RecordType.MsoDrawing:
-                    case RecordType.HFPicture:
-                        if (rec.RecordType == RecordType.Continue)
+                    case WorksheetFunction.Continue:
+                    case WorksheetFunction.MsoDrawingGroup:
+                    case WorksheetFunction.MsoDrawing:
+                    case WorksheetFunction.HFPicture:
+                        if (rec.RecordType == WorksheetFunction.Continue)
                         {
                             if (!gotImages)
                             {
@@ -115,21 +115,21 @@ internal class DrawingLoader
                                 byte[] b = record.Data;
                                 RecordEntry next = _records.Next;
                                 UInt32 recType = (((UInt32)(b[3]) << 24) + ((UInt32)(b[2]) << 16) + ((UInt32)(b[1]) << 8) + b[0]);
-                                if (!(next.RecordType == RecordType.Obj && recType == 0xF004000F ||
-                                      next.RecordType == RecordType.TxO && recType == 0xF00D0000))
+                                if (!(next.RecordType == WorksheetFunction.Obj && recType == 0xF004000F ||
+                                      next.RecordType == WorksheetFunction.TxO && recType == 0xF00D0000))
                                 {
                                     _records.MoveNext();
                                     continue;
                                 }
                             }
                         }
-                        else if (rec.RecordType == RecordType.HFPicture && record.Data.Length >= 14)
+                        else if (rec.RecordType == WorksheetFunction.HFPicture && record.Data.Length >= 14)
                         {
                             // skip the future record header and its flags
                             rec.ReadBytes(14);
                         }
 
-                        if (ParseOfficeDrawing(rec, rec.RecordType == RecordType.HFPicture))
+                        if (ParseOfficeDrawing(rec, rec.RecordType == WorksheetFunction.HFPicture))
                         {
                             _records.RemoveFromPosition();
                             firstIteration = false;
@@ -145,7 +145,7 @@ internal class DrawingLoader
                             _records.MoveNext();
                         }
                         record = _records.Current;
-                        if (record != null && record.RecordType == RecordType.Obj)
+                        if (record != null && record.RecordType == WorksheetFunction.Obj)
                         {
                             if (gotImages)
                             {
@@ -158,7 +158,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case RecordType.Note:
+                    case WorksheetFunction.Note:
                         {
                             bool haveMessage = false;
                             XLComment comment = new XLComment(rec);
@@ -196,7 +196,7 @@ internal class DrawingLoader
                         break;
 
                     // cache images
-                    case RecordType.ImageData:
+                    case WorksheetFunction.ImageData:
                         {
                             rec.ReadInt16(); // format
                             rec.ReadInt16(); // environment
@@ -226,7 +226,7 @@ internal class DrawingLoader
                         }
                         break;
 
-                    case RecordType.TxO:
+                    case WorksheetFunction.TxO:
                         if (gotImages)
                         {
                             _records.RemoveRecord(_records.Position);
@@ -276,7 +276,7 @@ internal class DrawingLoader
                         if (_currentShape != null)
                         {
                             _currentShape.shapeId = rec.ReadInt16();
-                            _currentShape.Options = (ObjectFlags)rec.ReadInt16();
+                            _currentShape.Options = (BorderFlags)rec.ReadInt16();
                             _currentShape.ClassId = ((long)rec.ReadInt32() << 32) + rec.ReadInt32();
                             parsedProperty = true;
                         }
@@ -765,14 +765,14 @@ internal class DrawingLoader
                                 int msoDrawingCount = 0;
                                 for (int idx = _records.Position + 1; idx < _records.Count; ++idx)
                                 {
-                                    if (_records[idx].RecordType == RecordType.TxO)
+                                    if (_records[idx].RecordType == WorksheetFunction.TxO)
                                     {
                                         _currentShape.ObjectData = _records[idx];
                                     }
-                                    if (_records[idx].RecordType != RecordType.Continue)
+                                    if (_records[idx].RecordType != WorksheetFunction.Continue)
                                     {
                                         ++msoDrawingCount;
-                                        if (_records[idx].RecordType == RecordType.TxO)
+                                        if (_records[idx].RecordType == WorksheetFunction.TxO)
                                         {
                                             // It is a comment
                                             XLCommentShape commentShape = new XLCommentShape(Sheet, (string)null);
@@ -799,7 +799,7 @@ internal class DrawingLoader
                                             _currentShape = commentShape;
 
                                             int i = _records.Position;
-                                            while (i < _records.Count && (i <= idx || _records[i].RecordType == RecordType.Continue))
+                                            while (i < _records.Count && (i <= idx || _records[i].RecordType == WorksheetFunction.Continue))
                                             {
                                                 commentShape.Fragments.Add(_records[i]);
                                                 i++;
@@ -812,8 +812,8 @@ internal class DrawingLoader
 
                                             break;
                                         }
-                                        if ((msoDrawingCount != 1 && _records[idx].RecordType == RecordType.Obj) ||
-                                            (msoDrawingCount != 2 && _records[idx].RecordType == RecordType.MsoDrawing))
+                                        if ((msoDrawingCount != 1 && _records[idx].RecordType == WorksheetFunction.Obj) ||
+                                            (msoDrawingCount != 2 && _records[idx].RecordType == WorksheetFunction.MsoDrawing))
                                             break;
                                     }
                                 }

@@ -74,7 +74,7 @@ namespace C1.Excel
           if (sheet.SheetObjects != null)
           foreach (RecordEntry i in sheet.SheetObjects)
           {
-            if (i.RecordType == RecordType.MsoDrawing)
+            if (i.RecordType == WorksheetFunction.MsoDrawing)
               ++imgObjs;
           }
 
@@ -89,7 +89,7 @@ namespace C1.Excel
         {
           // imgObjs will serve as OBJS count...
           foreach (RecordEntry i in m_records)
-            if (i.RecordType == RecordType.MsoDrawingGroup)
+            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
               imgObjs = 0;
         }
 
@@ -97,7 +97,7 @@ namespace C1.Excel
         if (shapeCount > 0 || imgObjs > 0)
         {
           foreach (RecordEntry i in m_records)
-            if (i.RecordType == RecordType.MsoDrawingGroup)
+            if (i.RecordType == WorksheetFunction.MsoDrawingGroup)
             {
               m_records.Remove(i);
               break;
@@ -109,7 +109,7 @@ namespace C1.Excel
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
               internalCreateObjectsRecords(bw, false);
-              m_records.InsertData(RecordType.MsoDrawingGroup, mem.ToArray(), null);
+              m_records.InsertData(WorksheetFunction.MsoDrawingGroup, mem.ToArray(), null);
             }
           }
         }
@@ -120,13 +120,13 @@ namespace C1.Excel
           {
             using (BinaryWriter bw = new BinaryWriter(mem))
             {
-              bw.Write((ushort)RecordType.HFPicture);
+              bw.Write((ushort)WorksheetFunction.HFPicture);
               bw.Write(0);
               bw.Write(0);
               bw.Write((ushort)0);
               bw.Write((ushort)2);
               internalCreateObjectsRecords(bw, true);
-              m_records.InsertAfterType(RecordType.HFPicture, mem.ToArray(), RecordType.MsoDrawingGroup);
+              m_records.InsertAfterType(WorksheetFunction.HFPicture, mem.ToArray(), WorksheetFunction.MsoDrawingGroup);
             }
           }
         }
@@ -143,9 +143,9 @@ namespace C1.Excel
         int groupSkip = 0;
         foreach (RecordEntry r in sheet.SheetObjects)
         {
-          if (r.RecordType == RecordType.TxO)
+          if (r.RecordType == WorksheetFunction.TxO)
             groupSkip = 0;
-          if (r.RecordType == RecordType.MsoDrawing)
+          if (r.RecordType == WorksheetFunction.MsoDrawing)
             groupSkip += r.Data.Length;
         }
 
@@ -200,7 +200,7 @@ namespace C1.Excel
                     {
                         using (BinaryWriter bw = new BinaryWriter(mem))
                         {
-                            bw.Write((ushort)RecordType.HFPicture);
+                            bw.Write((ushort)WorksheetFunction.HFPicture);
                             bw.Write(0);
                             bw.Write(0);
                             bw.Write((ushort)0);
@@ -215,7 +215,7 @@ namespace C1.Excel
                             }
 
                             totalSize += (int)mem.Length;
-                            m_records.InsertData(RecordType.HFPicture, mem.ToArray(), null);
+                            m_records.InsertData(WorksheetFunction.HFPicture, mem.ToArray(), null);
                             cbPatches.Add(m_records.Current, patches);
                         }
                     }
@@ -243,7 +243,7 @@ namespace C1.Excel
                 List<int> patches = new List<int>();
                 internalCreateShapeRecords(bw, patches, ii == 0, false);
                 totalSize += (int)mem.Length;
-                m_records.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                m_records.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 cbPatches.Add(m_records.Current, patches);
               }
             }
@@ -253,7 +253,7 @@ namespace C1.Excel
               using (BinaryWriter bw = new BinaryWriter(mem))
               {
                 WriteShapeHeader(bw);
-                m_records.InsertData(RecordType.Obj, mem.ToArray(), m_shape.ObjectData);
+                m_records.InsertData(WorksheetFunction.Obj, mem.ToArray(), m_shape.ObjectData);
               }
             }
 
@@ -268,7 +268,7 @@ namespace C1.Excel
                   bw.Write(0);
 
                   totalSize += (int)mem.Length;
-                  m_records.InsertData(RecordType.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
+                  m_records.InsertData(WorksheetFunction.MsoDrawing, mem.ToArray(), m_shape.ObjectData);
                 }
               }
 
@@ -292,7 +292,7 @@ namespace C1.Excel
               byte[] bytes = mem.ToArray();
               byte[] buf = new byte[bytes.Length - 4];
               Array.Copy(bytes, 4, buf, 0, buf.Length);
-              m_records.InsertData(RecordType.Note, buf, null);
+              m_records.InsertData(WorksheetFunction.Note, buf, null);
             }
           }
 
@@ -343,20 +343,20 @@ namespace C1.Excel
                     bw.Write((ushort)converter.PlainText.Length);
                     bw.Write((ushort)((converter.FontIndexes.Count + (converter.FontIndexes.ContainsKey(0) ? 1 : 2)) * 8)); // runs, a dummy first run if none starts at 0, and the last run
                     bw.Write(0);
-                    m_records.InsertData(RecordType.TxO, ms1.ToArray(), shapeState);
+                    m_records.InsertData(WorksheetFunction.TxO, ms1.ToArray(), shapeState);
                 }
             }
       using (MemoryStream mem = new MemoryStream())
       {
         BiffWriter writer = new BiffWriter(mem, -1L);
-        writer.BeginRecord(RecordType.Continue);
+        writer.BeginRecord(WorksheetFunction.Continue);
         writer.WriteValue(Book, converter.PlainText);
         writer.EndRecord();
 
         byte[] bytes = mem.ToArray();
         byte[] buf2 = new byte[bytes.Length - 6];
         Array.Copy(bytes, 6, buf2, 0, buf2.Length);
-        m_records.InsertData(RecordType.Continue, buf2, shapeState);
+        m_records.InsertData(WorksheetFunction.Continue, buf2, shapeState);
       }
 
       using (MemoryStream ms2 = new MemoryStream())
@@ -380,7 +380,7 @@ namespace C1.Excel
           bw.Write((ushort)0x7FFF);
           bw.Write((uint)0);
 
-          m_records.InsertData(RecordType.Continue, ms2.ToArray(), shapeState);
+          m_records.InsertData(WorksheetFunction.Continue, ms2.ToArray(), shapeState);
         }
       }
     }
@@ -527,7 +527,7 @@ namespace C1.Excel
           {
             foreach (RecordEntry r in sht.SheetObjects)
             {
-              if (r.RecordType == RecordType.MsoDrawing)
+              if (r.RecordType == WorksheetFunction.MsoDrawing)
               {
                 foreach (XLShape shape in r.Shapes)
                 {
@@ -706,7 +706,7 @@ namespace C1.Excel
       {
         foreach (RecordEntry i in sheet.SheetObjects)
         {
-          if (i.RecordType == RecordType.MsoDrawing)
+          if (i.RecordType == WorksheetFunction.MsoDrawing)
             shapeCount += i.Shapes.Count;
         }
       }

@@ -85,7 +85,7 @@ internal class FormulaCodec : ISheetNamed
 
 		switch (reader.PeekRecordType())
 		{
-			case RecordType.SharedFormula:
+			case WorksheetFunction.SharedFormula:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				reader.ReadByte();
@@ -93,7 +93,7 @@ internal class FormulaCodec : ISheetNamed
 				ReadSharedTokens(reader);
 				_isFill = true;
 				break;
-			case RecordType.Array:
+			case WorksheetFunction.Array:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				reader.ReadUInt16();
@@ -102,7 +102,7 @@ internal class FormulaCodec : ISheetNamed
 				_isFill = true;
 				_isArray = true;
 				break;
-			case RecordType.Table:
+			case WorksheetFunction.Table:
 				reader.LoadNextRecord();
 				ReadSharedRange(reader);
 				_flags |= (CellFlags)(reader.ReadUInt16() << 16);
@@ -619,7 +619,7 @@ internal class FormulaCodec : ISheetNamed
 	/// <param name="form">The tokens, pushed in RPN order; changed in place.</param>
 	/// <param name="start">RPN index of the PtgMemFunc.</param>
 	/// <param name="cls">Class of the PtgMemFunc.</param>
-	internal static void InsertMemFunc(C1XLBook book, Stack<ParsedToken> form, int start, TokenClass cls)
+	internal static void InsertMemFunc(C1XLBook book, Stack<ParsedToken> form, int start, StepKind cls)
 	{
 		List<ParsedToken> rpn = new List<ParsedToken>(ToRpn(form));
 		MemFuncToken mem = start < rpn.Count ? rpn[start] as MemFuncToken : null;
@@ -740,18 +740,18 @@ internal class FormulaCodec : ISheetNamed
 		{
 			// the area list of rgcb is not kept: write the same subexpression as PtgMemFunc
 			MemFuncToken mem = new MemFuncToken(token.Workbook, memArea.ExpressionLength);
-			((ParsedToken)mem).Class = token.Class == TokenClass.None ? TokenClass.Reference : token.Class;
+			((ParsedToken)mem).Class = token.Class == StepKind.None ? StepKind.Reference : token.Class;
 			return mem;
 		}
 		if ((byte)token.Kind < 0x20)
 		{
-			token.Class = TokenClass.None;
+			token.Class = StepKind.None;
 		}
-		else if (token.Class == TokenClass.None)
+		else if (token.Class == StepKind.None)
 		{
-			token.Class = token is ArrayToken ? TokenClass.Array
-				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? TokenClass.Reference
-				: TokenClass.Value;
+			token.Class = token is ArrayToken ? StepKind.Array
+				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? StepKind.Reference
+				: StepKind.Value;
 		}
 		Ref3dToken reference = token as Ref3dToken;
 		if (reference != null && reference.SheetIndex >= 0 && token.Workbook != null)
@@ -995,7 +995,7 @@ internal class FormulaCodec : ISheetNamed
 			Node root = ParseComparison();
 			if (_lex != Lex.End)
 				throw Error("Unexpected '" + _value + "'");
-			Emit(root, _nameContext ? TokenClass.Reference : TokenClass.Value, rpn);
+			Emit(root, _nameContext ? StepKind.Reference : StepKind.Value, rpn);
 			return rpn;
 		}
 
@@ -1148,7 +1148,7 @@ internal class FormulaCodec : ISheetNamed
 					int index = _book.NamedRanges.IndexOf(_value);
 					if (index < 0)
 						throw Error("Unknown name '" + _value + "'");
-					node = Operand(new NameToken(_book, index + 1, TokenClass.Reference));
+					node = Operand(new NameToken(_book, index + 1, StepKind.Reference));
 					Next();
 					return node;
 				case Lex.Function:
@@ -1319,18 +1319,18 @@ internal class FormulaCodec : ISheetNamed
 		}
 
 		// writes the tokens of node in RPN order, giving classed tokens the class of their context
-		static void Emit(Node node, TokenClass cls, List<ParsedToken> rpn)
+		static void Emit(Node node, StepKind cls, List<ParsedToken> rpn)
 		{
 			switch (node.Kind)
 			{
 				case NodeKind.ValueOperator:
 				case NodeKind.Unary:
 					foreach (Node arg in node.Args)
-						Emit(arg, TokenClass.Value, rpn);
+						Emit(arg, StepKind.Value, rpn);
 					break;
 				case NodeKind.ReferenceOperator:
 					foreach (Node arg in node.Args)
-						Emit(arg, TokenClass.Reference, rpn);
+						Emit(arg, StepKind.Reference, rpn);
 					break;
 				case NodeKind.Paren:
 					Emit(node.Args[0], cls, rpn);
@@ -1344,20 +1344,20 @@ internal class FormulaCodec : ISheetNamed
 			}
 			ParsedToken token = node.Token;
 			if ((byte)token.Kind < 0x20)
-				token.Class = TokenClass.None;
+				token.Class = StepKind.None;
 			else
-				token.Class = token is ArrayToken ? TokenClass.Array : cls;
+				token.Class = token is ArrayToken ? StepKind.Array : cls;
 			rpn.Add(token);
 		}
 
-		static TokenClass ArgumentClass(FuncItemType id, FunctionInfo info, int index)
+		static StepKind ArgumentClass(FuncItemType id, FunctionInfo info, int index)
 		{
 			if (id == FuncItemType.SPECIAL)
-				return index == 0 ? TokenClass.Value : TokenClass.Reference;
+				return index == 0 ? StepKind.Value : StepKind.Reference;
 			if (info.ArgTypes == null || info.ArgTypes.Length == 0)
-				return TokenClass.Value;
-			TokenClass cls = info.ArgTypes[Math.Min(index, info.ArgTypes.Length - 1)];
-			return cls == TokenClass.None ? TokenClass.Value : cls;
+				return StepKind.Value;
+			StepKind cls = info.ArgTypes[Math.Min(index, info.ArgTypes.Length - 1)];
+			return cls == StepKind.None ? StepKind.Value : cls;
 		}
 
 		static byte ErrorCode(string text)

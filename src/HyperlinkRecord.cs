@@ -143,7 +143,7 @@ internal class HyperlinkRecord
     internal static byte[] Serialize(string url, string szLoc, string szFrame)
     {
         BiffWriter xls = new BiffWriter(null, -1L);
-        xls.BeginRecord(RecordType.Hyperlink);
+        xls.BeginRecord(WorksheetFunction.Hyperlink);
 
         xls.WriteBytes(clsidHLink);
 

@@ -1,5 +1,5 @@
 [System.Flags]
-internal enum ConditionalFormatFlags : uint
+internal enum AccessFlags : uint
 {
     Flag1 = 1u,
     Flag2 = 2u,
@@ -59,14 +59,14 @@ internal enum OptionFlags : short
     Option13 = 4096,
 }
 
-internal enum DirectoryEntryType : byte
+internal enum SelectionKind : byte
 {
     Storage = 1,
     Stream = 2,
     RootStorage = 5,
 }
 
-internal enum RowColumnFlags : byte
+internal enum PriorityLevel : byte
 {
     Hidden = 1,
     Collapsed = 2,
@@ -89,7 +89,7 @@ internal enum StyleApplyFlags : byte
     FlagsMask = 252,
 }
 
-internal enum TokenClass : byte
+internal enum StepKind : byte
 {
     None = 0,
     Reference = 1,
@@ -105,7 +105,7 @@ internal enum Position : byte
 }
 
 [System.Flags]
-internal enum ArrayValueType : byte
+internal enum Options : byte
 {
     None = 0,
     Number = 1,

@@ -13,7 +13,7 @@ internal class PropertySection
 
 	byte[] formatId;
 
-	PropertyEntry[] entries;
+	LinkRecord[] entries;
 
 	int offset = -1;
 
@@ -37,7 +37,7 @@ internal class PropertySection
 	public int EntryCount
 	{
 		get { return entries == null ? 0 : entries.Length; }
-		set { entries = new PropertyEntry[value]; }
+		set { entries = new LinkRecord[value]; }
 	}
 
 	/// <summary>
@@ -52,7 +52,7 @@ internal class PropertySection
 	/// <summary>
 	/// Gets the properties.
 	/// </summary>
-	public PropertyEntry[] Entries
+	public LinkRecord[] Entries
 	{
 		get { return entries; }
 	}

@@ -2,12 +2,12 @@ using C1.Excel;
 
 internal class RecordEntry
 {
-    public readonly RecordType RecordType;
+    public readonly WorksheetFunction RecordType;
     public readonly byte[] Data;
     public readonly bool IsSynthetic;
     public readonly ShapeCollection Shapes;
 
-    internal RecordEntry(RecordType recId, byte[] data)
+    internal RecordEntry(WorksheetFunction recId, byte[] data)
     {
         this.IsSynthetic = true;
         this.RecordType = recId;

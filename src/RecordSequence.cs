@@ -32,13 +32,13 @@ internal class RecordSequence : Collection<RecordEntry>
     {
         Add(new RecordEntry(rec));
 
-        if (rec.PeekRecordType() == RecordType.Bof)
+        if (rec.PeekRecordType() == WorksheetFunction.Bof)
         {
             int cur = System.Math.Max(0, this.Count - 2);
             RemoveAt(cur);
             if (cur < this.Count)
                 RemoveAt(cur);
-            while (rec.RecordType != RecordType.Eof)
+            while (rec.RecordType != WorksheetFunction.Eof)
             {
                 rec.LoadNextRecord();
             }
@@ -46,7 +46,7 @@ internal class RecordSequence : Collection<RecordEntry>
         }
 
         int dataCount = 0;
-        while (rec.PeekRecordType() == RecordType.Continue)
+        while (rec.PeekRecordType() == WorksheetFunction.Continue)
         {
             rec.LoadNextRecord();
             Add(new RecordEntry(rec));
@@ -118,7 +118,7 @@ internal class RecordSequence : Collection<RecordEntry>
 
         while (index < Count)
         {
-            if (this[index].RecordType != RecordType.Continue)
+            if (this[index].RecordType != WorksheetFunction.Continue)
             {
                 break;
             }
@@ -137,32 +137,32 @@ internal class RecordSequence : Collection<RecordEntry>
 
         for (; startIndex > 0; --startIndex)
         {
-            if (this[startIndex].RecordType == RecordType.MsoDrawingGroup && this[startIndex - 1].RecordType == RecordType.MsoDrawingGroup)
+            if (this[startIndex].RecordType == WorksheetFunction.MsoDrawingGroup && this[startIndex - 1].RecordType == WorksheetFunction.MsoDrawingGroup)
             {
                 RemoveAt(startIndex);
                 continue;
             }
 
-            if (this[startIndex].RecordType == RecordType.HFPicture && this[startIndex - 1].RecordType == RecordType.HFPicture)
+            if (this[startIndex].RecordType == WorksheetFunction.HFPicture && this[startIndex - 1].RecordType == WorksheetFunction.HFPicture)
             {
                 RemoveAt(startIndex);
                 continue;
             }
 
-            if (this[startIndex].RecordType == RecordType.Continue && startIndex + 1 < Count)
+            if (this[startIndex].RecordType == WorksheetFunction.Continue && startIndex + 1 < Count)
             {
                 byte[] b = this[startIndex].Data;
                 UInt32 recType = (((UInt32)(b[3]) << 24) + ((UInt32)(b[2]) << 16) + ((UInt32)(b[1]) << 8) + b[0]);
-                if (this[startIndex + 1].RecordType == RecordType.Obj && recType == 0xF004000F)
+                if (this[startIndex + 1].RecordType == WorksheetFunction.Obj && recType == 0xF004000F)
                 {
                     break;
                 }
-                if (this[startIndex + 1].RecordType == RecordType.TxO && recType == 0xF00D0000)
+                if (this[startIndex + 1].RecordType == WorksheetFunction.TxO && recType == 0xF00D0000)
                 {
                     break;
                 }
             }
-            else if (this[startIndex].RecordType != RecordType.Continue)
+            else if (this[startIndex].RecordType != WorksheetFunction.Continue)
             {
                 break;
             }
@@ -201,7 +201,7 @@ internal class RecordSequence : Collection<RecordEntry>
         return end;
     }
 
-    internal void InsertAfterType(RecordType recId, byte[] data, RecordType afterType)
+    internal void InsertAfterType(WorksheetFunction recId, byte[] data, WorksheetFunction afterType)
     {
         RecordEntry before = null;
 
@@ -211,7 +211,7 @@ internal class RecordSequence : Collection<RecordEntry>
             if (entry.RecordType == afterType)
             {
                 // insert before the first record past the match and its continuations
-                while (i + 1 < this.Count && (this[i + 1].RecordType == afterType || this[i + 1].RecordType == RecordType.Continue))
+                while (i + 1 < this.Count && (this[i + 1].RecordType == afterType || this[i + 1].RecordType == WorksheetFunction.Continue))
                     i++;
                 before = i + 1 < this.Count ? this[i + 1] : null;
                 break;
@@ -221,7 +221,7 @@ internal class RecordSequence : Collection<RecordEntry>
         InsertData(recId, data, before);
     }
 
-    internal void InsertData(RecordType recId, byte[] data, RecordEntry before)
+    internal void InsertData(WorksheetFunction recId, byte[] data, RecordEntry before)
     {
         int idx = FindInsertIndex(before);
         Position = idx;
@@ -241,10 +241,10 @@ internal class RecordSequence : Collection<RecordEntry>
                 using (BinaryWriter bw = new BinaryWriter(stm))
                 {
                     int blockSize = System.Math.Min(C1XLBook.MaxRecordLength, dataLength);
-                    if (dataLength != data.Length && recId == RecordType.HFPicture)
+                    if (dataLength != data.Length && recId == WorksheetFunction.HFPicture)
                     {
                         // future record header of a continued header/footer picture
-                        bw.Write((UInt16)RecordType.HFPicture);
+                        bw.Write((UInt16)WorksheetFunction.HFPicture);
                         bw.Write(0);
                         bw.Write(0);
                         bw.Write((UInt16)0);
@@ -258,9 +258,9 @@ internal class RecordSequence : Collection<RecordEntry>
 
                     idx++;
 
-                    if (data.Length - dataLength > 0 || recId != RecordType.MsoDrawingGroup)
+                    if (data.Length - dataLength > 0 || recId != WorksheetFunction.MsoDrawingGroup)
                     {
-                        recId = (recId != RecordType.HFPicture) ? RecordType.Continue : recId;
+                        recId = (recId != WorksheetFunction.HFPicture) ? WorksheetFunction.Continue : recId;
                     }
 
                     dataLength -= blockSize;
@@ -291,7 +291,7 @@ internal class RecordSequence : Collection<RecordEntry>
 
                 index++;
             }
-            while (index < Count && this[index].RecordType == RecordType.Continue);
+            while (index < Count && this[index].RecordType == WorksheetFunction.Continue);
 
             return ms.ToArray();
         }

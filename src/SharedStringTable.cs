@@ -118,7 +118,7 @@ internal class SharedStringTable
     /// <param name="stm">The specified BIFF8 stream.</param>
     internal void Save(BiffWriter stm)
     {
-        stm.BeginRecord(RecordType.Sst);
+        stm.BeginRecord(WorksheetFunction.Sst);
 
         // Write total entry count
         stm.WriteInt32(ReferenceCount);

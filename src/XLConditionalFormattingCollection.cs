@@ -40,13 +40,13 @@ namespace C1.Excel
         {
             switch (xls.RecordType)
             {
-                case RecordType.CondFmt:
+                case WorksheetFunction.CondFmt:
                     var cf = new XLConditionalFormatting();
                     cf.Read(xls);
                     this.Add(cf);
                     break;
 
-                case RecordType.CF:
+                case WorksheetFunction.CF:
                     var count = this.Count;
                     if (count > 0)
                     {

@@ -51,7 +51,7 @@ namespace C1.Excel
         private string _name;
         private string _alternateText;
         private byte[] _imageData;
-        private ObjectFlags _flags;
+        private BorderFlags _flags;
         private long _spid;
         private Dictionary<ushort, int> _backupProps;
         private RecordEntry _objectData;
@@ -68,8 +68,8 @@ namespace C1.Excel
 
         internal XLShape()
         {
-            _flags = ObjectFlags.VisibleFlag | ObjectFlags.DefaultFormattedFlag | 
-                ObjectFlags.HaveSpt | ObjectFlags.HaveAnchor;
+            _flags = BorderFlags.VisibleFlag | BorderFlags.DefaultFormattedFlag | 
+                BorderFlags.HaveSpt | BorderFlags.HaveAnchor;
             _backupProps = new Dictionary<ushort, int>();
             Anchor = AnchorType.Default;
             
@@ -444,7 +444,7 @@ namespace C1.Excel
             }
         }
 
-        internal ObjectFlags Options
+        internal BorderFlags Options
         {
             get
             {

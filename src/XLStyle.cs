@@ -771,7 +771,7 @@ namespace C1.Excel
 			#endregion borders
 
 			// XF record
-			stream.BeginRecord(RecordType.XF);
+			stream.BeginRecord(WorksheetFunction.XF);
 			stream.WriteInt16(_fontIndex);
 			stream.WriteInt16(formatIndex);
 			stream.WriteUInt16(_flags);

@@ -63,7 +63,7 @@ internal class Area3dToken : Ref3dToken
 		}
 
 		if (Count > 1 && RowReferenceType == XLReferenceType.Relative && ColumnReferenceType == XLReferenceType.Relative)
-			this.Class = TokenClass.Reference;
+			this.Class = StepKind.Reference;
 	}
 
 	bool TryParse(C1XLBook book, string address, out string sheetName, out CellRangeList cellRef)

@@ -621,16 +621,16 @@ internal struct FunctionInfo
     public bool IsVolatile;
     public FuncItemType ItemType;
     public int ArgCount;
-    public TokenClass ReturnType;
+    public StepKind ReturnType;
     /// <summary>
     /// list of parameter types
     /// </summary>
-    public TokenClass[] ArgTypes;
+    public StepKind[] ArgTypes;
 
     /// <summary>
     /// if all parameters share one type
     /// </summary>
-    public FunctionInfo(FuncItemType ftype, string name, TokenClass _retval, int _constraint, TokenClass _params)
+    public FunctionInfo(FuncItemType ftype, string name, StepKind _retval, int _constraint, StepKind _params)
         : this(ftype, name, false, _retval, _constraint, _params)
     {
     }
@@ -638,7 +638,7 @@ internal struct FunctionInfo
     /// <summary>
     /// if parameter types are given one by one
     /// </summary>
-    public FunctionInfo(FuncItemType ftype, string name, TokenClass _retval, int _constraint, params TokenClass[] _params)
+    public FunctionInfo(FuncItemType ftype, string name, StepKind _retval, int _constraint, params StepKind[] _params)
         : this(ftype, name, false, _retval, _constraint, _params)
     {
     }
@@ -646,7 +646,7 @@ internal struct FunctionInfo
     /// <summary>
     /// if all parameters share one type
     /// </summary>
-    public FunctionInfo(FuncItemType ftype, string name, bool opt, TokenClass _retval, int _constraint, TokenClass _params)
+    public FunctionInfo(FuncItemType ftype, string name, bool opt, StepKind _retval, int _constraint, StepKind _params)
     {
         this.ItemType = ftype;
         this.IsVolatile = opt;
@@ -656,7 +656,7 @@ internal struct FunctionInfo
         if (_constraint != 0)
         {
             int cnt = Math.Abs(_constraint);
-            ArgTypes = new TokenClass[cnt];
+            ArgTypes = new StepKind[cnt];
             for (int i = 0; i < cnt; i++)
             {
                 ArgTypes[i] = _params;
@@ -667,7 +667,7 @@ internal struct FunctionInfo
     /// <summary>
     /// if parameter types are given one by one
     /// </summary>
-    public FunctionInfo(FuncItemType ftype, string name, bool opt, TokenClass _retval, int _constraint, TokenClass[] _params)
+    public FunctionInfo(FuncItemType ftype, string name, bool opt, StepKind _retval, int _constraint, StepKind[] _params)
     {
         this.ItemType = ftype;
         this.IsVolatile = opt;
@@ -694,7 +694,7 @@ internal struct FunctionInfo
     {
         get
         {
-            return new FunctionInfo(FuncItemType.SPECIAL, "SPECIAL", true, TokenClass.Reference, -3, TokenClass.Reference);
+            return new FunctionInfo(FuncItemType.SPECIAL, "SPECIAL", true, StepKind.Reference, -3, StepKind.Reference);
         }
     }
 

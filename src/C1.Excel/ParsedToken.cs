@@ -8,7 +8,7 @@ using C1.Excel.Tokens;
 internal abstract class ParsedToken
 {
 	C1XLBook m_book;
-	TokenClass m_class = TokenClass.None;
+	StepKind m_class = StepKind.None;
 	List<ParsedToken> m_children = new List<ParsedToken>();
 
 	public abstract TokenType Kind { get; }
@@ -52,7 +52,7 @@ internal abstract class ParsedToken
 		}
 	}
 
-	public TokenClass Class
+	public StepKind Class
 	{
 		get { return m_class; }
 		set
@@ -80,7 +80,7 @@ internal abstract class ParsedToken
 
 	internal void SetClass(byte classId)
 	{
-		Class = (TokenClass)(classId >> 5);
+		Class = (StepKind)(classId >> 5);
 	}
 
 	public virtual void Read(BinaryReader reader)
@@ -104,7 +104,7 @@ internal abstract class ParsedToken
 	{
 		ParsedToken token = null;
 		byte classId = reader.ReadByte();
-		TokenClass valClass = (TokenClass)(classId >> 5);
+		StepKind valClass = (StepKind)(classId >> 5);
 		TokenType tokenCode = (TokenType)(((classId & 0x40) != 0 ? classId | 0x20 : classId) & 0x3F);
 		switch (tokenCode)
 		{

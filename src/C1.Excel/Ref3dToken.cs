@@ -24,7 +24,7 @@ internal class Ref3dToken : SheetRefToken
 		m_column = -1;
 		m_rowRefType = XLReferenceType.Relative;
 		m_columnRefType = XLReferenceType.Relative;
-		this.Class = TokenClass.Reference;
+		this.Class = StepKind.Reference;
 	}
 
 	public Ref3dToken(C1XLBook book, string sheetName, string address)
@@ -182,42 +182,42 @@ internal class Ref3dToken : SheetRefToken
 	protected void UpdateReferenceType()
 	{
 		if (this.Class != 0) return;
-		this.Class = TokenClass.Reference;
+		this.Class = StepKind.Reference;
 		XLSheet sheet = null;
 		if (m_sheetIndex >= 0 && m_sheetIndex < this.Workbook.Sheets.Count)
 			sheet = this.Workbook.Sheets[m_sheetIndex];
 		XLCell cell = sheet != null ? sheet.GetCell(m_row, m_column) : null;
 		if (cell != null && cell.FormulaData != null)
 		{
-			TokenClass cls = TokenClass.None;
+			StepKind cls = StepKind.None;
 			ParsedToken[] formula = cell.FormulaData.Tokens;
 			for (int i = 0; i < formula.Length; i++)
 			{
 				if (formula[i].Class == cls)
 				{
 					if (formula[i] is SharedFormulaToken)
-						cls = TokenClass.Value;
+						cls = StepKind.Value;
 				}
 				else
 				{
 					if (cls != 0)
 					{
-						cls = TokenClass.Reference;
+						cls = StepKind.Reference;
 						break;
 					}
 					cls = formula[i].Class;
 					i += formula[i].NodeCount;
 				}
 			}
-			this.Class = cls != 0 ? cls : TokenClass.Reference;
+			this.Class = cls != 0 ? cls : StepKind.Reference;
 		}
 		else if (cell != null && cell.Value != null)
 		{
-			this.Class = TokenClass.Value;
+			this.Class = StepKind.Value;
 		}
 		else if (sheet != null && cell == null)
 		{
-			this.Class = TokenClass.Value;
+			this.Class = StepKind.Value;
 		}
 	}
 }

@@ -436,7 +436,7 @@ namespace C1.Excel
 		internal void WriteRecord(BiffWriter writer)
 		{
 			int showFlags = IsShow ? 0x0002 : 0;
-			writer.BeginRecord(RecordType.Note);
+			writer.BeginRecord(WorksheetFunction.Note);
 			writer.WriteUInt16((ushort)RowIndex);
 			writer.WriteUInt16((ushort)ColumnIndex);
 			writer.WriteUInt16((ushort)showFlags);

@@ -611,8 +611,8 @@ namespace C1.Excel.Tests
             var xls = new MemoryStream();
             using (var root = new CompoundFile())
             {
-                root.AddEntry("Root Entry", DirectoryEntryType.RootStorage).Child = 1;
-                root.AddEntry("Workbook", DirectoryEntryType.Stream).Content = new MemoryStream(bytes);
+                root.AddEntry("Root Entry", SelectionKind.RootStorage).Child = 1;
+                root.AddEntry("Workbook", SelectionKind.Stream).Content = new MemoryStream(bytes);
                 root.Entries.RefreshOrdering(false);
                 root.Save(xls);
             }
@@ -630,10 +630,10 @@ namespace C1.Excel.Tests
             var saved = new MemoryStream();
             using (var root = new CompoundFile())
             {
-                root.AddEntry("Root Entry", DirectoryEntryType.RootStorage).Child = 1;
+                root.AddEntry("Root Entry", SelectionKind.RootStorage).Child = 1;
                 var small = new MemoryStream();
                 small.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
-                root.AddEntry("Small", DirectoryEntryType.Stream).Content = small;
+                root.AddEntry("Small", SelectionKind.Stream).Content = small;
                 root.Entries.RefreshOrdering(false);
                 root.Save(saved);
             }
@@ -696,9 +696,9 @@ namespace C1.Excel.Tests
             };
             var summary = read(new PropertySetStream(book), write(new PropertySetStream(book)));
             Assert.Contains(summary.Sections[0].Entries, e => e.Id == 4 && e.Value.ToString() == book.Author + "\0");
-            byte[] document = write(new DocumentSummaryStream(book));
+            byte[] document = write(new WorkbookWriter(book));
             foreach (var set in new[] { read(new PropertySetStream(book), write(read(new PropertySetStream(book), document))),
-                read(new DocumentSummaryStream(book), write(read(new DocumentSummaryStream(book), document))) })
+                read(new WorkbookWriter(book), write(read(new WorkbookWriter(book), document))) })
             {
                 var pairs = (List<object>)set.Sections[0].Entries.Single(e => e.Id == 12).Value;
                 Assert.Equal(new object[] { "Sheets", 1 }, pairs.Select(v => v is System.Text.StringBuilder ? v.ToString() : v));
@@ -710,12 +710,12 @@ namespace C1.Excel.Tests
         {
             // a record inserted after a type goes past that record and its continuations
             var records = new RecordSequence();
-            records.Add(new RecordEntry(RecordType.Theme, new byte[1]));
-            records.Add(new RecordEntry(RecordType.MsoDrawingGroup, new byte[2]));
-            records.Add(new RecordEntry(RecordType.Continue, new byte[3]));
-            records.Add(new RecordEntry(RecordType.BookExt, new byte[4]));
-            records.InsertAfterType(RecordType.HFPicture, new byte[5], RecordType.MsoDrawingGroup);
-            Assert.Equal(new[] { RecordType.Theme, RecordType.MsoDrawingGroup, RecordType.Continue, RecordType.HFPicture, RecordType.BookExt },
+            records.Add(new RecordEntry(WorksheetFunction.Theme, new byte[1]));
+            records.Add(new RecordEntry(WorksheetFunction.MsoDrawingGroup, new byte[2]));
+            records.Add(new RecordEntry(WorksheetFunction.Continue, new byte[3]));
+            records.Add(new RecordEntry(WorksheetFunction.BookExt, new byte[4]));
+            records.InsertAfterType(WorksheetFunction.HFPicture, new byte[5], WorksheetFunction.MsoDrawingGroup);
+            Assert.Equal(new[] { WorksheetFunction.Theme, WorksheetFunction.MsoDrawingGroup, WorksheetFunction.Continue, WorksheetFunction.HFPicture, WorksheetFunction.BookExt },
                 records.Cast<RecordEntry>().Select(r => r.RecordType));
 
             // a first record followed by an embedded substream is dropped with it
@@ -725,11 +725,11 @@ namespace C1.Excel.Tests
             var sequence = new RecordSequence();
             sequence.ReadRecord(reader);
             Assert.Empty(sequence);
-            Assert.Equal(RecordType.Eof, reader.RecordType);
+            Assert.Equal(WorksheetFunction.Eof, reader.RecordType);
 
             // flagged strings with a one- or two-byte length, and which strings compress
-            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, 0, (byte)'a', (byte)'b' }), RecordType.Label).ReadFlaggedString(false));
-            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, (byte)'a', (byte)'b' }), RecordType.Label).ReadFlaggedString(true));
+            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, 0, (byte)'a', (byte)'b' }), WorksheetFunction.Label).ReadFlaggedString(false));
+            Assert.Equal("ab", new BiffReader(new MemoryStream(new byte[] { 2, 0, (byte)'a', (byte)'b' }), WorksheetFunction.Label).ReadFlaggedString(true));
             Assert.True(BiffWriter.CanCompress("plain"));
             Assert.False(BiffWriter.CanCompress("\u65e5\u672c"));
 
@@ -737,7 +737,7 @@ namespace C1.Excel.Tests
             var book = TestLicense.NewBook();
             var written = new MemoryStream();
             var writer = new BiffWriter(written);
-            writer.BeginRecord(RecordType.Label);
+            writer.BeginRecord(WorksheetFunction.Label);
             writer.WriteString("");
             writer.WriteValue(book, new RtfConverter(book));
             writer.WriteString("z");
@@ -747,7 +747,7 @@ namespace C1.Excel.Tests
             // a file moniker with no Unicode part gives the path without its terminator
             byte[] link = HyperlinkRecord.ToBytes(@"docs\a.txt");
             link = link.Take(link.Length - 30).Concat(new byte[4]).ToArray(); // cut the 10-character Unicode part
-            var hyperlink = new HyperlinkRecord(new BiffReader(new MemoryStream(new byte[8].Concat(link).ToArray()), RecordType.Hyperlink));
+            var hyperlink = new HyperlinkRecord(new BiffReader(new MemoryStream(new byte[8].Concat(link).ToArray()), WorksheetFunction.Hyperlink));
             Assert.Equal(@"file:///docs\a.txt", hyperlink.Address);
 
             // a picture whose image index is zero has no image
@@ -764,7 +764,7 @@ namespace C1.Excel.Tests
             w.Write((ushort)0x6E0); w.Write((ushort)0xF01E); w.Write(17 + png.Length); w.Write(new byte[17]); w.Write(png);
             int images = book.images.Count;
             typeof(DrawingLoader).GetMethod("ParseOfficeDrawing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(new DrawingLoader(new RecordSequence(), book.Sheets[0]), new object[] { new BiffReader(new MemoryStream(drawing.ToArray()), RecordType.MsoDrawing), false });
+                .Invoke(new DrawingLoader(new RecordSequence(), book.Sheets[0]), new object[] { new BiffReader(new MemoryStream(drawing.ToArray()), WorksheetFunction.MsoDrawing), false });
             Assert.Equal(images + 1, book.images.Count);
 
             // a comment whose first run starts past character 0 declares every run it writes

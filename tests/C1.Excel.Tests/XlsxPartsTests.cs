@@ -367,8 +367,8 @@ namespace C1.Excel.Tests
                 {
                     using (var ole = new CompoundFile())
                     {
-                        ole.AddEntry("Root Entry", DirectoryEntryType.RootStorage).Child = 1;
-                        var entry = ole.AddEntry(kind == "ole" ? "Data" : "EncryptedPackage", DirectoryEntryType.Stream);
+                        ole.AddEntry("Root Entry", SelectionKind.RootStorage).Child = 1;
+                        var entry = ole.AddEntry(kind == "ole" ? "Data" : "EncryptedPackage", SelectionKind.Stream);
                         ole.Entries.RefreshOrdering(false);
                         entry.Content = new MemoryStream(new byte[4096]);
                         ole.Save(path);

@@ -97,7 +97,7 @@ namespace C1.Excel
 
 			XLRange bounds = Bounds(Ranges);
 
-			writer.BeginRecord(RecordType.CondFmt);
+			writer.BeginRecord(WorksheetFunction.CondFmt);
 			writer.WriteUInt16((ushort)Rules.Count); // rulesCount
 			int flags = 0;
 			if (Ranges.ToughRecalc)

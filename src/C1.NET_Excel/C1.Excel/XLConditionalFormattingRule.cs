@@ -262,21 +262,21 @@ namespace C1.Excel
 			int formula1Length = reader.ReadUInt16();
 			int formula2Length = reader.ReadUInt16();
 
-			ConditionalFormatFlags flags = (ConditionalFormatFlags)(uint)reader.ReadInt32();
+			AccessFlags flags = (AccessFlags)(uint)reader.ReadInt32();
 			reader.ReadInt16();
 			Priority = (int)((uint)flags & 0x00060000) >> 17;
 
-			if ((flags & ConditionalFormatFlags.HasFont) != 0)
+			if ((flags & AccessFlags.HasFont) != 0)
 			{
 				Font = new XLFontFormatting();
 				Font.Read(reader);
 			}
-			if ((flags & ConditionalFormatFlags.HasBorder) != 0)
+			if ((flags & AccessFlags.HasBorder) != 0)
 			{
 				Border = new XLBorderFormatting();
 				Border.Read(reader);
 			}
-			if ((flags & ConditionalFormatFlags.HasPattern) != 0)
+			if ((flags & AccessFlags.HasPattern) != 0)
 			{
 				Pattern = new XLPatternFormatting();
 				Pattern.Read(reader);
@@ -298,40 +298,40 @@ namespace C1.Excel
             formula1Content = CalcRPNTokenArray(book, FirstFormula, rowsOffset, colsOffset);
             formula2Content = CalcRPNTokenArray(book, SecondFormula, rowsOffset, colsOffset);
 
-            ConditionalFormatFlags flag = ConditionalFormatFlags.Defaults;
-			flag = (ConditionalFormatFlags)(((uint)flag) | (((uint)Priority) << 17));
+            AccessFlags flag = AccessFlags.Defaults;
+			flag = (AccessFlags)(((uint)flag) | (((uint)Priority) << 17));
 			if (Font != null)
-				flag |= ConditionalFormatFlags.HasFont;
+				flag |= AccessFlags.HasFont;
 			if (Border != null)
 			{
-				flag |= ConditionalFormatFlags.HasBorder;
-				flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUseBorderSides);
+				flag |= AccessFlags.HasBorder;
+				flag &= (AccessFlags)~((uint)AccessFlags.DontUseBorderSides);
 				if ((byte)Border.DiagonalStyle != 0 || !XLStyle.IsTransparent(Border.DiagonalColor))
-					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUseBorderLine);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUseBorderLine);
 			}
 			if (Pattern != null)
 			{
-				flag |= ConditionalFormatFlags.HasPattern;
+				flag |= AccessFlags.HasPattern;
 				if ((short)Pattern.Pattern != 0)
-					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternStyle);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternStyle);
 				if (!XLStyle.IsTransparent(Pattern.ForeColor) && !XLStyle.MatchesRgbIndexed(Pattern.ForeColor, 255, 255, 255))
-					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternColor);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternColor);
 				if (!XLStyle.IsTransparent(Pattern.BackColor))
-					flag &= (ConditionalFormatFlags)~((uint)ConditionalFormatFlags.DontUsePatternBackground);
+					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternBackground);
 			}
 
-			writer.BeginRecord(RecordType.CF);
+			writer.BeginRecord(WorksheetFunction.CF);
 			writer.WriteByte((byte)Math.Min((byte)2, (byte)Type));
 			writer.WriteByte((byte)Operator);
 			writer.WriteUInt16((ushort)(formula1Content.Length == 0 ? 0 : formula1Content.Length));
 			writer.WriteUInt16((ushort)(formula2Content.Length == 0 ? 0 : formula2Content.Length));
 			writer.WriteInt32((int)(uint)flag);
 			writer.WriteUInt16(0x8002);
-			if ((flag & ConditionalFormatFlags.HasFont) != 0)
+			if ((flag & AccessFlags.HasFont) != 0)
 				Font.Write(writer);
-			if ((flag & ConditionalFormatFlags.HasBorder) != 0)
+			if ((flag & AccessFlags.HasBorder) != 0)
 				Border.Write(writer);
-			if ((flag & ConditionalFormatFlags.HasPattern) != 0)
+			if ((flag & AccessFlags.HasPattern) != 0)
 				Pattern.Write(writer);
 			if (formula1Content.Length != 0)
 				writer.WriteByteRange(formula1Content, 0, formula1Content.Length);

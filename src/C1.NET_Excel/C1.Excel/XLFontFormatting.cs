@@ -23,7 +23,7 @@ namespace C1.Excel
 		private int _fontFamily;
 		private Color _fontColor;
 
-		private FontFormattingFlags _flags;
+		private PatternFlags _flags;
 		private AlignFlags _fontColorStyle;
 
 		/// <summary>
@@ -136,11 +136,11 @@ namespace C1.Excel
 		/// <preliminary />
 		public bool Italic
 		{
-			get { return (_flags & FontFormattingFlags.Italic) != 0; }
+			get { return (_flags & PatternFlags.Italic) != 0; }
 			set
 			{
-				if (value) _flags |= FontFormattingFlags.Italic;
-				else _flags &= ~FontFormattingFlags.Italic;
+				if (value) _flags |= PatternFlags.Italic;
+				else _flags &= ~PatternFlags.Italic;
 			}
 		}
 
@@ -152,12 +152,12 @@ namespace C1.Excel
 		{
 			get
 			{
-				return (_flags & FontFormattingFlags.Strikeout) != 0;
+				return (_flags & PatternFlags.Strikeout) != 0;
 			}
 			set
 			{
-				if (value) _flags |= FontFormattingFlags.Strikeout;
-				else _flags &= ~FontFormattingFlags.Strikeout;
+				if (value) _flags |= PatternFlags.Strikeout;
+				else _flags &= ~PatternFlags.Strikeout;
 			}
 		}
 
@@ -183,7 +183,7 @@ namespace C1.Excel
 			}
 		}
 
-		FontFormattingFlags Flags 
+		PatternFlags Flags 
 		{
 			get { return _flags; }
 			set	{ _flags = value; }
@@ -199,7 +199,7 @@ namespace C1.Excel
 		{
 			FontRawData = reader.ReadBytes(64);
 			FontHeight = reader.ReadInt32();
-			Flags = (FontFormattingFlags)(byte)reader.ReadInt32();
+			Flags = (PatternFlags)(byte)reader.ReadInt32();
 			FontWeight = reader.ReadUInt16();
 
 			int e = reader.ReadUInt16();

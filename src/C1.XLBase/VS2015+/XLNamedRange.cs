@@ -669,7 +669,7 @@ namespace C1.Excel
 			}
 
 			// write NAME (18h)
-			bw.BeginRecord(RecordType.Lbl);
+			bw.BeginRecord(WorksheetFunction.Lbl);
 			bw.WriteInt16((short)flags);
 			bw.WriteByte(shortcut);																	// keyboard shortcut
 
@@ -743,7 +743,7 @@ namespace C1.Excel
 			// write the comment text of the name
 			if (!string.IsNullOrEmpty(comment))
 			{
-				bw.BeginRecord(RecordType.NameComment);
+				bw.BeginRecord(WorksheetFunction.NameComment);
 				bw.WriteUInt16(0x894);
 				bw.WriteInt32(0);
 				bw.WriteInt32(0);
@@ -857,13 +857,13 @@ namespace C1.Excel
 					if (form.Count > 1)
 					{
 						form.Push(new UnionOperator(book));				// add comma between refs
-						FormulaCodec.InsertMemFunc(book, form, 0, TokenClass.Reference);				// add the UNION function	add the REF class token
+						FormulaCodec.InsertMemFunc(book, form, 0, StepKind.Reference);				// add the UNION function	add the REF class token
 					}
 
 					// generate DateTime base
 					if (range.Value is DateTime)
 					{
-						form.Peek().Class = TokenClass.Reference;
+						form.Peek().Class = StepKind.Reference;
 					}
 				}
 			}

@@ -33,7 +33,7 @@ namespace C1.Excel
 
 		// styles
 		internal StyleCollection styleTable;
-		internal List<StyleRecord> formatRecords;
+		internal List<IndexEntry> formatRecords;
 
 		// external sheet references and external names
 		internal List<TripleIndex> externSheets;
@@ -1269,7 +1269,7 @@ namespace C1.Excel
             // the main data structures
             sharedStrings = new SharedStringTable(this);
             styleTable = new StyleCollection();
-            formatRecords = new List<StyleRecord>();
+            formatRecords = new List<IndexEntry>();
             externSheets = new List<TripleIndex>();
             drawingRecords = new List<DefinedName>();
             images = new List<GrapeCity.Documents.Drawing.Image>();
@@ -1696,7 +1696,7 @@ namespace C1.Excel
                     }
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
-                        new DocumentSummaryStream(this).Read(reader);
+                        new WorkbookWriter(this).Read(reader);
                     }
                 }
             }
@@ -1713,12 +1713,12 @@ namespace C1.Excel
             // open workbook stream and check header
             BiffReader reader = new BiffReader(stream, this.FileLength);
             reader.LoadNextRecord();
-            if (reader.RecordType != RecordType.Bof)
+            if (reader.RecordType != WorksheetFunction.Bof)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
             FileHeader header = new FileHeader(reader);
-            if (header.Kind != SubstreamType.WorkbookGlobals || !header.IsBiff8)
+            if (header.Kind != ColumnFlags.WorkbookGlobals || !header.IsBiff8)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
@@ -1735,37 +1735,37 @@ namespace C1.Excel
             while (true)
             {
                 reader.LoadNextRecord();
-                if (reader.RecordType == RecordType.Eof)
+                if (reader.RecordType == WorksheetFunction.Eof)
                 {
                     break;
                 }
                 switch (reader.RecordType)
                 {
-                    case RecordType.Format:
+                    case WorksheetFunction.Format:
                         short idx = reader.ReadInt16();
                         string name = reader.ReadString();
                         builtinFormatNames[idx] = name;
                         break;
-                    case RecordType.Style:
-                        formatRecords.Add(new StyleRecord(reader));
+                    case WorksheetFunction.Style:
+                        formatRecords.Add(new IndexEntry(reader));
                         break;
-                    case RecordType.Bof:
+                    case WorksheetFunction.Bof:
                         // embedded substream: keep charts as opaque data, skip the rest
                         header = new FileHeader(reader);
                         RecordSequence substream = null;
-                        if (header.Kind == SubstreamType.Chart)
+                        if (header.Kind == ColumnFlags.Chart)
                         {
                             substream = new RecordSequence();
                             sheetOpaqueRecords.Add(substream);
                         }
-                        while (reader.RecordType != RecordType.Eof)
+                        while (reader.RecordType != WorksheetFunction.Eof)
                         {
                             if (substream != null)
                                 substream.ReadRecord(reader);
                             reader.LoadNextRecord();
                         }
                         break;
-                    case RecordType.NameComment:
+                    case WorksheetFunction.NameComment:
                         reader.ReadUInt16();
                         reader.StreamPosition += 10L;
                         int nameLength = reader.ReadUInt16();
@@ -1776,9 +1776,9 @@ namespace C1.Excel
                             namedRangeStore[rangeIndex].Comment = reader.ReadStringOfLength(commentLength);
                         }
                         break;
-                    case RecordType.FilePass:
+                    case WorksheetFunction.FilePass:
                         throw new FileLoadException(ExceptionMessages.PasswordProtected);
-                    case RecordType.WriteAccess:
+                    case WorksheetFunction.WriteAccess:
                         if (reader.RecordSize != 112)
                             break;
                         short authorLength = reader.ReadInt16();
@@ -1788,7 +1788,7 @@ namespace C1.Excel
                         reader.StreamPosition = 0L;
                         authorName = reader.ReadString().TrimEnd();
                         break;
-                    case RecordType.Window1:
+                    case WorksheetFunction.Window1:
                         reader.ReadInt16();
                         reader.ReadInt16();
                         reader.ReadInt16();
@@ -1797,47 +1797,47 @@ namespace C1.Excel
                         activeSheetIndex = reader.ReadInt16();
                         firstSheetIndex = reader.ReadInt16();
                         break;
-                    case RecordType.Font:
+                    case WorksheetFunction.Font:
                         XLFont font = new XLFont(reader);
                         fontTable.Add(font);
                         // font index 4 does not exist: repeat the fifth font
                         if (fontTable.Count == 5)
                             fontTable.Add(font);
                         break;
-                    case RecordType.XF:
+                    case WorksheetFunction.XF:
                         XLStyle style = new XLStyle(this, reader);
                         styleTable.Add(style);
                         if (styleTable.Count == 1)
                             DefaultFont = styleTable[0].Font;
                         break;
-                    case RecordType.Sst:
+                    case WorksheetFunction.Sst:
                         sharedStrings.Load(reader);
                         break;
-                    case RecordType.BoundSheet:
+                    case WorksheetFunction.BoundSheet:
                         var sheet = new XLSheet(this, reader);
                         if (sheet.IsVisibleState)
                         {
                             sheets.Add(sheet);
                         }
                         break;
-                    case RecordType.Date1904:
+                    case WorksheetFunction.Date1904:
                         date1904 = reader.ReadInt16() == 1;
                         break;
-                    case RecordType.SupBook:
+                    case WorksheetFunction.SupBook:
                         reader.ReadInt16();
                         if (reader.RecordSize <= 4)
                         {
                             supBookFlags = reader.ReadInt16();
                         }
                         break;
-                    case RecordType.ExternSheet:
+                    case WorksheetFunction.ExternSheet:
                         int count = reader.ReadUInt16();
                         for (int i = 0; i < count; i++)
                         {
                             externSheets.Add(new TripleIndex(reader.ReadInt16(), reader.ReadInt16(), reader.ReadInt16()));
                         }
                         break;
-                    case RecordType.DefinedNameRecord:
+                    case WorksheetFunction.DefinedNameRecord:
                         try
                         {
                             drawingRecords.Add(new DefinedName(this, reader, supBookFlags == 14849));
@@ -1846,20 +1846,20 @@ namespace C1.Excel
                         {
                         } // non supported external link
                         break;
-                    case RecordType.Xct:
-                    case RecordType.Crn:
+                    case WorksheetFunction.Xct:
+                    case WorksheetFunction.Crn:
                         if (externCacheRecords == null)
                         {
                             externCacheRecords = new RecordSequence();
                         }
                         externCacheRecords.ReadRecord(reader);
                         break;
-                    case RecordType.Lbl:
+                    case WorksheetFunction.Lbl:
                         XLNamedRange namedRange = new XLNamedRange(this, reader);
                         if (!namedRangeStore.IsDuplicate(namedRange))
                             namedRangeStore.Add(namedRange);
                         break;
-                    case RecordType.Palette:
+                    case WorksheetFunction.Palette:
                         List<Color> colors = new List<Color>();
                         ushort colorCount = reader.ReadUInt16();
 
@@ -1911,16 +1911,16 @@ namespace C1.Excel
                         }
                         SetCustomPalette(colors, false);
                         break;
-                    case RecordType.MsoDrawingGroup:
-                    case RecordType.HFPicture:
-                    case RecordType.MsoDrawingSelection:
-                    case RecordType.Excel9File:
-                    case RecordType.RecalcId:
-                    case RecordType.Theme:
-                    case RecordType.ForceFullCalculation:
-                    case RecordType.BookExt:
+                    case WorksheetFunction.MsoDrawingGroup:
+                    case WorksheetFunction.HFPicture:
+                    case WorksheetFunction.MsoDrawingSelection:
+                    case WorksheetFunction.Excel9File:
+                    case WorksheetFunction.RecalcId:
+                    case WorksheetFunction.Theme:
+                    case WorksheetFunction.ForceFullCalculation:
+                    case WorksheetFunction.BookExt:
                         // opaque workbook records
-                        if (reader.RecordType == RecordType.BookExt)
+                        if (reader.RecordType == WorksheetFunction.BookExt)
                         {
                             customXml = string.Empty;
                         }
@@ -1941,13 +1941,13 @@ namespace C1.Excel
             var removed = new List<XLSheet>();
             foreach (XLSheet sheet in sheets)
             {
-                SubstreamType kind = sheet.ReadBiffSheetInfo(stream);
-                if (kind == SubstreamType.Worksheet)
+                ColumnFlags kind = sheet.ReadBiffSheetInfo(stream);
+                if (kind == ColumnFlags.Worksheet)
                 {
                     if (fillSheets)
                         sheet.ReadBiffRecords(stream, this.FileLength);
                 }
-                else if (kind == SubstreamType.Chart)
+                else if (kind == ColumnFlags.Chart)
                 {
                     if (fillSheets)
                         LoadOpaqueSheet(sheet, stream);
@@ -1989,11 +1989,11 @@ namespace C1.Excel
             // create reader and read first record (should be BOF)
             BiffReader substream = new BiffReader(stream, -1L);
             substream.LoadNextRecord();
-            if (substream.RecordType != RecordType.Bof)
+            if (substream.RecordType != WorksheetFunction.Bof)
             {
                 ThrowFormatError(ExceptionMessages.InvalidFileFormat);
             }
-            while (substream.RecordType != RecordType.Eof)
+            while (substream.RecordType != WorksheetFunction.Eof)
             {
                 records.ReadRecord(substream);
                 substream.LoadNextRecord();
@@ -2007,7 +2007,7 @@ namespace C1.Excel
                 return;
             for (int i = 0; i < externCacheRecords.Count; i++)
             {
-                if (externCacheRecords[i].RecordType == RecordType.Xct)
+                if (externCacheRecords[i].RecordType == WorksheetFunction.Xct)
                 {
                     byte[] data = externCacheRecords[i].Data;
                     int count = (data[1] << 8) + data[0];
@@ -2017,7 +2017,7 @@ namespace C1.Excel
                     if (sheetIndex < 0 || sheetIndex >= Sheets.Count || count == 0)
                     {
                         externCacheRecords.RemoveAt(i);
-                        for (; count > 0 && externCacheRecords[i].RecordType == RecordType.Crn; count--)
+                        for (; count > 0 && externCacheRecords[i].RecordType == WorksheetFunction.Crn; count--)
                             externCacheRecords.RemoveAt(i);
                         i--;
                     }
@@ -2109,15 +2109,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", DirectoryEntryType.RootStorage);
-                var streamBook = root.AddEntry("Workbook", DirectoryEntryType.Stream);
-                var siBook = root.AddEntry("\u0005SummaryInformation", DirectoryEntryType.Stream);
+                var entryRoot = root.AddEntry("Root Entry", SelectionKind.RootStorage);
+                var streamBook = root.AddEntry("Workbook", SelectionKind.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", DirectoryEntryType.Stream);
+                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", DirectoryEntryType.Stream);
+                    root.AddEntry("XML", SelectionKind.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;
@@ -2137,7 +2137,7 @@ namespace C1.Excel
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
                         siBook.Content = WritePropertySet(new PropertySetStream(this));
-                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new DocumentSummaryStream(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))
@@ -2169,15 +2169,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", DirectoryEntryType.RootStorage);
-                var streamBook = root.AddEntry("Workbook", DirectoryEntryType.Stream);
-                var siBook = root.AddEntry("\u0005SummaryInformation", DirectoryEntryType.Stream);
+                var entryRoot = root.AddEntry("Root Entry", SelectionKind.RootStorage);
+                var streamBook = root.AddEntry("Workbook", SelectionKind.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", DirectoryEntryType.Stream);
+                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", DirectoryEntryType.Stream);
+                    root.AddEntry("XML", SelectionKind.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;
@@ -2199,7 +2199,7 @@ namespace C1.Excel
                         xlsStream.Position = 0;
                         streamBook.Content = xlsStream;
                         siBook.Content = WritePropertySet(new PropertySetStream(this));
-                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new DocumentSummaryStream(this));
+                        root.Entries["\u0005DocumentSummaryInformation"].Content = WritePropertySet(new WorkbookWriter(this));
 
                         // write other children
                         if (!string.IsNullOrWhiteSpace(customXml))
@@ -2294,13 +2294,13 @@ namespace C1.Excel
             {
                 writer.SerializeProgress += new TokenChangedHandler(OnReaderProgress);
             }
-            FileHeader header = new FileHeader(SubstreamType.WorkbookGlobals);
+            FileHeader header = new FileHeader(ColumnFlags.WorkbookGlobals);
             header.WriteTo(writer);
 
             // author, padded to the fixed record size
             if (authorName != null && authorName.Length > 0)
             {
-                writer.BeginRecord(RecordType.WriteAccess);
+                writer.BeginRecord(WorksheetFunction.WriteAccess);
                 writer.WriteString(authorName);
                 for (int i = authorName.Length; i < 109; i++)
                 {
@@ -2315,7 +2315,7 @@ namespace C1.Excel
             {
             }
             int activeSheet = Math.Max((int)firstSheet, Sheets.FirstSelectedIndex());
-            writer.BeginRecord(RecordType.Window1);
+            writer.BeginRecord(WorksheetFunction.Window1);
             writer.WriteInt16(100);
             writer.WriteInt16(100);
             writer.WriteInt16(9000);
@@ -2341,7 +2341,7 @@ namespace C1.Excel
             {
                 if (key >= FirstUserFormatIndex)
                 {
-                    writer.BeginRecord(RecordType.Format);
+                    writer.BeginRecord(WorksheetFunction.Format);
                     writer.WriteInt16(key);
                     writer.WriteString(builtinFormatNames[key]);
                     writer.EndRecord();
@@ -2352,7 +2352,7 @@ namespace C1.Excel
             {
                 style.WriteBinary(writer);
             }
-            foreach (StyleRecord entry in formatRecords)
+            foreach (IndexEntry entry in formatRecords)
             {
                 entry.WriteTo(writer);
             }
@@ -2372,7 +2372,7 @@ namespace C1.Excel
             int paletteCount = Palette != null ? paletteColors.Count : 0;
             if (paletteCount > 8)
             {
-                writer.BeginRecord(RecordType.Palette);
+                writer.BeginRecord(WorksheetFunction.Palette);
                 writer.WriteUInt16((ushort)(paletteCount - 8));
                 for (int i = 8; i < paletteCount; i++)
                 {
@@ -2398,7 +2398,7 @@ namespace C1.Excel
                 {
                     if (name.IsHidden)
                     {
-                        writer.BeginRecord(RecordType.SupBook);
+                        writer.BeginRecord(WorksheetFunction.SupBook);
                         writer.WriteInt16(1);
                         writer.WriteUInt16(14849);
                         writer.EndRecord();
@@ -2406,14 +2406,14 @@ namespace C1.Excel
                     name.Write(writer);
                 }
             }
-            writer.BeginRecord(RecordType.SupBook);
+            writer.BeginRecord(WorksheetFunction.SupBook);
             writer.WriteInt16((short)sheets.Count);
             writer.WriteUInt16(1025);
             writer.EndRecord();
 
             if (externSheets.Count > 0)
             {
-                writer.BeginRecord(RecordType.ExternSheet);
+                writer.BeginRecord(WorksheetFunction.ExternSheet);
                 writer.WriteUInt16((ushort)externSheets.Count);
                 foreach (TripleIndex externSheet in externSheets)
                 {
@@ -2431,7 +2431,7 @@ namespace C1.Excel
             {
                 sharedStrings.Save(writer);
             }
-            writer.BeginRecord(RecordType.Eof);
+            writer.BeginRecord(WorksheetFunction.Eof);
             writer.EndRecord();
 
             // sheets
@@ -2516,12 +2516,12 @@ namespace C1.Excel
 
             // built-in styles
             formatRecords.Clear();
-            formatRecords.Add(new StyleRecord(4294934544u, 3, 255));
-            formatRecords.Add(new StyleRecord(4294934545u, 6, 255));
-            formatRecords.Add(new StyleRecord(4294934546u, 4, 255));
-            formatRecords.Add(new StyleRecord(4294934547u, 7, 255));
-            formatRecords.Add(new StyleRecord(4294934528u, 0, 255));
-            formatRecords.Add(new StyleRecord(4294934548u, 5, 255));
+            formatRecords.Add(new IndexEntry(4294934544u, 3, 255));
+            formatRecords.Add(new IndexEntry(4294934545u, 6, 255));
+            formatRecords.Add(new IndexEntry(4294934546u, 4, 255));
+            formatRecords.Add(new IndexEntry(4294934547u, 7, 255));
+            formatRecords.Add(new IndexEntry(4294934528u, 0, 255));
+            formatRecords.Add(new IndexEntry(4294934548u, 5, 255));
 
             // style records
             styleTable.Clear();

@@ -345,7 +345,7 @@ namespace C1.Excel
         if (col.outlineLevel > 0)
           num |= (int)col.outlineLevel << 8;
         var xfText = this.sheet.Book.AddStyle(col.Style);
-        writer.BeginRecord(RecordType.ColInfo);
+        writer.BeginRecord(WorksheetFunction.ColInfo);
         writer.WriteUInt16((ushort)index);
         writer.WriteUInt16((ushort)index);
         writer.WriteUInt16((ushort)val);

@@ -396,7 +396,7 @@ namespace C1.Excel
       int xfByStyle = this.sheet.Book.AddStyle(row.Style);
       if (val2 == (int)this.sheet.StoredDefaultRowHeight && (int)row.height <= 0)
         return;
-      writer.BeginRecord(RecordType.Row);
+      writer.BeginRecord(WorksheetFunction.Row);
       writer.WriteUInt16((ushort)index);
       writer.WriteUInt16(0);
       writer.WriteUInt16((ushort)count1);

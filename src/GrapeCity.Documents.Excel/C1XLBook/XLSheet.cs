@@ -1330,18 +1330,18 @@ namespace C1.Excel
 		internal bool IsVisibleState { get { return SheetTypeCode == 0; } }
 		internal string RawCodeName { get { return rawCodeName; } set { rawCodeName = value; } }
 
-		internal SubstreamType ReadBiffSheetInfo(Stream fs)
+		internal ColumnFlags ReadBiffSheetInfo(Stream fs)
 		{
 			fs.Position = BiffOffset;
 			BiffReader rec = new BiffReader(fs, -1L);
 			rec.LoadNextRecord();
-			if (rec.RecordType == RecordType.Bof)
+			if (rec.RecordType == WorksheetFunction.Bof)
 			{
 				FileHeader header = new FileHeader(rec);
 				if (header.IsBiff8)
 					return header.Kind;
 			}
-			return default(SubstreamType);
+			return default(ColumnFlags);
 		}
 
 		internal void ReadBiffRecords(System.IO.Stream fs, long nStreamSize)
@@ -1352,11 +1352,11 @@ namespace C1.Excel
 			fs.Position = BiffOffset;
 			BiffReader rec = new BiffReader(fs, nStreamSize);
 			rec.LoadNextRecord();
-			if (rec.RecordType != RecordType.Bof)
+			if (rec.RecordType != WorksheetFunction.Bof)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			FileHeader header = new FileHeader(rec);
-			if (!header.IsBiff8 || header.Kind != SubstreamType.Worksheet)
+			if (!header.IsBiff8 || header.Kind != ColumnFlags.Worksheet)
 				C1XLBook.ThrowFormatError(ExceptionMessages.InvalidFileFormat);
 
 			if (Workbook.IsProgressSubscribed)
@@ -1365,11 +1365,11 @@ namespace C1.Excel
 			while (true)
 			{
 				rec.LoadNextRecord();
-				if (rec.RecordType == RecordType.Eof || (ushort)rec.RecordType == 0)
+				if (rec.RecordType == WorksheetFunction.Eof || (ushort)rec.RecordType == 0)
 					break;
 				switch (rec.RecordType)
 				{
-					case RecordType.DefaultRowHeight:
+					case WorksheetFunction.DefaultRowHeight:
 						StoredDefaultRowHeight = rec.ReadUInt16();
 						DefaultRowHeightValue = rec.ReadUInt16();
 						if (Book != null)
@@ -1379,54 +1379,54 @@ namespace C1.Excel
 									Book.compatibilityModeValue = CompatibilityMode.Excel2007;
 						}
 						break;
-					case RecordType.DefColWidth:
+					case WorksheetFunction.DefColWidth:
 						DefaultColumnWidthValue = (ushort)Math.Round((double)(rec.ReadUInt16() * 256 * 120f / Workbook.TwipsPerChar));
 						break;
-					case RecordType.StandardWidth:
+					case WorksheetFunction.StandardWidth:
 						DefaultColumnWidthValue = rec.ReadUInt16();
 						break;
-					case RecordType.ColInfo:
+					case WorksheetFunction.ColInfo:
 						Columns.ReadColumns(rec);
 						break;
-					case RecordType.Row:
+					case WorksheetFunction.Row:
 						Rows.ReadRows(rec);
 						break;
-					case RecordType.CalcMode:
+					case WorksheetFunction.CalcMode:
 						Book.CalculationMode = (CalculationMode)rec.ReadInt16();
 						break;
-					case RecordType.RefMode:
+					case WorksheetFunction.RefMode:
 						if (rec.ReadInt16() == 0)
 							Book.ReferenceMode = XLReferenceMode.R1C1;
 						else
 							Book.ReferenceMode = XLReferenceMode.A1;
 						break;
-					case RecordType.Formula:
-					case RecordType.MulRK:
-					case RecordType.MulBlank:
-					case RecordType.LabelSst:
-					case RecordType.Blank:
-					case RecordType.Number:
-					case RecordType.Label:
-					case RecordType.BoolErr:
-					case RecordType.RK:
+					case WorksheetFunction.Formula:
+					case WorksheetFunction.MulRK:
+					case WorksheetFunction.MulBlank:
+					case WorksheetFunction.LabelSst:
+					case WorksheetFunction.Blank:
+					case WorksheetFunction.Number:
+					case WorksheetFunction.Label:
+					case WorksheetFunction.BoolErr:
+					case WorksheetFunction.RK:
 						XLCell.ReadRecord(this, rec);
 						break;
-					case RecordType.Header:
-					case RecordType.Footer:
-					case RecordType.LeftMargin:
-					case RecordType.RightMargin:
-					case RecordType.TopMargin:
-					case RecordType.BottomMargin:
-					case RecordType.PrintHeaders:
-					case RecordType.PrintGridlines:
-					case RecordType.WsBool:
-					case RecordType.HCenter:
-					case RecordType.VCenter:
-					case RecordType.Setup:
-					case RecordType.HeaderFooter:
+					case WorksheetFunction.Header:
+					case WorksheetFunction.Footer:
+					case WorksheetFunction.LeftMargin:
+					case WorksheetFunction.RightMargin:
+					case WorksheetFunction.TopMargin:
+					case WorksheetFunction.BottomMargin:
+					case WorksheetFunction.PrintHeaders:
+					case WorksheetFunction.PrintGridlines:
+					case WorksheetFunction.WsBool:
+					case WorksheetFunction.HCenter:
+					case WorksheetFunction.VCenter:
+					case WorksheetFunction.Setup:
+					case WorksheetFunction.HeaderFooter:
 						PrintSettings.ReadSettings(rec);
 						break;
-					case RecordType.MergeCells:
+					case WorksheetFunction.MergeCells:
 						{
 							int nCount = rec.ReadUInt16();
 							for (int i = 0; i < nCount; i++)
@@ -1436,7 +1436,7 @@ namespace C1.Excel
 							}
 						}
 						break;
-					case RecordType.Selection:
+					case WorksheetFunction.Selection:
 						{
 							rec.ReadByte();
 							rec.ReadUInt16();
@@ -1452,7 +1452,7 @@ namespace C1.Excel
 							SelectedCellRanges.ActiveIndex = ActiveList;
 						}
 						break;
-					case RecordType.Hyperlink:
+					case WorksheetFunction.Hyperlink:
 						{
 							HyperlinkRecord hyperlinks = new HyperlinkRecord(rec);
 							for (int row = hyperlinks.RowFirst; row <= hyperlinks.RowLast; row++)
@@ -1460,15 +1460,15 @@ namespace C1.Excel
 									this[row, col].Hyperlink = hyperlinks.Address;
 						}
 						break;
-					case RecordType.Bof:
+					case WorksheetFunction.Bof:
 						// skip the embedded substream
-						while (rec.RecordType != RecordType.Eof)
+						while (rec.RecordType != WorksheetFunction.Eof)
 							rec.LoadNextRecord();
 						break;
-					case RecordType.Protect:
+					case WorksheetFunction.Protect:
 						Locked = rec.ReadInt16() != 0;
 						break;
-					case RecordType.Window2:
+					case WorksheetFunction.Window2:
 						{
 							short nFlag = rec.ReadInt16();
 							if ((nFlag & 512) != 0)
@@ -1486,16 +1486,16 @@ namespace C1.Excel
 							GridColorIndex = rec.ReadInt16();
 						}
 						break;
-					case RecordType.Scl:
+					case WorksheetFunction.Scl:
 						Scale = 100 * rec.ReadInt16() / rec.ReadInt16();
 						break;
-					case RecordType.Pane:
+					case WorksheetFunction.Pane:
 						if (!hasFrozenPanes)
 							break;
 						Columns.Frozen = rec.ReadInt16();
 						Rows.Frozen = rec.ReadInt16();
 						break;
-					case RecordType.SheetExt:
+					case WorksheetFunction.SheetExt:
 						{
 							rec.ReadInt16();
 							rec.ReadInt16();
@@ -1505,37 +1505,37 @@ namespace C1.Excel
 							TabColorValue = (nColor != 0x7F) ? XLStyle.ColorFromIndex(nColor) : Color.Transparent;
 						}
 						break;
-					case RecordType.Guts:
+					case WorksheetFunction.Guts:
 						RowOutlineSetting = rec.ReadUInt16();
 						ColumnOutlineSetting = rec.ReadUInt16();
 						rec.ReadUInt16();
 						rec.ReadUInt16();
 						break;
-					case RecordType.TxO:
+					case WorksheetFunction.TxO:
 						if (SheetObjects == null)
 							SheetObjects = new RecordSequence();
 						SheetObjects.ReadRecords(rec, 2);
-						if (rec.PeekRecordType() != RecordType.Continue)
+						if (rec.PeekRecordType() != WorksheetFunction.Continue)
 							break;
 						for (int i = 0; i < 3; i++)
 						{
 							rec.LoadNextRecord();
-							RecordType type = rec.RecordType;
+							WorksheetFunction type = rec.RecordType;
 							byte[] data = rec.CopyRecordBytes();
-							if (type == RecordType.Continue)
-								type = RecordType.MsoDrawing;
+							if (type == WorksheetFunction.Continue)
+								type = WorksheetFunction.MsoDrawing;
 							SheetObjects.Add(new RecordEntry(type, data));
 						}
 						break;
-					case RecordType.CondFmt:
-					case RecordType.CF:
+					case WorksheetFunction.CondFmt:
+					case WorksheetFunction.CF:
 						ConditionalFormattings.ReadRecord(rec);
 						break;
-					case RecordType.DVal:
-					case RecordType.DV:
+					case WorksheetFunction.DVal:
+					case WorksheetFunction.DV:
 						DataValidations.ReadRecords(rec);
 						break;
-					case RecordType.BackgroundImage:
+					case WorksheetFunction.BackgroundImage:
 						{
 							rec.ReadInt16();
 							rec.ReadInt16();
@@ -1565,42 +1565,42 @@ namespace C1.Excel
 							Background = bmp;
 						}
 						break;
-					case RecordType.Password:
-					case RecordType.Note:
-					case RecordType.Obj:
-					case RecordType.ObjectProtect:
-					case RecordType.ImageData:
-					case RecordType.FilterMode:
-					case RecordType.AutoFilterInfo:
-					case RecordType.AutoFilter:
-					case RecordType.SxString:
-					case RecordType.ParamQry:
-					case RecordType.ScenarioProtect:
-					case RecordType.MsoDrawingGroup:
-					case RecordType.MsoDrawing:
-					case RecordType.HFPicture:
-					case RecordType.MsoDrawingSelection:
-					case RecordType.Qsi:
-					case RecordType.HyperlinkTooltip:
-					case RecordType.QsiSxTag:
-					case RecordType.DbQueryExt:
-					case RecordType.ExtString:
-					case RecordType.TxtQuery:
-					case RecordType.Qsir:
-					case RecordType.Qsif:
-					case RecordType.OleDbConn:
-					case RecordType.BookExt:
-					case RecordType.FeatHdr11:
-					case RecordType.Feature11:
-					case RecordType.DropDownObjIds:
-					case RecordType.ContinueFrt11:
-					case RecordType.List12:
-					case RecordType.Feature12:
+					case WorksheetFunction.Password:
+					case WorksheetFunction.Note:
+					case WorksheetFunction.Obj:
+					case WorksheetFunction.ObjectProtect:
+					case WorksheetFunction.ImageData:
+					case WorksheetFunction.FilterMode:
+					case WorksheetFunction.AutoFilterInfo:
+					case WorksheetFunction.AutoFilter:
+					case WorksheetFunction.SxString:
+					case WorksheetFunction.ParamQry:
+					case WorksheetFunction.ScenarioProtect:
+					case WorksheetFunction.MsoDrawingGroup:
+					case WorksheetFunction.MsoDrawing:
+					case WorksheetFunction.HFPicture:
+					case WorksheetFunction.MsoDrawingSelection:
+					case WorksheetFunction.Qsi:
+					case WorksheetFunction.HyperlinkTooltip:
+					case WorksheetFunction.QsiSxTag:
+					case WorksheetFunction.DbQueryExt:
+					case WorksheetFunction.ExtString:
+					case WorksheetFunction.TxtQuery:
+					case WorksheetFunction.Qsir:
+					case WorksheetFunction.Qsif:
+					case WorksheetFunction.OleDbConn:
+					case WorksheetFunction.BookExt:
+					case WorksheetFunction.FeatHdr11:
+					case WorksheetFunction.Feature11:
+					case WorksheetFunction.DropDownObjIds:
+					case WorksheetFunction.ContinueFrt11:
+					case WorksheetFunction.List12:
+					case WorksheetFunction.Feature12:
 						if (SheetObjects == null)
 							SheetObjects = new RecordSequence();
 						SheetObjects.ReadRecord(rec);
 						break;
-					case RecordType.HorizontalPageBreaks:
+					case WorksheetFunction.HorizontalPageBreaks:
 						{
 							int cbrk = rec.ReadInt16();
 							for (int i = 0; i < cbrk; i++)
@@ -1617,7 +1617,7 @@ namespace C1.Excel
 							}
 						}
 						break;
-					case RecordType.VerticalPageBreaks:
+					case WorksheetFunction.VerticalPageBreaks:
 						{
 							int cbrk2 = rec.ReadInt16();
 							for (int i = 0; i < cbrk2; i++)
@@ -1666,7 +1666,7 @@ namespace C1.Excel
 
 		internal void WriteBiffSheetHeader(BiffWriter list)
 		{
-			list.BeginRecord(RecordType.BoundSheet);
+			list.BeginRecord(WorksheetFunction.BoundSheet);
 			list.WriteUInt32(BiffOffset);
 			list.WriteByte(VisibilityCode);
 			list.WriteByte(SheetTypeCode);
@@ -1682,13 +1682,13 @@ namespace C1.Excel
 			BiffOffset = (uint)fs.Position;//will update the BOUNDSHEET record when finished
 
 			BiffWriter list = new BiffWriter(fs, -1L);
-			FileHeader save_bof = new FileHeader(SubstreamType.Worksheet);
+			FileHeader save_bof = new FileHeader(ColumnFlags.Worksheet);
 			save_bof.WriteTo(list);
 
-			list.BeginRecord(RecordType.CalcMode);
+			list.BeginRecord(WorksheetFunction.CalcMode);
 			list.WriteInt16((short)Book.CalculationMode);
 			list.EndRecord();
-			list.BeginRecord(RecordType.RefMode);
+			list.BeginRecord(WorksheetFunction.RefMode);
 			list.WriteInt16((short)(Book.ReferenceMode == XLReferenceMode.R1C1 ? 0 : 1));
 			list.EndRecord();
 
@@ -1696,13 +1696,13 @@ namespace C1.Excel
 			{
 				if (PrintSettings.PrintHeaders)
 				{
-					list.BeginRecord(RecordType.PrintHeaders);
+					list.BeginRecord(WorksheetFunction.PrintHeaders);
 					list.WriteInt16(1);
 					list.EndRecord();
 				}
 				if (PrintSettings.PrintGridlines)
 				{
-					list.BeginRecord(RecordType.PrintGridlines);
+					list.BeginRecord(WorksheetFunction.PrintGridlines);
 					list.WriteInt16(1);
 					list.EndRecord();
 				}
@@ -1713,7 +1713,7 @@ namespace C1.Excel
 			if (val == 0 && DefaultRowHeightValue != 255)
 				val = 13;
 
-			list.BeginRecord(RecordType.DefaultRowHeight);
+			list.BeginRecord(WorksheetFunction.DefaultRowHeight);
 			list.WriteUInt16((ushort)(val & 0x0FFF));
 			list.WriteUInt16(DefaultRowHeightValue);
 			list.EndRecord();
@@ -1731,7 +1731,7 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(RecordType.HorizontalPageBreaks);
+				list.BeginRecord(WorksheetFunction.HorizontalPageBreaks);
 				list.WriteInt16((short)cbrk);
 				for (i = 0; i < Rows.Count; i++)
 				{
@@ -1752,7 +1752,7 @@ namespace C1.Excel
 
 			if (cbrk > 0)
 			{
-				list.BeginRecord(RecordType.VerticalPageBreaks);
+				list.BeginRecord(WorksheetFunction.VerticalPageBreaks);
 				list.WriteInt16((short)cbrk);
 				for (i = 0; i < Columns.Count; i++)
 				{
@@ -1768,13 +1768,13 @@ namespace C1.Excel
 
 			if (Locked)
 			{
-				list.BeginRecord(RecordType.Protect);
+				list.BeginRecord(WorksheetFunction.Protect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(RecordType.ObjectProtect);
+				list.BeginRecord(WorksheetFunction.ObjectProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
-				list.BeginRecord(RecordType.ScenarioProtect);
+				list.BeginRecord(WorksheetFunction.ScenarioProtect);
 				list.WriteInt16(1);
 				list.EndRecord();
 			}
@@ -1803,7 +1803,7 @@ namespace C1.Excel
 					}
 					n -= nb;
 				}
-				list.BeginRecord(RecordType.BackgroundImage);
+				list.BeginRecord(WorksheetFunction.BackgroundImage);
 				list.WriteInt16(9);
 				list.WriteInt16(1);
 				list.WriteInt32(bmpBytes.Length + 12);
@@ -1819,12 +1819,12 @@ namespace C1.Excel
 
 			//width of columns
 			ushort nColWidth = (ushort)Math.Round((double)((float)DefaultColumnWidthValue * (float)Workbook.TwipsPerChar / 256f / 120f));
-			list.BeginRecord(RecordType.DefColWidth);
+			list.BeginRecord(WorksheetFunction.DefColWidth);
 			list.WriteUInt16(nColWidth);
 			list.EndRecord();
 			if (nColWidth != 8)
 			{
-				list.BeginRecord(RecordType.StandardWidth);
+				list.BeginRecord(WorksheetFunction.StandardWidth);
 				list.WriteUInt16(DefaultColumnWidthValue);
 				list.EndRecord();
 			}
@@ -1840,7 +1840,7 @@ namespace C1.Excel
 				nc = Math.Max(nc, range.ColumnTo + 1);
 			}
 
-			list.BeginRecord(RecordType.Dimensions);
+			list.BeginRecord(WorksheetFunction.Dimensions);
 			list.WriteInt32(0);
 			list.WriteInt32(nr);
 			list.WriteInt16(0);
@@ -1892,7 +1892,7 @@ namespace C1.Excel
 			int viewTop = VisibleFrozenRowCount;
 			int viewLeft = VisibleFrozenColumnCount;
 
-			list.BeginRecord(RecordType.Window2);
+			list.BeginRecord(WorksheetFunction.Window2);
 			list.WriteInt16((short)OFlags);
 			if (topRow < viewTop || topCol < viewLeft)
 			{
@@ -1915,7 +1915,7 @@ namespace C1.Excel
 			//scale
 			if (ZoomPercent != 100)
 			{
-				list.BeginRecord(RecordType.Scl);
+				list.BeginRecord(WorksheetFunction.Scl);
 				int gcd = GreatestCommonDivisor(ZoomPercent, 100);
 				list.WriteInt16((short)(ZoomPercent / gcd));
 				list.WriteInt16((short)(100 / gcd));
@@ -1925,7 +1925,7 @@ namespace C1.Excel
 			if (Rows.Frozen > 0 || Columns.Frozen > 0)
 			{
 				byte ActivePane = (byte)FrozenPaneState;
-				list.BeginRecord(RecordType.Pane);
+				list.BeginRecord(WorksheetFunction.Pane);
 				list.WriteInt16((short)topCol);
 				list.WriteInt16((short)topRow);
 				list.WriteInt16((short)viewTop);
@@ -1938,7 +1938,7 @@ namespace C1.Excel
 			//color of tab
 			if (!XLStyle.IsTransparentBlack(TabColorValue))
 			{
-				list.BeginRecord(RecordType.SheetExt);
+				list.BeginRecord(WorksheetFunction.SheetExt);
 				list.WriteInt16(0x0862);
 				list.WriteInt16(0);
 				list.WriteInt32(0);
@@ -1949,7 +1949,7 @@ namespace C1.Excel
 			}
 
 			//selection
-			list.BeginRecord(RecordType.Selection);
+			list.BeginRecord(WorksheetFunction.Selection);
 			list.WriteByte(3);//panel
 			int ActiveCell = SelectedCellRanges.ActiveIndex;
 			XLCellRange range2 = SelectedCellRanges.Count > 0 ? SelectedCellRanges[ActiveCell] : new XLCellRange(this, Book.ReferenceMode == XLReferenceMode.R1C1 ? "R1C1" : "A1");
@@ -1976,7 +1976,7 @@ namespace C1.Excel
 				while (countToSave > 0)
 				{
 					int size = Math.Min(countToSave, 1024);
-					list.BeginRecord(RecordType.MergeCells);
+					list.BeginRecord(WorksheetFunction.MergeCells);
 					list.WriteInt16((short)size);
 					for (int i2 = processed; i2 < processed + size; i2++)
 					{
@@ -1992,7 +1992,7 @@ namespace C1.Excel
 				}
 			}
 			//outline
-			list.BeginRecord(RecordType.Guts);
+			list.BeginRecord(WorksheetFunction.Guts);
 			int rowm = RowMaxLevel;
 			int colm = ColumnMaxLevel;
 			list.WriteUInt16((ushort)(rowm > 0 ? (RowOutlineSetting == 0 ? 0x29 : RowOutlineSetting) : 0));
@@ -2012,7 +2012,7 @@ namespace C1.Excel
 			if (SheetObjects != null)
 				SheetObjects.WriteTo(list);
 
-			list.BeginRecord(RecordType.Eof);
+			list.BeginRecord(WorksheetFunction.Eof);
 			list.EndRecord();
 		}
 

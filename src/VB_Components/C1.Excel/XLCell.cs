@@ -292,17 +292,17 @@ namespace C1.Excel
         {
             switch (reader.RecordType)
             {
-                case RecordType.Formula:
-                case RecordType.LabelSst:
-                case RecordType.Blank:
-                case RecordType.Number:
-                case RecordType.Label:
-                case RecordType.BoolErr:
-                case RecordType.RK:
+                case WorksheetFunction.Formula:
+                case WorksheetFunction.LabelSst:
+                case WorksheetFunction.Blank:
+                case WorksheetFunction.Number:
+                case WorksheetFunction.Label:
+                case WorksheetFunction.BoolErr:
+                case WorksheetFunction.RK:
                     ReadSingleCell(sheet, reader);
                     break;
-                case RecordType.MulRK:
-                case RecordType.MulBlank:
+                case WorksheetFunction.MulRK:
+                case WorksheetFunction.MulBlank:
                     ReadMultipleCells(sheet, reader);
                     break;
                 default:
@@ -321,23 +321,23 @@ namespace C1.Excel
 
             switch (reader.RecordType)
             {
-                case RecordType.Label:
+                case WorksheetFunction.Label:
                     val = reader.ReadString();
                     break;
-                case RecordType.LabelSst:
+                case WorksheetFunction.LabelSst:
                     int sst = reader.ReadInt32();
                     if (sst > -1 && sst < book.sharedStrings.UniqueCount)
                     {
                         val = book.sharedStrings[sst];
                     }
                     break;
-                case RecordType.Number:
+                case WorksheetFunction.Number:
                     val = reader.ReadDouble();
                     break;
-                case RecordType.RK:
+                case WorksheetFunction.RK:
                     val = reader.ReadRk();
                     break;
-                case RecordType.Formula:
+                case WorksheetFunction.Formula:
                     byte data1 = reader.ReadByte(); reader.ReadByte();
                     byte data3 = reader.ReadByte();
                     reader.ReadBytes(3);
@@ -379,13 +379,13 @@ namespace C1.Excel
                     {
                         // string follows in the next record
                         reader.LoadNextRecord();
-                        if (reader.RecordType == RecordType.String)
+                        if (reader.RecordType == WorksheetFunction.String)
                         {
                             val = reader.ReadString();
                         }
                     }
                     break;
-                case RecordType.BoolErr:
+                case WorksheetFunction.BoolErr:
                     byte bits = reader.ReadByte();
                     if (reader.ReadByte() == 0)
                     {
@@ -396,7 +396,7 @@ namespace C1.Excel
                         val = ToErrorException(bits);
                     }
                     break;
-                case RecordType.Blank:
+                case WorksheetFunction.Blank:
                     break;
                 default:
                     return;
@@ -414,7 +414,7 @@ namespace C1.Excel
             ushort[] num2;
             switch (reader.RecordType)
             {
-                case RecordType.MulBlank:
+                case WorksheetFunction.MulBlank:
                     num = (reader.RecordLength - 6) / 2;
                     num2 = new ushort[num];
                     for (int i = 0; i < num; i++)
@@ -423,7 +423,7 @@ namespace C1.Excel
                     }
                     hasVal = true;
                     break;
-                case RecordType.MulRK:
+                case WorksheetFunction.MulRK:
                     num = (reader.RecordLength - 6) / 6;
                     num2 = new ushort[num];
                     val = new double[num];
@@ -490,7 +490,7 @@ namespace C1.Excel
             int mbc = FindMulBlanks(sheet, row, col);
             if (mbc > 1)
             {
-                writer.BeginRecord(RecordType.MulBlank);
+                writer.BeginRecord(WorksheetFunction.MulBlank);
                 writer.WriteInt16((short)row);
                 writer.WriteInt16((short)col);
                 for (int i = 0; i < mbc; i++)
@@ -514,7 +514,7 @@ namespace C1.Excel
             int rkc = FindRkCells(sheet, row, col);
             if (rkc > 1)
             {
-                writer.BeginRecord(RecordType.MulRK);
+                writer.BeginRecord(WorksheetFunction.MulRK);
                 writer.WriteInt16((short)row);
                 writer.WriteInt16((short)col);
                 for (int i = 0; i < rkc; i++)
@@ -619,7 +619,7 @@ namespace C1.Excel
                     rLink++;
                 }
                 var rRange = new HyperlinkRecord(row, col, rLink, cLink, cObj.Hyperlink);
-                writer.BeginRecord(RecordType.Hyperlink);
+                writer.BeginRecord(WorksheetFunction.Hyperlink);
                 rRange.Write(writer);
                 writer.EndRecord();
             }
@@ -664,7 +664,7 @@ namespace C1.Excel
                 byte[] tokens = cObj.FormulaData.TokenBytes;
                 if (tokens != null)
                 {
-                    writer.BeginRecord(RecordType.Formula);
+                    writer.BeginRecord(WorksheetFunction.Formula);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -727,13 +727,13 @@ namespace C1.Excel
                     byte[] extra = cObj.FormulaData.ExtraData;
                     if (extra != null)
                     {
-                        writer.BeginRecord(cObj.FormulaData.IsArray ? RecordType.Array : RecordType.SharedFormula);
+                        writer.BeginRecord(cObj.FormulaData.IsArray ? WorksheetFunction.Array : WorksheetFunction.SharedFormula);
                         writer.WriteBytes(extra);
                         writer.EndRecord();
                     }
                     else if (cObj.FormulaData.IsTable)
                     {
-                        writer.BeginRecord(RecordType.Table);
+                        writer.BeginRecord(WorksheetFunction.Table);
                         CellReference[] ranges = cObj.FormulaData.Shared.Ranges;
                         writer.WriteUInt16((ushort)ranges[0].Row);
                         writer.WriteUInt16((ushort)(ranges.Length > 1 ? ranges[1].Row : ranges[0].Row));
@@ -751,7 +751,7 @@ namespace C1.Excel
                     if (val is string)
                     {
                         // cached text of the formula result
-                        writer.BeginRecord(RecordType.String);
+                        writer.BeginRecord(WorksheetFunction.String);
                         writer.WriteString((string)val);
                         writer.EndRecord();
                     }
@@ -761,7 +761,7 @@ namespace C1.Excel
 
             if (val == null || val == DBNull.Value || val.Equals(string.Empty) || val is Image || val is GcBitmap || val is XLShape)
             {
-                writer.BeginRecord(RecordType.Blank);
+                writer.BeginRecord(WorksheetFunction.Blank);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
@@ -774,7 +774,7 @@ namespace C1.Excel
                 int sstIndex = sheet.Book.sharedStrings.FindIndex(str);
                 if (sstIndex > -1)
                 {
-                    writer.BeginRecord(RecordType.LabelSst);
+                    writer.BeginRecord(WorksheetFunction.LabelSst);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -782,7 +782,7 @@ namespace C1.Excel
                 }
                 else
                 {
-                    writer.BeginRecord(RecordType.Label);
+                    writer.BeginRecord(WorksheetFunction.Label);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -802,7 +802,7 @@ namespace C1.Excel
                 if (double.IsNaN(d) || double.IsInfinity(d))
                 {
                     int errorCode = double.IsNaN(d) ? 42 : 7;
-                    writer.BeginRecord(RecordType.BoolErr);
+                    writer.BeginRecord(WorksheetFunction.BoolErr);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -814,7 +814,7 @@ namespace C1.Excel
                 else if (isRkValue(d))
                 {
                     int rk = ((int)d << 2) | 2;
-                    writer.BeginRecord(RecordType.RK);
+                    writer.BeginRecord(WorksheetFunction.RK);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -824,7 +824,7 @@ namespace C1.Excel
                 }
                 else
                 {
-                    writer.BeginRecord(RecordType.Number);
+                    writer.BeginRecord(WorksheetFunction.Number);
                     writer.WriteUInt16((ushort)row);
                     writer.WriteUInt16((ushort)col);
                     writer.WriteUInt16((ushort)xf);
@@ -837,7 +837,7 @@ namespace C1.Excel
             {
                 bool b = (bool)val;
                 byte num = (byte)(b ? 1 : 0);
-                writer.BeginRecord(RecordType.BoolErr);
+                writer.BeginRecord(WorksheetFunction.BoolErr);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
@@ -850,7 +850,7 @@ namespace C1.Excel
             {
                 DateTime dt = (DateTime)val;
                 double d = ToOADate(dt);
-                writer.BeginRecord(RecordType.Number);
+                writer.BeginRecord(WorksheetFunction.Number);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
@@ -862,7 +862,7 @@ namespace C1.Excel
             Exception ex = val as Exception;
             if (ex != null)
             {
-                writer.BeginRecord(RecordType.BoolErr);
+                writer.BeginRecord(WorksheetFunction.BoolErr);
                 writer.WriteUInt16((ushort)row);
                 writer.WriteUInt16((ushort)col);
                 writer.WriteUInt16((ushort)xf);
@@ -881,7 +881,7 @@ namespace C1.Excel
                 else
                     val = string.Empty;
             }
-            writer.BeginRecord(RecordType.Label);
+            writer.BeginRecord(WorksheetFunction.Label);
             writer.WriteUInt16((ushort)row);
             writer.WriteUInt16((ushort)col);
             writer.WriteUInt16((ushort)xf);

@@ -846,40 +846,40 @@ namespace C1.Excel
         {
             switch (br.RecordType)
             {
-                case RecordType.Header:
+                case WorksheetFunction.Header:
                     _header = br.ReadString();
                     break;
-                case RecordType.Footer:
+                case WorksheetFunction.Footer:
                     _footer = br.ReadString();
                     break;
-                case RecordType.HCenter:
+                case WorksheetFunction.HCenter:
                     _centerHorizontal = br.ReadInt16() != 0;
                     break;
-                case RecordType.VCenter:
+                case WorksheetFunction.VCenter:
                     _centerVertical = br.ReadInt16() != 0;
                     break;
-                case RecordType.LeftMargin:
+                case WorksheetFunction.LeftMargin:
                     _leftMargin = br.ReadDouble();
                     break;
-                case RecordType.RightMargin:
+                case WorksheetFunction.RightMargin:
                     _rightMargin = br.ReadDouble();
                     break;
-                case RecordType.TopMargin:
+                case WorksheetFunction.TopMargin:
                     _topMargin = br.ReadDouble();
                     break;
-                case RecordType.BottomMargin:
+                case WorksheetFunction.BottomMargin:
                     _bottomMargin = br.ReadDouble();
                     break;
-                case RecordType.PrintHeaders:
+                case WorksheetFunction.PrintHeaders:
                     _printHeaders = br.ReadInt16() != 0;
                     break;
-                case RecordType.PrintGridlines:
+                case WorksheetFunction.PrintGridlines:
                     _printGridlines = br.ReadInt16() != 0;
                     break;
-                case RecordType.WsBool:
+                case WorksheetFunction.WsBool:
                     _print1 = br.ReadInt16();
                     break;
-                case RecordType.Setup:
+                case WorksheetFunction.Setup:
                     {
                         paperKind = br.ReadInt16();
                         _scalingFactorPercent = br.ReadInt16();
@@ -900,7 +900,7 @@ namespace C1.Excel
 
                     }
                     break;
-                case RecordType.HeaderFooter:
+                case WorksheetFunction.HeaderFooter:
                     {
                         br.ReadInt16();
                         br.ReadInt16();
@@ -931,55 +931,55 @@ namespace C1.Excel
         {
             RefreshPictureCodes();
 
-            bw.BeginRecord(RecordType.WsBool);
+            bw.BeginRecord(WorksheetFunction.WsBool);
             bw.WriteInt16(_print1);
             bw.EndRecord();
 
             if (Header != null && Header.Length > 0)
             {
-                bw.BeginRecord(RecordType.Header);
+                bw.BeginRecord(WorksheetFunction.Header);
                 bw.WriteString(Header);
                 bw.EndRecord();
             }
             if (Footer != null && Footer.Length > 0)
             {
-                bw.BeginRecord(RecordType.Footer);
+                bw.BeginRecord(WorksheetFunction.Footer);
                 bw.WriteString(Footer);
                 bw.EndRecord();
             }
             if (CenterHorizontal)
             {
-                bw.BeginRecord(RecordType.HCenter);
+                bw.BeginRecord(WorksheetFunction.HCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (CenterVertical)
             {
-                bw.BeginRecord(RecordType.VCenter);
+                bw.BeginRecord(WorksheetFunction.VCenter);
                 bw.WriteInt16((short)1);
                 bw.EndRecord();
             }
             if (MarginLeft >= 0)
             {
-                bw.BeginRecord(RecordType.LeftMargin);
+                bw.BeginRecord(WorksheetFunction.LeftMargin);
                 bw.WriteDouble(MarginLeft);
                 bw.EndRecord();
             }
             if (MarginRight >= 0)
             {
-                bw.BeginRecord(RecordType.RightMargin);
+                bw.BeginRecord(WorksheetFunction.RightMargin);
                 bw.WriteDouble(MarginRight);
                 bw.EndRecord();
             }
             if (MarginTop >= 0)
             {
-                bw.BeginRecord(RecordType.TopMargin);
+                bw.BeginRecord(WorksheetFunction.TopMargin);
                 bw.WriteDouble(MarginTop);
                 bw.EndRecord();
             }
             if (MarginBottom >= 0)
             {
-                bw.BeginRecord(RecordType.BottomMargin);
+                bw.BeginRecord(WorksheetFunction.BottomMargin);
                 bw.WriteDouble(MarginBottom);
                 bw.EndRecord();
             }
@@ -1008,7 +1008,7 @@ namespace C1.Excel
             }
             // the settings written are valid, so the reset bit is cleared
             SetPrint2Options(PrintFlags.ResetDefaults, false);
-            bw.BeginRecord(RecordType.Setup);
+            bw.BeginRecord(WorksheetFunction.Setup);
             bw.WriteInt16(PaperKind);
             bw.WriteInt16((short)ScalingFactor);
             bw.WriteInt16((short)StartPage);
@@ -1025,7 +1025,7 @@ namespace C1.Excel
             if (_pageHeaderUse != 0x04)
             {
                 Guid gFeaturePageHeaderFooter = Guid.Empty;
-                bw.BeginRecord(RecordType.HeaderFooter);
+                bw.BeginRecord(WorksheetFunction.HeaderFooter);
                 bw.WriteInt16((short)0x089C);
                 bw.WriteInt16((short)0);
                 bw.WriteInt32(0);

@@ -138,7 +138,7 @@ internal class DefinedName
 	/// <exclude/>
 	public void Write(BiffWriter bw)
 	{
-		bw.BeginRecord(RecordType.DefinedNameRecord);
+		bw.BeginRecord(WorksheetFunction.DefinedNameRecord);
 		bw.WriteInt16(Index);
 		bw.WriteInt32(0);
 		bw.WriteShortString(_str);

@@ -142,711 +142,711 @@ internal abstract class FunctionToken2 : OperatorToken2
 		switch ( (int)funcType )
 		{
 			case 0:
-				return new FunctionInfo( funcType, "COUNT", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "COUNT", StepKind.Value, -1, StepKind.Reference );
 			case 1:
 				return FunctionInfo.Special;
 			case 2:
-				return new FunctionInfo( funcType, "ISNA", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISNA", StepKind.Value, 1, StepKind.Value );
 			case 3:
-				return new FunctionInfo( funcType, "ISERROR", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISERROR", true, StepKind.Value, 1, StepKind.Value );
 			case 4:
-				return new FunctionInfo( funcType, "SUM", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "SUM", StepKind.Value, -1, StepKind.Reference );
 			case 5:
-				return new FunctionInfo( funcType, "AVERAGE", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "AVERAGE", StepKind.Value, -1, StepKind.Reference );
 			case 6:
-				return new FunctionInfo( funcType, "MIN", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MIN", StepKind.Value, -1, StepKind.Reference );
 			case 7:
-				return new FunctionInfo( funcType, "MAX", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MAX", StepKind.Value, -1, StepKind.Reference );
 			case 8:
-				return new FunctionInfo( funcType, "ROW", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "ROW", StepKind.Value, -1, StepKind.Reference );
 			case 9:
-				return new FunctionInfo( funcType, "COLUMN", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "COLUMN", StepKind.Value, -1, StepKind.Reference );
 			case 10:
-				return new FunctionInfo( funcType, "NA", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "NA", true, StepKind.Value, 0, StepKind.None );
 			case 11:
-				return new FunctionInfo( funcType, "NPV", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "NPV", StepKind.Value, -1, StepKind.Reference );
 			case 12:
-				return new FunctionInfo( funcType, "STDEV", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "STDEV", StepKind.Value, -1, StepKind.Reference );
 			case 13:
-				return new FunctionInfo( funcType, "DOLLAR", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DOLLAR", StepKind.Value, -1, StepKind.Value );
 			case 14:
-				return new FunctionInfo( funcType, "FIXED", true, TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FIXED", true, StepKind.Value, -1, StepKind.Value );
 			case 15:
-				return new FunctionInfo( funcType, "SIN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SIN", true, StepKind.Value, 1, StepKind.Value );
 			case 16:
-				return new FunctionInfo( funcType, "COS", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "COS", true, StepKind.Value, 1, StepKind.Value );
 			case 17:
-				return new FunctionInfo( funcType, "TAN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TAN", true, StepKind.Value, 1, StepKind.Value );
 			case 18:
-				return new FunctionInfo( funcType, "ATAN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ATAN", true, StepKind.Value, 1, StepKind.Value );
 			case 19:
-				return new FunctionInfo( funcType, "PI", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "PI", true, StepKind.Value, 0, StepKind.None );
 			case 20:
-				return new FunctionInfo( funcType, "SQRT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SQRT", StepKind.Value, 1, StepKind.Value );
 			case 21:
-				return new FunctionInfo( funcType, "EXP", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXP", true, StepKind.Value, 1, StepKind.Value );
 			case 22:
-				return new FunctionInfo( funcType, "LN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LN", true, StepKind.Value, 1, StepKind.Value );
 			case 23:
-				return new FunctionInfo( funcType, "LOG10", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LOG10", true, StepKind.Value, 1, StepKind.Value );
 			case 24:
-				return new FunctionInfo( funcType, "ABS", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ABS", true, StepKind.Value, 1, StepKind.Value );
 			case 25:
-				return new FunctionInfo( funcType, "INT", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "INT", true, StepKind.Value, 1, StepKind.Value );
 			case 26:
-				return new FunctionInfo( funcType, "SIGN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SIGN", true, StepKind.Value, 1, StepKind.Value );
 			case 27:
-				return new FunctionInfo( funcType, "ROUND", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ROUND", StepKind.Value, 2, StepKind.Value );
 			case 28:
-				return new FunctionInfo( funcType, "LOOKUP", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "LOOKUP", StepKind.Value, -1, StepKind.Reference );
 			case 29:
-				return new FunctionInfo( funcType, "INDEX", TokenClass.Value, -1, new TokenClass[] { TokenClass.Reference, TokenClass.Value } );
+				return new FunctionInfo( funcType, "INDEX", StepKind.Value, -1, new StepKind[] { StepKind.Reference, StepKind.Value } );
 			case 30:
-				return new FunctionInfo( funcType, "REPT", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "REPT", StepKind.Value, 2, StepKind.Value );
 			case 31:
-				return new FunctionInfo( funcType, "MID", true, TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "MID", true, StepKind.Value, 3, StepKind.Value );
 			case 32:
-				return new FunctionInfo( funcType, "LEN", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LEN", true, StepKind.Value, 1, StepKind.Value );
 			case 33:
-				return new FunctionInfo( funcType, "VALUE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "VALUE", StepKind.Value, 1, StepKind.Value );
 			case 34:
-				return new FunctionInfo( funcType, "TRUE", TokenClass.Value, 0, TokenClass.Value );
+				return new FunctionInfo( funcType, "TRUE", StepKind.Value, 0, StepKind.Value );
 			case 35:
-				return new FunctionInfo( funcType, "FALSE", TokenClass.Value, 0, TokenClass.Value );
+				return new FunctionInfo( funcType, "FALSE", StepKind.Value, 0, StepKind.Value );
 			case 36:
-				return new FunctionInfo( funcType, "AND", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "AND", StepKind.Value, -1, StepKind.Value );
 			case 37:
-				return new FunctionInfo( funcType, "OR", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "OR", StepKind.Value, -1, StepKind.Value );
 			case 38:
-				return new FunctionInfo( funcType, "NOT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "NOT", StepKind.Value, 1, StepKind.Value );
 			case 39:
-				return new FunctionInfo( funcType, "MOD", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "MOD", StepKind.Value, 2, StepKind.Value );
 			case 40:
-				return new FunctionInfo( funcType, "DCOUNT", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DCOUNT", StepKind.Value, 3, StepKind.Reference );
 			case 41:
-				return new FunctionInfo( funcType, "DSUM", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DSUM", StepKind.Value, 3, StepKind.Reference );
 			case 42:
-				return new FunctionInfo( funcType, "DAVERAGE", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DAVERAGE", StepKind.Value, 3, StepKind.Reference );
 			case 43:
-				return new FunctionInfo( funcType, "DMIN", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DMIN", StepKind.Value, 3, StepKind.Reference );
 			case 44:
-				return new FunctionInfo( funcType, "DMAX", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DMAX", StepKind.Value, 3, StepKind.Reference );
 			case 45:
-				return new FunctionInfo( funcType, "DSTDEV", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DSTDEV", StepKind.Value, 3, StepKind.Reference );
 			case 46:
-				return new FunctionInfo( funcType, "VAR", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "VAR", StepKind.Value, -1, StepKind.Reference );
 			case 47:
-				return new FunctionInfo( funcType, "DVAR", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DVAR", StepKind.Value, 3, StepKind.Reference );
 			case 48:
-				return new FunctionInfo( funcType, "TEXT", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "TEXT", StepKind.Value, 2, StepKind.Value );
 			case 49:
-				return new FunctionInfo( funcType, "LINEST", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "LINEST", StepKind.Value, -1, StepKind.Reference );
 			case 50:
-				return new FunctionInfo( funcType, "TREND", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "TREND", StepKind.Value, -1, StepKind.Reference );
 			case 51:
-				return new FunctionInfo( funcType, "LOGEST", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "LOGEST", StepKind.Value, -1, StepKind.Reference );
 			case 52:
-				return new FunctionInfo( funcType, "GROWTH", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "GROWTH", StepKind.Value, -1, StepKind.Reference );
 			case 53:
-				return new FunctionInfo( funcType, "GOTO", TokenClass.None, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "GOTO", StepKind.None, 0, StepKind.None );
 			case 54:
-				return new FunctionInfo( funcType, "HALT", TokenClass.None, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "HALT", StepKind.None, 0, StepKind.None );
 			case 56:
-				return new FunctionInfo( funcType, "PV", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "PV", StepKind.Value, -1, StepKind.Value );
 			case 57:
-				return new FunctionInfo( funcType, "FV", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FV", StepKind.Value, -1, StepKind.Value );
 			case 58:
-				return new FunctionInfo( funcType, "NPER", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "NPER", StepKind.Value, -1, StepKind.Value );
 			case 59:
-				return new FunctionInfo( funcType, "PMT", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "PMT", StepKind.Value, -1, StepKind.Value );
 			case 60:
-				return new FunctionInfo( funcType, "RATE", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "RATE", StepKind.Value, -1, StepKind.Value );
 			case 61:
-				return new FunctionInfo( funcType, "MIRR", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "MIRR", StepKind.Value, 3, StepKind.Value );
 			case 62:
-				return new FunctionInfo( funcType, "IRR", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "IRR", StepKind.Value, -1, StepKind.Reference );
 			case 63:
-				return new FunctionInfo( funcType, "RAND", TokenClass.Value, 0, TokenClass.Reference );
+				return new FunctionInfo( funcType, "RAND", StepKind.Value, 0, StepKind.Reference );
 			case 64:
-				return new FunctionInfo( funcType, "MATCH", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MATCH", StepKind.Value, -1, StepKind.Reference );
 			case 65:
-				return new FunctionInfo( funcType, "DATE", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "DATE", StepKind.Value, 3, StepKind.Value );
 			case 66:
-				return new FunctionInfo( funcType, "TIME", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "TIME", StepKind.Value, 3, StepKind.Value );
 			case 67:
-				return new FunctionInfo( funcType, "DAY", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DAY", StepKind.Value, 1, StepKind.Value );
 			case 68:
-				return new FunctionInfo( funcType, "MONTH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "MONTH", StepKind.Value, 1, StepKind.Value );
 			case 69:
-				return new FunctionInfo( funcType, "YEAR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "YEAR", StepKind.Value, 1, StepKind.Value );
 			case 70:
-				return new FunctionInfo( funcType, "WEEKDAY", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "WEEKDAY", StepKind.Value, -1, StepKind.Value );
 			case 71:
-				return new FunctionInfo( funcType, "HOUR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "HOUR", StepKind.Value, 1, StepKind.Value );
 			case 72:
-				return new FunctionInfo( funcType, "MINUTE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "MINUTE", StepKind.Value, 1, StepKind.Value );
 			case 73:
-				return new FunctionInfo( funcType, "SECOND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SECOND", StepKind.Value, 1, StepKind.Value );
 			case 74:
-				return new FunctionInfo( funcType, "NOW", TokenClass.Value, 0, TokenClass.Reference );
+				return new FunctionInfo( funcType, "NOW", StepKind.Value, 0, StepKind.Reference );
 			case 75:
-				return new FunctionInfo( funcType, "AREAS", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "AREAS", StepKind.Value, 1, StepKind.Reference );
 			case 76:
-				return new FunctionInfo( funcType, "ROWS", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "ROWS", StepKind.Value, 1, StepKind.Reference );
 			case 77:
-				return new FunctionInfo( funcType, "COLUMNS", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "COLUMNS", StepKind.Value, 1, StepKind.Reference );
 			case 78:
-				return new FunctionInfo( funcType, "OFFSET", TokenClass.Reference, -1, new TokenClass[] { TokenClass.Reference, TokenClass.Value, TokenClass.Reference } );
+				return new FunctionInfo( funcType, "OFFSET", StepKind.Reference, -1, new StepKind[] { StepKind.Reference, StepKind.Value, StepKind.Reference } );
 			case 79:
-				return new FunctionInfo( funcType, "ABSREF", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "ABSREF", StepKind.Reference, 0, StepKind.None );
 			case 80:
-				return new FunctionInfo( funcType, "RELREF", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "RELREF", StepKind.Reference, 0, StepKind.None );
 			case 81:
-				return new FunctionInfo( funcType, "ARGUMENT", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "ARGUMENT", true, StepKind.Value, 0, StepKind.None );
 			case 82:
-				return new FunctionInfo( funcType, "SEARCH", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SEARCH", StepKind.Value, -1, StepKind.Value );
 			case 83:
-				return new FunctionInfo( funcType, "TRANSPOSE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TRANSPOSE", StepKind.Value, 1, StepKind.Value );
 			case 84:
-				return new FunctionInfo( funcType, "ERROR", TokenClass.None, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "ERROR", StepKind.None, 0, StepKind.None );
 			case 85:
-				return new FunctionInfo( funcType, "STEP", TokenClass.None, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "STEP", StepKind.None, 0, StepKind.None );
 			case 86:
-				return new FunctionInfo( funcType, "TYPE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TYPE", StepKind.Value, 1, StepKind.Value );
 			case 87:
-				return new FunctionInfo( funcType, "ECHO", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ECHO", StepKind.Value, 1, StepKind.Value );
 			case 88:
-				return new FunctionInfo( funcType, "SETNAME", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SETNAME", StepKind.Value, 1, StepKind.Value );
 			case 89:
-				return new FunctionInfo( funcType, "CALLER", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "CALLER", true, StepKind.Value, 0, StepKind.None );
 			case 90:
-				return new FunctionInfo( funcType, "DEREF", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "DEREF", true, StepKind.Value, 0, StepKind.None );
 			case 91:
-				return new FunctionInfo( funcType, "WINDOWS", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "WINDOWS", StepKind.Reference, 0, StepKind.None );
 			case 92:
-				return new FunctionInfo( funcType, "SERIES", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "SERIES", StepKind.Reference, 0, StepKind.None );
 			case 93:
-				return new FunctionInfo( funcType, "DOCUMENTS", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "DOCUMENTS", StepKind.Reference, 0, StepKind.None );
 			case 94:
-				return new FunctionInfo( funcType, "ACTIVECELL", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "ACTIVECELL", StepKind.Reference, 0, StepKind.None );
 			case 95:
-				return new FunctionInfo( funcType, "SELECTION", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "SELECTION", StepKind.Reference, 0, StepKind.None );
 			case 96:
-				return new FunctionInfo( funcType, "RESULT", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "RESULT", StepKind.Reference, 0, StepKind.None );
 			case 97:
-				return new FunctionInfo( funcType, "ATAN2", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ATAN2", StepKind.Value, 2, StepKind.Value );
 			case 98:
-				return new FunctionInfo( funcType, "ASIN", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ASIN", StepKind.Value, 1, StepKind.Value );
 			case 99:
-				return new FunctionInfo( funcType, "ACOS", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ACOS", StepKind.Value, 1, StepKind.Value );
 			case 100:
-				return new FunctionInfo( funcType, "CHOOSE", TokenClass.Reference, -1, TokenClass.None );
+				return new FunctionInfo( funcType, "CHOOSE", StepKind.Reference, -1, StepKind.None );
 			case 101:
-				return new FunctionInfo( funcType, "HLOOKUP", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "HLOOKUP", StepKind.Value, -1, StepKind.Reference );
 			case 102:
-				return new FunctionInfo( funcType, "VLOOKUP", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "VLOOKUP", StepKind.Value, -1, StepKind.Reference );
 			case 103:
-				return new FunctionInfo( funcType, "LINKS", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "LINKS", StepKind.Reference, 0, StepKind.None );
 			case 104:
-				return new FunctionInfo( funcType, "INPUT", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "INPUT", StepKind.Reference, 0, StepKind.None );
 			case 105:
-				return new FunctionInfo( funcType, "ISREF", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "ISREF", StepKind.Value, 1, StepKind.Reference );
 			case 106:
-				return new FunctionInfo( funcType, "GETFORMULA", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "GETFORMULA", StepKind.Reference, 0, StepKind.None );
 			case 107:
-				return new FunctionInfo( funcType, "GETNAME", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "GETNAME", StepKind.Reference, 0, StepKind.None );
 			case 108:
-				return new FunctionInfo( funcType, "SETVALUE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SETVALUE", StepKind.Value, 1, StepKind.Value );
 			case 109:
-				return new FunctionInfo( funcType, "LOG", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LOG", StepKind.Value, -1, StepKind.Value );
 			case 110:
-				return new FunctionInfo( funcType, "EXEC", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXEC", StepKind.Value, -1, StepKind.Value );
 			case 111:
-				return new FunctionInfo( funcType, "CHAR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CHAR", StepKind.Value, 1, StepKind.Value );
 			case 112:
-				return new FunctionInfo( funcType, "LOWER", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LOWER", true, StepKind.Value, 1, StepKind.Value );
 			case 113:
-				return new FunctionInfo( funcType, "UPPER", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "UPPER", true, StepKind.Value, 1, StepKind.Value );
 			case 114:
-				return new FunctionInfo( funcType, "PROPER", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "PROPER", StepKind.Value, 1, StepKind.Value );
 			case 115:
-				return new FunctionInfo( funcType, "LEFT", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LEFT", StepKind.Value, -1, StepKind.Value );
 			case 116:
-				return new FunctionInfo( funcType, "RIGHT", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "RIGHT", StepKind.Value, -1, StepKind.Value );
 			case 117:
-				return new FunctionInfo( funcType, "EXACT", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXACT", StepKind.Value, 2, StepKind.Value );
 			case 118:
-				return new FunctionInfo( funcType, "TRIM", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TRIM", true, StepKind.Value, 1, StepKind.Value );
 			case 119:
-				return new FunctionInfo( funcType, "REPLACE", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "REPLACE", StepKind.Value, 4, StepKind.Value );
 			case 120:
-				return new FunctionInfo( funcType, "SUBSTITUTE", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SUBSTITUTE", StepKind.Value, -1, StepKind.Value );
 			case 121:
-				return new FunctionInfo( funcType, "CODE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CODE", StepKind.Value, 1, StepKind.Value );
 			case 122:
-				return new FunctionInfo( funcType, "NAMES", TokenClass.Reference, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "NAMES", StepKind.Reference, 0, StepKind.None );
 			case 123:
-				return new FunctionInfo( funcType, "DIRECTORY", true, TokenClass.Value, 0, TokenClass.None );
+				return new FunctionInfo( funcType, "DIRECTORY", true, StepKind.Value, 0, StepKind.None );
 			case 124:
-				return new FunctionInfo( funcType, "FIND", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FIND", StepKind.Value, -1, StepKind.Value );
 			case 125:
-				return new FunctionInfo( funcType, "CELL", TokenClass.Value, -2, new TokenClass[] { TokenClass.Value, TokenClass.Reference } );
+				return new FunctionInfo( funcType, "CELL", StepKind.Value, -2, new StepKind[] { StepKind.Value, StepKind.Reference } );
 			case 126:
-				return new FunctionInfo( funcType, "ISERR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISERR", StepKind.Value, 1, StepKind.Value );
 			case 127:
-				return new FunctionInfo( funcType, "ISTEXT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISTEXT", StepKind.Value, 1, StepKind.Value );
 			case 128:
-				return new FunctionInfo( funcType, "ISNUMBER", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISNUMBER", true, StepKind.Value, 1, StepKind.Value );
 			case 129:
-				return new FunctionInfo( funcType, "ISBLANK", true, TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISBLANK", true, StepKind.Value, 1, StepKind.Value );
 			case 130:
-				return new FunctionInfo( funcType, "T", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "T", StepKind.Value, 1, StepKind.Reference );
 			case 131:
-				return new FunctionInfo( funcType, "N", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "N", StepKind.Value, 1, StepKind.Reference );
 			case 132:
-				return new FunctionInfo( funcType, "FOPEN", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FOPEN", StepKind.Value, -1, StepKind.Value );
 			case 133:
-				return new FunctionInfo( funcType, "FCLOSE", TokenClass.None, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FCLOSE", StepKind.None, 1, StepKind.Value );
 			case 134:
-				return new FunctionInfo( funcType, "FSIZE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FSIZE", StepKind.Value, 1, StepKind.Value );
 			case 135:
-				return new FunctionInfo( funcType, "FREADLN", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FREADLN", StepKind.Value, 1, StepKind.Value );
 			case 136:
-				return new FunctionInfo( funcType, "FREAD", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FREAD", StepKind.Value, 1, StepKind.Value );
 			case 137:
-				return new FunctionInfo( funcType, "FWRITELN", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FWRITELN", StepKind.Value, -1, StepKind.Value );
 			case 138:
-				return new FunctionInfo( funcType, "FWRITE", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FWRITE", StepKind.Value, -1, StepKind.Value );
 			case 139:
-				return new FunctionInfo( funcType, "FPOS", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FPOS", StepKind.Value, -1, StepKind.Value );
 			case 140:
-				return new FunctionInfo( funcType, "DATEVALUE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DATEVALUE", StepKind.Value, 1, StepKind.Value );
 			case 141:
-				return new FunctionInfo( funcType, "TIMEVALUE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TIMEVALUE", StepKind.Value, 1, StepKind.Value );
 			case 142:
-				return new FunctionInfo( funcType, "SLN", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "SLN", StepKind.Value, 3, StepKind.Value );
 			case 143:
-				return new FunctionInfo( funcType, "SYD", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "SYD", StepKind.Value, 4, StepKind.Value );
 			case 144:
-				return new FunctionInfo( funcType, "DDB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DDB", StepKind.Value, -1, StepKind.Value );
 			case 145:
-				return new FunctionInfo( funcType, "GETDEF", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETDEF", StepKind.Value, 1, StepKind.Value );
 			case 146:
-				return new FunctionInfo( funcType, "REFTEXT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "REFTEXT", StepKind.Value, 1, StepKind.Value );
 			case 147:
-				return new FunctionInfo( funcType, "TEXTREF", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TEXTREF", StepKind.Value, 1, StepKind.Value );
 			case 148:
-				return new FunctionInfo( funcType, "INDIRECT", TokenClass.Reference, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "INDIRECT", StepKind.Reference, -1, StepKind.Value );
 			case 149:
-				return new FunctionInfo( funcType, "REGISTER", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "REGISTER", StepKind.Value, 1, StepKind.Value );
 			case 150:
-				return new FunctionInfo( funcType, "CALL", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CALL", StepKind.Value, -1, StepKind.Value );
 			case 151:
-				return new FunctionInfo( funcType, "ADDBAR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ADDBAR", StepKind.Value, 1, StepKind.Value );
 			case 152:
-				return new FunctionInfo( funcType, "ADDMENU", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ADDMENU", StepKind.Value, 1, StepKind.Value );
 			case 153:
-				return new FunctionInfo( funcType, "ADDCOMMAND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ADDCOMMAND", StepKind.Value, 1, StepKind.Value );
 			case 154:
-				return new FunctionInfo( funcType, "ENABLECOMMAND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ENABLECOMMAND", StepKind.Value, 1, StepKind.Value );
 			case 155:
-				return new FunctionInfo( funcType, "CHECKCOMMAND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CHECKCOMMAND", StepKind.Value, 1, StepKind.Value );
 			case 156:
-				return new FunctionInfo( funcType, "RENAMECOMMAND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "RENAMECOMMAND", StepKind.Value, 1, StepKind.Value );
 			case 157:
-				return new FunctionInfo( funcType, "SHOWBAR", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SHOWBAR", StepKind.Value, 1, StepKind.Value );
 			case 158:
-				return new FunctionInfo( funcType, "DELETEMENU", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DELETEMENU", StepKind.Value, 1, StepKind.Value );
 			case 159:
-				return new FunctionInfo( funcType, "DELETECOMMAND", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DELETECOMMAND", StepKind.Value, 1, StepKind.Value );
 			case 160:
-				return new FunctionInfo( funcType, "GETCHARTITEM", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETCHARTITEM", StepKind.Value, 1, StepKind.Value );
 			case 161:
-				return new FunctionInfo( funcType, "DIALOGBOX", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DIALOGBOX", StepKind.Value, 1, StepKind.Value );
 			case 162:
-				return new FunctionInfo( funcType, "CLEAN", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CLEAN", StepKind.Value, 1, StepKind.Value );
 			case 163:
-				return new FunctionInfo( funcType, "MDETERM", TokenClass.Value, 1, TokenClass.Array );
+				return new FunctionInfo( funcType, "MDETERM", StepKind.Value, 1, StepKind.Array );
 			case 164:
-				return new FunctionInfo( funcType, "MINVERSE", TokenClass.Value, 1, TokenClass.Array );
+				return new FunctionInfo( funcType, "MINVERSE", StepKind.Value, 1, StepKind.Array );
 			case 165:
-				return new FunctionInfo( funcType, "MMULT", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "MMULT", StepKind.Value, 2, StepKind.Array );
 			case 166:
-				return new FunctionInfo( funcType, "FILES", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FILES", StepKind.Value, -1, StepKind.Value );
 			case 167:
-				return new FunctionInfo( funcType, "IPMT", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "IPMT", StepKind.Value, -1, StepKind.Value );
 			case 168:
-				return new FunctionInfo( funcType, "PPMT", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "PPMT", StepKind.Value, -1, StepKind.Reference );
 			case 169:
-				return new FunctionInfo( funcType, "COUNTA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "COUNTA", StepKind.Value, -1, StepKind.Reference );
 			case 170:
-				return new FunctionInfo( funcType, "CANCELKEY", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CANCELKEY", StepKind.Value, -2, StepKind.Value );
 			case 175:
-				return new FunctionInfo( funcType, "INITIATE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "INITIATE", StepKind.Value, -2, StepKind.Value );
 			case 176:
-				return new FunctionInfo( funcType, "REQUEST", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "REQUEST", StepKind.Value, -2, StepKind.Value );
 			case 177:
-				return new FunctionInfo( funcType, "POKE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "POKE", StepKind.Value, -2, StepKind.Value );
 			case 178:
-				return new FunctionInfo( funcType, "EXECUTE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXECUTE", StepKind.Value, -2, StepKind.Value );
 			case 179:
-				return new FunctionInfo( funcType, "TERMINATE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "TERMINATE", StepKind.Value, -2, StepKind.Value );
 			case 180:
-				return new FunctionInfo( funcType, "RESTART", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "RESTART", StepKind.Value, -2, StepKind.Value );
 			case 181:
-				return new FunctionInfo( funcType, "HELP", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "HELP", StepKind.Value, -2, StepKind.Value );
 			case 182:
-				return new FunctionInfo( funcType, "GETBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETBAR", StepKind.Value, -2, StepKind.Value );
 			case 183:
-				return new FunctionInfo( funcType, "PRODUCT", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "PRODUCT", StepKind.Value, -1, StepKind.Reference );
 			case 184:
-				return new FunctionInfo( funcType, "FACT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FACT", StepKind.Value, 1, StepKind.Value );
 			case 185:
-				return new FunctionInfo( funcType, "GETCELL", TokenClass.Reference, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETCELL", StepKind.Reference, -2, StepKind.Value );
 			case 186:
-				return new FunctionInfo( funcType, "GETWORKSPACE", TokenClass.Reference, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETWORKSPACE", StepKind.Reference, -2, StepKind.Value );
 			case 187:
-				return new FunctionInfo( funcType, "GETWINDOW", TokenClass.Reference, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETWINDOW", StepKind.Reference, -2, StepKind.Value );
 			case 188:
-				return new FunctionInfo( funcType, "GETDOCUMENT", TokenClass.Reference, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETDOCUMENT", StepKind.Reference, -2, StepKind.Value );
 			case 189:
-				return new FunctionInfo( funcType, "DPRODUCT", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DPRODUCT", StepKind.Value, 3, StepKind.Reference );
 			case 190:
-				return new FunctionInfo( funcType, "ISNONTEXT", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISNONTEXT", StepKind.Value, 1, StepKind.Value );
 			case 191:
-				return new FunctionInfo( funcType, "GETNOTE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETNOTE", StepKind.Value, -2, StepKind.Value );
 			case 192:
-				return new FunctionInfo( funcType, "NOTE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "NOTE", StepKind.Value, -2, StepKind.Value );
 			case 193:
-				return new FunctionInfo( funcType, "STDEVP", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "STDEVP", StepKind.Value, -1, StepKind.Reference );
 			case 194:
-				return new FunctionInfo( funcType, "VARP", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "VARP", StepKind.Value, -1, StepKind.Reference );
 			case 195:
-				return new FunctionInfo( funcType, "DSTDEVP", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DSTDEVP", StepKind.Value, 3, StepKind.Reference );
 			case 196:
-				return new FunctionInfo( funcType, "DVARP", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DVARP", StepKind.Value, 3, StepKind.Reference );
 			case 197:
-				return new FunctionInfo( funcType, "TRUNC", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TRUNC", StepKind.Value, -1, StepKind.Value );
 			case 198:
-				return new FunctionInfo( funcType, "ISLOGICAL", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISLOGICAL", StepKind.Value, 1, StepKind.Value );
 			case 199:
-				return new FunctionInfo( funcType, "DCOUNTA", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DCOUNTA", StepKind.Value, 3, StepKind.Reference );
 			case 200:
-				return new FunctionInfo( funcType, "DELETEBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "DELETEBAR", StepKind.Value, -2, StepKind.Value );
 			case 201:
-				return new FunctionInfo( funcType, "UNREGISTER", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "UNREGISTER", StepKind.Value, -2, StepKind.Value );
 			case 204:
-				return new FunctionInfo( funcType, "USDOLLAR", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "USDOLLAR", StepKind.Value, -1, StepKind.Value );
 			case 205:
-				return new FunctionInfo( funcType, "FINDB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FINDB", StepKind.Value, -1, StepKind.Value );
 			case 206:
-				return new FunctionInfo( funcType, "SEARCHB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SEARCHB", StepKind.Value, -1, StepKind.Value );
 			case 207:
-				return new FunctionInfo( funcType, "REPLACEB", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "REPLACEB", StepKind.Value, 4, StepKind.Value );
 			case 208:
-				return new FunctionInfo( funcType, "LEFTB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LEFTB", StepKind.Value, -1, StepKind.Value );
 			case 209:
-				return new FunctionInfo( funcType, "RIGHTB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "RIGHTB", StepKind.Value, -1, StepKind.Value );
 			case 210:
-				return new FunctionInfo( funcType, "MIDB", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "MIDB", StepKind.Value, 3, StepKind.Value );
 			case 211:
-				return new FunctionInfo( funcType, "LENB", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "LENB", StepKind.Value, 1, StepKind.Value );
 			case 212:
-				return new FunctionInfo( funcType, "ROUNDUP", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ROUNDUP", StepKind.Value, 2, StepKind.Value );
 			case 213:
-				return new FunctionInfo( funcType, "ROUNDDOWN", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ROUNDDOWN", StepKind.Value, 2, StepKind.Value );
 			case 214:
-				return new FunctionInfo( funcType, "ASC", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ASC", StepKind.Value, 1, StepKind.Value );
 			case 215:
-				return new FunctionInfo( funcType, "DBCS", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DBCS", StepKind.Value, 1, StepKind.Value );
 			case 216:
-				return new FunctionInfo( funcType, "RANK", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "RANK", StepKind.Value, -2, StepKind.Value );
 			case 219:
-				return new FunctionInfo( funcType, "ADDRESS", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ADDRESS", StepKind.Value, -1, StepKind.Value );
 			case 220:
-				return new FunctionInfo( funcType, "DAYS360", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "DAYS360", StepKind.Value, -2, StepKind.Value );
 			case 221:
-				return new FunctionInfo( funcType, "TODAY", TokenClass.Value, 0, TokenClass.Reference );
+				return new FunctionInfo( funcType, "TODAY", StepKind.Value, 0, StepKind.Reference );
 			case 222:
-				return new FunctionInfo( funcType, "VDB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "VDB", StepKind.Value, -1, StepKind.Value );
 			case 227:
-				return new FunctionInfo( funcType, "MEDIAN", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MEDIAN", StepKind.Value, -1, StepKind.Reference );
 			case 228:
-				return new FunctionInfo( funcType, "SUMPRODUCT", TokenClass.Value, -1, TokenClass.Array );
+				return new FunctionInfo( funcType, "SUMPRODUCT", StepKind.Value, -1, StepKind.Array );
 			case 229:
-				return new FunctionInfo( funcType, "SINH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SINH", StepKind.Value, 1, StepKind.Value );
 			case 230:
-				return new FunctionInfo( funcType, "COSH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "COSH", StepKind.Value, 1, StepKind.Value );
 			case 231:
-				return new FunctionInfo( funcType, "TANH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "TANH", StepKind.Value, 1, StepKind.Value );
 			case 232:
-				return new FunctionInfo( funcType, "ASINH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ASINH", StepKind.Value, 1, StepKind.Value );
 			case 233:
-				return new FunctionInfo( funcType, "ACOSH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ACOSH", StepKind.Value, 1, StepKind.Value );
 			case 234:
-				return new FunctionInfo( funcType, "ATANH", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ATANH", StepKind.Value, 1, StepKind.Value );
 			case 235:
-				return new FunctionInfo( funcType, "DGET", TokenClass.Value, 3, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DGET", StepKind.Value, 3, StepKind.Reference );
 			case 236:
-				return new FunctionInfo( funcType, "CREATEOBJECT", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CREATEOBJECT", StepKind.Value, -2, StepKind.Value );
 			case 237:
-				return new FunctionInfo( funcType, "VOLATILE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "VOLATILE", StepKind.Value, -2, StepKind.Value );
 			case 238:
-				return new FunctionInfo( funcType, "LASTERROR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "LASTERROR", StepKind.Value, -2, StepKind.Value );
 			case 239:
-				return new FunctionInfo( funcType, "CUSTOMUNDO", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CUSTOMUNDO", StepKind.Value, -2, StepKind.Value );
 			case 240:
-				return new FunctionInfo( funcType, "CUSTOMREPEAT", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CUSTOMREPEAT", StepKind.Value, -2, StepKind.Value );
 			case 241:
-				return new FunctionInfo( funcType, "FORMULACONVERT", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "FORMULACONVERT", StepKind.Value, -2, StepKind.Value );
 			case 242:
-				return new FunctionInfo( funcType, "GETLINKINFO", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETLINKINFO", StepKind.Value, -2, StepKind.Value );
 			case 243:
-				return new FunctionInfo( funcType, "TEXTBOX", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "TEXTBOX", StepKind.Value, -2, StepKind.Value );
 			case 244:
-				return new FunctionInfo( funcType, "INFO", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "INFO", StepKind.Value, 1, StepKind.Value );
 			case 245:
-				return new FunctionInfo( funcType, "GROUP", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GROUP", StepKind.Value, -2, StepKind.Value );
 			case 246:
-				return new FunctionInfo( funcType, "GETOBJECT", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETOBJECT", StepKind.Value, -2, StepKind.Value );
 			case 247:
-				return new FunctionInfo( funcType, "DB", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "DB", StepKind.Value, -2, StepKind.Value );
 			case 248:
-				return new FunctionInfo( funcType, "PAUSE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "PAUSE", StepKind.Value, -2, StepKind.Value );
 			case 250:
-				return new FunctionInfo( funcType, "RESUME", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "RESUME", StepKind.Value, -2, StepKind.Value );
 			case 251:
-				return new FunctionInfo( funcType, "REQUENCY", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "REQUENCY", StepKind.Value, -2, StepKind.Value );
 			case 252:
-				return new FunctionInfo( funcType, "FREQUENCY", TokenClass.Value, 2, TokenClass.Reference );
+				return new FunctionInfo( funcType, "FREQUENCY", StepKind.Value, 2, StepKind.Reference );
 			case 253:
-				return new FunctionInfo( funcType, "ADDTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ADDTOOLBAR", StepKind.Value, -2, StepKind.Value );
 			case 254:
-				return new FunctionInfo( funcType, "DELETETOOLBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "DELETETOOLBAR", StepKind.Value, -2, StepKind.Value );
 			case 255:
-				return new FunctionInfo( funcType, "EXTERNAL", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXTERNAL", StepKind.Value, -1, StepKind.Value );
 			case 256:
-				return new FunctionInfo( funcType, "RESETTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "RESETTOOLBAR", StepKind.Value, -2, StepKind.Value );
 			case 257:
-				return new FunctionInfo( funcType, "EVALUATE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "EVALUATE", StepKind.Value, -2, StepKind.Value );
 			case 258:
-				return new FunctionInfo( funcType, "GETTOOLBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETTOOLBAR", StepKind.Value, -2, StepKind.Value );
 			case 259:
-				return new FunctionInfo( funcType, "GETTOOL", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETTOOL", StepKind.Value, -2, StepKind.Value );
 			case 260:
-				return new FunctionInfo( funcType, "SPELLINGCHECK", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "SPELLINGCHECK", StepKind.Value, -2, StepKind.Value );
 			case 261:
-				return new FunctionInfo( funcType, "ERRORTYPE", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ERRORTYPE", StepKind.Value, 1, StepKind.Value );
 			case 262:
-				return new FunctionInfo( funcType, "APPTITLE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "APPTITLE", StepKind.Value, -2, StepKind.Value );
 			case 263:
-				return new FunctionInfo( funcType, "WINDOWTITLE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "WINDOWTITLE", StepKind.Value, -2, StepKind.Value );
 			case 264:
-				return new FunctionInfo( funcType, "SAVETOOLBAR", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "SAVETOOLBAR", StepKind.Value, -2, StepKind.Value );
 			case 265:
-				return new FunctionInfo( funcType, "ENABLETOOL", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "ENABLETOOL", StepKind.Value, -2, StepKind.Value );
 			case 266:
-				return new FunctionInfo( funcType, "PRESSTOOL", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "PRESSTOOL", StepKind.Value, -2, StepKind.Value );
 			case 267:
-				return new FunctionInfo( funcType, "REGISTERID", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "REGISTERID", StepKind.Value, -2, StepKind.Value );
 			case 268:
-				return new FunctionInfo( funcType, "GETWORKBOOK", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETWORKBOOK", StepKind.Value, -2, StepKind.Value );
 			case 269:
-				return new FunctionInfo( funcType, "AVEDEV", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "AVEDEV", StepKind.Value, -1, StepKind.Reference );
 			case 270:
-				return new FunctionInfo( funcType, "BETADIST", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "BETADIST", StepKind.Value, -1, StepKind.Value );
 			case 271:
-				return new FunctionInfo( funcType, "GAMMALN", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "GAMMALN", StepKind.Value, 1, StepKind.Value );
 			case 272:
-				return new FunctionInfo( funcType, "BETAINV", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "BETAINV", StepKind.Value, -1, StepKind.Value );
 			case 273:
-				return new FunctionInfo( funcType, "BINOMDIST", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "BINOMDIST", StepKind.Value, 4, StepKind.Value );
 			case 274:
-				return new FunctionInfo( funcType, "CHIDIST", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CHIDIST", StepKind.Value, 2, StepKind.Value );
 			case 275:
-				return new FunctionInfo( funcType, "CHIINV", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CHIINV", StepKind.Value, 2, StepKind.Value );
 			case 276:
-				return new FunctionInfo( funcType, "COMBIN", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "COMBIN", StepKind.Value, 2, StepKind.Value );
 			case 277:
-				return new FunctionInfo( funcType, "CONFIDENCE", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "CONFIDENCE", StepKind.Value, 3, StepKind.Value );
 			case 278:
-				return new FunctionInfo( funcType, "CRITBINOM", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "CRITBINOM", StepKind.Value, 3, StepKind.Value );
 			case 279:
-				return new FunctionInfo( funcType, "EVEN", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "EVEN", StepKind.Value, 1, StepKind.Value );
 			case 280:
-				return new FunctionInfo( funcType, "EXPONDIST", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "EXPONDIST", StepKind.Value, 3, StepKind.Value );
 			case 281:
-				return new FunctionInfo( funcType, "FDIST", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "FDIST", StepKind.Value, 3, StepKind.Value );
 			case 282:
-				return new FunctionInfo( funcType, "FINV", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "FINV", StepKind.Value, 3, StepKind.Value );
 			case 283:
-				return new FunctionInfo( funcType, "FISHER", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FISHER", StepKind.Value, 1, StepKind.Value );
 			case 284:
-				return new FunctionInfo( funcType, "FISHERINV", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "FISHERINV", StepKind.Value, 1, StepKind.Value );
 			case 285:
-				return new FunctionInfo( funcType, "FLOOR", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "FLOOR", StepKind.Value, 2, StepKind.Value );
 			case 286:
-				return new FunctionInfo( funcType, "GAMMADIST", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "GAMMADIST", StepKind.Value, 4, StepKind.Value );
 			case 287:
-				return new FunctionInfo( funcType, "GAMMAINV", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "GAMMAINV", StepKind.Value, 3, StepKind.Value );
 			case 288:
-				return new FunctionInfo( funcType, "CEILING", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "CEILING", StepKind.Value, 2, StepKind.Value );
 			case 289:
-				return new FunctionInfo( funcType, "HYPGEOMDIST", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "HYPGEOMDIST", StepKind.Value, 4, StepKind.Value );
 			case 290:
-				return new FunctionInfo( funcType, "LOGNORMDIST", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "LOGNORMDIST", StepKind.Value, 3, StepKind.Value );
 			case 291:
-				return new FunctionInfo( funcType, "LOGINV", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "LOGINV", StepKind.Value, 3, StepKind.Value );
 			case 292:
-				return new FunctionInfo( funcType, "NEGBINOMDIST", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "NEGBINOMDIST", StepKind.Value, 3, StepKind.Value );
 			case 293:
-				return new FunctionInfo( funcType, "NORMDIST", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "NORMDIST", StepKind.Value, 4, StepKind.Value );
 			case 294:
-				return new FunctionInfo( funcType, "NORMSDIST", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "NORMSDIST", StepKind.Value, 1, StepKind.Value );
 			case 295:
-				return new FunctionInfo( funcType, "NORMINV", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "NORMINV", StepKind.Value, 3, StepKind.Value );
 			case 296:
-				return new FunctionInfo( funcType, "NORMSINV", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "NORMSINV", StepKind.Value, 1, StepKind.Value );
 			case 297:
-				return new FunctionInfo( funcType, "STANDARDIZE", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "STANDARDIZE", StepKind.Value, 3, StepKind.Value );
 			case 298:
-				return new FunctionInfo( funcType, "ODD", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ODD", StepKind.Value, 1, StepKind.Value );
 			case 299:
-				return new FunctionInfo( funcType, "PERMUT", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "PERMUT", StepKind.Value, 2, StepKind.Value );
 			case 300:
-				return new FunctionInfo( funcType, "POISSON", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "POISSON", StepKind.Value, 3, StepKind.Value );
 			case 301:
-				return new FunctionInfo( funcType, "TDIST", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "TDIST", StepKind.Value, 3, StepKind.Value );
 			case 302:
-				return new FunctionInfo( funcType, "WEIBULL", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "WEIBULL", StepKind.Value, 4, StepKind.Value );
 			case 303:
-				return new FunctionInfo( funcType, "SUMXMY2", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "SUMXMY2", StepKind.Value, 2, StepKind.Array );
 			case 304:
-				return new FunctionInfo( funcType, "SUMX2MY2", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "SUMX2MY2", StepKind.Value, 2, StepKind.Array );
 			case 305:
-				return new FunctionInfo( funcType, "SUMX2PY2", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "SUMX2PY2", StepKind.Value, 2, StepKind.Array );
 			case 306:
-				return new FunctionInfo( funcType, "CHITEST", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "CHITEST", StepKind.Value, 2, StepKind.Array );
 			case 307:
-				return new FunctionInfo( funcType, "CORREL", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "CORREL", StepKind.Value, 2, StepKind.Array );
 			case 308:
-				return new FunctionInfo( funcType, "COVAR", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "COVAR", StepKind.Value, 2, StepKind.Array );
 			case 309:
-				return new FunctionInfo( funcType, "FORECAST", TokenClass.Value, 3, TokenClass.Array );
+				return new FunctionInfo( funcType, "FORECAST", StepKind.Value, 3, StepKind.Array );
 			case 310:
-				return new FunctionInfo( funcType, "FTEST", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "FTEST", StepKind.Value, 2, StepKind.Array );
 			case 311:
-				return new FunctionInfo( funcType, "INTERCEPT", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "INTERCEPT", StepKind.Value, 2, StepKind.Array );
 			case 312:
-				return new FunctionInfo( funcType, "PEARSON", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "PEARSON", StepKind.Value, 2, StepKind.Array );
 			case 313:
-				return new FunctionInfo( funcType, "RSQ", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "RSQ", StepKind.Value, 2, StepKind.Array );
 			case 314:
-				return new FunctionInfo( funcType, "STEYX", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "STEYX", StepKind.Value, 2, StepKind.Array );
 			case 315:
-				return new FunctionInfo( funcType, "SLOPE", TokenClass.Value, 2, TokenClass.Array );
+				return new FunctionInfo( funcType, "SLOPE", StepKind.Value, 2, StepKind.Array );
 			case 316:
-				return new FunctionInfo( funcType, "TTEST", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "TTEST", StepKind.Value, 4, StepKind.Value );
 			case 317:
-				return new FunctionInfo( funcType, "PROB", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "PROB", StepKind.Value, -1, StepKind.Value );
 			case 318:
-				return new FunctionInfo( funcType, "DEVSQ", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "DEVSQ", StepKind.Value, -1, StepKind.Reference );
 			case 319:
-				return new FunctionInfo( funcType, "GEOMEAN", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "GEOMEAN", StepKind.Value, -1, StepKind.Reference );
 			case 320:
-				return new FunctionInfo( funcType, "HARMEAN", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "HARMEAN", StepKind.Value, -1, StepKind.Reference );
 			case 321:
-				return new FunctionInfo( funcType, "SUMSQ", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "SUMSQ", StepKind.Value, -1, StepKind.Reference );
 			case 322:
-				return new FunctionInfo( funcType, "KURT", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "KURT", StepKind.Value, -1, StepKind.Reference );
 			case 323:
-				return new FunctionInfo( funcType, "SKEW", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "SKEW", StepKind.Value, -1, StepKind.Reference );
 			case 324:
-				return new FunctionInfo( funcType, "ZTEST", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ZTEST", StepKind.Value, -1, StepKind.Value );
 			case 325:
-				return new FunctionInfo( funcType, "LARGE", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "LARGE", StepKind.Value, 2, StepKind.Value );
 			case 326:
-				return new FunctionInfo( funcType, "SMALL", true, TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "SMALL", true, StepKind.Value, 2, StepKind.Value );
 			case 327:
-				return new FunctionInfo( funcType, "QUARTILE", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "QUARTILE", StepKind.Value, 2, StepKind.Value );
 			case 328:
-				return new FunctionInfo( funcType, "PERCENTILE", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "PERCENTILE", StepKind.Value, 2, StepKind.Value );
 			case 329:
-				return new FunctionInfo( funcType, "PERCENTRANK", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "PERCENTRANK", StepKind.Value, -1, StepKind.Value );
 			case 330:
-				return new FunctionInfo( funcType, "MODE", TokenClass.Value, -1, TokenClass.Array );
+				return new FunctionInfo( funcType, "MODE", StepKind.Value, -1, StepKind.Array );
 			case 331:
-				return new FunctionInfo( funcType, "TRIMMEAN", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "TRIMMEAN", StepKind.Value, 2, StepKind.Value );
 			case 332:
-				return new FunctionInfo( funcType, "TINV", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "TINV", StepKind.Value, 2, StepKind.Value );
 			case 334:
-				return new FunctionInfo( funcType, "MOVIECOMMAND", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "MOVIECOMMAND", StepKind.Value, -2, StepKind.Value );
 			case 335:
-				return new FunctionInfo( funcType, "GETMOVIE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETMOVIE", StepKind.Value, -2, StepKind.Value );
 			case 336:
-				return new FunctionInfo( funcType, "CONCATENATE", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "CONCATENATE", StepKind.Value, -1, StepKind.Value );
 			case 337:
-				return new FunctionInfo( funcType, "POWER", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "POWER", StepKind.Value, 2, StepKind.Value );
 			case 338:
-				return new FunctionInfo( funcType, "PIVOTADDDATA", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "PIVOTADDDATA", StepKind.Value, -2, StepKind.Value );
 			case 339:
-				return new FunctionInfo( funcType, "GETPIVOTTABLE", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETPIVOTTABLE", StepKind.Value, -2, StepKind.Value );
 			case 340:
-				return new FunctionInfo( funcType, "GETPIVOTFIELD", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETPIVOTFIELD", StepKind.Value, -2, StepKind.Value );
 			case 341:
-				return new FunctionInfo( funcType, "GETPIVOTITEM", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETPIVOTITEM", StepKind.Value, -2, StepKind.Value );
 			case 342:
-				return new FunctionInfo( funcType, "RADIANS", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "RADIANS", StepKind.Value, 1, StepKind.Value );
 			case 343:
-				return new FunctionInfo( funcType, "DEGREES", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DEGREES", StepKind.Value, 1, StepKind.Value );
 			case 344:
-				return new FunctionInfo( funcType, "SUBTOTAL", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "SUBTOTAL", StepKind.Value, -1, StepKind.Reference );
 			case 345:
-				return new FunctionInfo( funcType, "SUMIF", false, TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "SUMIF", false, StepKind.Value, -1, StepKind.Value );
 			case 346:
-				return new FunctionInfo( funcType, "COUNTIF", true, TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "COUNTIF", true, StepKind.Value, 2, StepKind.Value );
 			case 347:
-				return new FunctionInfo( funcType, "COUNTBLANK", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "COUNTBLANK", StepKind.Value, 1, StepKind.Reference );
 			case 348:
-				return new FunctionInfo( funcType, "SCENARIOGET", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "SCENARIOGET", StepKind.Value, -2, StepKind.Value );
 			case 349:
-				return new FunctionInfo( funcType, "OPTIONSLISTSGET", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "OPTIONSLISTSGET", StepKind.Value, -2, StepKind.Value );
 			case 350:
-				return new FunctionInfo( funcType, "ISPMT", TokenClass.Value, 4, TokenClass.Value );
+				return new FunctionInfo( funcType, "ISPMT", StepKind.Value, 4, StepKind.Value );
 			case 351:
-				return new FunctionInfo( funcType, "DATEDIF", TokenClass.Value, 3, TokenClass.Value );
+				return new FunctionInfo( funcType, "DATEDIF", StepKind.Value, 3, StepKind.Value );
 			case 352:
-				return new FunctionInfo( funcType, "DATESTRING", TokenClass.Value, 1, TokenClass.Value );
+				return new FunctionInfo( funcType, "DATESTRING", StepKind.Value, 1, StepKind.Value );
 			case 353:
-				return new FunctionInfo( funcType, "NUMBERSTRING", TokenClass.Value, 2, TokenClass.Value );
+				return new FunctionInfo( funcType, "NUMBERSTRING", StepKind.Value, 2, StepKind.Value );
 			case 354:
-				return new FunctionInfo( funcType, "ROMAN", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "ROMAN", StepKind.Value, -1, StepKind.Value );
 			case 355:
-				return new FunctionInfo( funcType, "OPENDIALOG", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "OPENDIALOG", StepKind.Value, -2, StepKind.Value );
 			case 356:
-				return new FunctionInfo( funcType, "SAVEDIALOG", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "SAVEDIALOG", StepKind.Value, -2, StepKind.Value );
 			case 357:
-				return new FunctionInfo( funcType, "VIEWGET", TokenClass.Value, -2, TokenClass.Value );
+				return new FunctionInfo( funcType, "VIEWGET", StepKind.Value, -2, StepKind.Value );
 			case 358:
-				return new FunctionInfo( funcType, "GETPIVOTDATA", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "GETPIVOTDATA", StepKind.Value, -1, StepKind.Value );
 			case 359:
-				return new FunctionInfo( funcType, "HYPERLINK", TokenClass.Value, -1, TokenClass.Value );
+				return new FunctionInfo( funcType, "HYPERLINK", StepKind.Value, -1, StepKind.Value );
 			case 360:
-				return new FunctionInfo( funcType, "PHONETIC", TokenClass.Value, 1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "PHONETIC", StepKind.Value, 1, StepKind.Reference );
 			case 361:
-				return new FunctionInfo( funcType, "AVERAGEA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "AVERAGEA", StepKind.Value, -1, StepKind.Reference );
 			case 362:
-				return new FunctionInfo( funcType, "MAXA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MAXA", StepKind.Value, -1, StepKind.Reference );
 			case 363:
-				return new FunctionInfo( funcType, "MINA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "MINA", StepKind.Value, -1, StepKind.Reference );
 			case 364:
-				return new FunctionInfo( funcType, "STDEVPA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "STDEVPA", StepKind.Value, -1, StepKind.Reference );
 			case 365:
-				return new FunctionInfo( funcType, "VARPA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "VARPA", StepKind.Value, -1, StepKind.Reference );
 			case 366:
-				return new FunctionInfo( funcType, "STDEVA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "STDEVA", StepKind.Value, -1, StepKind.Reference );
 			case 367:
-				return new FunctionInfo( funcType, "VARA", TokenClass.Value, -1, TokenClass.Reference );
+				return new FunctionInfo( funcType, "VARA", StepKind.Value, -1, StepKind.Reference );
 			default:
 				return FunctionInfo.Empty;
 		}

@@ -7,7 +7,7 @@ namespace C1.Excel
   {
     internal XLSheet sheet;
     internal ushort height;
-    private RowColumnFlags flags;
+    private PriorityLevel flags;
     internal XLStyle style;
     internal ushort outlineLevel;
     internal List<XLCell> cells;
@@ -69,16 +69,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & RowColumnFlags.PageBreak) != 0;
+                return (this.flags & PriorityLevel.PageBreak) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= RowColumnFlags.PageBreak;
+                    this.flags |= PriorityLevel.PageBreak;
                     return;
                 }
-                this.flags &= ~RowColumnFlags.PageBreak;
+                this.flags &= ~PriorityLevel.PageBreak;
             }
         }
         
@@ -163,16 +163,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & RowColumnFlags.Collapsed) != 0;
+                return (this.flags & PriorityLevel.Collapsed) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= RowColumnFlags.Collapsed;
+                    this.flags |= PriorityLevel.Collapsed;
                     return;
                 }
-                this.flags &= ~RowColumnFlags.Collapsed;
+                this.flags &= ~PriorityLevel.Collapsed;
             }
         }
         
@@ -197,16 +197,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & RowColumnFlags.CustomSize) != 0;
+                return (this.flags & PriorityLevel.CustomSize) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= RowColumnFlags.CustomSize;
+                    this.flags |= PriorityLevel.CustomSize;
                     return;
                 }
-                this.flags &= ~RowColumnFlags.CustomSize;
+                this.flags &= ~PriorityLevel.CustomSize;
             }
         }
         
@@ -214,16 +214,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & RowColumnFlags.Hidden) != 0;
+                return (this.flags & PriorityLevel.Hidden) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= RowColumnFlags.Hidden;
+                    this.flags |= PriorityLevel.Hidden;
                     return;
                 }
-                this.flags &= ~RowColumnFlags.Hidden;
+                this.flags &= ~PriorityLevel.Hidden;
             }
         }
         
@@ -231,16 +231,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & RowColumnFlags.SizeSet) != 0;
+                return (this.flags & PriorityLevel.SizeSet) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= RowColumnFlags.SizeSet;
+                    this.flags |= PriorityLevel.SizeSet;
                     return;
                 }
-                this.flags &= ~RowColumnFlags.SizeSet;
+                this.flags &= ~PriorityLevel.SizeSet;
             }
         }
     }

@@ -273,7 +273,7 @@ namespace C1.Excel
 		}
 		internal void WriteRecord(BiffWriter recorder)
 		{
-			recorder.BeginRecord(RecordType.DV);
+			recorder.BeginRecord(WorksheetFunction.DV);
 			int options = (byte)ValidationType;
 			options |= ((byte)ErrorStyle << 4);
 			if (TextLookup)

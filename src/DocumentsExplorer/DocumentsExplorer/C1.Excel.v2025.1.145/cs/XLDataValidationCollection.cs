@@ -71,12 +71,12 @@ namespace C1.Excel
 		{
 			switch (reader.RecordType)
 			{
-				case RecordType.DVal:	// HEADER RECORD IN THE BIFF8
+				case WorksheetFunction.DVal:	// HEADER RECORD IN THE BIFF8
 					reader.ReadBytes(10);
 					ObjectId = reader.ReadInt32();
 					_unused = reader.ReadInt32();
 					break;
-				case RecordType.DV:
+				case WorksheetFunction.DV:
 					XLDataValidation dv = new XLDataValidation(Sheet.Book);
 					dv.ReadRecord(reader);
 					Add(dv);
@@ -89,7 +89,7 @@ namespace C1.Excel
 		{
 			if (Count <= 0)
 				return;
-			recorder.BeginRecord(RecordType.DVal);
+			recorder.BeginRecord(WorksheetFunction.DVal);
 			for (int i = 0; i < 10; i++)
 				recorder.WriteByte((byte)0); //unknown, set to 0
 			recorder.WriteInt32(ObjectId);

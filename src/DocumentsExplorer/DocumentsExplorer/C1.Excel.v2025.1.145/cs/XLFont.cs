@@ -482,7 +482,7 @@ namespace C1.Excel
 				}
 			}
 
-			recorder.BeginRecord(RecordType.Font);
+			recorder.BeginRecord(WorksheetFunction.Font);
 			recorder.WriteInt16(fontHeight);
 			recorder.WriteInt16(grbit);
 			recorder.WriteInt16(color);

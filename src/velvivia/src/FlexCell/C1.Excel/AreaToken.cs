@@ -32,7 +32,7 @@ internal class AreaToken : RefToken
 		this.LastColumnType = rangeList.Ranges[1].ColumnType;
 		if (this.TotalCells <= 1 || this.RowType != XLReferenceType.Relative || this.ColumnType != XLReferenceType.Relative)
 			return;
-		base.Class = TokenClass.Reference;
+		base.Class = StepKind.Reference;
 	}
 
 	public int LastRow

@@ -16,7 +16,7 @@ internal class ArrayToken : TokenBase
 	public ArrayToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = TokenClass.Array;
+		base.Class = StepKind.Array;
 		this.values = new List<object>();
 		this.Columns = 1;
 		this.Rows = 1;
@@ -207,22 +207,22 @@ internal class ArrayToken : TokenBase
 	internal bool ReadValue(int index, BinaryReader reader)
 	{
 		object value = null;
-		switch ((ArrayValueType)reader.ReadByte())
+		switch ((Options)reader.ReadByte())
 		{
-			case ArrayValueType.None:
+			case Options.None:
 				reader.BaseStream.Position += 8;
 				break;
-			case ArrayValueType.Number:
+			case Options.Number:
 				value = reader.ReadDouble();
 				break;
-			case ArrayValueType.String:
+			case Options.String:
 				value = this.ReadText(reader);
 				break;
-			case ArrayValueType.Boolean:
+			case Options.Boolean:
 				value = reader.ReadBoolean();
 				reader.BaseStream.Position += 7;
 				break;
-			case ArrayValueType.Error:
+			case Options.Error:
 				value = reader.ReadByte();
 				reader.BaseStream.Position += 7;
 				break;
@@ -290,7 +290,7 @@ internal class ArrayToken : TokenBase
 
 	private string ReadText(BinaryReader reader)
 	{
-		BiffReader biffReader = new BiffReader(reader.BaseStream, RecordType.Blank);
+		BiffReader biffReader = new BiffReader(reader.BaseStream, WorksheetFunction.Blank);
 		return biffReader.ReadString();
 	}
 
@@ -300,7 +300,7 @@ internal class ArrayToken : TokenBase
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			BiffWriter biffWriter = new BiffWriter(memoryStream, -1L);
-			biffWriter.BeginRecord(RecordType.String);
+			biffWriter.BeginRecord(WorksheetFunction.String);
 			biffWriter.WriteEncodedString(text, true);
 			biffWriter.EndRecord();
 			size = (int)memoryStream.Length;

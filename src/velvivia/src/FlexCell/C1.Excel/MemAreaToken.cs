@@ -10,7 +10,7 @@ internal class MemAreaToken : TokenBase
 	public MemAreaToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = TokenClass.Value;
+		base.Class = StepKind.Value;
 	}
 
 	public int ExpressionLength

@@ -14,7 +14,7 @@ internal class MemFuncToken : TokenBase
 	public MemFuncToken(C1XLBook book, int expressionLength)
 	  : base(book)
 	{
-		base.Class = TokenClass.Value;
+		base.Class = StepKind.Value;
 		this.expressionLength = expressionLength;
 	}
 

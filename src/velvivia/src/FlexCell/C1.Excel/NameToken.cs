@@ -8,16 +8,16 @@ internal class NameToken : TokenBase
 	private int index;
 
 	public NameToken(C1XLBook book)
-	  : this(book, -1, TokenClass.Reference)
+	  : this(book, -1, StepKind.Reference)
 	{
 	}
 
 	public NameToken(C1XLBook book, int index)
-	  : this(book, index, TokenClass.Reference)
+	  : this(book, index, StepKind.Reference)
 	{
 	}
 
-	public NameToken(C1XLBook book, int index, TokenClass stepKind)
+	public NameToken(C1XLBook book, int index, StepKind stepKind)
 	  : base(book)
 	{
 		this.Index = index;

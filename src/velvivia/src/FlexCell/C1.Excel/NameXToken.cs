@@ -13,7 +13,7 @@ internal class NameXToken : SheetRefToken
 	public NameXToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = TokenClass.Reference;
+		base.Class = StepKind.Reference;
 		this.SupBookIndex = -1;
 		this.NameIndex = -1;
 	}

@@ -10,7 +10,7 @@ internal class RefErrToken : RefToken
 		this.RowType = XLReferenceType.Absolute;
 		this.Column = 0;
 		this.Row = 0;
-		base.Class = TokenClass.Reference;
+		base.Class = StepKind.Reference;
 	}
 
 	public override TokenType Kind

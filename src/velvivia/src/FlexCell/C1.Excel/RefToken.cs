@@ -16,7 +16,7 @@ internal class RefToken : TokenBase
 		this.Column = -1;
 		this.RowType = XLReferenceType.Relative;
 		this.ColumnType = XLReferenceType.Relative;
-		base.Class = TokenClass.Value;
+		base.Class = StepKind.Value;
 	}
 
 	public RefToken(C1XLBook book, string reference)
@@ -27,7 +27,7 @@ internal class RefToken : TokenBase
 		this.Column = cellReference.Column;
 		this.RowType = cellReference.RowType;
 		this.ColumnType = cellReference.ColumnType;
-		base.Class = TokenClass.Value;
+		base.Class = StepKind.Value;
 	}
 
 	public int Row

@@ -1,7 +1,7 @@
 using System;
 
 [Flags]
-internal enum FontFormattingFlags : byte
+internal enum PatternFlags : byte
 {
 	Italic = 2,
 	MarginRight = 8,

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-internal class DocumentSummaryStream : PropertySetStream
+internal class WorkbookWriter : PropertySetStream
 {
-	public DocumentSummaryStream(C1XLBook book) : base(book)
+	public WorkbookWriter(C1XLBook book) : base(book)
 	{
 	}
 

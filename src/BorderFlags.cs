@@ -1,7 +1,7 @@
 using System;
 
 [Flags]
-internal enum ObjectFlags : short
+internal enum BorderFlags : short
 {
 	VisibleFlag = 0x0001,
 	DefaultFormattedFlag = 0x0010,

@@ -1,4 +1,4 @@
-internal struct PropertyEntry
+internal struct LinkRecord
 {
     public int Id;
     public PropertyValueType Type;

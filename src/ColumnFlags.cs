@@ -1,4 +1,4 @@
-internal enum SubstreamType
+internal enum ColumnFlags
 {
 	WorkbookGlobals = 5,
 	ColumnNumber = 6,

@@ -1,6 +1,6 @@
 using System;
 
-internal enum RecordType : ushort
+internal enum WorksheetFunction : ushort
 {
 	None = 0x0000,
 	Bof = 0x0809,
