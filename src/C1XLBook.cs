@@ -2107,15 +2107,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", SelectionKind.Multiple);
-                var streamBook = root.AddEntry("Workbook", SelectionKind.Pair);
-                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Pair);
+                var entryRoot = root.AddEntry("Root Entry", SelectionKind.RootStorage);
+                var streamBook = root.AddEntry("Workbook", SelectionKind.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Pair);
+                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", SelectionKind.Pair);
+                    root.AddEntry("XML", SelectionKind.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;
@@ -2167,15 +2167,15 @@ namespace C1.Excel
 
             using (var root = new CompoundFile())
             {
-                var entryRoot = root.AddEntry("Root Entry", SelectionKind.Multiple);
-                var streamBook = root.AddEntry("Workbook", SelectionKind.Pair);
-                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Pair);
+                var entryRoot = root.AddEntry("Root Entry", SelectionKind.RootStorage);
+                var streamBook = root.AddEntry("Workbook", SelectionKind.Stream);
+                var siBook = root.AddEntry("\u0005SummaryInformation", SelectionKind.Stream);
 
-                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Pair);
+                root.AddEntry("\u0005DocumentSummaryInformation", SelectionKind.Stream);
                 siBook.RightSibling = 3;
                 if (!string.IsNullOrWhiteSpace(customXml))
                 {
-                    root.AddEntry("XML", SelectionKind.Pair);
+                    root.AddEntry("XML", SelectionKind.Stream);
                     entryRoot.Child = 1;
                     streamBook.RightSibling = 2;
                     streamBook.LeftSibling = 4;
@@ -2958,7 +2958,7 @@ namespace C1.Excel
             if (style == null)
                 return 0;
             style.Rebind(this);
-            return styleTable.IndexOfName(style.CacheKey);
+            return styleTable.IndexOfKey(style.CacheKey);
         }
 
         private static void AttachHeaderPicture(XLPictureShape picture, XLSheet sheet, string code)

@@ -740,18 +740,18 @@ internal class FormulaCodec : ISheetNamed
 		{
 			// the area list of rgcb is not kept: write the same subexpression as PtgMemFunc
 			MemFuncToken mem = new MemFuncToken(token.Workbook, memArea.ExpressionLength);
-			((ParsedToken)mem).Class = token.Class == StepKind.First ? StepKind.Second : token.Class;
+			((ParsedToken)mem).Class = token.Class == StepKind.None ? StepKind.Reference : token.Class;
 			return mem;
 		}
 		if ((byte)token.Kind < 0x20)
 		{
-			token.Class = StepKind.First;
+			token.Class = StepKind.None;
 		}
-		else if (token.Class == StepKind.First)
+		else if (token.Class == StepKind.None)
 		{
-			token.Class = token is ArrayToken ? StepKind.Fourth
-				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? StepKind.Second
-				: StepKind.Third;
+			token.Class = token is ArrayToken ? StepKind.Array
+				: (token is RefToken || token is Ref3dToken || token is NameToken || token is NameXToken) ? StepKind.Reference
+				: StepKind.Value;
 		}
 		Ref3dToken reference = token as Ref3dToken;
 		if (reference != null && reference.SheetIndex >= 0 && token.Workbook != null)
@@ -943,9 +943,9 @@ internal class FormulaCodec : ISheetNamed
 			return string.Empty;
 		string first = new CellReference(table._firstInputRow, table._firstInputColumn).ToString();
 		string second = new CellReference(table._sourceRow, table._sourceCol).ToString();
-		if (((int)table._flags & (int)CellFlags.Flag19) != 0)
+		if (((int)table._flags & (int)CellFlags.TableTwoInputs) != 0)
 			return "TABLE(" + first + "," + second + ")";
-		if (((int)table._flags & (int)CellFlags.Flag18) != 0)
+		if (((int)table._flags & (int)CellFlags.TableRowInput) != 0)
 			return "TABLE(" + first + ",)";
 		return "TABLE(," + first + ")";
 	}
@@ -995,7 +995,7 @@ internal class FormulaCodec : ISheetNamed
 			Node root = ParseComparison();
 			if (_lex != Lex.End)
 				throw Error("Unexpected '" + _value + "'");
-			Emit(root, _nameContext ? StepKind.Second : StepKind.Third, rpn);
+			Emit(root, _nameContext ? StepKind.Reference : StepKind.Value, rpn);
 			return rpn;
 		}
 
@@ -1148,7 +1148,7 @@ internal class FormulaCodec : ISheetNamed
 					int index = _book.NamedRanges.IndexOf(_value);
 					if (index < 0)
 						throw Error("Unknown name '" + _value + "'");
-					node = Operand(new NameToken(_book, index + 1, StepKind.Second));
+					node = Operand(new NameToken(_book, index + 1, StepKind.Reference));
 					Next();
 					return node;
 				case Lex.Function:
@@ -1326,11 +1326,11 @@ internal class FormulaCodec : ISheetNamed
 				case NodeKind.ValueOperator:
 				case NodeKind.Unary:
 					foreach (Node arg in node.Args)
-						Emit(arg, StepKind.Third, rpn);
+						Emit(arg, StepKind.Value, rpn);
 					break;
 				case NodeKind.ReferenceOperator:
 					foreach (Node arg in node.Args)
-						Emit(arg, StepKind.Second, rpn);
+						Emit(arg, StepKind.Reference, rpn);
 					break;
 				case NodeKind.Paren:
 					Emit(node.Args[0], cls, rpn);
@@ -1344,20 +1344,20 @@ internal class FormulaCodec : ISheetNamed
 			}
 			ParsedToken token = node.Token;
 			if ((byte)token.Kind < 0x20)
-				token.Class = StepKind.First;
+				token.Class = StepKind.None;
 			else
-				token.Class = token is ArrayToken ? StepKind.Fourth : cls;
+				token.Class = token is ArrayToken ? StepKind.Array : cls;
 			rpn.Add(token);
 		}
 
 		static StepKind ArgumentClass(FuncItemType id, FunctionInfo info, int index)
 		{
 			if (id == FuncItemType.SPECIAL)
-				return index == 0 ? StepKind.Third : StepKind.Second;
+				return index == 0 ? StepKind.Value : StepKind.Reference;
 			if (info.ArgTypes == null || info.ArgTypes.Length == 0)
-				return StepKind.Third;
+				return StepKind.Value;
 			StepKind cls = info.ArgTypes[Math.Min(index, info.ArgTypes.Length - 1)];
-			return cls == StepKind.First ? StepKind.Third : cls;
+			return cls == StepKind.None ? StepKind.Value : cls;
 		}
 
 		static byte ErrorCode(string text)

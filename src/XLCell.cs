@@ -331,7 +331,7 @@ namespace C1.Excel
                     }
                     break;
                 case WorksheetFunction.Number:
-                    val = reader.ReadDouble2();
+                    val = reader.ReadDouble();
                     break;
                 case WorksheetFunction.RK:
                     val = reader.ReadRk();
@@ -344,7 +344,7 @@ namespace C1.Excel
                     if (more != 0xffff)
                     {
                         reader.StreamPosition = 6;
-                        val = reader.ReadDouble2();
+                        val = reader.ReadDouble();
                     }
                     else
                     {

@@ -66,16 +66,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Medium) != 0;
+                return (this.flags & PriorityLevel.PageBreak) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Medium;
+                    this.flags |= PriorityLevel.PageBreak;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Medium;
+                this.flags &= ~PriorityLevel.PageBreak;
             }
         }
         
@@ -152,16 +152,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Low) != 0;
+                return (this.flags & PriorityLevel.Collapsed) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Low;
+                    this.flags |= PriorityLevel.Collapsed;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Low;
+                this.flags &= ~PriorityLevel.Collapsed;
             }
         }
 
@@ -169,16 +169,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Lowest) != 0;
+                return (this.flags & PriorityLevel.Hidden) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Lowest;
+                    this.flags |= PriorityLevel.Hidden;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Lowest;
+                this.flags &= ~PriorityLevel.Hidden;
             }
         }
         
@@ -186,16 +186,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.High) != 0;
+                return (this.flags & PriorityLevel.CustomSize) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.High;
+                    this.flags |= PriorityLevel.CustomSize;
                     return;
                 }
-                this.flags &= ~PriorityLevel.High;
+                this.flags &= ~PriorityLevel.CustomSize;
             }
         }
         
@@ -203,16 +203,16 @@ namespace C1.Excel
         {
             get
             {
-                return (this.flags & PriorityLevel.Highest) != 0;
+                return (this.flags & PriorityLevel.SizeSet) != 0;
             }
             set
             {
                 if (value)
                 {
-                    this.flags |= PriorityLevel.Highest;
+                    this.flags |= PriorityLevel.SizeSet;
                     return;
                 }
-                this.flags &= ~PriorityLevel.Highest;
+                this.flags &= ~PriorityLevel.SizeSet;
             }
         }
     }

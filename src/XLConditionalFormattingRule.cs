@@ -266,17 +266,17 @@ namespace C1.Excel
 			reader.ReadInt16();
 			Priority = (int)((uint)flags & 0x00060000) >> 17;
 
-			if ((flags & AccessFlags.Flag20) != 0)
+			if ((flags & AccessFlags.HasFont) != 0)
 			{
 				Font = new XLFontFormatting();
 				Font.Read(reader);
 			}
-			if ((flags & AccessFlags.Flag22) != 0)
+			if ((flags & AccessFlags.HasBorder) != 0)
 			{
 				Border = new XLBorderFormatting();
 				Border.Read(reader);
 			}
-			if ((flags & AccessFlags.Flag23) != 0)
+			if ((flags & AccessFlags.HasPattern) != 0)
 			{
 				Pattern = new XLPatternFormatting();
 				Pattern.Read(reader);
@@ -301,17 +301,17 @@ namespace C1.Excel
             AccessFlags flag = AccessFlags.Defaults;
 			flag = (AccessFlags)(((uint)flag) | (((uint)Priority) << 17));
 			if (Font != null)
-				flag |= AccessFlags.Flag20;
+				flag |= AccessFlags.HasFont;
 			if (Border != null)
 			{
-				flag |= AccessFlags.Flag22;
-				flag &= (AccessFlags)~((uint)AccessFlags.CondFmtCFExBit);
+				flag |= AccessFlags.HasBorder;
+				flag &= (AccessFlags)~((uint)AccessFlags.DontUseBorderSides);
 				if ((byte)Border.DiagonalStyle != 0 || !XLStyle.IsTransparent(Border.DiagonalColor))
 					flag &= (AccessFlags)~((uint)AccessFlags.DontUseBorderLine);
 			}
 			if (Pattern != null)
 			{
-				flag |= AccessFlags.Flag23;
+				flag |= AccessFlags.HasPattern;
 				if ((short)Pattern.Pattern != 0)
 					flag &= (AccessFlags)~((uint)AccessFlags.DontUsePatternStyle);
 				if (!XLStyle.IsTransparent(Pattern.ForeColor) && !XLStyle.MatchesRgbIndexed(Pattern.ForeColor, 255, 255, 255))
@@ -327,11 +327,11 @@ namespace C1.Excel
 			writer.WriteUInt16((ushort)(formula2Content.Length == 0 ? 0 : formula2Content.Length));
 			writer.WriteInt32((int)(uint)flag);
 			writer.WriteUInt16(0x8002);
-			if ((flag & AccessFlags.Flag20) != 0)
+			if ((flag & AccessFlags.HasFont) != 0)
 				Font.Write(writer);
-			if ((flag & AccessFlags.Flag22) != 0)
+			if ((flag & AccessFlags.HasBorder) != 0)
 				Border.Write(writer);
-			if ((flag & AccessFlags.Flag23) != 0)
+			if ((flag & AccessFlags.HasPattern) != 0)
 				Pattern.Write(writer);
 			if (formula1Content.Length != 0)
 				writer.WriteByteRange(formula1Content, 0, formula1Content.Length);

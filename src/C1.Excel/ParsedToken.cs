@@ -8,7 +8,7 @@ using C1.Excel.Tokens;
 internal abstract class ParsedToken
 {
 	C1XLBook m_book;
-	StepKind m_class = StepKind.First;
+	StepKind m_class = StepKind.None;
 	List<ParsedToken> m_children = new List<ParsedToken>();
 
 	public abstract TokenType Kind { get; }

@@ -16,7 +16,7 @@ internal class ArrayToken : TokenBase
 	public ArrayToken(C1XLBook book)
 	  : base(book)
 	{
-		base.Class = StepKind.Fourth;
+		base.Class = StepKind.Array;
 		this.values = new List<object>();
 		this.Columns = 1;
 		this.Rows = 1;
@@ -212,17 +212,17 @@ internal class ArrayToken : TokenBase
 			case Options.None:
 				reader.BaseStream.Position += 8;
 				break;
-			case Options.Option1:
+			case Options.Number:
 				value = reader.ReadDouble();
 				break;
-			case Options.Option2:
+			case Options.String:
 				value = this.ReadText(reader);
 				break;
-			case Options.Option3:
+			case Options.Boolean:
 				value = reader.ReadBoolean();
 				reader.BaseStream.Position += 7;
 				break;
-			case Options.Option4:
+			case Options.Error:
 				value = reader.ReadByte();
 				reader.BaseStream.Position += 7;
 				break;

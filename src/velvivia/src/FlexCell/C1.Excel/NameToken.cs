@@ -8,12 +8,12 @@ internal class NameToken : TokenBase
 	private int index;
 
 	public NameToken(C1XLBook book)
-	  : this(book, -1, StepKind.Second)
+	  : this(book, -1, StepKind.Reference)
 	{
 	}
 
 	public NameToken(C1XLBook book, int index)
-	  : this(book, index, StepKind.Second)
+	  : this(book, index, StepKind.Reference)
 	{
 	}
 

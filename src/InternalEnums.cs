@@ -23,14 +23,14 @@ internal enum AccessFlags : uint
     MidMask = 393216u,
     HighMaskA = 62914560u,
     HighMaskB = 2080374784u,
-    Flag20 = 67108864u,
+    HasFont = 67108864u,
     Flag21 = 134217728u,
-    Flag22 = 268435456u,
-    Flag23 = 536870912u,
+    HasBorder = 268435456u,
+    HasPattern = 536870912u,
     Flag24 = 1073741824u,
     Flag25 = 2147483648u,
     Defaults = 0x003FFFFFu,
-    CondFmtCFExBit = 0x3C00u,
+    DontUseBorderSides = 0x3C00u,
     DontUseBorderLine = 0xC000u,
 }
 
@@ -50,40 +50,40 @@ internal enum PropertyValueType
 internal enum OptionFlags : short
 {
     None = 0,
-    Option1 = 1,
-    Option2 = 2,
-    Option3 = 4,
-    Option4 = 8,
+    Hidden = 1,
+    Function = 2,
+    VbProcedure = 4,
+    Xlm = 8,
     Option5 = 16,
-    Option6 = 32,
+    BuiltIn = 32,
     Option13 = 4096,
 }
 
 internal enum SelectionKind : byte
 {
-    Single = 1,
-    Pair = 2,
-    Multiple = 5,
+    Storage = 1,
+    Stream = 2,
+    RootStorage = 5,
 }
 
 internal enum PriorityLevel : byte
 {
-    Lowest = 1,
-    Low = 2,
-    Medium = 4,
-    High = 8,
-    Highest = 16,
+    Hidden = 1,
+    Collapsed = 2,
+    PageBreak = 4,
+    CustomSize = 8,
+    SizeSet = 16,
 }
 
 [System.Flags]
-internal enum StyleFlags2 : byte
+internal enum StyleApplyFlags : byte
 {
     Flag1 = 1,
-    Flag2 = 4,
-    Flag3 = 8,
-    Flag4 = 16,
-    Flag5 = 32,
-    Flag6 = 64,
+    Format = 4,
+    Font = 8,
+    Alignment = 16,
+    Border = 32,
+    Fill = 64,
     Flag7 = 128,
     None = 0,
     FlagsMask = 252,
@@ -91,10 +91,10 @@ internal enum StyleFlags2 : byte
 
 internal enum StepKind : byte
 {
-    First = 0,
-    Second = 1,
-    Third = 2,
-    Fourth = 3,
+    None = 0,
+    Reference = 1,
+    Value = 2,
+    Array = 3,
 }
 
 internal enum Position : byte
@@ -108,10 +108,10 @@ internal enum Position : byte
 internal enum Options : byte
 {
     None = 0,
-    Option1 = 1,
-    Option2 = 2,
-    Option3 = 4,
-    Option4 = 16,
+    Number = 1,
+    String = 2,
+    Boolean = 4,
+    Error = 16,
 }
 
 internal enum Stage : byte

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using C1.Excel;
 
 /// <summary>
 /// Represents list data when parsing Microsoft Office drawing.
@@ -57,13 +58,13 @@ internal class RecordSequence : Collection<RecordEntry>
         }
     }
 
-    internal void WriteTo(BiffWriter bs)
+    internal void WriteTo(BiffWriter writer)
     {
-        foreach (RecordEntry dData in this)
+        foreach (RecordEntry entry in this)
         {
-            bs.BeginRecord(dData.RecordType);
-            bs.WriteBytes(dData.Data);
-            bs.EndRecord();
+            writer.BeginRecord(entry.RecordType);
+            writer.WriteBytes(entry.Data);
+            writer.EndRecord();
         }
 
         // remove records that were added for writing
@@ -200,36 +201,35 @@ internal class RecordSequence : Collection<RecordEntry>
         return end;
     }
 
-    internal void InsertAfterType(WorksheetFunction recId, byte[] data, WorksheetFunction tmpRecId)
+    internal void InsertAfterType(WorksheetFunction recId, byte[] data, WorksheetFunction afterType)
     {
-        RecordEntry tmpData = null;
+        RecordEntry before = null;
 
         for (int i = 0; i < this.Count; ++i)
         {
-            RecordEntry dData = this[i];
-            if (dData.RecordType == tmpRecId)
+            RecordEntry entry = this[i];
+            if (entry.RecordType == afterType)
             {
                 // insert before the first record past the match and its continuations
-                while (i + 1 < this.Count && (this[i + 1].RecordType == tmpRecId || this[i + 1].RecordType == WorksheetFunction.Continue))
+                while (i + 1 < this.Count && (this[i + 1].RecordType == afterType || this[i + 1].RecordType == WorksheetFunction.Continue))
                     i++;
-                tmpData = i + 1 < this.Count ? this[i + 1] : null;
+                before = i + 1 < this.Count ? this[i + 1] : null;
                 break;
             }
         }
 
-        InsertData(recId, data, tmpData);
+        InsertData(recId, data, before);
     }
 
-    internal void InsertData(WorksheetFunction recId, byte[] data, RecordEntry compareData)
+    internal void InsertData(WorksheetFunction recId, byte[] data, RecordEntry before)
     {
-        int idx = FindInsertIndex(compareData);
+        int idx = FindInsertIndex(before);
         Position = idx;
 
         int dataLength;
-        if (data.Length <= 8224)
+        if (data.Length <= C1XLBook.MaxRecordLength)
         {
-            RecordEntry tData = new RecordEntry(recId, data);
-            Insert(idx, tData);
+            Insert(idx, new RecordEntry(recId, data));
             return;
         }
 
@@ -240,11 +240,11 @@ internal class RecordSequence : Collection<RecordEntry>
             {
                 using (BinaryWriter bw = new BinaryWriter(stm))
                 {
-                    int blockSize = System.Math.Min(8224, dataLength);
+                    int blockSize = System.Math.Min(C1XLBook.MaxRecordLength, dataLength);
                     if (dataLength != data.Length && recId == WorksheetFunction.HFPicture)
                     {
                         // future record header of a continued header/footer picture
-                        bw.Write((UInt16)0x866);
+                        bw.Write((UInt16)WorksheetFunction.HFPicture);
                         bw.Write(0);
                         bw.Write(0);
                         bw.Write((UInt16)0);
@@ -254,8 +254,7 @@ internal class RecordSequence : Collection<RecordEntry>
                     byte[] buffer = new byte[blockSize];
                     Array.Copy(data, data.Length - dataLength, buffer, 0, buffer.Length);
                     bw.Write(buffer);
-                    RecordEntry tData = new RecordEntry(recId, stm.ToArray());
-                    Insert(idx, tData);
+                    Insert(idx, new RecordEntry(recId, stm.ToArray()));
 
                     idx++;
 
@@ -272,13 +271,13 @@ internal class RecordSequence : Collection<RecordEntry>
 
     public object Clone()
     {
-        RecordSequence idp = new RecordSequence();
+        RecordSequence copy = new RecordSequence();
         foreach (RecordEntry data in this)
         {
-            idp.Add(data);
+            copy.Add(data);
         }
 
-        return idp;
+        return copy;
     }
 
     public byte[] GetCombinedData(int index)

@@ -21,7 +21,7 @@ internal class CompoundFile : IDisposable
     private const int DIFAT_FAT_ENTRIES_OFFSET = 76;
     internal const string RootEntryName = "Root Entry";
 
-    private bool _needCloseStream;
+    private bool _leaveStreamOpen;
     private Stream _baseStream;
     private int _fatSectorCount; //total number of sectors allocated for File Allocation Table
     private int _DIFATSectorCount; //number of sectors comprising DIFAT
@@ -29,8 +29,8 @@ internal class CompoundFile : IDisposable
     private int _firstMiniFATSector; //SecID of first sector of the MiniFAT chain, -2 if no MiniFAT allocated
     private int _firstDirectorySector; //First SecID of directory chain
     private int _firstFATSector; //First SecID of the FAT
-    private byte[] _dataArray; // FAT data
-    private byte[] _dataArrayForMiniStreams; // MiniFAT data
+    private byte[] _fatData; // FAT data
+    private byte[] _miniFatData; // MiniFAT data
     private DirectoryEntryCollection _entries;
 
     private static readonly byte[] HEADER_SIGNATURE =
@@ -58,7 +58,7 @@ internal class CompoundFile : IDisposable
 
     public CompoundFile(Stream stream) : this()
     {
-        _needCloseStream = true;
+        _leaveStreamOpen = true;
         Load(stream);
     }
 
@@ -103,7 +103,7 @@ internal class CompoundFile : IDisposable
 
     public virtual void Close()
     {
-        if (_baseStream != null && !_needCloseStream)
+        if (_baseStream != null && !_leaveStreamOpen)
         {
             _baseStream.Close();
         }
@@ -124,12 +124,12 @@ internal class CompoundFile : IDisposable
     {
         var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         await LoadAsync(stream);
-        _needCloseStream = false; // our own file stream is closed with the document
+        _leaveStreamOpen = false; // our own file stream is closed with the document
     }
 
     internal async Task LoadAsync(Stream stream)
     {
-        _needCloseStream = true; // as the constructor taking a stream: the caller's stream stays open
+        _leaveStreamOpen = true; // as the constructor taking a stream: the caller's stream stays open
         if (_baseStream != null)
             _baseStream.Close();
 
@@ -167,7 +167,7 @@ internal class CompoundFile : IDisposable
             memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET;
             _firstFATSector = memoryReader.ReadInt32();
 
-            _dataArray = new byte[_fatSectorCount * GeneralSegmentSize];
+            _fatData = new byte[_fatSectorCount * GeneralSegmentSize];
 
             int num = Math.Min(_fatSectorCount, 109);
             int fsId;
@@ -176,7 +176,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET + i * 4;
                 fsId = memoryReader.ReadInt32();
                 _baseStream.Position = GeneralSegmentSize * (1 + fsId);
-                Check(await _baseStream.ReadAsync(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                Check(await _baseStream.ReadAsync(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                 read1 += GeneralSegmentSize;
             }
 
@@ -194,7 +194,7 @@ internal class CompoundFile : IDisposable
                         break;
                     }
                     _baseStream.Position = GeneralSegmentSize * (1 + sectorId);
-                    Check(await _baseStream.ReadAsync(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                    Check(await _baseStream.ReadAsync(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                     read1 += GeneralSegmentSize;
                 }
                 memoryStream.Position = 508;
@@ -249,7 +249,7 @@ internal class CompoundFile : IDisposable
             memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET;
             _firstFATSector = memoryReader.ReadInt32();
 
-            _dataArray = new byte[_fatSectorCount * GeneralSegmentSize];
+            _fatData = new byte[_fatSectorCount * GeneralSegmentSize];
 
             int num = Math.Min(_fatSectorCount, 109);
             int fsId;
@@ -258,7 +258,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DIFAT_FAT_ENTRIES_OFFSET + i * 4;
                 fsId = memoryReader.ReadInt32();
                 _baseStream.Position = GeneralSegmentSize * (1 + fsId);
-                Check(_baseStream.Read(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                Check(_baseStream.Read(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                 read1 += GeneralSegmentSize;
             }
 
@@ -276,7 +276,7 @@ internal class CompoundFile : IDisposable
                         break;
                     }
                     _baseStream.Position = GeneralSegmentSize * (1 + sectorId);
-                    Check(_baseStream.Read(_dataArray, read1, GeneralSegmentSize) == GeneralSegmentSize);
+                    Check(_baseStream.Read(_fatData, read1, GeneralSegmentSize) == GeneralSegmentSize);
                     read1 += GeneralSegmentSize;
                 }
                 memoryStream.Position = 508;
@@ -288,7 +288,7 @@ internal class CompoundFile : IDisposable
 
     private void ReadEntries()
     {
-        TakeChain(_firstMiniFATSector, out _, out _dataArrayForMiniStreams);
+        TakeChain(_firstMiniFATSector, out _, out _miniFatData);
         TakeChain(_firstDirectorySector, out _, out byte[] dataArray);
 
         int count = dataArray.Length / DIRECTORY_ENTRY_SIZE;
@@ -308,7 +308,7 @@ internal class CompoundFile : IDisposable
         if (start == -2)
             return;
 
-        using (MemoryStream memory = new MemoryStream(_dataArray))
+        using (MemoryStream memory = new MemoryStream(_fatData))
         using (BinaryReader reader = new BinaryReader(memory))
         {
             sectorArray = new int[SectorArrayLengthStep];
@@ -388,7 +388,7 @@ internal class CompoundFile : IDisposable
         {
             DirectoryEntry entry = _entries.FindBySid(i);
             entry.UpdateSize();
-            if (entry.EntryType == SelectionKind.Pair)
+            if (entry.EntryType == SelectionKind.Stream)
             {
                 if (entry.IsLarge)
                     dataSegments += SegmentCount(entry.Size, GeneralSegmentSize);
@@ -418,24 +418,24 @@ internal class CompoundFile : IDisposable
         _firstFATSector = dataSegments + difatCount;
 
         // correct the FAT
-        if (_dataArray == null || _dataArray.Length < (dataSegments + miniStreamCount + 1) * 4 + 2)
+        if (_fatData == null || _fatData.Length < (dataSegments + miniStreamCount + 1) * 4 + 2)
         {
             fatCount = SegmentCount((dataSegments + fatCount + difatCount + miniFatCount + directoryCount + miniStreamCount) * 4, GeneralSegmentSize);
-            _dataArray = new byte[fatCount * GeneralSegmentSize];
+            _fatData = new byte[fatCount * GeneralSegmentSize];
         }
-        ClearArray(_dataArray);
+        ClearArray(_fatData);
         _firstDirectorySector = dataSegments + difatCount + fatCount;
         _fatSectorCount = fatCount;
 
         // fill the FAT
-        using (MemoryStream memoryStream = new MemoryStream(_dataArray))
+        using (MemoryStream memoryStream = new MemoryStream(_fatData))
         using (BinaryWriter writer = new BinaryWriter(memoryStream))
         {
             int sector = 0;
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     entry.StartSector = sector;
                     int count = SegmentCount(entry.Size, GeneralSegmentSize);
@@ -506,19 +506,19 @@ internal class CompoundFile : IDisposable
         // fill the MiniFAT
         if (miniSegments > 0)
         {
-            if (_dataArrayForMiniStreams == null || _dataArrayForMiniStreams.Length < miniSegments * 4)
+            if (_miniFatData == null || _miniFatData.Length < miniSegments * 4)
             {
-                _dataArrayForMiniStreams = new byte[miniSegments * 4];
+                _miniFatData = new byte[miniSegments * 4];
             }
-            ClearArray(_dataArrayForMiniStreams);
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            ClearArray(_miniFatData);
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
             using (BinaryWriter writer = new BinaryWriter(memoryStream))
             {
                 int miniSector = 0;
                 for (int i = 0; i < _entries.Count; i++)
                 {
                     DirectoryEntry entry = _entries.FindBySid(i);
-                    if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                    if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                     {
                         entry.StartSector = miniSector;
                         int count = SegmentCount(entry.Size, MiniSegmentSize);
@@ -538,7 +538,7 @@ internal class CompoundFile : IDisposable
 
         // build the header
         header = new byte[GeneralSegmentSize];
-        WriteTo(header, 0x0050, byte.MaxValue);
+        FillArray(header, 0x0050, byte.MaxValue);
 
         difatSectorId = _firstFATSector;
         for (int i = 0; i < HEADER_SIGNATURE.Length; i++)
@@ -600,10 +600,10 @@ internal class CompoundFile : IDisposable
                     ((SubStream)entry.Content).Initialize(newStream, (1 + entry.StartSector) * GeneralSegmentSize, entry.Size);
                 }
             }
-            if (!_needCloseStream)
+            if (!_leaveStreamOpen)
                 _baseStream.Close();
             _baseStream = newStream;
-            _needCloseStream = true; // the stream saved to stays open for its owner
+            _leaveStreamOpen = true; // the stream saved to stays open for its owner
         }
     }
 
@@ -617,7 +617,7 @@ internal class CompoundFile : IDisposable
         finally
         {
             if (_baseStream == stream)
-                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+                _leaveStreamOpen = false; // the entries now read our own file stream, closed with the document
             else
                 stream.Dispose();
         }
@@ -635,7 +635,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Pair)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Stream)
             {
                 await SaveStreamToMemoryAsync(entry.Content, stream, false);
             }
@@ -676,7 +676,7 @@ internal class CompoundFile : IDisposable
         }
 
         // write FAT
-        using (MemoryStream ms = new MemoryStream(_dataArray))
+        using (MemoryStream ms = new MemoryStream(_fatData))
             await SaveStreamToMemoryAsync(ms, stream, true);
 
         // write directory entries
@@ -689,9 +689,9 @@ internal class CompoundFile : IDisposable
             await SaveStreamToMemoryAsync(ms, stream, true);
 
         // write MiniFAT
-        if (_dataArrayForMiniStreams != null)
+        if (_miniFatData != null)
         {
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
                 await SaveStreamToMemoryAsync(memoryStream, stream, true);
         }
 
@@ -703,7 +703,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -737,7 +737,7 @@ internal class CompoundFile : IDisposable
             }
             else
             {
-                WriteTo(array, 0, 0);
+                FillArray(array, 0, 0);
             }
             await source.ReadAsync(array, 0, Math.Min(len - read, GeneralSegmentSize));
             await destination.WriteAsync(array, 0, GeneralSegmentSize);
@@ -755,7 +755,7 @@ internal class CompoundFile : IDisposable
         finally
         {
             if (_baseStream == stream)
-                _needCloseStream = false; // the entries now read our own file stream, closed with the document
+                _leaveStreamOpen = false; // the entries now read our own file stream, closed with the document
             else
                 stream.Dispose();
         }
@@ -773,7 +773,7 @@ internal class CompoundFile : IDisposable
         for (int i = 0; i < _entries.Count; i++)
         {
             DirectoryEntry entry = _entries.FindBySid(i);
-            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Pair)
+            if (entry.IsLarge && entry.Size > 0 && entry.EntryType == SelectionKind.Stream)
             {
                 SaveStreamToMemory(entry.Content, stream, false);
             }
@@ -814,7 +814,7 @@ internal class CompoundFile : IDisposable
         }
 
         // write FAT
-        using (MemoryStream ms = new MemoryStream(_dataArray))
+        using (MemoryStream ms = new MemoryStream(_fatData))
             SaveStreamToMemory(ms, stream, true);
 
         // write directory entries
@@ -827,9 +827,9 @@ internal class CompoundFile : IDisposable
             SaveStreamToMemory(ms, stream, true);
 
         // write MiniFAT
-        if (_dataArrayForMiniStreams != null)
+        if (_miniFatData != null)
         {
-            using (MemoryStream memoryStream = new MemoryStream(_dataArrayForMiniStreams))
+            using (MemoryStream memoryStream = new MemoryStream(_miniFatData))
                 SaveStreamToMemory(memoryStream, stream, true);
         }
 
@@ -841,7 +841,7 @@ internal class CompoundFile : IDisposable
             for (int i = 0; i < _entries.Count; i++)
             {
                 DirectoryEntry entry = _entries.FindBySid(i);
-                if (!entry.IsLarge && entry.EntryType == SelectionKind.Pair)
+                if (!entry.IsLarge && entry.EntryType == SelectionKind.Stream)
                 {
                     Stream str = entry.Content;
                     if (str != null && str.Length > 0L)
@@ -875,7 +875,7 @@ internal class CompoundFile : IDisposable
             }
             else
             {
-                WriteTo(array, 0, 0);
+                FillArray(array, 0, 0);
             }
             source.Read(array, 0, Math.Min(len - read, GeneralSegmentSize));
             destination.Write(array, 0, GeneralSegmentSize);
@@ -888,10 +888,10 @@ internal class CompoundFile : IDisposable
 
     private static void ClearArray(byte[] dataArray)
     {
-        WriteTo(dataArray, 0, 255);
+        FillArray(dataArray, 0, 255);
     }
 
-    private static void WriteTo(byte[] array, int fromIndex, byte value)
+    private static void FillArray(byte[] array, int fromIndex, byte value)
     {
         for (int i = fromIndex; i < array.Length; i++)
         {
@@ -914,7 +914,7 @@ internal class CompoundFile : IDisposable
     /// <returns>The id of the item on the position requested</returns>
     private int FATItemValue(int itemId)
     {
-        using (var stream = new MemoryStream(_dataArray))
+        using (var stream = new MemoryStream(_fatData))
         using (var reader = new BinaryReader(stream))
         {
             stream.Position = itemId * 4;
@@ -927,7 +927,7 @@ internal class CompoundFile : IDisposable
     /// </summary>
     private int MiniFATItemValue(int id)
     {
-        using (var ms = new MemoryStream(_dataArrayForMiniStreams))
+        using (var ms = new MemoryStream(_miniFatData))
         using (var br = new BinaryReader(ms))
         {
             ms.Position = id * 4;
@@ -1025,7 +1025,7 @@ internal class CompoundFile : IDisposable
         #region public methods
         public void Add(DirectoryEntry e)
         {
-            if (e.EntryType == SelectionKind.Multiple && Root != null)
+            if (e.EntryType == SelectionKind.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Add(e);
@@ -1061,7 +1061,7 @@ internal class CompoundFile : IDisposable
 
         public void Insert(int index, DirectoryEntry value)
         {
-            if (value.EntryType == SelectionKind.Multiple && Root != null)
+            if (value.EntryType == SelectionKind.RootStorage && Root != null)
                 throw new ArgumentException(ExceptionMessages.FailedToCreateStorageFile);
 
             _entries.Insert(index, value);
@@ -1099,7 +1099,7 @@ internal class CompoundFile : IDisposable
                     for (int i = 0; i < _entries.Count; i++)
                     {
                         DirectoryEntry entry = _entries[i];
-                        if (entry.Name == "" || entry.EntryType == SelectionKind.Multiple)
+                        if (entry.Name == "" || entry.EntryType == SelectionKind.RootStorage)
                             continue;
 
                         if (lastStorage != null)
@@ -1156,7 +1156,7 @@ internal class CompoundFile : IDisposable
 
             foreach (DirectoryEntry entry in _entries)
             {
-                if (entry.EntryType == SelectionKind.Multiple)
+                if (entry.EntryType == SelectionKind.RootStorage)
                 {
                     entry.Sid = 0;
                 }
@@ -1258,7 +1258,7 @@ internal class CompoundFile : IDisposable
         private int _depth;
         private int _right;
         private int _left;
-        private int _center;
+        private int _child;
         private int _timestamp1;
         private int _timestamp2;
         private int _timestamp3;
@@ -1269,13 +1269,13 @@ internal class CompoundFile : IDisposable
         #endregion
 
         #region ctor
-        public DirectoryEntry(CompoundFile root, string name, SelectionKind type)
+        public DirectoryEntry(CompoundFile doc, string name, SelectionKind type)
         {
-            _document = root;
+            _document = doc;
             this.Clear();
-            if (type == SelectionKind.Multiple)
+            if (type == SelectionKind.RootStorage)
             {
-                _center = 2;
+                _child = 2;
             }
             _name = name;
             _type = type;
@@ -1315,7 +1315,7 @@ internal class CompoundFile : IDisposable
                 memoryStream.Position = DirRightSiblingOffset;
                 _right = reader.ReadInt32();
                 memoryStream.Position = DirChildOffset;
-                _center = reader.ReadInt32();
+                _child = reader.ReadInt32();
                 memoryStream.Position = DirFirstTimestampOffset;
                 _timestamp1 = reader.ReadInt32();
                 memoryStream.Position = DirFirstTimestampOffset + 4;
@@ -1329,8 +1329,8 @@ internal class CompoundFile : IDisposable
 
         private void Clear()
         {
-            _right = _left = _center = _sid = -1;
-            _type = SelectionKind.Pair;
+            _right = _left = _child = _sid = -1;
+            _type = SelectionKind.Stream;
             _startSegment = -2;
         }
         #endregion
@@ -1352,7 +1352,7 @@ internal class CompoundFile : IDisposable
 
         public bool IsLarge
         {
-            get { return _size >= 4096 || _type == SelectionKind.Multiple; }
+            get { return _size >= 4096 || _type == SelectionKind.RootStorage; }
         }
 
         /// <summary>
@@ -1362,13 +1362,13 @@ internal class CompoundFile : IDisposable
         {
             get
             {
-                if (_type == SelectionKind.Multiple)
-                    return Math.Max(_center, 1);
-                return _center;
+                if (_type == SelectionKind.RootStorage)
+                    return Math.Max(_child, 1);
+                return _child;
             }
             set
             {
-                if (_type == SelectionKind.Pair)
+                if (_type == SelectionKind.Stream)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1376,7 +1376,7 @@ internal class CompoundFile : IDisposable
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
-                _center = value;
+                _child = value;
             }
         }
 
@@ -1410,7 +1410,7 @@ internal class CompoundFile : IDisposable
             }
             set
             {
-                if (_type != SelectionKind.Multiple)
+                if (_type != SelectionKind.RootStorage)
                 {
                     throw new ArgumentException(ExceptionMessages.FailedToCreateStream);
                 }
@@ -1445,7 +1445,7 @@ internal class CompoundFile : IDisposable
             {
                 if (!object.ReferenceEquals(_contents, value))
                 {
-                    if (_type == SelectionKind.Multiple)
+                    if (_type == SelectionKind.RootStorage)
                         throw new ArgumentException(ExceptionMessages.FailedToOpenStream);
 
                     _contents = value;
@@ -1491,7 +1491,7 @@ internal class CompoundFile : IDisposable
             if (_contents == null)
                 _contents = Content;
 
-            if (_contents != null && _type == SelectionKind.Pair)
+            if (_contents != null && _type == SelectionKind.Stream)
             {
                 _size = (int)_contents.Length;
                 return;
@@ -1531,7 +1531,7 @@ internal class CompoundFile : IDisposable
                 memoryWriter.Write(_right);
 
                 memoryStream.Position = DirChildOffset;
-                memoryWriter.Write(_center);
+                memoryWriter.Write(_child);
 
                 memoryStream.Position = DirFirstTimestampOffset;
                 memoryWriter.Write(_timestamp1);

@@ -31,14 +31,14 @@ internal class BiffReader
   internal short RecordLength;
   internal byte[] RecordBuffer;
   internal RecordSequence Context;
-  internal long ContinueLimit;
+  internal long ProgressLimit;
 
   internal event TokenChangedHandler DeserializeProgress;
 
   internal BiffReader(Stream stream, long length = -1)
   {
     InputStream = RecordStream = stream;
-    ContinueLimit = length;
+    ProgressLimit = length;
   }
   internal BiffReader(Stream stream, WorksheetFunction recordType)
   {
@@ -59,7 +59,7 @@ internal class BiffReader
     {
       var rec = Context.MoveNext();
       RecordTypeCode = (ushort)rec.RecordType;
-      if (RecordTypeCode == 0x0866)
+      if (RecordTypeCode == (ushort)WorksheetFunction.HFPicture)
       {
         RecordLength = (short)Math.Max(0, rec.Data.Length - 14);
         RecordBuffer = new byte[RecordLength];
@@ -84,8 +84,8 @@ internal class BiffReader
         RecordBuffer = new byte[RecordLength];
       InputStream.Read(RecordBuffer, 0, RecordLength);
       RecordStream = new MemoryStream(RecordBuffer, 0, RecordLength);
-      if (DeserializeProgress != null && ContinueLimit > 0)
-        DeserializeProgress(this, new PositionEventArgs(InputStream.Position, ContinueLimit));
+      if (DeserializeProgress != null && ProgressLimit > 0)
+        DeserializeProgress(this, new PositionEventArgs(InputStream.Position, ProgressLimit));
     }
   }
   internal byte[] CopyRecordBytes()
@@ -152,7 +152,7 @@ internal class BiffReader
   {
     if (count <= 0)
       return new byte[0];
-    using (MemoryStream mem = new MemoryStream(Math.Min(count, 8224)))
+    using (MemoryStream mem = new MemoryStream(Math.Min(count, C1XLBook.MaxRecordLength)))
     {
       byte[] buffer = new byte[Math.Min(count, (int)short.MaxValue)];
       while (true)
@@ -214,7 +214,7 @@ internal class BiffReader
     }
   }
 
-  internal double ReadDouble2()
+  internal double ReadDouble()
   {
     using (MemoryStream mem = new MemoryStream(ReadBytes(8)))
     {
@@ -336,13 +336,13 @@ internal class BiffWriter
   internal Stream OutputStream;
   internal BinaryWriter RecordWriter;
   internal ushort RecordTypeCode;
-  internal long ContinueLimit;
+  internal long ProgressLimit;
 
   internal event TokenChangedHandler SerializeProgress;
 
   internal BiffWriter(Stream stream, long length = -1)
   {
-    ContinueLimit = length;
+    ProgressLimit = length;
     OutputStream = stream;
   }
   internal void BeginRecord(WorksheetFunction recType)
@@ -365,7 +365,7 @@ internal class BiffWriter
     mem.Dispose();
     if (SerializeProgress != null)
     {
-      var ep = ContinueLimit;
+      var ep = ProgressLimit;
       if (ep <= 0)
         ep = OutputStream.Position + 16384L;
       SerializeProgress(this, new PositionEventArgs(OutputStream.Position, ep));
@@ -418,7 +418,7 @@ internal class BiffWriter
   }
   internal void WriteChunked(byte[] bytes, int offset)
   {
-    var bufSize = 8224 - offset;
+    var bufSize = C1XLBook.MaxRecordLength - offset;
     int startIdx = 0;
     while (startIdx < bytes.Length)
     {
@@ -499,7 +499,7 @@ internal class BiffWriter
       }
     }
   }
-  static byte[] ConvertStringToExcelStringBytes(string str, bool barelyUCS2, out bool noUnicode)
+  static byte[] ConvertStringToExcelStringBytes(string str, bool forceUCS2, out bool noUnicode)
   {
     var strBytesU = System.Text.Encoding.Unicode.GetBytes(str);
     var strBytesA = new byte[str.Length];
@@ -507,7 +507,7 @@ internal class BiffWriter
       strBytesA[i] = (byte)str[i];
 
     noUnicode = false;
-    if (barelyUCS2 == false && strBytesU.Length == (2 * strBytesA.Length))
+    if (forceUCS2 == false && strBytesU.Length == (2 * strBytesA.Length))
     {
       noUnicode = true;
       for (int i = 0; i < strBytesA.Length; i++)
@@ -527,10 +527,10 @@ internal class BiffWriter
     ConvertStringToExcelStringBytes(str, false, out noUnicode);
     return noUnicode;
   }
-  internal void WriteEncodedString(string str, bool barelyUCS2)
+  internal void WriteEncodedString(string str, bool forceUCS2)
   {
     bool noUnicode;
-    var realBytes = ConvertStringToExcelStringBytes(str, barelyUCS2, out noUnicode);
+    var realBytes = ConvertStringToExcelStringBytes(str, forceUCS2, out noUnicode);
     RecordWriter.Write(realBytes, 0, realBytes.Length);
   }
 }

@@ -1,0 +1,6 @@
+internal struct LinkRecord
+{
+    public int Id;
+    public PropertyValueType Type;
+    public object Value;
+}
