@@ -792,9 +792,9 @@ internal class FormulaCodec : ISheetNamed
 				for (int i = count - 1; i >= 0; i--)
 					args[i] = stack.Pop();
 				string text = function.Format(args);
-				if (function.Children == FuncItemType.SPECIAL)
+				if (function.FunctionType == FuncItemType.SPECIAL)
 					text = "IF" + text.Substring("SPECIAL".Length);
-				else if (function.Children == FuncItemType.ERRORTYPE)
+				else if (function.FunctionType == FuncItemType.ERRORTYPE)
 					text = "ERROR.TYPE" + text.Substring("ERRORTYPE".Length);
 				stack.Push(text);
 			}
@@ -1337,9 +1337,9 @@ internal class FormulaCodec : ISheetNamed
 					break;
 				case NodeKind.Function:
 					FunctionToken2 function = (FunctionToken2)node.Token;
-					FunctionInfo info = FunctionToken2.InfoFor(function.Children);
+					FunctionInfo info = FunctionToken2.InfoFor(function.FunctionType);
 					for (int i = 0; i < node.Args.Count; i++)
-						Emit(node.Args[i], ArgumentClass(function.Children, info, i), rpn);
+						Emit(node.Args[i], ArgumentClass(function.FunctionType, info, i), rpn);
 					break;
 			}
 			ParsedToken token = node.Token;

@@ -10,13 +10,13 @@ internal class FuncToken : FunctionToken2
 
     public FuncToken(C1XLBook book, string name) : base(book)
     {
-        this.Children = FunctionToken2.ParseItemType(name);
-        if (this.Children != FuncItemType.UNKNOWN)
+        this.FunctionType = FunctionToken2.ParseItemType(name);
+        if (this.FunctionType != FuncItemType.UNKNOWN)
         {
-            FunctionInfo info = FunctionToken2.InfoFor(this.Children);
+            FunctionInfo info = FunctionToken2.InfoFor(this.FunctionType);
             if (!info.IsUnknown)
             {
-                ((ParsedToken)this).Class = info.ReturnType;
+                this.Class = info.ReturnType;
             }
         }
     }
@@ -34,12 +34,12 @@ internal class FuncToken : FunctionToken2
     public override void Read(BinaryReader reader)
     {
         base.Read(reader);
-        this.Children = (FuncItemType)reader.ReadInt16();
+        this.FunctionType = (FuncItemType)reader.ReadInt16();
     }
 
     public override void Write(BinaryWriter writer)
     {
         base.Write(writer);
-        writer.Write((short)this.Children);
+        writer.Write((short)this.FunctionType);
     }
 }

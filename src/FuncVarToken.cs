@@ -12,11 +12,11 @@ internal class FuncVarToken : FunctionToken2 {
    public FuncVarToken(C1XLBook book, string name, int argCount)
       : base(book) {
       this.argumentCount = argCount;
-      this.Children = ParseItemType(name);
-      if (this.Children != FuncItemType.UNKNOWN) {
-         FunctionInfo info = InfoFor(this.Children);
+      this.FunctionType = ParseItemType(name);
+      if (this.FunctionType != FuncItemType.UNKNOWN) {
+         FunctionInfo info = InfoFor(this.FunctionType);
          if ((!info.IsUnknown) && (info.ArgTypes != null) && (info.ArgTypes.Length > 0))
-            ((ParsedToken)this).Class = info.ArgTypes[0];
+            this.Class = info.ArgTypes[0];
       }
    }
 
@@ -41,12 +41,12 @@ internal class FuncVarToken : FunctionToken2 {
    public override void Read(BinaryReader reader) {
       base.Read(reader);
       this.argumentCount = reader.ReadByte();
-      this.Children = (FuncItemType)reader.ReadInt16();
+      this.FunctionType = (FuncItemType)reader.ReadInt16();
    }
 
    public override void Write(BinaryWriter writer) {
       base.Write(writer);
       writer.Write((byte)this.argumentCount);
-      writer.Write((short)this.Children);
+      writer.Write((short)this.FunctionType);
    }
 }

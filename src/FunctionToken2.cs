@@ -18,7 +18,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 	/// <summary>
 	/// Возвращает или задает ключ функции.
 	/// </summary>
-	public new FuncItemType Children
+	public FuncItemType FunctionType
 	{
 		get { return this.funcType; }
 		set { this.funcType = value; }
@@ -27,24 +27,24 @@ internal abstract class FunctionToken2 : OperatorToken2
 	/// <summary>
 	/// Возвращает имя (ключ) функции.
 	/// </summary>
-	public new string NodeCount { get { return this.funcType.ToString(); } }
+	public string FunctionName { get { return this.funcType.ToString(); } }
 	/// <summary>
 	/// Возвращает true, если формула является формулой спецфункции.
 	/// </summary>
-	public new bool Class { get { return this.funcType == FuncItemType.SPECIAL; } }
+	public bool IsSpecial { get { return this.funcType == FuncItemType.SPECIAL; } }
 
 	/// <summary>
 	/// Возвращает true, если формула является формулой функции OFFSET.
 	/// </summary>
-	public new bool Workbook { get { return this.funcType == FuncItemType.OFFSET; } }
+	public bool IsOffset { get { return this.funcType == FuncItemType.OFFSET; } }
 	/// <summary>
 	/// Возвращает true, если формула является формулой функции INDIRECT.
 	/// </summary>
-	public new bool Code { get { return this.funcType == FuncItemType.INDIRECT; } }
+	public bool IsIndirect { get { return this.funcType == FuncItemType.INDIRECT; } }
 	/// <summary>
 	/// Возвращает true, если формула является формулой функции EXTERNAL.
 	/// </summary>
-	public new bool FileFormat { get { return this.funcType == FuncItemType.EXTERNAL; } }
+	public bool IsExternal { get { return this.funcType == FuncItemType.EXTERNAL; } }
 
 	public virtual int ArgumentCount { get { return InfoFor( this.funcType ).ArgCount; } }
 
@@ -55,7 +55,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 	{
 		get
 		{
-			return this.Children == FuncItemType.UNKNOWN ? FunctionInfo.Empty : InfoFor( this.Children );
+			return this.FunctionType == FuncItemType.UNKNOWN ? FunctionInfo.Empty : InfoFor( this.FunctionType );
 		}
 	}
 	#endregion
@@ -81,7 +81,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 
 			StringBuilder sb = new StringBuilder();
 
-			if ( FileFormat && size > 0 )
+			if ( IsExternal && size > 0 )
 			{
 				sb.Append( base.Children[ size - 1 ].Text );
 				first++;
@@ -110,7 +110,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 
 		StringBuilder sb = new StringBuilder();
 
-		if ( FileFormat && strs.Length > 0 )
+		if ( IsExternal && strs.Length > 0 )
 		{
 			sb.Append( strs[ 0 ] );
 			first++;

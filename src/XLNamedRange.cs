@@ -889,11 +889,11 @@ namespace C1.Excel
 				{
 					itab.Insert(0, ((IntToken)obj).NodeCount);							// int value
 				}
-				else if (obj is FuncVarToken && ((FuncVarToken)obj).NodeCount.Equals("INDIRECT"))
+				else if (obj is FuncVarToken && ((FuncVarToken)obj).FunctionName.Equals("INDIRECT"))
 				{
 					rangeType = XLRangeType.Indirect;
 				}
-				else if (obj is FuncVarToken && ((FuncVarToken)obj).NodeCount.Equals("OFFSET"))
+				else if (obj is FuncVarToken && ((FuncVarToken)obj).FunctionName.Equals("OFFSET"))
 				{
 					rangeType = XLRangeType.Offset;
 				}
