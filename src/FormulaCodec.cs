@@ -782,9 +782,9 @@ internal class FormulaCodec : ISheetNamed
 			{
 				stack.Push(((NaryOperatorToken)token).Format(new string[] { Pop(stack) }));
 			}
-			else if (token is FunctionToken2)
+			else if (token is FunctionCallToken)
 			{
-				FunctionToken2 function = (FunctionToken2)token;
+				FunctionCallToken function = (FunctionCallToken)token;
 				int count = function.ArgumentCount;
 				if (count < 0 || count > stack.Count)
 					throw new FormatException("Invalid argument count of " + function.ToString() + ".");
@@ -1210,8 +1210,8 @@ internal class FormulaCodec : ISheetNamed
 			FuncItemType id = name == "IF" ? FuncItemType.SPECIAL
 				: name == "ERROR.TYPE" ? FuncItemType.ERRORTYPE
 				: name == "SPECIAL" || name == "ERRORTYPE" ? FuncItemType.UNKNOWN
-				: FunctionToken2.ParseItemType(name);
-			FunctionInfo info = id == FuncItemType.UNKNOWN ? FunctionInfo.Empty : FunctionToken2.InfoFor(id);
+				: FunctionCallToken.ParseItemType(name);
+			FunctionInfo info = id == FuncItemType.UNKNOWN ? FunctionInfo.Empty : FunctionCallToken.InfoFor(id);
 			if (info.IsUnknown)
 				throw Error("Unknown function '" + name + "'");
 			ParsedToken token;
@@ -1336,8 +1336,8 @@ internal class FormulaCodec : ISheetNamed
 					Emit(node.Args[0], cls, rpn);
 					break;
 				case NodeKind.Function:
-					FunctionToken2 function = (FunctionToken2)node.Token;
-					FunctionInfo info = FunctionToken2.InfoFor(function.FunctionType);
+					FunctionCallToken function = (FunctionCallToken)node.Token;
+					FunctionInfo info = FunctionCallToken.InfoFor(function.FunctionType);
 					for (int i = 0; i < node.Args.Count; i++)
 						Emit(node.Args[i], ArgumentClass(function.FunctionType, info, i), rpn);
 					break;

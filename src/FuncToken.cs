@@ -2,7 +2,7 @@ using System.IO;
 using C1.Excel;
 using C1.Excel.Tokens;
 
-internal class FuncToken : FunctionToken2
+internal class FuncToken : FunctionCallToken
 {
     public FuncToken(C1XLBook book) : base(book)
     {
@@ -10,10 +10,10 @@ internal class FuncToken : FunctionToken2
 
     public FuncToken(C1XLBook book, string name) : base(book)
     {
-        this.FunctionType = FunctionToken2.ParseItemType(name);
+        this.FunctionType = FunctionCallToken.ParseItemType(name);
         if (this.FunctionType != FuncItemType.UNKNOWN)
         {
-            FunctionInfo info = FunctionToken2.InfoFor(this.FunctionType);
+            FunctionInfo info = FunctionCallToken.InfoFor(this.FunctionType);
             if (!info.IsUnknown)
             {
                 this.Class = info.ReturnType;

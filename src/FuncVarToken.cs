@@ -2,7 +2,7 @@ using System.IO;
 using C1.Excel;
 using C1.Excel.Tokens;
 
-internal class FuncVarToken : FunctionToken2 {
+internal class FuncVarToken : FunctionCallToken {
 
    private int argumentCount;
 

@@ -7,7 +7,7 @@ using C1.Excel.Tokens;
 /// <summary>
 /// Базовый класс формул "Функция".
 /// </summary>
-internal abstract class FunctionToken2 : OperatorToken2
+internal abstract class FunctionCallToken : OperatorToken2
 {
 	#region Properties & variables
 	/// <summary>
@@ -61,7 +61,7 @@ internal abstract class FunctionToken2 : OperatorToken2
 	#endregion
 
 	#region Construction
-	public FunctionToken2( C1XLBook book ) : base( book )
+	public FunctionCallToken( C1XLBook book ) : base( book )
 	{
 		this.funcType = FuncItemType.UNKNOWN;
 	}
