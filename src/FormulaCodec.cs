@@ -389,10 +389,10 @@ internal class FormulaCodec : ISheetNamed
 			{
 				SharedFormulaToken exp = _tokens[0] as SharedFormulaToken;
 				if (exp != null)
-					return exp.Children;
+					return exp.Row;
 				TableToken tbl = _tokens[0] as TableToken;
 				if (tbl != null)
-					return tbl.Children;
+					return tbl.Row;
 			}
 			return -1;
 		}
@@ -498,7 +498,7 @@ internal class FormulaCodec : ISheetNamed
 			return false;
 		SharedFormulaToken exp = (SharedFormulaToken)_tokens[0];
 		CellReference anchor = def._shared.Ranges[0];
-		return exp.Children == anchor.Row && exp.Workbook == anchor.Column;
+		return exp.Row == anchor.Row && exp.Column == anchor.Column;
 	}
 
 	#endregion
@@ -801,7 +801,7 @@ internal class FormulaCodec : ISheetNamed
 			else if (token is AttrToken)
 			{
 				// PtgAttrSum is the one-argument SUM; the other attributes do not change the text
-				if ((((AttrToken)token).NodeCount & TokenDataType.sum) != 0)
+				if ((((AttrToken)token).Option & TokenDataType.sum) != 0)
 					stack.Push("SUM(" + Pop(stack) + ")");
 			}
 			else if (token is MemFuncToken || token is MemAreaToken || token is MemErrToken)
@@ -935,7 +935,7 @@ internal class FormulaCodec : ISheetNamed
 		FormulaCodec table = _isTable ? this : null;
 		if (table == null && sheet != null)
 		{
-			int index = sheet.SortStore.FindMatchingIndex(tbl.Children, tbl.Workbook);
+			int index = sheet.SortStore.FindMatchingIndex(tbl.Row, tbl.Column);
 			if (index >= 0)
 				table = sheet.SortStore[index];
 		}

@@ -40,7 +40,7 @@ internal abstract class FunctionToken:OperatorToken2
         {
             int cnt = Children.Count;
             StringBuilder b = new StringBuilder(ToString());
-            if (cnt == 1 && (this is AttrToken) && (((AttrToken)this).NodeCount & TokenDataType.space) != 0)
+            if (cnt == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
             {
                 return string.Format(";{0}", Children[0].Text);
             }
@@ -61,7 +61,7 @@ internal abstract class FunctionToken:OperatorToken2
     public override string Format(string[] Formulas)
     {
         StringBuilder b = new StringBuilder(ToString());
-        if (Formulas.Length == 1 && (this is AttrToken) && (((AttrToken)this).NodeCount & TokenDataType.space) != 0)
+        if (Formulas.Length == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
         {
             return string.Format(";{0}", Formulas[0]);
         }
@@ -93,7 +93,7 @@ internal  class SharedFormulaToken:FunctionToken
     {
     }
 
-    public int Children
+    public int Row
     {
         get
         {
@@ -105,7 +105,7 @@ internal  class SharedFormulaToken:FunctionToken
         }
     }
 
-    public int Workbook
+    public int Column
     {
         get
         {
@@ -196,7 +196,7 @@ internal  class TableToken:FunctionToken
     /// <summary>
     /// row of the table
     /// </summary>
-    public int Children
+    public int Row
     {
         get
         {
@@ -211,7 +211,7 @@ internal  class TableToken:FunctionToken
     /// <summary>
     /// column of the table
     /// </summary>
-    public int Workbook
+    public int Column
     {
         get
         {
@@ -302,18 +302,18 @@ internal  class AttrToken:FunctionToken
     public AttrToken(C1XLBook book, TokenDataType option, int val)
         : base(book)
     {
-        NodeCount = option;
-        Class = val;
+        Option = option;
+        Data = val;
     }
 
     public AttrToken(C1XLBook book, Stage memOption, int val)
         : base(book)
     {
-        NodeCount = TokenDataType.mem;
-        Class = ((byte)memOption | (val << 8)) & 0xFFFF;
+        Option = TokenDataType.mem;
+        Data = ((byte)memOption | (val << 8)) & 0xFFFF;
     }
 
-    public TokenDataType NodeCount
+    public TokenDataType Option
     {
         get
         {
@@ -325,7 +325,7 @@ internal  class AttrToken:FunctionToken
         }
     }
 
-    public int Class
+    public int Data
     {
         get
         {
@@ -398,7 +398,7 @@ internal  class AttrToken:FunctionToken
         {
             if (option == TokenDataType.mem)
             {
-                Class = (value << 8) | (data & 0xFF);
+                Data = (value << 8) | (data & 0xFF);
             }
         }
     }
