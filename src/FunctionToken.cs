@@ -157,7 +157,7 @@ internal  class SharedFormulaToken:FunctionToken
 
     internal override void OnRowsInserted(XLSheet Sheet, int offsetExcStart, int count)
     {
-        if (Sheet == null || offsetExcStart < 0 || count == (int)0)
+        if (Sheet == null || offsetExcStart < 0 || count == 0)
         {
             return;
         }
@@ -169,7 +169,7 @@ internal  class SharedFormulaToken:FunctionToken
 
     internal override void OnColumnsInserted(XLSheet Sheet, int offsetExcStart, int count)
     {
-        if (Sheet == null || offsetExcStart < 0 || count == (int)0)
+        if (Sheet == null || offsetExcStart < 0 || count == 0)
         {
             return;
         }
