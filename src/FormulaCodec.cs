@@ -831,9 +831,9 @@ internal class FormulaCodec : ISheetNamed
 	static string OperandText(ParsedToken token)
 	{
 		if (token is StringToken)
-			return "\"" + ((StringToken)token).NodeCount.Replace("\"", "\"\"") + "\"";
+			return "\"" + ((StringToken)token).Value.Replace("\"", "\"\"") + "\"";
 		if (token is ErrorToken)
-			return ((ErrorToken)token).NodeCount == 42 ? "#N/A" : token.ToString();
+			return ((ErrorToken)token).Value == 42 ? "#N/A" : token.ToString();
 		if (token is MissingArgToken)
 			return string.Empty;
 		if (token is RefErrToken || token is RefErr3dToken || token is Area3dErrorToken || token is AreaErrToken)

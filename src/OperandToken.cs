@@ -53,16 +53,16 @@ internal  class StringToken:OperandToken
     {
     }
 
-    public StringToken(C1XLBook book, string Value)
+    public StringToken(C1XLBook book, string value)
         : base(book)
     {
-        str = Value;
+        str = value;
     }
 
     /// <summary>
     /// the string value
     /// </summary>
-    public string NodeCount
+    public string Value
     {
         get
         {
@@ -84,7 +84,7 @@ internal  class StringToken:OperandToken
             // followed by beginning with a one byte option flag:
             // If the
             // 1 bit is set the string is Unicode (WCHAR), else ASCII (char)
-            string v = NodeCount;
+            string v = Value;
             v = v.Substring(0, Math.Min(v.Length, 255));
             bool IsUnicode = IsUnicodeString(v);
             return (v.Length) * (IsUnicode ? 2 : 1) + 3;
@@ -145,7 +145,7 @@ internal  class StringToken:OperandToken
 
     public override string ToString()
     {
-        return "\"" + NodeCount + "\"";
+        return "\"" + Value + "\"";
     }
 
     private static bool IsUnicodeString(string str)
@@ -173,16 +173,16 @@ internal  class ErrorToken:OperandToken
     {
     }
 
-    public ErrorToken(C1XLBook book, byte Value)
+    public ErrorToken(C1XLBook book, byte value)
         : base(book)
     {
-        err = Value;
+        err = value;
     }
 
     /// <summary>
     /// the error value
     /// </summary>
-    public byte NodeCount
+    public byte Value
     {
         get
         {
@@ -243,16 +243,16 @@ internal  class BoolToken:OperandToken
     {
     }
 
-    public BoolToken(C1XLBook book, bool Value)
+    public BoolToken(C1XLBook book, bool value)
         : base(book)
     {
-        b = Value;
+        b = value;
     }
 
     /// <summary>
     /// the actual value
     /// </summary>
-    public bool NodeCount
+    public bool Value
     {
         get
         {
@@ -312,16 +312,16 @@ internal  class IntToken:OperandToken
     {
     }
 
-    public IntToken(C1XLBook book, int Value)
+    public IntToken(C1XLBook book, int value)
         : base(book)
     {
-        i = Value;
+        i = value;
     }
 
     /// <summary>
     /// the integer
     /// </summary>
-    public int NodeCount
+    public int Value
     {
         get
         {
@@ -382,16 +382,16 @@ internal  class NumberToken:OperandToken
     {
     }
 
-    public NumberToken(C1XLBook book, double Value)
+    public NumberToken(C1XLBook book, double value)
         : base(book)
     {
-        d = Value;
+        d = value;
     }
 
     /// <summary>
     /// the value
     /// </summary>
-    public double NodeCount
+    public double Value
     {
         get
         {

@@ -887,7 +887,7 @@ namespace C1.Excel
 				// workbook or external sheet
 				if (obj is IntToken)												// to calculate the OFFSET offset :)
 				{
-					itab.Insert(0, ((IntToken)obj).NodeCount);							// int value
+					itab.Insert(0, ((IntToken)obj).Value);							// int value
 				}
 				else if (obj is FuncVarToken && ((FuncVarToken)obj).FunctionName.Equals("INDIRECT"))
 				{

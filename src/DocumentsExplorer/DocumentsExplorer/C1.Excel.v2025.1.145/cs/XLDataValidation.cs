@@ -214,10 +214,10 @@ namespace C1.Excel
 				_firstFormula != null && _firstFormula.Tokens.Length == 1)
 			{
 				var token = _firstFormula.Tokens[0] as StringToken;
-				if (token != null && token.NodeCount.Length > 0)
+				if (token != null && token.Value.Length > 0)
 				{
 					TextLookup = true;
-					token.NodeCount = token.NodeCount;
+					token.Value = token.Value;
 				}
 			}
 		}
