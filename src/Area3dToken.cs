@@ -152,8 +152,8 @@ internal class Area3dToken : Ref3dToken
 		this.SetClass(reader.ReadByte());
 
 		TripleIndex xti = TripleIndex.GetTriple(this.Workbook, reader.ReadUInt16());
-		this.SheetIndex = xti.Second;
-		this.EndSheetIndex = xti.Third;
+		this.SheetIndex = xti.FirstSheetIndex;
+		this.EndSheetIndex = xti.LastSheetIndex;
 		Row = reader.ReadUInt16();
 		m_lastRow = reader.ReadUInt16();
 		ushort value = reader.ReadUInt16();

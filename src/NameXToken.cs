@@ -57,7 +57,7 @@ internal class NameXToken : SheetRefToken
 			if (this.SupBookIndex >= 0 && this.SupBookIndex < this.Workbook.externSheets.Count)
 			{
 				TripleIndex entry = this.Workbook.externSheets[this.SupBookIndex];
-				for (int index = entry.Second; index <= entry.Third; index++)
+				for (int index = entry.FirstSheetIndex; index <= entry.LastSheetIndex; index++)
 					list.Add(this.Workbook.Sheets[index]);
 			}
 			return list.ToArray();

@@ -113,7 +113,7 @@ internal class Ref3dToken : SheetRefToken
 	public override void Read(BinaryReader reader)
 	{
 		base.Read(reader);
-		m_sheetIndex = TripleIndex.GetTriple(this.Workbook, reader.ReadUInt16()).Second;
+		m_sheetIndex = TripleIndex.GetTriple(this.Workbook, reader.ReadUInt16()).FirstSheetIndex;
 		m_row = reader.ReadUInt16();
 		ushort value = reader.ReadUInt16();
 		m_column = value & 0x3fff;

@@ -6,14 +6,14 @@ using C1.Excel;
 /// <exclude/>
 internal struct TripleIndex
 {
-	public short First;
-	public short Second;
-	public short Third;
-	public TripleIndex(int extIdx, int firstIdx, int lastIdx)
+	public short SupBookIndex;
+	public short FirstSheetIndex;
+	public short LastSheetIndex;
+	public TripleIndex(int supBookIdx, int firstIdx, int lastIdx)
 	{
-		First = (short)extIdx;
-		Second = (short)firstIdx;
-		Third = (short)lastIdx;
+		SupBookIndex = (short)supBookIdx;
+		FirstSheetIndex = (short)firstIdx;
+		LastSheetIndex = (short)lastIdx;
 	}
 	//--------------------------------------------------------------------
 	static public short GetOrAddIndex(C1XLBook book, int sheetIdx)
@@ -21,25 +21,25 @@ internal struct TripleIndex
 		return FindOrAddTriple(book, 0, sheetIdx, sheetIdx);
 	}
 
-    static public short GetOrAddIndexPair(C1XLBook book, int firsttSheetIdx, int lastSheetIdx)
+    static public short GetOrAddIndexPair(C1XLBook book, int firstSheetIdx, int lastSheetIdx)
     {
-        return FindOrAddTriple(book, 0, firsttSheetIdx, lastSheetIdx);
+        return FindOrAddTriple(book, 0, firstSheetIdx, lastSheetIdx);
     }
 
-	static public short FindOrAddTriple(C1XLBook book, int externSheetIdx, int firstSheetIdx, int lastSheetIdx)
+	static public short FindOrAddTriple(C1XLBook book, int supBookIdx, int firstSheetIdx, int lastSheetIdx)
 	{
 		for (int ii = 0; ii < book.externSheets.Count; ii++)
 		{
 			TripleIndex x = book.externSheets[ii];
-			if (x.First == externSheetIdx &&
-				x.Second == firstSheetIdx &&
-				x.Third == lastSheetIdx)
+			if (x.SupBookIndex == supBookIdx &&
+				x.FirstSheetIndex == firstSheetIdx &&
+				x.LastSheetIndex == lastSheetIdx)
 			{
 				return (short)ii;
 			}
 		}
 		int idx = book.externSheets.Count;
-		book.externSheets.Add(new TripleIndex(externSheetIdx, firstSheetIdx, lastSheetIdx));
+		book.externSheets.Add(new TripleIndex(supBookIdx, firstSheetIdx, lastSheetIdx));
 		return (short)idx;
 	}
 

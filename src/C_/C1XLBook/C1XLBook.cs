@@ -2417,9 +2417,9 @@ namespace C1.Excel
                 writer.WriteUInt16((ushort)externSheets.Count);
                 foreach (TripleIndex externSheet in externSheets)
                 {
-                    writer.WriteInt16(externSheet.First);
-                    writer.WriteInt16(externSheet.Second);
-                    writer.WriteInt16(externSheet.Third);
+                    writer.WriteInt16(externSheet.SupBookIndex);
+                    writer.WriteInt16(externSheet.FirstSheetIndex);
+                    writer.WriteInt16(externSheet.LastSheetIndex);
                 }
                 writer.EndRecord();
             }
