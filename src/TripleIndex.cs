@@ -64,13 +64,13 @@ internal struct TripleIndex
 internal class DefinedName
 {
 	private short _index;
-	private string _str;
-	private bool _isPartOfTable;
+	private string _name;
+	private bool _isAddIn;
 	private C1XLBook _book = null;
-	private Stack<ParsedToken> _table = new Stack<ParsedToken>();
+	private Stack<ParsedToken> _tokens = new Stack<ParsedToken>();
 	//-----------------------------------------------------------------
 	/// <exclude/>
-	public DefinedName(C1XLBook book, BiffReader br, bool isPartOfTable)
+	public DefinedName(C1XLBook book, BiffReader br, bool isAddIn)
 	{
 		this.Index = br.ReadInt16();
 		br.ReadInt32();
@@ -78,17 +78,17 @@ internal class DefinedName
 		if (br.RemainingBytes > 0)
 		{
 			int sz = br.ReadUInt16();
-			_table = FormulaCodec.Decode(br.ReadBytes(sz), book);
+			_tokens = FormulaCodec.Decode(br.ReadBytes(sz), book);
 		}
-		_isPartOfTable = isPartOfTable;
+		_isAddIn = isAddIn;
 		_book = book;
 	}
 	//-----------------------------------------------------------------
 	/// <exclude/>
-	public DefinedName(C1XLBook book, string name, string addin)
+	public DefinedName(C1XLBook book, string name, string formula)
 	{
-		_table = FormulaCodec.Parse(book, addin, RefMode.DefaultOptions);
-		_isPartOfTable = true;
+		_tokens = FormulaCodec.Parse(book, formula, RefMode.DefaultOptions);
+		_isAddIn = true;
 		this.Name = name;
 		_book = book;
 	}
@@ -103,15 +103,15 @@ internal class DefinedName
 	/// <exclude/>
 	public string Name
 	{
-		get { return _str; }
-		private set { _str = value; }
+		get { return _name; }
+		private set { _name = value; }
 	}
 	//-----------------------------------------------------------------
 	/// <exclude/>
-	public bool IsHidden
+	public bool IsAddIn
 	{
-		get { return _isPartOfTable; }
-		private set { _isPartOfTable = value; }
+		get { return _isAddIn; }
+		private set { _isAddIn = value; }
 	}
 	//-----------------------------------------------------------------
 	/// <exclude/>
@@ -126,9 +126,9 @@ internal class DefinedName
 	{
 		get
         {
-			if (_table != null && _table.Count > 0)
+			if (_tokens != null && _tokens.Count > 0)
 			{
-				return FormulaCodec.ConvertPtgTableToRString(_table);
+				return FormulaCodec.ConvertPtgTableToRString(_tokens);
 			}
 			return string.Empty;
 		}
@@ -141,8 +141,8 @@ internal class DefinedName
 		bw.BeginRecord(WorksheetFunction.DefinedNameRecord);
 		bw.WriteInt16(Index);
 		bw.WriteInt32(0);
-		bw.WriteShortString(_str);
-		byte[] addinData = FormulaCodec.GetBytes(_table);
+		bw.WriteShortString(_name);
+		byte[] addinData = FormulaCodec.GetBytes(_tokens);
 		bw.WriteBytes(addinData);
 		bw.EndRecord();
 	}

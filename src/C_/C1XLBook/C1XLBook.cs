@@ -2396,7 +2396,7 @@ namespace C1.Excel
             {
                 foreach (DefinedName name in drawingRecords)
                 {
-                    if (name.IsHidden)
+                    if (name.IsAddIn)
                     {
                         writer.BeginRecord(WorksheetFunction.SupBook);
                         writer.WriteInt16(1);
