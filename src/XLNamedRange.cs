@@ -875,7 +875,7 @@ namespace C1.Excel
 		{
 			List<XLCellRange> ranges = new List<XLCellRange>();
 			XLRangeType rangeType = XLRangeType.Formula;
-			List<int> itab = new List<int>();
+			List<int> offsets = new List<int>();
 
 			foreach (ParsedToken obj in form.ToArray())
 			{
@@ -887,7 +887,7 @@ namespace C1.Excel
 				// workbook or external sheet
 				if (obj is IntToken)												// to calculate the OFFSET offset :)
 				{
-					itab.Insert(0, ((IntToken)obj).Value);							// int value
+					offsets.Insert(0, ((IntToken)obj).Value);							// int value
 				}
 				else if (obj is FuncVarToken && ((FuncVarToken)obj).FunctionName.Equals("INDIRECT"))
 				{
@@ -907,16 +907,16 @@ namespace C1.Excel
 				}
 				else if (obj is Area3dToken)											// external range
 				{
-					int colFirst = ((Ref3dToken)obj).SheetIndex;
-					int sheet = ((Area3dToken)obj).EndSheetIndex;
-					int rowFirst = ((Ref3dToken)obj).Row;
-					int colLast = ((Ref3dToken)obj).Column;
-					int sheet2 = ((Area3dToken)obj).LastRow;
-					int rowLast = ((Area3dToken)obj).LastColumn;
+					int sheetFrom = ((Ref3dToken)obj).SheetIndex;
+					int sheetTo = ((Area3dToken)obj).EndSheetIndex;
+					int rowFrom = ((Ref3dToken)obj).Row;
+					int colFrom = ((Ref3dToken)obj).Column;
+					int rowTo = ((Area3dToken)obj).LastRow;
+					int colTo = ((Area3dToken)obj).LastColumn;
 
-					XLCellRange range = new XLCellRange(colFirst, sheet, rowFirst, sheet2, colLast, rowLast)
+					XLCellRange range = new XLCellRange(sheetFrom, sheetTo, rowFrom, rowTo, colFrom, colTo)
 					{
-						Offsets = itab.ToArray(), 
+						Offsets = offsets.ToArray(), 
 						RangeType = rangeType, 
 						Book = obj.Workbook
 					};
@@ -925,10 +925,10 @@ namespace C1.Excel
 				}
 				else if (obj is Ref3dToken)											// internal definition
 				{
-					int col = ((Ref3dToken)obj).SheetIndex, row = ((Ref3dToken)obj).Row, sheet = ((Ref3dToken)obj).Column;
-					XLCellRange range = new XLCellRange(col, col, row, row, sheet, sheet)
+					int sheet = ((Ref3dToken)obj).SheetIndex, row = ((Ref3dToken)obj).Row, col = ((Ref3dToken)obj).Column;
+					XLCellRange range = new XLCellRange(sheet, sheet, row, row, col, col)
 					{
-						Offsets = itab.ToArray(),
+						Offsets = offsets.ToArray(),
 						RangeType = rangeType,
 						Book = obj.Workbook
 					};
