@@ -833,7 +833,7 @@ namespace C1.Excel
 				if (range.RangeType == XLRangeType.Indirect)
 				{
 					// add the INDIRECT function
-					form.Push(new AttrToken(book, (TokenDataType)0x1, 0)); // boolean, a1 style reference by default
+					form.Push(new AttrToken(book, TokenDataType.semi, 0)); // boolean, a1 style reference by default
 					form.Push(obj);												// the first ref argument
 					form.Push(new FuncVarToken(book, "INDIRECT", 1));
 					break;
