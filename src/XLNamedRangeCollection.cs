@@ -382,15 +382,15 @@ namespace C1.Excel
                                     }
                                     if (cell.FormulaData != null)
                                     {
-                                        bool isOnlyName = cell.FormulaData.IsFill;
-                                        foreach (ParsedToken p in isOnlyName ? cell.FormulaData.SharedTokens : cell.FormulaData.Tokens)
+                                        bool isFill = cell.FormulaData.IsFill;
+                                        foreach (ParsedToken p in isFill ? cell.FormulaData.SharedTokens : cell.FormulaData.Tokens)
                                         {
                                             if (p is NameToken)
                                             {
                                                 int index = ((NameToken)p).Index - 1;
                                                 if (from <= index  && to >= index )
                                                 {
-                                                    if (isOnlyName)
+                                                    if (isFill)
                                                     {
                                                         sharedFormulas.Add(cell.FormulaData);
                                                     }
