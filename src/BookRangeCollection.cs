@@ -50,7 +50,7 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
         }
     }
 
-    internal void NotifySheetChanged(C1.Excel.XLSheet sheet, int index)
+    internal void NotifySheetChanged(C1.Excel.XLSheet sheet, int delta)
     {
         if (this.workbook.Sheets.IndexOf(sheet) >= this.workbook.Sheets.Count)
         {
@@ -61,12 +61,12 @@ internal class BookRangeCollection : System.Collections.ObjectModel.Collection<F
         {
             foreach (var token in this[i].Tokens)
             {
-                token.OnSheetInserted(sheet, index);
+                token.OnSheetInserted(sheet, delta);
             }
 
             foreach (var token in this[i].SharedTokens)
             {
-                token.OnSheetInserted(sheet, index);
+                token.OnSheetInserted(sheet, delta);
             }
 
             this[i].Flags |= CellFlags.Fixed;
