@@ -628,7 +628,7 @@ internal class FormulaCodec : ISheetNamed
 			mem = new MemFuncToken(book);
 			rpn.Insert(start, mem);
 		}
-		((ParsedToken)mem).Class = cls;
+		mem.Class = cls;
 		int length = 0;
 		for (int i = start + 1; i < rpn.Count; i++)
 			length += EncodedSize(rpn[i]);
@@ -740,7 +740,7 @@ internal class FormulaCodec : ISheetNamed
 		{
 			// the area list of rgcb is not kept: write the same subexpression as PtgMemFunc
 			MemFuncToken mem = new MemFuncToken(token.Workbook, memArea.ExpressionLength);
-			((ParsedToken)mem).Class = token.Class == StepKind.First ? StepKind.Second : token.Class;
+			mem.Class = token.Class == StepKind.First ? StepKind.Second : token.Class;
 			return mem;
 		}
 		if ((byte)token.Kind < 0x20)
