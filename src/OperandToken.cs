@@ -103,7 +103,7 @@ internal  class StringToken:OperandToken
     {
         base.Read(reader);
         int len = reader.ReadByte();
-        byte b = (byte)reader.ReadByte();
+        byte b = reader.ReadByte();
         bool IsUnicode = (b & 0x01) != 0;
         byte[] arr = new byte[IsUnicode ? 2 * len : len];
         reader.Read(arr, 0, arr.Length);
