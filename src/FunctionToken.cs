@@ -58,21 +58,21 @@ internal abstract class FunctionToken:OperatorToken2
             return b.ToString();
         }
     }
-    public override string Format(string[] Formulas)
+    public override string Format(string[] operands)
     {
         StringBuilder b = new StringBuilder(ToString());
-        if (Formulas.Length == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
+        if (operands.Length == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
         {
-            return string.Format(";{0}", Formulas[0]);
+            return string.Format(";{0}", operands[0]);
         }
-        else if (Formulas.Length > 0)
+        else if (operands.Length > 0)
         {
             b.Append('(');
-            for (int i = 0; i < Formulas.Length; i++)
+            for (int i = 0; i < operands.Length; i++)
             {
                 if (i > 0)
                     b.Append(',');
-                b.Append(Formulas[i].TrimEnd());
+                b.Append(operands[i].TrimEnd());
             }
             b.Append(')');
         }
@@ -529,39 +529,39 @@ internal  class AttrToken:FunctionToken
         return b.ToString();
     }
 
-    public override string Format(string[] Formulas)
+    public override string Format(string[] operands)
     {
         if ((option & TokenDataType.semi) != 0)
         {
             return string.Empty;
         }
-        else if ((option & TokenDataType._if) != 0 && Formulas.Length == 1 && Formulas[0].StartsWith("SPECIAL"))
+        else if ((option & TokenDataType._if) != 0 && operands.Length == 1 && operands[0].StartsWith("SPECIAL"))
         {
-            return Formulas[0].Replace("SPECIAL", "IF").Replace("GOTO", string.Empty);
+            return operands[0].Replace("SPECIAL", "IF").Replace("GOTO", string.Empty);
         }
         else if ((option & TokenDataType.choose) != 0)
         {
             return string.Empty;
         }
-        else if ((option & TokenDataType.space) != 0 && Formulas.Length == 1)
+        else if ((option & TokenDataType.space) != 0 && operands.Length == 1)
         {
-            return Formulas[0];
+            return operands[0];
         }
         else if ((option & TokenDataType.sum) != 0)
         {
-            return base.Format(Formulas);
+            return base.Format(operands);
         }
         else if ((option & TokenDataType.mem) != 0)
         {
             StringBuilder b = new StringBuilder();
-            for (int i = 0; i < Formulas.Length; i++)
+            for (int i = 0; i < operands.Length; i++)
             {
                 b.Append(' ');
-                b.Append(Formulas[i]);
+                b.Append(operands[i]);
             }
             return b.ToString();
         }
-        return base.Format(Formulas);
+        return base.Format(operands);
     }
 }
 

@@ -48,17 +48,17 @@ internal abstract class OperatorToken:OperatorToken2
             }
         }
     }
-    public override string Format(string[] Formulas)
+    public override string Format(string[] operands)
     {
-        if (Formulas == null || Formulas.Length < OperandCount)
+        if (operands == null || operands.Length < OperandCount)
         {
-            if (Formulas != null && Formulas.Length == 1)
+            if (operands != null && operands.Length == 1)
             {
-                return ToString() + Formulas[0];
+                return ToString() + operands[0];
             }
             return ToString();
         }
-        return Formulas[0] + ToString() + Formulas[1];
+        return operands[0] + ToString() + operands[1];
     }
 }
 
