@@ -181,7 +181,7 @@ internal class Ref3dToken : SheetRefToken
 
 	protected void UpdateReferenceType()
 	{
-		if (this.Class != 0) return;
+		if (this.Class != StepKind.First) return;
 		this.Class = StepKind.Second;
 		XLSheet sheet = null;
 		if (m_sheetIndex >= 0 && m_sheetIndex < this.Workbook.Sheets.Count)
@@ -200,7 +200,7 @@ internal class Ref3dToken : SheetRefToken
 				}
 				else
 				{
-					if (cls != 0)
+					if (cls != StepKind.First)
 					{
 						cls = StepKind.Second;
 						break;
@@ -209,7 +209,7 @@ internal class Ref3dToken : SheetRefToken
 					i += formula[i].NodeCount;
 				}
 			}
-			this.Class = cls != 0 ? cls : StepKind.Second;
+			this.Class = cls != StepKind.First ? cls : StepKind.Second;
 		}
 		else if (cell != null && cell.Value != null)
 		{
