@@ -2394,7 +2394,7 @@ namespace C1.Excel
             {
                 foreach (DefinedName name in externNames)
                 {
-                    if (name.IsHidden)
+                    if (name.IsAddIn)
                     {
                         writer.BeginRecord(WorksheetFunction.SupBook);
                         writer.WriteInt16(1);
@@ -2415,9 +2415,9 @@ namespace C1.Excel
                 writer.WriteUInt16((ushort)externSheets.Count);
                 foreach (TripleIndex externSheet in externSheets)
                 {
-                    writer.WriteInt16(externSheet.First);
-                    writer.WriteInt16(externSheet.Second);
-                    writer.WriteInt16(externSheet.Third);
+                    writer.WriteInt16(externSheet.SupBookIndex);
+                    writer.WriteInt16(externSheet.FirstSheetIndex);
+                    writer.WriteInt16(externSheet.LastSheetIndex);
                 }
                 writer.EndRecord();
             }

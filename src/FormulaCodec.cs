@@ -389,10 +389,10 @@ internal class FormulaCodec : ISheetNamed
 			{
 				SharedFormulaToken exp = _tokens[0] as SharedFormulaToken;
 				if (exp != null)
-					return exp.Children;
+					return exp.Row;
 				TableToken tbl = _tokens[0] as TableToken;
 				if (tbl != null)
-					return tbl.Children;
+					return tbl.Row;
 			}
 			return -1;
 		}
@@ -498,7 +498,7 @@ internal class FormulaCodec : ISheetNamed
 			return false;
 		SharedFormulaToken exp = (SharedFormulaToken)_tokens[0];
 		CellReference anchor = def._shared.Ranges[0];
-		return exp.Children == anchor.Row && exp.Workbook == anchor.Column;
+		return exp.Row == anchor.Row && exp.Column == anchor.Column;
 	}
 
 	#endregion
@@ -628,7 +628,7 @@ internal class FormulaCodec : ISheetNamed
 			mem = new MemFuncToken(book);
 			rpn.Insert(start, mem);
 		}
-		((ParsedToken)mem).Class = cls;
+		mem.Class = cls;
 		int length = 0;
 		for (int i = start + 1; i < rpn.Count; i++)
 			length += EncodedSize(rpn[i]);
@@ -740,7 +740,7 @@ internal class FormulaCodec : ISheetNamed
 		{
 			// the area list of rgcb is not kept: write the same subexpression as PtgMemFunc
 			MemFuncToken mem = new MemFuncToken(token.Workbook, memArea.ExpressionLength);
-			((ParsedToken)mem).Class = token.Class == StepKind.None ? StepKind.Reference : token.Class;
+			mem.Class = token.Class == StepKind.None ? StepKind.Reference : token.Class;
 			return mem;
 		}
 		if ((byte)token.Kind < 0x20)
@@ -782,9 +782,9 @@ internal class FormulaCodec : ISheetNamed
 			{
 				stack.Push(((NaryOperatorToken)token).Format(new string[] { Pop(stack) }));
 			}
-			else if (token is FunctionToken2)
+			else if (token is FunctionCallToken)
 			{
-				FunctionToken2 function = (FunctionToken2)token;
+				FunctionCallToken function = (FunctionCallToken)token;
 				int count = function.ArgumentCount;
 				if (count < 0 || count > stack.Count)
 					throw new FormatException("Invalid argument count of " + function.ToString() + ".");
@@ -792,16 +792,16 @@ internal class FormulaCodec : ISheetNamed
 				for (int i = count - 1; i >= 0; i--)
 					args[i] = stack.Pop();
 				string text = function.Format(args);
-				if (function.Children == FuncItemType.SPECIAL)
+				if (function.FunctionType == FuncItemType.SPECIAL)
 					text = "IF" + text.Substring("SPECIAL".Length);
-				else if (function.Children == FuncItemType.ERRORTYPE)
+				else if (function.FunctionType == FuncItemType.ERRORTYPE)
 					text = "ERROR.TYPE" + text.Substring("ERRORTYPE".Length);
 				stack.Push(text);
 			}
 			else if (token is AttrToken)
 			{
 				// PtgAttrSum is the one-argument SUM; the other attributes do not change the text
-				if ((((AttrToken)token).NodeCount & TokenDataType.sum) != 0)
+				if ((((AttrToken)token).Option & TokenDataType.sum) != 0)
 					stack.Push("SUM(" + Pop(stack) + ")");
 			}
 			else if (token is MemFuncToken || token is MemAreaToken || token is MemErrToken)
@@ -831,9 +831,9 @@ internal class FormulaCodec : ISheetNamed
 	static string OperandText(ParsedToken token)
 	{
 		if (token is StringToken)
-			return "\"" + ((StringToken)token).NodeCount.Replace("\"", "\"\"") + "\"";
+			return "\"" + ((StringToken)token).Value.Replace("\"", "\"\"") + "\"";
 		if (token is ErrorToken)
-			return ((ErrorToken)token).NodeCount == 42 ? "#N/A" : token.ToString();
+			return ((ErrorToken)token).Value == 42 ? "#N/A" : token.ToString();
 		if (token is MissingArgToken)
 			return string.Empty;
 		if (token is RefErrToken || token is RefErr3dToken || token is Area3dErrorToken || token is AreaErrToken)
@@ -935,7 +935,7 @@ internal class FormulaCodec : ISheetNamed
 		FormulaCodec table = _isTable ? this : null;
 		if (table == null && sheet != null)
 		{
-			int index = sheet.TableFormulas.FindMatchingIndex(tbl.Children, tbl.Workbook);
+			int index = sheet.TableFormulas.FindMatchingIndex(tbl.Row, tbl.Column);
 			if (index >= 0)
 				table = sheet.TableFormulas[index];
 		}
@@ -1210,8 +1210,8 @@ internal class FormulaCodec : ISheetNamed
 			FuncItemType id = name == "IF" ? FuncItemType.SPECIAL
 				: name == "ERROR.TYPE" ? FuncItemType.ERRORTYPE
 				: name == "SPECIAL" || name == "ERRORTYPE" ? FuncItemType.UNKNOWN
-				: FunctionToken2.ParseItemType(name);
-			FunctionInfo info = id == FuncItemType.UNKNOWN ? FunctionInfo.Empty : FunctionToken2.InfoFor(id);
+				: FunctionCallToken.ParseItemType(name);
+			FunctionInfo info = id == FuncItemType.UNKNOWN ? FunctionInfo.Empty : FunctionCallToken.InfoFor(id);
 			if (info.IsUnknown)
 				throw Error("Unknown function '" + name + "'");
 			ParsedToken token;
@@ -1336,10 +1336,10 @@ internal class FormulaCodec : ISheetNamed
 					Emit(node.Args[0], cls, rpn);
 					break;
 				case NodeKind.Function:
-					FunctionToken2 function = (FunctionToken2)node.Token;
-					FunctionInfo info = FunctionToken2.InfoFor(function.Children);
+					FunctionCallToken function = (FunctionCallToken)node.Token;
+					FunctionInfo info = FunctionCallToken.InfoFor(function.FunctionType);
 					for (int i = 0; i < node.Args.Count; i++)
-						Emit(node.Args[i], ArgumentClass(function.Children, info, i), rpn);
+						Emit(node.Args[i], ArgumentClass(function.FunctionType, info, i), rpn);
 					break;
 			}
 			ParsedToken token = node.Token;

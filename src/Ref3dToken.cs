@@ -113,7 +113,7 @@ internal class Ref3dToken : SheetRefToken
 	public override void Read(BinaryReader reader)
 	{
 		base.Read(reader);
-		m_sheetIndex = TripleIndex.GetTriple(this.Workbook, reader.ReadUInt16()).Second;
+		m_sheetIndex = TripleIndex.GetTriple(this.Workbook, reader.ReadUInt16()).FirstSheetIndex;
 		m_row = reader.ReadUInt16();
 		ushort value = reader.ReadUInt16();
 		m_column = value & 0x3fff;
@@ -181,7 +181,7 @@ internal class Ref3dToken : SheetRefToken
 
 	protected void UpdateReferenceType()
 	{
-		if (this.Class != 0) return;
+		if (this.Class != StepKind.None) return;
 		this.Class = StepKind.Reference;
 		XLSheet sheet = null;
 		if (m_sheetIndex >= 0 && m_sheetIndex < this.Workbook.Sheets.Count)
@@ -200,7 +200,7 @@ internal class Ref3dToken : SheetRefToken
 				}
 				else
 				{
-					if (cls != 0)
+					if (cls != StepKind.None)
 					{
 						cls = StepKind.Reference;
 						break;
@@ -209,7 +209,7 @@ internal class Ref3dToken : SheetRefToken
 					i += formula[i].NodeCount;
 				}
 			}
-			this.Class = cls != 0 ? cls : StepKind.Reference;
+			this.Class = cls != StepKind.None ? cls : StepKind.Reference;
 		}
 		else if (cell != null && cell.Value != null)
 		{

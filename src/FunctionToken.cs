@@ -40,7 +40,7 @@ internal abstract class FunctionToken:OperatorToken2
         {
             int cnt = Children.Count;
             StringBuilder b = new StringBuilder(ToString());
-            if (cnt == 1 && (this is AttrToken) && (((AttrToken)this).NodeCount & TokenDataType.space) != 0)
+            if (cnt == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
             {
                 return string.Format(";{0}", Children[0].Text);
             }
@@ -58,21 +58,21 @@ internal abstract class FunctionToken:OperatorToken2
             return b.ToString();
         }
     }
-    public override string Format(string[] Formulas)
+    public override string Format(string[] operands)
     {
         StringBuilder b = new StringBuilder(ToString());
-        if (Formulas.Length == 1 && (this is AttrToken) && (((AttrToken)this).NodeCount & TokenDataType.space) != 0)
+        if (operands.Length == 1 && (this is AttrToken) && (((AttrToken)this).Option & TokenDataType.space) != 0)
         {
-            return string.Format(";{0}", Formulas[0]);
+            return string.Format(";{0}", operands[0]);
         }
-        else if (Formulas.Length > 0)
+        else if (operands.Length > 0)
         {
             b.Append('(');
-            for (int i = 0; i < Formulas.Length; i++)
+            for (int i = 0; i < operands.Length; i++)
             {
                 if (i > 0)
                     b.Append(',');
-                b.Append(Formulas[i].TrimEnd());
+                b.Append(operands[i].TrimEnd());
             }
             b.Append(')');
         }
@@ -93,7 +93,7 @@ internal  class SharedFormulaToken:FunctionToken
     {
     }
 
-    public int Children
+    public int Row
     {
         get
         {
@@ -105,7 +105,7 @@ internal  class SharedFormulaToken:FunctionToken
         }
     }
 
-    public int Workbook
+    public int Column
     {
         get
         {
@@ -157,7 +157,7 @@ internal  class SharedFormulaToken:FunctionToken
 
     internal override void OnRowsInserted(XLSheet Sheet, int offsetExcStart, int count)
     {
-        if (Sheet == null || offsetExcStart < 0 || count == (int)0)
+        if (Sheet == null || offsetExcStart < 0 || count == 0)
         {
             return;
         }
@@ -169,7 +169,7 @@ internal  class SharedFormulaToken:FunctionToken
 
     internal override void OnColumnsInserted(XLSheet Sheet, int offsetExcStart, int count)
     {
-        if (Sheet == null || offsetExcStart < 0 || count == (int)0)
+        if (Sheet == null || offsetExcStart < 0 || count == 0)
         {
             return;
         }
@@ -196,7 +196,7 @@ internal  class TableToken:FunctionToken
     /// <summary>
     /// row of the table
     /// </summary>
-    public int Children
+    public int Row
     {
         get
         {
@@ -211,7 +211,7 @@ internal  class TableToken:FunctionToken
     /// <summary>
     /// column of the table
     /// </summary>
-    public int Workbook
+    public int Column
     {
         get
         {
@@ -302,18 +302,18 @@ internal  class AttrToken:FunctionToken
     public AttrToken(C1XLBook book, TokenDataType option, int val)
         : base(book)
     {
-        NodeCount = option;
-        Class = val;
+        Option = option;
+        Data = val;
     }
 
     public AttrToken(C1XLBook book, Stage memOption, int val)
         : base(book)
     {
-        NodeCount = TokenDataType.mem;
-        Class = ((byte)memOption | (val << 8)) & 0xFFFF;
+        Option = TokenDataType.mem;
+        Data = ((byte)memOption | (val << 8)) & 0xFFFF;
     }
 
-    public TokenDataType NodeCount
+    public TokenDataType Option
     {
         get
         {
@@ -325,7 +325,7 @@ internal  class AttrToken:FunctionToken
         }
     }
 
-    public int Class
+    public int Data
     {
         get
         {
@@ -398,7 +398,7 @@ internal  class AttrToken:FunctionToken
         {
             if (option == TokenDataType.mem)
             {
-                Class = (value << 8) | (data & 0xFF);
+                Data = (value << 8) | (data & 0xFF);
             }
         }
     }
@@ -529,39 +529,39 @@ internal  class AttrToken:FunctionToken
         return b.ToString();
     }
 
-    public override string Format(string[] Formulas)
+    public override string Format(string[] operands)
     {
         if ((option & TokenDataType.semi) != 0)
         {
             return string.Empty;
         }
-        else if ((option & TokenDataType._if) != 0 && Formulas.Length == 1 && Formulas[0].StartsWith("SPECIAL"))
+        else if ((option & TokenDataType._if) != 0 && operands.Length == 1 && operands[0].StartsWith("SPECIAL"))
         {
-            return Formulas[0].Replace("SPECIAL", "IF").Replace("GOTO", string.Empty);
+            return operands[0].Replace("SPECIAL", "IF").Replace("GOTO", string.Empty);
         }
         else if ((option & TokenDataType.choose) != 0)
         {
             return string.Empty;
         }
-        else if ((option & TokenDataType.space) != 0 && Formulas.Length == 1)
+        else if ((option & TokenDataType.space) != 0 && operands.Length == 1)
         {
-            return Formulas[0];
+            return operands[0];
         }
         else if ((option & TokenDataType.sum) != 0)
         {
-            return base.Format(Formulas);
+            return base.Format(operands);
         }
         else if ((option & TokenDataType.mem) != 0)
         {
             StringBuilder b = new StringBuilder();
-            for (int i = 0; i < Formulas.Length; i++)
+            for (int i = 0; i < operands.Length; i++)
             {
                 b.Append(' ');
-                b.Append(Formulas[i]);
+                b.Append(operands[i]);
             }
             return b.ToString();
         }
-        return base.Format(Formulas);
+        return base.Format(operands);
     }
 }
 
